@@ -57,7 +57,7 @@ internal sealed class BondBurst : MonoBehaviour
         // Scale is twice the radius clamped to 0.6 to 4: radius 0.5 gives 1, radius 3 gives 4, and
         // no character gives 1.
         float num = (component ? Mathf.Clamp(component.GetRadius() * 2f, 0.6f, 4f) : 1f);
-        fx = EnergyWave.Copy(FatalBonds.JumpFx, base.transform, UnityEngine.Vector3.zero, Quaternion.identity, num);
+        fx = EnergyWave.Copy(FatalBonds.JumpFx, base.transform, UnityEngine.Vector3.zero, Quaternion.identity, num, false);
         if (fx)
         {
             fx.SetActive(true);

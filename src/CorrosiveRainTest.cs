@@ -16,7 +16,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using RenteNix.Network;
 using RenteNix.Test.PresetVfx;
 using HarmonyLib;
 using Jotunn.Managers;
@@ -188,7 +187,7 @@ namespace RenteNix.Test
             // No wheel trait, no physical lock.
             RuneRegistry.Definition defn = RuneRegistry.Find(runePrefab.GetComponent<ItemDrop>().m_itemData);
             // A null definition fails this check instead of throwing when Traits is read.
-            Check(defn != null && defn.Traits == RuneTrait.None && defn.Lock == RuneLock.None, "no trait and no lock");
+            Check(defn != null && defn.Traits == RuneTraits.None && defn.Lock == RuneLock.None, "no trait and no lock");
             // Both statuses are looked up by hash and must be instances of the spell's own
             // classes, not merely present.
             Check(ObjectDB.instance.GetStatusEffect(CorrosiveRain.StatusHash) is CorrosiveRainStatus

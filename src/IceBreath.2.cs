@@ -83,7 +83,7 @@ namespace RenteNix.Test
             // play together.
             if (!RuneAudio.HasOverride("IceBreathStart"))
             {
-                IceBreath.PlayNativeSfx(IceBreath.StartSfxPrefab, pos);
+                IceBreath.PlayNativeSfx(IceBreath.StartSfxPrefab, pos, null, false);
             }
             else
             {

@@ -97,19 +97,26 @@ namespace RenteNix.Test
             return copy;
         }
 
-        internal static void Play(Vector3 position, float radius)
+        /// <summary>
+        /// visual and sound say which parts of the copies play, so a caller that has its own
+        /// preset visual or audio override keeps only the missing part.
+        /// </summary>
+        internal static void Play(Vector3 position, float radius, bool visual = true, bool sound = true)
         {
             Prepare();
             // For example, radius 2.5 over a native 5 gives 0.5, and radius 10 caps at 1. The
             // sledge uses a fixed base of 4, so radius 2 gives 0.5 and radius 8 caps at 1.5.
-            Spawn(stomp, position, Mathf.Clamp(radius / nativeRadius, 0.15f, 1f));
-            Spawn(sledge, position, Mathf.Clamp(radius / 4f, 0.15f, 1.5f));
+            Spawn(stomp, position, Mathf.Clamp(radius / nativeRadius, 0.15f, 1f), visual, sound);
+            Spawn(sledge, position, Mathf.Clamp(radius / 4f, 0.15f, 1.5f), visual, sound);
             Plays++;
         }
 
-        private static void Spawn(GameObject template, Vector3 position, float scale)
+        private static void Spawn(GameObject template, Vector3 position, float scale, bool visual, bool sound)
         {
             var instance = UnityEngine.Object.Instantiate(template, position, Quaternion.identity);
+            if (!visual) foreach (var fx in instance.GetComponentsInChildren<ParticleSystem>(true)) UnityEngine.Object.DestroyImmediate(fx);
+            if (!sound) foreach (var sfx in instance.GetComponentsInChildren<ZSFX>(true)) UnityEngine.Object.DestroyImmediate(sfx);
+            if (!sound) foreach (var source in instance.GetComponentsInChildren<AudioSource>(true)) UnityEngine.Object.DestroyImmediate(source);
             instance.transform.localScale *= scale;
             foreach (var fx in instance.GetComponentsInChildren<ParticleSystem>(true))
             {

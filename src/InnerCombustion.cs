@@ -158,7 +158,7 @@ internal static class InnerCombustion
         // target inside the radius.
         foreach (var c in Character.GetAllCharacters().ToArray())
             if (MagicSystem.IsTarget(c, p) && RuneAreaDebug.Contains(p.GetCenterPoint(), c.GetCenterPoint(), Radius.Value, RequireLineOfSight.Value)) NetworkMagic.Ignite(p, c);
-        RuneAreaDebug.Show(p.GetCenterPoint(), Radius.Value, RuneAreaDebug.Combustion, new Color(1f, .65f, .15f));
+        RuneAreaDebug.Show(p.GetCenterPoint(), Radius.Value, RuneAreaDebug.Combustion, new Color(1f, .65f, .15f), 3f);
         Smoke(p.GetCenterPoint(), Radius.Value);
         NetworkMagic.CombustionVisual(p, p.GetCenterPoint());
         // Stamina and cooldown are charged only after the marks and visuals have been issued.

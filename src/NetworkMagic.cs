@@ -539,7 +539,7 @@ namespace RenteNix.Test
                     if (root && Vector3.Distance(root.transform.position, p) > .1f) { UnityEngine.Object.Destroy(root.gameObject); root = null; }
                     // New replicas are created through RootCage with replica flags and the owner's
                     // id.
-                    if (!root) { root = RootCage.CreateRoot(owner, p, quat, radius, hp, replica: true, replicaId: id); roots[id] = root; }
+                    if (!root) { root = RootCage.CreateRoot(owner, p, quat, radius, hp, replica: true, index: id); roots[id] = root; }
                     root.Health = hp; root.transform.rotation = quat;
                 }
                 // Replicas whose ids were absent or rejected in this state are destroyed.

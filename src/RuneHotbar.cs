@@ -639,14 +639,3 @@ internal static class RuneHotbar
         bagCache.Clear();
     }
 }
-
-/// <summary>
-/// Forwards pointer events from one slot's background image to RuneHotbar, tagged with its 0-based
-/// index. A right click counts as unbind, and any other button as bind.
-/// </summary>
-internal sealed class RuneHotbarSlot : MonoBehaviour, IPointerEnterHandler, IPointerClickHandler
-{
-    internal int Slot;
-    public void OnPointerEnter(PointerEventData _) => RuneHotbar.Hover(Slot);
-    public void OnPointerClick(PointerEventData data) => RuneHotbar.Click(Slot, data.button == PointerEventData.InputButton.Right);
-}

@@ -16,6 +16,11 @@ using UnityEngine;
 
 namespace RenteNix.Test
 {
+    [Flags]
+    internal enum RuneTraits { None = 0, Control = 1, Passive = 2 }
+
+    internal enum RuneLock { None, Exclusive, ControlRunes }
+
     internal static class RuneRegistry
     {
         /// <summary>

@@ -20,7 +20,6 @@ using Jotunn.Extensions;
 using Jotunn.GUI;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using Logging;
 using UnityEngine;
 
 namespace RenteNix.Test;

@@ -49,7 +49,8 @@ internal static class TestArea {
   if((Data(character)?.GetBool(FrozenKey)??false)||(IsLegacy(character)&&character.IsTamed())){__result=false;return false;}
   return true;
  }
- internal static Character Spawn(Vector3 point,bool ally,bool frozen){
+ internal static Character Spawn(Vector3 point,bool ally=false,bool frozen=false,bool summoned=false,bool passive=false,bool tame=false){
+  ally|=summoned||tame;frozen|=passive;
   GameObject instance=UnityEngine.Object.Instantiate(PrefabManager.Instance.GetPrefab("Greydwarf"),point,Quaternion.identity);
   // FrozenKey is written for allies too, so the UpdateAI prefix keeps allies passive after the
   // spawn call returns.

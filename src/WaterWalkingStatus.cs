@@ -38,10 +38,10 @@ namespace RenteNix.Test
             // counts as on water and one at y 11.2 does not.
             var onWater = level > -1000f && Mathf.Abs(point.y - level) < 1f;
             if (RuneAudio.HasOverride(stage)) RuneAudio.Play(stage, point);
-            else if (onWater) IceBreath.PlayNativeSfx(WaterWalking.SplashSfx, point);
+            else if (onWater) IceBreath.PlayNativeSfx(WaterWalking.SplashSfx, point, null, false);
             if (!PresetVfx.CombustionPreset.Play(point, stage) && onWater)
             {
-                var fx = IceBreath.NativeCopy(WaterWalking.SplashVfx);
+                var fx = IceBreath.NativeCopy(WaterWalking.SplashVfx, null);
                 if (fx)
                 {
                     fx.name = "AncientRunes_Native" + stage;

@@ -285,13 +285,13 @@ namespace RenteNix.Test
             }
 
             // Rolls: cover every faction and nothing else.
-            var rolls = Enumerable.Range(0, 200).Select(i => YagluthMadness.Roll()).ToList();
+            var rolls = Enumerable.Range(0, 200).Select(i => YagluthMadness.Roll(null)).ToList();
             // With 200 rolls every faction from 1 to Factions must appear and no value outside
             // that range; for example with 5 factions the distinct count must be exactly 5.
             Check(rolls.All(r => r >= 1 && r <= YagluthMadness.Factions.Value) && rolls.Distinct().Count() == YagluthMadness.Factions.Value,
                 "rolls cover all " + YagluthMadness.Factions.Value + " factions and nothing else");
             YagluthMadness.Factions.Value = 2;
-            rolls = Enumerable.Range(0, 100).Select(i => YagluthMadness.Roll()).ToList();
+            rolls = Enumerable.Range(0, 100).Select(i => YagluthMadness.Roll(null)).ToList();
             Check(rolls.All(r => r == 1 || r == 2), "Factions from F1 limits the rolls");
             // Factions is left at 5 for the rest of the run, whatever its value was before.
             YagluthMadness.Factions.Value = 5;
