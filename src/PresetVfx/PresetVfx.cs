@@ -174,7 +174,7 @@ namespace RenteNix.Test.PresetVfx
         internal static bool HasCustom(string stage)
         {
             // The cache is read only outside lab mode; null stages share the "" key.
-            bool cached = LabOverride == null && packagedCustom.TryGetValue(stage ?? "", out bool value);
+            bool value = false, cached = LabOverride == null && packagedCustom.TryGetValue(stage ?? "", out value);
             if (cached) return value;
             bool found;
             try { Load(stage); found = preset != null; }

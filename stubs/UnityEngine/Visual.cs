@@ -1,74 +1,878 @@
-// Stand-in for UnityEngine's rendering, particles, audio, animation, IMGUI, UI, EventSystems,
-// Rendering, PostProcessing and Networking: property holders that draw and play nothing.
+// Stand-in for UnityEngine's rendering types (renderers, materials, shaders, textures with a real PNG codec, meshes, lights, sprites, curves, gradients) and UnityEngine.Rendering: property holders that draw nothing.
 using System;
-using System.Collections;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public class Renderer : Component { }
-    public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
-    public class LineRenderer : Renderer { }
-    public class TrailRenderer : Renderer { }
-    public class SpriteRenderer : Renderer { }
-    public class ParticleSystemRenderer : Renderer { }
-    public class Material : Object { }
-    public sealed class MaterialPropertyBlock { }
-    public class Shader : Object { }
-    public class Texture : Object { }
-    public class Texture2D : Texture { }
-    public class RenderTexture : Texture { }
-    public class Mesh : Object { }
-    public class MeshFilter : Component { }
-    public class Light : Behaviour { }
-    public class Sprite : Object { }
-    public class Gradient { }
-    public class AnimationCurve { }
-    public class ParticleSystem : Component { }
-    public class Animator : Behaviour { }
-    public class AnimationClip : Object { }
-    public class AudioClip : Object { }
-    public class AudioSource : Behaviour { }
-    public class Font : Object { }
+    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63, RG16 = 62 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16 }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc = 4 }
+    public enum LightShadows { None, Hard, Soft }
+    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
+    public enum GradientMode { Blend, Fixed, PerceptualBlend }
+    public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
+    public enum SpriteMeshType { FullRect, Tight }
+    public enum SpriteDrawMode { Simple, Sliced, Tiled }
+    public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
+    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment, Static }
+    public enum LineAlignment { View, Local, TransformZ = 1 }
+    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
+    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum LODFadeMode { None, CrossFade, SpeedTree }
+
+    [DisallowMultipleComponent]
+    public class Renderer : Component
+    {
+        Material[] shared = new Material[0], inst; int instOwner;
+        MaterialPropertyBlock block;
+        public bool enabled { get; set; } = true;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public int sortingOrder { get; set; }
+        public int sortingLayerID { get; set; }
+        public string sortingLayerName { get; set; } = "Default";
+        public uint renderingLayerMask { get; set; } = 1;
+        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
+        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
+        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
+        public bool allowOcclusionWhenDynamic { get; set; } = true;
+        public bool forceRenderingOff { get; set; }
+        public Transform probeAnchor { get; set; }
+        public int lightmapIndex { get; set; } = -1;
+        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
+        public Material sharedMaterial { get => shared.Length > 0 ? shared[0] : null; set { if (shared.Length == 0) shared = new Material[1]; else shared = (Material[])shared.Clone(); shared[0] = value; inst = null; } }
+        public Material[] sharedMaterials { get => (Material[])shared.Clone(); set { shared = value == null ? new Material[0] : (Material[])value.Clone(); inst = null; } }
+        Material[] Instances()
+        {
+            if (inst == null || instOwner != GetInstanceID()) { inst = shared.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray(); shared = (Material[])inst.Clone(); instOwner = GetInstanceID(); }
+            return inst;
+        }
+        public Material material { get { var m = Instances(); return m.Length > 0 ? m[0] : null; } set { sharedMaterial = value; inst = (Material[])shared.Clone(); instOwner = GetInstanceID(); } }
+        public Material[] materials { get => (Material[])Instances().Clone(); set { sharedMaterials = value; inst = (Material[])shared.Clone(); instOwner = GetInstanceID(); } }
+        public virtual Bounds localBounds
+        {
+            get { var mf = GetComponent<MeshFilter>(); return mf != null && mf.sharedMesh != null ? mf.sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero); }
+            set { }
+        }
+        public Bounds bounds
+        {
+            get
+            {
+                Bounds l = localBounds; Vector3 c = l.center, e = l.extents; Transform t = transform;
+                Bounds b = new Bounds(t.TransformPoint(c), Vector3.zero);
+                for (int i = 0; i < 8; i++) b.Encapsulate(t.TransformPoint(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
+                return b;
+            }
+        }
+        public bool HasPropertyBlock() => block != null && !block.isEmpty;
+        public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.CopyFrom(block); }
+        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { block = properties == null ? null : new MaterialPropertyBlock(); block?.CopyFrom(properties); }
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
+        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(shared); }
+        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(Instances()); }
+    }
+    public class MeshRenderer : Renderer { public Mesh additionalVertexStreams { get; set; } }
+    public class SkinnedMeshRenderer : Renderer
+    {
+        Transform[] boneArr = new Transform[0]; Bounds? local; Dictionary<int, float> blend = new Dictionary<int, float>();
+        public Mesh sharedMesh { get; set; }
+        public Transform rootBone { get; set; }
+        public Transform[] bones { get => (Transform[])boneArr.Clone(); set => boneArr = value == null ? new Transform[0] : (Transform[])value.Clone(); }
+        public SkinQuality quality { get; set; }
+        public bool updateWhenOffscreen { get; set; }
+        public bool skinnedMotionVectors { get; set; } = true;
+        public override Bounds localBounds { get => local ?? (sharedMesh != null ? sharedMesh.bounds : default); set => local = value; }
+        public float GetBlendShapeWeight(int index) => blend.TryGetValue(index, out float w) ? w : 0f;
+        public void SetBlendShapeWeight(int index, float value) { blend = new Dictionary<int, float>(blend) { [index] = value }; }
+        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
+        public void BakeMesh(Mesh mesh, bool useScale)
+        {
+            mesh.Clear(); if (sharedMesh == null) return;
+            Vector3 s = useScale ? transform.lossyScale : Vector3.one;
+            mesh.vertices = sharedMesh.vertices.Select(v => Vector3.Scale(v, s)).ToArray();
+            mesh.normals = sharedMesh.normals; mesh.uv = sharedMesh.uv; mesh.colors = sharedMesh.colors;
+            mesh.subMeshCount = sharedMesh.subMeshCount;
+            for (int i = 0; i < sharedMesh.subMeshCount; i++) mesh.SetTriangles(sharedMesh.GetTriangles(i), i);
+            mesh.RecalculateBounds();
+        }
+    }
+    public abstract class LineRendererBase : Renderer
+    {
+        public float widthMultiplier { get; set; } = 1f;
+        public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 1));
+        public Gradient colorGradient { get; set; } = new Gradient();
+        public float startWidth { get => widthCurve.Evaluate(0f) * widthMultiplier; set => SetWidths(value, endWidth); }
+        public float endWidth { get => widthCurve.Evaluate(1f) * widthMultiplier; set => SetWidths(startWidth, value); }
+        void SetWidths(float s, float e) { widthCurve = AnimationCurve.Linear(0f, s, 1f, e); widthMultiplier = 1f; }
+        public Color startColor { get => colorGradient.Evaluate(0f); set => SetColors(value, endColor); }
+        public Color endColor { get => colorGradient.Evaluate(1f); set => SetColors(startColor, value); }
+        void SetColors(Color s, Color e) { var g = new Gradient(); g.SetKeys(new[] { new GradientColorKey(s, 0f), new GradientColorKey(e, 1f) }, new[] { new GradientAlphaKey(s.a, 0f), new GradientAlphaKey(e.a, 1f) }); colorGradient = g; }
+        public int numCapVertices { get; set; }
+        public int numCornerVertices { get; set; }
+        public LineTextureMode textureMode { get; set; }
+        public LineAlignment alignment { get; set; }
+        public bool generateLightingData { get; set; }
+        public float shadowBias { get; set; }
+        protected List<Vector3> points = new List<Vector3>(); LineRendererBase pointsOwner;
+        protected List<Vector3> P { get { if (pointsOwner != this) { points = new List<Vector3>(points); pointsOwner = this; } return points; } }
+        public int positionCount { get => P.Count; set { var p = P; while (p.Count < value) p.Add(Vector3.zero); if (p.Count > value) p.RemoveRange(value, p.Count - value); } }
+        public Vector3 GetPosition(int index) => P[index];
+        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, P.Count); P.CopyTo(0, positions, 0, n); return n; }
+        public override Bounds localBounds
+        {
+            get { if (P.Count == 0) return default; var b = new Bounds(P[0], Vector3.zero); foreach (var v in P) b.Encapsulate(v); return b; }
+            set { }
+        }
+    }
+    public class LineRenderer : LineRendererBase
+    {
+        public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
+        public void SetPosition(int index, Vector3 position) { P[index] = position; }
+        public void SetPositions(Vector3[] positions) { positionCount = positions.Length; for (int i = 0; i < positions.Length; i++) P[i] = positions[i]; }
+        public void Simplify(float tolerance) { }
+        public void BakeMesh(Mesh mesh, bool useTransform = false) { mesh.Clear(); mesh.vertices = P.ToArray(); }
+    }
+    public class TrailRenderer : LineRendererBase
+    {
+        public float time { get; set; } = 5f;
+        public float minVertexDistance { get; set; } = 0.1f;
+        public bool autodestruct { get; set; }
+        public bool emitting { get; set; } = true;
+        public void Clear() => P.Clear();
+        public void AddPosition(Vector3 position) => P.Add(position);
+        public void AddPositions(Vector3[] positions) => P.AddRange(positions);
+        public void SetPosition(int index, Vector3 position) { P[index] = position; }
+    }
+    public class SpriteRenderer : Renderer
+    {
+        public Sprite sprite { get; set; }
+        public Color color { get; set; } = Color.white;
+        public bool flipX { get; set; }
+        public bool flipY { get; set; }
+        public SpriteDrawMode drawMode { get; set; }
+        public Vector2 size { get; set; } = Vector2.one;
+        public SpriteMaskInteraction maskInteraction { get; set; }
+        public override Bounds localBounds { get => sprite != null ? sprite.bounds : default; set { } }
+    }
+
+    public class Shader : Object
+    {
+        static readonly Dictionary<string, Shader> known = new Dictionary<string, Shader>();
+        static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
+        internal (string name, ShaderPropertyType type)[] props = new (string, ShaderPropertyType)[0];
+        static readonly string[] names = { "Standard", "Standard (Specular setup)", "Sprites/Default", "Sprites/Diffuse", "Unlit/Color", "Unlit/Texture", "Unlit/Transparent", "Unlit/Transparent Cutout", "UI/Default", "Hidden/Internal-Colored", "Legacy Shaders/Diffuse", "Legacy Shaders/Particles/Additive", "Legacy Shaders/Particles/Alpha Blended", "Legacy Shaders/Particles/Alpha Blended Premultiply", "Particles/Standard Unlit", "Particles/Standard Surface", "Mobile/Particles/Additive", "Mobile/Particles/Alpha Blended", "Skybox/Procedural", "Custom/Creature", "Custom/Player", "Custom/StaticRock", "Custom/Piece", "Custom/Vegetation", "Custom/Grass", "Custom/Rug", "Custom/Distortion", "Custom/LitParticles", "Custom/Water", "Custom/Heightmap", "Custom/Yggdrasil", "Custom/Clouds", "Custom/ShadowBlob", "Custom/Flow", "Custom/Trilinearmap", "Lux Lit Particles/ Bumped", "Hidden/BlitCopy" };
+        public int maximumLOD { get; set; } = -1;
+        public int renderQueue { get; internal set; } = 2000;
+        public bool isSupported => true;
+        public static Shader Find(string name)
+        {
+            lock (known)
+            {
+                if (known.TryGetValue(name ?? "", out var s)) return s;
+                if (!names.Contains(name)) return null;
+                s = new Shader { name = name, renderQueue = name.Contains("Particle") || name.Contains("Transparent") || name.StartsWith("Sprites") || name.StartsWith("UI/") ? 3000 : 2000 };
+                var p = new List<(string, ShaderPropertyType)> { ("_Color", ShaderPropertyType.Color), ("_MainTex", ShaderPropertyType.Texture) };
+                if (name.StartsWith("Standard") || name.StartsWith("Custom/") || name.Contains("Diffuse"))
+                    p.AddRange(new[] { ("_Cutoff", ShaderPropertyType.Range), ("_Glossiness", ShaderPropertyType.Range), ("_Metallic", ShaderPropertyType.Range), ("_BumpMap", ShaderPropertyType.Texture), ("_BumpScale", ShaderPropertyType.Float), ("_EmissionColor", ShaderPropertyType.Color), ("_EmissionMap", ShaderPropertyType.Texture) });
+                if (name.Contains("Particle")) p.AddRange(new[] { ("_TintColor", ShaderPropertyType.Color), ("_InvFade", ShaderPropertyType.Range) });
+                if (!name.StartsWith("Unlit/Color") && !name.StartsWith("Hidden/")) { } else p.RemoveAll(x => x.Item1 == "_MainTex");
+                if (name.StartsWith("Standard") || name == "Hidden/Internal-Colored" || name.Contains("Particles/Standard"))
+                    p.AddRange(new[] { ("_SrcBlend", ShaderPropertyType.Float), ("_DstBlend", ShaderPropertyType.Float), ("_ZWrite", ShaderPropertyType.Float), ("_Cull", ShaderPropertyType.Float), ("_ZTest", ShaderPropertyType.Float) });
+                s.props = p.ToArray();
+                known[name] = s; return s;
+            }
+        }
+        public static int PropertyToID(string name) { lock (ids) { if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1; return id; } }
+        internal static string IDToName(int id) { lock (ids) return ids.FirstOrDefault(kv => kv.Value == id).Key; }
+        public int GetPropertyCount() => props.Length;
+        public string GetPropertyName(int propertyIndex) => props[propertyIndex].name;
+        public ShaderPropertyType GetPropertyType(int propertyIndex) => props[propertyIndex].type;
+        public int FindPropertyIndex(string propertyName) => Array.FindIndex(props, p => p.name == propertyName);
+        public static void EnableKeyword(string keyword) { }
+        public static void DisableKeyword(string keyword) { }
+        public static void SetGlobalFloat(string name, float value) { }
+        public static void SetGlobalColor(string name, Color value) { }
+        public static void SetGlobalTexture(string name, Texture value) { }
+    }
+
+    public class Material : Object
+    {
+        Dictionary<string, object> values = new Dictionary<string, object>(); HashSet<string> keywords = new HashSet<string>(); Material owner;
+        Dictionary<string, object> V { get { if (owner != this) { values = new Dictionary<string, object>(values); keywords = new HashSet<string>(keywords); owner = this; } return values; } }
+        HashSet<string> K { get { var _ = V; return keywords; } }
+        Shader sh; int queue = -1;
+        public Material(Shader shader) { sh = shader; owner = this; name = ""; }
+        public Material(Material source) { sh = source.sh; queue = source.queue; values = new Dictionary<string, object>(source.V); keywords = new HashSet<string>(source.K); owner = this; name = source.name; enableInstancing = source.enableInstancing; globalIlluminationFlags = source.globalIlluminationFlags; }
+        public Shader shader { get => sh; set => sh = value; }
+        public int renderQueue { get => queue >= 0 ? queue : sh != null ? sh.renderQueue : 2000; set => queue = value; }
+        public bool enableInstancing { get; set; }
+        public bool doubleSidedGI { get; set; }
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
+        public int passCount => 1;
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
+        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
+        public string[] shaderKeywords { get => K.ToArray(); set { K.Clear(); foreach (var k in value ?? new string[0]) K.Add(k); } }
+        public bool HasProperty(string name) => V.ContainsKey(name) || (sh != null && sh.FindPropertyIndex(name) >= 0);
+        public bool HasProperty(int nameID) => HasProperty(Shader.IDToName(nameID) ?? "");
+        T Get<T>(string n, T def) => V.TryGetValue(n, out var o) && o is T t ? t : def;
+        public void SetFloat(string name, float value) => V[name] = value;
+        public void SetFloat(int nameID, float value) => SetFloat(Shader.IDToName(nameID), value);
+        public float GetFloat(string name) => V.TryGetValue(name, out var o) ? o is float f ? f : o is int i ? i : 0f : name == "_Cull" ? 2f : name == "_ZWrite" ? 1f : name == "_SrcBlend" ? 1f : name == "_ZTest" ? 4f : 0f;
+        public float GetFloat(int nameID) => GetFloat(Shader.IDToName(nameID) ?? "");
+        public void SetInt(string name, int value) => V[name] = (float)value;
+        public void SetInt(int nameID, int value) => SetInt(Shader.IDToName(nameID), value);
+        public int GetInt(string name) => (int)GetFloat(name);
+        public int GetInt(int nameID) => (int)GetFloat(nameID);
+        public void SetInteger(string name, int value) => SetInt(name, value);
+        public int GetInteger(string name) => GetInt(name);
+        public void SetColor(string name, Color value) => V[name] = value;
+        public void SetColor(int nameID, Color value) => SetColor(Shader.IDToName(nameID), value);
+        public Color GetColor(string name) => Get(name, name.StartsWith("_Emission") ? Color.black : Color.white);
+        public Color GetColor(int nameID) => GetColor(Shader.IDToName(nameID) ?? "");
+        public void SetVector(string name, Vector4 value) => V[name] = value;
+        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IDToName(nameID), value);
+        public Vector4 GetVector(string name) => V.TryGetValue(name, out var o) && o is Color c ? new Vector4(c.r, c.g, c.b, c.a) : Get(name, Vector4.zero);
+        public Vector4 GetVector(int nameID) => GetVector(Shader.IDToName(nameID) ?? "");
+        public void SetTexture(string name, Texture value) => V[name] = value;
+        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IDToName(nameID), value);
+        public Texture GetTexture(string name) => Get<Texture>(name, null);
+        public Texture GetTexture(int nameID) => GetTexture(Shader.IDToName(nameID) ?? "");
+        public void SetTextureOffset(string name, Vector2 value) => V[name + "_ST.offset"] = value;
+        public Vector2 GetTextureOffset(string name) => Get(name + "_ST.offset", Vector2.zero);
+        public void SetTextureScale(string name, Vector2 value) => V[name + "_ST.scale"] = value;
+        public Vector2 GetTextureScale(string name) => Get(name + "_ST.scale", Vector2.one);
+        public void SetFloatArray(string name, float[] values) => V[name] = (float[])values.Clone();
+        public void SetBuffer(string name, object value) { }
+        public string[] GetTexturePropertyNames()
+        {
+            var n = new List<string>(); if (sh != null) n.AddRange(sh.props.Where(p => p.type == ShaderPropertyType.Texture).Select(p => p.name));
+            n.AddRange(V.Where(kv => kv.Value is Texture && !n.Contains(kv.Key)).Select(kv => kv.Key)); return n.ToArray();
+        }
+        public void EnableKeyword(string keyword) => K.Add(keyword);
+        public void DisableKeyword(string keyword) => K.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => K.Contains(keyword);
+        public void SetOverrideTag(string tag, string val) => V["tag:" + tag] = val;
+        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => Get("tag:" + tag, defaultValue);
+        public void CopyPropertiesFromMaterial(Material mat) { foreach (var kv in mat.V) V[kv.Key] = kv.Value; foreach (var k in mat.K) K.Add(k); }
+        public void Lerp(Material start, Material end, float t)
+        {
+            foreach (var kv in start.V)
+                if (kv.Value is float a && end.V.TryGetValue(kv.Key, out var b) && b is float fb) V[kv.Key] = Mathf.Lerp(a, fb, t);
+                else if (kv.Value is Color ca && end.V.TryGetValue(kv.Key, out var c) && c is Color cb) V[kv.Key] = Color.Lerp(ca, cb, t);
+        }
+        public bool SetPass(int pass) => true;
+    }
+    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+    public sealed class MaterialPropertyBlock
+    {
+        readonly Dictionary<string, object> v = new Dictionary<string, object>();
+        public bool isEmpty => v.Count == 0;
+        public void Clear() => v.Clear();
+        internal void CopyFrom(MaterialPropertyBlock o) { v.Clear(); if (o != null) foreach (var kv in o.v) v[kv.Key] = kv.Value; }
+        static string N(int id) => Shader.IDToName(id) ?? ("#" + id);
+        public void SetFloat(string name, float value) => v[name] = value;
+        public void SetFloat(int nameID, float value) => v[N(nameID)] = value;
+        public void SetInt(string name, int value) => v[name] = (float)value;
+        public void SetColor(string name, Color value) => v[name] = value;
+        public void SetColor(int nameID, Color value) => v[N(nameID)] = value;
+        public void SetVector(string name, Vector4 value) => v[name] = value;
+        public void SetVector(int nameID, Vector4 value) => v[N(nameID)] = value;
+        public void SetTexture(string name, Texture value) => v[name] = value;
+        public void SetTexture(int nameID, Texture value) => v[N(nameID)] = value;
+        public float GetFloat(string name) => v.TryGetValue(name, out var o) && o is float f ? f : 0f;
+        public float GetFloat(int nameID) => GetFloat(N(nameID));
+        public int GetInt(string name) => (int)GetFloat(name);
+        public Color GetColor(string name) => v.TryGetValue(name, out var o) && o is Color c ? c : default;
+        public Color GetColor(int nameID) => GetColor(N(nameID));
+        public Vector4 GetVector(string name) => v.TryGetValue(name, out var o) && o is Vector4 c ? c : default;
+        public Texture GetTexture(string name) => v.TryGetValue(name, out var o) ? o as Texture : null;
+        public bool HasProperty(string name) => v.ContainsKey(name);
+        public bool HasColor(string name) => v.TryGetValue(name, out var o) && o is Color;
+        public bool HasFloat(string name) => v.TryGetValue(name, out var o) && o is float;
+    }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapModeU { get; set; }
+        public TextureWrapMode wrapModeV { get; set; }
+        public TextureWrapMode wrapModeW { get; set; }
+        public TextureWrapMode wrapMode { get => wrapModeU; set { wrapModeU = wrapModeV = wrapModeW = value; } }
+        public int anisoLevel { get; set; } = 1;
+        public float mipMapBias { get; set; }
+        public virtual int mipmapCount => 1;
+        public virtual bool isReadable => false;
+        public Vector2 texelSize => new Vector2(width > 0 ? 1f / width : 0f, height > 0 ? 1f / height : 0f);
+        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
+        public void IncrementUpdateCount() { }
+    }
+    public class Texture2D : Texture
+    {
+        Color[] px; Texture2D owner; bool readable = true; bool mips;
+        Color[] Px { get { if (owner != this) { px = (Color[])px.Clone(); owner = this; } return px; } }
+        public TextureFormat format { get; private set; }
+        public override int mipmapCount => mips ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) : 1;
+        public override bool isReadable => readable;
+        public bool alphaIsTransparency { get; set; }
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        { base.width = Math.Max(1, width); base.height = Math.Max(1, height); format = textureFormat; mips = mipChain; px = new Color[base.width * base.height]; owner = this; name = ""; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear) : this(width, height, textureFormat, mipCount != 1, linear) { }
+        public override int width { get => base.width; set { } }
+        public override int height { get => base.height; set { } }
+        static Texture2D white, black, gray, red, normal;
+        static Texture2D Solid(Color c, string n) { var t = new Texture2D(4, 4) { name = n }; t.SetPixels(Enumerable.Repeat(c, 16).ToArray()); t.Apply(); return t; }
+        public static Texture2D whiteTexture => white ? white : white = Solid(Color.white, "UnityWhite");
+        public static Texture2D blackTexture => black ? black : black = Solid(new Color(0, 0, 0, 0), "UnityBlack");
+        public static Texture2D grayTexture => gray ? gray : gray = Solid(new Color(0.5f, 0.5f, 0.5f, 0.5f), "UnityGrey");
+        public static Texture2D redTexture => red ? red : red = Solid(Color.red, "UnityRed");
+        public static Texture2D normalTexture => normal ? normal : normal = Solid(new Color(0.5f, 0.5f, 1f, 0.5f), "UnityNormalMap");
+        int Wrap(int v, int n) => wrapModeU == TextureWrapMode.Repeat ? ((v % n) + n) % n : Mathf.Clamp(v, 0, n - 1);
+        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) Px[y * width + x] = color; }
+        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
+        public Color GetPixel(int x, int y) => Px[Wrap(y, height) * width + Wrap(x, width)];
+        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
+        public Color GetPixelBilinear(float u, float v)
+        {
+            float x = u * width - 0.5f, y = v * height - 0.5f; int x0 = (int)Math.Floor(x), y0 = (int)Math.Floor(y); float fx = x - x0, fy = y - y0;
+            return Color.Lerp(Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx), Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx), fy);
+        }
+        public void SetPixels(Color[] colors) => SetPixels(0, 0, width, height, colors);
+        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
+        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
+        { var p = Px; for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) p[(y + j) * width + x + i] = colors[j * blockWidth + i]; }
+        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel) => SetPixels(x, y, blockWidth, blockHeight, colors);
+        public Color[] GetPixels() => (Color[])Px.Clone();
+        public Color[] GetPixels(int miplevel) => GetPixels();
+        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
+        { var r = new Color[blockWidth * blockHeight]; for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = Px[(y + j) * width + x + i]; return r; }
+        public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
+        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
+        public Color32[] GetPixels32() => Px.Select(c => (Color32)c).ToArray();
+        public Color32[] GetPixels32(int miplevel) => GetPixels32();
+        public void Apply() => Apply(true, false);
+        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) readable = false; }
+        public bool Reinitialize(int width, int height) { base.width = width; base.height = height; px = new Color[width * height]; owner = this; return true; }
+        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; mips = hasMipMap; return Reinitialize(width, height); }
+        public bool Resize(int width, int height) => Reinitialize(width, height);
+        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
+        {
+            var rt = RenderTexture.active;
+            for (int j = 0; j < (int)source.height; j++) for (int i = 0; i < (int)source.width; i++)
+                SetPixel(destX + i, destY + j, rt != null ? rt.Read((int)source.x + i, (int)source.y + j) : Color.black);
+        }
+        public byte[] EncodeToPNG() => Png.Encode(width, height, Px);
+        public bool LoadImage(byte[] data) => LoadImage(data, false);
+        public bool LoadImage(byte[] data, bool markNonReadable)
+        {
+            if (!Png.TryDecode(data, out int w, out int h, out Color[] c)) { Reinitialize(8, 8); for (int i = 0; i < 64; i++) px[i] = new Color(1f, 0f, 1f, 1f); return false; }
+            Reinitialize(w, h); px = c; format = TextureFormat.RGBA32; readable = !markNonReadable; return true;
+        }
+        public void LoadRawTextureData(byte[] data)
+        {
+            int bpp = format == TextureFormat.RGB24 ? 3 : format == TextureFormat.Alpha8 || format == TextureFormat.R8 ? 1 : 4; var p = Px;
+            for (int i = 0; i < p.Length && (i + 1) * bpp <= data.Length; i++)
+            {
+                int o = i * bpp; float f(int k) => data[o + k] / 255f;
+                p[i] = bpp == 1 ? (format == TextureFormat.Alpha8 ? new Color(1, 1, 1, f(0)) : new Color(f(0), 0, 0, 1)) : bpp == 3 ? new Color(f(0), f(1), f(2), 1f)
+                    : format == TextureFormat.ARGB32 ? new Color(f(1), f(2), f(3), f(0)) : format == TextureFormat.BGRA32 ? new Color(f(2), f(1), f(0), f(3)) : new Color(f(0), f(1), f(2), f(3));
+            }
+        }
+        public byte[] GetRawTextureData() { var r = new byte[Px.Length * 4]; for (int i = 0; i < px.Length; i++) { Color32 c = px[i]; r[i * 4] = c.r; r[i * 4 + 1] = c.g; r[i * 4 + 2] = c.b; r[i * 4 + 3] = c.a; } return r; }
+    }
+    public static class ImageConversion
+    {
+        public static byte[] EncodeToPNG(this Texture2D tex) => tex.EncodeToPNG();
+        public static bool LoadImage(this Texture2D tex, byte[] data) => tex.LoadImage(data);
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => tex.LoadImage(data, markNonReadable);
+    }
+    // Minimal PNG codec: writes 8-bit RGBA, reads 8-bit gray/RGB/palette/gray-alpha/RGBA, non-interlaced.
+    internal static class Png
+    {
+        static readonly uint[] crcTable = Enumerable.Range(0, 256).Select(n => { uint c = (uint)n; for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1; return c; }).ToArray();
+        static uint Crc(byte[] b, int o, int n) { uint c = 0xFFFFFFFFu; for (int i = o; i < o + n; i++) c = crcTable[(c ^ b[i]) & 0xFF] ^ (c >> 8); return c ^ 0xFFFFFFFFu; }
+        static void BE(Stream s, uint v) { s.WriteByte((byte)(v >> 24)); s.WriteByte((byte)(v >> 16)); s.WriteByte((byte)(v >> 8)); s.WriteByte((byte)v); }
+        static uint BE(byte[] b, int o) => (uint)(b[o] << 24 | b[o + 1] << 16 | b[o + 2] << 8 | b[o + 3]);
+        static void Chunk(Stream s, string type, byte[] data)
+        {
+            BE(s, (uint)data.Length); var td = new byte[4 + data.Length]; for (int i = 0; i < 4; i++) td[i] = (byte)type[i];
+            data.CopyTo(td, 4); s.Write(td, 0, td.Length); BE(s, Crc(td, 0, td.Length));
+        }
+        public static byte[] Encode(int w, int h, Color[] px, Color? fill = null)
+        {
+            Color32 f = fill ?? default;
+            var raw = new byte[h * (w * 4 + 1)];
+            for (int y = 0; y < h; y++)
+            {
+                int row = y * (w * 4 + 1), src = (h - 1 - y) * w; raw[row] = 0;
+                for (int x = 0; x < w; x++) { Color32 c = fill.HasValue ? f : (Color32)px[src + x]; int o = row + 1 + x * 4; raw[o] = c.r; raw[o + 1] = c.g; raw[o + 2] = c.b; raw[o + 3] = c.a; }
+            }
+            var z = new MemoryStream(); using (var zs = new ZLibStream(z, CompressionLevel.Fastest, true)) zs.Write(raw, 0, raw.Length);
+            var ms = new MemoryStream(); ms.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
+            var ihdr = new MemoryStream(); BE(ihdr, (uint)w); BE(ihdr, (uint)h); ihdr.Write(new byte[] { 8, 6, 0, 0, 0 }, 0, 5);
+            Chunk(ms, "IHDR", ihdr.ToArray()); Chunk(ms, "IDAT", z.ToArray()); Chunk(ms, "IEND", new byte[0]);
+            return ms.ToArray();
+        }
+        public static bool TryDecode(byte[] b, out int w, out int h, out Color[] px)
+        {
+            w = h = 0; px = null;
+            try
+            {
+                if (b == null || b.Length < 8 || b[0] != 137 || b[1] != 80 || b[2] != 78 || b[3] != 71) return false;
+                int depth = 0, type = 0, interlace = 0; byte[] pal = null, trns = null; var idat = new MemoryStream();
+                for (int o = 8; o + 8 <= b.Length;)
+                {
+                    int len = (int)BE(b, o); string t = System.Text.Encoding.ASCII.GetString(b, o + 4, 4); int d = o + 8;
+                    if (t == "IHDR") { w = (int)BE(b, d); h = (int)BE(b, d + 4); depth = b[d + 8]; type = b[d + 9]; interlace = b[d + 12]; }
+                    else if (t == "PLTE") pal = b.Skip(d).Take(len).ToArray();
+                    else if (t == "tRNS") trns = b.Skip(d).Take(len).ToArray();
+                    else if (t == "IDAT") idat.Write(b, d, len);
+                    else if (t == "IEND") break;
+                    o = d + len + 4;
+                }
+                if (depth != 8 || interlace != 0 || w <= 0 || h <= 0) return false;
+                int ch = type switch { 0 => 1, 2 => 3, 3 => 1, 4 => 2, 6 => 4, _ => 0 }; if (ch == 0) return false;
+                idat.Position = 0; var raw = new MemoryStream(); using (var zs = new ZLibStream(idat, CompressionMode.Decompress)) zs.CopyTo(raw);
+                byte[] r = raw.ToArray(); int stride = w * ch; var prev = new byte[stride]; var cur = new byte[stride]; px = new Color[w * h];
+                for (int y = 0; y < h; y++)
+                {
+                    int f = r[y * (stride + 1)]; Array.Copy(r, y * (stride + 1) + 1, cur, 0, stride);
+                    for (int i = 0; i < stride; i++)
+                    {
+                        int a = i >= ch ? cur[i - ch] : 0, up = prev[i], c = i >= ch ? prev[i - ch] : 0;
+                        int p = a + up - c, pa = Math.Abs(p - a), pb = Math.Abs(p - up), pc = Math.Abs(p - c);
+                        cur[i] = (byte)(cur[i] + f switch { 1 => a, 2 => up, 3 => (a + up) / 2, 4 => pa <= pb && pa <= pc ? a : pb <= pc ? up : c, _ => 0 });
+                    }
+                    for (int x = 0; x < w; x++)
+                    {
+                        int o = x * ch; Color32 c;
+                        switch (type)
+                        {
+                            case 0: c = new Color32(cur[o], cur[o], cur[o], 255); break;
+                            case 2: c = new Color32(cur[o], cur[o + 1], cur[o + 2], 255); break;
+                            case 3: int k = cur[o]; c = new Color32(pal[k * 3], pal[k * 3 + 1], pal[k * 3 + 2], trns != null && k < trns.Length ? trns[k] : (byte)255); break;
+                            case 4: c = new Color32(cur[o], cur[o], cur[o], cur[o + 1]); break;
+                            default: c = new Color32(cur[o], cur[o + 1], cur[o + 2], cur[o + 3]); break;
+                        }
+                        px[(h - 1 - y) * w + x] = c;
+                    }
+                    var tmp = prev; prev = cur; cur = tmp;
+                }
+                return true;
+            }
+            catch (Exception) { px = null; return false; }
+        }
+    }
+    public class RenderTexture : Texture
+    {
+        static readonly List<RenderTexture> pool = new List<RenderTexture>();
+        Color[] px;
+        public static RenderTexture active { get; set; }
+        public int depth { get; set; }
+        public RenderTextureFormat format { get; set; }
+        public int antiAliasing { get; set; } = 1;
+        public bool useMipMap { get; set; }
+        public bool autoGenerateMips { get; set; } = true;
+        public bool enableRandomWrite { get; set; }
+        public bool sRGB { get; set; }
+        bool created; internal bool pooled;
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; this.depth = depth; this.format = format; name = ""; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { sRGB = readWrite == RenderTextureReadWrite.sRGB; }
+        public RenderTexture(RenderTexture textureToCopy) : this(textureToCopy.width, textureToCopy.height, textureToCopy.depth, textureToCopy.format) { }
+        public bool Create() { created = true; px = null; return true; }
+        public bool IsCreated() => created;
+        public void Release() { created = false; px = null; }
+        public void DiscardContents() { px = null; }
+        internal Color Read(int x, int y) => px == null || x < 0 || y < 0 || x >= width || y >= height ? Color.black : px[y * width + x];
+        internal void Write(Texture2D src)
+        {
+            created = true; px = new Color[width * height];
+            for (int y = 0; y < height; y++) for (int x = 0; x < width; x++) px[y * width + x] = src.GetPixel(x * src.width / Math.Max(1, width), y * src.height / Math.Max(1, height));
+        }
+        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
+        {
+            lock (pool)
+            {
+                var rt = pool.FirstOrDefault(r => r && r.width == width && r.height == height && r.depth == depthBuffer && r.format == format);
+                if (rt != null) { pool.Remove(rt); rt.pooled = false; return rt; }
+            }
+            return new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer " + width + "x" + height };
+        }
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => GetTemporary(width, height, depthBuffer, format);
+        public static void ReleaseTemporary(RenderTexture temp) { if (temp == null) return; lock (pool) if (!temp.pooled) { temp.pooled = true; temp.DiscardContents(); pool.Add(temp); } }
+    }
+    public static class Graphics
+    {
+        public static void Blit(Texture source, RenderTexture dest) { var d = dest ?? RenderTexture.active; if (d != null && source is Texture2D t) d.Write(t); }
+        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
+        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Blit(source, dest);
+        public static void Blit(Texture source, Material mat) => Blit(source, (RenderTexture)null);
+        public static void CopyTexture(Texture src, Texture dst) { if (src is Texture2D s && dst is Texture2D d && s.width == d.width && s.height == d.height) d.SetPixels(s.GetPixels()); else if (src is Texture2D s2 && dst is RenderTexture r) r.Write(s2); }
+        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
+        public static void DrawTexture(Rect screenRect, Texture texture) { }
+        public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
+        public static void ExecuteCommandBuffer(CommandBuffer buffer) { }
+    }
+    public static class ScreenCapture
+    {
+        public static void CaptureScreenshot(string filename) => CaptureScreenshot(filename, 1);
+        public static void CaptureScreenshot(string filename, int superSize)
+        {
+            int s = Math.Max(1, superSize), w = Math.Max(1, Screen.width) * s, h = Math.Max(1, Screen.height) * s;
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filename)));
+            File.WriteAllBytes(filename, Png.Encode(w, h, null, Color.black));
+        }
+        public static Texture2D CaptureScreenshotAsTexture() => CaptureScreenshotAsTexture(1);
+        public static Texture2D CaptureScreenshotAsTexture(int superSize)
+        {
+            int s = Math.Max(1, superSize); var t = new Texture2D(Math.Max(1, Screen.width) * s, Math.Max(1, Screen.height) * s, TextureFormat.RGB24, false);
+            t.SetPixels(Enumerable.Repeat(Color.black, t.width * t.height).ToArray()); t.Apply(); return t;
+        }
+    }
+
+    public class Mesh : Object
+    {
+        Vector3[] verts = new Vector3[0], norms = new Vector3[0]; Vector4[] tans = new Vector4[0]; Color[] cols = new Color[0];
+        Vector2[][] uvs = new Vector2[8][]; List<int[]> subs = new List<int[]> { new int[0] }; Bounds b; Mesh owner;
+        void Own() { if (owner != this) { uvs = (Vector2[][])uvs.Clone(); subs = new List<int[]>(subs); owner = this; } }
+        public Mesh() { name = ""; owner = this; }
+        public bool isReadable => true;
+        public IndexFormat indexFormat { get; set; }
+        public int vertexCount => verts.Length;
+        public Vector3[] vertices { get => (Vector3[])verts.Clone(); set { Own(); verts = (Vector3[])value.Clone(); } }
+        public Vector3[] normals { get => (Vector3[])norms.Clone(); set { Own(); norms = (Vector3[])value.Clone(); } }
+        public Vector4[] tangents { get => (Vector4[])tans.Clone(); set { Own(); tans = (Vector4[])value.Clone(); } }
+        public Color[] colors { get => (Color[])cols.Clone(); set { Own(); cols = (Color[])value.Clone(); } }
+        public Color32[] colors32 { get => cols.Select(c => (Color32)c).ToArray(); set => colors = value.Select(c => (Color)c).ToArray(); }
+        Vector2[] UV(int ch) => uvs[ch] == null ? new Vector2[0] : (Vector2[])uvs[ch].Clone();
+        public Vector2[] uv { get => UV(0); set { Own(); uvs[0] = (Vector2[])value.Clone(); } }
+        public Vector2[] uv2 { get => UV(1); set { Own(); uvs[1] = (Vector2[])value.Clone(); } }
+        public Vector2[] uv3 { get => UV(2); set { Own(); uvs[2] = (Vector2[])value.Clone(); } }
+        public Vector2[] uv4 { get => UV(3); set { Own(); uvs[3] = (Vector2[])value.Clone(); } }
+        public int[] triangles { get => subs.SelectMany(s => s).ToArray(); set { Own(); subs = new List<int[]> { (int[])value.Clone() }; } }
+        public int subMeshCount { get => subs.Count; set { Own(); while (subs.Count < value) subs.Add(new int[0]); if (subs.Count > value) subs.RemoveRange(value, subs.Count - value); } }
+        public Bounds bounds { get => b; set => b = value; }
+        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
+        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) { Own(); if (submesh >= subs.Count) subMeshCount = submesh + 1; subs[submesh] = (int[])triangles.Clone(); if (calculateBounds) RecalculateBounds(); }
+        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true);
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh);
+        public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
+        public int[] GetIndices(int submesh) => GetTriangles(submesh);
+        public uint GetIndexCount(int submesh) => (uint)subs[submesh].Length;
+        public uint GetIndexStart(int submesh) => (uint)subs.Take(submesh).Sum(s => s.Length);
+        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(subs[submesh]); }
+        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
+        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
+        public void GetVertices(List<Vector3> v) { v.Clear(); v.AddRange(verts); }
+        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
+        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
+        public void GetNormals(List<Vector3> n) { n.Clear(); n.AddRange(norms); }
+        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();
+        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
+        public void SetColors(Color[] inColors) => colors = inColors;
+        public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
+        public void GetColors(List<Color> c) { c.Clear(); c.AddRange(cols); }
+        public void SetUVs(int channel, List<Vector2> uvs) { Own(); this.uvs[channel] = uvs.ToArray(); }
+        public void SetUVs(int channel, Vector2[] uvs) { Own(); this.uvs[channel] = (Vector2[])uvs.Clone(); }
+        public void GetUVs(int channel, List<Vector2> u) { u.Clear(); if (uvs[channel] != null) u.AddRange(uvs[channel]); }
+        public void Clear() => Clear(true);
+        public void Clear(bool keepVertexLayout) { Own(); verts = new Vector3[0]; norms = new Vector3[0]; tans = new Vector4[0]; cols = new Color[0]; uvs = new Vector2[8][]; subs = new List<int[]> { new int[0] }; b = default; }
+        public void MarkDynamic() { }
+        public void MarkModified() { }
+        public void UploadMeshData(bool markNoLongerReadable) { }
+        public void Optimize() { }
+        public void RecalculateBounds()
+        {
+            if (verts.Length == 0) { b = default; return; }
+            var bb = new Bounds(verts[0], Vector3.zero); foreach (var v in verts) bb.Encapsulate(v); b = bb;
+        }
+        public void RecalculateNormals()
+        {
+            var n = new Vector3[verts.Length];
+            foreach (var s in subs) for (int i = 0; i + 2 < s.Length; i += 3)
+                {
+                    Vector3 f = Vector3.Cross(verts[s[i + 1]] - verts[s[i]], verts[s[i + 2]] - verts[s[i]]);
+                    n[s[i]] += f; n[s[i + 1]] += f; n[s[i + 2]] += f;
+                }
+            Own(); norms = n.Select(v => v.normalized).ToArray();
+        }
+        public void RecalculateTangents()
+        {
+            var t = new Vector4[verts.Length];
+            for (int i = 0; i < t.Length; i++)
+            {
+                Vector3 nn = i < norms.Length ? norms[i] : Vector3.up; Vector3 a = Vector3.Cross(nn, Mathf.Abs(nn.y) < 0.99f ? Vector3.up : Vector3.right).normalized;
+                t[i] = new Vector4(a.x, a.y, a.z, 1f);
+            }
+            Own(); tans = t;
+        }
+        public VertexAttributeDescriptor[] GetVertexAttributes()
+        {
+            var l = new List<VertexAttributeDescriptor> { new VertexAttributeDescriptor(VertexAttribute.Position, VertexAttributeFormat.Float32, 3) };
+            if (norms.Length > 0) l.Add(new VertexAttributeDescriptor(VertexAttribute.Normal, VertexAttributeFormat.Float32, 3));
+            if (tans.Length > 0) l.Add(new VertexAttributeDescriptor(VertexAttribute.Tangent, VertexAttributeFormat.Float32, 4));
+            if (cols.Length > 0) l.Add(new VertexAttributeDescriptor(VertexAttribute.Color, VertexAttributeFormat.Float32, 4));
+            for (int i = 0; i < 8; i++) if (uvs[i] != null && uvs[i].Length > 0) l.Add(new VertexAttributeDescriptor(VertexAttribute.TexCoord0 + i, VertexAttributeFormat.Float32, 2));
+            return l.ToArray();
+        }
+        public bool HasVertexAttribute(VertexAttribute attr) => GetVertexAttributes().Any(a => a.attribute == attr);
+        public int blendShapeCount => 0;
+        public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
+        public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
+        internal Mesh Copy() { var m = new Mesh { name = name }; m.verts = verts; m.norms = norms; m.tans = tans; m.cols = cols; m.uvs = (Vector2[][])uvs.Clone(); m.subs = new List<int[]>(subs); m.b = b; m.bindposes = bindposes; m.boneWeights = boneWeights; return m; }
+    }
+    public struct BoneWeight { public int boneIndex0, boneIndex1, boneIndex2, boneIndex3; public float weight0, weight1, weight2, weight3; }
+    [DisallowMultipleComponent]
+    public sealed class MeshFilter : Component
+    {
+        Mesh shared; int instOwner; Mesh inst;
+        public Mesh sharedMesh { get => shared; set { shared = value; inst = null; } }
+        public Mesh mesh
+        {
+            get { if (shared == null) return null; if (inst == null || instOwner != GetInstanceID() || inst != shared) { inst = shared.Copy(); inst.name = shared.name + " Instance"; shared = inst; instOwner = GetInstanceID(); } return inst; }
+            set => sharedMesh = value;
+        }
+    }
+    [DisallowMultipleComponent]
+    public class LODGroup : Component
+    {
+        LOD[] lods = new LOD[0];
+        public bool enabled { get; set; } = true;
+        public bool animateCrossFading { get; set; }
+        public LODFadeMode fadeMode { get; set; }
+        public Vector3 localReferencePoint { get; set; }
+        public float size { get; set; } = 1f;
+        public int lodCount => lods.Length;
+        public LOD[] GetLODs() => (LOD[])lods.Clone();
+        public void SetLODs(LOD[] lods) => this.lods = (LOD[])lods.Clone();
+        public void RecalculateBounds() { }
+        public void ForceLOD(int index) { }
+    }
+    public struct LOD { public float screenRelativeTransitionHeight; public float fadeTransitionWidth; public Renderer[] renderers; public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; fadeTransitionWidth = 0; } }
+
+    [DisallowMultipleComponent]
+    public class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public float innerSpotAngle { get; set; } = 21.8f;
+        public LightShadows shadows { get; set; }
+        public float shadowStrength { get; set; } = 1f;
+        public float shadowBias { get; set; } = 0.05f;
+        public float shadowNormalBias { get; set; } = 0.4f;
+        public LightRenderMode renderMode { get; set; }
+        public int cullingMask { get; set; } = -1;
+        public float bounceIntensity { get; set; } = 1f;
+        public float colorTemperature { get; set; } = 6570f;
+        public bool useColorTemperature { get; set; }
+        public Texture cookie { get; set; }
+        public float cookieSize { get; set; } = 10f;
+        public Flare flare { get; set; }
+        public LightmapBakeType lightmapBakeType { get; set; } = LightmapBakeType.Realtime;
+    }
+    public enum LightmapBakeType { Realtime = 4, Baked = 2, Mixed = 1 }
+    public class Flare : Object { }
+
+    public class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Rect textureRect => rect;
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; } = 100f;
+        public Vector4 border { get; private set; }
+        public bool packed => false;
+        public Bounds bounds => new Bounds(new Vector3((rect.width / 2 - pivot.x) / pixelsPerUnit, (rect.height / 2 - pivot.y) / pixelsPerUnit, 0), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f));
+        public Vector2[] uv => new[] { new Vector2(rect.xMin / texture.width, rect.yMax / texture.height), new Vector2(rect.xMax / texture.width, rect.yMax / texture.height), new Vector2(rect.xMin / texture.width, rect.yMin / texture.height), new Vector2(rect.xMax / texture.width, rect.yMin / texture.height) };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
+        {
+            if (texture == null) return null;
+            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border, name = texture.name };
+        }
+    }
+
+    public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color col, float time) { color = col; this.time = time; } }
+    public struct GradientAlphaKey { public float alpha; public float time; public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; } }
+    public class Gradient : IEquatable<Gradient>
+    {
+        GradientColorKey[] ck = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+        GradientAlphaKey[] ak = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+        public GradientMode mode { get; set; }
+        public GradientColorKey[] colorKeys { get => (GradientColorKey[])ck.Clone(); set => ck = value.OrderBy(k => k.time).ToArray(); }
+        public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])ak.Clone(); set => ak = value.OrderBy(k => k.time).ToArray(); }
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
+        float Eval<T>(T[] keys, Func<T, float> t, Func<T, float> v, float time, out int i0, out int i1)
+        {
+            i0 = i1 = 0; if (keys.Length == 0) return 0f;
+            if (time <= t(keys[0])) return 0f;
+            for (int i = 1; i < keys.Length; i++) if (time <= t(keys[i])) { i0 = i - 1; i1 = i; float span = t(keys[i]) - t(keys[i - 1]); return span <= 0 ? 1f : (time - t(keys[i - 1])) / span; }
+            i0 = i1 = keys.Length - 1; return 0f;
+        }
+        public Color Evaluate(float time)
+        {
+            Color c = Color.white; float a = 1f;
+            if (ck.Length > 0) { float f = Eval(ck, k => k.time, null, time, out int i0, out int i1); c = mode == GradientMode.Fixed ? (f > 0 ? ck[i1].color : ck[i0].color) : Color.Lerp(ck[i0].color, ck[i1].color, f); }
+            if (ak.Length > 0) { float f = Eval(ak, k => k.time, null, time, out int i0, out int i1); a = mode == GradientMode.Fixed ? (f > 0 ? ak[i1].alpha : ak[i0].alpha) : Mathf.Lerp(ak[i0].alpha, ak[i1].alpha, f); }
+            return new Color(c.r, c.g, c.b, a);
+        }
+        public bool Equals(Gradient other) => other != null && mode == other.mode && ck.SequenceEqual(other.ck) && ak.SequenceEqual(other.ak);
+    }
+    public struct Keyframe
+    {
+        public float time, value, inTangent, outTangent, inWeight, outWeight;
+        public WeightedMode weightedMode;
+        public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
+        public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; inWeight = outWeight = 1f / 3f; weightedMode = WeightedMode.None; }
+    }
+    public enum WeightedMode { None, In, Out, Both }
+    public class AnimationCurve : IEquatable<AnimationCurve>
+    {
+        Keyframe[] k;
+        public AnimationCurve() { k = new Keyframe[0]; }
+        public AnimationCurve(params Keyframe[] keys) { k = keys.OrderBy(x => x.time).ToArray(); }
+        public Keyframe[] keys { get => (Keyframe[])k.Clone(); set => k = value.OrderBy(x => x.time).ToArray(); }
+        public int length => k.Length;
+        public Keyframe this[int index] => k[index];
+        public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
+        public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
+        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
+        public int AddKey(Keyframe key) { var l = k.ToList(); l.Add(key); k = l.OrderBy(x => x.time).ToArray(); return Array.IndexOf(k, key); }
+        public void RemoveKey(int index) { var l = k.ToList(); l.RemoveAt(index); k = l.ToArray(); }
+        public int MoveKey(int index, Keyframe key) { RemoveKey(index); return AddKey(key); }
+        public void SmoothTangents(int index, float weight) { }
+        public float Evaluate(float time)
+        {
+            if (k.Length == 0) return 0f;
+            if (k.Length == 1 || time <= k[0].time) return k[0].value;
+            if (time >= k[k.Length - 1].time)
+            {
+                if (postWrapMode == WrapMode.Loop) { float len = k[k.Length - 1].time - k[0].time; if (len > 0) time = k[0].time + (time - k[0].time) % len; else return k[k.Length - 1].value; }
+                else return k[k.Length - 1].value;
+            }
+            int i = 1; while (i < k.Length - 1 && time > k[i].time) i++;
+            Keyframe a = k[i - 1], b = k[i]; float dt = b.time - a.time; if (dt <= 0f) return b.value;
+            if (float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent)) return a.value;
+            float t = (time - a.time) / dt, t2 = t * t, t3 = t2 * t;
+            return (2 * t3 - 3 * t2 + 1) * a.value + (t3 - 2 * t2 + t) * a.outTangent * dt + (-2 * t3 + 3 * t2) * b.value + (t3 - t2) * b.inTangent * dt;
+        }
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
+        { float s = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart); return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, s), new Keyframe(timeEnd, valueEnd, s, 0f)); }
+        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
+        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
+        public bool Equals(AnimationCurve other) => other != null && k.SequenceEqual(other.k);
+    }
 }
-namespace UnityEngine.UI
-{
-    public class Graphic : MonoBehaviour { }
-    public class Image : Graphic { }
-    public class Text : Graphic { }
-}
-namespace UnityEngine
-{
-    public class RectTransform : Transform { }
-    public class Canvas : Behaviour { }
-}
-namespace UnityEngine.EventSystems
-{
-    public class BaseEventData { }
-    public class PointerEventData : BaseEventData { }
-    public interface IEventSystemHandler { }
-    public interface IPointerEnterHandler : IEventSystemHandler { }
-    public interface IPointerExitHandler : IEventSystemHandler { }
-    public interface IPointerClickHandler : IEventSystemHandler { }
-    public interface IDropHandler : IEventSystemHandler { }
-    public class EventSystem : MonoBehaviour { }
-}
+
 namespace UnityEngine.Rendering
 {
-    public class CommandBuffer { }
-    public enum CameraEvent { }
-}
-namespace UnityEngine.PostProcessing
-{
-    public class PostProcessingBehaviour : MonoBehaviour { }
-    public class PostProcessingProfile : ScriptableObject { }
-}
-namespace UnityEngine.Rendering.PostProcessing
-{
-    public class PostProcessVolume : MonoBehaviour { }
-}
-namespace UnityEngine.Networking
-{
-    public class UnityWebRequest : IDisposable { public void Dispose() { } }
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum BlendOp { Add, Subtract, ReverseSubtract, Min, Max }
+    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
+    public enum CullMode { Off, Front, Back }
+    public enum ColorWriteMask { Alpha = 1, Blue = 2, Green = 4, Red = 8, All = 15 }
+    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
+    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+    public enum IndexFormat { UInt16, UInt32 }
+    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
+    public enum CameraEvent { BeforeDepthTexture, AfterDepthTexture, BeforeDepthNormalsTexture, AfterDepthNormalsTexture, BeforeGBuffer, AfterGBuffer, BeforeLighting, AfterLighting, BeforeFinalPass, AfterFinalPass, BeforeForwardOpaque, AfterForwardOpaque, BeforeImageEffectsOpaque, AfterImageEffectsOpaque, BeforeSkybox, AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha, BeforeImageEffects, AfterImageEffects, AfterEverything, BeforeReflections, AfterReflections, BeforeHaloAndLensFlares, AfterHaloAndLensFlares }
+    public enum BuiltinRenderTextureType { PropertyName = -4, BufferPtr = -3, RenderTexture = -2, BindableTexture = -1, None = 0, CurrentActive = 1, CameraTarget = 2, Depth = 3, DepthNormals = 4, ResolvedDepth = 5, GBuffer0 = 10, GBuffer1 = 11, GBuffer2 = 12, GBuffer3 = 13, Reflections = 14, MotionVectors = 15 }
+    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
+    public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
+    public struct VertexAttributeDescriptor
+    {
+        public VertexAttribute attribute { get; set; }
+        public VertexAttributeFormat format { get; set; }
+        public int dimension { get; set; }
+        public int stream { get; set; }
+        public VertexAttributeDescriptor(VertexAttribute attribute = VertexAttribute.Position, VertexAttributeFormat format = VertexAttributeFormat.Float32, int dimension = 3, int stream = 0) { this.attribute = attribute; this.format = format; this.dimension = dimension; this.stream = stream; }
+        public override string ToString() => "(attr=" + attribute + " fmt=" + format + " dim=" + dimension + " stream=" + stream + ")";
+    }
+    public struct RenderTargetIdentifier : IEquatable<RenderTargetIdentifier>
+    {
+        internal BuiltinRenderTextureType type; internal int nameID; internal Texture tex;
+        public RenderTargetIdentifier(BuiltinRenderTextureType type) { this.type = type; nameID = -1; tex = null; }
+        public RenderTargetIdentifier(int nameID) { type = BuiltinRenderTextureType.PropertyName; this.nameID = nameID; tex = null; }
+        public RenderTargetIdentifier(string name) : this(Shader.PropertyToID(name)) { }
+        public RenderTargetIdentifier(Texture tex) { type = BuiltinRenderTextureType.RenderTexture; nameID = -1; this.tex = tex; }
+        public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
+        public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
+        public static implicit operator RenderTargetIdentifier(string name) => new RenderTargetIdentifier(name);
+        public static implicit operator RenderTargetIdentifier(Texture tex) => new RenderTargetIdentifier(tex);
+        public static implicit operator RenderTargetIdentifier(RenderTexture tex) => new RenderTargetIdentifier(tex);
+        public bool Equals(RenderTargetIdentifier o) => type == o.type && nameID == o.nameID && ReferenceEquals(tex, o.tex);
+        public override bool Equals(object o) => o is RenderTargetIdentifier r && Equals(r);
+        public override int GetHashCode() => HashCode.Combine(type, nameID, tex);
+        public static bool operator ==(RenderTargetIdentifier a, RenderTargetIdentifier b) => a.Equals(b);
+        public static bool operator !=(RenderTargetIdentifier a, RenderTargetIdentifier b) => !a.Equals(b);
+        public override string ToString() => tex != null ? "Texture " + tex.name : type == BuiltinRenderTextureType.PropertyName ? "NameID " + nameID : "Type " + type;
+    }
+    public class CommandBuffer : IDisposable
+    {
+        readonly List<string> cmds = new List<string>(); readonly HashSet<int> temps = new HashSet<int>();
+        public string name { get; set; } = "";
+        public int sizeInBytes => cmds.Sum(c => c.Length);
+        internal IReadOnlyList<string> Commands => cmds;
+        internal int TemporaryCount => temps.Count;
+        void Add(string c) => cmds.Add(c);
+        public void Clear() { cmds.Clear(); temps.Clear(); }
+        public void Release() => Clear();
+        public void Dispose() => Release();
+        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest) => Add("Blit " + source + " -> " + dest);
+        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat) => Add("Blit " + source + " -> " + dest + " with " + mat?.name);
+        public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat, int pass) => Add("Blit " + source + " -> " + dest + " with " + mat?.name + "#" + pass);
+        public void Blit(Texture source, RenderTargetIdentifier dest) => Blit((RenderTargetIdentifier)source, dest);
+        public void Blit(Texture source, RenderTargetIdentifier dest, Material mat) => Blit((RenderTargetIdentifier)source, dest, mat);
+        public void SetRenderTarget(RenderTargetIdentifier rt) => Add("SetRenderTarget " + rt);
+        public void SetRenderTarget(RenderTargetIdentifier color, RenderTargetIdentifier depth) => Add("SetRenderTarget " + color + " depth " + depth);
+        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) => Add("ClearRenderTarget " + clearDepth + " " + clearColor + " " + backgroundColor);
+        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor, float depth) => ClearRenderTarget(clearDepth, clearColor, backgroundColor);
+        public void GetTemporaryRT(int nameID, int width, int height) => GetTemporaryRT(nameID, width, height, 0, FilterMode.Point, RenderTextureFormat.Default);
+        public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer) => GetTemporaryRT(nameID, width, height, depthBuffer, FilterMode.Point, RenderTextureFormat.Default);
+        public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter) => GetTemporaryRT(nameID, width, height, depthBuffer, filter, RenderTextureFormat.Default);
+        public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter, RenderTextureFormat format) { temps.Add(nameID); Add("GetTemporaryRT " + nameID + " " + width + "x" + height + " " + filter + " " + format); }
+        public void ReleaseTemporaryRT(int nameID) { temps.Remove(nameID); Add("ReleaseTemporaryRT " + nameID); }
+        public void DrawRenderer(Renderer renderer, Material material) => DrawRenderer(renderer, material, 0, -1);
+        public void DrawRenderer(Renderer renderer, Material material, int submeshIndex) => DrawRenderer(renderer, material, submeshIndex, -1);
+        public void DrawRenderer(Renderer renderer, Material material, int submeshIndex, int shaderPass) => Add("DrawRenderer " + renderer?.name + " " + material?.name + " " + submeshIndex + " " + shaderPass);
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material) => Add("DrawMesh " + mesh?.name + " " + material?.name);
+        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass) => Add("DrawMesh " + mesh?.name + " " + material?.name + " " + submeshIndex + " " + shaderPass);
+        public void SetGlobalColor(string name, Color value) => Add("SetGlobalColor " + name);
+        public void SetGlobalColor(int nameID, Color value) => Add("SetGlobalColor " + nameID);
+        public void SetGlobalFloat(string name, float value) => Add("SetGlobalFloat " + name);
+        public void SetGlobalFloat(int nameID, float value) => Add("SetGlobalFloat " + nameID);
+        public void SetGlobalTexture(string name, RenderTargetIdentifier value) => Add("SetGlobalTexture " + name);
+        public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) => Add("SetGlobalTexture " + nameID);
+        public void SetGlobalVector(int nameID, Vector4 value) => Add("SetGlobalVector " + nameID);
+    }
 }

@@ -1,0 +1,449 @@
+// Stand-in for UnityEngine's Application, Debug, Input/KeyCode, Screen, Cursor, Camera, LayerMask, Resources,
+// SceneManagement and SystemInfo: host-settable state, logging to standard output, no window and no rendering.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace UnityEngine
+{
+    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
+    public enum SystemLanguage { English = 10, Unknown = 43 }
+    public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
+    public enum ThreadPriority { Low = 0, BelowNormal = 1, Normal = 2, High = 4 }
+
+    public static class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        public static event LogCallback logMessageReceived;
+        public static event LogCallback logMessageReceivedThreaded;
+        public static event Action quitting;
+        public static event Action<bool> focusChanged;
+        public static bool isPlaying => true;
+        public static bool isEditor => false;
+        public static bool isBatchMode { get; set; } = true;
+        public static bool isFocused => true;
+        public static bool isMobilePlatform => false;
+        public static bool runInBackground { get; set; } = true;
+        public static int targetFrameRate { get; set; } = -1;
+        public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.Normal;
+        public static string version { get; set; } = "0.219.16";
+        public static string unityVersion => "2022.3.50f1";
+        public static string productName { get; set; } = "Valheim";
+        public static string companyName { get; set; } = "IronGate";
+        public static string identifier { get; set; } = "com.irongate.valheim";
+        public static string buildGUID => "";
+        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
+        public static SystemLanguage systemLanguage => SystemLanguage.English;
+        public static NetworkReachability internetReachability => NetworkReachability.NotReachable;
+        public static string dataPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "valheim_Data");
+        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
+        public static string persistentDataPath { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", "IronGate", "Valheim");
+        public static string temporaryCachePath { get; set; } = Path.Combine(Path.GetTempPath(), "IronGate", "Valheim");
+        public static string consoleLogPath => "";
+        public static void Quit() => Quit(0);
+        public static void Quit(int exitCode)
+        {
+            if (FrameLoop.Quitting) return;
+            FrameLoop.ExitCode = exitCode; FrameLoop.Quitting = true;
+            try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
+        }
+        public static void OpenURL(string url) { }
+        public static bool CanStreamedLevelBeLoaded(string levelName) => true;
+        internal static void RaiseLog(string message, string stack, LogType type)
+        {
+            logMessageReceived?.Invoke(message, stack, type);
+            logMessageReceivedThreaded?.Invoke(message, stack, type);
+        }
+        internal static void RaiseFocus(bool f) => focusChanged?.Invoke(f);
+    }
+
+    public interface ILogHandler { void LogFormat(LogType logType, Object context, string format, params object[] args); void LogException(Exception exception, Object context); }
+    public interface ILogger : ILogHandler { bool logEnabled { get; set; } LogType filterLogType { get; set; } void Log(LogType logType, object message); }
+    public sealed class Logger : ILogger
+    {
+        public bool logEnabled { get; set; } = true;
+        public LogType filterLogType { get; set; } = LogType.Log;
+        public void Log(LogType logType, object message) { if (logEnabled) Debug.Write(logType, message); }
+        public void Log(object message) => Log(LogType.Log, message);
+        public void LogWarning(string tag, object message) => Log(LogType.Warning, tag + ": " + message);
+        public void LogError(string tag, object message) => Log(LogType.Error, tag + ": " + message);
+        public void LogFormat(LogType logType, Object context, string format, params object[] args) => Log(logType, string.Format(format, args));
+        public void LogException(Exception exception, Object context) => Debug.LogException(exception, context);
+    }
+
+    public static class Debug
+    {
+        public static bool isDebugBuild => false;
+        public static bool developerConsoleVisible { get; set; }
+        public static ILogger unityLogger { get; } = new Logger();
+        public static ILogger logger => unityLogger;
+        static readonly object s_lock = new object();
+        internal static void Write(LogType type, object message, string stack = "")
+        {
+            string text = message is null ? "Null" : message.ToString();
+            lock (s_lock) System.Console.Out.WriteLine((type == LogType.Log ? text : type + ": " + text) + (type == LogType.Exception && !string.IsNullOrEmpty(stack) ? "\n" + stack : ""));
+            Application.RaiseLog(text, stack ?? "", type);
+        }
+        public static void Log(object message) => Write(LogType.Log, message);
+        public static void Log(object message, Object context) => Write(LogType.Log, message);
+        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
+        public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
+        public static void LogWarning(object message) => Write(LogType.Warning, message);
+        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
+        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
+        public static void LogWarningFormat(Object context, string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
+        public static void LogError(object message) => Write(LogType.Error, message);
+        public static void LogError(object message, Object context) => Write(LogType.Error, message);
+        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
+        public static void LogErrorFormat(Object context, string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
+        public static void LogException(Exception exception) => LogException(exception, null);
+        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception.GetType().FullName + ": " + exception.Message, exception.StackTrace);
+        public static void LogAssertion(object message) => Write(LogType.Assert, message);
+        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
+        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
+        public static void Assert(bool condition, string message) { if (!condition) Write(LogType.Assert, message); }
+        public static void Assert(bool condition, object message, Object context) { if (!condition) Write(LogType.Assert, message); }
+        public static void DrawLine(Vector3 start, Vector3 end) { }
+        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
+        public static void DrawRay(Vector3 start, Vector3 dir) { }
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
+        public static void Break() { }
+    }
+
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
+        Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Percent = 37, Ampersand = 38, Quote = 39, LeftParen = 40, RightParen = 41, Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+        Alpha0 = 48, Alpha1 = 49, Alpha2 = 50, Alpha3 = 51, Alpha4 = 52, Alpha5 = 53, Alpha6 = 54, Alpha7 = 55, Alpha8 = 56, Alpha9 = 57,
+        Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63, At = 64,
+        LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
+        A = 97, B = 98, C = 99, D = 100, E = 101, F = 102, G = 103, H = 104, I = 105, J = 106, K = 107, L = 108, M = 109, N = 110, O = 111, P = 112, Q = 113, R = 114, S = 115, T = 116, U = 117, V = 118, W = 119, X = 120, Y = 121, Z = 122,
+        LeftCurlyBracket = 123, Pipe = 124, RightCurlyBracket = 125, Tilde = 126, Delete = 127,
+        Keypad0 = 256, Keypad1 = 257, Keypad2 = 258, Keypad3 = 259, Keypad4 = 260, Keypad5 = 261, Keypad6 = 262, Keypad7 = 263, Keypad8 = 264, Keypad9 = 265,
+        KeypadPeriod = 266, KeypadDivide = 267, KeypadMultiply = 268, KeypadMinus = 269, KeypadPlus = 270, KeypadEnter = 271, KeypadEquals = 272,
+        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276, Insert = 277, Home = 278, End = 279, PageUp = 280, PageDown = 281,
+        F1 = 282, F2 = 283, F3 = 284, F4 = 285, F5 = 286, F6 = 287, F7 = 288, F8 = 289, F9 = 290, F10 = 291, F11 = 292, F12 = 293, F13 = 294, F14 = 295, F15 = 296,
+        Numlock = 300, CapsLock = 301, ScrollLock = 302, RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
+        RightCommand = 309, RightApple = 309, LeftCommand = 310, LeftApple = 310, LeftWindows = 311, RightWindows = 312, AltGr = 313, Help = 315, Print = 316, SysReq = 317, Break = 318, Menu = 319,
+        Mouse0 = 323, Mouse1 = 324, Mouse2 = 325, Mouse3 = 326, Mouse4 = 327, Mouse5 = 328, Mouse6 = 329,
+        JoystickButton0 = 330, JoystickButton1 = 331, JoystickButton2 = 332, JoystickButton3 = 333, JoystickButton4 = 334, JoystickButton5 = 335, JoystickButton6 = 336, JoystickButton7 = 337, JoystickButton8 = 338, JoystickButton9 = 339,
+        JoystickButton10 = 340, JoystickButton11 = 341, JoystickButton12 = 342, JoystickButton13 = 343, JoystickButton14 = 344, JoystickButton15 = 345, JoystickButton16 = 346, JoystickButton17 = 347, JoystickButton18 = 348, JoystickButton19 = 349,
+    }
+
+    // Input is driven by the host: SetKey/PressKey/SetAxis/SetButton/mousePosition between frames; edges are computed per frame.
+    public static class Input
+    {
+        static readonly HashSet<KeyCode> s_held = new(), s_pulse = new(), s_now = new(), s_prev = new(), s_down = new(), s_up = new();
+        static readonly Dictionary<string, float> s_axes = new();
+        static readonly HashSet<string> s_buttons = new(), s_buttonsPrev = new(), s_buttonsNow = new(), s_buttonPulse = new();
+        public static Vector3 mousePosition { get; set; }
+        public static Vector2 mouseScrollDelta { get; set; }
+        public static string inputString { get; set; } = "";
+        public static bool mousePresent => true;
+        public static int touchCount => 0;
+        public static bool touchSupported => false;
+        public static bool multiTouchEnabled { get; set; }
+        public static bool imeIsSelected => false;
+        public static string compositionString => "";
+        public static Vector2 compositionCursorPos { get; set; }
+        public static void SetKey(KeyCode key, bool down) { if (down) s_held.Add(key); else s_held.Remove(key); }
+        public static void PressKey(KeyCode key) => s_pulse.Add(key);
+        public static void SetAxis(string axisName, float value) => s_axes[axisName] = value;
+        public static void SetButton(string buttonName, bool down) { if (down) s_buttons.Add(buttonName); else s_buttons.Remove(buttonName); }
+        public static void PressButton(string buttonName) => s_buttonPulse.Add(buttonName);
+        public static void ReleaseAll() { s_held.Clear(); s_buttons.Clear(); s_axes.Clear(); }
+        internal static void BeginFrame()
+        {
+            s_prev.Clear(); s_prev.UnionWith(s_now);
+            s_now.Clear(); s_now.UnionWith(s_held); s_now.UnionWith(s_pulse); s_pulse.Clear();
+            s_down.Clear(); foreach (var k in s_now) if (!s_prev.Contains(k)) s_down.Add(k);
+            s_up.Clear(); foreach (var k in s_prev) if (!s_now.Contains(k)) s_up.Add(k);
+            s_buttonsPrev.Clear(); s_buttonsPrev.UnionWith(s_buttonsNow);
+            s_buttonsNow.Clear(); s_buttonsNow.UnionWith(s_buttons); s_buttonsNow.UnionWith(s_buttonPulse); s_buttonPulse.Clear();
+        }
+        static KeyCode Parse(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return KeyCode.None;
+            if (name.Length == 1 && char.IsLetter(name[0])) return (KeyCode)char.ToLowerInvariant(name[0]);
+            if (name.Length == 1 && char.IsDigit(name[0])) return KeyCode.Alpha0 + (name[0] - '0');
+            switch (name.ToLowerInvariant()) { case "space": return KeyCode.Space; case "escape": return KeyCode.Escape; case "return": case "enter": return KeyCode.Return; case "tab": return KeyCode.Tab; case "backspace": return KeyCode.Backspace; case "left shift": return KeyCode.LeftShift; case "right shift": return KeyCode.RightShift; case "left ctrl": return KeyCode.LeftControl; case "right ctrl": return KeyCode.RightControl; case "left alt": return KeyCode.LeftAlt; case "right alt": return KeyCode.RightAlt; case "up": return KeyCode.UpArrow; case "down": return KeyCode.DownArrow; case "left": return KeyCode.LeftArrow; case "right": return KeyCode.RightArrow; case "caps lock": return KeyCode.CapsLock; }
+            return Enum.TryParse<KeyCode>(name, true, out var k) ? k : throw new ArgumentException("Input Key named: " + name + " is unknown");
+        }
+        public static bool GetKey(KeyCode key) => s_now.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
+        public static bool GetKey(string name) => GetKey(Parse(name));
+        public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
+        public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static bool anyKey => s_now.Count > 0 || s_buttonsNow.Count > 0;
+        public static bool anyKeyDown => s_down.Count > 0 || (s_buttonsNow.Count > 0 && !s_buttonsPrev.SetEquals(s_buttonsNow));
+        public static float GetAxis(string axisName) => s_axes.TryGetValue(axisName, out var v) ? v : 0f;
+        public static float GetAxisRaw(string axisName) { float v = GetAxis(axisName); return v > 0 ? 1 : v < 0 ? -1 : 0; }
+        public static bool GetButton(string buttonName) => s_buttonsNow.Contains(buttonName);
+        public static bool GetButtonDown(string buttonName) => s_buttonsNow.Contains(buttonName) && !s_buttonsPrev.Contains(buttonName);
+        public static bool GetButtonUp(string buttonName) => !s_buttonsNow.Contains(buttonName) && s_buttonsPrev.Contains(buttonName);
+        public static string[] GetJoystickNames() => new string[0];
+        public static void ResetInputAxes() { s_axes.Clear(); }
+    }
+
+    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorMode { Auto, ForceSoftware }
+    public static class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; }
+        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
+    }
+
+    public struct Resolution { public int width { get; set; } public int height { get; set; } public int refreshRate { get; set; } public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz"; }
+    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
+    public static class Screen
+    {
+        public static int width { get; private set; } = 1920;
+        public static int height { get; private set; } = 1080;
+        public static float dpi => 96f;
+        public static bool fullScreen { get; set; }
+        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
+        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
+        public static int sleepTimeout { get; set; }
+        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
+        public static Resolution[] resolutions => new[] { currentResolution };
+        public static Rect safeArea => new Rect(0, 0, width, height);
+        public static void SetResolution(int w, int h, bool fullscreen) { width = Math.Max(1, w); height = Math.Max(1, h); fullScreen = fullscreen; }
+        public static void SetResolution(int w, int h, FullScreenMode mode) { SetResolution(w, h, mode != FullScreenMode.Windowed); fullScreenMode = mode; }
+    }
+
+    public struct LayerMask
+    {
+        int m_Mask;
+        static readonly string[] s_names = new string[32];
+        static LayerMask()
+        {
+            string[] n = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null, "effect", "character", "piece", "terrain", "item", "ghost", "character_trigger", "static_solid",
+                           "piece_nonsolid", "character_ghost", "hitbox", "skybox", "Default_small", "WaterVolume", "weapon", "blocker", "pathblocker", "viewblock", "character_net", "character_noenv", "vehicle", "smoke", "mist", "LavaVolume" };
+            for (int i = 0; i < 32; i++) s_names[i] = n[i] ?? "";
+        }
+        public int value { get => m_Mask; set => m_Mask = value; }
+        public static implicit operator int(LayerMask mask) => mask.m_Mask;
+        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
+        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] : "";
+        public static int NameToLayer(string layerName) { if (string.IsNullOrEmpty(layerName)) return -1; for (int i = 0; i < 32; i++) if (s_names[i] == layerName) return i; return -1; }
+        public static int GetMask(params string[] layerNames) { int m = 0; foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
+        public override string ToString() => m_Mask.ToString();
+    }
+
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
+    public enum OpaqueSortMode { Default, FrontToBack, NoDistanceSort }
+    public class Camera : Behaviour
+    {
+        static readonly List<Camera> s_all = new();
+        readonly List<(UnityEngine.Rendering.CameraEvent, UnityEngine.Rendering.CommandBuffer)> _buffers = new();
+        public Camera() { s_all.Add(this); }
+        public static Camera main { get { foreach (var c in allLive()) if (c.tag == "MainCamera") return c; return null; } }
+        public static Camera current { get; internal set; }
+        public static Camera[] allCameras => allLive().ToArray();
+        public static int allCamerasCount => allLive().Count;
+        public static int GetAllCameras(Camera[] cameras) { var l = allLive(); int n = Math.Min(l.Count, cameras.Length); for (int i = 0; i < n; i++) cameras[i] = l[i]; return n; }
+        static List<Camera> allLive() { s_all.RemoveAll(c => c._destroyed); return s_all.FindAll(c => c.isActiveAndEnabled); }
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public float depth { get; set; }
+        public int cullingMask { get; set; } = -1;
+        public int eventMask { get; set; } = -1;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
+        public RenderTexture targetTexture { get; set; }
+        public int targetDisplay { get; set; }
+        public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
+        public Rect pixelRect { get => new Rect(rect.x * ScreenW, rect.y * ScreenH, rect.width * ScreenW, rect.height * ScreenH); set => rect = new Rect(value.x / ScreenW, value.y / ScreenH, value.width / ScreenW, value.height / ScreenH); }
+        int ScreenW => targetTexture ? targetTexture.width : Screen.width;
+        int ScreenH => targetTexture ? targetTexture.height : Screen.height;
+        public int pixelWidth => (int)pixelRect.width;
+        public int pixelHeight => (int)pixelRect.height;
+        public int scaledPixelWidth => pixelWidth;
+        public int scaledPixelHeight => pixelHeight;
+        float? _aspect;
+        public float aspect { get => _aspect ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f); set => _aspect = value; }
+        public void ResetAspect() { _aspect = null; }
+        public DepthTextureMode depthTextureMode { get; set; }
+        public bool allowHDR { get; set; } = true;
+        public bool allowMSAA { get; set; } = true;
+        public bool allowDynamicResolution { get; set; }
+        public bool useOcclusionCulling { get; set; } = true;
+        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
+        public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
+        public OpaqueSortMode opaqueSortMode { get; set; }
+        public float[] layerCullDistances { get; set; } = new float[32];
+        public bool layerCullSpherical { get; set; }
+        public float stereoSeparation { get; set; } = 0.022f;
+        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
+        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
+        public Matrix4x4 projectionMatrix
+        {
+            get
+            {
+                float n = nearClipPlane, f = farClipPlane; var m = new Matrix4x4();
+                if (orthographic) { float h = orthographicSize, w = h * aspect; m.m00 = 1 / w; m.m11 = 1 / h; m.m22 = -2 / (f - n); m.m23 = -(f + n) / (f - n); m.m33 = 1; return m; }
+                float c = 1f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+                m.m00 = c / aspect; m.m11 = c; m.m22 = -(f + n) / (f - n); m.m23 = -2 * f * n / (f - n); m.m32 = -1; return m;
+            }
+            set { }
+        }
+        public void ResetProjectionMatrix() { }
+        public void Render() { current = this; current = null; }
+        public void RenderWithShader(Shader shader, string replacementTag) { }
+        public void CopyFrom(Camera other) { fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; orthographic = other.orthographic; orthographicSize = other.orthographicSize; cullingMask = other.cullingMask; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; rect = other.rect; depth = other.depth; }
+        public void AddCommandBuffer(UnityEngine.Rendering.CameraEvent evt, UnityEngine.Rendering.CommandBuffer buffer) => _buffers.Add((evt, buffer));
+        public void RemoveCommandBuffer(UnityEngine.Rendering.CameraEvent evt, UnityEngine.Rendering.CommandBuffer buffer) => _buffers.RemoveAll(b => b.Item1 == evt && b.Item2 == buffer);
+        public void RemoveCommandBuffers(UnityEngine.Rendering.CameraEvent evt) => _buffers.RemoveAll(b => b.Item1 == evt);
+        public void RemoveAllCommandBuffers() => _buffers.Clear();
+        public UnityEngine.Rendering.CommandBuffer[] GetCommandBuffers(UnityEngine.Rendering.CameraEvent evt) => _buffers.FindAll(b => b.Item1 == evt).ConvertAll(b => b.Item2).ToArray();
+        public int commandBufferCount => _buffers.Count;
+        // Camera space: x right, y up, z forward (distance in front of the camera).
+        Vector3 ToView(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
+        Vector3 FromView(Vector3 v) => transform.position + transform.rotation * v;
+        public Vector3 WorldToViewportPoint(Vector3 position)
+        {
+            var v = ToView(position);
+            if (orthographic) { float h = orthographicSize; return new Vector3(v.x / (h * aspect) * 0.5f + 0.5f, v.y / h * 0.5f + 0.5f, v.z); }
+            float t = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad), z = Math.Abs(v.z) < 1e-6f ? 1e-6f : v.z;
+            return new Vector3(v.x / (z * t * aspect) * 0.5f + 0.5f, v.y / (z * t) * 0.5f + 0.5f, v.z);
+        }
+        public Vector3 ViewportToWorldPoint(Vector3 p)
+        {
+            float x = (p.x - 0.5f) * 2f, y = (p.y - 0.5f) * 2f;
+            if (orthographic) { float h = orthographicSize; return FromView(new Vector3(x * h * aspect, y * h, p.z)); }
+            float t = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            return FromView(new Vector3(x * t * aspect * p.z, y * t * p.z, p.z));
+        }
+        public Vector3 WorldToScreenPoint(Vector3 position) => ViewportToScreenPoint(WorldToViewportPoint(position));
+        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
+        public Vector3 ScreenToViewportPoint(Vector3 p) { var r = pixelRect; return new Vector3((p.x - r.x) / r.width, (p.y - r.y) / r.height, p.z); }
+        public Vector3 ViewportToScreenPoint(Vector3 p) { var r = pixelRect; return new Vector3(p.x * r.width + r.x, p.y * r.height + r.y, p.z); }
+        public Ray ViewportPointToRay(Vector3 p)
+        {
+            if (orthographic) { var o = ViewportToWorldPoint(new Vector3(p.x, p.y, nearClipPlane)); return new Ray(o, transform.forward); }
+            var a = ViewportToWorldPoint(new Vector3(p.x, p.y, 1f)); return new Ray(transform.position, a - transform.position);
+        }
+        public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(ScreenToViewportPoint(p));
+    }
+
+    public static class Resources
+    {
+        static readonly Dictionary<string, Object> s_builtin = new();
+        public static Object[] FindObjectsOfTypeAll(Type type) => Object.FindAll(type, true, true).ToArray();
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object { var l = Object.FindAll(typeof(T), true, true); var r = new T[l.Count]; for (int i = 0; i < r.Length; i++) r[i] = (T)l[i]; return r; }
+        public static Object Load(string path) => Load(path, typeof(Object));
+        public static Object Load(string path, Type systemTypeInstance)
+        {
+            string n = path.Substring(path.LastIndexOf('/') + 1);
+            foreach (var o in Object.FindAll(systemTypeInstance, true, true)) if (o.name == n && !(o is Component)) return o;
+            return null;
+        }
+        public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
+        public static T[] LoadAll<T>(string path) where T : Object => new T[0];
+        public static T GetBuiltinResource<T>(string path) where T : Object => (T)GetBuiltinResource(typeof(T), path);
+        public static Object GetBuiltinResource(Type type, string path)
+        {
+            string key = type.FullName + "|" + path;
+            if (s_builtin.TryGetValue(key, out var o) && o) return o;
+            o = Object.CreateBlank(type); o.name = Path.GetFileNameWithoutExtension(path); Object.DontDestroyOnLoad(o);
+            s_builtin[key] = o; return o;
+        }
+        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Finish(); return op; }
+        public static void UnloadAsset(Object assetToUnload) { }
+    }
+
+    public enum DeviceType { Unknown, Handheld, Console, Desktop }
+    public static class SystemInfo
+    {
+        public static UnityEngine.Rendering.GraphicsDeviceType graphicsDeviceType => UnityEngine.Rendering.GraphicsDeviceType.OpenGLCore;
+        public static string graphicsDeviceName => "Stand-in GPU";
+        public static string graphicsDeviceVendor => "Stand-in";
+        public static string graphicsDeviceVersion => "OpenGL 4.5 (stand-in)";
+        public static int graphicsMemorySize => 4096;
+        public static int graphicsShaderLevel => 50;
+        public static bool supportsComputeShaders => true;
+        public static bool supportsInstancing => true;
+        public static int maxTextureSize => 16384;
+        public static string operatingSystem => Environment.OSVersion.ToString();
+        public static string processorType => "Stand-in CPU";
+        public static int processorCount => Environment.ProcessorCount;
+        public static int systemMemorySize => 16384;
+        public static string deviceName => Environment.MachineName;
+        public static string deviceModel => "PC";
+        public static string deviceUniqueIdentifier => "stand-in-device";
+        public static DeviceType deviceType => DeviceType.Desktop;
+        public static bool SupportsTextureFormat(TextureFormat format) => true;
+        public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES2 = 8, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode { Single, Additive }
+    public struct Scene : IEquatable<Scene>
+    {
+        internal int m_Handle; internal string m_Name;
+        public int handle => m_Handle;
+        public string name { get => m_Name ?? ""; set => m_Name = value; }
+        public string path => "Assets/Scenes/" + name + ".unity";
+        public int buildIndex => SceneManager.IndexOf(name);
+        public bool isLoaded => m_Handle != 0;
+        public bool isDirty => false;
+        public bool IsValid() => m_Handle != 0;
+        public int rootCount => GetRootGameObjects().Length;
+        public GameObject[] GetRootGameObjects() { if (!IsValid()) return new GameObject[0]; var l = new System.Collections.Generic.List<GameObject>(); foreach (var g in GameObject.All()) if (g._tr._parent is null && !g._dontDestroy) l.Add(g); return l.ToArray(); }
+        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
+        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
+        public bool Equals(Scene o) => m_Handle == o.m_Handle;
+        public override bool Equals(object o) => o is Scene s && Equals(s);
+        public override int GetHashCode() => m_Handle;
+    }
+    public static class SceneManager
+    {
+        static Scene s_active = new Scene { m_Handle = 1, m_Name = "start" };
+        static int s_next = 1;
+        public static readonly System.Collections.Generic.List<string> BuildScenes = new() { "start", "main" };
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+        public static event Action<Scene> sceneUnloaded;
+        public static event Action<Scene, Scene> activeSceneChanged;
+        public static int sceneCount => 1;
+        public static int sceneCountInBuildSettings => BuildScenes.Count;
+        internal static int IndexOf(string n) => BuildScenes.IndexOf(n);
+        public static Scene GetActiveScene() => s_active;
+        public static bool SetActiveScene(Scene scene) => scene == s_active;
+        public static Scene GetSceneAt(int index) => s_active;
+        public static Scene GetSceneByName(string name) => name == s_active.name ? s_active : default;
+        public static void MoveGameObjectToScene(GameObject go, Scene scene) { go._dontDestroy = false; }
+        public static void LoadScene(int sceneBuildIndex) => LoadScene(BuildScenes[sceneBuildIndex], LoadSceneMode.Single);
+        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
+        public static void LoadScene(string sceneName, LoadSceneMode mode)
+        {
+            var old = s_active;
+            if (mode == LoadSceneMode.Single)
+                foreach (var g in GameObject.All()) if (g._tr._parent is null && !g._dontDestroy) Object.DestroyNow(g);
+            s_active = new Scene { m_Handle = ++s_next, m_Name = sceneName };
+            if (mode == LoadSceneMode.Single) sceneUnloaded?.Invoke(old);
+            activeSceneChanged?.Invoke(old, s_active);
+            sceneLoaded?.Invoke(s_active, mode);
+        }
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) { LoadScene(sceneName, mode); var op = new AsyncOperation(); op.Finish(); return op; }
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => LoadSceneAsync(BuildScenes[sceneBuildIndex], mode);
+    }
+}

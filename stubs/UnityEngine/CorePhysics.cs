@@ -1,0 +1,608 @@
+// Stand-in for Unity's physics: colliders (sphere, box, capsule, mesh as its bounds box), Rigidbody with a simple integrator,
+// trigger messages, and queries (Raycast, SphereCast, Linecast, Overlap*, Check*) answered by plain geometry against the
+// scene's colliders plus a flat ground (Physics.Ground: a hidden "Terrain" object on layer "terrain" at y = Physics.groundLevel).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum ForceMode2D { Force, Impulse }
+    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezePosition = 14, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezeRotation = 112, FreezeAll = 126 }
+    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum PhysicMaterialCombine { Average, Minimum = 2, Multiply = 1, Maximum = 3 }
+    public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
+
+    public class PhysicMaterial : Object
+    {
+        public PhysicMaterial() { } public PhysicMaterial(string name) { this.name = name; }
+        public float dynamicFriction { get; set; } = 0.6f; public float staticFriction { get; set; } = 0.6f; public float bounciness { get; set; }
+        public PhysicMaterialCombine frictionCombine { get; set; } public PhysicMaterialCombine bounceCombine { get; set; }
+    }
+
+    public struct RaycastHit
+    {
+        internal Collider m_Collider;
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Vector3 barycentricCoordinate { get; set; }
+        public Collider collider => m_Collider;
+        public int colliderInstanceID => m_Collider ? m_Collider.GetInstanceID() : 0;
+        public Rigidbody rigidbody => m_Collider ? m_Collider.attachedRigidbody : null;
+        public Transform transform { get { var rb = rigidbody; return rb ? rb.transform : m_Collider ? m_Collider.transform : null; } }
+        public int triangleIndex => -1;
+        public Vector2 textureCoord => Vector2.zero;
+        public Vector2 textureCoord2 => Vector2.zero;
+        public Vector2 lightmapCoord => Vector2.zero;
+    }
+
+    public struct ContactPoint { public Vector3 point { get; internal set; } public Vector3 normal { get; internal set; } public Collider thisCollider { get; internal set; } public Collider otherCollider { get; internal set; } public float separation { get; internal set; } }
+    public class Collision
+    {
+        public Collider collider { get; internal set; }
+        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
+        public GameObject gameObject => collider ? collider.gameObject : null;
+        public Transform transform => collider ? collider.transform : null;
+        public Vector3 relativeVelocity { get; internal set; }
+        public Vector3 impulse { get; internal set; }
+        public ContactPoint[] contacts { get; internal set; } = new ContactPoint[0];
+        public int contactCount => contacts.Length;
+        public ContactPoint GetContact(int i) => contacts[i];
+    }
+
+    internal enum ShapeKind { None, Sphere, Box, Capsule, Ground }
+    internal struct Shape
+    {
+        public ShapeKind kind; public Vector3 c, half, a, b; public Quaternion r; public float radius;
+        public static Shape Sphere(Vector3 c, float r) => new Shape { kind = ShapeKind.Sphere, c = c, radius = r, r = Quaternion.identity };
+        public static Shape Capsule(Vector3 a, Vector3 b, float r) => new Shape { kind = ShapeKind.Capsule, a = a, b = b, radius = r, c = (a + b) * 0.5f, r = Quaternion.identity };
+        public static Shape Box(Vector3 c, Vector3 half, Quaternion r) => new Shape { kind = ShapeKind.Box, c = c, half = half, r = r };
+        public Bounds Bounds()
+        {
+            switch (kind)
+            {
+                case ShapeKind.Sphere: return new Bounds(c, Vector3.one * radius * 2);
+                case ShapeKind.Capsule: { var bb = new Bounds(a, Vector3.one * radius * 2); bb.Encapsulate(new Bounds(b, Vector3.one * radius * 2)); return bb; }
+                case ShapeKind.Box:
+                    {
+                        var ax = r * new Vector3(half.x, 0, 0); var ay = r * new Vector3(0, half.y, 0); var az = r * new Vector3(0, 0, half.z);
+                        var e = new Vector3(Math.Abs(ax.x) + Math.Abs(ay.x) + Math.Abs(az.x), Math.Abs(ax.y) + Math.Abs(ay.y) + Math.Abs(az.y), Math.Abs(ax.z) + Math.Abs(ay.z) + Math.Abs(az.z));
+                        return new Bounds(c, e * 2);
+                    }
+                case ShapeKind.Ground: return new Bounds(new Vector3(0, c.y - 500f, 0), new Vector3(1e6f, 1000f, 1e6f));
+                default: return new Bounds(c, Vector3.zero);
+            }
+        }
+        public Vector3 Closest(Vector3 p)
+        {
+            switch (kind)
+            {
+                case ShapeKind.Sphere: { var d = p - c; float m = d.magnitude; return m <= radius ? p : c + d / m * radius; }
+                case ShapeKind.Capsule: { var q = Geo.OnSegment(a, b, p); var d = p - q; float m = d.magnitude; return m <= radius ? p : q + d / m * radius; }
+                case ShapeKind.Box:
+                    {
+                        var inv = Quaternion.Inverse(r); var l = inv * (p - c);
+                        l = new Vector3(Mathf.Clamp(l.x, -half.x, half.x), Mathf.Clamp(l.y, -half.y, half.y), Mathf.Clamp(l.z, -half.z, half.z));
+                        return c + r * l;
+                    }
+                case ShapeKind.Ground: return p.y <= c.y ? p : new Vector3(p.x, c.y, p.z);
+                default: return c;
+            }
+        }
+        public bool Contains(Vector3 p) => (Closest(p) - p).sqrMagnitude < 1e-10f;
+        // First entry of a ray (unit dir) into this shape grown by infl; false when the origin starts inside.
+        public bool Ray(Vector3 o, Vector3 d, float infl, out float t, out Vector3 n)
+        {
+            t = 0; n = Vector3.up;
+            switch (kind)
+            {
+                case ShapeKind.Sphere: return Geo.RaySphere(o, d, c, radius + infl, out t, out n);
+                case ShapeKind.Capsule: return Geo.RayCapsule(o, d, a, b, radius + infl, out t, out n);
+                case ShapeKind.Box:
+                    {
+                        var inv = Quaternion.Inverse(r); var lo = inv * (o - c); var ld = inv * d; var h = half + Vector3.one * infl;
+                        float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity; int ax = -1; float sg = 0;
+                        for (int i = 0; i < 3; i++)
+                        {
+                            if (Math.Abs(ld[i]) < 1e-9f) { if (lo[i] < -h[i] || lo[i] > h[i]) return false; continue; }
+                            float t1 = (-h[i] - lo[i]) / ld[i], t2 = (h[i] - lo[i]) / ld[i];
+                            if (t1 > t2) (t1, t2) = (t2, t1);
+                            if (t1 > tmin) { tmin = t1; ax = i; sg = ld[i] > 0 ? -1 : 1; }
+                            if (t2 < tmax) tmax = t2;
+                            if (tmin > tmax) return false;
+                        }
+                        if (ax < 0 || tmin < 0) return false;
+                        var ln = Vector3.zero; ln[ax] = sg; n = r * ln; t = tmin; return true;
+                    }
+                case ShapeKind.Ground:
+                    {
+                        float top = c.y + infl;
+                        if (d.y >= -1e-9f || o.y < top - 1e-6f) return false;
+                        t = (o.y - top) / -d.y; n = Vector3.up; return true;
+                    }
+            }
+            return false;
+        }
+        public bool Overlaps(Shape o)
+        {
+            if (kind == ShapeKind.None || o.kind == ShapeKind.None) return false;
+            if (o.kind == ShapeKind.Sphere) return (Closest(o.c) - o.c).sqrMagnitude <= o.radius * o.radius;
+            if (kind == ShapeKind.Sphere) return (o.Closest(c) - c).sqrMagnitude <= radius * radius;
+            if (o.kind == ShapeKind.Ground) return Bounds().min.y <= o.c.y;
+            if (kind == ShapeKind.Ground) return o.Bounds().min.y <= c.y;
+            if (o.kind == ShapeKind.Capsule) return SegmentDistance(o.a, o.b) <= o.radius;
+            if (kind == ShapeKind.Capsule) return o.SegmentDistance(a, b) <= radius;
+            return Geo.BoxBox(this, o);
+        }
+        float SegmentDistance(Vector3 sa, Vector3 sb)
+        {
+            var q = (sa + sb) * 0.5f;
+            for (int i = 0; i < 12; i++) { var p = Closest(q); var nq = Geo.OnSegment(sa, sb, p); if ((nq - q).sqrMagnitude < 1e-12f) break; q = nq; }
+            return (Closest(q) - q).magnitude;
+        }
+    }
+
+    internal static class Geo
+    {
+        public static Vector3 OnSegment(Vector3 a, Vector3 b, Vector3 p) { var ab = b - a; float l = ab.sqrMagnitude; if (l < 1e-12f) return a; return a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / l); }
+        public static bool RaySphere(Vector3 o, Vector3 d, Vector3 c, float r, out float t, out Vector3 n)
+        {
+            t = 0; n = Vector3.up; var oc = o - c; float b = Vector3.Dot(oc, d), cc = oc.sqrMagnitude - r * r;
+            if (cc < 0) return false;
+            float h = b * b - cc; if (h < 0) return false;
+            t = -b - (float)Math.Sqrt(h); if (t < 0) return false;
+            n = (o + d * t - c).normalized; return true;
+        }
+        public static bool RayCapsule(Vector3 o, Vector3 d, Vector3 a, Vector3 b, float r, out float t, out Vector3 n)
+        {
+            t = 0; n = Vector3.up;
+            if ((OnSegment(a, b, o) - o).sqrMagnitude < r * r) return false;
+            var ba = b - a; float baba = ba.sqrMagnitude;
+            if (baba < 1e-10f) return RaySphere(o, d, a, r, out t, out n);
+            var oa = o - a; float bard = Vector3.Dot(ba, d), baoa = Vector3.Dot(ba, oa), rdoa = Vector3.Dot(d, oa), oaoa = oa.sqrMagnitude;
+            float A = baba - bard * bard, B = baba * rdoa - baoa * bard, C = baba * oaoa - baoa * baoa - r * r * baba;
+            float best = float.PositiveInfinity; Vector3 bn = Vector3.up;
+            if (Math.Abs(A) > 1e-10f)
+            {
+                float h = B * B - A * C;
+                if (h >= 0)
+                {
+                    float tt = (-B - (float)Math.Sqrt(h)) / A, y = baoa + tt * bard;
+                    if (tt >= 0 && y > 0 && y < baba) { best = tt; bn = (oa + d * tt - ba * (y / baba)) / r; }
+                }
+            }
+            if (RaySphere(o, d, a, r, out var t1, out var n1) && t1 < best) { best = t1; bn = n1; }
+            if (RaySphere(o, d, b, r, out var t2, out var n2) && t2 < best) { best = t2; bn = n2; }
+            if (float.IsPositiveInfinity(best)) return false;
+            t = best; n = bn.normalized; return true;
+        }
+        public static bool BoxBox(Shape p, Shape q)
+        {
+            var A = new[] { p.r * Vector3.right, p.r * Vector3.up, p.r * Vector3.forward };
+            var B = new[] { q.r * Vector3.right, q.r * Vector3.up, q.r * Vector3.forward };
+            var T = q.c - p.c;
+            var axes = new List<Vector3>(15); axes.AddRange(A); axes.AddRange(B);
+            for (int i = 0; i < 3; i++) for (int j = 0; j < 3; j++) { var x = Vector3.Cross(A[i], B[j]); if (x.sqrMagnitude > 1e-8f) axes.Add(x.normalized); }
+            foreach (var L in axes)
+            {
+                float ra = 0, rb = 0; for (int i = 0; i < 3; i++) { ra += Math.Abs(Vector3.Dot(A[i] * p.half[i], L)); rb += Math.Abs(Vector3.Dot(B[i] * q.half[i], L)); }
+                if (Math.Abs(Vector3.Dot(T, L)) > ra + rb) return false;
+            }
+            return true;
+        }
+    }
+
+    public class Collider : Component
+    {
+        public Collider() { }
+        bool _enabled = true;
+        public bool enabled { get => _enabled; set { if (_enabled != value) { _enabled = value; Physics.Dirty(); } } }
+        public bool isTrigger { get; set; }
+        public float contactOffset { get; set; } = 0.01f;
+        public bool providesContacts { get; set; }
+        public PhysicMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
+        public PhysicMaterial sharedMaterial { get; set; }
+        public LayerMask includeLayers { get; set; }
+        public LayerMask excludeLayers { get; set; }
+        public int layerOverridePriority { get; set; }
+        public bool hasModifiableContacts { get; set; }
+        public Rigidbody attachedRigidbody { get { for (var t = transform; t is not null; t = t._parent) { var rb = t._go.GetComponent<Rigidbody>(); if (rb) return rb; } return null; } }
+        public Bounds bounds => Live ? GetShape().Bounds() : new Bounds(transform.position, Vector3.zero);
+        internal bool Live => !_destroyed && enabled && _go != null && _go.activeInHierarchy;
+        internal virtual Shape GetShape() => new Shape { kind = ShapeKind.None, c = transform.position };
+        public Vector3 ClosestPoint(Vector3 position) => GetShape().Closest(position);
+        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default;
+            if (!Live || !GetShape().Ray(ray.origin, ray.direction, 0, out var t, out var n) || t > maxDistance) return false;
+            hitInfo = new RaycastHit { m_Collider = this, point = ray.GetPoint(t), normal = n, distance = t }; return true;
+        }
+        internal static float MaxAbs(Vector3 v) => Math.Max(Math.Abs(v.x), Math.Max(Math.Abs(v.y), Math.Abs(v.z)));
+        internal static Vector3 Abs(Vector3 v) => new Vector3(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z));
+    }
+
+    public class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        internal override Shape GetShape() { var t = transform; return Shape.Sphere(t.TransformPoint(center), radius * MaxAbs(t.lossyScale)); }
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        internal override Shape GetShape() { var t = transform; return Shape.Box(t.TransformPoint(center), Vector3.Scale(Abs(size), Abs(t.lossyScale)) * 0.5f, t.rotation); }
+    }
+
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        public int direction { get; set; } = 1;
+        internal override Shape GetShape()
+        {
+            var t = transform; var s = Abs(t.lossyScale); int d = Mathf.Clamp(direction, 0, 2);
+            float rs = 0; for (int i = 0; i < 3; i++) if (i != d) rs = Math.Max(rs, s[i]);
+            float r = radius * rs, half = Math.Max(0f, height * s[d] * 0.5f - r);
+            var axis = Vector3.zero; axis[d] = 1; var c = t.TransformPoint(center); var dir = t.rotation * axis;
+            return Shape.Capsule(c - dir * half, c + dir * half, r);
+        }
+    }
+
+    public class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+        public MeshColliderCookingOptions cookingOptions { get; set; }
+        internal Bounds? m_localBounds;
+        internal override Shape GetShape()
+        {
+            Bounds? b = m_localBounds ?? (sharedMesh ? sharedMesh.bounds : null);
+            if (b == null) return new Shape { kind = ShapeKind.None, c = transform.position };
+            var t = transform; var lb = b.Value;
+            return Shape.Box(t.TransformPoint(lb.center), Vector3.Scale(lb.extents, Abs(t.lossyScale)), t.rotation);
+        }
+    }
+
+    internal sealed class GroundCollider : MeshCollider
+    {
+        internal override Shape GetShape() => new Shape { kind = ShapeKind.Ground, c = new Vector3(0, Physics.groundLevel, 0), r = Quaternion.identity };
+    }
+
+    public class Rigidbody : Component
+    {
+        internal Vector3 _vel, _ang, _accel, _dv, _dw;
+        internal static readonly List<Rigidbody> s_all = new();
+        public Rigidbody() { s_all.Add(this); }
+        public Vector3 velocity { get => _vel; set => _vel = value; }
+        public Vector3 linearVelocity { get => _vel; set => _vel = value; }
+        public Vector3 angularVelocity { get => _ang; set => _ang = value; }
+        public float mass { get; set; } = 1f;
+        public float drag { get; set; }
+        public float linearDamping { get => drag; set => drag = value; }
+        public float angularDrag { get; set; } = 0.05f;
+        public float angularDamping { get => angularDrag; set => angularDrag = value; }
+        public bool useGravity { get; set; } = true;
+        public bool isKinematic { get; set; }
+        public bool detectCollisions { get; set; } = true;
+        public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
+        public RigidbodyConstraints constraints { get; set; }
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public RigidbodyInterpolation interpolation { get; set; }
+        public float maxAngularVelocity { get; set; } = 7f;
+        public float maxLinearVelocity { get; set; } = 1e16f;
+        public float maxDepenetrationVelocity { get; set; } = 1e32f;
+        public float sleepThreshold { get; set; } = 0.005f;
+        public int solverIterations { get; set; } = 6;
+        public int solverVelocityIterations { get; set; } = 1;
+        public Vector3 centerOfMass { get; set; }
+        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
+        public Vector3 inertiaTensor { get; set; } = Vector3.one;
+        public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
+        public bool automaticCenterOfMass { get; set; } = true;
+        public bool automaticInertiaTensor { get; set; } = true;
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        bool _sleeping;
+        public void MovePosition(Vector3 p) { transform.position = p; }
+        public void MoveRotation(Quaternion r) { transform.rotation = r; }
+        public void Sleep() { _sleeping = true; _vel = Vector3.zero; _ang = Vector3.zero; }
+        public void WakeUp() { _sleeping = false; }
+        public bool IsSleeping() => _sleeping;
+        public void ResetCenterOfMass() { centerOfMass = Vector3.zero; }
+        public void ResetInertiaTensor() { inertiaTensor = Vector3.one; }
+        public Vector3 GetPointVelocity(Vector3 worldPoint) => _vel + Vector3.Cross(_ang, worldPoint - worldCenterOfMass);
+        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
+        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
+        public void AddForce(Vector3 force, ForceMode mode)
+        {
+            if (isKinematic) return; _sleeping = false;
+            switch (mode) { case ForceMode.Force: _accel += force / mass; break; case ForceMode.Acceleration: _accel += force; break; case ForceMode.Impulse: _dv += force / mass; break; default: _dv += force; break; }
+        }
+        public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z), ForceMode.Force);
+        public void AddForce(float x, float y, float z, ForceMode mode) => AddForce(new Vector3(x, y, z), mode);
+        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic) return;
+            switch (mode) { case ForceMode.Force: _dw += torque / mass * Time.fixedDeltaTime; break; case ForceMode.Acceleration: _dw += torque * Time.fixedDeltaTime; break; case ForceMode.Impulse: _dw += torque / mass; break; default: _dw += torque; break; }
+        }
+        public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddTorque(new Vector3(x, y, z), mode);
+        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
+        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) { AddForce(force, mode); AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode); }
+        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
+        {
+            var d = worldCenterOfMass - (explosionPosition - Vector3.up * upwardsModifier); float dist = d.magnitude;
+            if (explosionRadius > 0 && dist > explosionRadius) return;
+            float f = explosionRadius > 0 ? explosionForce * (1f - dist / explosionRadius) : explosionForce;
+            AddForce((dist > 1e-5f ? d / dist : Vector3.up) * f, mode);
+        }
+        public Vector3 ClosestPointOnBounds(Vector3 p) { var cs = GetComponentsInChildren<Collider>(); if (cs.Length == 0) return transform.position; var b = cs[0].bounds; foreach (var c in cs) b.Encapsulate(c.bounds); return b.ClosestPoint(p); }
+        internal void Integrate(float dt)
+        {
+            if (isKinematic || !Live) { _accel = _dv = _dw = Vector3.zero; return; }
+            if (_sleeping && _accel == Vector3.zero && _dv == Vector3.zero) return;
+            var v = _vel + _dv + (_accel + (useGravity ? Physics.gravity : Vector3.zero)) * dt;
+            _accel = _dv = Vector3.zero;
+            v *= Mathf.Clamp01(1f - drag * dt);
+            var c = constraints;
+            if ((c & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0;
+            if ((c & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0;
+            if ((c & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0;
+            var w = (_ang + _dw) * Mathf.Clamp01(1f - angularDrag * dt); _dw = Vector3.zero;
+            if ((c & RigidbodyConstraints.FreezeRotationX) != 0) w.x = 0;
+            if ((c & RigidbodyConstraints.FreezeRotationY) != 0) w.y = 0;
+            if ((c & RigidbodyConstraints.FreezeRotationZ) != 0) w.z = 0;
+            if (w.magnitude > maxAngularVelocity) w = w.normalized * maxAngularVelocity;
+            var t = transform;
+            t.position += v * dt;
+            if (w.sqrMagnitude > 1e-12f) t.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w) * t.rotation;
+            if (Physics.groundEnabled && detectCollisions)
+            {
+                float low = float.PositiveInfinity;
+                foreach (var col in GetComponentsInChildren<Collider>()) if (!col.isTrigger && col.enabled && col.attachedRigidbody == this) low = Math.Min(low, col.bounds.min.y);
+                if (!float.IsPositiveInfinity(low) && low < Physics.groundLevel) { t.position += Vector3.up * (Physics.groundLevel - low); if (v.y < 0) v.y = 0; }
+            }
+            _vel = v; _ang = w;
+        }
+        internal bool Live => !_destroyed && _go != null && _go.activeInHierarchy;
+    }
+
+    public class Joint : Component
+    {
+        public Rigidbody connectedBody { get; set; }
+        public Vector3 anchor { get; set; }
+        public Vector3 connectedAnchor { get; set; }
+        public Vector3 axis { get; set; } = Vector3.right;
+        public bool autoConfigureConnectedAnchor { get; set; } = true;
+        public float breakForce { get; set; } = float.PositiveInfinity;
+        public float breakTorque { get; set; } = float.PositiveInfinity;
+        public bool enableCollision { get; set; }
+        public bool enablePreprocessing { get; set; } = true;
+        public float massScale { get; set; } = 1f;
+        public float connectedMassScale { get; set; } = 1f;
+    }
+    public class FixedJoint : Joint { }
+    public class HingeJoint : Joint { }
+    public class SpringJoint : Joint { public float spring { get; set; } = 10f; public float damper { get; set; } = 0.2f; public float minDistance { get; set; } public float maxDistance { get; set; } }
+    public class CharacterJoint : Joint { }
+    public class ConfigurableJoint : Joint { }
+
+    public static class Physics
+    {
+        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
+        public static bool queriesHitTriggers { get; set; } = true;
+        public static bool queriesHitBackfaces { get; set; }
+        public static bool autoSyncTransforms { get; set; }
+        public static bool autoSimulation { get; set; } = true;
+        public static float defaultContactOffset { get; set; } = 0.01f;
+        public static float bounceThreshold { get; set; } = 2f;
+        public static float sleepThreshold { get; set; } = 0.005f;
+        public static int defaultSolverIterations { get; set; } = 6;
+        public static int defaultSolverVelocityIterations { get; set; } = 1;
+        public static float defaultMaxDepenetrationVelocity { get; set; } = 10f;
+        public static float groundLevel = 0f;
+        public static bool groundEnabled = true;
+        static readonly List<Collider> s_colliders = new();
+        static readonly HashSet<long> s_ignorePairs = new();
+        static readonly int[] s_layerIgnore = new int[32];
+        static readonly HashSet<long> s_touching = new();
+        static GameObject s_ground;
+        static Collider s_groundCol;
+
+        public static GameObject Ground { get { EnsureGround(); return s_ground; } }
+        static void EnsureGround()
+        {
+            if (s_ground) return;
+            s_ground = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain"), isStatic = true };
+            Object.DontDestroyOnLoad(s_ground);
+            s_groundCol = s_ground.AddComponent<GroundCollider>();
+        }
+        static int s_version = 1, s_liveVersion;
+        static readonly List<Collider> s_live = new();
+        // Marks the cached list of active colliders stale (activation, parenting, components, destroy, collider enabled).
+        internal static void Dirty() => s_version++;
+        internal static void Register(Collider c) { s_colliders.Add(c); s_version++; if (s_colliders.Count > 512 && s_colliders.Count % 512 == 0) s_colliders.RemoveAll(x => x._destroyed); }
+        static List<Collider> LiveColliders()
+        {
+            if (groundEnabled) EnsureGround();
+            if (s_liveVersion != s_version) { s_live.Clear(); foreach (var c in s_colliders) if (!c._destroyed && c.Live) s_live.Add(c); s_liveVersion = s_version; }
+            return s_live;
+        }
+        static List<Collider> Live(int mask, QueryTriggerInteraction q)
+        {
+            bool trig = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            var r = new List<Collider>();
+            foreach (var c in LiveColliders())
+            {
+                if (c._destroyed || (mask & (1 << c._go.layer)) == 0 || (!trig && c.isTrigger)) continue;
+                if (c is GroundCollider && !groundEnabled) continue;
+                r.Add(c);
+            }
+            return r;
+        }
+        public static void SyncTransforms() { }
+        public static void Simulate(float step)
+        {
+            foreach (var rb in Rigidbody.s_all.ToArray()) if (!rb._destroyed) rb.Integrate(step);
+            Rigidbody.s_all.RemoveAll(rb => rb._destroyed);
+            Triggers();
+        }
+        static long Key(Collider a, Collider b) { int x = a.GetInstanceID(), y = b.GetInstanceID(); if (x > y) (x, y) = (y, x); return ((long)x << 32) | (uint)y; }
+        static void Triggers()
+        {
+            var live = new List<Collider>(); bool anyTrig = false;
+            foreach (var c in LiveColliders()) if (!c._destroyed && !(c is GroundCollider)) { live.Add(c); anyTrig |= c.isTrigger; }
+            if (!anyTrig && s_touching.Count == 0) return;
+            var now = new HashSet<long>(); var enter = new List<(Collider, Collider)>(); var stay = new List<(Collider, Collider)>();
+            var shapes = new Dictionary<Collider, Shape>(); var bodies = new Dictionary<Collider, Rigidbody>();
+            foreach (var c in live) { shapes[c] = c.GetShape(); bodies[c] = c.attachedRigidbody; }
+            for (int i = 0; i < live.Count; i++)
+            {
+                var a = live[i]; if (!a.isTrigger) continue;
+                for (int j = 0; j < live.Count; j++)
+                {
+                    var b = live[j]; if (i == j || (b.isTrigger && j < i)) continue;
+                    var ra = bodies[a]; var rb = bodies[b];
+                    if (ra is null && rb is null) continue;
+                    if (ra is not null && ReferenceEquals(ra, rb)) continue;
+                    if (GetIgnoreLayerCollision(a._go.layer, b._go.layer) || s_ignorePairs.Contains(Key(a, b))) continue;
+                    var sa = shapes[a]; var sb = shapes[b];
+                    if (!sa.Bounds().Intersects(sb.Bounds()) || !sa.Overlaps(sb)) continue;
+                    long k = Key(a, b); if (!now.Add(k)) continue;
+                    (s_touching.Contains(k) ? stay : enter).Add((a, b));
+                }
+            }
+            var exits = new List<long>(); foreach (var k in s_touching) if (!now.Contains(k)) exits.Add(k);
+            s_touching.Clear(); foreach (var k in now) s_touching.Add(k);
+            FrameLoop.InPhysicsCallback = true;
+            try
+            {
+                foreach (var (a, b) in enter) { Send(a, b, m => m.OnTriggerEnter); Send(b, a, m => m.OnTriggerEnter); }
+                foreach (var (a, b) in stay) { Send(a, b, m => m.OnTriggerStay); Send(b, a, m => m.OnTriggerStay); }
+            }
+            finally { FrameLoop.InPhysicsCallback = false; }
+            if (exits.Count > 0)
+            {
+                var byId = new Dictionary<int, Collider>(); foreach (var c in s_colliders) if (!c._destroyed) byId[c.GetInstanceID()] = c;
+                FrameLoop.InPhysicsCallback = true;
+                try
+                {
+                    foreach (var k in exits)
+                        if (byId.TryGetValue((int)(k >> 32), out var a) && byId.TryGetValue((int)(uint)k, out var b) && a.Live && b.Live) { Send(a, b, m => m.OnTriggerExit); Send(b, a, m => m.OnTriggerExit); }
+                }
+                finally { FrameLoop.InPhysicsCallback = false; }
+            }
+        }
+        static void Send(Collider self, Collider other, Func<Messages, System.Reflection.MethodInfo> pick)
+        {
+            var targets = new List<GameObject> { self._go }; var rb = self.attachedRigidbody; if (rb && rb._go != self._go) targets.Add(rb._go);
+            foreach (var go in targets)
+                foreach (var c in go._comps.ToArray())
+                    if (c is MonoBehaviour mb && !mb._destroyed && mb._go.activeInHierarchy) Messages.Call(mb, pick(Messages.Of(mb)), other);
+        }
+
+        // ---- queries ----
+        static List<RaycastHit> Cast(Vector3 o, Vector3 dir, float radius, float max, int mask, QueryTriggerInteraction q, bool all)
+        {
+            var hits = new List<RaycastHit>(); float m = dir.magnitude; if (m < 1e-9f) return hits; var d = dir / m;
+            if (float.IsNaN(max)) return hits;
+            foreach (var c in Live(mask, q))
+            {
+                var s = c.GetShape();
+                if (radius > 0 && all && s.kind != ShapeKind.Ground && (s.Closest(o) - o).sqrMagnitude <= radius * radius) { hits.Add(new RaycastHit { m_Collider = c, point = Vector3.zero, normal = -d, distance = 0 }); continue; }
+                if (!s.Ray(o, d, radius, out var t, out var n) || t > max) continue;
+                if (!all && hits.Count > 0 && t >= hits[0].distance) continue;
+                var center = o + d * t; var p = radius > 0 ? s.Closest(center) : center;
+                if (radius > 0) { var nn = center - p; if (nn.sqrMagnitude > 1e-10f) n = nn.normalized; }
+                var h = new RaycastHit { m_Collider = c, point = p, normal = n, distance = t };
+                if (all || hits.Count == 0) hits.Add(h); else hits[0] = h;
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits;
+        }
+        static bool First(List<RaycastHit> l, out RaycastHit hit) { hit = l.Count > 0 ? l[0] : default; return l.Count > 0; }
+        static int Fill<T>(List<T> l, T[] results) { int n = Math.Min(l.Count, results.Length); for (int i = 0; i < n; i++) results[i] = l[i]; return n; }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Cast(origin, direction, 0, maxDistance, layerMask, queryTriggerInteraction, false).Count > 0;
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => First(Cast(origin, direction, 0, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
+        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Cast(origin, direction, 0, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(Cast(origin, direction, 0, maxDistance, layerMask, queryTriggerInteraction, true), results);
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction);
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => First(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
+        public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Cast(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction, false).Count > 0;
+        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
+        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, true), results);
+        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
+        static List<RaycastHit> CapsuleSweep(Vector3 p1, Vector3 p2, float radius, Vector3 dir, float max, int mask, QueryTriggerInteraction q, bool all)
+        {
+            var best = new Dictionary<Collider, RaycastHit>();
+            for (int i = 0; i <= 4; i++)
+                foreach (var h in Cast(Vector3.Lerp(p1, p2, i / 4f), dir, radius, max, mask, q, all))
+                    if (!best.TryGetValue(h.m_Collider, out var b) || h.distance < b.distance) best[h.m_Collider] = h;
+            var l = new List<RaycastHit>(best.Values); l.Sort((a, b) => a.distance.CompareTo(b.distance)); return l;
+        }
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CapsuleSweep(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false).Count > 0;
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => First(CapsuleSweep(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
+        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CapsuleSweep(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
+        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(CapsuleSweep(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
+        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => First(Cast(center, direction, Collider.MaxAbs(halfExtents), maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
+
+        static List<Collider> Overlap(Shape s, int mask, QueryTriggerInteraction q)
+        {
+            var r = new List<Collider>(); var b = s.Bounds();
+            foreach (var c in Live(mask, q)) { var cs = c.GetShape(); if (cs.Bounds().Intersects(b) && cs.Overlaps(s)) r.Add(c); }
+            return r;
+        }
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Overlap(Shape.Sphere(position, radius), layerMask, queryTriggerInteraction).ToArray();
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(Overlap(Shape.Sphere(position, radius), layerMask, queryTriggerInteraction), results);
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Overlap(Shape.Sphere(position, radius), layerMask, queryTriggerInteraction).Count > 0;
+        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Overlap(Shape.Capsule(point0, point1, radius), layerMask, queryTriggerInteraction).ToArray();
+        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(Overlap(Shape.Capsule(point0, point1, radius), layerMask, queryTriggerInteraction), results);
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Overlap(Shape.Capsule(start, end, radius), layerMask, queryTriggerInteraction).Count > 0;
+        static Quaternion Q(Quaternion q) => q.x == 0 && q.y == 0 && q.z == 0 && q.w == 0 ? Quaternion.identity : q;
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Overlap(Shape.Box(center, halfExtents, Q(orientation)), layerMask, queryTriggerInteraction).ToArray();
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(Overlap(Shape.Box(center, halfExtents, Q(orientation)), mask, queryTriggerInteraction), results);
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Overlap(Shape.Box(center, halfExtents, Q(orientation)), layermask, queryTriggerInteraction).Count > 0;
+        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)
+        {
+            var t = collider.transform; var s = collider.GetShape(); var local = Quaternion.Inverse(t.rotation) * (s.c - t.position);
+            var shift = position + rotation * local - s.c; var rot = rotation * Quaternion.Inverse(t.rotation);
+            var inv = Quaternion.Inverse(rot); var p = s.c + inv * (point - s.c - shift);
+            return s.c + shift + rot * (s.Closest(p) - s.c);
+        }
+        public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
+        {
+            direction = Vector3.zero; distance = 0;
+            var ca = ClosestPoint(positionB, colliderA, positionA, rotationA); var cb = ClosestPoint(positionA, colliderB, positionB, rotationB);
+            var pa = ClosestPoint(cb, colliderA, positionA, rotationA); var d = cb - pa;
+            if ((ClosestPoint(pa, colliderB, positionB, rotationB) - pa).sqrMagnitude > 1e-8f) return false;
+            var sep = positionA - positionB; if (sep.sqrMagnitude < 1e-10f) sep = Vector3.up;
+            direction = sep.normalized; var ba = colliderA.bounds; var bb = colliderB.bounds;
+            float ov = float.PositiveInfinity; for (int i = 0; i < 3; i++) ov = Math.Min(ov, Math.Min(ba.max[i], bb.max[i]) - Math.Max(ba.min[i], bb.min[i]));
+            distance = Math.Max(0f, ov); return true;
+        }
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { if (!collider1 || !collider2) return; var k = Key(collider1, collider2); if (ignore) s_ignorePairs.Add(k); else s_ignorePairs.Remove(k); }
+        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => s_ignorePairs.Contains(Key(collider1, collider2));
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
+        {
+            if (ignore) { s_layerIgnore[layer1] |= 1 << layer2; s_layerIgnore[layer2] |= 1 << layer1; }
+            else { s_layerIgnore[layer1] &= ~(1 << layer2); s_layerIgnore[layer2] &= ~(1 << layer1); }
+        }
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => layer1 >= 0 && layer1 < 32 && layer2 >= 0 && layer2 < 32 && (s_layerIgnore[layer1] & (1 << layer2)) != 0;
+    }
+}

@@ -1,0 +1,803 @@
+// Stand-in for UnityEngine.ParticleSystem (modules as write-through structs, MinMaxCurve/Gradient, bursts) with a small lazy particle simulation driven by Time.time, plus ParticleSystemRenderer and the ParticleSystem* enums.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+
+namespace UnityEngine
+{
+    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemShapeType { Sphere = 0, SphereShell = 1, Hemisphere = 2, HemisphereShell = 3, Cone = 4, Box = 5, Mesh = 6, ConeShell = 7, ConeVolume = 8, ConeVolumeShell = 9, Circle = 10, CircleEdge = 11, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20 }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
+    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
+    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
+    public enum ParticleSystemCullingMode { Automatic, PauseAndCatchup, Pause, AlwaysSimulate }
+    public enum ParticleSystemCollisionType { Planes, World }
+    public enum ParticleSystemCollisionMode { Collision3D, Collision2D }
+    public enum ParticleSystemCollisionQuality { High, Medium, Low }
+    public enum ParticleSystemSubEmitterType { Birth, Collision, Death, Trigger, Manual }
+    [Flags] public enum ParticleSystemSubEmitterProperties { InheritNothing = 0, InheritColor = 1, InheritSize = 2, InheritRotation = 4, InheritLifetime = 8, InheritDuration = 16, InheritEverything = 31 }
+    public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
+    public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront, Depth }
+    public enum ParticleSystemAnimationMode { Grid, Sprites }
+    public enum ParticleSystemAnimationType { WholeSheet, SingleRow }
+    public enum ParticleSystemAnimationTimeMode { Lifetime, Speed, FPS }
+    public enum ParticleSystemAnimationRowMode { Custom, Random, MeshIndex }
+    public enum ParticleSystemTrailMode { PerParticle, Ribbon }
+    public enum ParticleSystemTrailTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
+    public enum ParticleSystemEmitterVelocityMode { Transform, Rigidbody, Custom }
+    public enum ParticleSystemShapeMultiModeValue { Random, Loop, PingPong, BurstSpread }
+    public enum ParticleSystemMeshShapeType { Vertex, Edge, Triangle }
+    public enum ParticleSystemNoiseQuality { Low, Medium, High }
+    public enum ParticleSystemInheritVelocityMode { Initial, Current }
+    public enum ParticleSystemOverlapAction { Ignore, Kill, Callback }
+    public enum ParticleSystemRingBufferMode { Disabled, PauseUntilReplaced, LoopUntilReplaced }
+    public enum ParticleSystemCustomData { Custom1, Custom2 }
+    public enum ParticleSystemCustomDataMode { Disabled, Vector, Color }
+    public enum ParticleSystemVertexStream { Position, Normal, Tangent, Color, UV, UV2, UV3, UV4, AnimBlend, AnimFrame, Center, VertexID, SizeX, SizeXY, SizeXYZ, Rotation, Rotation3D, RotationSpeed, RotationSpeed3D, Velocity, Speed, AgePercent, InvStartLifetime, StableRandomX }
+
+    // Named values of one module, kept on the ParticleSystem so a copied module struct still writes through.
+    internal sealed class PBag
+    {
+        internal Dictionary<string, object> d = new Dictionary<string, object>();
+        public T G<T>(T def, [CallerMemberName] string n = null) => d.TryGetValue(n, out var o) ? (T)o : def;
+        public void S<T>(T v, [CallerMemberName] string n = null) => d[n] = v;
+        public PBag Copy() => new PBag { d = new Dictionary<string, object>(d) };
+    }
+
+    [RequireComponent(typeof(ParticleSystemRenderer)), DisallowMultipleComponent]
+    public class ParticleSystem : Component
+    {
+        public struct MinMaxCurve
+        {
+            ParticleSystemCurveMode m; float cMin, cMax, mult; AnimationCurve kMin, kMax;
+            public MinMaxCurve(float constant) { m = ParticleSystemCurveMode.Constant; cMin = cMax = constant; mult = 1f; kMin = kMax = null; }
+            public MinMaxCurve(float min, float max) { m = ParticleSystemCurveMode.TwoConstants; cMin = min; cMax = max; mult = 1f; kMin = kMax = null; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) { m = ParticleSystemCurveMode.Curve; cMin = cMax = 0f; mult = multiplier; kMin = null; kMax = curve; }
+            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) { m = ParticleSystemCurveMode.TwoCurves; cMin = cMax = 0f; mult = multiplier; kMin = min; kMax = max; }
+            public ParticleSystemCurveMode mode { get => m; set => m = value; }
+            public float constant { get => cMax; set => cMax = value; }
+            public float constantMin { get => cMin; set => cMin = value; }
+            public float constantMax { get => cMax; set => cMax = value; }
+            public float curveMultiplier { get => mult; set => mult = value; }
+            public AnimationCurve curve { get => kMax; set => kMax = value; }
+            public AnimationCurve curveMin { get => kMin; set => kMin = value; }
+            public AnimationCurve curveMax { get => kMax; set => kMax = value; }
+            internal float M
+            {
+                get => m == ParticleSystemCurveMode.Constant || m == ParticleSystemCurveMode.TwoConstants ? cMax : mult;
+                set { if (m == ParticleSystemCurveMode.Constant) cMin = cMax = value; else if (m == ParticleSystemCurveMode.TwoConstants) { if (cMax != 0f) cMin *= value / cMax; cMax = value; } else mult = value; }
+            }
+            public float Evaluate(float time) => Evaluate(time, 1f);
+            public float Evaluate(float time, float lerpFactor)
+            {
+                switch (m)
+                {
+                    case ParticleSystemCurveMode.Constant: return cMax;
+                    case ParticleSystemCurveMode.TwoConstants: return Mathf.Lerp(cMin, cMax, lerpFactor);
+                    case ParticleSystemCurveMode.Curve: return (kMax != null ? kMax.Evaluate(time) : 0f) * mult;
+                    default: return Mathf.Lerp(kMin != null ? kMin.Evaluate(time) : 0f, kMax != null ? kMax.Evaluate(time) : 0f, lerpFactor) * mult;
+                }
+            }
+            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+        }
+        public struct MinMaxGradient
+        {
+            ParticleSystemGradientMode m; Color c0, c1; Gradient g0, g1;
+            public MinMaxGradient(Color color) { m = ParticleSystemGradientMode.Color; c0 = c1 = color; g0 = g1 = null; }
+            public MinMaxGradient(Color min, Color max) { m = ParticleSystemGradientMode.TwoColors; c0 = min; c1 = max; g0 = g1 = null; }
+            public MinMaxGradient(Gradient gradient) { m = ParticleSystemGradientMode.Gradient; c0 = c1 = Color.white; g0 = null; g1 = gradient; }
+            public MinMaxGradient(Gradient min, Gradient max) { m = ParticleSystemGradientMode.TwoGradients; c0 = c1 = Color.white; g0 = min; g1 = max; }
+            public ParticleSystemGradientMode mode { get => m; set => m = value; }
+            public Color color { get => c1; set => c1 = value; }
+            public Color colorMin { get => c0; set => c0 = value; }
+            public Color colorMax { get => c1; set => c1 = value; }
+            public Gradient gradient { get => g1; set => g1 = value; }
+            public Gradient gradientMin { get => g0; set => g0 = value; }
+            public Gradient gradientMax { get => g1; set => g1 = value; }
+            public Color Evaluate(float time) => Evaluate(time, 1f);
+            public Color Evaluate(float time, float lerpFactor)
+            {
+                switch (m)
+                {
+                    case ParticleSystemGradientMode.Color: return c1;
+                    case ParticleSystemGradientMode.TwoColors: return Color.Lerp(c0, c1, lerpFactor);
+                    case ParticleSystemGradientMode.Gradient: return g1 != null ? g1.Evaluate(time) : Color.white;
+                    case ParticleSystemGradientMode.RandomColor: return g1 != null ? g1.Evaluate(lerpFactor) : Color.white;
+                    default: return Color.Lerp(g0 != null ? g0.Evaluate(time) : Color.white, g1 != null ? g1.Evaluate(time) : Color.white, lerpFactor);
+                }
+            }
+            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
+        }
+        public struct Burst
+        {
+            public float time { get; set; }
+            public MinMaxCurve count { get; set; }
+            public short minCount { get => (short)count.constantMin; set { var c = count; c.mode = ParticleSystemCurveMode.TwoConstants; c.constantMin = value; count = c; } }
+            public short maxCount { get => (short)count.constantMax; set { var c = count; c.mode = ParticleSystemCurveMode.TwoConstants; c.constantMax = value; count = c; } }
+            public int cycleCount { get; set; }
+            public float repeatInterval { get; set; }
+            public float probability { get; set; }
+            public Burst(float _time, short _count) : this(_time, new MinMaxCurve(_count), 1, 0.01f) { }
+            public Burst(float _time, short _minCount, short _maxCount) : this(_time, new MinMaxCurve(_minCount, _maxCount), 1, 0.01f) { }
+            public Burst(float _time, short _minCount, short _maxCount, int _cycleCount, float _repeatInterval) : this(_time, new MinMaxCurve(_minCount, _maxCount), _cycleCount, _repeatInterval) { }
+            public Burst(float _time, MinMaxCurve _count) : this(_time, _count, 1, 0.01f) { }
+            public Burst(float _time, MinMaxCurve _count, int _cycleCount, float _repeatInterval) { time = _time; count = _count; cycleCount = _cycleCount; repeatInterval = _repeatInterval; probability = 1f; }
+        }
+        public struct Particle
+        {
+            public Vector3 position { get; set; }
+            public Vector3 velocity { get; set; }
+            public Vector3 animatedVelocity { get; internal set; }
+            public Vector3 totalVelocity => velocity + animatedVelocity;
+            public float remainingLifetime { get; set; }
+            public float startLifetime { get; set; }
+            public float startSize { get => startSize3D.x; set => startSize3D = new Vector3(value, value, value); }
+            public Vector3 startSize3D { get; set; }
+            public Color32 startColor { get; set; }
+            public float rotation { get => rotation3D.z; set => rotation3D = new Vector3(0, 0, value); }
+            public Vector3 rotation3D { get; set; }
+            public float angularVelocity { get => angularVelocity3D.z; set => angularVelocity3D = new Vector3(0, 0, value); }
+            public Vector3 angularVelocity3D { get; set; }
+            public Vector3 axisOfRotation { get; set; }
+            public uint randomSeed { get; set; }
+            internal float Age01 => startLifetime > 0 ? 1f - remainingLifetime / startLifetime : 1f;
+            public Color32 GetCurrentColor(ParticleSystem system)
+            {
+                Color c = startColor; var col = system.colorOverLifetime;
+                if (col.enabled) { Color k = col.color.Evaluate(Age01, (randomSeed % 1000) / 1000f); c = new Color(c.r * k.r, c.g * k.g, c.b * k.b, c.a * k.a); }
+                return c;
+            }
+            public float GetCurrentSize(ParticleSystem system) { var s = system.sizeOverLifetime; return startSize * (s.enabled ? s.size.Evaluate(Age01, (randomSeed % 1000) / 1000f) : 1f); }
+            public Vector3 GetCurrentSize3D(ParticleSystem system) { float f = startSize > 0 ? GetCurrentSize(system) / startSize : 0f; return startSize3D * f; }
+        }
+        public struct EmitParams
+        {
+            internal Vector3? pos, vel, size3, rot3, ang3; internal float? life; internal Color32? col; internal uint? seed;
+            public Vector3 position { get => pos ?? Vector3.zero; set => pos = value; }
+            public Vector3 velocity { get => vel ?? Vector3.zero; set => vel = value; }
+            public float startLifetime { get => life ?? 0f; set => life = value; }
+            public float startSize { get => size3?.x ?? 0f; set => size3 = new Vector3(value, value, value); }
+            public Vector3 startSize3D { get => size3 ?? Vector3.zero; set => size3 = value; }
+            public Color32 startColor { get => col ?? new Color32(255, 255, 255, 255); set => col = value; }
+            public float rotation { get => rot3?.z ?? 0f; set => rot3 = new Vector3(0, 0, value); }
+            public Vector3 rotation3D { get => rot3 ?? Vector3.zero; set => rot3 = value; }
+            public float angularVelocity { get => ang3?.z ?? 0f; set => ang3 = new Vector3(0, 0, value); }
+            public Vector3 angularVelocity3D { get => ang3 ?? Vector3.zero; set => ang3 = value; }
+            public uint randomSeed { get => seed ?? 0; set => seed = value; }
+            public bool applyShapeToPosition { get; set; }
+            public void ResetPosition() => pos = null;
+            public void ResetVelocity() => vel = null;
+            public void ResetStartLifetime() => life = null;
+            public void ResetStartSize() => size3 = null;
+            public void ResetStartColor() => col = null;
+        }
+
+        public struct MainModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public float duration { get => b.G(5f); set => b.S(Mathf.Max(0.05f, value)); }
+            public bool loop { get => b.G(true); set => b.S(value); }
+            public bool prewarm { get => b.G(false); set => b.S(value); }
+            public MinMaxCurve startDelay { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public float startDelayMultiplier { get => startDelay.M; set { var c = startDelay; c.M = value; startDelay = c; } }
+            public MinMaxCurve startLifetime { get => b.G(new MinMaxCurve(5f)); set => b.S(value); }
+            public float startLifetimeMultiplier { get => startLifetime.M; set { var c = startLifetime; c.M = value; startLifetime = c; } }
+            public MinMaxCurve startSpeed { get => b.G(new MinMaxCurve(5f)); set => b.S(value); }
+            public float startSpeedMultiplier { get => startSpeed.M; set { var c = startSpeed; c.M = value; startSpeed = c; } }
+            public bool startSize3D { get => b.G(false); set => b.S(value); }
+            public MinMaxCurve startSize { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public float startSizeMultiplier { get => startSize.M; set { var c = startSize; c.M = value; startSize = c; } }
+            public MinMaxCurve startSizeX { get => startSize; set => startSize = value; }
+            public float startSizeXMultiplier { get => startSizeMultiplier; set => startSizeMultiplier = value; }
+            public MinMaxCurve startSizeY { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public float startSizeYMultiplier { get => startSizeY.M; set { var c = startSizeY; c.M = value; startSizeY = c; } }
+            public MinMaxCurve startSizeZ { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public float startSizeZMultiplier { get => startSizeZ.M; set { var c = startSizeZ; c.M = value; startSizeZ = c; } }
+            public bool startRotation3D { get => b.G(false); set => b.S(value); }
+            public MinMaxCurve startRotation { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public float startRotationMultiplier { get => startRotation.M; set { var c = startRotation; c.M = value; startRotation = c; } }
+            public MinMaxCurve startRotationX { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public MinMaxCurve startRotationY { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public MinMaxCurve startRotationZ { get => startRotation; set => startRotation = value; }
+            public float flipRotation { get => b.G(0f); set => b.S(value); }
+            public MinMaxGradient startColor { get => b.G(new MinMaxGradient(Color.white)); set => b.S(value); }
+            public MinMaxCurve gravityModifier { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public float gravityModifierMultiplier { get => gravityModifier.M; set { var c = gravityModifier; c.M = value; gravityModifier = c; } }
+            public ParticleSystemSimulationSpace simulationSpace { get => b.G(ParticleSystemSimulationSpace.Local); set => b.S(value); }
+            public Transform customSimulationSpace { get => b.G<Transform>(null); set => b.S(value); }
+            public float simulationSpeed { get => b.G(1f); set => b.S(value); }
+            public bool useUnscaledTime { get => b.G(false); set => b.S(value); }
+            public ParticleSystemScalingMode scalingMode { get => b.G(ParticleSystemScalingMode.Local); set => b.S(value); }
+            public bool playOnAwake { get => b.G(true); set => b.S(value); }
+            public int maxParticles { get => b.G(1000); set => b.S(Math.Max(0, value)); }
+            public ParticleSystemEmitterVelocityMode emitterVelocityMode { get => b.G(ParticleSystemEmitterVelocityMode.Transform); set => b.S(value); }
+            public ParticleSystemStopAction stopAction { get => b.G(ParticleSystemStopAction.None); set => b.S(value); }
+            public ParticleSystemCullingMode cullingMode { get => b.G(ParticleSystemCullingMode.Automatic); set => b.S(value); }
+            public ParticleSystemRingBufferMode ringBufferMode { get => b.G(ParticleSystemRingBufferMode.Disabled); set => b.S(value); }
+        }
+        public struct EmissionModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(true); set => b.S(value); }
+            public MinMaxCurve rateOverTime { get => b.G(new MinMaxCurve(10f)); set => b.S(value); }
+            public float rateOverTimeMultiplier { get => rateOverTime.M; set { var c = rateOverTime; c.M = value; rateOverTime = c; } }
+            public MinMaxCurve rateOverDistance { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public float rateOverDistanceMultiplier { get => rateOverDistance.M; set { var c = rateOverDistance; c.M = value; rateOverDistance = c; } }
+            internal Burst[] bursts { get => b.G(new Burst[0]); set => b.S(value); }
+            public int burstCount { get => bursts.Length; set { var a = bursts; Array.Resize(ref a, Math.Max(0, value)); bursts = a; } }
+            public void SetBursts(Burst[] bursts) => SetBursts(bursts, bursts.Length);
+            public void SetBursts(Burst[] bursts, int size) => this.bursts = bursts.Take(size).ToArray();
+            public int GetBursts(Burst[] bursts) { var a = this.bursts; int n = Math.Min(a.Length, bursts.Length); Array.Copy(a, bursts, n); return n; }
+            public void SetBurst(int index, Burst burst) { var a = (Burst[])bursts.Clone(); a[index] = burst; bursts = a; }
+            public Burst GetBurst(int index) => bursts[index];
+        }
+        public struct ShapeModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(true); set => b.S(value); }
+            public ParticleSystemShapeType shapeType { get => b.G(ParticleSystemShapeType.Cone); set => b.S(value); }
+            public float radius { get => b.G(1f); set => b.S(value); }
+            public float radiusThickness { get => b.G(1f); set => b.S(value); }
+            public ParticleSystemShapeMultiModeValue radiusMode { get => b.G(ParticleSystemShapeMultiModeValue.Random); set => b.S(value); }
+            public float radiusSpread { get => b.G(0f); set => b.S(value); }
+            public float angle { get => b.G(25f); set => b.S(value); }
+            public float length { get => b.G(5f); set => b.S(value); }
+            public float arc { get => b.G(360f); set => b.S(value); }
+            public ParticleSystemShapeMultiModeValue arcMode { get => b.G(ParticleSystemShapeMultiModeValue.Random); set => b.S(value); }
+            public float arcSpread { get => b.G(0f); set => b.S(value); }
+            public float donutRadius { get => b.G(0.2f); set => b.S(value); }
+            public Vector3 boxThickness { get => b.G(Vector3.zero); set => b.S(value); }
+            public Vector3 position { get => b.G(Vector3.zero); set => b.S(value); }
+            public Vector3 rotation { get => b.G(Vector3.zero); set => b.S(value); }
+            public Vector3 scale { get => b.G(Vector3.one); set => b.S(value); }
+            public bool alignToDirection { get => b.G(false); set => b.S(value); }
+            public float randomDirectionAmount { get => b.G(0f); set => b.S(value); }
+            public float sphericalDirectionAmount { get => b.G(0f); set => b.S(value); }
+            public float randomPositionAmount { get => b.G(0f); set => b.S(value); }
+            public ParticleSystemMeshShapeType meshShapeType { get => b.G(ParticleSystemMeshShapeType.Vertex); set => b.S(value); }
+            public Mesh mesh { get => b.G<Mesh>(null); set => b.S(value); }
+            public MeshRenderer meshRenderer { get => b.G<MeshRenderer>(null); set => b.S(value); }
+            public SkinnedMeshRenderer skinnedMeshRenderer { get => b.G<SkinnedMeshRenderer>(null); set => b.S(value); }
+            public Sprite sprite { get => b.G<Sprite>(null); set => b.S(value); }
+            public SpriteRenderer spriteRenderer { get => b.G<SpriteRenderer>(null); set => b.S(value); }
+            public Texture2D texture { get => b.G<Texture2D>(null); set => b.S(value); }
+            public bool useMeshColors { get => b.G(true); set => b.S(value); }
+            public float normalOffset { get => b.G(0f); set => b.S(value); }
+            public int meshMaterialIndex { get => b.G(0); set => b.S(value); }
+            public bool useMeshMaterialIndex { get => b.G(false); set => b.S(value); }
+        }
+        public struct VelocityOverLifetimeModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public MinMaxCurve x { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public MinMaxCurve y { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public MinMaxCurve z { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public float xMultiplier { get => x.M; set { var c = x; c.M = value; x = c; } }
+            public float yMultiplier { get => y.M; set { var c = y; c.M = value; y = c; } }
+            public float zMultiplier { get => z.M; set { var c = z; c.M = value; z = c; } }
+            public MinMaxCurve orbitalX { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public MinMaxCurve orbitalY { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public MinMaxCurve orbitalZ { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public MinMaxCurve radial { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public MinMaxCurve speedModifier { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public float speedModifierMultiplier { get => speedModifier.M; set { var c = speedModifier; c.M = value; speedModifier = c; } }
+            public ParticleSystemSimulationSpace space { get => b.G(ParticleSystemSimulationSpace.Local); set => b.S(value); }
+        }
+        public struct LimitVelocityOverLifetimeModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public MinMaxCurve limit { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public float limitMultiplier { get => limit.M; set { var c = limit; c.M = value; limit = c; } }
+            public float dampen { get => b.G(0f); set => b.S(value); }
+            public MinMaxCurve drag { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public bool separateAxes { get => b.G(false); set => b.S(value); }
+            public ParticleSystemSimulationSpace space { get => b.G(ParticleSystemSimulationSpace.Local); set => b.S(value); }
+            public bool multiplyDragByParticleSize { get => b.G(true); set => b.S(value); }
+            public bool multiplyDragByParticleVelocity { get => b.G(true); set => b.S(value); }
+        }
+        public struct InheritVelocityModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public ParticleSystemInheritVelocityMode mode { get => b.G(ParticleSystemInheritVelocityMode.Initial); set => b.S(value); }
+            public MinMaxCurve curve { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public float curveMultiplier { get => curve.M; set { var c = curve; c.M = value; curve = c; } }
+        }
+        public struct ForceOverLifetimeModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public MinMaxCurve x { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public MinMaxCurve y { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public MinMaxCurve z { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public float xMultiplier { get => x.M; set { var c = x; c.M = value; x = c; } }
+            public float yMultiplier { get => y.M; set { var c = y; c.M = value; y = c; } }
+            public float zMultiplier { get => z.M; set { var c = z; c.M = value; z = c; } }
+            public ParticleSystemSimulationSpace space { get => b.G(ParticleSystemSimulationSpace.Local); set => b.S(value); }
+            public bool randomized { get => b.G(false); set => b.S(value); }
+        }
+        public struct ColorOverLifetimeModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public MinMaxGradient color { get => b.G(new MinMaxGradient(Color.white)); set => b.S(value); }
+        }
+        public struct ColorBySpeedModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public MinMaxGradient color { get => b.G(new MinMaxGradient(Color.white)); set => b.S(value); }
+            public Vector2 range { get => b.G(new Vector2(0f, 1f)); set => b.S(value); }
+        }
+        public struct SizeOverLifetimeModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public MinMaxCurve size { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public float sizeMultiplier { get => size.M; set { var c = size; c.M = value; size = c; } }
+            public bool separateAxes { get => b.G(false); set => b.S(value); }
+            public MinMaxCurve x { get => size; set => size = value; }
+            public float xMultiplier { get => sizeMultiplier; set => sizeMultiplier = value; }
+            public MinMaxCurve y { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public float yMultiplier { get => y.M; set { var c = y; c.M = value; y = c; } }
+            public MinMaxCurve z { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public float zMultiplier { get => z.M; set { var c = z; c.M = value; z = c; } }
+        }
+        public struct SizeBySpeedModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public MinMaxCurve size { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public float sizeMultiplier { get => size.M; set { var c = size; c.M = value; size = c; } }
+            public Vector2 range { get => b.G(new Vector2(0f, 1f)); set => b.S(value); }
+            public bool separateAxes { get => b.G(false); set => b.S(value); }
+        }
+        public struct RotationOverLifetimeModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public bool separateAxes { get => b.G(false); set => b.S(value); }
+            public MinMaxCurve x { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public MinMaxCurve y { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public MinMaxCurve z { get => b.G(new MinMaxCurve(0.7853982f)); set => b.S(value); }
+            public float xMultiplier { get => x.M; set { var c = x; c.M = value; x = c; } }
+            public float yMultiplier { get => y.M; set { var c = y; c.M = value; y = c; } }
+            public float zMultiplier { get => z.M; set { var c = z; c.M = value; z = c; } }
+        }
+        public struct RotationBySpeedModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public bool separateAxes { get => b.G(false); set => b.S(value); }
+            public MinMaxCurve z { get => b.G(new MinMaxCurve(0.7853982f)); set => b.S(value); }
+            public float zMultiplier { get => z.M; set { var c = z; c.M = value; z = c; } }
+            public Vector2 range { get => b.G(new Vector2(0f, 1f)); set => b.S(value); }
+        }
+        public struct ExternalForcesModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public float multiplier { get => b.G(1f); set => b.S(value); }
+            public LayerMask influenceMask { get => b.G((LayerMask)(-1)); set => b.S(value); }
+        }
+        public struct NoiseModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public bool separateAxes { get => b.G(false); set => b.S(value); }
+            public MinMaxCurve strength { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public float strengthMultiplier { get => strength.M; set { var c = strength; c.M = value; strength = c; } }
+            public MinMaxCurve strengthX { get => strength; set => strength = value; }
+            public MinMaxCurve strengthY { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public MinMaxCurve strengthZ { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public float frequency { get => b.G(0.5f); set => b.S(value); }
+            public bool damping { get => b.G(true); set => b.S(value); }
+            public int octaveCount { get => b.G(1); set => b.S(value); }
+            public float octaveMultiplier { get => b.G(0.5f); set => b.S(value); }
+            public float octaveScale { get => b.G(2f); set => b.S(value); }
+            public ParticleSystemNoiseQuality quality { get => b.G(ParticleSystemNoiseQuality.High); set => b.S(value); }
+            public MinMaxCurve scrollSpeed { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public float scrollSpeedMultiplier { get => scrollSpeed.M; set { var c = scrollSpeed; c.M = value; scrollSpeed = c; } }
+            public bool remapEnabled { get => b.G(false); set => b.S(value); }
+            public MinMaxCurve positionAmount { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public MinMaxCurve rotationAmount { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public MinMaxCurve sizeAmount { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+        }
+        public struct CollisionModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public ParticleSystemCollisionType type { get => b.G(ParticleSystemCollisionType.Planes); set => b.S(value); }
+            public ParticleSystemCollisionMode mode { get => b.G(ParticleSystemCollisionMode.Collision3D); set => b.S(value); }
+            public ParticleSystemCollisionQuality quality { get => b.G(ParticleSystemCollisionQuality.High); set => b.S(value); }
+            public LayerMask collidesWith { get => b.G((LayerMask)(-1)); set => b.S(value); }
+            public MinMaxCurve dampen { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public float dampenMultiplier { get => dampen.M; set { var c = dampen; c.M = value; dampen = c; } }
+            public MinMaxCurve bounce { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public float bounceMultiplier { get => bounce.M; set { var c = bounce; c.M = value; bounce = c; } }
+            public MinMaxCurve lifetimeLoss { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public float lifetimeLossMultiplier { get => lifetimeLoss.M; set { var c = lifetimeLoss; c.M = value; lifetimeLoss = c; } }
+            public float minKillSpeed { get => b.G(0f); set => b.S(value); }
+            public float maxKillSpeed { get => b.G(10000f); set => b.S(value); }
+            public float radiusScale { get => b.G(1f); set => b.S(value); }
+            public bool enableDynamicColliders { get => b.G(true); set => b.S(value); }
+            public bool sendCollisionMessages { get => b.G(false); set => b.S(value); }
+            public int maxCollisionShapes { get => b.G(256); set => b.S(value); }
+            public float voxelSize { get => b.G(0.5f); set => b.S(value); }
+            public float colliderForce { get => b.G(0f); set => b.S(value); }
+            internal Transform[] planes { get => b.G(new Transform[0]); set => b.S(value); }
+            public int planeCount => planes.Length;
+            public void AddPlane(Transform transform) => planes = planes.Append(transform).ToArray();
+            public void RemovePlane(int index) { var l = planes.ToList(); l.RemoveAt(index); planes = l.ToArray(); }
+            public void SetPlane(int index, Transform transform) { var l = planes.ToList(); while (l.Count <= index) l.Add(null); l[index] = transform; planes = l.ToArray(); }
+            public Transform GetPlane(int index) => planes[index];
+        }
+        public struct TriggerModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public ParticleSystemOverlapAction inside { get => b.G(ParticleSystemOverlapAction.Ignore); set => b.S(value); }
+            public ParticleSystemOverlapAction outside { get => b.G(ParticleSystemOverlapAction.Ignore); set => b.S(value); }
+            public ParticleSystemOverlapAction enter { get => b.G(ParticleSystemOverlapAction.Ignore); set => b.S(value); }
+            public ParticleSystemOverlapAction exit { get => b.G(ParticleSystemOverlapAction.Ignore); set => b.S(value); }
+            public float radiusScale { get => b.G(1f); set => b.S(value); }
+            internal Component[] colliders { get => b.G(new Component[0]); set => b.S(value); }
+            public int colliderCount => colliders.Length;
+            public void AddCollider(Component collider) => colliders = colliders.Append(collider).ToArray();
+            public void RemoveCollider(int index) { var l = colliders.ToList(); l.RemoveAt(index); colliders = l.ToArray(); }
+            public Component GetCollider(int index) => colliders[index];
+        }
+        internal struct SubEmitter { public ParticleSystem system; public ParticleSystemSubEmitterType type; public ParticleSystemSubEmitterProperties properties; public float probability; }
+        public struct SubEmittersModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            internal SubEmitter[] list { get => b.G(new SubEmitter[0]); set => b.S(value); }
+            public int subEmittersCount => list.Length;
+            public void AddSubEmitter(ParticleSystem subEmitter, ParticleSystemSubEmitterType type, ParticleSystemSubEmitterProperties properties) => AddSubEmitter(subEmitter, type, properties, 1f);
+            public void AddSubEmitter(ParticleSystem subEmitter, ParticleSystemSubEmitterType type, ParticleSystemSubEmitterProperties properties, float emitProbability)
+                => list = list.Append(new SubEmitter { system = subEmitter, type = type, properties = properties, probability = emitProbability }).ToArray();
+            public void RemoveSubEmitter(int index) { var l = list.ToList(); l.RemoveAt(index); list = l.ToArray(); }
+            public void RemoveSubEmitter(ParticleSystem subEmitter) => list = list.Where(s => s.system != subEmitter).ToArray();
+            public void SetSubEmitterSystem(int index, ParticleSystem subEmitter) { var a = (SubEmitter[])list.Clone(); a[index].system = subEmitter; list = a; }
+            public void SetSubEmitterType(int index, ParticleSystemSubEmitterType type) { var a = (SubEmitter[])list.Clone(); a[index].type = type; list = a; }
+            public void SetSubEmitterProperties(int index, ParticleSystemSubEmitterProperties properties) { var a = (SubEmitter[])list.Clone(); a[index].properties = properties; list = a; }
+            public void SetSubEmitterEmitProbability(int index, float emitProbability) { var a = (SubEmitter[])list.Clone(); a[index].probability = emitProbability; list = a; }
+            public ParticleSystem GetSubEmitterSystem(int index) => list[index].system;
+            public ParticleSystemSubEmitterType GetSubEmitterType(int index) => list[index].type;
+            public ParticleSystemSubEmitterProperties GetSubEmitterProperties(int index) => list[index].properties;
+            public float GetSubEmitterEmitProbability(int index) => list[index].probability;
+        }
+        public struct TextureSheetAnimationModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public ParticleSystemAnimationMode mode { get => b.G(ParticleSystemAnimationMode.Grid); set => b.S(value); }
+            public ParticleSystemAnimationTimeMode timeMode { get => b.G(ParticleSystemAnimationTimeMode.Lifetime); set => b.S(value); }
+            public float fps { get => b.G(30f); set => b.S(value); }
+            public int numTilesX { get => b.G(1); set => b.S(value); }
+            public int numTilesY { get => b.G(1); set => b.S(value); }
+            public ParticleSystemAnimationType animation { get => b.G(ParticleSystemAnimationType.WholeSheet); set => b.S(value); }
+            public ParticleSystemAnimationRowMode rowMode { get => b.G(ParticleSystemAnimationRowMode.Custom); set => b.S(value); }
+            public bool useRandomRow { get => rowMode == ParticleSystemAnimationRowMode.Random; set => rowMode = value ? ParticleSystemAnimationRowMode.Random : ParticleSystemAnimationRowMode.Custom; }
+            public MinMaxCurve frameOverTime { get => b.G(new MinMaxCurve(1f, AnimationCurve.Linear(0f, 0f, 1f, 1f))); set => b.S(value); }
+            public float frameOverTimeMultiplier { get => frameOverTime.M; set { var c = frameOverTime; c.M = value; frameOverTime = c; } }
+            public MinMaxCurve startFrame { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
+            public float startFrameMultiplier { get => startFrame.M; set { var c = startFrame; c.M = value; startFrame = c; } }
+            public int cycleCount { get => b.G(1); set => b.S(value); }
+            public int rowIndex { get => b.G(0); set => b.S(value); }
+            public float flipU { get => b.G(0f); set => b.S(value); }
+            public float flipV { get => b.G(0f); set => b.S(value); }
+            internal Sprite[] sprites { get => b.G(new Sprite[0]); set => b.S(value); }
+            public int spriteCount => sprites.Length;
+            public void AddSprite(Sprite sprite) => sprites = sprites.Append(sprite).ToArray();
+            public void RemoveSprite(int index) { var l = sprites.ToList(); l.RemoveAt(index); sprites = l.ToArray(); }
+            public void SetSprite(int index, Sprite sprite) { var a = (Sprite[])sprites.Clone(); a[index] = sprite; sprites = a; }
+            public Sprite GetSprite(int index) => sprites[index];
+        }
+        public struct LightsModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public Light light { get => b.G<Light>(null); set => b.S(value); }
+            public float ratio { get => b.G(0f); set => b.S(value); }
+            public bool useRandomDistribution { get => b.G(true); set => b.S(value); }
+            public bool useParticleColor { get => b.G(true); set => b.S(value); }
+            public bool sizeAffectsRange { get => b.G(true); set => b.S(value); }
+            public bool alphaAffectsIntensity { get => b.G(true); set => b.S(value); }
+            public MinMaxCurve range { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public float rangeMultiplier { get => range.M; set { var c = range; c.M = value; range = c; } }
+            public MinMaxCurve intensity { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public float intensityMultiplier { get => intensity.M; set { var c = intensity; c.M = value; intensity = c; } }
+            public int maxLights { get => b.G(20); set => b.S(value); }
+        }
+        public struct TrailModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public ParticleSystemTrailMode mode { get => b.G(ParticleSystemTrailMode.PerParticle); set => b.S(value); }
+            public float ratio { get => b.G(1f); set => b.S(value); }
+            public MinMaxCurve lifetime { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public float lifetimeMultiplier { get => lifetime.M; set { var c = lifetime; c.M = value; lifetime = c; } }
+            public float minVertexDistance { get => b.G(0.2f); set => b.S(value); }
+            public ParticleSystemTrailTextureMode textureMode { get => b.G(ParticleSystemTrailTextureMode.Stretch); set => b.S(value); }
+            public bool worldSpace { get => b.G(false); set => b.S(value); }
+            public bool dieWithParticles { get => b.G(true); set => b.S(value); }
+            public bool sizeAffectsWidth { get => b.G(true); set => b.S(value); }
+            public bool sizeAffectsLifetime { get => b.G(false); set => b.S(value); }
+            public bool inheritParticleColor { get => b.G(true); set => b.S(value); }
+            public MinMaxGradient colorOverLifetime { get => b.G(new MinMaxGradient(Color.white)); set => b.S(value); }
+            public MinMaxCurve widthOverTrail { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
+            public float widthOverTrailMultiplier { get => widthOverTrail.M; set { var c = widthOverTrail; c.M = value; widthOverTrail = c; } }
+            public MinMaxGradient colorOverTrail { get => b.G(new MinMaxGradient(Color.white)); set => b.S(value); }
+            public bool generateLightingData { get => b.G(false); set => b.S(value); }
+            public int ribbonCount { get => b.G(1); set => b.S(value); }
+            public float shadowBias { get => b.G(0.5f); set => b.S(value); }
+            public bool splitSubEmitterRibbons { get => b.G(false); set => b.S(value); }
+            public bool attachRibbonsToTransform { get => b.G(false); set => b.S(value); }
+        }
+        public struct CustomDataModule
+        {
+            internal PBag b; internal ParticleSystem ps;
+            public bool enabled { get => b.G(false); set => b.S(value); }
+            public void SetMode(ParticleSystemCustomData stream, ParticleSystemCustomDataMode mode) => b.d["mode" + stream] = mode;
+            public ParticleSystemCustomDataMode GetMode(ParticleSystemCustomData stream) => b.d.TryGetValue("mode" + stream, out var o) ? (ParticleSystemCustomDataMode)o : ParticleSystemCustomDataMode.Disabled;
+            public void SetColor(ParticleSystemCustomData stream, MinMaxGradient gradient) => b.d["color" + stream] = gradient;
+            public MinMaxGradient GetColor(ParticleSystemCustomData stream) => b.d.TryGetValue("color" + stream, out var o) ? (MinMaxGradient)o : new MinMaxGradient(Color.white);
+        }
+
+        // Settings and run-time state; a copy made by Instantiate notices it is a copy (owner != this) and takes its own.
+        Dictionary<string, PBag> bags = new Dictionary<string, PBag>(); int owner;
+        List<Particle> parts = new List<Particle>(); System.Random rng;
+        bool started, playing, emitting, paused; float t, delayLeft, emitAcc, last = float.NaN;
+        void Own()
+        {
+            if (owner == GetInstanceID()) return;
+            bags = bags.ToDictionary(kv => kv.Key, kv => kv.Value.Copy()); parts = new List<Particle>(); rng = null;
+            started = playing = emitting = paused = false; t = delayLeft = emitAcc = 0f; last = float.NaN; owner = GetInstanceID();
+        }
+        internal PBag B(string module) { Own(); if (!bags.TryGetValue(module, out var b)) bags[module] = b = new PBag(); return b; }
+        public MainModule main => new MainModule { b = B("main"), ps = this };
+        public EmissionModule emission => new EmissionModule { b = B("emission"), ps = this };
+        public ShapeModule shape => new ShapeModule { b = B("shape"), ps = this };
+        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule { b = B("velocityOverLifetime"), ps = this };
+        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule { b = B("limitVelocityOverLifetime"), ps = this };
+        public InheritVelocityModule inheritVelocity => new InheritVelocityModule { b = B("inheritVelocity"), ps = this };
+        public ForceOverLifetimeModule forceOverLifetime => new ForceOverLifetimeModule { b = B("forceOverLifetime"), ps = this };
+        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule { b = B("colorOverLifetime"), ps = this };
+        public ColorBySpeedModule colorBySpeed => new ColorBySpeedModule { b = B("colorBySpeed"), ps = this };
+        public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule { b = B("sizeOverLifetime"), ps = this };
+        public SizeBySpeedModule sizeBySpeed => new SizeBySpeedModule { b = B("sizeBySpeed"), ps = this };
+        public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule { b = B("rotationOverLifetime"), ps = this };
+        public RotationBySpeedModule rotationBySpeed => new RotationBySpeedModule { b = B("rotationBySpeed"), ps = this };
+        public ExternalForcesModule externalForces => new ExternalForcesModule { b = B("externalForces"), ps = this };
+        public NoiseModule noise => new NoiseModule { b = B("noise"), ps = this };
+        public CollisionModule collision => new CollisionModule { b = B("collision"), ps = this };
+        public TriggerModule trigger => new TriggerModule { b = B("trigger"), ps = this };
+        public SubEmittersModule subEmitters => new SubEmittersModule { b = B("subEmitters"), ps = this };
+        public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule { b = B("textureSheetAnimation"), ps = this };
+        public LightsModule lights => new LightsModule { b = B("lights"), ps = this };
+        public TrailModule trails => new TrailModule { b = B("trails"), ps = this };
+        public CustomDataModule customData => new CustomDataModule { b = B("customData"), ps = this };
+
+        public uint randomSeed { get => B("state").G(0u); set => B("state").S(value); }
+        public bool useAutoRandomSeed { get => B("state").G(true); set => B("state").S(value); }
+        public bool proceduralSimulationSupported => true;
+        public bool has3DParticleRotations => main.startRotation3D;
+        public bool hasNonUniformParticleSizes => main.startSize3D;
+        System.Random Rng => rng ??= useAutoRandomSeed ? new System.Random() : new System.Random((int)randomSeed);
+        float Rand() => (float)Rng.NextDouble();
+        float Now => main.useUnscaledTime ? Time.unscaledTime : Time.time;
+
+        // Brings the simulation up to the current time; a system not yet started plays on its own (playOnAwake) once seen active.
+        void Sync()
+        {
+            Own(); float now = Now;
+            if (!gameObject.activeInHierarchy) { if (started) { parts.Clear(); playing = emitting = paused = false; started = false; } last = now; return; }
+            if (!started && main.playOnAwake) { started = true; Begin(); last = now; if (main.prewarm && main.loop) Advance(main.duration); }
+            if (float.IsNaN(last)) last = now;
+            float dt = now - last; last = now;
+            if (!paused && dt > 0f) Advance(dt * main.simulationSpeed);
+        }
+        void Begin() { playing = emitting = true; paused = false; t = 0f; emitAcc = 0f; delayLeft = main.startDelay.Evaluate(0f, Rand()); }
+        void Advance(float dt) { dt = Math.Min(dt, 120f); while (dt > 1e-6f) { float s = Math.Min(dt, 0.05f); Step(s); dt -= s; } }
+        void Step(float s)
+        {
+            var m = main; Vector3 g = Physics.gravity; bool world = m.simulationSpace == ParticleSystemSimulationSpace.World;
+            var vol = velocityOverLifetime; var force = forceOverLifetime; bool useVol = vol.enabled, useForce = force.enabled;
+            for (int i = parts.Count - 1; i >= 0; i--)
+            {
+                var p = parts[i]; p.remainingLifetime -= s;
+                if (p.remainingLifetime <= 0f) { parts.RemoveAt(i); continue; }
+                float a = p.Age01, r = (p.randomSeed % 1000) / 1000f;
+                p.velocity += g * (m.gravityModifier.Evaluate(a, r) * s);
+                if (useForce) p.velocity += Space(new Vector3(force.x.Evaluate(a, r), force.y.Evaluate(a, r), force.z.Evaluate(a, r)), force.space, world) * s;
+                p.animatedVelocity = useVol ? Space(new Vector3(vol.x.Evaluate(a, r), vol.y.Evaluate(a, r), vol.z.Evaluate(a, r)), vol.space, world) : Vector3.zero;
+                p.position += p.totalVelocity * s;
+                p.rotation3D += p.angularVelocity3D * s;
+                parts[i] = p;
+            }
+            if (!playing || !emitting) { if (playing && parts.Count == 0) playing = false; return; }
+            float e = s;
+            if (delayLeft > 0f) { delayLeft -= s; if (delayLeft > 0f) return; e = -delayLeft; delayLeft = 0f; }
+            float dur = m.duration, t0 = t, t1 = t + e; var em = emission;
+            if (em.enabled)
+            {
+                emitAcc += em.rateOverTime.Evaluate(Mathf.Clamp01(t0 / dur), Rand()) * e;
+                int n = (int)emitAcc; emitAcc -= n; if (n > 0) EmitN(n, null);
+                foreach (var bu in em.bursts)
+                {
+                    int cycles = bu.cycleCount <= 0 ? int.MaxValue : bu.cycleCount;
+                    for (int c = 0; c < cycles; c++)
+                    {
+                        float bt = bu.time + c * Math.Max(0.0001f, bu.repeatInterval);
+                        if (bt >= t1 || bt >= dur) break;
+                        if (bt >= t0 && Rand() <= bu.probability) EmitN((int)Math.Round(bu.count.Evaluate(bt / dur, Rand())), null);
+                    }
+                }
+            }
+            t = t1;
+            if (t >= dur) { if (m.loop) t -= dur; else { t = dur; emitting = false; } }
+        }
+        Vector3 Space(Vector3 v, ParticleSystemSimulationSpace space, bool world)
+            => space == ParticleSystemSimulationSpace.World == world ? v : world ? transform.TransformDirection(v) : transform.InverseTransformDirection(v);
+        Vector3 RandomUnit() { float z = Rand() * 2f - 1f, a = Rand() * Mathf.PI * 2f, r = Mathf.Sqrt(1f - z * z); return new Vector3(r * Mathf.Cos(a), r * Mathf.Sin(a), z); }
+        void ShapePoint(out Vector3 pos, out Vector3 dir)
+        {
+            var sh = shape; pos = Vector3.zero; dir = Vector3.forward;
+            if (sh.enabled)
+            {
+                float rad = sh.radius * (1f - sh.radiusThickness * Rand()), arc = Rand() * sh.arc * Mathf.Deg2Rad;
+                Vector3 ring = new Vector3(Mathf.Cos(arc), Mathf.Sin(arc), 0f);
+                switch (sh.shapeType)
+                {
+                    case ParticleSystemShapeType.Sphere: case ParticleSystemShapeType.SphereShell: dir = RandomUnit(); pos = dir * (sh.shapeType == ParticleSystemShapeType.SphereShell ? sh.radius : rad); break;
+                    case ParticleSystemShapeType.Hemisphere: case ParticleSystemShapeType.HemisphereShell: dir = RandomUnit(); if (dir.z < 0) dir = new Vector3(dir.x, dir.y, -dir.z); pos = dir * (sh.shapeType == ParticleSystemShapeType.HemisphereShell ? sh.radius : rad); break;
+                    case ParticleSystemShapeType.Cone: case ParticleSystemShapeType.ConeShell: case ParticleSystemShapeType.ConeVolume: case ParticleSystemShapeType.ConeVolumeShell:
+                        {
+                            float f = sh.radius > 0 ? rad / sh.radius : 0f, ang = sh.angle * Mathf.Deg2Rad * f;
+                            pos = ring * rad; dir = new Vector3(ring.x * Mathf.Sin(ang), ring.y * Mathf.Sin(ang), Mathf.Cos(ang));
+                            if (sh.shapeType >= ParticleSystemShapeType.ConeVolume) pos += dir * (sh.length * Rand());
+                            break;
+                        }
+                    case ParticleSystemShapeType.Circle: case ParticleSystemShapeType.CircleEdge: case ParticleSystemShapeType.Donut: pos = ring * (sh.shapeType == ParticleSystemShapeType.Circle ? rad : sh.radius); dir = ring; break;
+                    case ParticleSystemShapeType.SingleSidedEdge: pos = new Vector3((Rand() * 2f - 1f) * sh.radius, 0f, 0f); dir = Vector3.up; break;
+                    case ParticleSystemShapeType.Box: case ParticleSystemShapeType.BoxShell: case ParticleSystemShapeType.BoxEdge: case ParticleSystemShapeType.Rectangle:
+                        pos = new Vector3(Rand() - 0.5f, Rand() - 0.5f, sh.shapeType == ParticleSystemShapeType.Rectangle ? 0f : Rand() - 0.5f); break;
+                    case ParticleSystemShapeType.Mesh: case ParticleSystemShapeType.MeshRenderer: case ParticleSystemShapeType.SkinnedMeshRenderer:
+                        {
+                            Mesh mesh = sh.shapeType == ParticleSystemShapeType.Mesh ? sh.mesh : sh.shapeType == ParticleSystemShapeType.MeshRenderer ? sh.meshRenderer?.GetComponent<MeshFilter>()?.sharedMesh : sh.skinnedMeshRenderer?.sharedMesh;
+                            var v = mesh != null ? mesh.vertices : new Vector3[0]; var nn = mesh != null ? mesh.normals : new Vector3[0];
+                            if (v.Length > 0) { int k = Rng.Next(v.Length); pos = v[k]; dir = k < nn.Length ? nn[k] : Vector3.forward; }
+                            break;
+                        }
+                }
+                if (sh.randomDirectionAmount > 0f) dir = Vector3.Slerp(dir, RandomUnit(), sh.randomDirectionAmount);
+                if (sh.sphericalDirectionAmount > 0f && pos.sqrMagnitude > 0f) dir = Vector3.Slerp(dir, pos.normalized, sh.sphericalDirectionAmount);
+                Quaternion rot = Quaternion.Euler(sh.rotation);
+                pos = rot * Vector3.Scale(pos, sh.scale) + sh.position; dir = (rot * dir).normalized;
+            }
+        }
+        void EmitN(int n, EmitParams? ep)
+        {
+            var m = main; int max = m.maxParticles; float nt = Mathf.Clamp01(t / m.duration); bool world = m.simulationSpace == ParticleSystemSimulationSpace.World;
+            for (int i = 0; i < n && parts.Count < max; i++)
+            {
+                Vector3 pos, dir; ShapePoint(out pos, out dir);
+                if (ep is EmitParams q && q.pos.HasValue && !q.applyShapeToPosition) pos = Vector3.zero;
+                var p = new Particle { randomSeed = (uint)Rng.Next() };
+                float life = m.startLifetime.Evaluate(nt, Rand());
+                p.startLifetime = p.remainingLifetime = life;
+                float sz = m.startSize.Evaluate(nt, Rand());
+                p.startSize3D = m.startSize3D ? new Vector3(sz, m.startSizeY.Evaluate(nt, Rand()), m.startSizeZ.Evaluate(nt, Rand())) : new Vector3(sz, sz, sz);
+                p.startColor = m.startColor.Evaluate(nt, Rand());
+                p.rotation3D = m.startRotation3D ? new Vector3(m.startRotationX.Evaluate(nt, Rand()), m.startRotationY.Evaluate(nt, Rand()), m.startRotation.Evaluate(nt, Rand())) * Mathf.Rad2Deg : new Vector3(0, 0, m.startRotation.Evaluate(nt, Rand()) * Mathf.Rad2Deg);
+                Vector3 vel = dir * m.startSpeed.Evaluate(nt, Rand());
+                if (world) { pos = transform.TransformPoint(pos); vel = transform.TransformDirection(vel); }
+                if (ep is EmitParams e)
+                {
+                    if (e.pos.HasValue) pos += e.pos.Value; if (e.vel.HasValue) vel = e.vel.Value;
+                    if (e.life.HasValue) p.startLifetime = p.remainingLifetime = e.life.Value; if (e.size3.HasValue) p.startSize3D = e.size3.Value;
+                    if (e.col.HasValue) p.startColor = e.col.Value; if (e.rot3.HasValue) p.rotation3D = e.rot3.Value;
+                    if (e.ang3.HasValue) p.angularVelocity3D = e.ang3.Value; if (e.seed.HasValue) p.randomSeed = e.seed.Value;
+                }
+                p.position = pos; p.velocity = vel;
+                if (p.remainingLifetime > 0f) parts.Add(p);
+            }
+        }
+        IEnumerable<ParticleSystem> Family(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
+
+        public bool isPlaying { get { Sync(); return playing && !paused; } }
+        public bool isEmitting { get { Sync(); return playing && emitting && !paused; } }
+        public bool isStopped { get { Sync(); return !playing && !paused; } }
+        public bool isPaused { get { Sync(); return paused; } }
+        public int particleCount { get { Sync(); return parts.Count; } }
+        public float time { get { Sync(); return t; } set { Sync(); t = Mathf.Clamp(value, 0f, main.duration); } }
+        public float totalTime { get { Sync(); return t; } }
+        public void Play() => Play(true);
+        public void Play(bool withChildren) { foreach (var s in Family(withChildren)) s.PlaySelf(); }
+        void PlaySelf() { Sync(); started = true; if (paused) { paused = false; return; } if (!playing || !emitting) Begin(); }
+        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
+        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
+        {
+            foreach (var s in Family(withChildren)) { s.Sync(); s.started = true; s.playing = s.emitting = s.paused = false; s.t = 0f; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) s.parts.Clear(); }
+        }
+        public void Pause() => Pause(true);
+        public void Pause(bool withChildren) { foreach (var s in Family(withChildren)) { s.Sync(); s.started = true; s.paused = true; } }
+        public void Clear() => Clear(true);
+        public void Clear(bool withChildren) { foreach (var s in Family(withChildren)) { s.Sync(); s.parts.Clear(); } }
+        public bool IsAlive() => IsAlive(true);
+        public bool IsAlive(bool withChildren) => Family(withChildren).Any(s => { s.Sync(); return s.parts.Count > 0 || (s.playing && s.emitting); });
+        public void Emit(int count) { Sync(); started = true; EmitN(count, null); }
+        public void Emit(EmitParams emitParams, int count) { Sync(); started = true; EmitN(count, emitParams); }
+        public void Simulate(float t) => Simulate(t, true, true, true);
+        public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true, true);
+        public void Simulate(float t, bool withChildren, bool restart) => Simulate(t, withChildren, restart, true);
+        public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
+        {
+            foreach (var s in Family(withChildren))
+            {
+                s.Sync(); s.started = true;
+                if (restart) { s.parts.Clear(); s.Begin(); }
+                else if (!s.playing) s.Begin();
+                s.paused = false; s.Advance(t); s.paused = true;
+            }
+        }
+        public void TriggerSubEmitter(int subEmitterIndex) { var sub = subEmitters; if (subEmitterIndex < sub.subEmittersCount) sub.GetSubEmitterSystem(subEmitterIndex)?.Emit(1); }
+        public int GetParticles(Particle[] particles) => GetParticles(particles, particles.Length, 0);
+        public int GetParticles(Particle[] particles, int size) => GetParticles(particles, size, 0);
+        public int GetParticles(Particle[] particles, int size, int offset)
+        {
+            Sync(); int n = Math.Max(0, Math.Min(Math.Min(size, particles.Length), parts.Count - offset));
+            for (int i = 0; i < n; i++) particles[i] = parts[offset + i];
+            return n;
+        }
+        public void SetParticles(Particle[] particles) => SetParticles(particles, particles.Length, 0);
+        public void SetParticles(Particle[] particles, int size) => SetParticles(particles, size, 0);
+        public void SetParticles(Particle[] particles, int size, int offset)
+        {
+            Sync(); var l = parts.Take(offset).ToList();
+            for (int i = 0; i < size && i < particles.Length; i++) if (particles[i].remainingLifetime > 0f) l.Add(particles[i]);
+            parts = l;
+        }
+    }
+
+    public class ParticleSystemRenderer : Renderer
+    {
+        Mesh[] meshes = new Mesh[0]; List<ParticleSystemVertexStream> streams = new List<ParticleSystemVertexStream> { ParticleSystemVertexStream.Position, ParticleSystemVertexStream.Normal, ParticleSystemVertexStream.Color, ParticleSystemVertexStream.UV };
+        public ParticleSystemRenderMode renderMode { get; set; } = ParticleSystemRenderMode.Billboard;
+        public ParticleSystemRenderSpace alignment { get; set; }
+        public ParticleSystemSortMode sortMode { get; set; }
+        public Material trailMaterial { get; set; }
+        public Mesh mesh { get => meshes.Length > 0 ? meshes[0] : null; set => meshes = value == null ? new Mesh[0] : new[] { value }; }
+        public int meshCount => meshes.Length;
+        public void SetMeshes(Mesh[] meshes) => this.meshes = (Mesh[])meshes.Clone();
+        public void SetMeshes(Mesh[] meshes, int size) => this.meshes = meshes.Take(size).ToArray();
+        public int GetMeshes(Mesh[] meshes) { int n = Math.Min(meshes.Length, this.meshes.Length); Array.Copy(this.meshes, meshes, n); return n; }
+        public float sortingFudge { get; set; }
+        public float minParticleSize { get; set; }
+        public float maxParticleSize { get; set; } = 0.5f;
+        public float velocityScale { get; set; }
+        public float lengthScale { get; set; } = 2f;
+        public float cameraVelocityScale { get; set; }
+        public float normalDirection { get; set; } = 1f;
+        public float shadowBias { get; set; }
+        public Vector3 pivot { get; set; }
+        public Vector3 flip { get; set; }
+        public bool allowRoll { get; set; } = true;
+        public bool enableGPUInstancing { get; set; } = true;
+        public SpriteMaskInteraction maskInteraction { get; set; }
+        public int activeVertexStreamsCount => streams.Count;
+        public void SetActiveVertexStreams(List<ParticleSystemVertexStream> s) => streams = new List<ParticleSystemVertexStream>(s);
+        public void GetActiveVertexStreams(List<ParticleSystemVertexStream> s) { s.Clear(); s.AddRange(streams); }
+        public void BakeMesh(Mesh mesh, bool useTransform = false) { mesh.Clear(); var ps = GetComponent<ParticleSystem>(); if (ps == null) return; var a = new ParticleSystem.Particle[ps.particleCount]; int n = ps.GetParticles(a); mesh.vertices = a.Take(n).Select(p => p.position).ToArray(); }
+    }
+}
