@@ -57,8 +57,6 @@ namespace RenteNix.Test
             // Registration waits for vanilla prefabs because the rune is cloned from "Stone".
             PrefabManager.OnVanillaPrefabsAvailable += Register;
             CommandManager.Instance.AddConsoleCommand(new ChainCommand());
-            // The prefix returns false for the rune, so vanilla UseItem never runs on it.
-            harmony.Patch(AccessTools.Method(typeof(Humanoid), "UseItem"), prefix: new HarmonyMethod(typeof(LightningChain), nameof(Use)));
             // The prefix zeroes the creature's steering, and the postfix restores it and overrides
             // its velocity.
             harmony.Patch(AccessTools.Method(typeof(Character), "UpdateMotion"),
@@ -101,23 +99,11 @@ namespace RenteNix.Test
             texture.Apply();
             data.m_icons = new[] { Sprite.Create(texture, new Rect(0, 0, 64, 64), new Vector2(.5f, .5f)) };
             // On failure Ready stays false and the handler stays subscribed.
-            if (!ItemManager.Instance.AddItem(rune)) throw new InvalidOperationException("Lightning Chain registration failed");
+            if (!RuneRegistry.RegisterItem(rune)) throw new InvalidOperationException("Lightning Chain registration failed");
             Ready = true;
             // The handler unsubscribes so the item is added only once.
             PrefabManager.OnVanillaPrefabsAvailable -= Register;
             Plugin.instance.InfoLog("RENTENIX_CHAIN_REGISTERED");
-        }
-
-        private static bool Use(Humanoid __instance, Inventory inventory, ItemDrop.ItemData item)
-        {
-            // Any item other than the rune passes through to vanilla.
-            if (item?.m_dropPrefab == null || item.m_dropPrefab.name != RuneName) return true;
-            var player = __instance as Player;
-            // The rune is always consumed here. It casts only for the local player using their own
-            // inventory, and only if the item is still in it.
-            if (player && player == Player.m_localPlayer && (inventory == null || inventory == player.GetInventory()))
-                if (player.GetInventory().ContainsItem(item)) TryCast(player);
-            return false;
         }
 
         internal static bool ValidTarget(Character target, Player player)
@@ -181,6 +167,7 @@ namespace RenteNix.Test
             NextCast = Time.time + Cooldown.Value;
             // Tick runs at once so the chains draw on the cast frame.
             Tick();
+            NetworkMagic.ChainLaunch(player);
             Plugin.instance.InfoLog("RENTENIX_CHAIN_CAST target=" + target.name);
             return true;
         }

@@ -30,9 +30,14 @@ namespace RenteNix.Test
             velocity = direction * speed;
             // An explicit trajectory overrides the config; gravity is non-zero only in Arrow mode.
             gravity = (trajectory ?? MagicSystem.Trajectory.Value) == MagicSystem.TrajectoryMode.Arrow ? MagicSystem.Gravity.Value : 0f;
-            arc = LightningVisual.Line(gameObject, 9, 0.11f);
-            var trail = gameObject.AddComponent<TrailRenderer>(); trail.sharedMaterial = MagicSystem.GetGlow(); trail.time = 0.18f; trail.startWidth = 0.14f; trail.endWidth = 0f; trail.minVertexDistance = 0.08f; trail.startColor = Color.white; trail.endColor = new Color(0.1f, 0.5f, 1f, 0f);
-            lightSource = gameObject.AddComponent<Light>(); lightSource.color = new Color(0.2f, 0.65f, 1f); lightSource.range = 4f; lightSource.intensity = 2f;
+            ThunderclapEffects.Launch(transform.position);
+            // A Thunderclap projectile preset replaces the default arc, trail and light.
+            if (!ThunderclapProjectileVisual.Create(transform))
+            {
+                arc = LightningVisual.Line(gameObject, 9, 0.11f);
+                var trail = gameObject.AddComponent<TrailRenderer>(); trail.sharedMaterial = MagicSystem.GetGlow(); trail.time = 0.18f; trail.startWidth = 0.14f; trail.endWidth = 0f; trail.minVertexDistance = 0.08f; trail.startColor = Color.white; trail.endColor = new Color(0.1f, 0.5f, 1f, 0f);
+                lightSource = gameObject.AddComponent<Light>(); lightSource.color = new Color(0.2f, 0.65f, 1f); lightSource.range = 4f; lightSource.intensity = 2f;
+            }
             Destroy(gameObject, 12f);
         }
 

@@ -23,7 +23,6 @@ namespace RenteNix.Test
             Interval = Bind(host, "TickInterval", 1f, .1f, 5, "Intervalo desejado entre curas; ajustado para dividir a duracao em pulsos completos.");
             Radius = Bind(host, "Radius", 4.32f, 1f, 30, "Raio da bencao no momento da ativacao, em metros."); Cost = Bind(host, "ActivationStamina", 20f, 0, 200, "Estamina gasta na ativacao."); Cooldown = Bind(host, "Cooldown", 12f, 0, 120, "Recarga em segundos.");
             PrefabManager.OnVanillaPrefabsAvailable += Register; CommandManager.Instance.AddConsoleCommand(new Command());
-            harmony.Patch(AccessTools.Method(typeof(Humanoid), nameof(Humanoid.UseItem)), prefix: new HarmonyMethod(typeof(NatureBlessing), nameof(Use)));
         }
         private static ConfigEntry<float> Bind(Plugin host, string key, float value, float min, float max, string description)
         { return host.Config.Bind("BlessingOfNature", key, value, new ConfigDescription(description, new AcceptableValueRange<float>(min, max), new ConfigurationManagerAttributes { IsAdminOnly = true })); }
@@ -36,7 +35,7 @@ namespace RenteNix.Test
             for (int y = 0; y < 64; y++) for (int x = 0; x < 64; x++) { bool line = Math.Abs(x - 32) < 3 && y > 12 && y < 52 || Math.Abs(y - 32) < 3 && x > 14 && x < 50; pixels[y * 64 + x] = new Vector2(x - 32, y - 32).magnitude > 29 ? Color.clear : line ? new Color(.5f, 1, 1) : new Color(.07f, .18f, .2f); }
             sigil.SetPixels(pixels); sigil.Apply(); shared.m_icons = new[] { Sprite.Create(sigil, new Rect(0, 0, 64, 64), new Vector2(.5f, .5f)) };
             // Unsubscribes so registration runs only once.
-            if (!ItemManager.Instance.AddItem(item)) throw new InvalidOperationException("Nature rune registration failed"); Ready = true; PrefabManager.OnVanillaPrefabsAvailable -= Register;
+            if (!RuneRegistry.RegisterItem(item)) throw new InvalidOperationException("Nature rune registration failed"); Ready = true; PrefabManager.OnVanillaPrefabsAvailable -= Register;
         }
         internal static void Prepare()
         {
@@ -53,13 +52,6 @@ namespace RenteNix.Test
             foreach (Collider collider in visual.GetComponentsInChildren<Collider>(true)) UnityEngine.Object.DestroyImmediate(collider);
             visual.SetActive(false); Plugin.instance.InfoLog("RENTENIX_NATURE_SOURCE " + source.name + " status=" + Native.name + " total=" + Native.m_healthOverTime + " ttl=" + Native.m_ttl + " interval=" + Native.m_healthOverTimeInterval);
         }
-        /// <summary>
-        /// This is a Harmony prefix. Returning true lets every other item reach the original
-        /// UseItem. For the rune it always returns false, so the original never runs and the rune
-        /// is not consumed. Only the local player's own inventory can cast.
-        /// </summary>
-        private static bool Use(Humanoid __instance, Inventory inventory, ItemDrop.ItemData item)
-        { if (item?.m_dropPrefab == null || item.m_dropPrefab.name != RuneName) return true; if (__instance is Player player && player && player == Player.m_localPlayer && (inventory == null || inventory == player.GetInventory()) && player.GetInventory().ContainsItem(item)) TryCast(player); return false; }
         /// <summary>
         /// A different player resets the cooldown, so one character's cooldown never carries over
         /// to another.
