@@ -53,7 +53,29 @@ namespace BepInEx
 }
 namespace BepInEx.Bootstrap
 {
-    public static class Chainloader { public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>(); }
+    public static class Chainloader
+    {
+        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+        // Loads every plug-in class (a BaseUnityPlugin with a BepInPlugin attribute) of the DLLs in the folder,
+        // each on its own kept GameObject, so its Awake runs now and Unity drives it from then on.
+        public static void Start(string folder)
+        {
+            foreach (string file in Directory.GetFiles(folder, "*.dll"))
+            {
+                Assembly assembly;
+                try { assembly = Assembly.LoadFrom(file); } catch (Exception) { continue; }
+                Type[] types;
+                try { types = assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+                foreach (Type type in types.Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null))
+                {
+                    var holder = new GameObject(type.FullName);
+                    UnityEngine.Object.DontDestroyOnLoad(holder);
+                    var plugin = (BaseUnityPlugin)holder.AddComponent(type);
+                    PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
+                }
+            }
+        }
+    }
 }
 namespace BepInEx.Logging
 {

@@ -39,7 +39,7 @@ public static class Utils
     {
         var args = Environment.GetCommandLineArgs(); int i = Array.IndexOf(args, "-savedir");
         if (i >= 0 && i + 1 < args.Length) return args[i + 1];
-        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "unity3d", "IronGate", "Valheim");
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "unity3d", "Studio", "Game");
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static string GetSaveDataPath(FileHelpers.FileSource fileSource)
@@ -48,7 +48,6 @@ public static class Utils
         return fileSource == FileHelpers.FileSource.Cloud ? Path.Combine(root, "cloud") : root;
     }
     public static void SetSaveDataPath(string path) { s_saveDataPath = path; }
-    public static void ResetSaveDataPath() { s_saveDataPath = null; }
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
     public static string GetPrefabName(string name)
     {
@@ -61,20 +60,15 @@ public static class Utils
         foreach (Transform child in aParent) { if (child.name == aName) return child; var found = FindChild(child, aName); if (found) return found; }
         return null;
     }
-    public static float DistanceXZ(Vector3 a, Vector3 b) { float dx = a.x - b.x, dz = a.z - b.z; return Mathf.Sqrt(dx * dx + dz * dz); }
-    public static float LengthXZ(Vector3 v) => Mathf.Sqrt(v.x * v.x + v.z * v.z);
-    public static Vector3 DirectionXZ(Vector3 v) { v.y = 0f; return v.normalized; }
-    public static bool InsideMainCamera(Vector3 point) => true;
-    public static double GetNowTime() => ZNet.instance ? ZNet.instance.GetTimeSeconds() : 0.0;
 }
 
 public class World
 {
-    public string m_name = "", m_seedName = ""; public int m_seed; public long m_uid; public double m_netTime;
+    public string m_name = "", m_seedName = ""; public int m_seed; public double m_netTime;
     public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
     static readonly Dictionary<string, World> s_loaded = new Dictionary<string, World>();
     public World() { }
-    public World(string name, string seedName) { m_name = name; m_seedName = seedName; m_seed = seedName.GetStableHashCode(); m_uid = name.GetStableHashCode(); }
+    public World(string name, string seedName) { m_name = name; m_seedName = seedName; m_seed = seedName.GetStableHashCode(); }
     public string GetPath() => Path.Combine(Utils.GetSaveDataPath(m_fileSource), "worlds_local", m_name + ".fwl");
     // Finds the world by name, from memory or its .fwl file, or creates and saves a new one.
     public static World GetCreateWorld(string name, FileHelpers.FileSource source)
@@ -104,19 +98,19 @@ public class PlayerProfile
     public string m_filename; public FileHelpers.FileSource m_fileSource;
     public bool m_firstSpawn = true;
     string m_playerName = "Stranger"; long m_playerID;
-    public Vector3 m_logoutPoint; public bool m_haveLogoutPoint;
     public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Local)
     { m_filename = filename ?? "player"; m_fileSource = fileSource; m_playerID = ("profile:" + m_filename).GetStableHashCode() & 0x7fffffffL; }
     public string GetName() => m_playerName;
     public void SetName(string name) { m_playerName = name; }
     public long GetPlayerID() => m_playerID;
     public string GetPath() => Path.Combine(Utils.GetSaveDataPath(m_fileSource), "characters_local", m_filename + ".fch");
+    string m_inventoryData = "";
     public bool Save()
     {
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(GetPath()));
-            File.WriteAllText(GetPath(), "name=" + m_playerName + "\nid=" + m_playerID + "\nfirstSpawn=" + m_firstSpawn + "\n");
+            File.WriteAllText(GetPath(), "name=" + m_playerName + "\nid=" + m_playerID + "\nfirstSpawn=" + m_firstSpawn + "\ninventory=" + m_inventoryData + "\n");
             return true;
         }
         catch (Exception e) { System.Console.WriteLine("Failed to save profile " + m_filename + ": " + e.Message); return false; }
@@ -127,23 +121,27 @@ public class PlayerProfile
         foreach (var line in File.ReadAllLines(GetPath()))
         {
             int i = line.IndexOf('='); if (i < 0) continue; string k = line.Substring(0, i), v = line.Substring(i + 1);
-            if (k == "name") m_playerName = v; else if (k == "id") m_playerID = long.Parse(v); else if (k == "firstSpawn") m_firstSpawn = bool.Parse(v);
+            if (k == "name") m_playerName = v; else if (k == "id") m_playerID = long.Parse(v); else if (k == "firstSpawn") m_firstSpawn = bool.Parse(v); else if (k == "inventory") m_inventoryData = v;
         }
         return true;
     }
-    public void SavePlayerData(Player player) { }
-    public void LoadPlayerData(Player player) { player.SetPlayerID(m_playerID, m_playerName); }
+    // The player's inventory travels in the profile as a base64 ZPackage.
+    public void SavePlayerData(Player player) { var pkg = new ZPackage(); player.GetInventory().Save(pkg); m_inventoryData = pkg.GetBase64(); }
+    public void LoadPlayerData(Player player)
+    {
+        player.SetPlayerID(m_playerID, m_playerName);
+        if (!string.IsNullOrEmpty(m_inventoryData)) player.GetInventory().Load(new ZPackage(m_inventoryData));
+    }
 }
 
 public class Game : MonoBehaviour
 {
     public static Game instance;
-    public static float m_localDamgeTakenRate = 1f, m_playerDamageRate = 1f, m_enemySpeedSize = 1f;
+    public static float m_localDamgeTakenRate = 1f;
     static bool m_pause; static float s_timeScaleBeforePause = 1f;
     static PlayerProfile m_profile;
     public bool m_firstSpawn = true, m_shuttingDown;
     public Vector3 m_spawnPoint = Vector3.zero;
-    public GameObject m_playerPrefab;
     void Awake() { instance = this; if (m_profile == null) SetProfile("player", FileHelpers.FileSource.Local); }
     void Start() { if (!Player.m_localPlayer) SpawnPlayer(m_spawnPoint); }
     void OnDestroy() { if (instance == this) instance = null; }
@@ -156,7 +154,7 @@ public class Game : MonoBehaviour
     // Places the local player from the "Player" prefab on the ground at the spawn point.
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
-        GameObject prefab = m_playerPrefab ? m_playerPrefab : ZNetScene.instance ? ZNetScene.instance.GetPrefab("Player") : null;
+        GameObject prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab("Player") : null;
         if (!prefab) { System.Console.WriteLine("Game: no Player prefab"); return null; }
         if (ZoneSystem.instance) spawnPoint.y = ZoneSystem.instance.GetGroundHeight(spawnPoint);
         Player player = Instantiate(prefab, spawnPoint, Quaternion.identity).GetComponent<Player>();
@@ -165,9 +163,8 @@ public class Game : MonoBehaviour
         m_firstSpawn = false; m_profile.m_firstSpawn = false;
         return player;
     }
-    public void SavePlayerProfile(bool setLogoutPoint)
+    public void SavePlayerProfile()
     {
-        if (setLogoutPoint && Player.m_localPlayer) { m_profile.m_logoutPoint = Player.m_localPlayer.transform.position; m_profile.m_haveLogoutPoint = true; }
         if (Player.m_localPlayer) m_profile.SavePlayerData(Player.m_localPlayer);
         m_profile.Save();
     }
@@ -176,7 +173,7 @@ public class Game : MonoBehaviour
     public void Logout()
     {
         if (m_shuttingDown) return; m_shuttingDown = true;
-        SavePlayerProfile(true);
+        SavePlayerProfile();
         if (ZNet.m_world != null && ZNet.instance) { ZNet.m_world.m_netTime = ZNet.instance.m_netTime; ZNet.m_world.SaveWorldMetaData(); }
         if (ZNetScene.instance) ZNetScene.instance.Shutdown();
         if (Player.m_localPlayer) Destroy(Player.m_localPlayer.gameObject);
@@ -187,7 +184,6 @@ public class Game : MonoBehaviour
     public static void Unpause() { if (!m_pause) return; m_pause = false; Time.timeScale = s_timeScaleBeforePause; }
     public static bool IsPaused() => m_pause;
     public static bool CanPause() => ZNet.IsSinglePlayer;
-    public bool IsShuttingDown() => m_shuttingDown;
 }
 
 public class FejdStartup : MonoBehaviour
@@ -212,7 +208,7 @@ public class FejdStartup : MonoBehaviour
         WorldPrefabs.Build();
         if (!ZNetScene.instance) { var go = new GameObject("_ZNetScene"); DontDestroyOnLoad(go); go.AddComponent<ZNetScene>(); }
         if (!ObjectDB.instance) { var go = new GameObject("_ObjectDB"); DontDestroyOnLoad(go); go.AddComponent<ObjectDB>(); }
-        if (!Console.instance) { var go = new GameObject("_Console"); DontDestroyOnLoad(go); go.AddComponent<Console>(); }
+        Console.GetOrCreate();
         if (!MessageHud.instance) { var go = new GameObject("_MessageHud"); DontDestroyOnLoad(go); go.AddComponent<MessageHud>(); }
         VanillaContent.Load();
         foreach (var p in WorldPrefabs.NetPrefabs) ZNetScene.instance.AddPrefab(p, true);
@@ -259,9 +255,7 @@ public class FejdStartup : MonoBehaviour
 
 public class EnvSetup
 {
-    public string m_name = ""; public bool m_default, m_isWet, m_isFreezing, m_isFreezingAtNight, m_isCold, m_isColdAtNight = true, m_alwaysDark, m_psystemsOutsideOnly;
-    public Color m_ambColorNight = Color.gray, m_ambColorDay = Color.white, m_fogColorDay = Color.white, m_fogColorNight = Color.gray, m_sunColorDay = Color.white, m_sunColorNight = Color.black;
-    public float m_fogDensityDay = 0.001f, m_fogDensityNight = 0.006f, m_lightIntensityDay = 1.2f, m_lightIntensityNight, m_windMin, m_windMax = 1f, m_rainCloudAlpha, m_ambientVol = 0.3f;
+    public string m_name = ""; public bool m_isWet, m_psystemsOutsideOnly; public float m_rainCloudAlpha, m_ambientVol = 0.3f;
     public GameObject[] m_psystems = new GameObject[0]; public GameObject m_envObject;
     public AudioClip m_ambientLoop; public string m_ambientList = "";
     public EnvSetup Clone() => (EnvSetup)MemberwiseClone();
@@ -284,9 +278,7 @@ public class EnvMan : MonoBehaviour
     }
     void OnDestroy() { if (instance == this) instance = null; }
     public EnvSetup GetEnv(string name) => m_environments.FirstOrDefault(e => e.m_name == name);
-    public EnvSetup GetDefaultEnv() => m_environments.FirstOrDefault(e => e.m_default) ?? GetEnv("Clear");
     public EnvSetup GetCurrentEnvironment() => !string.IsNullOrEmpty(m_debugEnv) ? GetEnv(m_debugEnv) : m_currentEnv;
-    public void SetForceEnvironment(string env) { m_debugEnv = env ?? ""; }
     public string GetCurrentEnvironmentName() => GetCurrentEnvironment()?.m_name ?? "";
     // Visible day: raw 0.15..0.85 stretches over 0.25..0.75, the two night pieces share the rest.
     public float RescaleDayFraction(float fraction)
@@ -297,20 +289,12 @@ public class EnvMan : MonoBehaviour
     }
     public float GetRawDayFraction() { double t = ZNet.instance ? ZNet.instance.GetTimeSeconds() : 0.0; return (float)(t % m_dayLengthSec / m_dayLengthSec); }
     public float GetDayFraction() => m_debugTimeOfDay ? m_debugTime : RescaleDayFraction(GetRawDayFraction());
-    public int GetDay(double time) => (int)(time / m_dayLengthSec);
-    public int GetCurrentDay() => GetDay(ZNet.instance ? ZNet.instance.GetTimeSeconds() : 0.0);
     public bool IsTimeSkipping() => m_skipTime;
-    public static bool IsDaylight() { if (!instance) return true; float f = instance.GetDayFraction(); return f >= 0.25f && f <= 0.75f && !(instance.GetCurrentEnvironment()?.m_alwaysDark ?? false); }
+    public static bool IsDaylight() { if (!instance) return true; float f = instance.GetDayFraction(); return f >= 0.25f && f <= 0.75f; }
     public static bool IsNight() => !IsDaylight();
-    public static bool IsDay() => IsDaylight();
     public static bool IsWet() => instance && (instance.GetCurrentEnvironment()?.m_isWet ?? false);
-    public static bool IsCold() => instance && ((instance.GetCurrentEnvironment()?.m_isCold ?? false) || IsNight() && (instance.GetCurrentEnvironment()?.m_isColdAtNight ?? false));
-    public static bool IsFreezing() => instance && (instance.GetCurrentEnvironment()?.m_isFreezing ?? false);
-    public Vector3 GetWindDir() => new Vector3(1f, 0f, 0f);
-    public float GetWindIntensity() { var e = GetCurrentEnvironment(); return e == null ? 0f : (e.m_windMin + e.m_windMax) * 0.5f; }
 }
 
-[Flags]
 public enum LiquidType { Water = 0, Tar = 1, All = 10 }
 
 public class WaterVolume : MonoBehaviour
@@ -319,7 +303,6 @@ public class WaterVolume : MonoBehaviour
     public MeshRenderer m_waterSurface;
     public LiquidType m_liquidType = LiquidType.Water;
     public Vector3 m_size = new Vector3(64f, 64f, 64f);
-    public bool m_useGlobalWind = true;
     void Awake() { Instances.Add(this); }
     void OnDestroy() { Instances.Remove(this); }
     public LiquidType GetLiquidType() => m_liquidType;
@@ -333,7 +316,6 @@ public class WaterVolume : MonoBehaviour
 
 public class Floating : MonoBehaviour
 {
-    public float m_waterLevelOffset, m_forceDistance = 1f, m_force = 0.5f, m_balanceForceFraction = 0.02f, m_damping = 0.05f;
     public static float GetLiquidLevel(Vector3 point, float waveFactor = 1f, LiquidType type = LiquidType.All)
     {
         foreach (var v in WaterVolume.Instances) if (v && v.isActiveAndEnabled && (type == LiquidType.All || v.m_liquidType == type) && v.Contains(point)) return v.GetWaterSurface(point, waveFactor);
@@ -345,25 +327,21 @@ public class Floating : MonoBehaviour
         foreach (var v in WaterVolume.Instances) if (v && v.isActiveAndEnabled && v.Contains(point)) { previousAndOut = v; return v.GetWaterSurface(point); }
         previousAndOut = null; return -10000f;
     }
-    public bool IsInWater() => GetLiquidLevel(transform.position + Vector3.up * m_waterLevelOffset) > transform.position.y;
 }
 
 public class Heightmap : MonoBehaviour
 {
     [Flags] public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895 }
-    [Flags] public enum BiomeArea { Edge = 1, Median = 2, Everything = 3 }
     public static readonly List<Heightmap> Instances = new List<Heightmap>();
-    public int m_width = 64; public float m_scale = 1f;
+    public int m_width = 64;
     void Awake() { Instances.Add(this); }
     void OnDestroy() { Instances.Remove(this); }
     public static Heightmap FindHeightmap(Vector3 point) => Instances.FirstOrDefault(h => h && h.IsPointInside(point));
     public static Biome FindBiome(Vector3 point) => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.Meadows;
-    public static bool GetHeight(Vector3 point, out float height) { height = WorldGenerator.GetTerrainHeight(point.x, point.z); return FindHeightmap(point) != null; }
-    public bool IsPointInside(Vector3 point, float radius = 0f)
-    { float half = m_width * m_scale * 0.5f; Vector3 c = transform.position; return point.x >= c.x - half - radius && point.x <= c.x + half + radius && point.z >= c.z - half - radius && point.z <= c.z + half + radius; }
+    public bool IsPointInside(Vector3 point)
+    { float half = m_width * 0.5f; Vector3 c = transform.position; return point.x >= c.x - half && point.x <= c.x + half && point.z >= c.z - half && point.z <= c.z + half; }
     public Biome GetBiome(Vector3 point) => FindBiome(point);
     public float GetHeight(float x, float z) => WorldGenerator.GetTerrainHeight(x, z);
-    public bool GetWorldHeight(Vector3 point, out float height) { height = GetHeight(point.x, point.z); return IsPointInside(point); }
 }
 
 // The world's shape: flat land at the physics ground level around the spawn (meadows, forest further out), a coast from
@@ -375,9 +353,7 @@ public class WorldGenerator
     public static float Land => Physics.groundLevel;
     public static float WaterLevel => Land - 2f;
     public static float SeaFloor => Land - 30f;
-    World m_world;
-    public WorldGenerator(World world) { m_world = world; }
-    public static void Initialize(World world) { instance = new WorldGenerator(world); }
+    public static void Initialize(World world) { instance = new WorldGenerator(); }
     public static float GetTerrainHeight(float x, float z)
     {
         if (x <= CoastStart) return Land;
@@ -385,7 +361,6 @@ public class WorldGenerator
         return Mathf.Lerp(Land, SeaFloor, (x - CoastStart) / (CoastEnd - CoastStart));
     }
     public float GetHeight(float wx, float wy) => GetTerrainHeight(wx, wy);
-    public float GetHeight(float wx, float wy, out Color mask) { mask = Color.black; return GetTerrainHeight(wx, wy); }
     public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
     public Heightmap.Biome GetBiome(float wx, float wy)
     {
@@ -394,7 +369,6 @@ public class WorldGenerator
         if (r < 1000f) return Heightmap.Biome.Meadows;
         return r < 2000f ? Heightmap.Biome.BlackForest : Heightmap.Biome.Plains;
     }
-    public int GetSeed() => m_world != null ? m_world.m_seed : 0;
 }
 
 public class ZoneSystem : MonoBehaviour
@@ -408,16 +382,11 @@ public class ZoneSystem : MonoBehaviour
     GameObject m_sea, m_terrain;
     [Serializable] public class ZoneVegetation
     {
-        public string m_name = "veg"; public GameObject m_prefab; public bool m_enable = true; public float m_min, m_max = 10f, m_scaleMin = 1f, m_scaleMax = 1f;
-        public Heightmap.Biome m_biome; public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything; public bool m_inForest, m_forcePlacement;
-        public float m_minAltitude = -1000f, m_maxAltitude = 1000f, m_groupRadius; public int m_groupSizeMin = 1, m_groupSizeMax = 1;
-        public ZoneVegetation Clone() => (ZoneVegetation)MemberwiseClone();
+        public string m_name = "veg"; public GameObject m_prefab; public bool m_enable = true, m_inForest; public float m_scaleMin = 1f, m_scaleMax = 1f; public Heightmap.Biome m_biome;
     }
     [Serializable] public class ZoneLocation
     {
-        public string m_prefabName = ""; public bool m_enable = true; public Heightmap.Biome m_biome; public int m_quantity = 1; public float m_minAltitude, m_maxAltitude = 1000f;
-        public bool m_unique, m_centerFirst; public string m_group = "";
-        public ZoneLocation Clone() => (ZoneLocation)MemberwiseClone();
+        public string m_prefabName = ""; public bool m_enable = true; public Heightmap.Biome m_biome; public int m_quantity = 1;
     }
     void Awake()
     {
@@ -431,14 +400,10 @@ public class ZoneSystem : MonoBehaviour
     }
     void OnDestroy() { if (instance == this) instance = null; }
     public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + ZoneSize / 2f) / ZoneSize), Mathf.FloorToInt((point.z + ZoneSize / 2f) / ZoneSize));
-    public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * ZoneSize, 0f, id.y * ZoneSize);
     public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
     public bool IsZoneLoaded(Vector2i zoneID) => ZNetScene.InActiveArea(zoneID, ZNet.instance ? ZNet.instance.GetReferencePosition() : Vector3.zero);
-    public bool IsActiveAreaLoaded() => true;
     public float GetGroundHeight(Vector3 p) => WorldGenerator.GetTerrainHeight(p.x, p.z);
     public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return IsZoneLoaded(p); }
-    public bool GetGroundHeight(Vector3 p, out float height, out Vector3 normal) { normal = Vector3.up; return GetGroundHeight(p, out height); }
-    public bool FindFloor(Vector3 p, out float height) => GetSolidHeight(p, out height, 1000);
     static int SolidMask => LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
     // Highest solid surface under the point (from heightMargin above it): objects first, else the terrain.
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
@@ -448,18 +413,13 @@ public class ZoneSystem : MonoBehaviour
         if (Physics.Raycast(from, Vector3.down, out RaycastHit hit, heightMargin * 2f + Mathf.Max(0f, p.y - ground) + 10f, SolidMask) && hit.point.y > ground) height = hit.point.y;
         return IsZoneLoaded(p);
     }
-    public bool GetSolidHeight(Vector3 p, out float height, out Vector3 normal) { normal = Vector3.up; return GetSolidHeight(p, out height); }
-    public float GetSolidHeight(Vector3 p) { GetSolidHeight(p, out float h); return h; }
-    public bool IsBlocked(Vector3 p) => false;
 }
 
 public class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance;
-    public float m_distance = 40f, m_grassPatchSize = 10f;
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
-    public void ResetGrass(Vector3 center, float radius) { }
 }
 
 public class SpawnSystemList : MonoBehaviour
@@ -471,29 +431,23 @@ public class SpawnSystem : MonoBehaviour
 {
     [Serializable] public class SpawnData
     {
-        public string m_name = ""; public bool m_enabled = true; public GameObject m_prefab; public Heightmap.Biome m_biome; public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
-        public int m_maxSpawned = 1, m_groupSizeMin = 1, m_groupSizeMax = 1, m_minLevel = 1, m_maxLevel = 1; public float m_spawnInterval = 4f, m_spawnChance = 100f, m_spawnDistance = 10f, m_groupRadius = 3f;
-        public bool m_spawnAtNight = true, m_spawnAtDay = true, m_huntPlayer; public float m_minAltitude = -1000f, m_maxAltitude = 1000f; public string m_requiredGlobalKey = "", m_requiredEnvironments = "";
-        public SpawnData Clone() => (SpawnData)MemberwiseClone();
+        public string m_name = ""; public bool m_enabled = true; public GameObject m_prefab; public Heightmap.Biome m_biome;
     }
     public List<SpawnSystemList> m_spawnLists = new List<SpawnSystemList>();
-    public float m_levelUpChance = 10f;
 }
 
 public class AudioMan : MonoBehaviour
 {
     public static AudioMan instance;
-    public UnityEngine.Audio.AudioMixerGroup m_ambientMixer, m_masterMixer;
+    public UnityEngine.Audio.AudioMixerGroup m_ambientMixer;
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
-    public static float GetSFXVolume() => 1f;
 }
 
 public class ZSFX : MonoBehaviour
 {
     public AudioClip[] m_audioClips = new AudioClip[0];
-    public bool m_playOnAwake = true, m_randomPan, m_useVibration; public float m_minPitch = 1f, m_maxPitch = 1f, m_minVol = 1f, m_maxVol = 1f, m_minDelay, m_maxDelay, m_vol = 1f;
-    public string m_name = "";
+    public bool m_playOnAwake = true, m_useVibration; public float m_minPitch = 1f, m_maxPitch = 1f, m_minVol = 1f, m_maxVol = 1f, m_minDelay, m_maxDelay;
     AudioSource m_audioSource;
     void Awake() { m_audioSource = GetComponent<AudioSource>(); if (m_playOnAwake) Play(); }
     // Picks one of the clips at random pitch and volume and hands it to the AudioSource.
@@ -504,18 +458,16 @@ public class ZSFX : MonoBehaviour
         if (!m_audioSource || clips.Length == 0) return;
         m_audioSource.clip = clips[UnityEngine.Random.Range(0, clips.Length)];
         m_audioSource.pitch = UnityEngine.Random.Range(m_minPitch, m_maxPitch);
-        m_audioSource.volume = UnityEngine.Random.Range(m_minVol, m_maxVol) * m_vol;
+        m_audioSource.volume = UnityEngine.Random.Range(m_minVol, m_maxVol);
         m_audioSource.Play();
     }
     public void Stop() { if (m_audioSource) m_audioSource.Stop(); }
     public bool IsPlaying() => m_audioSource && m_audioSource.isPlaying;
-    public void FadeOut() => Stop();
-    public void SetVolumeModifier(float v) { m_vol = v; }
 }
 
 public class LightFlicker : MonoBehaviour
 {
-    public float m_flickerIntensity = 0.1f, m_flickerSpeed = 10f, m_movement = 0.1f, m_ttl, m_fadeInDuration = 0.2f, m_fadeOutDuration = 0.2f;
+    public float m_flickerIntensity = 0.1f, m_flickerSpeed = 10f;
     Light m_light; float m_baseIntensity;
     void Awake() { m_light = GetComponent<Light>(); if (m_light) m_baseIntensity = m_light.intensity; }
     void Update() { if (m_light) m_light.intensity = m_baseIntensity * (1f + Mathf.Sin(Time.time * m_flickerSpeed) * m_flickerIntensity); }

@@ -1,5 +1,4 @@
-// Stands in for the game's vanilla content: blank placeholder prefabs (creatures, items, projectiles, world objects, effects) and
-// status effects that the plug-in looks up by name, held as inactive templates and registered into ObjectDB and ZNetScene.
+// Stands in for the game's vanilla content: blank placeholder prefabs and status effects the plug-in looks up by name, held as inactive templates and registered into ObjectDB and ZNetScene.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -55,7 +54,7 @@ public static class VanillaContent
     {
         var go = Node(name, null); go.layer = LayerMask.NameToLayer(layer); if (net) go.AddComponent<ZNetView>(); Prefabs[name] = go; return go;
     }
-    static T Add<T>(GameObject go) where T : Component => go.GetComponent<T>() ?? go.AddComponent<T>();
+    static T Add<T>(GameObject go) where T : Component { var c = go.GetComponent<T>(); return c ? c : go.AddComponent<T>(); }
     static Material Mat(string name, string shader = "Standard")
     {
         if (!mats.TryGetValue(name, out var m)) mats[name] = m = new Material(Shader.Find(shader)) { name = name };
@@ -94,6 +93,11 @@ public static class VanillaContent
         var em = ps.emission; em.enabled = true; em.rateOverTime = 20f;
         return ps;
     }
+    // Makes every system under the prefab a narrow forward cone (local +z), as a breath or jet.
+    static void Cone(GameObject go, float angle, float speed)
+    {
+        foreach (var ps in go.GetComponentsInChildren<ParticleSystem>(true)) { var sh = ps.shape; sh.shapeType = ParticleSystemShapeType.Cone; sh.angle = angle; sh.radius = .1f; var m = ps.main; m.startSpeed = speed; m.startLifetime = .8f; m.loop = true; }
+    }
     static ZSFX Sound(GameObject go, params string[] clipNames)
     {
         var src = Add<AudioSource>(go); src.playOnAwake = false; src.spatialBlend = 1f;
@@ -128,7 +132,7 @@ public static class VanillaContent
         Vfx("vfx_Burning", "flames:fire", "smoke:fire_smoke"); Glow(Get("vfx_Burning"), "light", new Color(1f, .5f, .1f));
         Vfx("vfx_Burning_blue", "flames:fire_blue", "embers:fire_blue_embers"); Glow(Get("vfx_Burning_blue"), "light", new Color(.3f, .5f, 1f));
         Sound(Node(Get("vfx_Burning_blue"), "sfx_ui_player_firedamage_ignite"), "fire_ignite_01");
-        Vfx("vfx_Cold", "mist:cold_mist", "flakes:snowflakes"); Vfx("vfx_dragon_coldbreath", "breath:dragon_breath", "ice:dragon_breath_ice"); Glow(Get("vfx_dragon_coldbreath"), "light", new Color(.6f, .8f, 1f), false);
+        Vfx("vfx_Cold", "mist:cold_mist", "flakes:snowflakes"); Vfx("vfx_dragon_coldbreath", "breath:dragon_breath", "ice:dragon_breath_ice"); Cone(Get("vfx_dragon_coldbreath"), 12f, 12f); Glow(Get("vfx_dragon_coldbreath"), "light", new Color(.6f, .8f, 1f), false);
         Vfx("fx_goblinking_beam_hit", "impact:goblinking_beam_hit", "sparks:goblinking_beam_sparks"); Glow(Get("fx_goblinking_beam_hit"), "light", new Color(1f, .4f, .1f));
         Vfx("fx_goblinking_nova", "ring:goblinking_nova"); Particles(Get("fx_goblinking_nova"), "smoke", "Yaggesmoke", "Unlit/Transparent"); Sound(Node(Get("fx_goblinking_nova"), "sfx"), "goblinking_nova_01");
         Vfx("fx_fireball_staff_explosion", "blast:fireball_explosion", "smoke:fireball_smoke"); Glow(Get("fx_fireball_staff_explosion"), "light", new Color(1f, .6f, .2f));

@@ -21,7 +21,6 @@ public class ZInput
         var s = Get(name); if (s.held == down) return; s.held = down;
         if (down) { s.downFrame = Time.frameCount; s.downSeen = -1; } else { s.upFrame = Time.frameCount; s.upSeen = -1; }
     }
-    public static void ReleaseAll() { foreach (var k in s_buttons.Keys.ToList()) SetButton(k, false); }
     static bool Edge(ref int seen, int frame)
     {
         int now = Time.frameCount; if (now > frame + 1) return false;
@@ -30,18 +29,11 @@ public class ZInput
     public static bool GetButton(string name) => s_buttons.TryGetValue(name, out var s) && s.held;
     public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out var s) && s.held && Edge(ref s.downSeen, s.downFrame);
     public static bool GetButtonUp(string name) => s_buttons.TryGetValue(name, out var s) && !s.held && Edge(ref s.upSeen, s.upFrame);
-    public static bool GetButtonPressedTimer(string name, out float t) { t = 0f; return GetButton(name); }
     public static Vector2 GetJoyLeftStick(bool smooth = true) => s_joyLeftStick;
-    public static float GetJoyLeftStickX(bool smooth = true) => s_joyLeftStick.x;
-    public static float GetJoyLeftStickY(bool smooth = true) => s_joyLeftStick.y;
     public static float GetJoyRightStickX(bool smooth = true) => s_joyRightStickX;
     public static float GetJoyRightStickY(bool smooth = true) => s_joyRightStickY;
     public static Vector2 GetMouseDelta() => s_mouseDelta;
-    public static float GetMouseScrollWheel() => 0f;
     public static bool IsMouseActive() => s_mouseActive;
-    public static bool IsGamepadActive() => !s_mouseActive;
-    public static bool IsGamepadEnabled() => false;
-    public static string GetBoundKeyString(string name, bool emptyNoKeyboard = false) => name == "Use" ? "E" : name;
 }
 
 public class Localization
@@ -52,7 +44,6 @@ public class Localization
         { "KEY_Use", "E" }, { "KEY_Attack", "Mouse0" }, { "KEY_Block", "Mouse1" }, { "KEY_Jump", "Space" },
         { "item_stone", "Stone" }, { "item_leatherscraps", "Leather scraps" }, { "item_wood", "Wood" },
     };
-    public void AddWord(string key, string value) { m_translations[key.TrimStart('$')] = value; }
     public string TranslateSingleId(string word) => m_translations.TryGetValue(word, out var t) ? t : "[" + word + "]";
     // Replaces each $token (letters, digits and underscores) with its translation; unknown tokens show as [token].
     public string Localize(string text)
@@ -88,7 +79,6 @@ public class MessageHud : MonoBehaviour
         text = Localization.instance.Localize(text); if (amount > 1) text += " x" + amount;
         m_log.Add(text); System.Console.WriteLine("[" + type + "] " + text);
     }
-    public void QueueUnlockMsg(Sprite icon, string topic, string description) => ShowMessage(MessageType.TopLeft, topic + ": " + description);
 }
 
 public class Console : MonoBehaviour
@@ -100,10 +90,14 @@ public class Console : MonoBehaviour
     bool m_visible;
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
+    public static Console GetOrCreate()
+    {
+        if (!instance) { var go = new GameObject("_Console"); DontDestroyOnLoad(go); go.AddComponent<Console>(); }
+        return instance;
+    }
     public static bool IsVisible() => instance && instance.m_visible;
     public void SetVisible(bool visible) { m_visible = visible; }
     public void Print(string text) { m_chatBuffer.Add(text); System.Console.WriteLine(text); }
-    public void AddString(string text) => Print(text);
     // One line typed into the console: echoed, then run.
     public void InputText(string text) { Print("> " + text); TryRunCommand(text); }
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
@@ -179,7 +173,6 @@ public class Minimap : MonoBehaviour
     void OnDestroy() { if (instance == this) instance = null; }
     public static bool InTextInput() => instance && instance.m_mode == MapMode.Large && instance.m_nameInput;
     public static bool IsOpen() => instance && instance.m_mode == MapMode.Large;
-    public void SetMapMode(MapMode mode) { m_mode = mode; }
 }
 
 public class TextInput : MonoBehaviour
@@ -202,7 +195,6 @@ public class StoreGui : MonoBehaviour
 public class HotkeyBar : MonoBehaviour
 {
     public float m_elementSpace = 70f;
-    public int m_selected;
 }
 
 public class Hud : MonoBehaviour
@@ -219,14 +211,13 @@ public class Hud : MonoBehaviour
     }
     void OnDestroy() { if (instance == this) instance = null; }
     void Update() { bool show = !m_userHidden; if (m_rootObject.activeSelf != show) m_rootObject.SetActive(show); }
-    public static bool IsUserHidden() => instance && instance.m_userHidden;
     public static bool InRadial() => false;
     public static bool IsPieceSelectionVisible() => false;
 }
 
 public class InventoryGrid : MonoBehaviour
 {
-    public Inventory m_inventory; public int m_width = 8, m_height = 4; public float m_elementSpace = 70f;
+    public Inventory m_inventory;
     public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem) { m_inventory = inventory; }
     public Inventory GetInventory() => m_inventory;
     // Drops the dragged item (or part of its stack) on a cell of this grid; false when the cell holds that same item.
@@ -286,7 +277,6 @@ public class InventoryGui : MonoBehaviour
         SetupDragItem(null, null, 1);
     }
     public void OnTakeAll() { if (m_currentContainer && Player.m_localPlayer) m_currentContainer.TakeAll(Player.m_localPlayer); }
-    public void OnStackAll() { if (m_currentContainer) m_currentContainer.StackAll(); }
     void Update()
     {
         if (m_currentContainer == null && !ReferenceEquals(m_currentContainer, null)) CloseContainer();
@@ -301,16 +291,14 @@ public class EnemyHud : MonoBehaviour
     public static EnemyHud instance;
     public class HudData
     {
-        public Character m_character; public GameObject m_gui; public RectTransform m_healthRoot; public Text m_name; public Text m_level; public float m_hoverTimer = 99999f;
-        public float m_health, m_maxHealth;
+        public Character m_character; public GameObject m_gui; public Text m_name; public float m_health, m_maxHealth;
     }
-    public float m_maxShowDistance = 30f, m_hoverShowDuration = 60f;
+    public float m_maxShowDistance = 30f;
     public GameObject m_hudRoot;
     Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
     void Awake() { instance = this; m_hudRoot = new GameObject("EnemyHuds", typeof(RectTransform)); m_hudRoot.transform.SetParent(transform, false); }
     void OnDestroy() { if (instance == this) instance = null; }
     void LateUpdate() { UpdateHuds(Player.m_localPlayer, Time.deltaTime); }
-    public Dictionary<Character, HudData> GetHuds() => m_huds;
     // One bar per living creature within m_maxShowDistance of the player: name and health, removed when it dies, leaves or is destroyed.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateHuds(Player player, float dt)
@@ -337,27 +325,25 @@ public class EnemyHud : MonoBehaviour
         hud.m_gui = new GameObject("EnemyHud " + c.name, typeof(RectTransform)); hud.m_gui.transform.SetParent(m_hudRoot.transform, false);
         var nameGo = new GameObject("Name", typeof(RectTransform)); nameGo.transform.SetParent(hud.m_gui.transform, false);
         hud.m_name = nameGo.AddComponent<Text>(); hud.m_name.text = Localization.instance.Localize(c.m_name);
-        hud.m_healthRoot = (RectTransform)new GameObject("Health", typeof(RectTransform)).transform; hud.m_healthRoot.SetParent(hud.m_gui.transform, false);
         return hud;
     }
 }
 
 public class CamShaker : MonoBehaviour
 {
-    public float m_strength = 1f, m_range = 50f, m_delay, m_duration; public bool m_continous, m_localOnly;
+    public float m_strength = 1f, m_range = 50f; public bool m_continous;
     void Start() { if (GameCamera.instance) GameCamera.instance.AddShake(transform.position, m_range, m_strength, m_continous); }
 }
 
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
-    public float m_distance = 4f, m_minDistance = 1f, m_maxDistance = 6f, m_height = 1.6f, m_nearClipPlaneMin = 0.1f, m_fov = 65f;
+    public float m_distance = 4f, m_minDistance = 1f, m_maxDistance = 6f;
     public LayerMask m_blockCameraMask; public bool m_freeFly;
     public Vector3 m_shakeOffset; float m_shakeIntensity, m_shakeTimer;
-    Camera m_camera;
     void Awake()
     {
-        instance = this; m_camera = GetComponent<Camera>();
+        instance = this;
         m_blockCameraMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
     }
     void OnDestroy() { if (instance == this) { instance = null; Cursor.visible = true; Cursor.lockState = CursorLockMode.None; } }
@@ -387,5 +373,4 @@ public class GameCamera : MonoBehaviour
         if (Physics.Raycast(eye, -look.normalized, out RaycastHit hit, m_distance, m_blockCameraMask)) pos = hit.point + look.normalized * 0.2f;
         transform.position = pos + m_shakeOffset; transform.rotation = Quaternion.LookRotation(look.normalized);
     }
-    public Vector3 GetCameraPosition() => transform.position;
 }

@@ -43,11 +43,7 @@ public class ZPackage
     public void Clear() { m_stream.SetLength(0); m_stream.Position = 0; }
     public void Write(ZPackage pkg) { Write(pkg.GetArray()); }
     public void Write(byte[] array) { m_writer.Write(array.Length); m_writer.Write(array); }
-    public void Write(byte data) { m_writer.Write(data); }
-    public void Write(sbyte data) { m_writer.Write(data); }
-    public void Write(char data) { m_writer.Write(data); }
     public void Write(bool data) { m_writer.Write(data); }
-    public void Write(short data) { m_writer.Write(data); }
     public void Write(int data) { m_writer.Write(data); }
     public void Write(uint data) { m_writer.Write(data); }
     public void Write(long data) { m_writer.Write(data); }
@@ -61,11 +57,7 @@ public class ZPackage
     public void Write(Quaternion q) { m_writer.Write(q.x); m_writer.Write(q.y); m_writer.Write(q.z); m_writer.Write(q.w); }
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public byte ReadByte() => m_reader.ReadByte();
-    public sbyte ReadSByte() => m_reader.ReadSByte();
-    public char ReadChar() => m_reader.ReadChar();
     public bool ReadBool() => m_reader.ReadBoolean();
-    public short ReadShort() => m_reader.ReadInt16();
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
@@ -80,7 +72,6 @@ public class ZPackage
     public string GetBase64() => Convert.ToBase64String(GetArray());
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public void SetPos(int pos) { m_stream.Position = pos; }
-    public int GetPos() => (int)m_stream.Position;
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
     // Writes one RPC argument by its runtime type and reads it back by the handler's parameter type.
     internal void WriteObject(object o)
@@ -91,7 +82,6 @@ public class ZPackage
             case int i: Write(i); break; case uint u: Write(u); break; case long l: Write(l); break; case ulong ul: Write(ul); break;
             case float f: Write(f); break; case double d: Write(d); break; case string s: Write(s); break; case ZDOID z: Write(z); break;
             case Vector3 v: Write(v); break; case Quaternion q: Write(q); break; case Vector2i v2: Write(v2); break;
-            case byte by: Write(by); break; case short sh: Write(sh); break; case char ch: Write(ch); break;
             case null: throw new ArgumentNullException("RPC argument");
             default: throw new ArgumentException("ZPackage cannot write " + o.GetType());
         }
@@ -102,7 +92,6 @@ public class ZPackage
         if (t == typeof(int)) return ReadInt(); if (t == typeof(uint)) return ReadUInt(); if (t == typeof(long)) return ReadLong(); if (t == typeof(ulong)) return ReadULong();
         if (t == typeof(float)) return ReadSingle(); if (t == typeof(double)) return ReadDouble(); if (t == typeof(string)) return ReadString(); if (t == typeof(ZDOID)) return ReadZDOID();
         if (t == typeof(Vector3)) return ReadVector3(); if (t == typeof(Quaternion)) return ReadQuaternion(); if (t == typeof(Vector2i)) return ReadVector2i();
-        if (t == typeof(byte)) return ReadByte(); if (t == typeof(short)) return ReadShort(); if (t == typeof(char)) return ReadChar();
         throw new ArgumentException("ZPackage cannot read " + t);
     }
 }
@@ -128,7 +117,7 @@ public class ZDO
 {
     public ZDOID m_uid;
     long m_owner; int m_prefab; Vector3 m_position; Quaternion m_rotation = Quaternion.identity;
-    public bool Persistent = true, Distant; public int Type; public uint DataRevision, OwnerRevision;
+    public bool Persistent = true; public uint DataRevision, OwnerRevision;
     readonly Dictionary<int, float> m_floats = new Dictionary<int, float>(); readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     readonly Dictionary<int, long> m_longs = new Dictionary<int, long>(); readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     readonly Dictionary<int, Vector3> m_vecs = new Dictionary<int, Vector3>(); readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
@@ -149,7 +138,6 @@ public class ZDO
     public void SetPosition(Vector3 pos) { if (m_position == pos) return; m_position = pos; Changed(); }
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) { if (m_rotation == rot) return; m_rotation = rot; Changed(); }
-    public Vector2i GetSector() => ZoneSystem.GetZone(m_position);
     static int H(string name) => name.GetStableHashCode();
     public void Set(string name, float value) => Set(H(name), value);
     public void Set(string name, int value) => Set(H(name), value);
@@ -190,11 +178,6 @@ public class ZDO
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_bytes.TryGetValue(hash, out var v) ? v : defaultValue;
     public ZDOID GetZDOID(KeyValuePair<int, int> hash) { long u = GetLong(hash.Key), i = GetLong(hash.Value); return new ZDOID(u, (uint)i); }
     public ZDOID GetZDOID(int hash) { long u = GetLong(hash), i = GetLong(hash + 1); return new ZDOID(u, (uint)i); }
-    public bool RemoveFloat(int hash) => m_floats.Remove(hash);
-    public bool RemoveInt(int hash) => m_ints.Remove(hash);
-    public bool RemoveLong(int hash) => m_longs.Remove(hash);
-    public bool RemoveVec3(int hash) => m_vecs.Remove(hash);
-    public void Reset() { m_floats.Clear(); m_ints.Clear(); m_longs.Clear(); m_strings.Clear(); m_vecs.Clear(); m_quats.Clear(); m_bytes.Clear(); m_owner = 0; Changed(); }
     public override string ToString() => "ZDO " + m_uid + " prefab " + m_prefab + " owner " + m_owner;
 }
 
@@ -214,8 +197,6 @@ public class ZDOMan
     }
     public ZDO GetZDO(ZDOID id) => !id.IsNone() && m_objectsByID.TryGetValue(id, out var zdo) ? zdo : null;
     public void DestroyZDO(ZDO zdo) { if (zdo != null) m_objectsByID.Remove(zdo.m_uid); }
-    public int NrOfObjects() => m_objectsByID.Count;
-    public List<ZDO> GetAllZDOs() => m_objectsByID.Values.ToList();
     // Hands every ZDO in the active area whose owner is no longer connected to the given peer.
     public void ReleaseNearbyZDOS(Vector3 refPosition, long uid)
     {
@@ -233,7 +214,7 @@ public class ZDOMan
 
 public class ZNetPeer
 {
-    public long m_uid; public string m_playerName = ""; public Vector3 m_refPos; public bool m_server; public ZDOID m_characterID;
+    public long m_uid; public string m_playerName = ""; public bool m_server;
     public ZNetPeer(long uid, string name) { m_uid = uid; m_playerName = name; }
     public bool IsReady() => true;
 }
@@ -261,26 +242,20 @@ public class ZNet : MonoBehaviour
     public long GetUID() => ZDOMan.GetSessionID();
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
     public double GetTimeSeconds() => m_netTime;
-    public float GetWrappedDayTimeSeconds() => (float)(m_netTime % (EnvMan.instance ? EnvMan.instance.m_dayLengthSec : 1200L));
     public void SetNetTime(double time) { m_netTime = time; }
     public List<ZNetPeer> GetPeers() => m_peers;
     public List<ZNetPeer> GetConnectedPeers() => m_peers.Where(p => p.IsReady()).ToList();
     public int GetPeerConnections() => m_peers.Count;
-    public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
     public int GetNrOfPlayers() => Player.GetAllPlayers().Count + m_peers.Count;
     public string GetWorldName() => m_world != null ? m_world.m_name : "";
-    public long GetWorldUID() => m_world != null ? m_world.m_uid : 0L;
     public Vector3 GetReferencePosition() => Player.m_localPlayer ? Player.m_localPlayer.transform.position : (GameCamera.instance ? GameCamera.instance.transform.position : Vector3.zero);
     public bool IsCollectingCrossplay() => false;
-    public static bool IsPasswordDialogShowing() => false;
-    public void Shutdown() { Destroy(gameObject); }
 }
 
 public class ZNetView : MonoBehaviour
 {
     public static ZDO m_initZDO;
-    public bool m_persistent = true, m_distant, m_syncInitialScale;
-    public int m_type;
+    public bool m_persistent = true, m_syncInitialScale;
     ZDO m_zdo;
     readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
     void Awake()
@@ -306,21 +281,22 @@ public class ZNetView : MonoBehaviour
     public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
     public void ClaimOwnership() { if (m_zdo != null) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO() { m_zdo = null; }
-    public void SetPersistent(bool persistent) { m_persistent = persistent; if (m_zdo != null) m_zdo.Persistent = persistent; }
     public void SetLocalScale(Vector3 scale) { transform.localScale = scale; if (m_zdo != null) m_zdo.Set(ZDOVars.s_scaleHash, scale); }
     public GameObject GetPrefab() => ZNetScene.instance ? ZNetScene.instance.GetPrefab(m_zdo != null ? m_zdo.GetPrefab() : Utils.GetPrefabName(gameObject).GetStableHashCode()) : null;
     public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Unregister(string name) { m_functions.Remove(name.GetStableHashCode()); }
-    // Single process: every target is this view, so the handler runs here with the local peer as sender.
-    public void InvokeRPC(long targetID, string method, params object[] parameters) => InvokeRPC(method, parameters);
+    // One process: a call for everybody or for this peer runs here; a call for the object goes to its owner, so it runs here only when this peer owns it.
+    public void InvokeRPC(long targetID, string method, params object[] parameters)
+    { if (targetID == ZRoutedRpc.Everybody || targetID == ZDOMan.GetSessionID()) HandleRPC(ZDOMan.GetSessionID(), method, parameters); }
     public void InvokeRPC(string method, params object[] parameters)
+    { if (m_zdo == null || !m_zdo.HasOwner() || m_zdo.IsOwner()) HandleRPC(ZDOMan.GetSessionID(), method, parameters); }
+    public bool HandleRPC(long sender, string method, params object[] parameters)
     {
-        if (!m_functions.TryGetValue(method.GetStableHashCode(), out var f)) return;
-        var args = new object[parameters.Length + 1]; args[0] = ZDOMan.GetSessionID(); Array.Copy(parameters, 0, args, 1, parameters.Length);
-        f.DynamicInvoke(args);
+        if (!m_functions.TryGetValue(method.GetStableHashCode(), out var f)) return false;
+        var args = new object[parameters.Length + 1]; args[0] = sender; Array.Copy(parameters, 0, args, 1, parameters.Length);
+        f.DynamicInvoke(args); return true;
     }
 }
 
@@ -331,14 +307,12 @@ public class ZRoutedRpc
     readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
     readonly bool m_server; long m_id;
     public ZRoutedRpc(bool server) { m_server = server; m_id = ZDOMan.GetSessionID(); instance = this; }
-    public void SetUID(long uid) { m_id = uid; }
     public long GetServerPeerID() => m_server ? m_id : (ZNet.instance ? ZNet.instance.GetPeers().Where(p => p.m_server).Select(p => p.m_uid).FirstOrDefault() : 0L);
     public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Unregister(string name) { m_functions.Remove(name.GetStableHashCode()); }
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
     // Arguments go through a ZPackage as on the wire; a call for everybody or for this peer runs here with sender = this peer.
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
@@ -382,14 +356,10 @@ public class ZNetScene : MonoBehaviour
     }
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var go) && go ? go : null;
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
-    public List<string> GetPrefabNames() => m_namedPrefabs.Values.Where(g => g).Select(g => g.name).ToList();
     internal void AddInstance(ZDO zdo, ZNetView view) { m_instances[zdo] = view; }
     internal void RemoveInstance(ZDO zdo, ZNetView view) { if (m_instances.TryGetValue(zdo, out var v) && v == view) m_instances.Remove(zdo); }
     public GameObject FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var v) && v ? v.gameObject : null;
     public GameObject FindInstance(ZDOID id) => ZDOMan.instance == null ? null : FindInstance(ZDOMan.instance.GetZDO(id));
-    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
-    public IEnumerable<ZNetView> GetInstances() => m_instances.Values.Where(v => v).ToList();
     // Removes a networked object: its ZDO leaves the store, then the GameObject is destroyed (called as scene.Destroy(go), see ZNetSceneExtensions).
     public void DestroyNetObject(GameObject go)
     {
@@ -405,7 +375,6 @@ public class ZNetScene : MonoBehaviour
     public bool IsAreaReady(Vector3 point) => true;
     public static bool InActiveArea(Vector2i zone, Vector3 refPoint) => InActiveArea(zone, ZoneSystem.GetZone(refPoint));
     public static bool InActiveArea(Vector2i zone, Vector2i refCenterZone) => Math.Abs(zone.x - refCenterZone.x) <= 2 && Math.Abs(zone.y - refCenterZone.y) <= 2;
-    public bool OutsideActiveArea(Vector3 point) => !InActiveArea(ZoneSystem.GetZone(point), ZNet.instance ? ZNet.instance.GetReferencePosition() : Vector3.zero);
     // Removes every networked object of the session and forgets the instance map.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shutdown()
@@ -423,7 +392,7 @@ public static class ZNetSceneExtensions
 
 public class ZSyncTransform : MonoBehaviour
 {
-    public bool m_syncPosition = true, m_syncRotation = true, m_syncScale, m_syncBodyVelocity, m_characterParentSync;
+    public bool m_syncPosition = true, m_syncRotation = true, m_syncScale;
     ZNetView m_nview;
     void Awake() { m_nview = GetComponent<ZNetView>(); }
     // The owner writes its transform into the ZDO; other peers would read it back.

@@ -27,12 +27,7 @@ public static class WorldPrefabs
         volume.m_waterSurface = water.AddComponent<MeshRenderer>(); water.AddComponent<MeshFilter>();
         volume.m_waterSurface.sharedMaterial = new Material(Shader.Find("Standard")) { name = "water" };
         foreach (var name in new[] { "Clear", "Twilight_Clear", "Misty", "Rain", "LightRain", "ThunderStorm", "Snow", "SnowStorm", "Bonemass" })
-            Environments.Add(new EnvSetup
-            {
-                m_name = name, m_default = name == "Clear", m_isWet = name.Contains("Rain") || name == "ThunderStorm" || name == "Bonemass",
-                m_isFreezing = name == "SnowStorm", m_isCold = name.StartsWith("Snow"), m_rainCloudAlpha = name == "Bonemass" || name == "ThunderStorm" ? 0.8f : 0f,
-                m_windMin = name == "ThunderStorm" || name == "SnowStorm" ? 0.6f : 0.1f, m_windMax = name == "Clear" ? 0.4f : 1f,
-            });
+            Environments.Add(new EnvSetup { m_name = name, m_isWet = name.Contains("Rain") || name == "ThunderStorm" || name == "Bonemass", m_rainCloudAlpha = name == "Bonemass" || name == "ThunderStorm" ? 0.8f : 0f });
     }
     // The vanilla content the menu's ObjectDB copies: every item prefab and status effect of VanillaContent.
     public static void FillDatabase()

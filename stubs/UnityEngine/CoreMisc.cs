@@ -29,17 +29,17 @@ namespace UnityEngine
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.Normal;
         public static string version { get; set; } = "0.219.16";
         public static string unityVersion => "2022.3.50f1";
-        public static string productName { get; set; } = "Valheim";
-        public static string companyName { get; set; } = "IronGate";
-        public static string identifier { get; set; } = "com.irongate.valheim";
+        public static string productName { get; set; } = "Game";
+        public static string companyName { get; set; } = "Studio";
+        public static string identifier { get; set; } = "com.studio.game";
         public static string buildGUID => "";
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static SystemLanguage systemLanguage => SystemLanguage.English;
         public static NetworkReachability internetReachability => NetworkReachability.NotReachable;
-        public static string dataPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "valheim_Data");
+        public static string dataPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "Game_Data");
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string persistentDataPath { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", "IronGate", "Valheim");
-        public static string temporaryCachePath { get; set; } = Path.Combine(Path.GetTempPath(), "IronGate", "Valheim");
+        public static string persistentDataPath { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", "Studio", "Game");
+        public static string temporaryCachePath { get; set; } = Path.Combine(Path.GetTempPath(), "Studio", "Game");
         public static string consoleLogPath => "";
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)

@@ -1,0 +1,42 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace RenteNix.Test.Tests
+{
+    /// <summary>
+    /// Starts the host example as the README does (the built stubs/Host), in a fresh game folder,
+    /// feeds it the input lines and returns what it printed and its exit code.
+    /// </summary>
+    internal sealed class HostRun
+    {
+        internal string Output;
+        internal int ExitCode;
+        internal string GameFolder;
+
+        internal static HostRun Start(string input, params string[] args) => StartIn(NewGameFolder(), input, args);
+
+        internal static string NewGameFolder()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "rentenix-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "game"));
+            return Path.Combine(root, "game");
+        }
+
+        internal static HostRun StartIn(string gameFolder, string input, params string[] args)
+        {
+            string dir = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs", "Host"))) dir = Path.GetDirectoryName(dir);
+            var info = new ProcessStartInfo("dotnet") { WorkingDirectory = gameFolder, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            info.ArgumentList.Add(Path.Combine(dir, "stubs", "Host", "bin", "Debug", "net10.0", "Host.dll"));
+            foreach (string a in args) info.ArgumentList.Add(a);
+            using var process = Process.Start(info);
+            var error = process.StandardError.ReadToEndAsync();
+            var output = process.StandardOutput.ReadToEndAsync();
+            process.StandardInput.Write(input);
+            process.StandardInput.Close();
+            if (!process.WaitForExit(300_000)) { process.Kill(true); throw new TimeoutException("host did not finish"); }
+            return new HostRun { Output = output.Result + error.Result, ExitCode = process.ExitCode, GameFolder = gameFolder };
+        }
+    }
+}
