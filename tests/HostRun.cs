@@ -25,10 +25,8 @@ namespace RenteNix.Test.Tests
 
         internal static HostRun StartIn(string gameFolder, string input, params string[] args)
         {
-            string dir = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "stubs", "Host"))) dir = Path.GetDirectoryName(dir);
             var info = new ProcessStartInfo("dotnet") { WorkingDirectory = gameFolder, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            info.ArgumentList.Add(Path.Combine(dir, "stubs", "Host", "bin", "Debug", "net10.0", "Host.dll"));
+            info.ArgumentList.Add(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "Host", "debug", "Host.dll")));
             foreach (string a in args) info.ArgumentList.Add(a);
             using var process = Process.Start(info);
             var error = process.StandardError.ReadToEndAsync();
