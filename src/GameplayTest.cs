@@ -369,7 +369,7 @@ static System.Collections.IEnumerator RunNature(Player player)
   // Only a world whose name starts with the MagicTest_ prefix is accepted, so the reservation file
   // cannot point the test at any other world.
   Require(world.StartsWith("MagicTest_",StringComparison.Ordinal),"integration world has reserved name");
-  File.WriteAllText(reservation,world);
+  Directory.CreateDirectory(Path.GetDirectoryName(reservation)); File.WriteAllText(reservation,world);
   var worldObject=World.GetCreateWorld(world,FileHelpers.FileSource.Legacy);
   // Starts a local server with this world before the main scene loads; LoadMainScene is private on
   // the menu object and is called by reflection.

@@ -240,10 +240,10 @@ public class Inventory
     public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
     {
         if (fromInventory == null || item == null || !fromInventory.ContainsItem(item)) return;
-        if (!CanAddItem(item)) return;
+        // An add that is refused leaves the item where it was.
+        if (!CanAddItem(item) || !AddItem(item)) return;
         fromInventory.RemoveItem(item);
         item.m_equipped = false;
-        AddItem(item);
     }
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {

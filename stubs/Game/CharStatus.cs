@@ -161,7 +161,7 @@ public class SE_Poison : StatusEffect
     public float m_damageInterval = 1f, m_baseTTL = 2f, m_TTLPerDamagePlayer = 2f, m_TTLPerDamage = 2f, m_TTLPower = .5f;
     public EffectList m_tickEffect = new EffectList();
     float m_timer, m_damageLeft, m_damagePerHit;
-    // A dose of poison: the damage is dealt in equal parts every interval over a lifetime that grows with the dose.
+    // A dose of poison: the damage is dealt in equal parts every interval over a lifetime that grows with the dose; a new dose keeps the tick rhythm.
     public void AddDamage(float damage)
     {
         if (damage < m_damageLeft) return;
@@ -169,7 +169,7 @@ public class SE_Poison : StatusEffect
         float perDamage = m_character && m_character.IsPlayer() ? m_TTLPerDamagePlayer : m_TTLPerDamage;
         m_ttl = m_baseTTL + Mathf.Pow(damage * perDamage, m_TTLPower);
         int ticks = Mathf.Max(1, (int)(m_ttl / Mathf.Max(.01f, m_damageInterval)));
-        m_damagePerHit = m_damageLeft / ticks; m_timer = 0f; ResetTime();
+        m_damagePerHit = m_damageLeft / ticks; ResetTime();
     }
     public float GetDamageLeft() => m_damageLeft;
     public override void UpdateStatusEffect(float dt)
@@ -235,6 +235,8 @@ public class SEMan
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int sourceId = -1)
     {
         if (nameHash == 0) return null;
+        // A character owned by another peer gets the effect from its owner, not here.
+        if (m_nview && m_nview.GetZDO() != null && !m_nview.IsOwner()) return null;
         var existing = GetStatusEffect(nameHash);
         if (existing) { if (resetTime) existing.ResetTime(); existing.SetLevel(itemLevel, skillLevel); return existing; }
         var template = ObjectDB.instance ? ObjectDB.instance.GetStatusEffect(nameHash) : null;

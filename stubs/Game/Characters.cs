@@ -156,9 +156,10 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
-        if (!m_nview || !m_nview.IsValid()) { RPC_Damage(ZDOMan.GetSessionID(), hit); return; }
+        // The hit travels as a copy, so the caller's HitData keeps its values for other targets.
+        if (!m_nview || !m_nview.IsValid()) { RPC_Damage(ZDOMan.GetSessionID(), hit.Clone()); return; }
         // The damage goes to the owner of the character; a body owned by another peer is damaged there.
-        if (m_nview.IsOwner() || !m_nview.HasOwner()) RPC_Damage(ZDOMan.GetSessionID(), hit);
+        if (m_nview.IsOwner() || !m_nview.HasOwner()) RPC_Damage(ZDOMan.GetSessionID(), hit.Clone());
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
@@ -283,7 +284,8 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
         }
         AddPushbackForce(ref vel);
         m_currentVel = vel;
-        if (m_body && !m_body.isKinematic) m_body.linearVelocity = vel; else transform.position = pos + vel * dt;
+        // A kinematic body ignores velocity, so it stays where it is.
+        if (!m_body) transform.position = pos + vel * dt; else if (!m_body.isKinematic) m_body.linearVelocity = vel;
         UpdateRotation(dt, dir);
         UpdateEyeRotation();
         if (m_zanim)
@@ -330,7 +332,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
         Vector3 wish = m_moveDir * speed + (m_flyUp ? Vector3.up * speed : Vector3.zero) - (m_flyDown ? Vector3.up * speed : Vector3.zero);
         m_currentVel = Vector3.Lerp(m_currentVel, wish, Mathf.Clamp01(dt * 4f * Mathf.Max(.1f, m_acceleration)));
         AddPushbackForce(ref m_currentVel);
-        if (m_body && !m_body.isKinematic) m_body.linearVelocity = m_currentVel; else transform.position += m_currentVel * dt;
+        if (!m_body) transform.position += m_currentVel * dt; else if (!m_body.isKinematic) m_body.linearVelocity = m_currentVel;
         m_groundContact = false; m_maxAirAltitude = transform.position.y;
         UpdateRotation(dt, m_moveDir); UpdateEyeRotation();
     }
@@ -341,11 +343,12 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
         transform.rotation = Quaternion.RotateTowards(transform.rotation, target, turn * dt);
     }
     protected void UpdateEyeRotation() { if (m_eye) m_eye.rotation = Quaternion.LookRotation(m_lookDir); }
-    // Pushes the velocity by the pending knock-back, which then fades out.
+    // Pushes the velocity once by the pending knock-back; the velocity kept from frame to frame then
+    // fades it out as it turns back to the wished movement.
     protected void AddPushbackForce(ref Vector3 velocity)
     {
         if (m_pushForce.sqrMagnitude < 1e-4f) { m_pushForce = Vector3.zero; return; }
-        velocity += m_pushForce; m_pushForce = Vector3.Lerp(m_pushForce, Vector3.zero, .2f);
+        velocity += m_pushForce; m_pushForce = Vector3.zero;
     }
     public virtual void Jump(bool force = false)
     {
@@ -520,7 +523,7 @@ public class Humanoid : Character
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
     {
         var drop = go ? go.GetComponent<ItemDrop>() : null;
-        if (!drop || !drop.CanPickup()) return false;
+        if (!drop || !drop.CanPickup(autoPickupDelay)) return false;
         var item = drop.m_itemData; if (item.m_dropPrefab == null && ObjectDB.instance) item.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(go));
         if (!m_inventory.AddItem(item)) return false;
         m_pickupEffects.Create(transform.position, Quaternion.identity);
@@ -603,7 +606,8 @@ public class Player : Humanoid
     public override float GetStamina() => m_stamina;
     public override void AddStamina(float v) { m_stamina = Mathf.Clamp(m_stamina + v, 0f, GetMaxStamina()); }
     public override void UseStamina(float stamina) { if (stamina <= 0f) return; m_stamina = Mathf.Max(0f, m_stamina - stamina); m_staminaRegenTimer = m_staminaRegenDelay; }
-    public override bool HaveStamina(float amount = 0f) => m_stamina > amount || m_godMode;
+    // God mode keeps the player alive; stamina is still spent and checked.
+    public override bool HaveStamina(float amount = 0f) => m_stamina > amount;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetRunSpeedFactor() => 1f;
     protected override float GetRunFactor() => GetRunSpeedFactor();
@@ -645,7 +649,7 @@ public class Player : Humanoid
         m_moveDir = CanMove() ? world : Vector3.zero;
         if (m_moveDir.sqrMagnitude > .01f && InEmote()) StopEmote();
         m_run = run; m_blocking = blockHold || block; m_blockHold = blockHold;
-        m_attack |= attack; m_attackHold = attackHold; m_secondaryAttack |= secondaryAttack; m_secondaryAttackHold = secondaryAttackHold;
+        m_attack = attack; m_attackHold = attackHold; m_secondaryAttack = secondaryAttack; m_secondaryAttackHold = secondaryAttackHold;
         if (crouch) m_crouchToggled = !m_crouchToggled;
         if (dodge && IsOnGround() && HaveStamina(m_dodgeStaminaUsage)) { UseStamina(m_dodgeStaminaUsage); m_dodgeTimer = .5f; }
         if (jump) Jump();

@@ -104,13 +104,13 @@ public class PlayerProfile
     public void SetName(string name) { m_playerName = name; }
     public long GetPlayerID() => m_playerID;
     public string GetPath() => Path.Combine(Utils.GetSaveDataPath(m_fileSource), "characters_local", m_filename + ".fch");
-    string m_inventoryData = "";
+    string m_inventoryData = "", m_customData = "";
     public bool Save()
     {
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(GetPath()));
-            File.WriteAllText(GetPath(), "name=" + m_playerName + "\nid=" + m_playerID + "\nfirstSpawn=" + m_firstSpawn + "\ninventory=" + m_inventoryData + "\n");
+            File.WriteAllText(GetPath(), "name=" + m_playerName + "\nid=" + m_playerID + "\nfirstSpawn=" + m_firstSpawn + "\ninventory=" + m_inventoryData + "\ncustomData=" + m_customData + "\n");
             return true;
         }
         catch (Exception e) { System.Console.WriteLine("Failed to save profile " + m_filename + ": " + e.Message); return false; }
@@ -121,16 +121,21 @@ public class PlayerProfile
         foreach (var line in File.ReadAllLines(GetPath()))
         {
             int i = line.IndexOf('='); if (i < 0) continue; string k = line.Substring(0, i), v = line.Substring(i + 1);
-            if (k == "name") m_playerName = v; else if (k == "id") m_playerID = long.Parse(v); else if (k == "firstSpawn") m_firstSpawn = bool.Parse(v); else if (k == "inventory") m_inventoryData = v;
+            if (k == "name") m_playerName = v; else if (k == "id") m_playerID = long.Parse(v); else if (k == "firstSpawn") m_firstSpawn = bool.Parse(v); else if (k == "inventory") m_inventoryData = v; else if (k == "customData") m_customData = v;
         }
         return true;
     }
-    // The player's inventory travels in the profile as a base64 ZPackage.
-    public void SavePlayerData(Player player) { var pkg = new ZPackage(); player.GetInventory().Save(pkg); m_inventoryData = pkg.GetBase64(); }
+    // The player's inventory and custom data travel in the profile as base64 ZPackages.
+    public void SavePlayerData(Player player)
+    {
+        var pkg = new ZPackage(); player.GetInventory().Save(pkg); m_inventoryData = pkg.GetBase64();
+        var data = new ZPackage(); data.Write(player.m_customData.Count); foreach (var kv in player.m_customData) { data.Write(kv.Key); data.Write(kv.Value); } m_customData = data.GetBase64();
+    }
     public void LoadPlayerData(Player player)
     {
         player.SetPlayerID(m_playerID, m_playerName);
         if (!string.IsNullOrEmpty(m_inventoryData)) player.GetInventory().Load(new ZPackage(m_inventoryData));
+        if (!string.IsNullOrEmpty(m_customData)) { var data = new ZPackage(m_customData); for (int n = data.ReadInt(); n > 0; n--) player.m_customData[data.ReadString()] = data.ReadString(); }
     }
 }
 
@@ -241,7 +246,8 @@ public class FejdStartup : MonoBehaviour
         Root<ClutterSystem>("_ClutterSystem");
         var cam = Root<GameCamera>("Main Camera"); cam.AddComponent<Camera>(); cam.tag = "MainCamera";
         var gui = Root<Hud>("_GUI");
-        gui.AddComponent<InventoryGui>(); gui.AddComponent<EnemyHud>(); gui.AddComponent<Minimap>(); gui.AddComponent<Menu>(); gui.AddComponent<Chat>(); gui.AddComponent<StoreGui>();
+        gui.AddComponent<InventoryGui>(); gui.AddComponent<EnemyHud>(); gui.AddComponent<Minimap>(); gui.AddComponent<Menu>(); gui.AddComponent<Chat>(); gui.AddComponent<StoreGui>(); gui.AddComponent<UnityEngine.EventSystems.EventSystem>();
+        Root<UnityEngine.EventSystems.EventSystem>("EventSystem").AddComponent<UnityEngine.EventSystems.StandaloneInputModule>();
         Root<Game>("_Game");
         System.Console.WriteLine("Entered world " + ZNet.instance.GetWorldName());
         if (s_menuRoot) Destroy(s_menuRoot); else if (this) Destroy(this);
@@ -393,12 +399,14 @@ public class ZoneSystem : MonoBehaviour
         instance = this; m_waterLevel = WorldGenerator.WaterLevel;
         m_zonePrefab = WorldPrefabs.ZonePrefab; m_vegetation = WorldPrefabs.Vegetation.ToList(); m_locations = WorldPrefabs.Locations.ToList();
         m_terrain = Physics.Ground; if (!m_terrain.GetComponent<Heightmap>()) m_terrain.AddComponent<Heightmap>().m_width = 100000;
+        // The physics ground follows the terrain, so the coast slopes down into the sea.
+        Physics.groundHeight = WorldGenerator.GetTerrainHeight;
         m_sea = new GameObject("Water"); m_sea.transform.SetParent(transform, false);
         m_sea.transform.position = new Vector3(WorldGenerator.CoastStart + 50000f, m_waterLevel, 0f);
         var sea = m_sea.AddComponent<WaterVolume>(); sea.m_size = new Vector3(100000f, 1000f, 100000f);
         int layer = LayerMask.NameToLayer("Water"); if (layer >= 0) m_sea.layer = layer;
     }
-    void OnDestroy() { if (instance == this) instance = null; }
+    void OnDestroy() { if (instance == this) { instance = null; Physics.groundHeight = null; } }
     public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + ZoneSize / 2f) / ZoneSize), Mathf.FloorToInt((point.z + ZoneSize / 2f) / ZoneSize));
     public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
     public bool IsZoneLoaded(Vector2i zoneID) => ZNetScene.InActiveArea(zoneID, ZNet.instance ? ZNet.instance.GetReferencePosition() : Vector3.zero);

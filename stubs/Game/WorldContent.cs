@@ -406,6 +406,9 @@ public static class VanillaContent
             var on = Node(piece.gameObject, "_enabled"); Particles(on, "flames", "fire"); Glow(on, "light", new Color(1f, .6f, .2f)); fire.m_enabledObject = on;
         }
         Static("TarLiquid", new Vector3(6f, .3f, 6f), "tar", "Custom/Water", "Default");
+        // A pond: a trigger box with a water volume whose surface is the object's own height.
+        var pond = Static("Water", new Vector3(6f, .5f, 6f), "water", "Custom/Water", "Water"); pond.GetComponent<BoxCollider>().isTrigger = true;
+        pond.AddComponent<WaterVolume>().m_size = new Vector3(6f, 3f, 6f);
         var crystal = Prefab("Pickable_MountainCaveCrystal", true, "piece"); crystal.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 1f);
         var pick = crystal.AddComponent<Pickable>(); pick.m_itemPrefab = Get("Crystal"); pick.m_amount = 1;
         Model(crystal, "crystal", Box("cave_crystal", new Vector3(.6f, 1.6f, .6f), new Vector3(0, 1f, 0)), Mat("crystal_exterior", "Standard"), Mat("crystal_interior", "Standard"));

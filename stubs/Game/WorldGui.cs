@@ -106,20 +106,7 @@ public class Console : MonoBehaviour
         if (parts.Length == 0) return;
         string name = parts[0]; string[] args = parts.Skip(1).ToArray();
         if (CommandHandler != null && CommandHandler(name, args)) return;
-        switch (name.ToLowerInvariant())
-        {
-            case "help": Print("Commands: help, spawn NAME [count], pos, god, heal, kill, tod FRACTION, env NAME, clear"); return;
-            case "spawn": Spawn(args); return;
-            case "pos": if (Player.m_localPlayer) Print("Player position " + Player.m_localPlayer.transform.position); return;
-            case "god": if (Player.m_localPlayer) { bool on = !Player.m_localPlayer.InGodMode(); Player.m_localPlayer.SetGodMode(on); Print("God mode " + on); } return;
-            case "heal": if (Player.m_localPlayer) { Player.m_localPlayer.Heal(Player.m_localPlayer.GetMaxHealth()); Print("Healed"); } return;
-            case "tod":
-                if (EnvMan.instance && args.Length > 0 && float.TryParse(args[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float f))
-                { EnvMan.instance.m_debugTimeOfDay = f >= 0f; EnvMan.instance.m_debugTime = Mathf.Clamp01(f); Print("Time of day " + f); }
-                return;
-            case "env": if (EnvMan.instance) { EnvMan.instance.m_debugEnv = args.Length > 0 ? args[0] : ""; Print("Environment " + EnvMan.instance.GetCurrentEnvironmentName()); } return;
-            case "clear": m_chatBuffer.Clear(); return;
-        }
+        if (name.ToLowerInvariant() == "spawn") { Spawn(args); return; }
         if (!silentFail) Print("Unknown command: " + name);
     }
     // spawn NAME [count]: places the prefab 2 m in front of the local player, copies spread sideways.
@@ -161,7 +148,7 @@ public class Menu : MonoBehaviour
     public static bool IsVisible() => instance && instance.m_visible;
     public void Show() { m_visible = true; if (Game.CanPause()) Game.Pause(); }
     public void Hide() { m_visible = false; Game.Unpause(); }
-    void Update() { if ((Input.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("Menu")) && !InventoryGui.IsVisible()) { if (m_visible) Hide(); else Show(); } }
+    void Update() { if ((Input.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("Menu")) && !InventoryGui.IsVisible() && !(InventoryGui.instance && InventoryGui.instance.m_escapeFrame == Time.frameCount)) { if (m_visible) Hide(); else Show(); } }
 }
 
 public class Minimap : MonoBehaviour
@@ -237,14 +224,18 @@ public class InventoryGui : MonoBehaviour
     public Container m_currentContainer; public bool m_firstContainerUpdate = true;
     public ItemDrop.ItemData m_dragItem; public Inventory m_dragInventory; public int m_dragAmount = 1;
     public RectTransform m_player, m_container; public InventoryGrid m_playerGrid, m_containerGrid;
-    public int m_activeGroup = 1;
+    public int m_activeGroup = 1; public Button m_takeAllButton, m_stackAllButton;
+    internal int m_escapeFrame = -1; // the frame Escape closed this screen: that press opens no menu
     bool m_visible;
     void Awake()
     {
         instance = this;
-        m_player = Panel("Player", new Vector2(0f, -200f)); m_container = Panel("Container", new Vector2(0f, 200f));
+        // The player's grid sits above the container's, as on the game's inventory screen.
+        m_player = Panel("Player", new Vector2(0f, 200f)); m_container = Panel("Container", new Vector2(0f, -200f));
         m_playerGrid = Panel("PlayerGrid", Vector2.zero, m_player).gameObject.AddComponent<InventoryGrid>();
         m_containerGrid = Panel("ContainerGrid", Vector2.zero, m_container).gameObject.AddComponent<InventoryGrid>();
+        (m_takeAllButton = Panel("TakeAll", new Vector2(600f, 0f), m_container).gameObject.AddComponent<Button>()).onClick.AddListener(OnTakeAll);
+        (m_stackAllButton = Panel("StackAll", new Vector2(600f, -100f), m_container).gameObject.AddComponent<Button>()).onClick.AddListener(OnStackAll);
     }
     RectTransform Panel(string name, Vector2 at, Transform parent = null)
     {
@@ -277,12 +268,13 @@ public class InventoryGui : MonoBehaviour
         SetupDragItem(null, null, 1);
     }
     public void OnTakeAll() { if (m_currentContainer && Player.m_localPlayer) m_currentContainer.TakeAll(Player.m_localPlayer); }
+    public void OnStackAll() { if (m_currentContainer) m_currentContainer.StackAll(); }
     void Update()
     {
         if (m_currentContainer == null && !ReferenceEquals(m_currentContainer, null)) CloseContainer();
         if (m_visible && m_currentContainer) { m_firstContainerUpdate = false; m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), null, m_dragItem); }
         if (ZInput.GetButtonDown("Inventory") || Input.GetKeyDown(KeyCode.Tab)) { if (m_visible) Hide(); else if (Player.m_localPlayer) Show(null); }
-        else if (m_visible && Input.GetKeyDown(KeyCode.Escape)) Hide();
+        else if (m_visible && Input.GetKeyDown(KeyCode.Escape)) { Hide(); m_escapeFrame = Time.frameCount; }
     }
 }
 

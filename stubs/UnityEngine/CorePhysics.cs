@@ -1,6 +1,7 @@
 // Stand-in for Unity's physics: colliders (sphere, box, capsule, mesh as its bounds box), Rigidbody with a simple integrator,
 // trigger messages, and queries (Raycast, SphereCast, Linecast, Overlap*, Check*) answered by plain geometry against the
-// scene's colliders plus a flat ground (Physics.Ground: a hidden "Terrain" object on layer "terrain" at y = Physics.groundLevel).
+// scene's colliders plus a ground (Physics.Ground: a hidden "Terrain" object on layer "terrain" at y = Physics.groundLevel, or at the
+// height Physics.groundHeight gives under each point when a world sets it).
 using System;
 using System.Collections.Generic;
 
@@ -88,7 +89,7 @@ namespace UnityEngine
                         l = new Vector3(Mathf.Clamp(l.x, -half.x, half.x), Mathf.Clamp(l.y, -half.y, half.y), Mathf.Clamp(l.z, -half.z, half.z));
                         return c + r * l;
                     }
-                case ShapeKind.Ground: return p.y <= c.y ? p : new Vector3(p.x, c.y, p.z);
+                case ShapeKind.Ground: { float h = Physics.GroundAt(p.x, p.z); return p.y <= h ? p : new Vector3(p.x, h, p.z); }
                 default: return c;
             }
         }
@@ -119,9 +120,12 @@ namespace UnityEngine
                     }
                 case ShapeKind.Ground:
                     {
-                        float top = c.y + infl;
-                        if (d.y >= -1e-9f || o.y < top - 1e-6f) return false;
-                        t = (o.y - top) / -d.y; n = Vector3.up; return true;
+                        float h = Physics.GroundAt(o.x, o.z);
+                        // A sphere that already touches the ground (centre within its radius) and moves down hits at once.
+                        if (d.y >= -1e-9f || o.y < h - 1e-6f) return false;
+                        t = Math.Max(0f, (o.y - h - infl) / -d.y);
+                        // On a slope the height is read again where the ray comes down.
+                        Vector3 at = o + d * t; t = Math.Max(0f, (o.y - Physics.GroundAt(at.x, at.z) - infl) / -d.y); n = Vector3.up; return true;
                     }
             }
             return false;
@@ -131,8 +135,8 @@ namespace UnityEngine
             if (kind == ShapeKind.None || o.kind == ShapeKind.None) return false;
             if (o.kind == ShapeKind.Sphere) return (Closest(o.c) - o.c).sqrMagnitude <= o.radius * o.radius;
             if (kind == ShapeKind.Sphere) return (o.Closest(c) - c).sqrMagnitude <= radius * radius;
-            if (o.kind == ShapeKind.Ground) return Bounds().min.y <= o.c.y;
-            if (kind == ShapeKind.Ground) return o.Bounds().min.y <= c.y;
+            if (o.kind == ShapeKind.Ground) { var bb = Bounds(); return bb.min.y <= Physics.GroundAt(bb.center.x, bb.center.z); }
+            if (kind == ShapeKind.Ground) { var bb = o.Bounds(); return bb.min.y <= Physics.GroundAt(bb.center.x, bb.center.z); }
             if (o.kind == ShapeKind.Capsule) return SegmentDistance(o.a, o.b) <= o.radius;
             if (kind == ShapeKind.Capsule) return o.SegmentDistance(a, b) <= radius;
             return Geo.BoxBox(this, o);
@@ -367,7 +371,8 @@ namespace UnityEngine
             {
                 float low = float.PositiveInfinity;
                 foreach (var col in GetComponentsInChildren<Collider>()) if (!col.isTrigger && col.enabled && col.attachedRigidbody == this) low = Math.Min(low, col.bounds.min.y);
-                if (!float.IsPositiveInfinity(low) && low < Physics.groundLevel) { t.position += Vector3.up * (Physics.groundLevel - low); if (v.y < 0) v.y = 0; }
+                float ground = Physics.GroundAt(t.position.x, t.position.z);
+                if (!float.IsPositiveInfinity(low) && low < ground) { t.position += Vector3.up * (ground - low); if (v.y < 0) v.y = 0; }
             }
             _vel = v; _ang = w;
         }
@@ -409,6 +414,9 @@ namespace UnityEngine
         public static int defaultSolverVelocityIterations { get; set; } = 1;
         public static float defaultMaxDepenetrationVelocity { get; set; } = 10f;
         public static float groundLevel = 0f;
+        // The ground's height under (x, z); unset, the ground is flat at groundLevel.
+        public static Func<float, float, float> groundHeight;
+        internal static float GroundAt(float x, float z) => groundHeight != null ? groundHeight(x, z) : groundLevel;
         public static bool groundEnabled = true;
         static readonly List<Collider> s_colliders = new();
         static readonly HashSet<long> s_ignorePairs = new();

@@ -175,7 +175,7 @@ namespace UnityEngine
     }
     public sealed class ExitGUIException : Exception { }
     public enum FocusType { Passive = 2, Keyboard = 1 }
-    // Immediate-mode GUI: draws nothing; controls answer from Event.current (a mouse press inside a button's rect clicks it).
+    // Immediate-mode GUI: draws nothing; controls answer from Event.current (a mouse press inside a button's rect, through GUI.matrix, clicks it).
     public static class GUI
     {
         static GUISkin sk; static readonly Stack<Vector2> groups = new Stack<Vector2>(); static string nextName; static int windowDepth;
@@ -190,7 +190,7 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         internal static List<string> Drawn { get; } = new List<string>();
         static void Record(string kind, Rect r, string text) { if (Event.current.type == EventType.Repaint) { if (Drawn.Count > 4096) Drawn.Clear(); Drawn.Add(kind + " " + r + " " + text); } }
-        static Vector2 Mouse => Event.current.mousePosition - (groups.Count > 0 ? groups.Peek() : Vector2.zero);
+        static Vector2 Mouse => (Vector2)matrix.inverse.MultiplyPoint3x4(Event.current.mousePosition) - (groups.Count > 0 ? groups.Peek() : Vector2.zero);
         internal static bool Clicked(Rect position)
         {
             var e = Event.current;
@@ -625,6 +625,13 @@ namespace UnityEngine.UI
         public bool useGraphicAlpha { get; set; } = true;
     }
     public class Outline : Shadow { }
+    // A left click on an active button calls its onClick listeners.
+    public class Button : UIBehaviour, IPointerClickHandler
+    {
+        public class ButtonClickedEvent { Action calls; public void AddListener(Action call) => calls += call; public void Invoke() => calls?.Invoke(); }
+        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
+        public void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left && IsActive()) onClick.Invoke(); }
+    }
     public class PositionAsUV1 : BaseMeshEffect { }
     public class LayoutElement : UIBehaviour
     {
