@@ -896,6 +896,8 @@ if(Array.IndexOf(Environment.GetCommandLineArgs(),"-rentenix-combustion-test")>=
    // Pressing again while Surge is active must not spend anything.
    Require(player.GetStamina()==active,"Surge cannot stack or charge twice");
    // The aura must have particles but no colliders, so it cannot touch anything physically.
+   // SurgeAura builds its visual in Start, so one frame passes before the aura is read.
+   yield return null;
    Require(SurgeSystem.Aura.GetComponentsInChildren<ParticleSystem>().Length>0 && SurgeSystem.Aura.GetComponentsInChildren<Collider>().Length==0,"electrical aura is visual only");
    yield return new WaitForSeconds(1f);
    CaptureView("surge-native.png");

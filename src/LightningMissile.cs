@@ -61,8 +61,10 @@ namespace RenteNix.Test
                 var target = hit.collider.GetComponentInParent<Character>();
                 if (!target || MagicSystem.IsTarget(target, owner))
                 {
+                    // A sphere that starts inside a collider reports the zero point, so the missile's
+                    // own position is the contact.
                     impacted = true;
-                    if (!Replica) MagicSystem.Impact(owner, hit.point, hit.normal.sqrMagnitude > 0.1f ? hit.normal : Vector3.up, damage, radius, push);
+                    if (!Replica) MagicSystem.Impact(owner, hit.distance <= 0f ? transform.position : hit.point, hit.normal.sqrMagnitude > 0.1f ? hit.normal : Vector3.up, damage, radius, push);
                     Destroy(gameObject); return;
                 }
             }

@@ -181,6 +181,9 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
             var p = new HitData(); p.m_damage.m_poison = poison; p.ApplyResistance(GetDamageModifiers(), out _);
             if (p.m_damage.m_poison > 0f && GetSEMan().AddStatusEffect("Poison".GetStableHashCode(), true) is SE_Poison se) se.AddDamage(p.m_damage.m_poison);
         }
+        // Frost left after resistances slows the target (Frost), lightning shocks it (Lightning).
+        if (!IsDead() && hit.m_damage.m_frost > 0f && GetSEMan().AddStatusEffect(SEMan.s_statusEffectFrost, true) is SE_Frost frost) frost.AddDamage(hit.m_damage.m_frost);
+        if (!IsDead() && hit.m_damage.m_lightning > 0f) GetSEMan().AddStatusEffect(SEMan.s_statusEffectLightning, true);
         if (!IsDead() && hit.m_statusEffectHash != 0 && GetSEMan().AddStatusEffect(hit.m_statusEffectHash, true, hit.m_itemLevel, hit.m_skillLevel) is StatusEffect applied && attacker) applied.SetAttacker(attacker);
         if (!IsDead() && hit.m_pushForce > 0f) { Vector3 push = hit.m_dir; push.y = 0f; m_pushForce += push.normalized * hit.m_pushForce; }
         if (!IsDead() && hit.m_staggerMultiplier > 0f && m_staggerDamageFactor > 0f) { m_staggerDamage += hit.GetTotalPhysicalDamage() * hit.m_staggerMultiplier; if (m_staggerDamage >= GetMaxHealth() * m_staggerDamageFactor) { m_staggerDamage = 0f; m_staggerTimer = 1f; } }

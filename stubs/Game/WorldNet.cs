@@ -314,11 +314,14 @@ public class ZRoutedRpc
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) { m_functions[name.GetStableHashCode()] = f; }
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
-    // Arguments go through a ZPackage as on the wire; a call for everybody or for this peer runs here with sender = this peer.
+    // Arguments go through a ZPackage as on the wire; a call for everybody or for this peer runs here with sender = this peer,
+    // and one for everybody or for a connected peer goes to that peer (the host stands in for its client: m_sendToPeer(peer, method, arguments)).
+    public Action<long, string, ZPackage> m_sendToPeer;
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         var pkg = new ZPackage(); foreach (var p in parameters) pkg.WriteObject(p);
         if (targetPeerID == Everybody || targetPeerID == m_id) HandleRoutedRPC(m_id, methodName, new ZPackage(pkg.GetArray()));
+        if (ZNet.instance) foreach (var peer in ZNet.instance.GetPeers()) if (targetPeerID == Everybody || targetPeerID == peer.m_uid) m_sendToPeer?.Invoke(peer.m_uid, methodName, new ZPackage(pkg.GetArray()));
     }
     // Delivers a call as if it came from the given peer (used by hosts and tests for remote peers).
     public void Deliver(long sender, string methodName, params object[] parameters)

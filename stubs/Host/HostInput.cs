@@ -26,6 +26,7 @@ static class HostInput
             case "/click": case "/rclick": Click(parts); FrameLoop.Step(); break;
             case "/drop": Pointer(parts[1], new PointerEventData(EventSystem.current), ExecuteEvents.dropHandler); FrameLoop.Step(); break;
             case "/drag": Drag(parts.Skip(1).Select(Number).ToArray()); break;
+            case "/peer": Peer(parts); FrameLoop.Step(); break;
             default: System.Console.WriteLine("Unknown host line: " + parts[0]); break;
         }
     }
@@ -67,11 +68,11 @@ static class HostInput
         InventoryGrid grid = GameObject.Find(parts[1]) is GameObject g ? g.GetComponent<InventoryGrid>() : null;
         if (!grid || !InventoryGui.IsVisible() || grid.GetInventory() == null) { System.Console.WriteLine("No open inventory grid " + parts[1]); return; }
         Inventory inventory = grid.GetInventory(), other = inventory == gui.m_playerGrid.GetInventory() ? gui.m_containerGrid.GetInventory() : gui.m_playerGrid.GetInventory();
-        ItemDrop.ItemData item = inventory.GetItemAt((int)Number(parts[2]), (int)Number(parts[3]));
+        var cell = new Vector2i((int)Number(parts[2]), (int)Number(parts[3])); ItemDrop.ItemData item = inventory.GetItemAt(cell.x, cell.y);
         if (right) { if (item != null && player) player.UseItem(inventory, item, true); }
         else if (parts.Length > 4 && parts[4] == "shift") { if (item != null && other != null) other.MoveItemToThis(inventory, item); }
         else if (gui.m_dragItem == null) { if (item != null) gui.SetupDragItem(item, inventory, item.m_stack); }
-        else if (grid.DropItem(gui.m_dragInventory, gui.m_dragItem, gui.m_dragAmount, new Vector2i((int)Number(parts[2]), (int)Number(parts[3])))) gui.SetupDragItem(null, null, 1);
+        else if (grid.DropItem(gui.m_dragInventory, gui.m_dragItem, gui.m_dragAmount, cell)) gui.SetupDragItem(null, null, 1);
     }
 
     // Moves the mouse over the element's centre and sends it the event (or to the nearest parent
@@ -83,6 +84,46 @@ static class HostInput
         var corners = new Vector3[4]; Canvas.ForceUpdateCanvases(); (element.transform as RectTransform)?.GetWorldCorners(corners);
         Input.mousePosition = data.position = (corners[0] + corners[2]) * 0.5f;
         return ExecuteEvents.ExecuteHierarchy(element, data, handler) != null;
+    }
+
+    // Another player's client on the same world, as the game's network brings it. "/peer join": peer
+    // 2000000002 connects and its player appears 3 m to the local player's right, its ZDO owned by that
+    // peer; routed RPCs sent to it are printed. "/peer rpc NAME FIELD...": that peer sends the routed RPC
+    // with one package argument. "/peer zdo KEY FIELD...": it writes the package (base64 text) into its
+    // player's ZDO. FIELD: i:N int, f:X float, b:0|1 bool, v:X,Y,Z vector, id:peer|local|none ZDOID.
+    const long PeerId = 2000000002L;
+    static Player peer;
+    static void Peer(string[] parts)
+    {
+        Player local = Player.m_localPlayer;
+        if (!local || !ZNetScene.instance) { System.Console.WriteLine("No world"); return; }
+        if (parts[1] == "join")
+        {
+            Vector3 at = local.transform.position + Vector3.right * 3f;
+            ZDO zdo = ZDOMan.instance.CreateNewZDO(at, "Player".GetStableHashCode()); zdo.SetOwner(PeerId);
+            ZNetView.m_initZDO = zdo;
+            peer = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), at, Quaternion.identity).GetComponent<Player>();
+            ZNet.instance.m_peers.Add(new ZNetPeer(PeerId, "Peer"));
+            ZRoutedRpc.instance.m_sendToPeer = (to, method, args) => System.Console.WriteLine($"PEER {to} received {method}: {args.GetBase64()}");
+            System.Console.WriteLine($"PEER {PeerId} joined, player {peer.GetZDOID()} at {at}");
+            return;
+        }
+        if (!peer) { System.Console.WriteLine("No peer"); return; }
+        var pkg = new ZPackage();
+        foreach (string field in parts.Skip(3))
+        {
+            string value = field.Substring(field.IndexOf(':') + 1);
+            switch (field.Substring(0, field.IndexOf(':')))
+            {
+                case "i": pkg.Write(int.Parse(value, CultureInfo.InvariantCulture)); break;
+                case "f": pkg.Write(Number(value)); break;
+                case "b": pkg.Write(value == "1"); break;
+                case "v": float[] v = value.Split(',').Select(Number).ToArray(); pkg.Write(new Vector3(v[0], v[1], v[2])); break;
+                case "id": pkg.Write(value == "peer" ? peer.GetZDOID() : value == "local" ? local.GetZDOID() : ZDOID.None); break;
+            }
+        }
+        if (parts[1] == "rpc") ZRoutedRpc.instance.Deliver(PeerId, parts[2], pkg);
+        else if (parts[1] == "zdo") peer.GetComponent<ZNetView>().GetZDO().Set(parts[2], pkg.GetBase64());
     }
 
     static void Look(Vector3 point)
@@ -119,6 +160,9 @@ static class HostInput
         }
         foreach (Character c in Character.GetAllCharacters().Where(c => c != player && Vector3.Distance(c.transform.position, player.transform.position) < 40f))
             System.Console.WriteLine(FormattableString.Invariant($"SCREEN creature {c.name} health={c.GetHealth():0.#}/{c.GetMaxHealth():0.#} {(c.IsTamed() ? "tamed " : "")}status {Effects(c)} at {c.transform.position}"));
+        // Effects near by (a missile in flight, a burst): scene objects outside the network that draw something or give light.
+        foreach (Transform o in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => !t.parent && !t.GetComponent<ZNetView>() && Vector3.Distance(t.position, player.transform.position) < 40f && (t.GetComponentInChildren<Renderer>() || t.GetComponentInChildren<Light>())))
+            System.Console.WriteLine(FormattableString.Invariant($"SCREEN effect {o.name} at {o.position}"));
         // Trees, logs and stumps near by: they stand until their health is gone, then fall or break.
         foreach (Component o in new[] { typeof(TreeBase), typeof(TreeLog), typeof(Destructible) }.SelectMany(t => UnityEngine.Object.FindObjectsByType(t, FindObjectsSortMode.None)).Cast<Component>().Where(o => Vector3.Distance(o.transform.position, player.transform.position) < 40f))
             System.Console.WriteLine(FormattableString.Invariant($"SCREEN object {o.name} health={(float)o.GetType().GetMethod("GetHealth").Invoke(o, null):0.#} at {o.transform.position}"));
