@@ -48,7 +48,6 @@ namespace BepInEx
         public static string GameRootPath => Path.TrimEndingDirectorySeparator(Environment.CurrentDirectory);
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     }
 }
 namespace BepInEx.Bootstrap
@@ -205,7 +204,6 @@ namespace BepInEx.Configuration
         public ConfigEntryBase this[ConfigDefinition key] => entries[key];
         public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
         public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) { entries.TryGetValue(new ConfigDefinition(section, key), out var e); entry = e as ConfigEntry<T>; return entry != null; }
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
             if (entries.TryGetValue(configDefinition, out var old)) return (ConfigEntry<T>)old;

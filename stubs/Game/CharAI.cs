@@ -10,17 +10,15 @@ public class Pathfinding { public enum AgentType { Humanoid = 1, TrollSize, Huge
 public class BaseAI : MonoBehaviour
 {
     static readonly List<BaseAI> s_instances = new List<BaseAI>();
-    public float m_viewRange = 50f, m_viewAngle = 90f, m_hearRange = 9999f, m_moveMinAngle = 10f, m_jumpInterval, m_randomCircleInterval = 2f, m_randomMoveInterval = 5f, m_randomMoveRange = 4f, m_fleeRange = 25f, m_fleeAngle = 45f, m_fleeInterval = 2f;
-    public bool m_mistVision, m_smoothMovement = true, m_serpentMovement, m_randomFly, m_avoidFire, m_afraidOfFire, m_avoidWater = true, m_avoidLava = true, m_skipLavaTargets, m_aggravatable, m_passiveAggresive, m_patrol;
-    public string m_spawnMessage = "", m_deathMessage = "", m_alertedMessage = "";
+    public float m_viewRange = 50f, m_viewAngle = 90f, m_hearRange = 9999f, m_randomMoveInterval = 5f, m_randomMoveRange = 4f;
+    public bool m_avoidWater = true;
     public Pathfinding.AgentType m_pathAgentType = Pathfinding.AgentType.Humanoid;
-    public EffectList m_alertedEffects = new EffectList(), m_idleSound = new EffectList();
-    public float m_idleSoundInterval = 5f, m_idleSoundChance = .5f;
+    public EffectList m_alertedEffects = new EffectList();
     protected Character m_character;
     protected ZNetView m_nview;
     protected Rigidbody m_body;
     protected bool m_alerted, m_huntPlayer;
-    protected float m_timeSinceHurt = 99999f, m_randomMoveUpdateTimer, m_lastMoveToTimer;
+    protected float m_timeSinceHurt = 99999f, m_randomMoveUpdateTimer;
     protected Vector3 m_randomMoveTarget, m_spawnPoint;
     protected virtual void Awake()
     {
@@ -30,8 +28,6 @@ public class BaseAI : MonoBehaviour
         if (m_nview && m_nview.IsValid()) { m_alerted = m_nview.GetZDO().GetBool("alert", false); m_huntPlayer = m_nview.GetZDO().GetBool("huntplayer", false); }
     }
     protected virtual void OnDestroy() => s_instances.Remove(this);
-    public static List<BaseAI> GetAllInstances() { s_instances.RemoveAll(a => !a); return s_instances; }
-    public static List<BaseAI> BaseAIInstances => GetAllInstances();
     protected bool IsOwnerView() => !m_nview || !m_nview.IsValid() || m_nview.IsOwner();
     void FixedUpdate() { if (IsOwnerView() && m_character && !m_character.IsDead()) UpdateAI(Time.fixedDeltaTime); }
     // One AI step; false means the AI may not act now (not the owner, or dead).
@@ -43,12 +39,9 @@ public class BaseAI : MonoBehaviour
         if (m_character.IsStaggering()) { StopMoving(); return false; }
         return true;
     }
-    public Character GetCharacter() => m_character;
     public virtual Character GetTargetCreature() => null;
     public virtual bool IsSleeping() => false;
-    public virtual StaticTarget GetTargetStatic() => null;
     public bool IsAlerted() => m_alerted;
-    public void Alert() => SetAlerted(true);
     public virtual void SetAlerted(bool alert)
     {
         if (m_alerted == alert) return;
@@ -56,9 +49,6 @@ public class BaseAI : MonoBehaviour
         if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set("alert", alert);
         if (alert) m_alertedEffects.Create(transform.position, Quaternion.identity);
     }
-    public bool HuntPlayer() => m_huntPlayer;
-    public void SetHuntPlayer(bool hunt) { m_huntPlayer = hunt; if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set("huntplayer", hunt); }
-    public float TimeSinceHurt() => m_timeSinceHurt;
     public virtual void OnDamaged(float damage, Character attacker) { m_timeSinceHurt = 0f; if (attacker && IsEnemy(attacker)) SetAlerted(true); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsEnemy(Character a, Character b)
@@ -116,21 +106,16 @@ public class BaseAI : MonoBehaviour
         MoveTo(dt, m_randomMoveTarget, 1f, false);
     }
     public void Follow(GameObject go, float dt) { if (go) MoveTo(dt, go.transform.position, 3f, Vector3.Distance(go.transform.position, transform.position) > 10f); }
-    public void SetPatrolPoint() => m_spawnPoint = transform.position;
 }
 
-public class StaticTarget : MonoBehaviour { public bool m_primaryTarget, m_randomTarget = true; }
 
 public class MonsterAI : BaseAI
 {
-    public float m_alertRange = 9999f, m_interceptTimeMax, m_interceptTimeMin, m_maxChaseDistance, m_minAttackInterval, m_circleTargetInterval, m_circleTargetDuration = 5f, m_circleTargetDistance = 10f, m_wakeupRange = 5f, m_maxNoiseWakeupRange = 50f, m_wakeUpDelayMin, m_wakeUpDelayMax, m_consumeRange = 2f, m_consumeSearchRange = 5f, m_consumeSearchInterval = 10f, m_fleeIfLowHealth, m_fleeTimeSinceHurt = 20f;
-    public bool m_fleeIfHurtWhenTargetCantBeReached = true, m_fleeIfNotAlerted, m_circulateWhileCharging, m_circulateWhileChargingFlying, m_enableHuntPlayer, m_attackPlayerObjects = true, m_sleeping, m_noiseWakeup, m_avoidLand, m_fleeInLava = true;
-    public int m_privateAreaTriggerTreshold = 4;
+    public float m_alertRange = 9999f, m_maxChaseDistance, m_minAttackInterval, m_wakeupRange = 5f;
+    public bool m_enableHuntPlayer, m_attackPlayerObjects = true, m_sleeping;
     public EffectList m_wakeupEffects = new EffectList();
-    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
-    public Action<ItemDrop> m_onConsumedItem;
     Character m_targetCreature;
-    float m_updateTargetTimer, m_updateWeaponTimer, m_sleepTimer;
+    float m_updateTargetTimer, m_updateWeaponTimer;
     string m_aiStatus = "";
     protected override void Awake()
     {
@@ -138,7 +123,6 @@ public class MonsterAI : BaseAI
         if (m_nview && m_nview.IsValid()) m_sleeping = m_nview.GetZDO().GetBool("sleeping", m_sleeping);
     }
     public override Character GetTargetCreature() => m_targetCreature;
-    public void SetTarget(Character target) { m_targetCreature = target; if (target) SetAlerted(true); }
     public override bool IsSleeping() => m_sleeping;
     GameObject m_follow;
     public GameObject GetFollowTarget() => m_follow;
@@ -149,7 +133,6 @@ public class MonsterAI : BaseAI
         m_sleeping = false; m_wakeupEffects.Create(transform.position, transform.rotation);
         if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set("sleeping", false);
     }
-    public string GetStatus() => m_aiStatus;
     public override void OnDamaged(float damage, Character attacker)
     {
         base.OnDamaged(damage, attacker);
@@ -199,29 +182,13 @@ public class MonsterAI : BaseAI
     }
 }
 
-public class AnimalAI : BaseAI
-{
-    public float m_timeToSafe = 4f;
-    float m_inDangerTimer;
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public override bool UpdateAI(float dt)
-    {
-        if (!base.UpdateAI(dt)) return false;
-        var enemy = FindEnemy();
-        if (enemy) m_inDangerTimer = 0f; else m_inDangerTimer += dt;
-        if (enemy && m_inDangerTimer < m_timeToSafe) { MoveTowards(transform.position - enemy.transform.position, true); SetAlerted(true); }
-        else { SetAlerted(false); RandomMovement(dt); }
-        return true;
-    }
-}
 
 public class Tameable : MonoBehaviour, Interactable
 {
-    public float m_fedDuration = 30f, m_tamingTime = 1800f, m_unsummonDistance, m_unsummonOnOwnerLogoutSeconds, m_levelUpFactor = 1f;
-    public bool m_startsTamed, m_commandable, m_dropSaddleOnDeath;
-    public EffectList m_tamedEffect = new EffectList(), m_sootheEffect = new EffectList(), m_petEffect = new EffectList(), m_unSummonEffect = new EffectList();
+    public float m_unsummonDistance, m_unsummonOnOwnerLogoutSeconds;
+    public bool m_startsTamed, m_commandable;
+    public EffectList m_tamedEffect = new EffectList(), m_petEffect = new EffectList(), m_unSummonEffect = new EffectList();
     public List<string> m_randomStartingName = new List<string>();
-    public Skills.SkillType m_levelUpOwnerSkill;
     Character m_character;
     ZNetView m_nview;
     MonsterAI m_monsterAI;

@@ -8,7 +8,6 @@ public class HitData
     [Flags] public enum DamageType { Damage = 1, Blunt = 2, Slash = 4, Pierce = 8, Chop = 16, Pickaxe = 32, Fire = 64, Frost = 128, Lightning = 256, Poison = 512, Spirit = 1024, Physical = 31, Elemental = 448 }
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
     public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
-    public enum HitPointType { Closest, Average, First }
     [Serializable]
     public struct DamageTypes
     {
@@ -17,7 +16,6 @@ public class HitData
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
         public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
-        public float GetTotalStrongAdditionalDamage() => m_fire + m_frost + m_lightning + m_poison + m_spirit;
         public bool HaveDamage() => GetTotalDamage() + m_chop + m_pickaxe > 0f;
         public void Modify(float multiplier) { m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_chop *= multiplier; m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier; }
         public void Add(DamageTypes o, int multiplier = 1) { m_damage += o.m_damage * multiplier; m_blunt += o.m_blunt * multiplier; m_slash += o.m_slash * multiplier; m_pierce += o.m_pierce * multiplier; m_chop += o.m_chop * multiplier; m_pickaxe += o.m_pickaxe * multiplier; m_fire += o.m_fire * multiplier; m_frost += o.m_frost * multiplier; m_lightning += o.m_lightning * multiplier; m_poison += o.m_poison * multiplier; m_spirit += o.m_spirit * multiplier; }
@@ -117,11 +115,10 @@ public class EffectList
     [Serializable]
     public class EffectData
     {
-        public GameObject m_prefab; public bool m_enabled = true, m_attach, m_follow, m_inheritParentRotation, m_inheritParentScale, m_multiplyParentVisualScale, m_randomRotation, m_scale;
+        public GameObject m_prefab; public bool m_enabled = true, m_attach, m_follow, m_inheritParentRotation, m_randomRotation, m_scale;
         public int m_variant = -1; public string m_childTransform = "";
     }
     public EffectData[] m_effectPrefabs = new EffectData[0];
-    public bool HasEffects() => m_effectPrefabs != null && Array.Exists(m_effectPrefabs, e => e != null && e.m_enabled && e.m_prefab);
     // Places a copy of each enabled prefab at the point (attached to the parent when asked) and returns them.
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
     {
@@ -145,26 +142,19 @@ public class EffectList
 public class Skills : MonoBehaviour
 {
     public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14, Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Ride = 110, All = 999 }
-    readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
-    public float GetSkillLevel(SkillType type) => m_levels.TryGetValue(type, out var v) ? v : 0f;
-    public float GetSkillFactor(SkillType type) => Mathf.Clamp01(GetSkillLevel(type) / 100f);
-    public void RaiseSkill(SkillType type, float amount = 1f) => m_levels[type] = Mathf.Min(100f, GetSkillLevel(type) + amount * .1f);
-    public void CheatRaiseSkill(string name, float value) { if (Enum.TryParse(name, true, out SkillType t)) m_levels[t] = Mathf.Clamp(GetSkillLevel(t) + value, 0f, 100f); }
 }
 
 public class Attack
 {
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
-    public enum HitPointType { Closest, Average, First }
     public AttackType m_attackType;
-    public string m_attackAnimation = "", m_chargeAnimationBool = "";
-    public int m_attackRandomAnimations;
-    public bool m_consumeItem, m_hitTerrain = true, m_hitFriendly, m_lowerDamagePerHit = true, m_requiresReload, m_destroyPreviousProjectile, m_loopingAttack, m_useCharacterFacing;
-    public float m_attackStamina = 10f, m_attackEitr, m_attackHealth, m_attackHealthPercentage, m_speedFactor = .2f, m_speedFactorRotation = .2f, m_attackStartNoise = 10f, m_attackHitNoise = 30f, m_damageMultiplier = 1f, m_forceMultiplier = 1f, m_staggerMultiplier = 1f, m_recoilPushback;
-    public float m_attackRange = 1.5f, m_attackHeight = .6f, m_attackOffset, m_attackAngle = 90f, m_attackRayWidth, m_maxYAngle, m_launchAngle, m_projectileVel = 10f, m_projectileVelMin = 2f, m_projectileAccuracy = 10f, m_projectileAccuracyMin = 20f, m_burstInterval, m_reloadTime, m_drawDurationMin;
-    public int m_projectiles = 1, m_projectileBursts = 1, m_attackChainLevels;
-    public GameObject m_attackProjectile, m_spawnOnTrigger;
-    public EffectList m_hitEffect = new EffectList(), m_hitTerrainEffect = new EffectList(), m_startEffect = new EffectList(), m_triggerEffect = new EffectList(), m_trailStartEffect = new EffectList(), m_burstEffect = new EffectList();
+    public string m_attackAnimation = "";
+    public bool m_hitFriendly;
+    public float m_attackStamina = 10f, m_attackHitNoise = 30f, m_damageMultiplier = 1f, m_forceMultiplier = 1f, m_staggerMultiplier = 1f;
+    public float m_attackRange = 1.5f, m_attackHeight = .6f, m_attackOffset, m_attackAngle = 90f, m_attackRayWidth, m_projectileVel = 10f, m_projectileVelMin = 2f, m_projectileAccuracy = 10f, m_projectileAccuracyMin = 20f, m_burstInterval;
+    public int m_projectiles = 1, m_projectileBursts = 1;
+    public GameObject m_attackProjectile;
+    public EffectList m_hitEffect = new EffectList(), m_startEffect = new EffectList(), m_triggerEffect = new EffectList(), m_trailStartEffect = new EffectList(), m_burstEffect = new EffectList();
     public Attack Clone() => (Attack)MemberwiseClone();
 
     [NonSerialized] public Humanoid m_character;
@@ -220,15 +210,14 @@ public delegate void OnProjectileHit(Collider collider, Vector3 hitPoint, bool w
 public interface IProjectile
 {
     void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo);
-    string GetTooltipString(int itemQuality);
 }
 
 public class Projectile : MonoBehaviour, IProjectile
 {
     public static int s_rayMaskSolids = 0;
     public HitData.DamageTypes m_damage;
-    public float m_aoe, m_attackForce, m_backstabBonus = 4f, m_healthReturn, m_ttl = 4f, m_hitNoise = 50f, m_gravity, m_drag, m_rayRadius, m_stayTTL = 1f, m_spawnOnHitChance = 1f, m_spawnProjectileMinVel = 2f, m_spawnProjectileMaxVel = 5f, m_spawnProjectileRandomDir, m_bouncePower = .85f, m_bounceRoughness = .3f, m_minBounceVel = .25f, m_raiseSkillAmount = 1f;
-    public bool m_dodgeable, m_blockable, m_canHitWater, m_stayAfterHitStatic, m_stayAfterHitDynamic, m_attachToClosestBone, m_hideOnHit, m_stopEmittersOnHit = true, m_staticHitOnly, m_groundHitOnly, m_spawnProjectileNewVelocity, m_spawnProjectileHemisphereDir, m_projectilesInheritHitData, m_onlySpawnedProjectilesDealDamage, m_divideDamageBetweenProjectiles, m_bounce, m_bounceOnWater, m_respawnItemOnHit, m_spawnOnCharacters = true, m_spawnOnTerrain = true, m_spawnOnWearNTear = true, m_aoeSkipWearNTear, m_showBreakMessage, m_randomSpawnSkipLava, m_doOwnerRaytest, m_spawnOnTtl, m_hitFriendly, m_hitOwner, m_noDamageFriendly;
+    public float m_aoe, m_attackForce, m_backstabBonus = 4f, m_healthReturn, m_ttl = 4f, m_hitNoise = 50f, m_gravity, m_drag, m_rayRadius, m_spawnOnHitChance = 1f, m_spawnProjectileMinVel = 2f, m_spawnProjectileMaxVel = 5f, m_spawnProjectileRandomDir, m_bouncePower = .85f, m_bounceRoughness = .3f, m_minBounceVel = .25f;
+    public bool m_dodgeable, m_blockable, m_canHitWater, m_stayAfterHitStatic, m_stayAfterHitDynamic, m_staticHitOnly, m_groundHitOnly, m_spawnProjectileNewVelocity, m_spawnProjectileHemisphereDir, m_projectilesInheritHitData, m_onlySpawnedProjectilesDealDamage, m_divideDamageBetweenProjectiles, m_bounce, m_bounceOnWater, m_respawnItemOnHit, m_spawnOnCharacters = true, m_spawnOnTerrain = true, m_spawnOnWearNTear = true, m_aoeSkipWearNTear, m_spawnOnTtl, m_hitFriendly, m_hitOwner, m_noDamageFriendly;
     public string m_statusEffect = "";
     public int m_spawnCount = 1, m_maxBounces = 99, m_randomSpawnOnHitCount = 1;
     public Skills.SkillType m_skill;
@@ -250,7 +239,6 @@ public class Projectile : MonoBehaviour, IProjectile
         m_nview = GetComponent<ZNetView>();
         if (s_rayMaskSolids == 0) s_rayMaskSolids = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "character", "character_net", "character_ghost", "hitbox", "character_noenv", "vehicle");
     }
-    public string GetTooltipString(int itemQuality) => "";
     public Vector3 GetVelocity() => m_vel;
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
@@ -392,18 +380,16 @@ public class Projectile : MonoBehaviour, IProjectile
 public class Aoe : MonoBehaviour, IProjectile
 {
     public string m_name = "", m_statusEffect = "", m_statusEffectIfBoss = "", m_statusEffectIfPlayer = "";
-    public bool m_useAttackSettings = true, m_dodgeable, m_blockable, m_hitOwner, m_hitSame, m_hitFriendly = true, m_hitEnemy = true, m_hitParent = true, m_hitInsideBuildings = true, m_hitProps = true, m_hitTerrainOnly, m_hitCharacters = true, m_useTriggers, m_triggerEnterOnly, m_scaleDamageByDistance, m_attackForceForward;
+    public bool m_useAttackSettings = true, m_dodgeable, m_blockable, m_hitOwner, m_hitFriendly = true, m_hitEnemy = true, m_hitProps = true, m_hitCharacters = true, m_scaleDamageByDistance;
     public HitData.DamageTypes m_damage;
-    public float m_attackForce, m_backstabBonus = 4f, m_radius = 4f, m_ttl = 4f, m_hitInterval = 1f, m_damageSelf, m_launchCharacters;
+    public float m_attackForce, m_backstabBonus = 4f, m_radius = 4f, m_ttl = 4f, m_hitInterval = 1f;
     public int m_toolTier;
     public Skills.SkillType m_skill;
     public EffectList m_hitEffects = new EffectList();
-    public GameObject m_spawnOnHitTerrain;
     Character m_owner;
     HitData m_hitData;
     float m_timer, m_hitTimer;
     readonly HashSet<GameObject> m_hitList = new HashSet<GameObject>();
-    public string GetTooltipString(int itemQuality) => "";
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
         m_owner = owner; m_hitData = hitData;

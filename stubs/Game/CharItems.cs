@@ -12,27 +12,22 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         public enum ItemType { None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7, Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24 }
         public enum AnimationState { Unarmed, OneHanded, TwoHandedClub, Bow, Shield, Torch, LeftTorch, Atgeir, TwoHandedAxe, FishingRod, Crossbow, Knives, Staves, Greatsword, MagicItem, DualAxes }
-        public enum AiTarget { Enemy, FriendHurt, Friends }
         [Serializable]
         public class SharedData
         {
-            public string m_name = "", m_dlc = "", m_description = "", m_setName = "", m_ammoType = "", m_holdAnimationState = "";
+            public string m_name = "", m_description = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
-            public ItemType m_attachOverride;
-            public int m_maxStackSize = 1, m_maxQuality = 1, m_value, m_variants, m_setSize, m_toolTier;
-            public float m_weight = 1f, m_scaleByQuality, m_scaleWeightByQuality, m_food, m_foodStamina, m_foodEitr, m_foodBurnTime, m_foodRegen, m_armor = 10f, m_armorPerLevel = 1f, m_movementModifier,
-                m_blockPower = 10f, m_blockPowerPerLevel, m_deflectionForce, m_deflectionForcePerLevel, m_timedBlockBonus = 1.5f, m_maxDurability = 100f, m_durabilityPerLevel = 50f, m_durabilityDrain = 1f,
+            public int m_maxStackSize = 1, m_maxQuality = 1, m_toolTier;
+            public float m_weight = 1f, m_food, m_foodStamina, m_foodBurnTime, m_foodRegen, m_armor = 10f, m_armorPerLevel = 1f,
+                m_blockPower = 10f, m_blockPowerPerLevel,
                 m_attackForce = 30f, m_backstabBonus = 4f, m_aiAttackRange = 2f, m_aiAttackRangeMin, m_aiAttackInterval = 2f, m_aiAttackMaxAngle = 5f, m_attackDuration = .6f;
-            public bool m_teleportable = true, m_questItem, m_useDurability, m_canBeReparied = true, m_destroyBroken = true, m_dodgeable, m_blockable, m_aiWhenFlying = true, m_aiWhenWalking = true, m_aiWhenSwiming = true, m_aiPrioritized, m_tamedOnly;
-            public AiTarget m_aiTargetType;
-            public AnimationState m_animationState;
+            public bool m_teleportable = true, m_dodgeable, m_blockable;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public HitData.DamageTypes m_damages, m_damagesPerLevel;
             public Attack m_attack = new Attack(), m_secondaryAttack = new Attack();
-            public StatusEffect m_equipStatusEffect, m_setStatusEffect, m_attackStatusEffect, m_consumeStatusEffect;
-            public float m_attackStatusEffectChance = 1f;
-            public EffectList m_hitEffect = new EffectList(), m_hitTerrainEffect = new EffectList(), m_blockEffect = new EffectList(), m_startEffect = new EffectList(), m_holdStartEffect = new EffectList(), m_triggerEffect = new EffectList(), m_trailStartEffect = new EffectList();
+            public StatusEffect m_equipStatusEffect, m_attackStatusEffect, m_consumeStatusEffect;
+            public EffectList m_hitEffect = new EffectList(), m_blockEffect = new EffectList(), m_startEffect = new EffectList(), m_triggerEffect = new EffectList(), m_trailStartEffect = new EffectList();
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
         }
         public int m_stack = 1, m_quality = 1, m_variant, m_worldLevel;
@@ -53,21 +48,15 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             _ => false
         };
         public bool IsWeapon() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.TwoHandedWeapon or ItemType.TwoHandedWeaponLeft or ItemType.Bow or ItemType.Torch or ItemType.Tool;
-        public bool HavePrimaryAttack() => m_shared.m_attack != null && m_shared.m_attack.m_attackType != Attack.AttackType.None;
-        public bool HaveSecondaryAttack() => m_shared.m_secondaryAttack != null && m_shared.m_secondaryAttack.m_attackType != Attack.AttackType.None;
         public HitData.DamageTypes GetDamage() => GetDamage(m_quality, m_worldLevel);
         public HitData.DamageTypes GetDamage(int quality, float worldLevel) { var d = m_shared.m_damages; if (quality > 1) d.Add(m_shared.m_damagesPerLevel, quality - 1); return d; }
         public float GetArmor() => m_shared.m_armor + Mathf.Max(0, m_quality - 1) * m_shared.m_armorPerLevel;
         public float GetBlockPower() => m_shared.m_blockPower + Mathf.Max(0, m_quality - 1) * m_shared.m_blockPowerPerLevel;
-        public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
-        public float GetWeight() => m_shared.m_weight * m_stack;
-        public float GetNonStackedWeight() => m_shared.m_weight;
-        public string GetTooltip() => m_shared.m_description;
         public override string ToString() => $"{m_shared.m_name} x{m_stack} q{m_quality} at {m_gridPos.x},{m_gridPos.y}";
     }
 
     static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
-    public bool m_autoPickup = true, m_autoDestroy = true;
+    public bool m_autoPickup = true;
     public ItemData m_itemData = new ItemData();
     public EffectList m_pickupEffects = new EffectList();
     ZNetView m_nview;
@@ -80,7 +69,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         if (m_nview && m_nview.IsValid() && m_nview.GetZDO().GetInt("stack", -1) >= 0) Load();
     }
     void OnDestroy() => s_instances.Remove(this);
-    public static List<ItemDrop> GetAllInstances() { s_instances.RemoveAll(d => !d); return s_instances; }
     static GameObject PrefabOf(string name)
     {
         var go = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(name) : null;
@@ -97,7 +85,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         m_pickedUp = true; m_pickupEffects.Create(transform.position, Quaternion.identity);
         if (ZNetScene.instance && m_nview && m_nview.IsValid()) ZNetScene.instance.Destroy(gameObject); else Destroy(gameObject);
     }
-    public void SetStack(int stack) { m_itemData.m_stack = Mathf.Clamp(stack, 1, Mathf.Max(1, m_itemData.m_shared.m_maxStackSize)); Save(); }
     // Writes the item's state into the network object so a copy elsewhere (or a reload) reads the same item.
     public void Save()
     {
@@ -130,7 +117,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         drop.m_spawnTime = Time.time; drop.Save();
         return drop;
     }
-    public static void LoadFromZDO(ItemData item, ZDO zdo) { item.m_stack = zdo.GetInt("stack", item.m_stack); item.m_quality = zdo.GetInt("quality", item.m_quality); }
 }
 
 public class Inventory
@@ -142,21 +128,12 @@ public class Inventory
     public Action m_onChanged;
     public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
     public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
-    public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
-    public float GetTotalWeight() => m_inventory.Sum(i => i.GetWeight());
-    public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.Where(i => i.m_equipped).ToList();
     public ItemDrop.ItemData GetItemAt(int x, int y) { foreach (var i in m_inventory) if (i.m_gridPos.x == x && i.m_gridPos.y == y) return i; return null; }
     public bool ContainsItem(ItemDrop.ItemData item) => item != null && m_inventory.Contains(item);
-    public bool ContainsItemByName(string name) => m_inventory.Any(i => i.m_shared.m_name == name);
-    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false) => m_inventory.FirstOrDefault(i => (isPrefabName ? i.m_dropPrefab && i.m_dropPrefab.name == name : i.m_shared.m_name == name) && (quality < 0 || i.m_quality == quality));
-    public ItemDrop.ItemData GetItem(int index) => index >= 0 && index < m_inventory.Count ? m_inventory[index] : null;
-    public bool HaveItem(string name, bool matchWorldLevel = true) => m_inventory.Any(i => i.m_shared.m_name == name);
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) => m_inventory.Where(i => (name == null || i.m_shared.m_name == name) && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
     public Vector2i FindEmptySlot(bool topFirst = true)
     {
@@ -329,12 +306,9 @@ public class Inventory
 
 public class Container : MonoBehaviour, Hoverable, Interactable
 {
-    public enum PrivacySetting { Private, Group, Public }
     public string m_name = "Container";
     public Sprite m_bkg;
     public int m_width = 3, m_height = 2;
-    public PrivacySetting m_privacy = PrivacySetting.Public;
-    public bool m_checkGuardStone, m_autoDestroyEmpty;
     public EffectList m_openEffects = new EffectList(), m_closeEffects = new EffectList();
     Inventory m_inventory;
     ZNetView m_nview;

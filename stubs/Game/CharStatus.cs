@@ -8,9 +8,8 @@ using UnityEngine;
 public class StatusEffect : ScriptableObject
 {
     [Flags] public enum StatusAttribute { None = 0, ColdResistance = 1, DoubleImpactDamage = 2, SailingPower = 4 }
-    public string m_name = "", m_category = "", m_tooltip = "", m_startMessage = "", m_stopMessage = "", m_repeatMessage = "", m_activationAnimation = "gpower";
+    public string m_name = "", m_tooltip = "", m_startMessage = "", m_stopMessage = "", m_repeatMessage = "";
     public Sprite m_icon;
-    public bool m_flashIcon, m_cooldownIcon;
     public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft, m_stopMessageType = MessageHud.MessageType.TopLeft, m_repeatMessageType = MessageHud.MessageType.TopLeft;
     public float m_repeatInterval, m_cooldown, m_ttl;
     public StatusAttribute m_attributes;
@@ -24,7 +23,6 @@ public class StatusEffect : ScriptableObject
     public StatusEffect Clone() { var c = Instantiate(this); c.name = name; return c; }
     public int NameHash() => name.GetStableHashCode();
     public bool IsStopped() => m_stopped;
-    public Character GetCharacter() => m_character;
     public virtual bool CanAdd(Character character) => true;
     public virtual void Setup(Character character)
     {
@@ -41,10 +39,8 @@ public class StatusEffect : ScriptableObject
     }
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
     public virtual void ResetTime() => m_time = 0f;
-    public float GetDuration() => m_time;
     public float GetRemaningTime() => m_ttl - m_time;
     public virtual string GetIconText() => m_ttl > 0f ? Mathf.CeilToInt(GetRemaningTime()).ToString() : "";
-    public virtual string GetTooltipString() => m_tooltip;
     public virtual void Stop()
     {
         if (m_stopped) return; m_stopped = true;
@@ -70,20 +66,17 @@ public class StatusEffect : ScriptableObject
     public virtual void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
     public virtual void ModifyJump(Vector3 baseJump, ref Vector3 jump) { }
     public virtual void OnDamaged(HitData hit, Character attacker) { }
-    public bool HaveAttribute(StatusAttribute value) => (m_attributes & value) != 0;
 }
 
 public class SE_Stats : StatusEffect
 {
     public float m_tickInterval, m_healthPerTickMinHealthPercentage, m_healthPerTick, m_healthOverTime, m_healthOverTimeDuration, m_healthOverTimeInterval = 5f, m_healthUpFront;
-    public float m_staminaOverTime, m_staminaOverTimeDuration, m_staminaDrainPerSec, m_staminaUpFront, m_eitrOverTime, m_eitrOverTimeDuration, m_eitrUpFront;
-    public float m_healthRegenMultiplier = 1f, m_staminaRegenMultiplier = 1f, m_eitrRegenMultiplier = 1f, m_runStaminaDrainModifier, m_jumpStaminaUseModifier, m_attackStaminaUseModifier, m_blockStaminaUseModifier, m_dodgeStaminaUseModifier, m_swimStaminaUseModifier, m_sneakStaminaUseModifier;
-    public float m_speedModifier, m_maxMaxFallSpeed, m_fallDamageModifier, m_addMaxCarryWeight, m_noiseModifier, m_stealthModifier, m_damageModifier = 1f, m_raiseSkillModifier, m_skillLevel, m_skillLevel2;
+    public float m_staminaOverTime, m_staminaOverTimeDuration, m_staminaDrainPerSec, m_staminaUpFront;
+    public float m_healthRegenMultiplier = 1f, m_staminaRegenMultiplier = 1f, m_runStaminaDrainModifier;
+    public float m_speedModifier, m_maxMaxFallSpeed, m_fallDamageModifier, m_damageModifier = 1f, m_skillLevel;
     public Vector3 m_jumpModifier;
-    public Skills.SkillType m_raiseSkill, m_modifyAttackSkill, m_skillLevelSkill;
     public List<HitData.DamageModPair> m_mods = new List<HitData.DamageModPair>();
-    public HitData.DamageTypes m_percentigeDamageModifiers;
-    float m_tickTimer, m_healthOverTimeTimer, m_healthOverTimeTicks, m_healthOverTimeTickHP, m_staminaOverTimeRate;
+    float m_tickTimer, m_healthOverTimeTimer, m_healthOverTimeTickHP, m_staminaOverTimeRate;
     int m_healthTicksDone, m_healthTicksTotal;
     public override void Setup(Character character)
     {
@@ -171,7 +164,6 @@ public class SE_Poison : StatusEffect
         int ticks = Mathf.Max(1, (int)(m_ttl / Mathf.Max(.01f, m_damageInterval)));
         m_damagePerHit = m_damageLeft / ticks; ResetTime();
     }
-    public float GetDamageLeft() => m_damageLeft;
     public override void UpdateStatusEffect(float dt)
     {
         base.UpdateStatusEffect(dt);
@@ -190,18 +182,6 @@ public class SE_Burning : StatusEffect
     public float m_damageInterval = 1f;
     public EffectList m_tickEffect = new EffectList();
     float m_timer, m_fireDamageLeft, m_fireDamagePerHit, m_spiritDamageLeft, m_spiritDamagePerHit;
-    public bool AddFireDamage(float damage)
-    {
-        int ticks = Mathf.Max(1, (int)(m_ttl / Mathf.Max(.01f, m_damageInterval)));
-        if (damage / ticks < m_fireDamagePerHit) return false;
-        m_fireDamageLeft = damage; m_fireDamagePerHit = damage / ticks; ResetTime(); return true;
-    }
-    public bool AddSpiritDamage(float damage)
-    {
-        int ticks = Mathf.Max(1, (int)(m_ttl / Mathf.Max(.01f, m_damageInterval)));
-        if (damage / ticks < m_spiritDamagePerHit) return false;
-        m_spiritDamageLeft = damage; m_spiritDamagePerHit = damage / ticks; ResetTime(); return true;
-    }
     public override void UpdateStatusEffect(float dt)
     {
         base.UpdateStatusEffect(dt);
@@ -221,17 +201,14 @@ public class SE_Burning : StatusEffect
 
 public class SEMan
 {
-    public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode(), s_statusEffectRested = "Rested".GetStableHashCode(), s_statusEffectEncumbered = "Encumbered".GetStableHashCode(),
-        s_statusEffectSoftDeath = "SoftDeath".GetStableHashCode(), s_statusEffectWet = "Wet".GetStableHashCode(), s_statusEffectShelter = "Shelter".GetStableHashCode(), s_statusEffectCampFire = "CampFire".GetStableHashCode(),
-        s_statusEffectResting = "Resting".GetStableHashCode(), s_statusEffectCold = "Cold".GetStableHashCode(), s_statusEffectFreezing = "Freezing".GetStableHashCode(), s_statusEffectPoison = "Poison".GetStableHashCode(),
-        s_statusEffectFrost = "Frost".GetStableHashCode(), s_statusEffectLightning = "Lightning".GetStableHashCode(), s_statusEffectSmoked = "Smoked".GetStableHashCode(), s_statusEffectTared = "Tared".GetStableHashCode();
+    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode(),
+        s_statusEffectFrost = "Frost".GetStableHashCode(), s_statusEffectLightning = "Lightning".GetStableHashCode();
     readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     readonly List<StatusEffect> m_removeList = new List<StatusEffect>();
     readonly Character m_character;
     readonly ZNetView m_nview;
     public SEMan(Character character, ZNetView nview) { m_character = character; m_nview = nview; }
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
-    public void GetHUDStatusEffects(List<StatusEffect> effects) { foreach (var se in m_statusEffects) if (se && se.m_icon) effects.Add(se); }
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int sourceId = -1)
     {
         if (nameHash == 0) return null;
@@ -270,8 +247,6 @@ public class SEMan
     public void RemoveAllStatusEffects(bool quiet = false) { foreach (var se in m_statusEffects.ToArray()) RemoveStatusEffect(se, quiet); }
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash);
     public bool HaveStatusEffect(string name) => HaveStatusEffect(name.GetStableHashCode());
-    public bool HaveStatusEffectCategory(string cat) => m_statusEffects.Any(se => se && se.m_category == cat);
-    public bool HaveStatusAttribute(StatusEffect.StatusAttribute value) => m_statusEffects.Any(se => se && se.HaveAttribute(value));
     public StatusEffect GetStatusEffect(int nameHash) { foreach (var se in m_statusEffects) if (se && !se.IsStopped() && se.NameHash() == nameHash) return se; return null; }
     public StatusEffect GetStatusEffect(string name) => GetStatusEffect(name.GetStableHashCode());
     // Ticks every effect and drops the ones that are done.

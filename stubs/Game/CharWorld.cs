@@ -33,8 +33,7 @@ public class Destructible : MonoBehaviour, IDestructible
     public HitData.DamageModifiers m_damages;
     public float m_minDamageTreshold;
     public int m_minToolTier;
-    public float m_hitNoise, m_destroyNoise, m_ttl;
-    public bool m_triggerPrivateArea, m_autoCreateFragments;
+    public float m_hitNoise, m_ttl;
     public EffectList m_hitEffect = new EffectList(), m_destroyedEffect = new EffectList();
     public GameObject m_spawnWhenDestroyed;
     public Action m_onDestroyed, m_onDamaged;
@@ -62,7 +61,7 @@ public class Destructible : MonoBehaviour, IDestructible
 
 public class TreeBase : MonoBehaviour, IDestructible
 {
-    public float m_health = 100f, m_hitNoise = 100f, m_destroyNoise = 150f;
+    public float m_health = 100f, m_hitNoise = 100f;
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
     public EffectList m_destroyedEffect = new EffectList(), m_hitEffect = new EffectList(), m_respawnEffect = new EffectList();
@@ -94,7 +93,6 @@ public class TreeLog : MonoBehaviour, IDestructible
     public EffectList m_destroyedEffect = new EffectList(), m_hitEffect = new EffectList();
     public GameObject m_subLogPrefab;
     public Transform[] m_subLogPoints = new Transform[0];
-    public bool m_useMaxToolTier;
     public int m_minToolTier;
     public HitData.DamageModifiers m_damages;
     float m_localHealth = -1f; bool m_dead;
@@ -123,7 +121,6 @@ public class MineRock : MonoBehaviour, IDestructible, Hoverable
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
     public EffectList m_destroyedEffect = new EffectList(), m_hitEffect = new EffectList();
-    public GameObject m_areaRoot;
     float m_localHealth = -1f; bool m_dead;
     public string GetHoverText() => m_name; public string GetHoverName() => m_name;
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
@@ -144,7 +141,6 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     public float m_health = 2f;
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
-    public bool m_supportCheck = true;
     public EffectList m_destroyedEffect = new EffectList(), m_hitEffect = new EffectList();
     float m_localHealth = -1f; bool m_dead;
     public string GetHoverText() => m_name; public string GetHoverName() => m_name;
@@ -162,35 +158,26 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
 
 public class Piece : MonoBehaviour, Hoverable
 {
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, Max, All = 100 }
-    [Serializable] public class Requirement { public ItemDrop m_resItem; public int m_amount = 1, m_amountPerLevel = 1; public bool m_recover = true; }
     public string m_name = "", m_description = "";
     public Sprite m_icon;
-    public bool m_enabled = true, m_canBeRemoved = true, m_groundPiece, m_allowedInDungeons;
-    public PieceCategory m_category;
-    public Requirement[] m_resources = new Requirement[0];
+    public bool m_enabled = true;
     public EffectList m_placeEffect = new EffectList();
     public long m_creator;
     public string GetHoverText() => m_name; public string GetHoverName() => m_name;
-    public void SetCreator(long uid) { m_creator = uid; var z = CharHealth.Zdo(this); if (z != null) z.Set("creator", uid); }
-    public long GetCreator() => m_creator;
 }
 
 public class WearNTear : MonoBehaviour, IDestructible
 {
     public enum MaterialType { Wood, Stone, Iron, HardWood, Marble, Ashstone, Ancient }
     public float m_health = 100f;
-    public bool m_noRoofWear = true, m_noSupportWear = true, m_supports = true, m_triggerPrivateArea;
     public MaterialType m_materialType;
     public HitData.DamageModifiers m_damages;
-    public EffectList m_destroyedEffect = new EffectList(), m_hitEffect = new EffectList(), m_switchEffect = new EffectList();
-    public GameObject m_new, m_worn, m_broken, m_wet;
+    public EffectList m_destroyedEffect = new EffectList(), m_hitEffect = new EffectList();
     public Action m_onDestroyed, m_onDamaged;
     float m_localHealth = -1f; bool m_dead;
     public static readonly List<WearNTear> s_allInstances = new List<WearNTear>();
     void Awake() => s_allInstances.Add(this);
     void OnDestroy() => s_allInstances.Remove(this);
-    public static List<WearNTear> GetAllInstances() => s_allInstances;
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
     public float GetHealth() => CharHealth.Zdo(this) != null ? CharHealth.Get(this, m_health) : m_localHealth < 0f ? m_health : m_localHealth;
     public float GetHealthPercentage() => m_health > 0f ? Mathf.Clamp01(GetHealth() / m_health) : 1f;
@@ -208,12 +195,11 @@ public class WearNTear : MonoBehaviour, IDestructible
 public class Pickable : MonoBehaviour, Hoverable, Interactable
 {
     public GameObject m_itemPrefab, m_hideWhenPicked;
-    public int m_amount = 1, m_respawnTimeMinutes;
+    public int m_amount = 1;
     public string m_overrideName = "";
     public EffectList m_pickEffector = new EffectList();
     bool m_picked;
     public string GetHoverText() => GetHoverName(); public string GetHoverName() => m_overrideName != "" ? m_overrideName : m_itemPrefab ? m_itemPrefab.name : name;
-    public bool CanBePicked() => !m_picked;
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (m_picked || hold) return false;
@@ -232,8 +218,6 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
 public class Incinerator : MonoBehaviour
 {
     public GameObject m_lightingAOEs;
-    public EffectList m_leverEffects = new EffectList();
-    public float m_effectDelayMin = 5f, m_effectDelayMax = 7f;
 }
 
 public class Fireplace : MonoBehaviour, Hoverable, Interactable
@@ -241,7 +225,7 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     public string m_name = "Fire";
     public float m_startFuel = 3f, m_maxFuel = 10f, m_secPerFuel = 3f;
     public bool m_infiniteFuel;
-    public GameObject m_enabledObject, m_enabledObjectLow, m_enabledObjectHigh, m_fireworks;
+    public GameObject m_enabledObject;
     public ItemDrop m_fuelItem;
     public EffectList m_fuelAddedEffects = new EffectList();
     public string GetHoverText() => m_name + " " + GetFuel().ToString("0.0") + "/" + m_maxFuel; public string GetHoverName() => m_name;
@@ -270,7 +254,7 @@ public class Catapult : MonoBehaviour
 public class TimedDestruction : MonoBehaviour
 {
     public float m_timeout = 1f, m_timeoutMin, m_timeoutMax;
-    public bool m_triggerOnAwake, m_forceTakeOwnershipAndDestroy;
+    public bool m_triggerOnAwake;
     float m_started = -1f, m_span;
     void Awake() { if (m_triggerOnAwake) Trigger(); }
     public void Trigger() => Trigger(m_timeoutMax > m_timeoutMin ? UnityEngine.Random.Range(m_timeoutMin, m_timeoutMax) : m_timeout);
@@ -299,7 +283,7 @@ public class SpawnAbility : MonoBehaviour
 {
     public GameObject[] m_spawnPrefab = new GameObject[0];
     public int m_minToSpawn = 1, m_maxToSpawn = 1, m_maxSpawned = 3;
-    public float m_spawnRadius = 3f, m_initSpawnDelay, m_spawnDelay;
+    public float m_spawnRadius = 3f;
     public bool m_alertSpawnedCreature = true, m_setTamed, m_spawnOnAwake;
     public EffectList m_spawnEffects = new EffectList();
     Character m_owner;
@@ -323,11 +307,10 @@ public class SpawnAbility : MonoBehaviour
 
 public class CharacterDrop : MonoBehaviour
 {
-    [Serializable] public class Drop { public GameObject m_prefab; public int m_amountMin = 1, m_amountMax = 1; public float m_chance = 1f; public bool m_onePerPlayer, m_levelMultiplier = true, m_dontScale; }
+    [Serializable] public class Drop { public GameObject m_prefab; public int m_amountMin = 1, m_amountMax = 1; public float m_chance = 1f; }
     public Vector3 m_spawnOffset = Vector3.zero;
     public List<Drop> m_drops = new List<Drop>();
     bool m_dropsEnabled = true;
-    public void SetDropsEnabled(bool enabled) => m_dropsEnabled = enabled;
     // Called by Character on death: places the loot.
     public void OnDeath()
     {
@@ -360,9 +343,7 @@ public class PrivateArea : MonoBehaviour
     void Awake() => s_allAreas.Add(this);
     void OnDestroy() => s_allAreas.Remove(this);
     public bool IsEnabled() { var z = CharHealth.Zdo(this); return z != null ? z.GetBool("enabled", m_enabledByDefault) : m_enabledByDefault; }
-    public void SetEnabled(bool on) { m_enabledByDefault = on; CharHealth.Zdo(this)?.Set("enabled", on); }
     public void Setup(long creator) { m_creator = creator; CharHealth.Zdo(this)?.Set("creator", creator); }
-    public void AddPermitted(long playerID) { if (!m_permitted.Contains(playerID)) m_permitted.Add(playerID); }
     public bool IsPermitted(long playerID) { var z = CharHealth.Zdo(this); long creator = z != null ? z.GetLong("creator", m_creator) : m_creator; return playerID == creator || m_permitted.Contains(playerID); }
     public bool IsInside(Vector3 point, float radius) => Vector3.Distance(new Vector3(point.x, 0f, point.z), new Vector3(transform.position.x, 0f, transform.position.z)) < m_radius + radius;
     // True when no enabled ward of someone else covers the point for the local player.
@@ -372,5 +353,4 @@ public class PrivateArea : MonoBehaviour
         foreach (var a in s_allAreas) if (a && a.IsEnabled() && a.IsInside(point, radius) && !a.IsPermitted(id)) { if (flash) a.m_flashEffect.Create(a.transform.position, Quaternion.identity); return false; }
         return true;
     }
-    public static bool InsideFactionArea(Vector3 point, Character.Faction faction) => false;
 }

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public interface IWaterInteractable { void SetLiquidLevel(float level, LiquidType type, Component liquidObj); Transform GetTransform(); }
+public interface IWaterInteractable { void SetLiquidLevel(float level, LiquidType type, Component liquidObj); }
 
 public class WeakSpot : MonoBehaviour { public HitData.DamageModifiers m_damageModifiers; }
 
@@ -14,17 +14,16 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
     static readonly List<Character> s_characters = new List<Character>();
     protected static readonly int s_animatorFalling = ZSyncAnimation.GetHash("falling"), s_onGround = ZSyncAnimation.GetHash("onGround"), s_forwardSpeed = ZSyncAnimation.GetHash("forward_speed"),
-        s_sidewaySpeed = ZSyncAnimation.GetHash("sideway_speed"), s_inWater = ZSyncAnimation.GetHash("inWater"), s_turnSpeed = ZSyncAnimation.GetHash("turn_speed"), s_crouching = ZSyncAnimation.GetHash("crouching"), s_animatorTagDeath = ZSyncAnimation.GetHash("death");
+        s_sidewaySpeed = ZSyncAnimation.GetHash("sideway_speed"), s_inWater = ZSyncAnimation.GetHash("inWater");
 
-    public string m_name = "", m_group = "", m_bossEvent = "", m_defeatSetGlobalKey = "";
+    public string m_name = "";
     public Faction m_faction = Faction.ForestMonsters;
-    public bool m_boss, m_dontHideBossHud, m_aiSkipTarget, m_canSwim = true, m_flying, m_tolerateWater = true, m_tolerateFire, m_tolerateSmoke = true, m_tolerateTar, m_staggerWhenBlocked = true;
+    public bool m_boss, m_aiSkipTarget, m_canSwim = true, m_flying;
     public float m_health = 10f, m_crouchSpeed = 2f, m_walkSpeed = 1.6f, m_speed = 4f, m_turnSpeed = 300f, m_runSpeed = 7f, m_runTurnSpeed = 300f, m_flySlowSpeed = 5f, m_flyFastSpeed = 12f, m_flyTurnSpeed = 12f,
-        m_acceleration = 1f, m_jumpForce = 8f, m_jumpForceForward, m_jumpStaminaUsage = 10f, m_airControl = .1f, m_swimDepth = 2f, m_swimSpeed = 2f, m_swimTurnSpeed = 100f, m_swimAcceleration = .05f,
-        m_staggerDamageFactor, m_enemyAdrenalineMultiplier = 1f;
+        m_acceleration = 1f, m_jumpForce = 8f, m_jumpForceForward, m_jumpStaminaUsage = 10f, m_airControl = .1f, m_swimDepth = 2f, m_swimSpeed = 2f, m_swimTurnSpeed = 100f,
+        m_staggerDamageFactor;
     public Transform m_eye, m_head;
-    public EffectList m_hitEffects = new EffectList(), m_critHitEffects = new EffectList(), m_backstabHitEffects = new EffectList(), m_deathEffects = new EffectList(), m_waterEffects = new EffectList(),
-        m_tarEffects = new EffectList(), m_slideEffects = new EffectList(), m_jumpEffects = new EffectList(), m_flyingContinuousEffect = new EffectList();
+    public EffectList m_hitEffects = new EffectList(), m_critHitEffects = new EffectList(), m_backstabHitEffects = new EffectList(), m_deathEffects = new EffectList(), m_waterEffects = new EffectList(), m_jumpEffects = new EffectList();
     public HitData.DamageModifiers m_damageModifiers;
     public Action<float, Character> m_onDamaged;
     public Action m_onDeath;
@@ -63,24 +62,18 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
     protected virtual void Start() { }
     protected virtual void OnDestroy() { s_characters.Remove(this); m_seman?.RemoveAllStatusEffects(true); }
     public static List<Character> GetAllCharacters() { s_characters.RemoveAll(c => !c); return s_characters; }
-    public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters) { foreach (var c in GetAllCharacters()) if (Vector3.Distance(c.transform.position, point) < radius) characters.Add(c); }
     protected ZDO Zdo() => m_nview && m_nview.IsValid() ? m_nview.GetZDO() : null;
     protected bool IsOwner() => !m_nview || !m_nview.IsValid() || m_nview.IsOwner() || !m_nview.HasOwner();
-    public ZNetView GetNView() => m_nview;
     public ZDOID GetZDOID() => Zdo() != null ? m_nview.GetZDO().m_uid : ZDOID.None;
-    public Rigidbody GetBody() => m_body;
     public SEMan GetSEMan() => m_seman ??= new SEMan(this, m_nview);
     public BaseAI GetBaseAI() => m_baseAI;
     public virtual bool IsPlayer() => false;
     public Faction GetFaction() => m_faction;
-    public string GetGroup() => m_group;
     public bool IsBoss() => m_boss;
-    public int GetLevel() => m_level;
     public void SetLevel(int level) { m_level = Mathf.Max(1, level); Zdo()?.Set(ZDOVars.s_level, m_level); m_onLevelSet?.Invoke(m_level); }
     public virtual string GetHoverName() => Localization.instance.Localize(m_name);
     public virtual string GetHoverText() => GetHoverName();
     public DestructibleType GetDestructibleType() => DestructibleType.Character;
-    public Transform GetTransform() => transform;
 
     // ---- health and stamina ----
     public float GetHealth() { var z = Zdo(); return z != null ? z.GetFloat(ZDOVars.s_health, GetMaxHealth()) : m_localHealth < 0f ? GetMaxHealth() : m_localHealth; }
@@ -99,10 +92,8 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
     public virtual void UseStamina(float stamina) { }
     public virtual bool HaveStamina(float amount = 0f) => true;
     public bool IsDead() => m_dead;
-    public bool InGodMode() => m_godMode;
     public void SetGodMode(bool godMode) => m_godMode = godMode;
     public bool InGhostMode() => m_ghostMode;
-    public void SetGhostMode(bool ghost) => m_ghostMode = ghost;
     public bool IsTamed() { var z = Zdo(); return z != null ? z.GetBool(ZDOVars.s_tamed, m_tamed) : m_tamed; }
     public void SetTamed(bool tamed) { m_tamed = tamed; Zdo()?.Set(ZDOVars.s_tamed, tamed); }
 
@@ -114,8 +105,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
     public float GetRadius() => m_collider is CapsuleCollider c ? c.radius * Mathf.Max(transform.lossyScale.x, transform.lossyScale.z) : m_collider ? Mathf.Max(m_collider.bounds.extents.x, m_collider.bounds.extents.z) : .5f;
     public float GetHeight() => m_collider is CapsuleCollider c ? c.height * transform.lossyScale.y : m_collider ? m_collider.bounds.size.y : 1.8f;
     public Vector3 GetLookDir() => m_lookDir;
-    public Quaternion GetLookYaw() => m_lookYaw;
-    public Vector3 GetMoveDir() => m_moveDir;
     public Vector3 GetVelocity() => m_body ? m_body.linearVelocity : m_currentVel;
     public void SetLookDir(Vector3 dir, float transitionTime = 0f)
     {
@@ -125,22 +114,17 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
     }
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public void SetRun(bool run) => m_run = run;
-    public void SetWalk(bool walk) => m_walk = walk;
-    public bool GetWalk() => m_walk;
     public bool IsOnGround() => m_groundContact || m_lastGroundTouch < .2f;
     public bool IsSwimming() => m_swimTimer < .5f;
     public bool InWater() => GetLiquidLevel() > transform.position.y;
-    public bool InLiquid() => m_cashedInLiquidDepth > 0f;
     public bool IsFlying() => m_flying;
     public bool IsRunning() => m_run && m_moveDir.sqrMagnitude > .01f && IsOnGround();
-    public bool IsCrouching() => m_crouchToggled;
     public virtual bool IsDebugFlying() => false;
     public virtual bool IsAttached() => false;
     public virtual bool InCutscene() => false;
     public virtual bool IsTeleporting() => false;
     public virtual bool InAttack() => false;
     public virtual bool IsBlocking() => false;
-    public virtual bool InDodge() => false;
     public virtual bool IsDodgeInvincible() => false;
     public virtual bool IsEncumbered() => false;
     public virtual bool InEmote() => false;
@@ -152,7 +136,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
     public float GetNoiseRange() => Zdo() != null ? Zdo().GetFloat(ZDOVars.s_noise) : 0f;
 
     // ---- damage ----
-    public HitData GetLastHit() => m_lastHit;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
@@ -227,6 +210,8 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
         if (m_staggerTimer > 0f) m_staggerTimer -= dt;
         GetSEMan().Update(dt);
         if (IsDead()) return;
+        // Health set to zero by any path (not only a hit) kills the character on its owner.
+        if (IsOwner() && GetHealth() <= 0f) { OnDeath(); return; }
         if (IsOwner())
         {
             SetLiquidLevel(Floating.GetLiquidLevel(transform.position + Vector3.up * .1f, 1f, LiquidType.All), m_liquidType, null);
@@ -240,7 +225,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
     }
     public void SetLiquidLevel(float level, LiquidType type, Component liquidObj) { m_liquidLevel = level; m_liquidType = type; }
     public float CalculateLiquidDepth() { m_cashedInLiquidDepth = Mathf.Max(0f, m_liquidLevel - transform.position.y); return m_cashedInLiquidDepth; }
-    public float GetLiquidDepth() => m_cashedInLiquidDepth;
     // Swim state: the swim timer restarts whenever the feet are deeper than the swim depth; swimming means it is below 0.5 s.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateWater(float dt)
@@ -370,18 +354,17 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
     }
     public void StandUpOnNextGround() => m_standUp = 1f;
     public void Stagger(Vector3 forceDirection) => m_staggerTimer = 1f;
-    public virtual void OnWeaponTrailStart() { }
 }
 
 public class Humanoid : Character
 {
     [Serializable] public class ItemSet { public string m_name = ""; public GameObject[] m_items = new GameObject[0]; }
-    public float m_equipStaminaDrain = 10f, m_blockStaminaDrain = 25f;
+    public float m_blockStaminaDrain = 25f;
     public GameObject[] m_defaultItems = new GameObject[0], m_randomWeapon = new GameObject[0], m_randomArmor = new GameObject[0], m_randomShield = new GameObject[0];
     public ItemSet[] m_randomSets = new ItemSet[0];
     public ItemDrop m_unarmedWeapon;
-    public EffectList m_pickupEffects = new EffectList(), m_dropEffects = new EffectList(), m_consumeItemEffects = new EffectList(), m_equipEffects = new EffectList(), m_perfectBlockEffect = new EffectList();
-    public ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_ammoItem, m_trinketItem, m_hiddenRightItem, m_hiddenLeftItem;
+    public EffectList m_pickupEffects = new EffectList(), m_dropEffects = new EffectList(), m_consumeItemEffects = new EffectList(), m_equipEffects = new EffectList();
+    public ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_ammoItem, m_trinketItem;
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     protected Attack m_currentAttack;
     protected float m_attackTimer, m_blockTimer = 9999f;
@@ -481,11 +464,7 @@ public class Humanoid : Character
         item.m_equipped = false;
         m_visEquipment?.SetItems(this);
     }
-    public void UnequipAllItems() { foreach (var i in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_ammoItem, m_trinketItem }) UnequipItem(i, false); }
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (m_rightItem == item || m_leftItem == item || m_chestItem == item || m_legItem == item || m_helmetItem == item || m_shoulderItem == item || m_utilityItem == item || m_ammoItem == item || m_trinketItem == item);
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
-    public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
     public ItemDrop.ItemData GetCurrentWeapon()
     {
         if (m_rightItem != null && m_rightItem.IsWeapon()) return m_rightItem;
@@ -493,7 +472,6 @@ public class Humanoid : Character
         return m_unarmedWeapon ? m_unarmedWeapon.m_itemData : null;
     }
     public ItemDrop.ItemData GetCurrentBlocker() => m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield ? m_leftItem : GetCurrentWeapon();
-    public Attack GetCurrentAttack() => m_currentAttack;
     public override bool InAttack() => m_currentAttack != null && m_attackTimer > 0f;
     public override bool IsBlocking() => m_blocking && !InAttack();
     public override float GetBodyArmor()
@@ -545,7 +523,6 @@ public class Humanoid : Character
         return dropped;
     }
     public override void Jump(bool force = false) { if (!InAttack() || force) base.Jump(force); }
-    public virtual Player GetPlayerAsHumanoid() => this as Player;
 }
 
 public class Player : Humanoid
@@ -553,7 +530,7 @@ public class Player : Humanoid
     public static Player m_localPlayer;
     static readonly List<Player> s_players = new List<Player>();
     static int s_attackMask;
-    public float m_maxPlaceDistance = 5f, m_maxInteractDistance = 5f, m_staminaRegen = 5f, m_staminaRegenTimeMultiplier = 1f, m_staminaRegenDelay = 1f, m_runStaminaDrain = 10f, m_swimStaminaDrainMinSkill = 5f, m_dodgeStaminaUsage = 10f, m_baseStamina = 100f;
+    public float m_maxInteractDistance = 5f, m_staminaRegen = 5f, m_staminaRegenDelay = 1f, m_runStaminaDrain = 10f, m_dodgeStaminaUsage = 10f, m_baseStamina = 100f;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     int m_placeRayMask, m_placeGroundRayMask, m_removeRayMask, m_interactMask;
     float m_queuedAttackTimer, m_queuedSecondAttackTimer, m_dodgeTimer;
@@ -579,8 +556,6 @@ public class Player : Humanoid
     protected override void OnDestroy() { s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; base.OnDestroy(); }
     public static List<Player> GetAllPlayers() { s_players.RemoveAll(p => !p); return s_players; }
     public static Player GetPlayer(long playerID) => GetAllPlayers().FirstOrDefault(p => p.GetPlayerID() == playerID);
-    public static Player GetClosestPlayer(Vector3 point, float maxRange) => GetAllPlayers().Where(p => Vector3.Distance(p.transform.position, point) < maxRange).OrderBy(p => Vector3.Distance(p.transform.position, point)).FirstOrDefault();
-    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players) { foreach (var p in GetAllPlayers()) if (Vector3.Distance(p.transform.position, point) < range) players.Add(p); }
     public void SetLocalPlayer() { m_localPlayer = this; if (m_nview && m_nview.IsValid()) m_nview.ClaimOwnership(); }
     public void SetPlayerID(long playerID, string name)
     {
@@ -591,17 +566,12 @@ public class Player : Humanoid
     public string GetPlayerName() => Zdo() is ZDO z ? z.GetString(ZDOVars.s_playerName, m_playerName) : m_playerName;
     public override string GetHoverName() => GetPlayerName();
     public override bool IsPlayer() => true;
-    public Skills GetSkills() => m_skills;
     public override bool IsPVPEnabled() => m_pvp;
-    public void SetPVP(bool enabled) => m_pvp = enabled;
     public override bool IsTeleporting() => m_teleporting;
     public override bool InCutscene() => m_inCutscene;
-    public void SetInCutscene(bool value) => m_inCutscene = value;
     public bool InPlaceMode() => false;
     public override bool IsDodgeInvincible() => m_dodgeTimer > 0f;
-    public override bool InDodge() => m_dodgeTimer > 0f;
     public GameObject GetHoverObject() => m_hovering;
-    public Character GetHoverCreature() => m_hoveringCreature;
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { if (this == m_localPlayer && MessageHud.instance) MessageHud.instance.ShowMessage(type, msg, amount, icon); }
 
     // ---- stamina ----
@@ -737,13 +707,12 @@ public class Player : Humanoid
         GetSEMan().RemoveAllStatusEffects(true);
         Message(MessageHud.MessageType.Center, "You died");
     }
-    public void Revive(float health) { m_dead = false; SetHealth(health > 0f ? health : GetMaxHealth()); m_stamina = GetMaxStamina(); }
 }
 
 public class PlayerController : MonoBehaviour
 {
     public static float m_mouseSens = 1.5f, m_gamepadSens = 1f;
-    public static bool m_invertMouse, m_invertCameraY;
+    public static bool m_invertMouse;
     Player m_character;
     ZNetView m_nview;
     void Awake() { m_character = GetComponent<Player>(); m_nview = GetComponent<ZNetView>(); }
@@ -771,8 +740,6 @@ public class PlayerController : MonoBehaviour
 
 public class ZSyncAnimation : MonoBehaviour
 {
-    public bool m_smoothCharacterSpeeds = true;
-    public List<string> m_syncBools = new List<string>(), m_syncFloats = new List<string>(), m_syncInts = new List<string>();
     Animator m_animator;
     readonly Dictionary<int, bool> m_bools = new Dictionary<int, bool>(); readonly Dictionary<int, float> m_floats = new Dictionary<int, float>(); readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     readonly List<string> m_triggers = new List<string>();
@@ -789,25 +756,22 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetInt(int hash, int value) { m_ints[hash] = value; if (Anim()) m_animator.SetInteger(hash, value); }
     public bool GetBool(int hash) => m_bools.TryGetValue(hash, out var v) && v;
     public float GetFloat(int hash) => m_floats.TryGetValue(hash, out var v) ? v : 0f;
-    public void SetSpeed(float speed) { m_speed = speed; if (Anim()) m_animator.speed = speed; }
-    public float GetSpeed() => m_speed;
-    public IReadOnlyList<string> GetTriggers() => m_triggers;
 }
 
 public class CharacterAnimEvent : MonoBehaviour
 {
-    public bool m_chainAttacks, m_footIK, m_headRotation = true;
-    public float m_footDownMax = .4f, m_footOffset = .1f;
     Character m_character;
     Animator m_animator;
     float m_pauseTimer;
     void Awake() { m_character = GetComponentInParent<Character>(); m_animator = GetComponent<Animator>() ?? GetComponentInChildren<Animator>(); }
-    // Driven by the character every physics step: holds the animator's pause for attack hit-stop.
+    // Driven by the character every physics step: holds the animator's pause for attack hit-stop,
+    // otherwise runs the animator at normal speed.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
         if (!m_character || !m_animator) return;
-        if (m_pauseTimer > 0f) { m_pauseTimer -= fixedDeltaTime; if (m_pauseTimer <= 0f) m_animator.speed = 1f; }
+        if (m_pauseTimer > 0f) m_pauseTimer -= fixedDeltaTime;
+        if (m_pauseTimer <= 0f) m_animator.speed = 1f;
     }
     public void Pause(float duration) { m_pauseTimer = duration; if (m_animator) m_animator.speed = .0001f; }
 }
@@ -815,8 +779,7 @@ public class CharacterAnimEvent : MonoBehaviour
 public class VisEquipment : MonoBehaviour
 {
     public SkinnedMeshRenderer m_bodyModel;
-    public Transform m_leftHand, m_rightHand, m_helmet, m_backShield, m_backMelee, m_backTwohandedMelee, m_backBow, m_backTool, m_backAtgeir;
-    public GameObject[] m_models = new GameObject[0];
+    public Transform m_leftHand, m_rightHand;
     public bool m_isPlayer;
     public string m_rightItem = "", m_leftItem = "", m_chestItem = "", m_legItem = "", m_helmetItem = "";
     readonly Dictionary<string, GameObject> m_instances = new Dictionary<string, GameObject>();
@@ -834,7 +797,6 @@ public class VisEquipment : MonoBehaviour
         var model = item.m_dropPrefab.transform.Find("attach"); if (!model) return;
         var go = Instantiate(model.gameObject, hand, false); m_instances[slot] = go;
     }
-    public GameObject GetAttached(string slot) => m_instances.TryGetValue(slot, out var g) ? g : null;
 }
 
 public class FootStepCollider : MonoBehaviour { public FootStep.GroundMaterial m_material = FootStep.GroundMaterial.Default; }
@@ -844,7 +806,6 @@ public class FootStep : MonoBehaviour
     [Flags] public enum GroundMaterial { None = 0, Default = 1, Water = 2, Stone = 4, Wood = 8, Snow = 16, Mud = 32, Grass = 64, GenericGround = 128, Metal = 256, Tar = 512, Ashlands = 1024, Lava = 2048, Everything = 4095 }
     public enum MotionType { Jog = 1, Run = 2, Sneak = 4, Climbing = 8, Swimming = 16, Land = 32, Walk = 64 }
     [Serializable] public class StepEffect { public string m_name = ""; public MotionType m_motionType = MotionType.Jog; public GroundMaterial m_material = GroundMaterial.Default; public GameObject[] m_effectPrefabs = new GameObject[0]; }
-    public float m_footstepCullDistance = 20f;
     public List<StepEffect> m_effects = new List<StepEffect>();
     public Transform[] m_feet = new Transform[0];
     Character m_character;

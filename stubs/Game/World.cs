@@ -20,7 +20,6 @@ public struct Vector2i : IEquatable<Vector2i>
     public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
     public static Vector2i operator +(Vector2i a, Vector2i b) => new Vector2i(a.x + b.x, a.y + b.y);
     public static Vector2i operator -(Vector2i a, Vector2i b) => new Vector2i(a.x - b.x, a.y - b.y);
-    public int Magnitude() => Math.Abs(x) + Math.Abs(y);
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
@@ -154,7 +153,6 @@ public class Game : MonoBehaviour
     {
         m_profile = new PlayerProfile(filename, fileSource); m_profile.Load();
     }
-    public PlayerProfile GetPlayerProfile() => m_profile;
     public static PlayerProfile GetProfile() => m_profile;
     // Places the local player from the "Player" prefab on the ground at the spawn point.
     public Player SpawnPlayer(Vector3 spawnPoint)
@@ -285,7 +283,6 @@ public class EnvMan : MonoBehaviour
     void OnDestroy() { if (instance == this) instance = null; }
     public EnvSetup GetEnv(string name) => m_environments.FirstOrDefault(e => e.m_name == name);
     public EnvSetup GetCurrentEnvironment() => !string.IsNullOrEmpty(m_debugEnv) ? GetEnv(m_debugEnv) : m_currentEnv;
-    public string GetCurrentEnvironmentName() => GetCurrentEnvironment()?.m_name ?? "";
     // Visible day: raw 0.15..0.85 stretches over 0.25..0.75, the two night pieces share the rest.
     public float RescaleDayFraction(float fraction)
     {
@@ -297,7 +294,6 @@ public class EnvMan : MonoBehaviour
     public float GetDayFraction() => m_debugTimeOfDay ? m_debugTime : RescaleDayFraction(GetRawDayFraction());
     public bool IsTimeSkipping() => m_skipTime;
     public static bool IsDaylight() { if (!instance) return true; float f = instance.GetDayFraction(); return f >= 0.25f && f <= 0.75f; }
-    public static bool IsNight() => !IsDaylight();
     public static bool IsWet() => instance && (instance.GetCurrentEnvironment()?.m_isWet ?? false);
 }
 
@@ -342,10 +338,7 @@ public class Heightmap : MonoBehaviour
     public int m_width = 64;
     void Awake() { Instances.Add(this); }
     void OnDestroy() { Instances.Remove(this); }
-    public static Heightmap FindHeightmap(Vector3 point) => Instances.FirstOrDefault(h => h && h.IsPointInside(point));
     public static Biome FindBiome(Vector3 point) => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.Meadows;
-    public bool IsPointInside(Vector3 point)
-    { float half = m_width * 0.5f; Vector3 c = transform.position; return point.x >= c.x - half && point.x <= c.x + half && point.z >= c.z - half && point.z <= c.z + half; }
     public Biome GetBiome(Vector3 point) => FindBiome(point);
     public float GetHeight(float x, float z) => WorldGenerator.GetTerrainHeight(x, z);
 }
@@ -470,7 +463,6 @@ public class ZSFX : MonoBehaviour
         m_audioSource.Play();
     }
     public void Stop() { if (m_audioSource) m_audioSource.Stop(); }
-    public bool IsPlaying() => m_audioSource && m_audioSource.isPlaying;
 }
 
 public class LightFlicker : MonoBehaviour

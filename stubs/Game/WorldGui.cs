@@ -28,7 +28,6 @@ public class ZInput
     }
     public static bool GetButton(string name) => s_buttons.TryGetValue(name, out var s) && s.held;
     public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out var s) && s.held && Edge(ref s.downSeen, s.downFrame);
-    public static bool GetButtonUp(string name) => s_buttons.TryGetValue(name, out var s) && !s.held && Edge(ref s.upSeen, s.upFrame);
     public static Vector2 GetJoyLeftStick(bool smooth = true) => s_joyLeftStick;
     public static float GetJoyRightStickX(bool smooth = true) => s_joyRightStickX;
     public static float GetJoyRightStickY(bool smooth = true) => s_joyRightStickY;
@@ -96,7 +95,6 @@ public class Console : MonoBehaviour
         return instance;
     }
     public static bool IsVisible() => instance && instance.m_visible;
-    public void SetVisible(bool visible) { m_visible = visible; }
     public void Print(string text) { m_chatBuffer.Add(text); System.Console.WriteLine(text); }
     // One line typed into the console: echoed, then run.
     public void InputText(string text) { Print("> " + text); TryRunCommand(text); }

@@ -98,19 +98,12 @@ public class ZPackage
 
 public static class ZDOVars
 {
-    public static readonly int s_health = "health".GetStableHashCode(), s_maxHealth = "max_health".GetStableHashCode(), s_stamina = "stamina".GetStableHashCode(),
+    public static readonly int s_health = "health".GetStableHashCode(), s_maxHealth = "max_health".GetStableHashCode(),
         s_emote = "emote".GetStableHashCode(), s_emoteID = "emoteID".GetStableHashCode(), s_emoteOneshot = "emote_oneshot".GetStableHashCode(),
-        s_tamed = "tamed".GetStableHashCode(), s_scaleHash = "scale".GetStableHashCode(), s_scaleScalarHash = "scaleScalar".GetStableHashCode(),
+        s_tamed = "tamed".GetStableHashCode(), s_scaleHash = "scale".GetStableHashCode(),
         s_fuel = "fuel".GetStableHashCode(), s_level = "level".GetStableHashCode(), s_noise = "noise".GetStableHashCode(), s_playerID = "playerID".GetStableHashCode(),
         s_playerName = "playerName".GetStableHashCode(), s_items = "items".GetStableHashCode(), s_inUse = "InUse".GetStableHashCode(),
-        s_addedDefaultItems = "addedDefaultItems".GetStableHashCode(), s_creator = "creator".GetStableHashCode(), s_owner = "owner".GetStableHashCode(),
-        s_alert = "alert".GetStableHashCode(), s_haveTarget = "haveTarget".GetStableHashCode(), s_spawnTime = "spawn_time".GetStableHashCode(),
-        s_dead = "dead".GetStableHashCode(), s_lastTime = "lastTime".GetStableHashCode(), s_picked = "picked".GetStableHashCode(),
-        s_seed = "seed".GetStableHashCode(), s_stack = "stack".GetStableHashCode(), s_quality = "quality".GetStableHashCode(), s_durability = "durability".GetStableHashCode(),
-        s_variant = "variant".GetStableHashCode(), s_crafterID = "crafterID".GetStableHashCode(), s_crafterName = "crafterName".GetStableHashCode(),
-        s_follow = "follow".GetStableHashCode(), s_isBlockingHash = "IsBlocking".GetStableHashCode(), s_attachJointHash = "attachJoint".GetStableHashCode(),
-        s_bodyVelocity = "BodyVelocity".GetStableHashCode(), s_forward = "forward".GetStableHashCode(), s_hitDir = "hitDir".GetStableHashCode(),
-        s_initVel = "InitVel".GetStableHashCode(), s_lookTarget = "LookTarget".GetStableHashCode(), s_aggravated = "aggravated".GetStableHashCode();
+        s_dead = "dead".GetStableHashCode();
 }
 
 public class ZDO
@@ -216,7 +209,6 @@ public class ZNetPeer
 {
     public long m_uid; public string m_playerName = ""; public bool m_server;
     public ZNetPeer(long uid, string name) { m_uid = uid; m_playerName = name; }
-    public bool IsReady() => true;
 }
 
 public class ZNet : MonoBehaviour
@@ -237,19 +229,15 @@ public class ZNet : MonoBehaviour
     { m_isServer = server; m_openServer = openServer; m_publicServer = publicServer; m_serverName = serverName; m_serverPassword = password; m_world = world; }
     public static void ResetServerHost() { m_isServer = true; }
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
     public static bool IsSinglePlayer => m_isServer && !m_openServer;
-    public long GetUID() => ZDOMan.GetSessionID();
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
     public double GetTimeSeconds() => m_netTime;
     public void SetNetTime(double time) { m_netTime = time; }
     public List<ZNetPeer> GetPeers() => m_peers;
-    public List<ZNetPeer> GetConnectedPeers() => m_peers.Where(p => p.IsReady()).ToList();
     public int GetPeerConnections() => m_peers.Count;
     public int GetNrOfPlayers() => Player.GetAllPlayers().Count + m_peers.Count;
     public string GetWorldName() => m_world != null ? m_world.m_name : "";
     public Vector3 GetReferencePosition() => Player.m_localPlayer ? Player.m_localPlayer.transform.position : (GameCamera.instance ? GameCamera.instance.transform.position : Vector3.zero);
-    public bool IsCollectingCrossplay() => false;
 }
 
 public class ZNetView : MonoBehaviour
@@ -288,16 +276,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = f; }
     // One process: a call for everybody or for this peer runs here; a call for the object goes to its owner, so it runs here only when this peer owns it.
-    public void InvokeRPC(long targetID, string method, params object[] parameters)
-    { if (targetID == ZRoutedRpc.Everybody || targetID == ZDOMan.GetSessionID()) HandleRPC(ZDOMan.GetSessionID(), method, parameters); }
-    public void InvokeRPC(string method, params object[] parameters)
-    { if (m_zdo == null || !m_zdo.HasOwner() || m_zdo.IsOwner()) HandleRPC(ZDOMan.GetSessionID(), method, parameters); }
-    public bool HandleRPC(long sender, string method, params object[] parameters)
-    {
-        if (!m_functions.TryGetValue(method.GetStableHashCode(), out var f)) return false;
-        var args = new object[parameters.Length + 1]; args[0] = sender; Array.Copy(parameters, 0, args, 1, parameters.Length);
-        f.DynamicInvoke(args); return true;
-    }
 }
 
 public class ZRoutedRpc
@@ -375,7 +353,6 @@ public class ZNetScene : MonoBehaviour
         }
         UnityEngine.Object.Destroy(go);
     }
-    public bool IsAreaReady(Vector3 point) => true;
     public static bool InActiveArea(Vector2i zone, Vector3 refPoint) => InActiveArea(zone, ZoneSystem.GetZone(refPoint));
     public static bool InActiveArea(Vector2i zone, Vector2i refCenterZone) => Math.Abs(zone.x - refCenterZone.x) <= 2 && Math.Abs(zone.y - refCenterZone.y) <= 2;
     // Removes every networked object of the session and forgets the instance map.

@@ -15,9 +15,10 @@ static class Program
         FrameLoop.Step();
         string line;
         while (!FrameLoop.Quitting && (line = System.Console.In.ReadLine()) != null) HostInput.Run(line);
-        // A smoke or in-game test start ends itself, with its own time-outs.
+        // A smoke or in-game test start ends itself with its own time-outs; a start that never
+        // ends itself (an in-game test outside the lab) is given ten simulated minutes.
         if (args.Any(a => a == "-rentenix-smoke" || a == "-rentenix-gameplay-test"))
-            while (!FrameLoop.Quitting) FrameLoop.Step();
+            FrameLoop.RunSeconds(600f);
         FrameLoop.Shutdown();
         return FrameLoop.ExitCode;
     }

@@ -12,11 +12,8 @@ using Object = UnityEngine.Object;
 public sealed class ConfigurationManagerAttributes
 {
     public bool? IsAdminOnly;
-    public bool? Browsable;
-    public bool? ReadOnly;
     public int? Order;
     public string Category;
-    public string DispName;
     public string Description;
 }
 
@@ -65,7 +62,6 @@ namespace Jotunn.Entities
     {
         public abstract string Name { get; }
         public abstract string Help { get; }
-        public virtual bool IsCheat => false;
         public abstract void Run(string[] args);
     }
     public class CustomPrefab
@@ -235,7 +231,6 @@ namespace Jotunn.Managers
             RegisterInObjectDB(customItem.ItemPrefab);
             return true;
         }
-        public CustomItem GetItem(string name) => Items.FirstOrDefault(i => i.ItemPrefab && i.ItemPrefab.name == name);
         public bool AddStatusEffect(CustomStatusEffect customStatusEffect)
         {
             var se = customStatusEffect?.StatusEffect;
@@ -264,7 +259,6 @@ namespace Jotunn.Managers
             table.Add(customPiece.PiecePrefab);
             return true;
         }
-        public GameObject GetPiece(string name) => Pieces.FirstOrDefault(p => p.PiecePrefab && p.PiecePrefab.name == name)?.PiecePrefab;
     }
     public class CommandManager
     {

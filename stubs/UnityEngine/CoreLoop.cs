@@ -212,26 +212,15 @@ namespace UnityEngine
         public static float time => (float)timeAsDouble;
         public static double timeAsDouble => s_inFixed ? s_fixedTime : s_time;
         public static float deltaTime => s_inFixed ? s_fixedDelta : s_delta;
-        public static float smoothDeltaTime => s_delta;
         public static float unscaledTime => (float)s_unscaled;
-        public static double unscaledTimeAsDouble => s_unscaled;
         public static float unscaledDeltaTime => s_inFixed ? s_fixedDelta : s_unscaledDelta;
         public static float fixedTime => (float)s_fixedTime;
-        public static double fixedTimeAsDouble => s_fixedTime;
-        public static float fixedUnscaledTime => (float)s_fixedTime;
-        public static float fixedUnscaledDeltaTime => s_fixedDelta;
         public static float fixedDeltaTime { get => s_fixedDelta; set => s_fixedDelta = Math.Max(0.0001f, value); }
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static float maximumParticleDeltaTime { get; set; } = 0.03f;
         public static float timeScale { get => s_timeScale; set => s_timeScale = Math.Max(0f, value); }
         public static int frameCount => s_frame;
-        public static int renderedFrameCount => s_frame;
         public static float realtimeSinceStartup => (float)s_realtime;
         public static double realtimeSinceStartupAsDouble => s_realtime;
-        public static float timeSinceLevelLoad => (float)s_time;
-        public static bool inFixedTimeStep => s_inFixed;
-        public static int captureFramerate { get; set; }
-        public static float captureDeltaTime { get; set; }
     }
 
     public class YieldInstruction { }
@@ -245,16 +234,6 @@ namespace UnityEngine
         public object Current => null;
         public bool MoveNext() => keepWaiting;
         public virtual void Reset() { }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction { readonly Func<bool> m_Predicate; public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; } public override bool keepWaiting => !m_Predicate(); }
-    public sealed class WaitWhile : CustomYieldInstruction { readonly Func<bool> m_Predicate; public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; } public override bool keepWaiting => m_Predicate(); }
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        double m_until = -1;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting { get { if (m_until < 0) m_until = Time.realtimeSinceStartupAsDouble + waitTime; if (Time.realtimeSinceStartupAsDouble < m_until - 1e-7) return true; m_until = -1; return false; } }
-        public override void Reset() { m_until = -1; }
     }
 
     // Unity messages, looked up once per type by walking the class hierarchy (private methods too).

@@ -20,27 +20,10 @@ namespace UnityEngine
         public static event Action quitting;
         public static event Action<bool> focusChanged;
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode { get; set; } = true;
-        public static bool isFocused => true;
-        public static bool isMobilePlatform => false;
         public static bool runInBackground { get; set; } = true;
-        public static int targetFrameRate { get; set; } = -1;
-        public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.Normal;
         public static string version { get; set; } = "0.219.16";
-        public static string unityVersion => "2022.3.50f1";
-        public static string productName { get; set; } = "Game";
-        public static string companyName { get; set; } = "Studio";
-        public static string identifier { get; set; } = "com.studio.game";
-        public static string buildGUID => "";
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static NetworkReachability internetReachability => NetworkReachability.NotReachable;
         public static string dataPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "Game_Data");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string persistentDataPath { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", "Studio", "Game");
-        public static string temporaryCachePath { get; set; } = Path.Combine(Path.GetTempPath(), "Studio", "Game");
-        public static string consoleLogPath => "";
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)
         {
@@ -48,34 +31,27 @@ namespace UnityEngine
             FrameLoop.ExitCode = exitCode; FrameLoop.Quitting = true;
             try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
         }
-        public static void OpenURL(string url) { }
-        public static bool CanStreamedLevelBeLoaded(string levelName) => true;
         internal static void RaiseLog(string message, string stack, LogType type)
         {
             logMessageReceived?.Invoke(message, stack, type);
             logMessageReceivedThreaded?.Invoke(message, stack, type);
         }
-        internal static void RaiseFocus(bool f) => focusChanged?.Invoke(f);
     }
 
-    public interface ILogHandler { void LogFormat(LogType logType, Object context, string format, params object[] args); void LogException(Exception exception, Object context); }
-    public interface ILogger : ILogHandler { bool logEnabled { get; set; } LogType filterLogType { get; set; } void Log(LogType logType, object message); }
+    public interface ILogHandler { void LogException(Exception exception, Object context); }
+    public interface ILogger : ILogHandler { bool logEnabled { get; set; } void Log(LogType logType, object message); }
     public sealed class Logger : ILogger
     {
         public bool logEnabled { get; set; } = true;
-        public LogType filterLogType { get; set; } = LogType.Log;
         public void Log(LogType logType, object message) { if (logEnabled) Debug.Write(logType, message); }
         public void Log(object message) => Log(LogType.Log, message);
         public void LogWarning(string tag, object message) => Log(LogType.Warning, tag + ": " + message);
         public void LogError(string tag, object message) => Log(LogType.Error, tag + ": " + message);
-        public void LogFormat(LogType logType, Object context, string format, params object[] args) => Log(logType, string.Format(format, args));
         public void LogException(Exception exception, Object context) => Debug.LogException(exception, context);
     }
 
     public static class Debug
     {
-        public static bool isDebugBuild => false;
-        public static bool developerConsoleVisible { get; set; }
         public static ILogger unityLogger { get; } = new Logger();
         public static ILogger logger => unityLogger;
         static readonly object s_lock = new object();
@@ -87,28 +63,16 @@ namespace UnityEngine
         }
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
-        public static void LogWarningFormat(Object context, string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
-        public static void LogErrorFormat(Object context, string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception.GetType().FullName + ": " + exception.Message, exception.StackTrace);
-        public static void LogAssertion(object message) => Write(LogType.Assert, message);
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
         public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
         public static void Assert(bool condition, string message) { if (!condition) Write(LogType.Assert, message); }
         public static void Assert(bool condition, object message, Object context) { if (!condition) Write(LogType.Assert, message); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void Break() { }
     }
 
     public enum KeyCode
@@ -138,21 +102,9 @@ namespace UnityEngine
         static readonly Dictionary<string, float> s_axes = new();
         static readonly HashSet<string> s_buttons = new(), s_buttonsPrev = new(), s_buttonsNow = new(), s_buttonPulse = new();
         public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
-        public static string inputString { get; set; } = "";
-        public static bool mousePresent => true;
-        public static int touchCount => 0;
-        public static bool touchSupported => false;
-        public static bool multiTouchEnabled { get; set; }
-        public static bool imeIsSelected => false;
-        public static string compositionString => "";
-        public static Vector2 compositionCursorPos { get; set; }
         public static void SetKey(KeyCode key, bool down) { if (down) s_held.Add(key); else s_held.Remove(key); }
-        public static void PressKey(KeyCode key) => s_pulse.Add(key);
         public static void SetAxis(string axisName, float value) => s_axes[axisName] = value;
         public static void SetButton(string buttonName, bool down) { if (down) s_buttons.Add(buttonName); else s_buttons.Remove(buttonName); }
-        public static void PressButton(string buttonName) => s_buttonPulse.Add(buttonName);
-        public static void ReleaseAll() { s_held.Clear(); s_buttons.Clear(); s_axes.Clear(); }
         internal static void BeginFrame()
         {
             s_prev.Clear(); s_prev.UnionWith(s_now);
@@ -176,18 +128,9 @@ namespace UnityEngine
         public static bool GetKey(string name) => GetKey(Parse(name));
         public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
         public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => s_now.Count > 0 || s_buttonsNow.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0 || (s_buttonsNow.Count > 0 && !s_buttonsPrev.SetEquals(s_buttonsNow));
         public static float GetAxis(string axisName) => s_axes.TryGetValue(axisName, out var v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) { float v = GetAxis(axisName); return v > 0 ? 1 : v < 0 ? -1 : 0; }
         public static bool GetButton(string buttonName) => s_buttonsNow.Contains(buttonName);
         public static bool GetButtonDown(string buttonName) => s_buttonsNow.Contains(buttonName) && !s_buttonsPrev.Contains(buttonName);
-        public static bool GetButtonUp(string buttonName) => !s_buttonsNow.Contains(buttonName) && s_buttonsPrev.Contains(buttonName);
-        public static string[] GetJoystickNames() => new string[0];
-        public static void ResetInputAxes() { s_axes.Clear(); }
     }
 
     public enum CursorLockMode { None, Locked, Confined }
@@ -196,7 +139,6 @@ namespace UnityEngine
     {
         public static bool visible { get; set; } = true;
         public static CursorLockMode lockState { get; set; }
-        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
     }
 
     public struct Resolution { public int width { get; set; } public int height { get; set; } public int refreshRate { get; set; } public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz"; }
@@ -206,14 +148,10 @@ namespace UnityEngine
     {
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        public static float dpi => 96f;
         public static bool fullScreen { get; set; }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-        public static int sleepTimeout { get; set; }
         public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-        public static Resolution[] resolutions => new[] { currentResolution };
-        public static Rect safeArea => new Rect(0, 0, width, height);
         public static void SetResolution(int w, int h, bool fullscreen) { width = Math.Max(1, w); height = Math.Max(1, h); fullScreen = fullscreen; }
         public static void SetResolution(int w, int h, FullScreenMode mode) { SetResolution(w, h, mode != FullScreenMode.Windowed); fullScreenMode = mode; }
     }
@@ -248,9 +186,6 @@ namespace UnityEngine
         public Camera() { s_all.Add(this); }
         public static Camera main { get { foreach (var c in allLive()) if (c.tag == "MainCamera") return c; return null; } }
         public static Camera current { get; internal set; }
-        public static Camera[] allCameras => allLive().ToArray();
-        public static int allCamerasCount => allLive().Count;
-        public static int GetAllCameras(Camera[] cameras) { var l = allLive(); int n = Math.Min(l.Count, cameras.Length); for (int i = 0; i < n; i++) cameras[i] = l[i]; return n; }
         static List<Camera> allLive() { s_all.RemoveAll(c => c._destroyed); return s_all.FindAll(c => c.isActiveAndEnabled); }
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
@@ -259,56 +194,25 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
-        public int targetDisplay { get; set; }
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
         public Rect pixelRect { get => new Rect(rect.x * ScreenW, rect.y * ScreenH, rect.width * ScreenW, rect.height * ScreenH); set => rect = new Rect(value.x / ScreenW, value.y / ScreenH, value.width / ScreenW, value.height / ScreenH); }
         int ScreenW => targetTexture ? targetTexture.width : Screen.width;
         int ScreenH => targetTexture ? targetTexture.height : Screen.height;
         public int pixelWidth => (int)pixelRect.width;
         public int pixelHeight => (int)pixelRect.height;
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
         float? _aspect;
         public float aspect { get => _aspect ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f); set => _aspect = value; }
-        public void ResetAspect() { _aspect = null; }
-        public DepthTextureMode depthTextureMode { get; set; }
         public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
-        public bool allowDynamicResolution { get; set; }
-        public bool useOcclusionCulling { get; set; } = true;
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
-        public OpaqueSortMode opaqueSortMode { get; set; }
-        public float[] layerCullDistances { get; set; } = new float[32];
-        public bool layerCullSpherical { get; set; }
-        public float stereoSeparation { get; set; } = 0.022f;
         public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-        public Matrix4x4 projectionMatrix
-        {
-            get
-            {
-                float n = nearClipPlane, f = farClipPlane; var m = new Matrix4x4();
-                if (orthographic) { float h = orthographicSize, w = h * aspect; m.m00 = 1 / w; m.m11 = 1 / h; m.m22 = -2 / (f - n); m.m23 = -(f + n) / (f - n); m.m33 = 1; return m; }
-                float c = 1f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-                m.m00 = c / aspect; m.m11 = c; m.m22 = -(f + n) / (f - n); m.m23 = -2 * f * n / (f - n); m.m32 = -1; return m;
-            }
-            set { }
-        }
-        public void ResetProjectionMatrix() { }
         public void Render() { current = this; current = null; }
-        public void RenderWithShader(Shader shader, string replacementTag) { }
         public void CopyFrom(Camera other) { fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; orthographic = other.orthographic; orthographicSize = other.orthographicSize; cullingMask = other.cullingMask; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; rect = other.rect; depth = other.depth; }
         public void AddCommandBuffer(UnityEngine.Rendering.CameraEvent evt, UnityEngine.Rendering.CommandBuffer buffer) => _buffers.Add((evt, buffer));
         public void RemoveCommandBuffer(UnityEngine.Rendering.CameraEvent evt, UnityEngine.Rendering.CommandBuffer buffer) => _buffers.RemoveAll(b => b.Item1 == evt && b.Item2 == buffer);
-        public void RemoveCommandBuffers(UnityEngine.Rendering.CameraEvent evt) => _buffers.RemoveAll(b => b.Item1 == evt);
-        public void RemoveAllCommandBuffers() => _buffers.Clear();
-        public UnityEngine.Rendering.CommandBuffer[] GetCommandBuffers(UnityEngine.Rendering.CameraEvent evt) => _buffers.FindAll(b => b.Item1 == evt).ConvertAll(b => b.Item2).ToArray();
-        public int commandBufferCount => _buffers.Count;
         // Camera space: x right, y up, z forward (distance in front of the camera).
         Vector3 ToView(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
         Vector3 FromView(Vector3 v) => transform.position + transform.rotation * v;
@@ -327,7 +231,6 @@ namespace UnityEngine
             return FromView(new Vector3(x * t * aspect * p.z, y * t * p.z, p.z));
         }
         public Vector3 WorldToScreenPoint(Vector3 position) => ViewportToScreenPoint(WorldToViewportPoint(position));
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
         public Vector3 ScreenToViewportPoint(Vector3 p) { var r = pixelRect; return new Vector3((p.x - r.x) / r.width, (p.y - r.y) / r.height, p.z); }
         public Vector3 ViewportToScreenPoint(Vector3 p) { var r = pixelRect; return new Vector3(p.x * r.width + r.x, p.y * r.height + r.y, p.z); }
         public Ray ViewportPointToRay(Vector3 p)
@@ -351,7 +254,6 @@ namespace UnityEngine
             return null;
         }
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-        public static T[] LoadAll<T>(string path) where T : Object => new T[0];
         public static T GetBuiltinResource<T>(string path) where T : Object => (T)GetBuiltinResource(typeof(T), path);
         public static Object GetBuiltinResource(Type type, string path)
         {
@@ -360,32 +262,12 @@ namespace UnityEngine
             o = Object.CreateBlank(type); o.name = Path.GetFileNameWithoutExtension(path); Object.DontDestroyOnLoad(o);
             s_builtin[key] = o; return o;
         }
-        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Finish(); return op; }
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 
     public enum DeviceType { Unknown, Handheld, Console, Desktop }
     public static class SystemInfo
     {
         public static UnityEngine.Rendering.GraphicsDeviceType graphicsDeviceType => UnityEngine.Rendering.GraphicsDeviceType.OpenGLCore;
-        public static string graphicsDeviceName => "Stand-in GPU";
-        public static string graphicsDeviceVendor => "Stand-in";
-        public static string graphicsDeviceVersion => "OpenGL 4.5 (stand-in)";
-        public static int graphicsMemorySize => 4096;
-        public static int graphicsShaderLevel => 50;
-        public static bool supportsComputeShaders => true;
-        public static bool supportsInstancing => true;
-        public static int maxTextureSize => 16384;
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static string processorType => "Stand-in CPU";
-        public static int processorCount => Environment.ProcessorCount;
-        public static int systemMemorySize => 16384;
-        public static string deviceName => Environment.MachineName;
-        public static string deviceModel => "PC";
-        public static string deviceUniqueIdentifier => "stand-in-device";
-        public static DeviceType deviceType => DeviceType.Desktop;
-        public static bool SupportsTextureFormat(TextureFormat format) => true;
-        public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
     }
 }
 
@@ -403,11 +285,8 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Handle;
         public string name { get => m_Name ?? ""; set => m_Name = value; }
         public string path => "Assets/Scenes/" + name + ".unity";
-        public int buildIndex => SceneManager.IndexOf(name);
-        public bool isLoaded => m_Handle != 0;
         public bool isDirty => false;
         public bool IsValid() => m_Handle != 0;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects() { if (!IsValid()) return new GameObject[0]; var l = new System.Collections.Generic.List<GameObject>(); foreach (var g in GameObject.All()) if (g._tr._parent is null && !g._dontDestroy) l.Add(g); return l.ToArray(); }
         public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
         public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
@@ -423,14 +302,8 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
-        public static int sceneCount => 1;
-        public static int sceneCountInBuildSettings => BuildScenes.Count;
         internal static int IndexOf(string n) => BuildScenes.IndexOf(n);
         public static Scene GetActiveScene() => s_active;
-        public static bool SetActiveScene(Scene scene) => scene == s_active;
-        public static Scene GetSceneAt(int index) => s_active;
-        public static Scene GetSceneByName(string name) => name == s_active.name ? s_active : default;
-        public static void MoveGameObjectToScene(GameObject go, Scene scene) { go._dontDestroy = false; }
         public static void LoadScene(int sceneBuildIndex) => LoadScene(BuildScenes[sceneBuildIndex], LoadSceneMode.Single);
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode)

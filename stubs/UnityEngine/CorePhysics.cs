@@ -9,7 +9,6 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum ForceMode2D { Force, Impulse }
     [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezePosition = 14, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezeRotation = 112, FreezeAll = 126 }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
@@ -19,8 +18,6 @@ namespace UnityEngine
     public class PhysicMaterial : Object
     {
         public PhysicMaterial() { } public PhysicMaterial(string name) { this.name = name; }
-        public float dynamicFriction { get; set; } = 0.6f; public float staticFriction { get; set; } = 0.6f; public float bounciness { get; set; }
-        public PhysicMaterialCombine frictionCombine { get; set; } public PhysicMaterialCombine bounceCombine { get; set; }
     }
 
     public struct RaycastHit
@@ -29,30 +26,12 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Vector3 barycentricCoordinate { get; set; }
         public Collider collider => m_Collider;
-        public int colliderInstanceID => m_Collider ? m_Collider.GetInstanceID() : 0;
         public Rigidbody rigidbody => m_Collider ? m_Collider.attachedRigidbody : null;
         public Transform transform { get { var rb = rigidbody; return rb ? rb.transform : m_Collider ? m_Collider.transform : null; } }
-        public int triangleIndex => -1;
-        public Vector2 textureCoord => Vector2.zero;
-        public Vector2 textureCoord2 => Vector2.zero;
-        public Vector2 lightmapCoord => Vector2.zero;
     }
 
-    public struct ContactPoint { public Vector3 point { get; internal set; } public Vector3 normal { get; internal set; } public Collider thisCollider { get; internal set; } public Collider otherCollider { get; internal set; } public float separation { get; internal set; } }
-    public class Collision
-    {
-        public Collider collider { get; internal set; }
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
-        public GameObject gameObject => collider ? collider.gameObject : null;
-        public Transform transform => collider ? collider.transform : null;
-        public Vector3 relativeVelocity { get; internal set; }
-        public Vector3 impulse { get; internal set; }
-        public ContactPoint[] contacts { get; internal set; } = new ContactPoint[0];
-        public int contactCount => contacts.Length;
-        public ContactPoint GetContact(int i) => contacts[i];
-    }
+    public struct ContactPoint { public Vector3 point { get; internal set; } public Vector3 normal { get; internal set; } }
 
     internal enum ShapeKind { None, Sphere, Box, Capsule, Ground }
     internal struct Shape
@@ -205,20 +184,13 @@ namespace UnityEngine
         bool _enabled = true;
         public bool enabled { get => _enabled; set { if (_enabled != value) { _enabled = value; Physics.Dirty(); } } }
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
-        public bool providesContacts { get; set; }
         public PhysicMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
         public PhysicMaterial sharedMaterial { get; set; }
-        public LayerMask includeLayers { get; set; }
-        public LayerMask excludeLayers { get; set; }
-        public int layerOverridePriority { get; set; }
-        public bool hasModifiableContacts { get; set; }
         public Rigidbody attachedRigidbody { get { for (var t = transform; t is not null; t = t._parent) { var rb = t._go.GetComponent<Rigidbody>(); if (rb) return rb; } return null; } }
         public Bounds bounds => Live ? GetShape().Bounds() : new Bounds(transform.position, Vector3.zero);
         internal bool Live => !_destroyed && enabled && _go != null && _go.activeInHierarchy;
         internal virtual Shape GetShape() => new Shape { kind = ShapeKind.None, c = transform.position };
         public Vector3 ClosestPoint(Vector3 position) => GetShape().Closest(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
@@ -263,7 +235,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }
-        public MeshColliderCookingOptions cookingOptions { get; set; }
         internal Bounds? m_localBounds;
         internal override Shape GetShape()
         {
@@ -289,40 +260,20 @@ namespace UnityEngine
         public Vector3 angularVelocity { get => _ang; set => _ang = value; }
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
-        public float linearDamping { get => drag; set => drag = value; }
         public float angularDrag { get; set; } = 0.05f;
-        public float angularDamping { get => angularDrag; set => angularDrag = value; }
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public bool detectCollisions { get; set; } = true;
-        public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
         public RigidbodyConstraints constraints { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
         public float maxAngularVelocity { get; set; } = 7f;
-        public float maxLinearVelocity { get; set; } = 1e16f;
-        public float maxDepenetrationVelocity { get; set; } = 1e32f;
-        public float sleepThreshold { get; set; } = 0.005f;
-        public int solverIterations { get; set; } = 6;
-        public int solverVelocityIterations { get; set; } = 1;
         public Vector3 centerOfMass { get; set; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 inertiaTensor { get; set; } = Vector3.one;
-        public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
-        public bool automaticCenterOfMass { get; set; } = true;
-        public bool automaticInertiaTensor { get; set; } = true;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         bool _sleeping;
-        public void MovePosition(Vector3 p) { transform.position = p; }
-        public void MoveRotation(Quaternion r) { transform.rotation = r; }
-        public void Sleep() { _sleeping = true; _vel = Vector3.zero; _ang = Vector3.zero; }
-        public void WakeUp() { _sleeping = false; }
         public bool IsSleeping() => _sleeping;
-        public void ResetCenterOfMass() { centerOfMass = Vector3.zero; }
-        public void ResetInertiaTensor() { inertiaTensor = Vector3.one; }
         public Vector3 GetPointVelocity(Vector3 worldPoint) => _vel + Vector3.Cross(_ang, worldPoint - worldCenterOfMass);
-        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode)
         {
@@ -331,23 +282,12 @@ namespace UnityEngine
         }
         public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z), ForceMode.Force);
         public void AddForce(float x, float y, float z, ForceMode mode) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
             switch (mode) { case ForceMode.Force: _dw += torque / mass * Time.fixedDeltaTime; break; case ForceMode.Acceleration: _dw += torque * Time.fixedDeltaTime; break; case ForceMode.Impulse: _dw += torque / mass; break; default: _dw += torque; break; }
         }
         public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddTorque(new Vector3(x, y, z), mode);
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) { AddForce(force, mode); AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode); }
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            var d = worldCenterOfMass - (explosionPosition - Vector3.up * upwardsModifier); float dist = d.magnitude;
-            if (explosionRadius > 0 && dist > explosionRadius) return;
-            float f = explosionRadius > 0 ? explosionForce * (1f - dist / explosionRadius) : explosionForce;
-            AddForce((dist > 1e-5f ? d / dist : Vector3.up) * f, mode);
-        }
-        public Vector3 ClosestPointOnBounds(Vector3 p) { var cs = GetComponentsInChildren<Collider>(); if (cs.Length == 0) return transform.position; var b = cs[0].bounds; foreach (var c in cs) b.Encapsulate(c.bounds); return b.ClosestPoint(p); }
         internal void Integrate(float dt)
         {
             if (isKinematic || !Live) { _accel = _dv = _dw = Vector3.zero; return; }
@@ -381,38 +321,15 @@ namespace UnityEngine
 
     public class Joint : Component
     {
-        public Rigidbody connectedBody { get; set; }
         public Vector3 anchor { get; set; }
-        public Vector3 connectedAnchor { get; set; }
         public Vector3 axis { get; set; } = Vector3.right;
-        public bool autoConfigureConnectedAnchor { get; set; } = true;
-        public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
-        public bool enableCollision { get; set; }
-        public bool enablePreprocessing { get; set; } = true;
-        public float massScale { get; set; } = 1f;
-        public float connectedMassScale { get; set; } = 1f;
     }
-    public class FixedJoint : Joint { }
-    public class HingeJoint : Joint { }
-    public class SpringJoint : Joint { public float spring { get; set; } = 10f; public float damper { get; set; } = 0.2f; public float minDistance { get; set; } public float maxDistance { get; set; } }
-    public class CharacterJoint : Joint { }
-    public class ConfigurableJoint : Joint { }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
-        public static bool autoSimulation { get; set; } = true;
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static float bounceThreshold { get; set; } = 2f;
-        public static float sleepThreshold { get; set; } = 0.005f;
-        public static int defaultSolverIterations { get; set; } = 6;
-        public static int defaultSolverVelocityIterations { get; set; } = 1;
-        public static float defaultMaxDepenetrationVelocity { get; set; } = 10f;
         public static float groundLevel = 0f;
         // The ground's height under (x, z); unset, the ground is flat at groundLevel.
         public static Func<float, float, float> groundHeight;
@@ -564,11 +481,7 @@ namespace UnityEngine
                     if (!best.TryGetValue(h.m_Collider, out var b) || h.distance < b.distance) best[h.m_Collider] = h;
             var l = new List<RaycastHit>(best.Values); l.Sort((a, b) => a.distance.CompareTo(b.distance)); return l;
         }
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CapsuleSweep(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false).Count > 0;
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => First(CapsuleSweep(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
-        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CapsuleSweep(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
         public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(CapsuleSweep(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
-        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => First(Cast(center, direction, Collider.MaxAbs(halfExtents), maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
 
         static List<Collider> Overlap(Shape s, int mask, QueryTriggerInteraction q)
         {
@@ -577,15 +490,10 @@ namespace UnityEngine
             return r;
         }
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Overlap(Shape.Sphere(position, radius), layerMask, queryTriggerInteraction).ToArray();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(Overlap(Shape.Sphere(position, radius), layerMask, queryTriggerInteraction), results);
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Overlap(Shape.Sphere(position, radius), layerMask, queryTriggerInteraction).Count > 0;
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Overlap(Shape.Capsule(point0, point1, radius), layerMask, queryTriggerInteraction).ToArray();
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(Overlap(Shape.Capsule(point0, point1, radius), layerMask, queryTriggerInteraction), results);
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Overlap(Shape.Capsule(start, end, radius), layerMask, queryTriggerInteraction).Count > 0;
         static Quaternion Q(Quaternion q) => q.x == 0 && q.y == 0 && q.z == 0 && q.w == 0 ? Quaternion.identity : q;
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Overlap(Shape.Box(center, halfExtents, Q(orientation)), layerMask, queryTriggerInteraction).ToArray();
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(Overlap(Shape.Box(center, halfExtents, Q(orientation)), mask, queryTriggerInteraction), results);
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Overlap(Shape.Box(center, halfExtents, Q(orientation)), layermask, queryTriggerInteraction).Count > 0;
         public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)
         {
             var t = collider.transform; var s = collider.GetShape(); var local = Quaternion.Inverse(t.rotation) * (s.c - t.position);
@@ -593,24 +501,7 @@ namespace UnityEngine
             var inv = Quaternion.Inverse(rot); var p = s.c + inv * (point - s.c - shift);
             return s.c + shift + rot * (s.Closest(p) - s.c);
         }
-        public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
-        {
-            direction = Vector3.zero; distance = 0;
-            var ca = ClosestPoint(positionB, colliderA, positionA, rotationA); var cb = ClosestPoint(positionA, colliderB, positionB, rotationB);
-            var pa = ClosestPoint(cb, colliderA, positionA, rotationA); var d = cb - pa;
-            if ((ClosestPoint(pa, colliderB, positionB, rotationB) - pa).sqrMagnitude > 1e-8f) return false;
-            var sep = positionA - positionB; if (sep.sqrMagnitude < 1e-10f) sep = Vector3.up;
-            direction = sep.normalized; var ba = colliderA.bounds; var bb = colliderB.bounds;
-            float ov = float.PositiveInfinity; for (int i = 0; i < 3; i++) ov = Math.Min(ov, Math.Min(ba.max[i], bb.max[i]) - Math.Max(ba.min[i], bb.min[i]));
-            distance = Math.Max(0f, ov); return true;
-        }
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { if (!collider1 || !collider2) return; var k = Key(collider1, collider2); if (ignore) s_ignorePairs.Add(k); else s_ignorePairs.Remove(k); }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => s_ignorePairs.Contains(Key(collider1, collider2));
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            if (ignore) { s_layerIgnore[layer1] |= 1 << layer2; s_layerIgnore[layer2] |= 1 << layer1; }
-            else { s_layerIgnore[layer1] &= ~(1 << layer2); s_layerIgnore[layer2] &= ~(1 << layer1); }
-        }
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => layer1 >= 0 && layer1 < 32 && layer2 >= 0 && layer2 < 32 && (s_layerIgnore[layer1] & (1 << layer2)) != 0;
     }
 }

@@ -37,16 +37,7 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public uint renderingLayerMask { get; set; } = 1;
-        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
         public bool forceRenderingOff { get; set; }
-        public Transform probeAnchor { get; set; }
-        public int lightmapIndex { get; set; } = -1;
         public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
         public Material sharedMaterial { get => shared.Length > 0 ? shared[0] : null; set { if (shared.Length == 0) shared = new Material[1]; else shared = (Material[])shared.Clone(); shared[0] = value; inst = null; } }
         public Material[] sharedMaterials { get => (Material[])shared.Clone(); set { shared = value == null ? new Material[0] : (Material[])value.Clone(); inst = null; } }
@@ -72,15 +63,12 @@ namespace UnityEngine
                 return b;
             }
         }
-        public bool HasPropertyBlock() => block != null && !block.isEmpty;
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.CopyFrom(block); }
         public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
         public void SetPropertyBlock(MaterialPropertyBlock properties) { block = properties == null ? null : new MaterialPropertyBlock(); block?.CopyFrom(properties); }
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(shared); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(Instances()); }
     }
-    public class MeshRenderer : Renderer { public Mesh additionalVertexStreams { get; set; } }
+    public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer
     {
         Transform[] boneArr = new Transform[0]; Bounds? local; Dictionary<int, float> blend = new Dictionary<int, float>();
@@ -89,10 +77,7 @@ namespace UnityEngine
         public Transform[] bones { get => (Transform[])boneArr.Clone(); set => boneArr = value == null ? new Transform[0] : (Transform[])value.Clone(); }
         public SkinQuality quality { get; set; }
         public bool updateWhenOffscreen { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
         public override Bounds localBounds { get => local ?? (sharedMesh != null ? sharedMesh.bounds : default); set => local = value; }
-        public float GetBlendShapeWeight(int index) => blend.TryGetValue(index, out float w) ? w : 0f;
-        public void SetBlendShapeWeight(int index, float value) { blend = new Dictionary<int, float>(blend) { [index] = value }; }
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
         public void BakeMesh(Mesh mesh, bool useScale)
         {
@@ -116,17 +101,12 @@ namespace UnityEngine
         public Color startColor { get => colorGradient.Evaluate(0f); set => SetColors(value, endColor); }
         public Color endColor { get => colorGradient.Evaluate(1f); set => SetColors(startColor, value); }
         void SetColors(Color s, Color e) { var g = new Gradient(); g.SetKeys(new[] { new GradientColorKey(s, 0f), new GradientColorKey(e, 1f) }, new[] { new GradientAlphaKey(s.a, 0f), new GradientAlphaKey(e.a, 1f) }); colorGradient = g; }
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public LineTextureMode textureMode { get; set; }
         public LineAlignment alignment { get; set; }
-        public bool generateLightingData { get; set; }
-        public float shadowBias { get; set; }
         protected List<Vector3> points = new List<Vector3>(); LineRendererBase pointsOwner;
         protected List<Vector3> P { get { if (pointsOwner != this) { points = new List<Vector3>(points); pointsOwner = this; } return points; } }
         public int positionCount { get => P.Count; set { var p = P; while (p.Count < value) p.Add(Vector3.zero); if (p.Count > value) p.RemoveRange(value, p.Count - value); } }
         public Vector3 GetPosition(int index) => P[index];
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, P.Count); P.CopyTo(0, positions, 0, n); return n; }
         public override Bounds localBounds
         {
             get { if (P.Count == 0) return default; var b = new Bounds(P[0], Vector3.zero); foreach (var v in P) b.Encapsulate(v); return b; }
@@ -138,30 +118,21 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public void SetPosition(int index, Vector3 position) { P[index] = position; }
-        public void SetPositions(Vector3[] positions) { positionCount = positions.Length; for (int i = 0; i < positions.Length; i++) P[i] = positions[i]; }
-        public void Simplify(float tolerance) { }
         public void BakeMesh(Mesh mesh, bool useTransform = false) { mesh.Clear(); mesh.vertices = P.ToArray(); }
     }
     public class TrailRenderer : LineRendererBase
     {
         public float time { get; set; } = 5f;
         public float minVertexDistance { get; set; } = 0.1f;
-        public bool autodestruct { get; set; }
         public bool emitting { get; set; } = true;
         public void Clear() => P.Clear();
-        public void AddPosition(Vector3 position) => P.Add(position);
-        public void AddPositions(Vector3[] positions) => P.AddRange(positions);
         public void SetPosition(int index, Vector3 position) { P[index] = position; }
     }
     public class SpriteRenderer : Renderer
     {
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
         public Vector2 size { get; set; } = Vector2.one;
-        public SpriteMaskInteraction maskInteraction { get; set; }
         public override Bounds localBounds { get => sprite != null ? sprite.bounds : default; set { } }
     }
 
@@ -171,7 +142,6 @@ namespace UnityEngine
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         internal (string name, ShaderPropertyType type)[] props = new (string, ShaderPropertyType)[0];
         static readonly string[] names = { "Standard", "Standard (Specular setup)", "Sprites/Default", "Sprites/Diffuse", "Unlit/Color", "Unlit/Texture", "Unlit/Transparent", "Unlit/Transparent Cutout", "UI/Default", "Hidden/Internal-Colored", "Legacy Shaders/Diffuse", "Legacy Shaders/Particles/Additive", "Legacy Shaders/Particles/Alpha Blended", "Legacy Shaders/Particles/Alpha Blended Premultiply", "Particles/Standard Unlit", "Particles/Standard Surface", "Mobile/Particles/Additive", "Mobile/Particles/Alpha Blended", "Skybox/Procedural", "Custom/Creature", "Custom/Player", "Custom/StaticRock", "Custom/Piece", "Custom/Vegetation", "Custom/Grass", "Custom/Rug", "Custom/Distortion", "Custom/LitParticles", "Custom/Water", "Custom/Heightmap", "Custom/Yggdrasil", "Custom/Clouds", "Custom/ShadowBlob", "Custom/Flow", "Custom/Trilinearmap", "Lux Lit Particles/ Bumped", "Hidden/BlitCopy" };
-        public int maximumLOD { get; set; } = -1;
         public int renderQueue { get; internal set; } = 2000;
         public bool isSupported => true;
         public static Shader Find(string name)
@@ -216,13 +186,9 @@ namespace UnityEngine
         public Shader shader { get => sh; set => sh = value; }
         public int renderQueue { get => queue >= 0 ? queue : sh != null ? sh.renderQueue : 2000; set => queue = value; }
         public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public int passCount => 1;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
         public string[] shaderKeywords { get => K.ToArray(); set { K.Clear(); foreach (var k in value ?? new string[0]) K.Add(k); } }
         public bool HasProperty(string name) => V.ContainsKey(name) || (sh != null && sh.FindPropertyIndex(name) >= 0);
         public bool HasProperty(int nameID) => HasProperty(Shader.IDToName(nameID) ?? "");
@@ -253,8 +219,6 @@ namespace UnityEngine
         public Vector2 GetTextureOffset(string name) => Get(name + "_ST.offset", Vector2.zero);
         public void SetTextureScale(string name, Vector2 value) => V[name + "_ST.scale"] = value;
         public Vector2 GetTextureScale(string name) => Get(name + "_ST.scale", Vector2.one);
-        public void SetFloatArray(string name, float[] values) => V[name] = (float[])values.Clone();
-        public void SetBuffer(string name, object value) { }
         public string[] GetTexturePropertyNames()
         {
             var n = new List<string>(); if (sh != null) n.AddRange(sh.props.Where(p => p.type == ShaderPropertyType.Texture).Select(p => p.name));
@@ -262,17 +226,12 @@ namespace UnityEngine
         }
         public void EnableKeyword(string keyword) => K.Add(keyword);
         public void DisableKeyword(string keyword) => K.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => K.Contains(keyword);
-        public void SetOverrideTag(string tag, string val) => V["tag:" + tag] = val;
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => Get("tag:" + tag, defaultValue);
-        public void CopyPropertiesFromMaterial(Material mat) { foreach (var kv in mat.V) V[kv.Key] = kv.Value; foreach (var k in mat.K) K.Add(k); }
         public void Lerp(Material start, Material end, float t)
         {
             foreach (var kv in start.V)
                 if (kv.Value is float a && end.V.TryGetValue(kv.Key, out var b) && b is float fb) V[kv.Key] = Mathf.Lerp(a, fb, t);
                 else if (kv.Value is Color ca && end.V.TryGetValue(kv.Key, out var c) && c is Color cb) V[kv.Key] = Color.Lerp(ca, cb, t);
         }
-        public bool SetPass(int pass) => true;
     }
     public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
     public sealed class MaterialPropertyBlock
@@ -299,35 +258,24 @@ namespace UnityEngine
         public Vector4 GetVector(string name) => v.TryGetValue(name, out var o) && o is Vector4 c ? c : default;
         public Texture GetTexture(string name) => v.TryGetValue(name, out var o) ? o as Texture : null;
         public bool HasProperty(string name) => v.ContainsKey(name);
-        public bool HasColor(string name) => v.TryGetValue(name, out var o) && o is Color;
-        public bool HasFloat(string name) => v.TryGetValue(name, out var o) && o is float;
     }
 
     public class Texture : Object
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapModeU { get; set; }
         public TextureWrapMode wrapModeV { get; set; }
         public TextureWrapMode wrapModeW { get; set; }
         public TextureWrapMode wrapMode { get => wrapModeU; set { wrapModeU = wrapModeV = wrapModeW = value; } }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public virtual int mipmapCount => 1;
         public virtual bool isReadable => false;
-        public Vector2 texelSize => new Vector2(width > 0 ? 1f / width : 0f, height > 0 ? 1f / height : 0f);
-        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
-        public void IncrementUpdateCount() { }
     }
     public class Texture2D : Texture
     {
         Color[] px; Texture2D owner; bool readable = true; bool mips;
         Color[] Px { get { if (owner != this) { px = (Color[])px.Clone(); owner = this; } return px; } }
         public TextureFormat format { get; private set; }
-        public override int mipmapCount => mips ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) : 1;
         public override bool isReadable => readable;
-        public bool alphaIsTransparency { get; set; }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
@@ -338,20 +286,11 @@ namespace UnityEngine
         static Texture2D white, black, gray, red, normal;
         static Texture2D Solid(Color c, string n) { var t = new Texture2D(4, 4) { name = n }; t.SetPixels(Enumerable.Repeat(c, 16).ToArray()); t.Apply(); return t; }
         public static Texture2D whiteTexture => white ? white : white = Solid(Color.white, "UnityWhite");
-        public static Texture2D blackTexture => black ? black : black = Solid(new Color(0, 0, 0, 0), "UnityBlack");
-        public static Texture2D grayTexture => gray ? gray : gray = Solid(new Color(0.5f, 0.5f, 0.5f, 0.5f), "UnityGrey");
-        public static Texture2D redTexture => red ? red : red = Solid(Color.red, "UnityRed");
-        public static Texture2D normalTexture => normal ? normal : normal = Solid(new Color(0.5f, 0.5f, 1f, 0.5f), "UnityNormalMap");
         int Wrap(int v, int n) => wrapModeU == TextureWrapMode.Repeat ? ((v % n) + n) % n : Mathf.Clamp(v, 0, n - 1);
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) Px[y * width + x] = color; }
         public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
         public Color GetPixel(int x, int y) => Px[Wrap(y, height) * width + Wrap(x, width)];
         public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
-        public Color GetPixelBilinear(float u, float v)
-        {
-            float x = u * width - 0.5f, y = v * height - 0.5f; int x0 = (int)Math.Floor(x), y0 = (int)Math.Floor(y); float fx = x - x0, fy = y - y0;
-            return Color.Lerp(Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx), Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx), fy);
-        }
         public void SetPixels(Color[] colors) => SetPixels(0, 0, width, height, colors);
         public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
@@ -385,17 +324,6 @@ namespace UnityEngine
             if (!Png.TryDecode(data, out int w, out int h, out Color[] c)) { Reinitialize(8, 8); for (int i = 0; i < 64; i++) px[i] = new Color(1f, 0f, 1f, 1f); return false; }
             Reinitialize(w, h); px = c; format = TextureFormat.RGBA32; readable = !markNonReadable; return true;
         }
-        public void LoadRawTextureData(byte[] data)
-        {
-            int bpp = format == TextureFormat.RGB24 ? 3 : format == TextureFormat.Alpha8 || format == TextureFormat.R8 ? 1 : 4; var p = Px;
-            for (int i = 0; i < p.Length && (i + 1) * bpp <= data.Length; i++)
-            {
-                int o = i * bpp; float f(int k) => data[o + k] / 255f;
-                p[i] = bpp == 1 ? (format == TextureFormat.Alpha8 ? new Color(1, 1, 1, f(0)) : new Color(f(0), 0, 0, 1)) : bpp == 3 ? new Color(f(0), f(1), f(2), 1f)
-                    : format == TextureFormat.ARGB32 ? new Color(f(1), f(2), f(3), f(0)) : format == TextureFormat.BGRA32 ? new Color(f(2), f(1), f(0), f(3)) : new Color(f(0), f(1), f(2), f(3));
-            }
-        }
-        public byte[] GetRawTextureData() { var r = new byte[Px.Length * 4]; for (int i = 0; i < px.Length; i++) { Color32 c = px[i]; r[i * 4] = c.r; r[i * 4 + 1] = c.g; r[i * 4 + 2] = c.b; r[i * 4 + 3] = c.a; } return r; }
     }
     public static class ImageConversion
     {
@@ -487,10 +415,6 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
         public bool sRGB { get; set; }
         bool created; internal bool pooled;
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
@@ -498,7 +422,6 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { sRGB = readWrite == RenderTextureReadWrite.sRGB; }
         public RenderTexture(RenderTexture textureToCopy) : this(textureToCopy.width, textureToCopy.height, textureToCopy.depth, textureToCopy.format) { }
         public bool Create() { created = true; px = null; return true; }
-        public bool IsCreated() => created;
         public void Release() { created = false; px = null; }
         public void DiscardContents() { px = null; }
         internal Color Read(int x, int y) => px == null || x < 0 || y < 0 || x >= width || y >= height ? Color.black : px[y * width + x];
@@ -527,12 +450,10 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Blit(source, dest);
         public static void Blit(Texture source, Material mat) => Blit(source, (RenderTexture)null);
-        public static void CopyTexture(Texture src, Texture dst) { if (src is Texture2D s && dst is Texture2D d && s.width == d.width && s.height == d.height) d.SetPixels(s.GetPixels()); else if (src is Texture2D s2 && dst is RenderTexture r) r.Write(s2); }
         public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
         public static void DrawTexture(Rect screenRect, Texture texture) { }
         public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
-        public static void ExecuteCommandBuffer(CommandBuffer buffer) { }
     }
     public static class ScreenCapture
     {
@@ -558,7 +479,6 @@ namespace UnityEngine
         void Own() { if (owner != this) { uvs = (Vector2[][])uvs.Clone(); subs = new List<int[]>(subs); owner = this; } }
         public Mesh() { name = ""; owner = this; }
         public bool isReadable => true;
-        public IndexFormat indexFormat { get; set; }
         public int vertexCount => verts.Length;
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set { Own(); verts = (Vector3[])value.Clone(); } }
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set { Own(); norms = (Vector3[])value.Clone(); } }
@@ -567,9 +487,6 @@ namespace UnityEngine
         public Color32[] colors32 { get => cols.Select(c => (Color32)c).ToArray(); set => colors = value.Select(c => (Color)c).ToArray(); }
         Vector2[] UV(int ch) => uvs[ch] == null ? new Vector2[0] : (Vector2[])uvs[ch].Clone();
         public Vector2[] uv { get => UV(0); set { Own(); uvs[0] = (Vector2[])value.Clone(); } }
-        public Vector2[] uv2 { get => UV(1); set { Own(); uvs[1] = (Vector2[])value.Clone(); } }
-        public Vector2[] uv3 { get => UV(2); set { Own(); uvs[2] = (Vector2[])value.Clone(); } }
-        public Vector2[] uv4 { get => UV(3); set { Own(); uvs[3] = (Vector2[])value.Clone(); } }
         public int[] triangles { get => subs.SelectMany(s => s).ToArray(); set { Own(); subs = new List<int[]> { (int[])value.Clone() }; } }
         public int subMeshCount { get => subs.Count; set { Own(); while (subs.Count < value) subs.Add(new int[0]); if (subs.Count > value) subs.RemoveRange(value, subs.Count - value); } }
         public Bounds bounds { get => b; set => b = value; }
@@ -577,32 +494,20 @@ namespace UnityEngine
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) { Own(); if (submesh >= subs.Count) subMeshCount = submesh + 1; subs[submesh] = (int[])triangles.Clone(); if (calculateBounds) RecalculateBounds(); }
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh);
         public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
         public uint GetIndexCount(int submesh) => (uint)subs[submesh].Length;
-        public uint GetIndexStart(int submesh) => (uint)subs.Take(submesh).Sum(s => s.Length);
         public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(subs[submesh]); }
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void GetVertices(List<Vector3> v) { v.Clear(); v.AddRange(verts); }
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void GetNormals(List<Vector3> n) { n.Clear(); n.AddRange(norms); }
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();
         public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
         public void SetColors(Color[] inColors) => colors = inColors;
         public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
-        public void GetColors(List<Color> c) { c.Clear(); c.AddRange(cols); }
         public void SetUVs(int channel, List<Vector2> uvs) { Own(); this.uvs[channel] = uvs.ToArray(); }
         public void SetUVs(int channel, Vector2[] uvs) { Own(); this.uvs[channel] = (Vector2[])uvs.Clone(); }
-        public void GetUVs(int channel, List<Vector2> u) { u.Clear(); if (uvs[channel] != null) u.AddRange(uvs[channel]); }
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout) { Own(); verts = new Vector3[0]; norms = new Vector3[0]; tans = new Vector4[0]; cols = new Color[0]; uvs = new Vector2[8][]; subs = new List<int[]> { new int[0] }; b = default; }
-        public void MarkDynamic() { }
-        public void MarkModified() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
         public void RecalculateBounds()
         {
             if (verts.Length == 0) { b = default; return; }
@@ -637,13 +542,11 @@ namespace UnityEngine
             for (int i = 0; i < 8; i++) if (uvs[i] != null && uvs[i].Length > 0) l.Add(new VertexAttributeDescriptor(VertexAttribute.TexCoord0 + i, VertexAttributeFormat.Float32, 2));
             return l.ToArray();
         }
-        public bool HasVertexAttribute(VertexAttribute attr) => GetVertexAttributes().Any(a => a.attribute == attr);
-        public int blendShapeCount => 0;
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
         internal Mesh Copy() { var m = new Mesh { name = name }; m.verts = verts; m.norms = norms; m.tans = tans; m.cols = cols; m.uvs = (Vector2[][])uvs.Clone(); m.subs = new List<int[]>(subs); m.b = b; m.bindposes = bindposes; m.boneWeights = boneWeights; return m; }
     }
-    public struct BoneWeight { public int boneIndex0, boneIndex1, boneIndex2, boneIndex3; public float weight0, weight1, weight2, weight3; }
+    public struct BoneWeight { }
     [DisallowMultipleComponent]
     public sealed class MeshFilter : Component
     {
@@ -660,15 +563,9 @@ namespace UnityEngine
     {
         LOD[] lods = new LOD[0];
         public bool enabled { get; set; } = true;
-        public bool animateCrossFading { get; set; }
-        public LODFadeMode fadeMode { get; set; }
-        public Vector3 localReferencePoint { get; set; }
         public float size { get; set; } = 1f;
-        public int lodCount => lods.Length;
-        public LOD[] GetLODs() => (LOD[])lods.Clone();
         public void SetLODs(LOD[] lods) => this.lods = (LOD[])lods.Clone();
         public void RecalculateBounds() { }
-        public void ForceLOD(int index) { }
     }
     public struct LOD { public float screenRelativeTransitionHeight; public float fadeTransitionWidth; public Renderer[] renderers; public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; fadeTransitionWidth = 0; } }
 
@@ -679,21 +576,9 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
-        public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public float shadowBias { get; set; } = 0.05f;
-        public float shadowNormalBias { get; set; } = 0.4f;
         public LightRenderMode renderMode { get; set; }
         public int cullingMask { get; set; } = -1;
-        public float bounceIntensity { get; set; } = 1f;
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
-        public Texture cookie { get; set; }
-        public float cookieSize { get; set; } = 10f;
         public Flare flare { get; set; }
-        public LightmapBakeType lightmapBakeType { get; set; } = LightmapBakeType.Realtime;
     }
     public enum LightmapBakeType { Realtime = 4, Baked = 2, Mixed = 1 }
     public class Flare : Object { }
@@ -702,7 +587,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public Vector4 border { get; private set; }
@@ -762,13 +646,10 @@ namespace UnityEngine
         public Keyframe[] keys { get => (Keyframe[])k.Clone(); set => k = value.OrderBy(x => x.time).ToArray(); }
         public int length => k.Length;
         public Keyframe this[int index] => k[index];
-        public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
         public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
         public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
         public int AddKey(Keyframe key) { var l = k.ToList(); l.Add(key); k = l.OrderBy(x => x.time).ToArray(); return Array.IndexOf(k, key); }
         public void RemoveKey(int index) { var l = k.ToList(); l.RemoveAt(index); k = l.ToArray(); }
-        public int MoveKey(int index, Keyframe key) { RemoveKey(index); return AddKey(key); }
-        public void SmoothTangents(int index, float weight) { }
         public float Evaluate(float time)
         {
             if (k.Length == 0) return 0f;
@@ -786,7 +667,6 @@ namespace UnityEngine
         }
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         { float s = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart); return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, s), new Keyframe(timeEnd, valueEnd, s, 0f)); }
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
         public bool Equals(AnimationCurve other) => other != null && k.SequenceEqual(other.k);
     }
@@ -796,15 +676,12 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum BlendOp { Add, Subtract, ReverseSubtract, Min, Max }
     public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
     public enum CullMode { Off, Front, Back }
-    public enum ColorWriteMask { Alpha = 1, Blue = 2, Green = 4, Red = 8, All = 15 }
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
     public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
     public enum IndexFormat { UInt16, UInt32 }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
     public enum CameraEvent { BeforeDepthTexture, AfterDepthTexture, BeforeDepthNormalsTexture, AfterDepthNormalsTexture, BeforeGBuffer, AfterGBuffer, BeforeLighting, AfterLighting, BeforeFinalPass, AfterFinalPass, BeforeForwardOpaque, AfterForwardOpaque, BeforeImageEffectsOpaque, AfterImageEffectsOpaque, BeforeSkybox, AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha, BeforeImageEffects, AfterImageEffects, AfterEverything, BeforeReflections, AfterReflections, BeforeHaloAndLensFlares, AfterHaloAndLensFlares }
     public enum BuiltinRenderTextureType { PropertyName = -4, BufferPtr = -3, RenderTexture = -2, BindableTexture = -1, None = 0, CurrentActive = 1, CameraTarget = 2, Depth = 3, DepthNormals = 4, ResolvedDepth = 5, GBuffer0 = 10, GBuffer1 = 11, GBuffer2 = 12, GBuffer3 = 13, Reflections = 14, MotionVectors = 15 }
     public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
@@ -841,9 +718,6 @@ namespace UnityEngine.Rendering
     {
         readonly List<string> cmds = new List<string>(); readonly HashSet<int> temps = new HashSet<int>();
         public string name { get; set; } = "";
-        public int sizeInBytes => cmds.Sum(c => c.Length);
-        internal IReadOnlyList<string> Commands => cmds;
-        internal int TemporaryCount => temps.Count;
         void Add(string c) => cmds.Add(c);
         public void Clear() { cmds.Clear(); temps.Clear(); }
         public void Release() => Clear();

@@ -23,13 +23,6 @@ namespace UnityEngine
         public int channels { get; private set; } = 1;
         public int frequency { get; private set; } = 44100;
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public bool preloadAudioData => true;
-        public bool loadInBackground => false;
-        public bool ambisonic => false;
-        public AudioClipLoadType loadType => AudioClipLoadType.DecompressOnLoad;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => Create(name, lengthSamples, channels, frequency, stream, null, null);
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) => Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
@@ -64,25 +57,13 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool bypassEffects { get; set; }
-        public bool bypassListenerEffects { get; set; }
-        public bool bypassReverbZones { get; set; }
-        public bool ignoreListenerPause { get; set; }
-        public bool ignoreListenerVolume { get; set; }
         public int priority { get; set; } = 128;
-        public float panStereo { get; set; }
         public float spatialBlend { get; set; }
-        public bool spatialize { get; set; }
         public float spread { get; set; }
-        public float dopplerLevel { get; set; } = 1f;
-        public float reverbZoneMix { get; set; } = 1f;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
-        public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => curves[type] = curve;
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => curves.TryGetValue(type, out var c) ? c : AnimationCurve.Constant(0f, 1f, type == AudioSourceCurveType.SpatialBlend ? spatialBlend : 1f);
         float Elapsed => !float.IsNaN(pausedAt) ? pausedAt : float.IsNaN(startedAt) ? 0f : Math.Max(0f, Time.time - startedAt) * Math.Abs(pitch) + offset;
         public bool isPlaying
         {
@@ -103,11 +84,8 @@ namespace UnityEngine
         public void Play() { Own(); playing = true; startedAt = Time.time; pausedAt = float.NaN; offset = 0f; }
         public void Play(ulong delay) => PlayDelayed(clip != null ? delay / (float)clip.frequency : 0f);
         public void PlayDelayed(float delay) { Own(); playing = true; startedAt = Time.time + delay; pausedAt = float.NaN; offset = 0f; }
-        public void PlayScheduled(double time) => PlayDelayed((float)Math.Max(0, time - AudioSettings.dspTime));
-        public void SetScheduledEndTime(double time) { }
         public void Stop() { Own(); playing = false; startedAt = pausedAt = float.NaN; offset = 0f; shots.Clear(); }
         public void Pause() { Own(); if (playing && float.IsNaN(pausedAt)) pausedAt = Elapsed; }
-        public void UnPause() { Own(); if (!float.IsNaN(pausedAt)) { offset = pausedAt; startedAt = Time.time; pausedAt = float.NaN; } }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale) { Own(); if (clip != null) shots.Add((clip, Time.time + clip.length / Math.Max(0.01f, Math.Abs(pitch)))); }
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
@@ -117,26 +95,13 @@ namespace UnityEngine
             var s = go.AddComponent<AudioSource>(); s.clip = clip; s.volume = volume; s.spatialBlend = 1f; s.Play();
             Object.Destroy(go, clip != null ? clip.length * Math.Max(1f, Time.timeScale) : 0f);
         }
-        public void GetOutputData(float[] samples, int channel) { Array.Clear(samples, 0, samples.Length); if (isPlaying && clip != null) { var d = new float[samples.Length * clip.channels]; clip.GetData(d, timeSamples); for (int i = 0; i < samples.Length; i++) samples[i] = d[i * clip.channels + Math.Min(channel, clip.channels - 1)] * volume; } }
-        public void GetSpectrumData(float[] samples, int channel, FFTWindow window) => Array.Clear(samples, 0, samples.Length);
     }
     public enum FFTWindow { Rectangular, Triangle, Hamming, Hanning, Blackman, BlackmanHarris }
     public static class AudioSettings
     {
         public static double dspTime => Time.realtimeSinceStartup;
-        public static int outputSampleRate { get; set; } = 48000;
-        public static AudioSpeakerMode speakerMode { get; set; } = AudioSpeakerMode.Stereo;
     }
     public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6, Prologic = 7 }
-    public class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
-        public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
-    }
-    public class AudioReverbZone : Behaviour { public float minDistance { get; set; } = 10f; public float maxDistance { get; set; } = 15f; }
-    public class AudioLowPassFilter : Behaviour { public float cutoffFrequency { get; set; } = 5000f; public float lowpassResonanceQ { get; set; } = 1f; }
-    public class AudioHighPassFilter : Behaviour { public float cutoffFrequency { get; set; } = 5000f; public float highpassResonanceQ { get; set; } = 1f; }
 
     // ---- animation ----
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
@@ -148,37 +113,18 @@ namespace UnityEngine
         public string name { get; set; } = "";
         public int nameHash => Animator.StringToHash(name);
         public AnimatorControllerParameterType type { get; set; } = AnimatorControllerParameterType.Float;
-        public float defaultFloat { get; set; }
-        public int defaultInt { get; set; }
-        public bool defaultBool { get; set; }
     }
     public struct AnimatorStateInfo
     {
         internal int full, shortHash, tag; internal float norm, len, spd; internal bool looping;
-        public int fullPathHash => full;
-        public int shortNameHash => shortHash;
         public int nameHash => full;
-        public int tagHash => tag;
         public float normalizedTime => norm;
         public float length => len;
         public float speed => spd;
-        public float speedMultiplier => 1f;
         public bool loop => looping;
-        public bool IsName(string name) => Animator.StringToHash(name) == full || Animator.StringToHash(name) == shortHash;
-        public bool IsTag(string tag) => Animator.StringToHash(tag) == this.tag;
     }
     public struct AnimatorClipInfo { public AnimationClip clip { get; internal set; } public float weight { get; internal set; } }
     public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips { get; set; } = new AnimationClip[0]; }
-    public class AnimatorOverrideController : RuntimeAnimatorController
-    {
-        readonly Dictionary<string, AnimationClip> map = new Dictionary<string, AnimationClip>();
-        public AnimatorOverrideController() { }
-        public AnimatorOverrideController(RuntimeAnimatorController controller) { runtimeAnimatorController = controller; animationClips = controller?.animationClips ?? new AnimationClip[0]; }
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public AnimationClip this[string name] { get => map.TryGetValue(name, out var c) ? c : animationClips.FirstOrDefault(a => a && a.name == name); set => map[name] = value; }
-        public AnimationClip this[AnimationClip clip] { get => this[clip.name]; set => this[clip.name] = value; }
-        public int overridesCount => animationClips.Length;
-    }
     public class Avatar : Object { public bool isHuman { get; internal set; } public bool isValid => true; }
     [DisallowMultipleComponent]
     public class Animator : Behaviour
@@ -191,23 +137,12 @@ namespace UnityEngine
             unchecked { uint h = 0xFFFFFFFFu; foreach (char c in name ?? "") { h ^= c; for (int k = 0; k < 8; k++) h = (h & 1) != 0 ? 0xEDB88320u ^ (h >> 1) : h >> 1; } return (int)~h; }
         }
         public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
-        public AnimatorUpdateMode updateMode { get; set; }
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public Avatar avatar { get; set; }
         public bool isHuman => avatar != null ? avatar.isHuman : GetBoneTransform(HumanBodyBones.Hips) != null || GetBoneTransform(HumanBodyBones.LeftFoot) != null;
-        public bool isInitialized => runtimeAnimatorController != null;
-        public bool hasBoundPlayables => runtimeAnimatorController != null;
-        public bool keepAnimatorStateOnDisable { get; set; }
-        public bool fireEvents { get; set; } = true;
-        public bool logWarnings { get; set; } = true;
-        public bool stabilizeFeet { get; set; }
-        public float feetPivotActive { get; set; }
-        public int layerCount => 1 + (layerWeight1 > 0 ? 1 : 0);
         internal List<AnimatorControllerParameter> declared = new List<AnimatorControllerParameter>();
         public AnimatorControllerParameter[] parameters => declared.Concat(values.Keys.Where(k => declared.All(d => d.nameHash != k)).Select(k => new AnimatorControllerParameter { name = names.TryGetValue(k, out var n) ? n : k.ToString(), type = values[k] is bool ? AnimatorControllerParameterType.Bool : values[k] is int ? AnimatorControllerParameterType.Int : AnimatorControllerParameterType.Float })).ToArray();
-        public int parameterCount => parameters.Length;
         static readonly Dictionary<int, string> names = new Dictionary<int, string>();
         static int H(string n) { int h = StringToHash(n); lock (names) names[h] = n; return h; }
         T Get<T>(int id, T def) => V.TryGetValue(id, out var o) && o is T t ? t : def;
@@ -228,11 +163,6 @@ namespace UnityEngine
         public void SetTrigger(int id) => V[id] = true;
         public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
         public void ResetTrigger(int id) => V[id] = false;
-        public bool IsParameterControlledByCurve(string name) => false;
-        public float GetLayerWeight(int layerIndex) => layerIndex == 0 ? 1f : layerWeight1;
-        public void SetLayerWeight(int layerIndex, float weight) { if (layerIndex > 0) layerWeight1 = weight; }
-        public string GetLayerName(int layerIndex) => layerIndex == 0 ? "Base Layer" : "Layer " + layerIndex;
-        public int GetLayerIndex(string layerName) => layerName == "Base Layer" ? 0 : -1;
         AnimationClip Clip => runtimeAnimatorController?.animationClips?.FirstOrDefault(c => c != null && (StringToHash(c.name) == state || StringToHash("Base Layer." + c.name) == state))
             ?? runtimeAnimatorController?.animationClips?.FirstOrDefault(c => c != null);
         public void Play(string stateName) => Play(stateName, -1, float.NegativeInfinity);
@@ -243,52 +173,24 @@ namespace UnityEngine
             if (stateNameHash != state || !float.IsNegativeInfinity(normalizedTime)) { state = stateNameHash; var c = Clip; stateTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime * (c != null ? c.length : 1f); }
         }
         public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = 0f) { state = H(stateName); stateTime = fixedTime; }
-        public void CrossFade(string stateName, float normalizedTransitionDuration) => Play(stateName, -1, 0f);
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer) => Play(stateName, layer, 0f);
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer, float normalizedTimeOffset) => Play(stateName, layer, normalizedTimeOffset);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => PlayInFixedTime(stateName, layer, fixedTimeOffset);
         public void Update(float deltaTime)
         {
             stateTime += deltaTime * speed; var c = Clip;
             if (c != null && gameObject != null) c.SampleAnimation(gameObject, c.isLooping && c.length > 0 ? stateTime % c.length : Math.Min(stateTime, c.length));
         }
-        public void Rebind() { values = new Dictionary<int, object>(); owner = this; state = 0; stateTime = 0f; }
-        public void WriteDefaultValues() { }
-        public void StopPlayback() { }
-        public void StartPlayback() { }
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
-        {
-            var c = Clip; float len = c != null && c.length > 0 ? c.length : 1f;
-            return new AnimatorStateInfo { full = state, shortHash = state, norm = stateTime / len, len = len, spd = speed, looping = c != null && c.isLooping };
-        }
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
-        public bool IsInTransition(int layerIndex) => false;
-        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) { var c = Clip; return c == null ? new AnimatorClipInfo[0] : new[] { new AnimatorClipInfo { clip = c, weight = 1f } }; }
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)
         {
             string n = humanBoneId.ToString();
             return GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == n || t.name.EndsWith(":" + n) || t.name.Replace(" ", "") == n);
         }
-        public Vector3 deltaPosition => Vector3.zero;
-        public Quaternion deltaRotation => Quaternion.identity;
         public Vector3 velocity => Vector3.zero;
-        public Vector3 rootPosition { get => transform.position; set => transform.position = value; }
-        public Quaternion rootRotation { get => transform.rotation; set => transform.rotation = value; }
-        public Vector3 bodyPosition { get => transform.position; set { } }
-        public Quaternion bodyRotation { get => transform.rotation; set { } }
-        public void SetIKPosition(AvatarIKGoal goal, Vector3 goalPosition) { }
-        public void SetIKPositionWeight(AvatarIKGoal goal, float value) { }
-        public void SetLookAtPosition(Vector3 lookAtPosition) { }
-        public void SetLookAtWeight(float weight) { }
     }
     public enum AvatarIKGoal { LeftFoot, RightFoot, LeftHand, RightHand }
     public class AnimationEvent
     {
         public string functionName { get; set; } = "";
         public string stringParameter { get; set; } = "";
-        public float floatParameter { get; set; }
         public int intParameter { get; set; }
-        public Object objectReferenceParameter { get; set; }
         public float time { get; set; }
     }
     public class AnimationClip : Motion
@@ -297,19 +199,12 @@ namespace UnityEngine
         readonly List<(string path, Type type, string prop, AnimationCurve curve)> curves = new List<(string, Type, string, AnimationCurve)>();
         float len = -1f;
         public float length { get => len >= 0 ? len : curves.Count == 0 ? 0f : curves.Max(c => c.curve.length > 0 ? c.curve[c.curve.length - 1].time : 0f); set => len = value; }
-        public float frameRate { get; set; } = 60f;
         public WrapMode wrapMode { get; set; }
         public bool legacy { get; set; }
         public bool isLooping { get; set; }
         public bool empty => curves.Count == 0;
-        public bool humanMotion => false;
         public Bounds localBounds { get; set; }
         public AnimationEvent[] events { get => (AnimationEvent[])ev.Clone(); set => ev = (AnimationEvent[])value.Clone(); }
-        public void AddEvent(AnimationEvent evt) => ev = ev.Append(evt).ToArray();
-        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
-        { curves.RemoveAll(c => c.path == relativePath && c.type == type && c.prop == propertyName); if (curve != null) curves.Add((relativePath, type, propertyName, curve)); }
-        public void ClearCurves() => curves.Clear();
-        public void EnsureQuaternionContinuity() { }
         public void SampleAnimation(GameObject go, float time)
         {
             foreach (var c in curves)
@@ -337,32 +232,6 @@ namespace UnityEngine
         public float length => clip != null ? clip.length : 0f;
         public WrapMode wrapMode { get; set; }
     }
-    public class Animation : Behaviour, System.Collections.IEnumerable
-    {
-        readonly List<AnimationState> states = new List<AnimationState>(); float startedAt = float.NaN; AnimationState current;
-        public AnimationClip clip { get; set; }
-        public bool playAutomatically { get; set; } = true;
-        public WrapMode wrapMode { get; set; }
-        public bool animatePhysics { get; set; }
-        public AnimationCullingType cullingType { get; set; }
-        public AnimationState this[string name] => states.FirstOrDefault(s => s.name == name);
-        public int GetClipCount() => states.Count;
-        public void AddClip(AnimationClip clip, string newName) { states.RemoveAll(s => s.name == newName); states.Add(new AnimationState { clip = clip, name = newName }); }
-        public void RemoveClip(string clipName) => states.RemoveAll(s => s.name == clipName);
-        public AnimationClip GetClip(string name) => this[name]?.clip;
-        public bool Play() => Play(PlayMode.StopSameLayer);
-        public bool Play(PlayMode mode) { if (clip == null) return false; if (this[clip.name] == null) AddClip(clip, clip.name); return Play(clip.name); }
-        public bool Play(string animation) => Play(animation, PlayMode.StopSameLayer);
-        public bool Play(string animation, PlayMode mode) { var s = this[animation]; if (s == null) return false; current = s; s.enabled = true; s.time = 0f; startedAt = Time.time; return true; }
-        public void CrossFade(string animation, float fadeLength = 0.3f) => Play(animation);
-        public void Stop() { foreach (var s in states) s.enabled = false; current = null; }
-        public void Stop(string name) { var s = this[name]; if (s != null) s.enabled = false; if (current == s) current = null; }
-        public void Rewind() { foreach (var s in states) s.time = 0f; startedAt = Time.time; }
-        public void Sample() { if (current != null) current.clip.SampleAnimation(gameObject, current.time); }
-        public bool isPlaying => current != null && current.enabled && (current.wrapMode == WrapMode.Loop || clip?.wrapMode == WrapMode.Loop || (Time.time - startedAt) * current.speed < current.length);
-        public bool IsPlaying(string name) => isPlaying && current.name == name;
-        public System.Collections.IEnumerator GetEnumerator() => states.GetEnumerator();
-    }
     public enum AnimationCullingType { AlwaysAnimate, BasedOnRenderers }
 }
 
@@ -374,10 +243,8 @@ namespace UnityEngine.Audio
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool SetFloat(string name, float value) { p[name] = value; return true; }
         public bool GetFloat(string name, out float value) => p.TryGetValue(name, out value);
-        public bool ClearFloat(string name) => p.Remove(name);
-        public AudioMixerGroup[] FindMatchingGroups(string subPath) => new AudioMixerGroup[0];
     }
-    public class AudioMixerGroup : Object { public AudioMixer audioMixer { get; set; } }
+    public class AudioMixerGroup : Object { }
 }
 
 namespace UnityEngine
@@ -387,7 +254,6 @@ namespace UnityEngine
         public bool isDone { get; internal set; }
         public float progress => isDone ? 1f : 0f;
         public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
         Action<AsyncOperation> done;
         public event Action<AsyncOperation> completed { add { if (isDone) value(this); else done += value; } remove => done -= value; }
         internal void Finish() { isDone = true; done?.Invoke(this); done = null; }
@@ -408,11 +274,6 @@ namespace UnityEngine.Networking
         public void Dispose() { }
     }
     public class DownloadHandlerBuffer : DownloadHandler { public static string GetContent(UnityWebRequest www) => www.downloadHandler?.text; }
-    public class DownloadHandlerFile : DownloadHandler
-    {
-        readonly string path; public DownloadHandlerFile(string path) { this.path = path; }
-        internal override void Receive(byte[] b, UnityWebRequest req) { base.Receive(b, req); File.WriteAllBytes(path, b); }
-    }
     public class DownloadHandlerTexture : DownloadHandler
     {
         public Texture2D texture { get; private set; }
@@ -425,8 +286,6 @@ namespace UnityEngine.Networking
     {
         readonly AudioType type; readonly string uri;
         public AudioClip audioClip { get; private set; }
-        public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
         public DownloadHandlerAudioClip(string url, AudioType audioType) { uri = url; type = audioType; }
         public DownloadHandlerAudioClip(Uri uri, AudioType audioType) : this(uri.AbsoluteUri, audioType) { }
         internal override void Receive(byte[] b, UnityWebRequest req)
@@ -482,12 +341,11 @@ namespace UnityEngine.Networking
             return ch > 0 && rate > 0 ? AudioClip.Create(name, (int)granule, ch, rate, false) : null;
         }
     }
-    public class UploadHandler : IDisposable { public byte[] data { get; internal set; } public string contentType { get; set; } public void Dispose() { } }
-    public sealed class UploadHandlerRaw : UploadHandler { public UploadHandlerRaw(byte[] data) { this.data = data; } }
+    public class UploadHandler : IDisposable { public byte[] data { get; internal set; } public void Dispose() { } }
     public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-        public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbHEAD = "HEAD", kHttpVerbDELETE = "DELETE";
+        public const string kHttpVerbGET = "GET";
         readonly Dictionary<string, string> headers = new Dictionary<string, string>();
         public string url { get; set; }
         public Uri uri { get => new Uri(url); set => url = value.AbsoluteUri; }
@@ -501,16 +359,12 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public long responseCode { get; private set; }
         public bool isDone { get; private set; }
-        public float downloadProgress => isDone ? 1f : 0f;
         public ulong downloadedBytes { get; private set; }
         public UnityWebRequest() { }
         public UnityWebRequest(string url) { this.url = url; }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler) { this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        public void SetRequestHeader(string name, string value) => headers[name] = value;
-        public string GetRequestHeader(string name) => headers.TryGetValue(name, out var v) ? v : null;
-        public string GetResponseHeader(string name) => null;
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             var op = new UnityWebRequestAsyncOperation { webRequest = this };
@@ -536,10 +390,5 @@ namespace UnityEngine.Networking
     {
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
         public static UnityWebRequest GetAudioClip(Uri uri, AudioType audioType) => GetAudioClip(uri.AbsoluteUri, audioType);
-    }
-    public static class UnityWebRequestTexture
-    {
-        public static UnityWebRequest GetTexture(string uri) => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(), null);
-        public static UnityWebRequest GetTexture(string uri, bool nonReadable) => GetTexture(uri);
     }
 }

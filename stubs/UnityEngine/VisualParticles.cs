@@ -64,8 +64,6 @@ namespace UnityEngine
             public float constantMax { get => cMax; set => cMax = value; }
             public float curveMultiplier { get => mult; set => mult = value; }
             public AnimationCurve curve { get => kMax; set => kMax = value; }
-            public AnimationCurve curveMin { get => kMin; set => kMin = value; }
-            public AnimationCurve curveMax { get => kMax; set => kMax = value; }
             internal float M
             {
                 get => m == ParticleSystemCurveMode.Constant || m == ParticleSystemCurveMode.TwoConstants ? cMax : mult;
@@ -117,8 +115,6 @@ namespace UnityEngine
         {
             public float time { get; set; }
             public MinMaxCurve count { get; set; }
-            public short minCount { get => (short)count.constantMin; set { var c = count; c.mode = ParticleSystemCurveMode.TwoConstants; c.constantMin = value; count = c; } }
-            public short maxCount { get => (short)count.constantMax; set { var c = count; c.mode = ParticleSystemCurveMode.TwoConstants; c.constantMax = value; count = c; } }
             public int cycleCount { get; set; }
             public float repeatInterval { get; set; }
             public float probability { get; set; }
@@ -143,17 +139,9 @@ namespace UnityEngine
             public Vector3 rotation3D { get; set; }
             public float angularVelocity { get => angularVelocity3D.z; set => angularVelocity3D = new Vector3(0, 0, value); }
             public Vector3 angularVelocity3D { get; set; }
-            public Vector3 axisOfRotation { get; set; }
             public uint randomSeed { get; set; }
             internal float Age01 => startLifetime > 0 ? 1f - remainingLifetime / startLifetime : 1f;
-            public Color32 GetCurrentColor(ParticleSystem system)
-            {
-                Color c = startColor; var col = system.colorOverLifetime;
-                if (col.enabled) { Color k = col.color.Evaluate(Age01, (randomSeed % 1000) / 1000f); c = new Color(c.r * k.r, c.g * k.g, c.b * k.b, c.a * k.a); }
-                return c;
-            }
             public float GetCurrentSize(ParticleSystem system) { var s = system.sizeOverLifetime; return startSize * (s.enabled ? s.size.Evaluate(Age01, (randomSeed % 1000) / 1000f) : 1f); }
-            public Vector3 GetCurrentSize3D(ParticleSystem system) { float f = startSize > 0 ? GetCurrentSize(system) / startSize : 0f; return startSize3D * f; }
         }
         public struct EmitParams
         {
@@ -170,11 +158,6 @@ namespace UnityEngine
             public Vector3 angularVelocity3D { get => ang3 ?? Vector3.zero; set => ang3 = value; }
             public uint randomSeed { get => seed ?? 0; set => seed = value; }
             public bool applyShapeToPosition { get; set; }
-            public void ResetPosition() => pos = null;
-            public void ResetVelocity() => vel = null;
-            public void ResetStartLifetime() => life = null;
-            public void ResetStartSize() => size3 = null;
-            public void ResetStartColor() => col = null;
         }
 
         public struct MainModule
@@ -184,41 +167,28 @@ namespace UnityEngine
             public bool loop { get => b.G(true); set => b.S(value); }
             public bool prewarm { get => b.G(false); set => b.S(value); }
             public MinMaxCurve startDelay { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public float startDelayMultiplier { get => startDelay.M; set { var c = startDelay; c.M = value; startDelay = c; } }
             public MinMaxCurve startLifetime { get => b.G(new MinMaxCurve(5f)); set => b.S(value); }
-            public float startLifetimeMultiplier { get => startLifetime.M; set { var c = startLifetime; c.M = value; startLifetime = c; } }
             public MinMaxCurve startSpeed { get => b.G(new MinMaxCurve(5f)); set => b.S(value); }
-            public float startSpeedMultiplier { get => startSpeed.M; set { var c = startSpeed; c.M = value; startSpeed = c; } }
             public bool startSize3D { get => b.G(false); set => b.S(value); }
             public MinMaxCurve startSize { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
             public float startSizeMultiplier { get => startSize.M; set { var c = startSize; c.M = value; startSize = c; } }
             public MinMaxCurve startSizeX { get => startSize; set => startSize = value; }
-            public float startSizeXMultiplier { get => startSizeMultiplier; set => startSizeMultiplier = value; }
             public MinMaxCurve startSizeY { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public float startSizeYMultiplier { get => startSizeY.M; set { var c = startSizeY; c.M = value; startSizeY = c; } }
             public MinMaxCurve startSizeZ { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public float startSizeZMultiplier { get => startSizeZ.M; set { var c = startSizeZ; c.M = value; startSizeZ = c; } }
             public bool startRotation3D { get => b.G(false); set => b.S(value); }
             public MinMaxCurve startRotation { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public float startRotationMultiplier { get => startRotation.M; set { var c = startRotation; c.M = value; startRotation = c; } }
             public MinMaxCurve startRotationX { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
             public MinMaxCurve startRotationY { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public MinMaxCurve startRotationZ { get => startRotation; set => startRotation = value; }
-            public float flipRotation { get => b.G(0f); set => b.S(value); }
             public MinMaxGradient startColor { get => b.G(new MinMaxGradient(Color.white)); set => b.S(value); }
             public MinMaxCurve gravityModifier { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public float gravityModifierMultiplier { get => gravityModifier.M; set { var c = gravityModifier; c.M = value; gravityModifier = c; } }
             public ParticleSystemSimulationSpace simulationSpace { get => b.G(ParticleSystemSimulationSpace.Local); set => b.S(value); }
-            public Transform customSimulationSpace { get => b.G<Transform>(null); set => b.S(value); }
             public float simulationSpeed { get => b.G(1f); set => b.S(value); }
             public bool useUnscaledTime { get => b.G(false); set => b.S(value); }
             public ParticleSystemScalingMode scalingMode { get => b.G(ParticleSystemScalingMode.Local); set => b.S(value); }
             public bool playOnAwake { get => b.G(true); set => b.S(value); }
             public int maxParticles { get => b.G(1000); set => b.S(Math.Max(0, value)); }
-            public ParticleSystemEmitterVelocityMode emitterVelocityMode { get => b.G(ParticleSystemEmitterVelocityMode.Transform); set => b.S(value); }
             public ParticleSystemStopAction stopAction { get => b.G(ParticleSystemStopAction.None); set => b.S(value); }
             public ParticleSystemCullingMode cullingMode { get => b.G(ParticleSystemCullingMode.Automatic); set => b.S(value); }
-            public ParticleSystemRingBufferMode ringBufferMode { get => b.G(ParticleSystemRingBufferMode.Disabled); set => b.S(value); }
         }
         public struct EmissionModule
         {
@@ -227,14 +197,11 @@ namespace UnityEngine
             public MinMaxCurve rateOverTime { get => b.G(new MinMaxCurve(10f)); set => b.S(value); }
             public float rateOverTimeMultiplier { get => rateOverTime.M; set { var c = rateOverTime; c.M = value; rateOverTime = c; } }
             public MinMaxCurve rateOverDistance { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public float rateOverDistanceMultiplier { get => rateOverDistance.M; set { var c = rateOverDistance; c.M = value; rateOverDistance = c; } }
             internal Burst[] bursts { get => b.G(new Burst[0]); set => b.S(value); }
             public int burstCount { get => bursts.Length; set { var a = bursts; Array.Resize(ref a, Math.Max(0, value)); bursts = a; } }
             public void SetBursts(Burst[] bursts) => SetBursts(bursts, bursts.Length);
             public void SetBursts(Burst[] bursts, int size) => this.bursts = bursts.Take(size).ToArray();
             public int GetBursts(Burst[] bursts) { var a = this.bursts; int n = Math.Min(a.Length, bursts.Length); Array.Copy(a, bursts, n); return n; }
-            public void SetBurst(int index, Burst burst) { var a = (Burst[])bursts.Clone(); a[index] = burst; bursts = a; }
-            public Burst GetBurst(int index) => bursts[index];
         }
         public struct ShapeModule
         {
@@ -243,33 +210,19 @@ namespace UnityEngine
             public ParticleSystemShapeType shapeType { get => b.G(ParticleSystemShapeType.Cone); set => b.S(value); }
             public float radius { get => b.G(1f); set => b.S(value); }
             public float radiusThickness { get => b.G(1f); set => b.S(value); }
-            public ParticleSystemShapeMultiModeValue radiusMode { get => b.G(ParticleSystemShapeMultiModeValue.Random); set => b.S(value); }
-            public float radiusSpread { get => b.G(0f); set => b.S(value); }
             public float angle { get => b.G(25f); set => b.S(value); }
             public float length { get => b.G(5f); set => b.S(value); }
             public float arc { get => b.G(360f); set => b.S(value); }
-            public ParticleSystemShapeMultiModeValue arcMode { get => b.G(ParticleSystemShapeMultiModeValue.Random); set => b.S(value); }
-            public float arcSpread { get => b.G(0f); set => b.S(value); }
-            public float donutRadius { get => b.G(0.2f); set => b.S(value); }
-            public Vector3 boxThickness { get => b.G(Vector3.zero); set => b.S(value); }
             public Vector3 position { get => b.G(Vector3.zero); set => b.S(value); }
             public Vector3 rotation { get => b.G(Vector3.zero); set => b.S(value); }
             public Vector3 scale { get => b.G(Vector3.one); set => b.S(value); }
-            public bool alignToDirection { get => b.G(false); set => b.S(value); }
             public float randomDirectionAmount { get => b.G(0f); set => b.S(value); }
             public float sphericalDirectionAmount { get => b.G(0f); set => b.S(value); }
-            public float randomPositionAmount { get => b.G(0f); set => b.S(value); }
-            public ParticleSystemMeshShapeType meshShapeType { get => b.G(ParticleSystemMeshShapeType.Vertex); set => b.S(value); }
             public Mesh mesh { get => b.G<Mesh>(null); set => b.S(value); }
             public MeshRenderer meshRenderer { get => b.G<MeshRenderer>(null); set => b.S(value); }
             public SkinnedMeshRenderer skinnedMeshRenderer { get => b.G<SkinnedMeshRenderer>(null); set => b.S(value); }
             public Sprite sprite { get => b.G<Sprite>(null); set => b.S(value); }
-            public SpriteRenderer spriteRenderer { get => b.G<SpriteRenderer>(null); set => b.S(value); }
             public Texture2D texture { get => b.G<Texture2D>(null); set => b.S(value); }
-            public bool useMeshColors { get => b.G(true); set => b.S(value); }
-            public float normalOffset { get => b.G(0f); set => b.S(value); }
-            public int meshMaterialIndex { get => b.G(0); set => b.S(value); }
-            public bool useMeshMaterialIndex { get => b.G(false); set => b.S(value); }
         }
         public struct VelocityOverLifetimeModule
         {
@@ -278,15 +231,8 @@ namespace UnityEngine
             public MinMaxCurve x { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
             public MinMaxCurve y { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
             public MinMaxCurve z { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public float xMultiplier { get => x.M; set { var c = x; c.M = value; x = c; } }
-            public float yMultiplier { get => y.M; set { var c = y; c.M = value; y = c; } }
-            public float zMultiplier { get => z.M; set { var c = z; c.M = value; z = c; } }
-            public MinMaxCurve orbitalX { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public MinMaxCurve orbitalY { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public MinMaxCurve orbitalZ { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
             public MinMaxCurve radial { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
             public MinMaxCurve speedModifier { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public float speedModifierMultiplier { get => speedModifier.M; set { var c = speedModifier; c.M = value; speedModifier = c; } }
             public ParticleSystemSimulationSpace space { get => b.G(ParticleSystemSimulationSpace.Local); set => b.S(value); }
         }
         public struct LimitVelocityOverLifetimeModule
@@ -294,13 +240,9 @@ namespace UnityEngine
             internal PBag b; internal ParticleSystem ps;
             public bool enabled { get => b.G(false); set => b.S(value); }
             public MinMaxCurve limit { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public float limitMultiplier { get => limit.M; set { var c = limit; c.M = value; limit = c; } }
             public float dampen { get => b.G(0f); set => b.S(value); }
             public MinMaxCurve drag { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public bool separateAxes { get => b.G(false); set => b.S(value); }
             public ParticleSystemSimulationSpace space { get => b.G(ParticleSystemSimulationSpace.Local); set => b.S(value); }
-            public bool multiplyDragByParticleSize { get => b.G(true); set => b.S(value); }
-            public bool multiplyDragByParticleVelocity { get => b.G(true); set => b.S(value); }
         }
         public struct InheritVelocityModule
         {
@@ -317,11 +259,7 @@ namespace UnityEngine
             public MinMaxCurve x { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
             public MinMaxCurve y { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
             public MinMaxCurve z { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public float xMultiplier { get => x.M; set { var c = x; c.M = value; x = c; } }
-            public float yMultiplier { get => y.M; set { var c = y; c.M = value; y = c; } }
-            public float zMultiplier { get => z.M; set { var c = z; c.M = value; z = c; } }
             public ParticleSystemSimulationSpace space { get => b.G(ParticleSystemSimulationSpace.Local); set => b.S(value); }
-            public bool randomized { get => b.G(false); set => b.S(value); }
         }
         public struct ColorOverLifetimeModule
         {
@@ -342,13 +280,9 @@ namespace UnityEngine
             public bool enabled { get => b.G(false); set => b.S(value); }
             public MinMaxCurve size { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
             public float sizeMultiplier { get => size.M; set { var c = size; c.M = value; size = c; } }
-            public bool separateAxes { get => b.G(false); set => b.S(value); }
             public MinMaxCurve x { get => size; set => size = value; }
-            public float xMultiplier { get => sizeMultiplier; set => sizeMultiplier = value; }
             public MinMaxCurve y { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public float yMultiplier { get => y.M; set { var c = y; c.M = value; y = c; } }
             public MinMaxCurve z { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public float zMultiplier { get => z.M; set { var c = z; c.M = value; z = c; } }
         }
         public struct SizeBySpeedModule
         {
@@ -357,27 +291,20 @@ namespace UnityEngine
             public MinMaxCurve size { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
             public float sizeMultiplier { get => size.M; set { var c = size; c.M = value; size = c; } }
             public Vector2 range { get => b.G(new Vector2(0f, 1f)); set => b.S(value); }
-            public bool separateAxes { get => b.G(false); set => b.S(value); }
         }
         public struct RotationOverLifetimeModule
         {
             internal PBag b; internal ParticleSystem ps;
             public bool enabled { get => b.G(false); set => b.S(value); }
-            public bool separateAxes { get => b.G(false); set => b.S(value); }
             public MinMaxCurve x { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
             public MinMaxCurve y { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
             public MinMaxCurve z { get => b.G(new MinMaxCurve(0.7853982f)); set => b.S(value); }
-            public float xMultiplier { get => x.M; set { var c = x; c.M = value; x = c; } }
-            public float yMultiplier { get => y.M; set { var c = y; c.M = value; y = c; } }
-            public float zMultiplier { get => z.M; set { var c = z; c.M = value; z = c; } }
         }
         public struct RotationBySpeedModule
         {
             internal PBag b; internal ParticleSystem ps;
             public bool enabled { get => b.G(false); set => b.S(value); }
-            public bool separateAxes { get => b.G(false); set => b.S(value); }
             public MinMaxCurve z { get => b.G(new MinMaxCurve(0.7853982f)); set => b.S(value); }
-            public float zMultiplier { get => z.M; set { var c = z; c.M = value; z = c; } }
             public Vector2 range { get => b.G(new Vector2(0f, 1f)); set => b.S(value); }
         }
         public struct ExternalForcesModule
@@ -385,30 +312,15 @@ namespace UnityEngine
             internal PBag b; internal ParticleSystem ps;
             public bool enabled { get => b.G(false); set => b.S(value); }
             public float multiplier { get => b.G(1f); set => b.S(value); }
-            public LayerMask influenceMask { get => b.G((LayerMask)(-1)); set => b.S(value); }
         }
         public struct NoiseModule
         {
             internal PBag b; internal ParticleSystem ps;
             public bool enabled { get => b.G(false); set => b.S(value); }
-            public bool separateAxes { get => b.G(false); set => b.S(value); }
             public MinMaxCurve strength { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public float strengthMultiplier { get => strength.M; set { var c = strength; c.M = value; strength = c; } }
-            public MinMaxCurve strengthX { get => strength; set => strength = value; }
-            public MinMaxCurve strengthY { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public MinMaxCurve strengthZ { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
             public float frequency { get => b.G(0.5f); set => b.S(value); }
-            public bool damping { get => b.G(true); set => b.S(value); }
-            public int octaveCount { get => b.G(1); set => b.S(value); }
-            public float octaveMultiplier { get => b.G(0.5f); set => b.S(value); }
-            public float octaveScale { get => b.G(2f); set => b.S(value); }
             public ParticleSystemNoiseQuality quality { get => b.G(ParticleSystemNoiseQuality.High); set => b.S(value); }
             public MinMaxCurve scrollSpeed { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public float scrollSpeedMultiplier { get => scrollSpeed.M; set { var c = scrollSpeed; c.M = value; scrollSpeed = c; } }
-            public bool remapEnabled { get => b.G(false); set => b.S(value); }
-            public MinMaxCurve positionAmount { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public MinMaxCurve rotationAmount { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public MinMaxCurve sizeAmount { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
         }
         public struct CollisionModule
         {
@@ -419,25 +331,9 @@ namespace UnityEngine
             public ParticleSystemCollisionQuality quality { get => b.G(ParticleSystemCollisionQuality.High); set => b.S(value); }
             public LayerMask collidesWith { get => b.G((LayerMask)(-1)); set => b.S(value); }
             public MinMaxCurve dampen { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public float dampenMultiplier { get => dampen.M; set { var c = dampen; c.M = value; dampen = c; } }
             public MinMaxCurve bounce { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public float bounceMultiplier { get => bounce.M; set { var c = bounce; c.M = value; bounce = c; } }
             public MinMaxCurve lifetimeLoss { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public float lifetimeLossMultiplier { get => lifetimeLoss.M; set { var c = lifetimeLoss; c.M = value; lifetimeLoss = c; } }
-            public float minKillSpeed { get => b.G(0f); set => b.S(value); }
-            public float maxKillSpeed { get => b.G(10000f); set => b.S(value); }
-            public float radiusScale { get => b.G(1f); set => b.S(value); }
-            public bool enableDynamicColliders { get => b.G(true); set => b.S(value); }
-            public bool sendCollisionMessages { get => b.G(false); set => b.S(value); }
-            public int maxCollisionShapes { get => b.G(256); set => b.S(value); }
-            public float voxelSize { get => b.G(0.5f); set => b.S(value); }
-            public float colliderForce { get => b.G(0f); set => b.S(value); }
             internal Transform[] planes { get => b.G(new Transform[0]); set => b.S(value); }
-            public int planeCount => planes.Length;
-            public void AddPlane(Transform transform) => planes = planes.Append(transform).ToArray();
-            public void RemovePlane(int index) { var l = planes.ToList(); l.RemoveAt(index); planes = l.ToArray(); }
-            public void SetPlane(int index, Transform transform) { var l = planes.ToList(); while (l.Count <= index) l.Add(null); l[index] = transform; planes = l.ToArray(); }
-            public Transform GetPlane(int index) => planes[index];
         }
         public struct TriggerModule
         {
@@ -447,12 +343,7 @@ namespace UnityEngine
             public ParticleSystemOverlapAction outside { get => b.G(ParticleSystemOverlapAction.Ignore); set => b.S(value); }
             public ParticleSystemOverlapAction enter { get => b.G(ParticleSystemOverlapAction.Ignore); set => b.S(value); }
             public ParticleSystemOverlapAction exit { get => b.G(ParticleSystemOverlapAction.Ignore); set => b.S(value); }
-            public float radiusScale { get => b.G(1f); set => b.S(value); }
             internal Component[] colliders { get => b.G(new Component[0]); set => b.S(value); }
-            public int colliderCount => colliders.Length;
-            public void AddCollider(Component collider) => colliders = colliders.Append(collider).ToArray();
-            public void RemoveCollider(int index) { var l = colliders.ToList(); l.RemoveAt(index); colliders = l.ToArray(); }
-            public Component GetCollider(int index) => colliders[index];
         }
         internal struct SubEmitter { public ParticleSystem system; public ParticleSystemSubEmitterType type; public ParticleSystemSubEmitterProperties properties; public float probability; }
         public struct SubEmittersModule
@@ -464,43 +355,22 @@ namespace UnityEngine
             public void AddSubEmitter(ParticleSystem subEmitter, ParticleSystemSubEmitterType type, ParticleSystemSubEmitterProperties properties) => AddSubEmitter(subEmitter, type, properties, 1f);
             public void AddSubEmitter(ParticleSystem subEmitter, ParticleSystemSubEmitterType type, ParticleSystemSubEmitterProperties properties, float emitProbability)
                 => list = list.Append(new SubEmitter { system = subEmitter, type = type, properties = properties, probability = emitProbability }).ToArray();
-            public void RemoveSubEmitter(int index) { var l = list.ToList(); l.RemoveAt(index); list = l.ToArray(); }
-            public void RemoveSubEmitter(ParticleSystem subEmitter) => list = list.Where(s => s.system != subEmitter).ToArray();
-            public void SetSubEmitterSystem(int index, ParticleSystem subEmitter) { var a = (SubEmitter[])list.Clone(); a[index].system = subEmitter; list = a; }
-            public void SetSubEmitterType(int index, ParticleSystemSubEmitterType type) { var a = (SubEmitter[])list.Clone(); a[index].type = type; list = a; }
-            public void SetSubEmitterProperties(int index, ParticleSystemSubEmitterProperties properties) { var a = (SubEmitter[])list.Clone(); a[index].properties = properties; list = a; }
-            public void SetSubEmitterEmitProbability(int index, float emitProbability) { var a = (SubEmitter[])list.Clone(); a[index].probability = emitProbability; list = a; }
             public ParticleSystem GetSubEmitterSystem(int index) => list[index].system;
-            public ParticleSystemSubEmitterType GetSubEmitterType(int index) => list[index].type;
-            public ParticleSystemSubEmitterProperties GetSubEmitterProperties(int index) => list[index].properties;
-            public float GetSubEmitterEmitProbability(int index) => list[index].probability;
         }
         public struct TextureSheetAnimationModule
         {
             internal PBag b; internal ParticleSystem ps;
             public bool enabled { get => b.G(false); set => b.S(value); }
             public ParticleSystemAnimationMode mode { get => b.G(ParticleSystemAnimationMode.Grid); set => b.S(value); }
-            public ParticleSystemAnimationTimeMode timeMode { get => b.G(ParticleSystemAnimationTimeMode.Lifetime); set => b.S(value); }
             public float fps { get => b.G(30f); set => b.S(value); }
             public int numTilesX { get => b.G(1); set => b.S(value); }
             public int numTilesY { get => b.G(1); set => b.S(value); }
             public ParticleSystemAnimationType animation { get => b.G(ParticleSystemAnimationType.WholeSheet); set => b.S(value); }
             public ParticleSystemAnimationRowMode rowMode { get => b.G(ParticleSystemAnimationRowMode.Custom); set => b.S(value); }
-            public bool useRandomRow { get => rowMode == ParticleSystemAnimationRowMode.Random; set => rowMode = value ? ParticleSystemAnimationRowMode.Random : ParticleSystemAnimationRowMode.Custom; }
             public MinMaxCurve frameOverTime { get => b.G(new MinMaxCurve(1f, AnimationCurve.Linear(0f, 0f, 1f, 1f))); set => b.S(value); }
-            public float frameOverTimeMultiplier { get => frameOverTime.M; set { var c = frameOverTime; c.M = value; frameOverTime = c; } }
             public MinMaxCurve startFrame { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public float startFrameMultiplier { get => startFrame.M; set { var c = startFrame; c.M = value; startFrame = c; } }
             public int cycleCount { get => b.G(1); set => b.S(value); }
-            public int rowIndex { get => b.G(0); set => b.S(value); }
-            public float flipU { get => b.G(0f); set => b.S(value); }
-            public float flipV { get => b.G(0f); set => b.S(value); }
             internal Sprite[] sprites { get => b.G(new Sprite[0]); set => b.S(value); }
-            public int spriteCount => sprites.Length;
-            public void AddSprite(Sprite sprite) => sprites = sprites.Append(sprite).ToArray();
-            public void RemoveSprite(int index) { var l = sprites.ToList(); l.RemoveAt(index); sprites = l.ToArray(); }
-            public void SetSprite(int index, Sprite sprite) { var a = (Sprite[])sprites.Clone(); a[index] = sprite; sprites = a; }
-            public Sprite GetSprite(int index) => sprites[index];
         }
         public struct LightsModule
         {
@@ -508,15 +378,8 @@ namespace UnityEngine
             public bool enabled { get => b.G(false); set => b.S(value); }
             public Light light { get => b.G<Light>(null); set => b.S(value); }
             public float ratio { get => b.G(0f); set => b.S(value); }
-            public bool useRandomDistribution { get => b.G(true); set => b.S(value); }
-            public bool useParticleColor { get => b.G(true); set => b.S(value); }
-            public bool sizeAffectsRange { get => b.G(true); set => b.S(value); }
-            public bool alphaAffectsIntensity { get => b.G(true); set => b.S(value); }
             public MinMaxCurve range { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public float rangeMultiplier { get => range.M; set { var c = range; c.M = value; range = c; } }
             public MinMaxCurve intensity { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public float intensityMultiplier { get => intensity.M; set { var c = intensity; c.M = value; intensity = c; } }
-            public int maxLights { get => b.G(20); set => b.S(value); }
         }
         public struct TrailModule
         {
@@ -525,30 +388,16 @@ namespace UnityEngine
             public ParticleSystemTrailMode mode { get => b.G(ParticleSystemTrailMode.PerParticle); set => b.S(value); }
             public float ratio { get => b.G(1f); set => b.S(value); }
             public MinMaxCurve lifetime { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public float lifetimeMultiplier { get => lifetime.M; set { var c = lifetime; c.M = value; lifetime = c; } }
             public float minVertexDistance { get => b.G(0.2f); set => b.S(value); }
             public ParticleSystemTrailTextureMode textureMode { get => b.G(ParticleSystemTrailTextureMode.Stretch); set => b.S(value); }
             public bool worldSpace { get => b.G(false); set => b.S(value); }
-            public bool dieWithParticles { get => b.G(true); set => b.S(value); }
-            public bool sizeAffectsWidth { get => b.G(true); set => b.S(value); }
-            public bool sizeAffectsLifetime { get => b.G(false); set => b.S(value); }
-            public bool inheritParticleColor { get => b.G(true); set => b.S(value); }
             public MinMaxGradient colorOverLifetime { get => b.G(new MinMaxGradient(Color.white)); set => b.S(value); }
             public MinMaxCurve widthOverTrail { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public float widthOverTrailMultiplier { get => widthOverTrail.M; set { var c = widthOverTrail; c.M = value; widthOverTrail = c; } }
-            public MinMaxGradient colorOverTrail { get => b.G(new MinMaxGradient(Color.white)); set => b.S(value); }
-            public bool generateLightingData { get => b.G(false); set => b.S(value); }
-            public int ribbonCount { get => b.G(1); set => b.S(value); }
-            public float shadowBias { get => b.G(0.5f); set => b.S(value); }
-            public bool splitSubEmitterRibbons { get => b.G(false); set => b.S(value); }
-            public bool attachRibbonsToTransform { get => b.G(false); set => b.S(value); }
         }
         public struct CustomDataModule
         {
             internal PBag b; internal ParticleSystem ps;
             public bool enabled { get => b.G(false); set => b.S(value); }
-            public void SetMode(ParticleSystemCustomData stream, ParticleSystemCustomDataMode mode) => b.d["mode" + stream] = mode;
-            public ParticleSystemCustomDataMode GetMode(ParticleSystemCustomData stream) => b.d.TryGetValue("mode" + stream, out var o) ? (ParticleSystemCustomDataMode)o : ParticleSystemCustomDataMode.Disabled;
             public void SetColor(ParticleSystemCustomData stream, MinMaxGradient gradient) => b.d["color" + stream] = gradient;
             public MinMaxGradient GetColor(ParticleSystemCustomData stream) => b.d.TryGetValue("color" + stream, out var o) ? (MinMaxGradient)o : new MinMaxGradient(Color.white);
         }
@@ -589,9 +438,6 @@ namespace UnityEngine
 
         public uint randomSeed { get => B("state").G(0u); set => B("state").S(value); }
         public bool useAutoRandomSeed { get => B("state").G(true); set => B("state").S(value); }
-        public bool proceduralSimulationSupported => true;
-        public bool has3DParticleRotations => main.startRotation3D;
-        public bool hasNonUniformParticleSizes => main.startSize3D;
         System.Random Rng => rng ??= useAutoRandomSeed ? new System.Random() : new System.Random((int)randomSeed);
         float Rand() => (float)Rng.NextDouble();
         float Now => main.useUnscaledTime ? Time.unscaledTime : Time.time;
@@ -716,11 +562,8 @@ namespace UnityEngine
 
         public bool isPlaying { get { Sync(); return playing && !paused; } }
         public bool isEmitting { get { Sync(); return playing && emitting && !paused; } }
-        public bool isStopped { get { Sync(); return !playing && !paused; } }
-        public bool isPaused { get { Sync(); return paused; } }
         public int particleCount { get { Sync(); return parts.Count; } }
         public float time { get { Sync(); return t; } set { Sync(); t = Mathf.Clamp(value, 0f, main.duration); } }
-        public float totalTime { get { Sync(); return t; } }
         public void Play() => Play(true);
         public void Play(bool withChildren) { foreach (var s in Family(withChildren)) s.PlaySelf(); }
         void PlaySelf() { Sync(); started = true; if (paused) { paused = false; return; } if (!playing || !emitting) Begin(); }
@@ -751,7 +594,6 @@ namespace UnityEngine
                 s.paused = false; s.Advance(t); s.paused = true;
             }
         }
-        public void TriggerSubEmitter(int subEmitterIndex) { var sub = subEmitters; if (subEmitterIndex < sub.subEmittersCount) sub.GetSubEmitterSystem(subEmitterIndex)?.Emit(1); }
         public int GetParticles(Particle[] particles) => GetParticles(particles, particles.Length, 0);
         public int GetParticles(Particle[] particles, int size) => GetParticles(particles, size, 0);
         public int GetParticles(Particle[] particles, int size, int offset)
@@ -778,26 +620,10 @@ namespace UnityEngine
         public ParticleSystemSortMode sortMode { get; set; }
         public Material trailMaterial { get; set; }
         public Mesh mesh { get => meshes.Length > 0 ? meshes[0] : null; set => meshes = value == null ? new Mesh[0] : new[] { value }; }
-        public int meshCount => meshes.Length;
-        public void SetMeshes(Mesh[] meshes) => this.meshes = (Mesh[])meshes.Clone();
-        public void SetMeshes(Mesh[] meshes, int size) => this.meshes = meshes.Take(size).ToArray();
-        public int GetMeshes(Mesh[] meshes) { int n = Math.Min(meshes.Length, this.meshes.Length); Array.Copy(this.meshes, meshes, n); return n; }
-        public float sortingFudge { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
         public float velocityScale { get; set; }
         public float lengthScale { get; set; } = 2f;
-        public float cameraVelocityScale { get; set; }
-        public float normalDirection { get; set; } = 1f;
-        public float shadowBias { get; set; }
         public Vector3 pivot { get; set; }
         public Vector3 flip { get; set; }
-        public bool allowRoll { get; set; } = true;
-        public bool enableGPUInstancing { get; set; } = true;
-        public SpriteMaskInteraction maskInteraction { get; set; }
-        public int activeVertexStreamsCount => streams.Count;
-        public void SetActiveVertexStreams(List<ParticleSystemVertexStream> s) => streams = new List<ParticleSystemVertexStream>(s);
-        public void GetActiveVertexStreams(List<ParticleSystemVertexStream> s) { s.Clear(); s.AddRange(streams); }
         public void BakeMesh(Mesh mesh, bool useTransform = false) { mesh.Clear(); var ps = GetComponent<ParticleSystem>(); if (ps == null) return; var a = new ParticleSystem.Particle[ps.particleCount]; int n = ps.GetParticles(a); mesh.vertices = a.Take(n).Select(p => p.position).ToArray(); }
     }
 }

@@ -21,7 +21,6 @@ namespace UnityEngine
         static Event cur;
         public static Event current { get => cur ??= new Event { type = EventType.Repaint }; set => cur = value; }
         public EventType type { get; set; } = EventType.Layout;
-        public EventType rawType => type;
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
         public int button { get; set; }
@@ -29,21 +28,14 @@ namespace UnityEngine
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
         public EventModifiers modifiers { get; set; }
-        public string commandName { get; set; } = "";
-        public float pressure { get; set; }
         public bool shift => (modifiers & EventModifiers.Shift) != 0;
         public bool control => (modifiers & EventModifiers.Control) != 0;
         public bool alt => (modifiers & EventModifiers.Alt) != 0;
         public bool command => (modifiers & EventModifiers.Command) != 0;
-        public bool capsLock => (modifiers & EventModifiers.CapsLock) != 0;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag || type == EventType.ContextClick;
         public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isScrollWheel => type == EventType.ScrollWheel;
         public Event() { }
         public Event(Event other) { type = other.type; mousePosition = other.mousePosition; delta = other.delta; button = other.button; clickCount = other.clickCount; keyCode = other.keyCode; character = other.character; modifiers = other.modifiers; }
         public void Use() { if (type != EventType.Repaint && type != EventType.Layout) type = EventType.Used; }
-        public EventType GetTypeForControl(int controlID) => type;
-        public static Event KeyboardEvent(string key) => new Event { type = EventType.KeyDown, keyCode = Enum.TryParse<KeyCode>(key, true, out var k) ? k : KeyCode.None };
     }
     public class GUIContent
     {
@@ -128,14 +120,6 @@ namespace UnityEngine
             if (content?.image != null) w += content.image.width;
             return new Vector2(fixedWidth > 0 ? fixedWidth : w + padding.horizontal, fixedHeight > 0 ? fixedHeight : lines.Length * lineHeight + padding.vertical);
         }
-        public float CalcHeight(GUIContent content, float width)
-        {
-            if (!wordWrap) return CalcSize(content).y;
-            float fs = fontSize > 0 ? fontSize : 13, cw = fs * 0.53f; int perLine = Math.Max(1, (int)((width - padding.horizontal) / cw));
-            int lines = Strip(content?.text).Split('\n').Sum(l => Math.Max(1, (l.Length + perLine - 1) / perLine));
-            return lines * lineHeight + padding.vertical;
-        }
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth) { minWidth = maxWidth = CalcSize(content).x; }
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
         public static implicit operator GUIStyle(string str) => GUI.skin.FindStyle(str) ?? new GUIStyle { name = str };
     }
@@ -155,23 +139,11 @@ namespace UnityEngine
         public GUIStyle scrollView { get; set; } = new GUIStyle { name = "scrollview" };
         public GUIStyle[] customStyles { get; set; } = new GUIStyle[0];
         public GUIStyle FindStyle(string styleName) => new[] { box, label, button, toggle, textField, textArea, window, horizontalSlider, horizontalSliderThumb, verticalScrollbar, scrollView }.Concat(customStyles).FirstOrDefault(s => string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase));
-        public GUIStyle GetStyle(string styleName) => FindStyle(styleName) ?? new GUIStyle();
     }
     public static class GUIUtility
     {
-        public static int hotControl { get; set; }
         public static int keyboardControl { get; set; }
         static int next = 1;
-        public static int GetControlID(FocusType focus) => next++;
-        public static int GetControlID(int hint, FocusType focus) => next++;
-        public static int GetControlID(int hint, FocusType focus, Rect position) => next++;
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => GUI.matrix.MultiplyPoint(new Vector3(guiPoint.x, guiPoint.y, 0));
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => GUI.matrix.inverse.MultiplyPoint(new Vector3(screenPoint.x, screenPoint.y, 0));
-        public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
-        { var t = Matrix4x4.TRS(new Vector3(pivotPoint.x, pivotPoint.y, 0), Quaternion.Euler(0, 0, angle), Vector3.one) * Matrix4x4.TRS(new Vector3(-pivotPoint.x, -pivotPoint.y, 0), Quaternion.identity, Vector3.one); GUI.matrix = t * GUI.matrix; }
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint)
-        { var t = Matrix4x4.TRS(new Vector3(pivotPoint.x, pivotPoint.y, 0), Quaternion.identity, new Vector3(scale.x, scale.y, 1)) * Matrix4x4.TRS(new Vector3(-pivotPoint.x, -pivotPoint.y, 0), Quaternion.identity, Vector3.one); GUI.matrix = t * GUI.matrix; }
-        public static void ExitGUI() => throw new ExitGUIException();
     }
     public sealed class ExitGUIException : Exception { }
     public enum FocusType { Passive = 2, Keyboard = 1 }
@@ -182,7 +154,6 @@ namespace UnityEngine
         public static GUISkin skin { get => sk ? sk : sk = ScriptableObject.CreateInstance<GUISkin>(); set => sk = value; }
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static bool changed { get; set; }
         public static int depth { get; set; }
@@ -212,7 +183,6 @@ namespace UnityEngine
         public static bool Button(Rect position, Texture image) => Button(position, new GUIContent(image), skin.button);
         public static bool Button(Rect position, GUIContent content) => Button(position, content, skin.button);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) { Record("Button", position, content?.text); return Clicked(position); }
-        public static bool RepeatButton(Rect position, string text) => Button(position, text);
         public static bool Toggle(Rect position, bool value, string text) => Toggle(position, value, new GUIContent(text), skin.toggle);
         public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Toggle(position, value, new GUIContent(text), style);
         public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) { Record("Toggle", position, content?.text); return Clicked(position) ? !value : value; }
@@ -237,13 +207,6 @@ namespace UnityEngine
             { value = Mathf.Lerp(leftValue, rightValue, (Mouse.x - position.x) / Mathf.Max(1f, position.width)); changed = true; e.Use(); }
             return value;
         }
-        public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue)
-        {
-            var e = Event.current;
-            if (enabled && (e.type == EventType.MouseDown || e.type == EventType.MouseDrag) && e.button == 0 && position.Contains(Mouse))
-            { value = Mathf.Lerp(topValue, bottomValue, (Mouse.y - position.y) / Mathf.Max(1f, position.height)); changed = true; e.Use(); }
-            return value;
-        }
         public static int Toolbar(Rect position, int selected, string[] texts)
         {
             float w = position.width / Math.Max(1, texts.Length);
@@ -255,112 +218,29 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image, scaleMode, alphaBlend, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) => Record("Texture", position, image ? image.name : "");
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) => Record("Texture", position, image ? image.name : "");
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => Record("Texture", position, image ? image.name : "");
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) => Record("Texture", position, image ? image.name : "");
         public delegate void WindowFunction(int id);
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, new GUIContent(text), skin.window);
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) => Window(id, clientRect, func, new GUIContent(text), style);
         public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content, GUIStyle style)
         { Record("Window", clientRect, content?.text); BeginGroup(clientRect); windowDepth++; try { func(id); } finally { windowDepth--; EndGroup(); } return clientRect; }
-        public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, text);
-        public static void DragWindow() { }
-        public static void DragWindow(Rect position) { }
-        public static void BringWindowToFront(int windowID) { }
-        public static void FocusWindow(int windowID) { }
         public static void BeginGroup(Rect position) => groups.Push((groups.Count > 0 ? groups.Peek() : Vector2.zero) + new Vector2(position.x, position.y));
         public static void BeginGroup(Rect position, string text) => BeginGroup(position);
         public static void BeginGroup(Rect position, GUIStyle style) => BeginGroup(position);
         public static void EndGroup() { if (groups.Count > 0) groups.Pop(); }
-        public static void BeginClip(Rect position) => BeginGroup(position);
-        public static void EndClip() => EndGroup();
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) { BeginGroup(new Rect(position.x - scrollPosition.x, position.y - scrollPosition.y, viewRect.width, viewRect.height)); return scrollPosition; }
-        public static void EndScrollView() => EndGroup();
-        public static void SetNextControlName(string name) => nextName = name;
-        public static string GetNameOfFocusedControl() => nextName ?? "";
-        public static void FocusControl(string name) => nextName = name;
-        public static void UnfocusWindow() { }
     }
     public sealed class GUILayoutOption { internal readonly string kind; internal readonly float value; internal GUILayoutOption(string k, float v) { kind = k; value = v; } }
     // Automatic layout: stacks controls top to bottom (or left to right inside a horizontal group) from the current area.
-    public static class GUILayout
-    {
-        sealed class Frame { public Rect area; public Vector2 cursor; public bool horizontal; public float extent; }
-        static readonly Stack<Frame> frames = new Stack<Frame>();
-        static Frame Top { get { if (frames.Count == 0) frames.Push(new Frame { area = new Rect(0, 0, Screen.width, Screen.height) }); return frames.Peek(); } }
-        static Rect Next(GUIContent content, GUIStyle style, GUILayoutOption[] options)
-        {
-            var f = Top; Vector2 size = style.CalcSize(content);
-            foreach (var o in options ?? new GUILayoutOption[0]) { if (o.kind == "w") size.x = o.value; else if (o.kind == "h") size.y = o.value; else if (o.kind == "minw") size.x = Math.Max(size.x, o.value); }
-            if (!f.horizontal && style.stretchWidth && (options == null || options.All(o => o.kind != "w"))) size.x = Math.Max(size.x, f.area.width - f.cursor.x);
-            var r = new Rect(f.area.x + f.cursor.x, f.area.y + f.cursor.y, size.x, size.y);
-            if (f.horizontal) { f.cursor.x += size.x + 4; f.extent = Math.Max(f.extent, size.y); } else { f.cursor.y += size.y + 2; f.extent = Math.Max(f.extent, size.x); }
-            return r;
-        }
-        public static GUILayoutOption Width(float width) => new GUILayoutOption("w", width);
-        public static GUILayoutOption Height(float height) => new GUILayoutOption("h", height);
-        public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption("minw", minWidth);
-        public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption("maxw", maxWidth);
-        public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption("minh", minHeight);
-        public static GUILayoutOption MaxHeight(float maxHeight) => new GUILayoutOption("maxh", maxHeight);
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("ew", expand ? 1 : 0);
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("eh", expand ? 1 : 0);
-        public static void Label(string text, params GUILayoutOption[] options) => GUI.Label(Next(new GUIContent(text), GUI.skin.label, options), text);
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Label(Next(new GUIContent(text), style, options), text, style);
-        public static void Label(Texture image, params GUILayoutOption[] options) => GUI.Label(Next(new GUIContent(image), GUI.skin.label, options), image);
-        public static void Box(string text, params GUILayoutOption[] options) => GUI.Box(Next(new GUIContent(text), GUI.skin.box, options), text);
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Box(Next(new GUIContent(text), style, options), text, style);
-        public static bool Button(string text, params GUILayoutOption[] options) => GUI.Button(Next(new GUIContent(text), GUI.skin.button, options), text);
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Button(Next(new GUIContent(text), style, options), text, style);
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Toggle(Next(new GUIContent(text), GUI.skin.toggle, options), value, text);
-        public static string TextField(string text, params GUILayoutOption[] options) => GUI.TextField(Next(new GUIContent(text), GUI.skin.textField, options), text);
-        public static string TextArea(string text, params GUILayoutOption[] options) => GUI.TextArea(Next(new GUIContent(text), GUI.skin.textArea, options), text);
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => GUI.HorizontalSlider(Next(new GUIContent(" "), GUI.skin.horizontalSlider, options), value, leftValue, rightValue);
-        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => GUI.Toolbar(Next(new GUIContent(string.Join("  ", texts)), GUI.skin.button, options), selected, texts);
-        public static void Space(float pixels) { var f = Top; if (f.horizontal) f.cursor.x += pixels; else f.cursor.y += pixels; }
-        public static void FlexibleSpace() { }
-        public static void BeginHorizontal(params GUILayoutOption[] options) => Begin(true, options);
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => Begin(true, options);
-        public static void EndHorizontal() => End();
-        public static void BeginVertical(params GUILayoutOption[] options) => Begin(false, options);
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => Begin(false, options);
-        public static void EndVertical() => End();
-        static void Begin(bool horizontal, GUILayoutOption[] options)
-        {
-            var p = Top; var r = new Rect(p.area.x + p.cursor.x, p.area.y + p.cursor.y, p.horizontal ? 0 : p.area.width - p.cursor.x, p.horizontal ? p.area.height - p.cursor.y : 0);
-            frames.Push(new Frame { area = new Rect(r.x, r.y, Math.Max(r.width, 0), Math.Max(r.height, 0)), horizontal = horizontal });
-        }
-        static void End()
-        {
-            if (frames.Count < 2) { frames.Clear(); return; }
-            var f = frames.Pop(); var p = frames.Peek(); Vector2 used = f.horizontal ? new Vector2(f.cursor.x, f.extent) : new Vector2(f.extent, f.cursor.y);
-            if (p.horizontal) { p.cursor.x += used.x + 4; p.extent = Math.Max(p.extent, used.y); } else { p.cursor.y += used.y + 2; p.extent = Math.Max(p.extent, used.x); }
-        }
-        public static void BeginArea(Rect screenRect) => frames.Push(new Frame { area = screenRect });
-        public static void BeginArea(Rect screenRect, string text) => BeginArea(screenRect);
-        public static void BeginArea(Rect screenRect, GUIStyle style) => BeginArea(screenRect);
-        public static void EndArea() { if (frames.Count > 0) frames.Pop(); }
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { Begin(false, options); return scrollPosition; }
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) => BeginScrollView(scrollPosition, options);
-        public static void EndScrollView() => End();
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options)
-        { BeginArea(screenRect); try { return GUI.Window(id, screenRect, func, text); } finally { EndArea(); } }
-    }
 
     public class Font : Object
     {
         public Font() { name = ""; }
         public Font(string name) { this.name = name; }
         public int fontSize { get; internal set; } = 16;
-        public bool dynamic => true;
         public int lineHeight => (int)Math.Round(fontSize * 1.15f);
         public int ascent => fontSize;
         public Material material { get; set; }
         public string[] fontNames { get; set; } = new string[0];
-        public bool HasCharacter(char c) => !char.IsControl(c);
-        public void RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal) { }
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size, fontNames = new[] { fontname } };
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames.FirstOrDefault() ?? "") { fontSize = size, fontNames = fontnames };
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial", "Liberation Sans", "DejaVu Sans" };
     }
 
     public class RectTransform : Transform
@@ -381,7 +261,6 @@ namespace UnityEngine
             get { Vector3 lp = localPosition; Vector2 r = AnchorRef; return new Vector2(lp.x - r.x, lp.y - r.y); }
             set { Vector2 r = AnchorRef; localPosition = new Vector3(r.x + value.x, r.y + value.y, localPosition.z); }
         }
-        public Vector3 anchoredPosition3D { get { var a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); } set { anchoredPosition = new Vector2(value.x, value.y); var lp = localPosition; localPosition = new Vector3(lp.x, lp.y, value.z); } }
         public Rect rect
         {
             get
@@ -402,26 +281,12 @@ namespace UnityEngine
             get => anchoredPosition + Vector2.Scale(size, Vector2.one - pv);
             set { Vector2 d = value - offsetMax; size += d; anchoredPosition += Vector2.Scale(d, pv); }
         }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis; float parent = i == 0 ? ParentSize.x : ParentSize.y, span = i == 0 ? aMax.x - aMin.x : aMax.y - aMin.y; var s = this.size;
-            if (i == 0) s.x = size - parent * span; else s.y = size - parent * span; this.size = s;
-        }
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0; bool end = edge == Edge.Top || edge == Edge.Right; float a = end ? 1f : 0f;
-            var mn = aMin; var mx = aMax; if (axis == 0) { mn.x = mx.x = a; } else { mn.y = mx.y = a; } aMin = mn; aMax = mx;
-            var s = this.size; if (axis == 0) s.x = size; else s.y = size; this.size = s;
-            var ap = anchoredPosition; float v = end ? -inset - size * (1f - (axis == 0 ? pv.x : pv.y)) : inset + size * (axis == 0 ? pv.x : pv.y);
-            if (axis == 0) ap.x = v; else ap.y = v; anchoredPosition = ap;
-        }
         public void GetLocalCorners(Vector3[] fourCornersArray)
         {
             Rect r = rect; fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0); fourCornersArray[1] = new Vector3(r.xMin, r.yMax, 0);
             fourCornersArray[2] = new Vector3(r.xMax, r.yMax, 0); fourCornersArray[3] = new Vector3(r.xMax, r.yMin, 0);
         }
         public void GetWorldCorners(Vector3[] fourCornersArray) { GetLocalCorners(fourCornersArray); for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]); }
-        public void ForceUpdateRectTransforms() { }
     }
     [RequireComponent(typeof(RectTransform)), DisallowMultipleComponent]
     public sealed class Canvas : Behaviour
@@ -429,23 +294,12 @@ namespace UnityEngine
         RenderMode mode = RenderMode.ScreenSpaceOverlay; float scale = 1f;
         public RenderMode renderMode { get => mode; set { mode = value; Place(); } }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         public Camera worldCamera { get; set; }
         public float planeDistance { get; set; } = 100f;
         public float scaleFactor { get => scale; set { scale = Mathf.Max(0.0001f, value); Place(); } }
-        public float referencePixelsPerUnit { get; set; } = 100f;
-        public bool pixelPerfect { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public int sortingLayerID { get; set; }
-        public int targetDisplay { get; set; }
-        public float normalizedSortingGridSize { get; set; } = 0.1f;
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
-        public bool vertexColorAlwaysGammaSpace { get; set; }
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
         public Canvas rootCanvas { get { var c = this; while (!c.isRootCanvas) c = c.transform.parent.GetComponentInParent<Canvas>(); return c; } }
-        public int renderOrder => sortingOrder;
         public Rect pixelRect => new Rect(0, 0, Screen.width, Screen.height);
-        public int cachedSortingLayerValue => 0;
         // A root overlay canvas covers the screen: centred on it, unscaled beyond scaleFactor, so world units are pixels.
         internal void Place()
         {
@@ -461,20 +315,14 @@ namespace UnityEngine
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
     }
     public sealed class CanvasRenderer : Component
     {
         Color c = Color.white;
-        public bool cull { get; set; }
-        public int materialCount { get; set; }
-        public int absoluteDepth => 0;
         public void SetColor(Color color) => c = color;
         public Color GetColor() => c;
-        public void SetAlpha(float alpha) => c = new Color(c.r, c.g, c.b, alpha);
-        public float GetAlpha() => c.a;
         public void Clear() { }
     }
     public static class RectTransformUtility
@@ -499,7 +347,6 @@ namespace UnityEngine
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
             => ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 l) && rect.rect.Contains(l);
-        public static Vector2 PixelAdjustPoint(Vector2 point, Transform elementTransform, Canvas canvas) => new Vector2(Mathf.Round(point.x), Mathf.Round(point.y));
         public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)
         {
             var corners = new Vector3[4]; Bounds? b = null;
@@ -518,24 +365,14 @@ namespace UnityEngine.UI
         Material mat;
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public Vector4 raycastPadding { get; set; }
         public virtual Material material { get => mat != null ? mat : defaultMaterial; set => mat = value; }
-        public virtual Material materialForRendering => material;
         public virtual Material defaultMaterial => defaultGraphicMaterial;
         static Material defMat;
         public static Material defaultGraphicMaterial => defMat ? defMat : defMat = Canvas.GetDefaultCanvasMaterial();
         public virtual Texture mainTexture => Texture2D.whiteTexture;
         public RectTransform rectTransform => transform as RectTransform ?? GetComponent<RectTransform>();
         public Canvas canvas => GetComponentInParent<Canvas>();
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
         public int depth { get { int d = 0; for (var t = transform; t != null; t = t.parent) d++; return d; } }
-        public virtual void SetAllDirty() { }
-        public virtual void SetLayoutDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetNativeSize() { }
-        public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => color = useAlpha ? targetColor : new Color(targetColor.r, targetColor.g, targetColor.b, color.a);
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => color = new Color(color.r, color.g, color.b, alpha);
         public virtual bool Raycast(Vector2 sp, Camera eventCamera)
         {
             if (!isActiveAndEnabled) return false;
@@ -545,42 +382,20 @@ namespace UnityEngine.UI
         public virtual float preferredWidth => rectTransform != null ? rectTransform.rect.width : 0f;
         public virtual float preferredHeight => rectTransform != null ? rectTransform.rect.height : 0f;
     }
-    public abstract class MaskableGraphic : Graphic { public bool maskable { get; set; } = true; public bool isMaskingGraphic { get; set; } }
+    public abstract class MaskableGraphic : Graphic { }
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
-        public enum Origin180 { Bottom, Left, Top, Right }
-        public enum Origin360 { Bottom, Right, Top, Left }
         float fill = 1f;
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get => activeSprite; set => ov = value; }
         Sprite ov; Sprite activeSprite => ov != null ? ov : sprite;
         public Type type { get; set; }
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public float fillAmount { get => fill; set => fill = Mathf.Clamp01(value); }
-        public int fillOrigin { get; set; }
-        public bool fillClockwise { get; set; } = true;
-        public bool fillCenter { get; set; } = true;
         public bool preserveAspect { get; set; }
-        public bool useSpriteMesh { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public float alphaHitTestMinimumThreshold { get; set; }
-        public bool hasBorder => activeSprite != null && activeSprite.border.sqrMagnitude > 0f;
         public override Texture mainTexture => activeSprite != null ? activeSprite.texture : base.mainTexture;
         public override float preferredWidth => activeSprite != null ? activeSprite.rect.width / pixelsPerUnitMultiplier : 0f;
         public override float preferredHeight => activeSprite != null ? activeSprite.rect.height / pixelsPerUnitMultiplier : 0f;
-        public override void SetNativeSize() { if (activeSprite != null && rectTransform != null) { rectTransform.anchorMax = rectTransform.anchorMin; rectTransform.sizeDelta = new Vector2(preferredWidth, preferredHeight); } }
-    }
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public override Texture mainTexture => texture != null ? texture : base.mainTexture;
-        public override void SetNativeSize() { if (texture != null && rectTransform != null) { rectTransform.anchorMax = rectTransform.anchorMin; rectTransform.sizeDelta = new Vector2(texture.width * uvRect.width, texture.height * uvRect.height); } }
     }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
@@ -592,11 +407,7 @@ namespace UnityEngine.UI
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool alignByGeometry { get; set; }
         public bool supportRichText { get; set; } = true;
-        public bool resizeTextForBestFit { get; set; }
-        public int resizeTextMinSize { get; set; } = 10;
-        public int resizeTextMaxSize { get; set; } = 40;
         public float lineSpacing { get; set; } = 1f;
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
@@ -616,13 +427,12 @@ namespace UnityEngine.UI
         }
         public float pixelsPerUnit => canvas != null ? canvas.scaleFactor : 1f;
     }
-    public abstract class BaseMeshEffect : UIBehaviour { protected Graphic graphic => GetComponent<Graphic>(); }
+    public abstract class BaseMeshEffect : UIBehaviour { }
     public class Shadow : BaseMeshEffect
     {
         Vector2 dist = new Vector2(1f, -1f);
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get => dist; set => dist = new Vector2(Mathf.Clamp(value.x, -600f, 600f), Mathf.Clamp(value.y, -600f, 600f)); }
-        public bool useGraphicAlpha { get; set; } = true;
     }
     public class Outline : Shadow { }
     // A left click on an active button calls its onClick listeners.
@@ -632,55 +442,10 @@ namespace UnityEngine.UI
         public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
         public void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left && IsActive()) onClick.Invoke(); }
     }
-    public class PositionAsUV1 : BaseMeshEffect { }
-    public class LayoutElement : UIBehaviour
-    {
-        public bool ignoreLayout { get; set; }
-        public float minWidth { get; set; } = -1f;
-        public float minHeight { get; set; } = -1f;
-        public float preferredWidth { get; set; } = -1f;
-        public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
-        public int layoutPriority { get; set; } = 1;
-    }
-    [RequireComponent(typeof(Canvas))]
-    public class CanvasScaler : UIBehaviour
-    {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
-        public enum Unit { Centimeters, Millimeters, Inches, Points, Picas }
-        float sf = 1f;
-        public ScaleMode uiScaleMode { get; set; }
-        public float scaleFactor { get => sf; set { sf = Mathf.Max(0.01f, value); Apply(); } }
-        public float referencePixelsPerUnit { get; set; } = 100f;
-        public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
-        public ScreenMatchMode screenMatchMode { get; set; }
-        public float matchWidthOrHeight { get; set; }
-        public Unit physicalUnit { get; set; } = Unit.Points;
-        public float fallbackScreenDPI { get; set; } = 96f;
-        public float defaultSpriteDPI { get; set; } = 96f;
-        public float dynamicPixelsPerUnit { get; set; } = 1f;
-        // Works out the canvas scale from the screen size the way the chosen mode describes.
-        internal void Apply()
-        {
-            var c = GetComponent<Canvas>(); if (c == null) return; float s = sf;
-            if (uiScaleMode == ScaleMode.ScaleWithScreenSize)
-            {
-                float w = Screen.width / Mathf.Max(1f, referenceResolution.x), h = Screen.height / Mathf.Max(1f, referenceResolution.y);
-                s = screenMatchMode == ScreenMatchMode.Expand ? Mathf.Min(w, h) : screenMatchMode == ScreenMatchMode.Shrink ? Mathf.Max(w, h)
-                    : Mathf.Pow(2f, Mathf.Lerp(Mathf.Log(w, 2f), Mathf.Log(h, 2f), matchWidthOrHeight));
-            }
-            c.scaleFactor = s;
-        }
-    }
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
         public enum BlockingObjects { None, TwoD, ThreeD, All }
-        public bool ignoreReversedGraphics { get; set; } = true;
-        public BlockingObjects blockingObjects { get; set; }
-        public LayerMask blockingMask { get; set; } = -1;
         public override Camera eventCamera { get { var c = GetComponent<Canvas>(); return c == null || c.renderMode == RenderMode.ScreenSpaceOverlay ? null : c.worldCamera; } }
         public override int sortOrderPriority { get { var c = GetComponent<Canvas>(); return c != null && c.renderMode == RenderMode.ScreenSpaceOverlay ? c.sortingOrder : base.sortOrderPriority; } }
         public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
@@ -700,11 +465,6 @@ namespace UnityEngine.UI
         // Later siblings draw on top: a key of zero-padded sibling indices from the root orders graphics front to back.
         static string Order(Transform t) { var parts = new List<string>(); for (; t != null; t = t.parent) parts.Insert(0, t.GetSiblingIndex().ToString("D6")); return string.Join("/", parts); }
     }
-    public static class LayoutRebuilder
-    {
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) => Canvas.ForceUpdateCanvases();
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
-    }
 }
 
 namespace UnityEngine.EventSystems
@@ -712,9 +472,7 @@ namespace UnityEngine.EventSystems
     public abstract class UIBehaviour : MonoBehaviour
     {
         public virtual bool IsActive() => isActiveAndEnabled;
-        public bool IsDestroyed() => this == null;
     }
-    public enum EventHandle { Unused, Used }
     public enum MoveDirection { Left, Up, Right, Down, None }
     public abstract class AbstractEventData
     {
@@ -728,43 +486,28 @@ namespace UnityEngine.EventSystems
         readonly EventSystem es;
         public BaseEventData(EventSystem eventSystem) { es = eventSystem; }
         public BaseInputModule currentInputModule => es != null ? es.currentInputModule : null;
-        public GameObject selectedObject { get => es != null ? es.currentSelectedGameObject : null; set => es?.SetSelectedGameObject(value, this); }
     }
     public class PointerEventData : BaseEventData
     {
         public enum InputButton { Left, Right, Middle }
-        public enum FramePressState { Pressed, Released, PressedAndReleased, NotChanged }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public GameObject pointerEnter { get; set; }
         public GameObject lastPress { get; private set; }
         GameObject press;
         public GameObject pointerPress { get => press; set { if (press != value) { lastPress = press; press = value; } } }
-        public GameObject rawPointerPress { get; set; }
-        public GameObject pointerDrag { get; set; }
-        public GameObject pointerClick { get; set; }
         public RaycastResult pointerCurrentRaycast { get; set; }
         public RaycastResult pointerPressRaycast { get; set; }
         public List<GameObject> hovered = new List<GameObject>();
-        public bool eligibleForClick { get; set; }
-        public int displayIndex { get; set; }
         public int pointerId { get; set; } = -1;
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public float clickTime { get; set; }
         public int clickCount { get; set; }
         public Vector2 scrollDelta { get; set; }
-        public bool useDragThreshold { get; set; } = true;
         public bool dragging { get; set; }
         public InputButton button { get; set; }
-        public float pressure { get; set; } = 1f;
-        public Camera enterEventCamera => pointerCurrentRaycast.module != null ? pointerCurrentRaycast.module.eventCamera : null;
-        public Camera pressEventCamera => pointerPressRaycast.module != null ? pointerPressRaycast.module.eventCamera : null;
-        public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
-        public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
         public override string ToString() => "<b>Position</b>: " + position + "\n<b>button</b>: " + button + "\n<b>pointerEnter</b>: " + (pointerEnter ? pointerEnter.name : "null") + "\n<b>pointerPress</b>: " + (pointerPress ? pointerPress.name : "null");
     }
-    public class AxisEventData : BaseEventData { public AxisEventData(EventSystem eventSystem) : base(eventSystem) { } public Vector2 moveVector { get; set; } public MoveDirection moveDir { get; set; } }
+    public class AxisEventData : BaseEventData { public AxisEventData(EventSystem eventSystem) : base(eventSystem) { } public MoveDirection moveDir { get; set; } }
     public struct RaycastResult
     {
         GameObject go;
@@ -773,14 +516,11 @@ namespace UnityEngine.EventSystems
         public float distance;
         public float index;
         public int depth;
-        public int sortingGroupID;
-        public int sortingGroupOrder;
         public int sortingLayer;
         public int sortingOrder;
         public Vector3 worldPosition;
         public Vector3 worldNormal;
         public Vector2 screenPosition;
-        public int displayIndex;
         public bool isValid => module != null && go != null;
         public void Clear() { go = null; module = null; distance = 0; index = 0; depth = 0; sortingLayer = 0; sortingOrder = 0; worldNormal = Vector3.up; worldPosition = Vector3.zero; screenPosition = Vector2.zero; }
         public override string ToString() => isValid ? "Name: " + go.name + "\nmodule: " + module + "\ndistance: " + distance + "\ndepth: " + depth : "";
@@ -790,28 +530,15 @@ namespace UnityEngine.EventSystems
         public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
         public abstract Camera eventCamera { get; }
         public virtual int sortOrderPriority => int.MinValue;
-        public virtual int renderOrderPriority => int.MinValue;
-        public BaseRaycaster rootRaycaster => this;
     }
     public abstract class BaseInputModule : UIBehaviour
     {
         public virtual void Process() { }
         public virtual bool IsPointerOverGameObject(int pointerId) => false;
-        public virtual bool ShouldActivateModule() => enabled && gameObject.activeInHierarchy;
-        public virtual void ActivateModule() { }
-        public virtual void DeactivateModule() { }
-        public virtual void UpdateModule() { }
-        public virtual bool IsModuleSupported() => true;
     }
-    public abstract class PointerInputModule : BaseInputModule { public const int kMouseLeftId = -1, kMouseRightId = -2, kMouseMiddleId = -3; }
+    public abstract class PointerInputModule : BaseInputModule { public const int kMouseLeftId = -1; }
     public class StandaloneInputModule : PointerInputModule
     {
-        public string horizontalAxis { get; set; } = "Horizontal";
-        public string verticalAxis { get; set; } = "Vertical";
-        public string submitButton { get; set; } = "Submit";
-        public string cancelButton { get; set; } = "Cancel";
-        public float inputActionsPerSecond { get; set; } = 10f;
-        public float repeatDelay { get; set; } = 0.5f;
         public override bool IsPointerOverGameObject(int pointerId)
         { var es = GetComponent<EventSystem>(); if (es == null) return false; var l = new List<RaycastResult>(); es.RaycastAll(new PointerEventData(es) { position = Input.mousePosition }, l); return l.Count > 0; }
     }
@@ -827,12 +554,7 @@ namespace UnityEngine.EventSystems
         protected virtual void Awake() { if (cur == null) cur = this; }
         protected virtual void OnEnable() { if (cur == null) cur = this; }
         protected virtual void OnDisable() { if (cur == this) cur = null; }
-        public bool sendNavigationEvents { get; set; } = true;
-        public int pixelDragThreshold { get; set; } = 10;
-        public GameObject firstSelectedGameObject { get; set; }
         public GameObject currentSelectedGameObject => selected;
-        public bool alreadySelecting => selecting;
-        public bool isFocused => true;
         public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
         public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
@@ -854,7 +576,6 @@ namespace UnityEngine.EventSystems
             var m = currentInputModule; if (m != null) return m.IsPointerOverGameObject(pointerId);
             var l = new List<RaycastResult>(); RaycastAll(new PointerEventData(this) { position = Input.mousePosition }, l); return l.Count > 0;
         }
-        public void UpdateModules() { }
     }
     public interface IEventSystemHandler { }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
@@ -879,24 +600,10 @@ namespace UnityEngine.EventSystems
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
         public static T ValidateEventData<T>(BaseEventData data) where T : class => data as T ?? throw new ArgumentException("Invalid type: " + data.GetType() + " passed to event expecting " + typeof(T));
-        public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, d) => h.OnPointerEnter(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, d) => h.OnPointerExit(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, d) => h.OnPointerDown(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, d) => h.OnPointerUp(ValidateEventData<PointerEventData>(d));
         public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IPointerMoveHandler> pointerMoveHandler { get; } = (h, d) => h.OnPointerMove(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IInitializePotentialDragHandler> initializePotentialDrag { get; } = (h, d) => h.OnInitializePotentialDrag(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IBeginDragHandler> beginDragHandler { get; } = (h, d) => h.OnBeginDrag(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IDragHandler> dragHandler { get; } = (h, d) => h.OnDrag(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IEndDragHandler> endDragHandler { get; } = (h, d) => h.OnEndDrag(ValidateEventData<PointerEventData>(d));
         public static EventFunction<IDropHandler> dropHandler { get; } = (h, d) => h.OnDrop(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, d) => h.OnScroll(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<IUpdateSelectedHandler> updateSelectedHandler { get; } = (h, d) => h.OnUpdateSelected(d);
         public static EventFunction<ISelectHandler> selectHandler { get; } = (h, d) => h.OnSelect(d);
         public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, d) => h.OnDeselect(d);
-        public static EventFunction<IMoveHandler> moveHandler { get; } = (h, d) => h.OnMove(ValidateEventData<AxisEventData>(d));
-        public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, d) => h.OnSubmit(d);
-        public static EventFunction<ICancelHandler> cancelHandler { get; } = (h, d) => h.OnCancel(d);
         static List<T> Handlers<T>(GameObject go) where T : IEventSystemHandler
             => go == null || !go.activeInHierarchy ? new List<T>() : go.GetComponents<Component>().Where(c => c is T && (!(c is Behaviour b) || b.isActiveAndEnabled)).Cast<T>().ToList();
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
@@ -911,11 +618,6 @@ namespace UnityEngine.EventSystems
             return null;
         }
         public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler => Handlers<T>(go).Count > 0;
-        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
-        {
-            for (var t = root != null ? root.transform : null; t != null; t = t.parent) if (CanHandleEvent<T>(t.gameObject)) return t.gameObject;
-            return null;
-        }
     }
 }
 
@@ -932,9 +634,9 @@ namespace UnityEngine.PostProcessing
     public class ColorGradingModel : PostProcessingModel
     {
         public enum Tonemapper { None, ACES, Neutral }
-        [Serializable] public struct TonemappingSettings { public Tonemapper tonemapper; public float neutralBlackIn, neutralWhiteIn, neutralBlackOut, neutralWhiteOut, neutralWhiteLevel, neutralWhiteClip; public static TonemappingSettings defaultSettings => new TonemappingSettings { tonemapper = Tonemapper.Neutral, neutralBlackIn = 0.02f, neutralWhiteIn = 10f, neutralWhiteLevel = 5.3f, neutralWhiteClip = 10f }; }
-        [Serializable] public struct BasicSettings { public float postExposure, temperature, tint, hueShift, saturation, contrast; public static BasicSettings defaultSettings => new BasicSettings { saturation = 1f, contrast = 1f }; }
-        [Serializable] public struct ChannelMixerSettings { public Vector3 red, green, blue; public int currentEditingChannel; public static ChannelMixerSettings defaultSettings => new ChannelMixerSettings { red = new Vector3(1f, 0f, 0f), green = new Vector3(0f, 1f, 0f), blue = new Vector3(0f, 0f, 1f) }; }
+        [Serializable] public struct TonemappingSettings { public Tonemapper tonemapper; public float neutralBlackIn, neutralWhiteIn, neutralWhiteLevel, neutralWhiteClip; public static TonemappingSettings defaultSettings => new TonemappingSettings { tonemapper = Tonemapper.Neutral, neutralBlackIn = 0.02f, neutralWhiteIn = 10f, neutralWhiteLevel = 5.3f, neutralWhiteClip = 10f }; }
+        [Serializable] public struct BasicSettings { public float tint, saturation, contrast; public static BasicSettings defaultSettings => new BasicSettings { saturation = 1f, contrast = 1f }; }
+        [Serializable] public struct ChannelMixerSettings { public Vector3 red, green, blue; public static ChannelMixerSettings defaultSettings => new ChannelMixerSettings { red = new Vector3(1f, 0f, 0f), green = new Vector3(0f, 1f, 0f), blue = new Vector3(0f, 0f, 1f) }; }
         [Serializable] public struct Settings { public TonemappingSettings tonemapping; public BasicSettings basic; public ChannelMixerSettings channelMixer; public static Settings defaultSettings => new Settings { tonemapping = TonemappingSettings.defaultSettings, basic = BasicSettings.defaultSettings, channelMixer = ChannelMixerSettings.defaultSettings }; }
         Settings s = Settings.defaultSettings;
         public Settings settings { get => s; set { s = value; isDirty = true; } }
@@ -944,7 +646,7 @@ namespace UnityEngine.PostProcessing
     [Serializable]
     public class BloomModel : PostProcessingModel
     {
-        [Serializable] public struct BloomSettings { public float intensity, threshold, softKnee, radius; public bool antiFlicker; }
+        [Serializable] public struct BloomSettings { public float intensity, threshold, softKnee, radius; }
         [Serializable] public struct Settings { public BloomSettings bloom; public static Settings defaultSettings => new Settings { bloom = new BloomSettings { intensity = 0.5f, threshold = 1.1f, softKnee = 0.5f, radius = 4f } }; }
         public Settings settings { get; set; } = Settings.defaultSettings;
         public override void Reset() => settings = Settings.defaultSettings;
@@ -982,64 +684,28 @@ namespace UnityEngine.PostProcessing
         }
         public ColorGradingModel colorGrading { get { Own(); return cg; } set { Own(); cg = value; } }
         public BloomModel bloom { get { Own(); return bl; } set { Own(); bl = value; } }
-        public VignetteModel vignette { get { Own(); return vg; } set { Own(); vg = value; } }
-        public EyeAdaptationModel eyeAdaptation { get { Own(); return ea; } set { Own(); ea = value; } }
-        public AntialiasingModel antialiasing { get { Own(); return aa; } set { Own(); aa = value; } }
-        public AmbientOcclusionModel ambientOcclusion { get { Own(); return ao; } set { Own(); ao = value; } }
-        public DepthOfFieldModel depthOfField { get { Own(); return dof; } set { Own(); dof = value; } }
-        public MotionBlurModel motionBlur { get { Own(); return mb; } set { Own(); mb = value; } }
     }
     public class PostProcessingBehaviour : MonoBehaviour
     {
         public PostProcessingProfile profile { get; set; }
-        public Func<Vector2, Matrix4x4> jitteredMatrixFunc { get; set; }
-        public void ResetTemporalEffects() { }
     }
 }
 
 namespace UnityEngine.Rendering.PostProcessing
 {
-    public class ParameterOverride<T> { public T value; public bool overrideState; public ParameterOverride() { } public ParameterOverride(T value) { this.value = value; } public void Override(T x) { overrideState = true; value = x; } public static implicit operator T(ParameterOverride<T> prop) => prop.value; }
+    public class ParameterOverride<T> { public T value; public bool overrideState; public ParameterOverride() { } public ParameterOverride(T value) { this.value = value; } public static implicit operator T(ParameterOverride<T> prop) => prop.value; }
     public sealed class FloatParameter : ParameterOverride<float> { }
-    public sealed class IntParameter : ParameterOverride<int> { }
     public sealed class BoolParameter : ParameterOverride<bool> { }
     public sealed class ColorParameter : ParameterOverride<Color> { }
-    public sealed class Vector4Parameter : ParameterOverride<Vector4> { }
     public abstract class PostProcessEffectSettings : ScriptableObject
     {
         public bool active { get; set; } = true;
         public BoolParameter enabled = new BoolParameter { value = false, overrideState = true };
-        public virtual bool IsEnabledAndSupported(object context) => enabled.value;
     }
     public sealed class Bloom : PostProcessEffectSettings { public FloatParameter intensity = new FloatParameter(), threshold = new FloatParameter { value = 1f }; public ColorParameter color = new ColorParameter { value = Color.white }; }
-    public sealed class Vignette : PostProcessEffectSettings { public FloatParameter intensity = new FloatParameter(), smoothness = new FloatParameter { value = 0.2f }; public ColorParameter color = new ColorParameter { value = new Color(0f, 0f, 0f, 1f) }; }
-    public sealed class ColorGrading : PostProcessEffectSettings { public FloatParameter postExposure = new FloatParameter(), saturation = new FloatParameter(), contrast = new FloatParameter(), temperature = new FloatParameter(), tint = new FloatParameter(); public ColorParameter colorFilter = new ColorParameter { value = Color.white }; }
     public sealed class PostProcessProfile : ScriptableObject
     {
         public List<PostProcessEffectSettings> settings = new List<PostProcessEffectSettings>();
-        public T AddSettings<T>() where T : PostProcessEffectSettings { var s = ScriptableObject.CreateInstance<T>(); settings.Add(s); return s; }
-        public void RemoveSettings<T>() where T : PostProcessEffectSettings => settings.RemoveAll(s => s is T);
-        public bool HasSettings<T>() where T : PostProcessEffectSettings => settings.Any(s => s is T);
         public T GetSetting<T>() where T : PostProcessEffectSettings => settings.OfType<T>().FirstOrDefault();
-        public bool TryGetSettings<T>(out T outSetting) where T : PostProcessEffectSettings { outSetting = GetSetting<T>(); return outSetting != null; }
-    }
-    public sealed class PostProcessVolume : MonoBehaviour
-    {
-        PostProcessProfile own;
-        public PostProcessProfile sharedProfile { get; set; }
-        public PostProcessProfile profile { get { if (own == null && sharedProfile != null) own = Object.Instantiate(sharedProfile); return own ?? sharedProfile; } set => own = value; }
-        public bool isGlobal { get; set; }
-        public float blendDistance { get; set; }
-        public float weight { get; set; } = 1f;
-        public float priority { get; set; }
-        public bool HasInstantiatedProfile() => own != null;
-    }
-    public sealed class PostProcessLayer : MonoBehaviour
-    {
-        public enum Antialiasing { None, FastApproximateAntialiasing, SubpixelMorphologicalAntialiasing, TemporalAntialiasing }
-        public Transform volumeTrigger;
-        public LayerMask volumeLayer;
-        public Antialiasing antialiasingMode;
-        public bool stopNaNPropagation = true;
     }
 }
