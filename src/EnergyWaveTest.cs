@@ -655,7 +655,6 @@ internal static class EnergyWaveTest
             // Exact equality is used: the side, far, ally and caster targets must not have lost
             // any health at all.
             Check(side.GetHealth() == hpSide && far.GetHealth() == hpFar && !Shocked(side) && !Burn(side), "enemies beside/beyond the beam untouched");
-            Plugin.instance.InfoLog("SUITELINK_DBG ally " + ally.GetHealth() + "/" + hpAlly + " burn=" + (bool)Burn(ally) + " p " + p.GetHealth() + "/" + hpPlayer + " burnp=" + (bool)Burn(p) + " shockp=" + Shocked(p));
             Check(ally.GetHealth() == hpAlly && !Burn(ally) && p.GetHealth() == hpPlayer && !Burn(p) && !Shocked(p), "ally and caster untouched");
 
             // Stacks and fire damage grow with the exposure.

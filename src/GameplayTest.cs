@@ -678,7 +678,8 @@ if(Array.IndexOf(Environment.GetCommandLineArgs(),"-rentenix-bench-test")>=0)
    // The exported catalog file must mention shaders in one of two spellings.
    string catalog=LabBench.ExportCatalog(); Require(File.ReadAllText(catalog).Contains("Shader")||File.ReadAllText(catalog).Contains("shader="),"catalog contains observed materials");
    LabBench.Execute(new[]{"fx","stomp"}); Require(ImpactEffects.EffectsSafe,"bench stomp has no damaging components");
-   LabBench.Execute(new[]{"fx","beacon"}); Require(BeaconEffects.Safe,"bench beacon has no damaging components");
+   // The beacon preview is built by a stage object's Start, so two frames pass before Safe is read.
+   LabBench.Execute(new[]{"fx","beacon"}); yield return null; yield return null; Require(BeaconEffects.Safe,"bench beacon has no damaging components");
    // After half a second the reset must remove exactly the three marked subjects.
    yield return new WaitForSeconds(.5f); Require(TestArea.Reset(player.transform.position,100f)==3,"bench clears marked subjects");
    RestoreTestConfig();plugin.InfoLog("RENTENIX_GAMEPLAY_PASS: lab bench only");Application.Quit(0);yield break;

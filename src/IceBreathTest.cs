@@ -977,7 +977,7 @@ namespace RenteNix.Test
             Check(drift < 0.3f && turned < 5f, "frozen monster does not move or turn (" + drift.ToString("0.00") + " m, " + turned.ToString("0.0") + "°)");
             // When the lure no longer exists, the hit condition is treated as met, and only the
             // attack count and paused animator decide the check.
-            Plugin.instance.InfoLog("DBGSM starts="+attackStarts+" paused="+IceBreathFreeze.AnimatorPaused(monster)+" tracked="+IceBreathFreeze.Tracked(monster)+" frozen="+IceBreath.IsFrozen(monster)+" lure="+(bool)lure+" hp="+(lure?lure.GetHealth():0)+"/"+lureFrozenHp+" dead="+monster.IsDead()); Check(attackStarts == 0 && IceBreathFreeze.AnimatorPaused(monster) && (!lure || lure.GetHealth() == lureFrozenHp), "frozen monster starts no attacks, lands no hits and its animation is paused");
+            Check(attackStarts == 0 && IceBreathFreeze.AnimatorPaused(monster) && (!lure || lure.GetHealth() == lureFrozenHp), "frozen monster starts no attacks, lands no hits and its animation is paused");
             // The wait is 3.5 s, just beyond the 3 s freeze, so the melt is normally seen within
             // it.
             yield return WaitFor(() => !IceBreath.IsFrozen(monster), 3.5f);

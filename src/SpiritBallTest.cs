@@ -204,7 +204,6 @@ internal static class SpiritBallTest
 		{
 			// Keeps the largest distance from the guide point seen over the 1.5 s window.
 			far = Mathf.Max(far, Vector3.Distance(ball.transform.position, ball.Guide));
-			Plugin.instance.InfoLog("SMDBG pos=" + ball.transform.position.ToString("F1") + " guide=" + ball.Guide.ToString("F1") + " eye=" + p.GetEyePoint().ToString("F1") + " dir=" + ball.Direction.ToString("F2") + " t=" + Time.time + " fdt=" + Time.fixedDeltaTime);
 			yield return null;
 		}
 		// The logged comparison is the turning circle radius, speed divided by turn rate in

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Pathfinding { public enum AgentType { Humanoid = 1, TrollSize, HugeSize, HorseSize, HumanoidNoSwim, HumanoidAvoidWater, Fish, HumanoidBig, BigFish, GoblinBruteSize, HumanoidBigNoSwim, Abomination, SeekerQueen } }
+public class Pathfinding { public enum AgentType { Humanoid = 1, Abomination } }
 
 public class BaseAI : MonoBehaviour
 {
@@ -62,7 +62,8 @@ public class BaseAI : MonoBehaviour
         return false;
     }
     public bool IsEnemy(Character other) => IsEnemy(m_character, other);
-    public bool CanHearTarget(Character target) => target && Vector3.Distance(target.transform.position, transform.position) <= Mathf.Max(m_hearRange > 9000f ? 0f : m_hearRange, target.GetNoiseRange());
+    // Heard only when the target's noise reaches this far and within the hearing range: a silent target is not heard.
+    public bool CanHearTarget(Character target) => target && Vector3.Distance(target.transform.position, transform.position) <= Mathf.Min(m_hearRange > 9000f ? 0f : m_hearRange, target.GetNoiseRange());
     public bool CanSeeTarget(Character target)
     {
         if (!target || !m_character) return false;
@@ -202,17 +203,17 @@ public class Tameable : MonoBehaviour, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public bool IsTamed() => m_character && m_character.IsTamed();
     public void Tame() { if (m_character && !m_character.IsTamed()) { m_character.SetTamed(true); m_tamedEffect.Create(transform.position, transform.rotation); } }
-    // Follow the commanding player, or stop following when already following them.
+    // Follow the commanding player, or stop following when already following them (that does not make them the summoner).
     public void Command(Humanoid user, bool message = true)
     {
         if (!m_nview || !m_nview.IsValid() || !user) return;
         var z = m_nview.GetZDO(); long id = user is Player p ? p.GetPlayerID() : 0L;
         bool follow = !(m_monsterAI && m_monsterAI.GetFollowTarget() == user.gameObject);
         if (m_monsterAI) m_monsterAI.SetFollowTarget(follow ? user.gameObject : null);
-        z.Set("follow", follow ? id : 0L); if (z.GetLong("summoner", 0L) == 0L) z.Set("summoner", id);
+        z.Set("follow", follow ? id : 0L);
         if (message && user is Player pl) pl.Message(MessageHud.MessageType.Center, m_character.GetHoverName() + (follow ? " follows" : " stays"));
     }
-    public Player GetSummoner() { if (!m_nview || !m_nview.IsValid()) return null; long id = m_nview.GetZDO().GetLong("summoner", m_nview.GetZDO().GetLong("follow")); return id != 0L ? Player.GetPlayer(id) : null; }
+    public Player GetSummoner() { if (!m_nview || !m_nview.IsValid()) return null; long id = m_nview.GetZDO().GetLong("summoner"); return id != 0L ? Player.GetPlayer(id) : null; }
     void Update()
     {
         if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner() || !m_character || !m_character.IsTamed()) return;
@@ -221,7 +222,7 @@ public class Tameable : MonoBehaviour, Interactable
         if (leader && m_monsterAI && !m_monsterAI.GetFollowTarget()) m_monsterAI.SetFollowTarget(leader.gameObject);
         if (m_unsummonDistance <= 0f && m_unsummonOnOwnerLogoutSeconds <= 0f) return;
         var summoner = GetSummoner();
-        long summonerId = m_nview.GetZDO().GetLong("summoner", follow);
+        long summonerId = m_nview.GetZDO().GetLong("summoner");
         if (summonerId != 0L && !summoner && m_unsummonOnOwnerLogoutSeconds > 0f) { m_ownerGoneTimer += Time.deltaTime; if (m_ownerGoneTimer > m_unsummonOnOwnerLogoutSeconds) UnSummon(); return; }
         m_ownerGoneTimer = 0f;
         if (summoner && m_unsummonDistance > 0f && Vector3.Distance(summoner.transform.position, transform.position) > m_unsummonDistance) UnSummon();

@@ -5,9 +5,9 @@ using UnityEngine;
 
 public class HitData
 {
-    [Flags] public enum DamageType { Damage = 1, Blunt = 2, Slash = 4, Pierce = 8, Chop = 16, Pickaxe = 32, Fire = 64, Frost = 128, Lightning = 256, Poison = 512, Spirit = 1024, Physical = 31, Elemental = 448 }
+    [Flags] public enum DamageType { Damage = 1, Blunt = 2, Slash = 4, Pierce = 8, Chop = 16, Pickaxe = 32, Fire = 64, Frost = 128, Lightning = 256, Poison = 512, Spirit = 1024 }
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
+    public enum HitType { EnemyHit, PlayerHit, Fall, Burning, Freezing, Poisoned, Water, Smoke, Impact, Tree, Self, Catapult }
     [Serializable]
     public struct DamageTypes
     {
@@ -141,12 +141,12 @@ public class EffectList
 
 public class Skills : MonoBehaviour
 {
-    public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14, Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Ride = 110, All = 999 }
+    public enum SkillType { None = 0, Swords = 1, Clubs = 3, Blocking = 6, Axes = 7, Unarmed = 11, Jump = 100, Run = 102, All = 999 }
 }
 
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
+    public enum AttackType { Horizontal, Vertical, Projectile, None, Area }
     public AttackType m_attackType;
     public string m_attackAnimation = "";
     public bool m_hitFriendly;
@@ -289,7 +289,8 @@ public class Projectile : MonoBehaviour, IProjectile
             }
             float water = m_canHitWater ? Floating.GetLiquidLevel(from + step) : -10000f;
             if (m_canHitWater && water > -1000f && from.y + step.y <= water && (!found || from.y > water)) { transform.position = new Vector3(from.x + step.x, water, from.z + step.z); OnHit(null, transform.position, true, Vector3.up); return; }
-            if (found) { transform.position = best.point; OnHit(best.collider, best.point, false, best.normal); return; }
+            // A sphere that starts inside a collider reports no contact point (distance 0): it hits where it is.
+            if (found) { Vector3 at = best.distance <= 0f ? from : best.point; transform.position = at; OnHit(best.collider, at, false, best.normal); return; }
         }
         transform.position = from + step;
         if (m_vel.sqrMagnitude > 1e-6f) transform.rotation = Quaternion.LookRotation(m_vel);

@@ -7,7 +7,7 @@ using UnityEngine;
 
 public class StatusEffect : ScriptableObject
 {
-    [Flags] public enum StatusAttribute { None = 0, ColdResistance = 1, DoubleImpactDamage = 2, SailingPower = 4 }
+    [Flags] public enum StatusAttribute { None = 0 }
     public string m_name = "", m_tooltip = "", m_startMessage = "", m_stopMessage = "", m_repeatMessage = "";
     public Sprite m_icon;
     public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft, m_stopMessageType = MessageHud.MessageType.TopLeft, m_repeatMessageType = MessageHud.MessageType.TopLeft;

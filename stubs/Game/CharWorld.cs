@@ -16,7 +16,7 @@ static class CharHealth
     public static float Get(Component c, float fallback) { var z = Zdo(c); return z != null ? z.GetFloat(ZDOVars.s_health, fallback) : fallback; }
     public static void Set(Component c, float value) { var z = Zdo(c); if (z != null) z.Set(ZDOVars.s_health, value); }
     public static void Remove(GameObject go) { if (ZNetScene.instance && Zdo(go.transform) != null) ZNetScene.instance.Destroy(go); else UnityEngine.Object.Destroy(go); }
-    // Tool-tier gated damage: chop/pickaxe (or everything for Default) after the modifiers.
+    // Damage after the modifiers: chop, pickaxe, or every type but those two.
     public static float Amount(HitData hit, HitData.DamageModifiers mods, bool chop, bool pickaxe)
     {
         var h = hit.Clone(); h.ApplyResistance(mods, out _);
@@ -44,7 +44,8 @@ public class Destructible : MonoBehaviour, IDestructible
     {
         if (m_destroyed || !CharHealth.Owner(this)) return;
         if (hit.m_toolTier < m_minToolTier) return;
-        float dmg = CharHealth.Amount(hit, m_damages, m_destructibleType == DestructibleType.Tree, false);
+        // A tree takes chop; any other destructible (a rock) takes every type, pickaxe and chop included.
+        float dmg = m_destructibleType == DestructibleType.Tree ? CharHealth.Amount(hit, m_damages, true, false) : CharHealth.Amount(hit, m_damages, false, false) + hit.m_damage.m_chop + hit.m_damage.m_pickaxe;
         if (dmg <= m_minDamageTreshold) return;
         float hp = GetHealth() - dmg; m_localHealth = hp; CharHealth.Set(this, hp);
         m_hitEffect.Create(hit.m_point, Quaternion.identity, transform); m_onDamaged?.Invoke();
@@ -168,7 +169,7 @@ public class Piece : MonoBehaviour, Hoverable
 
 public class WearNTear : MonoBehaviour, IDestructible
 {
-    public enum MaterialType { Wood, Stone, Iron, HardWood, Marble, Ashstone, Ancient }
+    public enum MaterialType { Wood, Stone, Ancient }
     public float m_health = 100f;
     public MaterialType m_materialType;
     public HitData.DamageModifiers m_damages;

@@ -11,7 +11,7 @@ public class WeakSpot : MonoBehaviour { public HitData.DamageModifiers m_damageM
 
 public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteractable
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
+    public enum Faction { Players, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, Boss, PlayerSpawned, TrainingDummy }
     static readonly List<Character> s_characters = new List<Character>();
     protected static readonly int s_animatorFalling = ZSyncAnimation.GetHash("falling"), s_onGround = ZSyncAnimation.GetHash("onGround"), s_forwardSpeed = ZSyncAnimation.GetHash("forward_speed"),
         s_sidewaySpeed = ZSyncAnimation.GetHash("sideway_speed"), s_inWater = ZSyncAnimation.GetHash("inWater");
@@ -217,6 +217,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
             SetLiquidLevel(Floating.GetLiquidLevel(transform.position + Vector3.up * .1f, 1f, LiquidType.All), m_liquidType, null);
             CalculateLiquidDepth();
             UpdateWater(dt);
+            UpdateGroundContact();
             UpdateMotion(dt);
             if (Zdo() is ZDO z) { z.SetPosition(transform.position); z.SetRotation(transform.rotation); }
         }
@@ -300,6 +301,18 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
             var other = h.collider.GetComponentInParent<Character>(); if (other == this) continue;
             if (!grounded || h.distance < best.distance) { best = h; grounded = true; }
         }
+    }
+    // Ground contact as collisions report it, whatever moves the body: feet on or sunk into a collider below stand on it.
+    void UpdateGroundContact()
+    {
+        if (m_flying || IsDebugFlying() || IsSwimming() || m_currentVel.y > .01f) return;
+        Vector3 pos = transform.position;
+        ProbeGround(pos, out bool grounded, out RaycastHit ground);
+        if (!grounded) return;
+        if (!m_groundContact) Landed(pos);
+        m_groundContact = true; m_lastGroundTouch = 0f; m_lastGroundCollider = ground.collider; m_lastGroundNormal = ground.normal; m_lastGroundPoint = ground.point;
+        pos.y = ground.point.y; transform.position = pos; m_maxAirAltitude = pos.y; m_currentVel.y = 0f;
+        if (m_body && !m_body.isKinematic && m_body.linearVelocity.y < 0f) m_body.linearVelocity = new Vector3(m_body.linearVelocity.x, 0f, m_body.linearVelocity.z);
     }
     void Landed(Vector3 pos)
     {
@@ -533,7 +546,7 @@ public class Player : Humanoid
     public float m_maxInteractDistance = 5f, m_staminaRegen = 5f, m_staminaRegenDelay = 1f, m_runStaminaDrain = 10f, m_dodgeStaminaUsage = 10f, m_baseStamina = 100f;
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     int m_placeRayMask, m_placeGroundRayMask, m_removeRayMask, m_interactMask;
-    float m_queuedAttackTimer, m_queuedSecondAttackTimer, m_dodgeTimer;
+    float m_queuedAttackTimer, m_queuedSecondAttackTimer, m_dodgeTimer, m_teleportTimer;
     bool m_autoRun, m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_blockHold, m_pvp, m_teleporting, m_inCutscene;
     GameObject m_hovering;
     Character m_hoveringCreature;
@@ -596,9 +609,11 @@ public class Player : Humanoid
     public override bool InEmote() => Zdo() is ZDO z && z.GetString(ZDOVars.s_emote) != "";
     public override bool CanMove() => !IsStaggering() && !IsDead() && !m_teleporting && !m_inCutscene;
 
+    // A teleport lasts half a second: the player is moved at once and IsTeleporting holds until Update ends it.
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
-        if (IsDead()) return false;
+        if (IsDead() || m_teleporting) return false;
+        m_teleporting = true; m_teleportTimer = .5f;
         transform.position = pos; transform.rotation = rot; m_currentVel = Vector3.zero; m_maxAirAltitude = pos.y; SetLookDir(rot * Vector3.forward);
         if (m_body) m_body.linearVelocity = Vector3.zero;
         Zdo()?.SetPosition(pos);
@@ -633,6 +648,7 @@ public class Player : Humanoid
         base.Update();
         float dt = Time.deltaTime;
         if (m_dodgeTimer > 0f) m_dodgeTimer -= dt;
+        if (m_teleporting && (m_teleportTimer -= dt) <= 0f) m_teleporting = false;
         UpdateStaminaRegen(dt);
         if (this != m_localPlayer || IsDead()) return;
         bool input = TakeInput();
@@ -803,8 +819,8 @@ public class FootStepCollider : MonoBehaviour { public FootStep.GroundMaterial m
 
 public class FootStep : MonoBehaviour
 {
-    [Flags] public enum GroundMaterial { None = 0, Default = 1, Water = 2, Stone = 4, Wood = 8, Snow = 16, Mud = 32, Grass = 64, GenericGround = 128, Metal = 256, Tar = 512, Ashlands = 1024, Lava = 2048, Everything = 4095 }
-    public enum MotionType { Jog = 1, Run = 2, Sneak = 4, Climbing = 8, Swimming = 16, Land = 32, Walk = 64 }
+    [Flags] public enum GroundMaterial { None = 0, Default = 1, Water = 2, Stone = 4, Wood = 8, Snow = 16, Grass = 64, GenericGround = 128, Tar = 512, Ashlands = 1024, Everything = 4095 }
+    public enum MotionType { Jog = 1, Run = 2, Swimming = 16, Land = 32, Walk = 64 }
     [Serializable] public class StepEffect { public string m_name = ""; public MotionType m_motionType = MotionType.Jog; public GroundMaterial m_material = GroundMaterial.Default; public GameObject[] m_effectPrefabs = new GameObject[0]; }
     public List<StepEffect> m_effects = new List<StepEffect>();
     public Transform[] m_feet = new Transform[0];

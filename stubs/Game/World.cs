@@ -333,7 +333,7 @@ public class Floating : MonoBehaviour
 
 public class Heightmap : MonoBehaviour
 {
-    [Flags] public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895 }
+    [Flags] public enum Biome { None = 0, Meadows = 1, Mountain = 4, BlackForest = 8, Plains = 16, Ocean = 256, All = 895 }
     public static readonly List<Heightmap> Instances = new List<Heightmap>();
     public int m_width = 64;
     void Awake() { Instances.Add(this); }

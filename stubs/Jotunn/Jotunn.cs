@@ -292,8 +292,8 @@ namespace Jotunn.Managers
 }
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod, OnlySyncWhenInstalled }
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum CompatibilityLevel { EveryoneMustHaveMod }
+    public enum VersionStrictness { None, Patch }
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {

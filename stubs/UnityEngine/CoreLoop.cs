@@ -220,7 +220,6 @@ namespace UnityEngine
         public static float timeScale { get => s_timeScale; set => s_timeScale = Math.Max(0f, value); }
         public static int frameCount => s_frame;
         public static float realtimeSinceStartup => (float)s_realtime;
-        public static double realtimeSinceStartupAsDouble => s_realtime;
     }
 
     public class YieldInstruction { }
@@ -228,13 +227,6 @@ namespace UnityEngine
     public sealed class WaitForFixedUpdate : YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
     public sealed class Coroutine : YieldInstruction { internal FrameLoop.Routine _r; internal Coroutine() { } }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
 
     // Unity messages, looked up once per type by walking the class hierarchy (private methods too).
     internal sealed class Messages

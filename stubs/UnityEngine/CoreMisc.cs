@@ -7,10 +7,7 @@ using System.IO;
 namespace UnityEngine
 {
     public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
-    public enum SystemLanguage { English = 10, Unknown = 43 }
-    public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
-    public enum ThreadPriority { Low = 0, BelowNormal = 1, Normal = 2, High = 4 }
+    public enum RuntimePlatform { LinuxPlayer = 13 }
 
     public static class Application
     {
@@ -18,12 +15,10 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
         public static event Action quitting;
-        public static event Action<bool> focusChanged;
         public static bool isPlaying => true;
         public static bool runInBackground { get; set; } = true;
         public static string version { get; set; } = "0.219.16";
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static string dataPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "Game_Data");
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)
         {
@@ -128,22 +123,19 @@ namespace UnityEngine
         public static bool GetKey(string name) => GetKey(Parse(name));
         public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
         public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
-        public static float GetAxis(string axisName) => s_axes.TryGetValue(axisName, out var v) ? v : 0f;
         public static bool GetButton(string buttonName) => s_buttonsNow.Contains(buttonName);
         public static bool GetButtonDown(string buttonName) => s_buttonsNow.Contains(buttonName) && !s_buttonsPrev.Contains(buttonName);
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
-    public enum CursorMode { Auto, ForceSoftware }
+    public enum CursorLockMode { None, Locked }
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
         public static CursorLockMode lockState { get; set; }
     }
 
-    public struct Resolution { public int width { get; set; } public int height { get; set; } public int refreshRate { get; set; } public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz"; }
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
+    public enum FullScreenMode { Windowed }
+    public enum ScreenOrientation { LandscapeLeft = 3 }
     public static class Screen
     {
         public static int width { get; private set; } = 1920;
@@ -151,7 +143,6 @@ namespace UnityEngine
         public static bool fullScreen { get; set; }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
         public static void SetResolution(int w, int h, bool fullscreen) { width = Math.Max(1, w); height = Math.Max(1, h); fullScreen = fullscreen; }
         public static void SetResolution(int w, int h, FullScreenMode mode) { SetResolution(w, h, mode != FullScreenMode.Windowed); fullScreenMode = mode; }
     }
@@ -175,10 +166,8 @@ namespace UnityEngine
         public override string ToString() => m_Mask.ToString();
     }
 
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
-    public enum OpaqueSortMode { Default, FrontToBack, NoDistanceSort }
+    public enum CameraClearFlags { Skybox = 1, Color = 2, Depth = 3, Nothing = 4 }
+    public enum RenderingPath { UsePlayerSettings = -1, Forward = 1 }
     public class Camera : Behaviour
     {
         static readonly List<Camera> s_all = new();
@@ -208,7 +197,6 @@ namespace UnityEngine
         public bool allowHDR { get; set; } = true;
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
         public void Render() { current = this; current = null; }
         public void CopyFrom(Camera other) { fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; orthographic = other.orthographic; orthographicSize = other.orthographicSize; cullingMask = other.cullingMask; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; rect = other.rect; depth = other.depth; }
         public void AddCommandBuffer(UnityEngine.Rendering.CameraEvent evt, UnityEngine.Rendering.CommandBuffer buffer) => _buffers.Add((evt, buffer));
@@ -264,7 +252,6 @@ namespace UnityEngine
         }
     }
 
-    public enum DeviceType { Unknown, Handheld, Console, Desktop }
     public static class SystemInfo
     {
         public static UnityEngine.Rendering.GraphicsDeviceType graphicsDeviceType => UnityEngine.Rendering.GraphicsDeviceType.OpenGLCore;
@@ -273,7 +260,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES2 = 8, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null = 4, OpenGLCore = 17 }
 }
 
 namespace UnityEngine.SceneManagement
@@ -287,7 +274,6 @@ namespace UnityEngine.SceneManagement
         public string path => "Assets/Scenes/" + name + ".unity";
         public bool isDirty => false;
         public bool IsValid() => m_Handle != 0;
-        public GameObject[] GetRootGameObjects() { if (!IsValid()) return new GameObject[0]; var l = new System.Collections.Generic.List<GameObject>(); foreach (var g in GameObject.All()) if (g._tr._parent is null && !g._dontDestroy) l.Add(g); return l.ToArray(); }
         public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
         public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
         public bool Equals(Scene o) => m_Handle == o.m_Handle;

@@ -8,12 +8,8 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezePosition = 14, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezeRotation = 112, FreezeAll = 126 }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum PhysicMaterialCombine { Average, Minimum = 2, Multiply = 1, Maximum = 3 }
-    public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
+    public enum ForceMode { Force = 0, Impulse = 1, Acceleration = 5 }
+    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64 }
 
     public class PhysicMaterial : Object
     {
@@ -31,7 +27,6 @@ namespace UnityEngine
         public Transform transform { get { var rb = rigidbody; return rb ? rb.transform : m_Collider ? m_Collider.transform : null; } }
     }
 
-    public struct ContactPoint { public Vector3 point { get; internal set; } public Vector3 normal { get; internal set; } }
 
     internal enum ShapeKind { None, Sphere, Box, Capsule, Ground }
     internal struct Shape
@@ -266,14 +261,10 @@ namespace UnityEngine
         public bool detectCollisions { get; set; } = true;
         public RigidbodyConstraints constraints { get; set; }
         public float maxAngularVelocity { get; set; } = 7f;
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public Vector3 inertiaTensor { get; set; } = Vector3.one;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         bool _sleeping;
         public bool IsSleeping() => _sleeping;
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => _vel + Vector3.Cross(_ang, worldPoint - worldCenterOfMass);
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode)
         {

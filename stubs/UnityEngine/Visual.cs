@@ -8,25 +8,19 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63, RG16 = 62 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, Default = 7 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None, Hard, Soft }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
-    public enum GradientMode { Blend, Fixed, PerceptualBlend }
-    public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
-    public enum SpriteMeshType { FullRect, Tight }
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
-    public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment, Static }
-    public enum LineAlignment { View, Local, TransformZ = 1 }
-    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-    public enum LODFadeMode { None, CrossFade, SpeedTree }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum LightType { Spot, Point, Area, Rectangle = 3 }
+    public enum LightRenderMode { Auto }
+    public enum GradientMode { Blend, Fixed }
+    public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, ClampForever = 8 }
+    public enum SpriteMeshType { Tight }
+    public enum SkinQuality { Auto = 0 }
+    public enum LineTextureMode { Stretch, Static }
+    public enum LineAlignment { View, Local }
 
     [DisallowMultipleComponent]
     public class Renderer : Component
@@ -215,10 +209,6 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IDToName(nameID), value);
         public Texture GetTexture(string name) => Get<Texture>(name, null);
         public Texture GetTexture(int nameID) => GetTexture(Shader.IDToName(nameID) ?? "");
-        public void SetTextureOffset(string name, Vector2 value) => V[name + "_ST.offset"] = value;
-        public Vector2 GetTextureOffset(string name) => Get(name + "_ST.offset", Vector2.zero);
-        public void SetTextureScale(string name, Vector2 value) => V[name + "_ST.scale"] = value;
-        public Vector2 GetTextureScale(string name) => Get(name + "_ST.scale", Vector2.one);
         public string[] GetTexturePropertyNames()
         {
             var n = new List<string>(); if (sh != null) n.AddRange(sh.props.Where(p => p.type == ShaderPropertyType.Texture).Select(p => p.name));
@@ -233,11 +223,10 @@ namespace UnityEngine
                 else if (kv.Value is Color ca && end.V.TryGetValue(kv.Key, out var c) && c is Color cb) V[kv.Key] = Color.Lerp(ca, cb, t);
         }
     }
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+    public enum MaterialGlobalIlluminationFlags { None = 0, EmissiveIsBlack = 4 }
     public sealed class MaterialPropertyBlock
     {
         readonly Dictionary<string, object> v = new Dictionary<string, object>();
-        public bool isEmpty => v.Count == 0;
         public void Clear() => v.Clear();
         internal void CopyFrom(MaterialPropertyBlock o) { v.Clear(); if (o != null) foreach (var kv in o.v) v[kv.Key] = kv.Value; }
         static string N(int id) => Shader.IDToName(id) ?? ("#" + id);
@@ -482,7 +471,6 @@ namespace UnityEngine
         public int vertexCount => verts.Length;
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set { Own(); verts = (Vector3[])value.Clone(); } }
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set { Own(); norms = (Vector3[])value.Clone(); } }
-        public Vector4[] tangents { get => (Vector4[])tans.Clone(); set { Own(); tans = (Vector4[])value.Clone(); } }
         public Color[] colors { get => (Color[])cols.Clone(); set { Own(); cols = (Color[])value.Clone(); } }
         public Color32[] colors32 { get => cols.Select(c => (Color32)c).ToArray(); set => colors = value.Select(c => (Color)c).ToArray(); }
         Vector2[] UV(int ch) => uvs[ch] == null ? new Vector2[0] : (Vector2[])uvs[ch].Clone();
@@ -580,7 +568,6 @@ namespace UnityEngine
         public int cullingMask { get; set; } = -1;
         public Flare flare { get; set; }
     }
-    public enum LightmapBakeType { Realtime = 4, Baked = 2, Mixed = 1 }
     public class Flare : Object { }
 
     public class Sprite : Object
@@ -649,7 +636,6 @@ namespace UnityEngine
         public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
         public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
         public int AddKey(Keyframe key) { var l = k.ToList(); l.Add(key); k = l.OrderBy(x => x.time).ToArray(); return Array.IndexOf(k, key); }
-        public void RemoveKey(int index) { var l = k.ToList(); l.RemoveAt(index); k = l.ToArray(); }
         public float Evaluate(float time)
         {
             if (k.Length == 0) return 0f;
@@ -674,18 +660,15 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum ShadowCastingMode { Off, On }
+    public enum BlendMode { Zero, One }
     public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
     public enum CullMode { Off, Front, Back }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
-    public enum IndexFormat { UInt16, UInt32 }
-    public enum CameraEvent { BeforeDepthTexture, AfterDepthTexture, BeforeDepthNormalsTexture, AfterDepthNormalsTexture, BeforeGBuffer, AfterGBuffer, BeforeLighting, AfterLighting, BeforeFinalPass, AfterFinalPass, BeforeForwardOpaque, AfterForwardOpaque, BeforeImageEffectsOpaque, AfterImageEffectsOpaque, BeforeSkybox, AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha, BeforeImageEffects, AfterImageEffects, AfterEverything, BeforeReflections, AfterReflections, BeforeHaloAndLensFlares, AfterHaloAndLensFlares }
-    public enum BuiltinRenderTextureType { PropertyName = -4, BufferPtr = -3, RenderTexture = -2, BindableTexture = -1, None = 0, CurrentActive = 1, CameraTarget = 2, Depth = 3, DepthNormals = 4, ResolvedDepth = 5, GBuffer0 = 10, GBuffer1 = 11, GBuffer2 = 12, GBuffer3 = 13, Reflections = 14, MotionVectors = 15 }
-    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
-    public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
+    public enum CameraEvent { BeforeImageEffects, AfterImageEffects }
+    public enum BuiltinRenderTextureType { PropertyName = -4, RenderTexture = -2, None = 0, CameraTarget = 2, Depth = 3 }
+    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0 }
+    public enum VertexAttributeFormat { Float32 }
     public struct VertexAttributeDescriptor
     {
         public VertexAttribute attribute { get; set; }

@@ -7,12 +7,9 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioVelocityUpdateMode { Auto, Fixed, Dynamic }
-    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-    public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
+    public enum AudioType { UNKNOWN = 0, IT = 10, OGGVORBIS = 14, WAV = 20 }
+    public enum AudioRolloffMode { Linear, Custom }
+    public enum AudioSourceCurveType { Spread }
 
     public sealed class AudioClip : Object
     {
@@ -31,12 +28,6 @@ namespace UnityEngine
             c.data = new float[c.samples * c.channels];
             if (pcmreadercallback != null) { pcmsetpositioncallback?.Invoke(0); pcmreadercallback(c.data); }
             return c;
-        }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int start = offsetSamples * channels;
-            for (int i = 0; i < data.Length; i++) data[i] = this.data.Length == 0 ? 0f : this.data[(start + i) % this.data.Length];
-            return true;
         }
         public bool SetData(float[] data, int offsetSamples)
         {
@@ -80,7 +71,6 @@ namespace UnityEngine
             get { Own(); if (clip == null || clip.length <= 0f) return 0f; float e = Elapsed; return loop ? e % clip.length : Math.Min(e, clip.length); }
             set { Own(); offset = value; startedAt = Time.time; if (!float.IsNaN(pausedAt)) pausedAt = value; }
         }
-        public int timeSamples { get => clip == null ? 0 : (int)(time * clip.frequency); set => time = clip == null ? 0f : (float)value / clip.frequency; }
         public void Play() { Own(); playing = true; startedAt = Time.time; pausedAt = float.NaN; offset = 0f; }
         public void Play(ulong delay) => PlayDelayed(clip != null ? delay / (float)clip.frequency : 0f);
         public void PlayDelayed(float delay) { Own(); playing = true; startedAt = Time.time + delay; pausedAt = float.NaN; offset = 0f; }
@@ -96,34 +86,17 @@ namespace UnityEngine
             Object.Destroy(go, clip != null ? clip.length * Math.Max(1f, Time.timeScale) : 0f);
         }
     }
-    public enum FFTWindow { Rectangular, Triangle, Hamming, Hanning, Blackman, BlackmanHarris }
-    public static class AudioSettings
-    {
-        public static double dspTime => Time.realtimeSinceStartup;
-    }
-    public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6, Prologic = 7 }
 
     // ---- animation ----
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-    public enum HumanBodyBones { Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head, LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand, LeftToes, RightToes, LeftEye, RightEye, Jaw, UpperChest = 54, LastBone = 55 }
+    public enum HumanBodyBones { Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand }
     public class AnimatorControllerParameter
     {
         public string name { get; set; } = "";
         public int nameHash => Animator.StringToHash(name);
         public AnimatorControllerParameterType type { get; set; } = AnimatorControllerParameterType.Float;
     }
-    public struct AnimatorStateInfo
-    {
-        internal int full, shortHash, tag; internal float norm, len, spd; internal bool looping;
-        public int nameHash => full;
-        public float normalizedTime => norm;
-        public float length => len;
-        public float speed => spd;
-        public bool loop => looping;
-    }
-    public struct AnimatorClipInfo { public AnimationClip clip { get; internal set; } public float weight { get; internal set; } }
     public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips { get; set; } = new AnimationClip[0]; }
     public class Avatar : Object { public bool isHuman { get; internal set; } public bool isValid => true; }
     [DisallowMultipleComponent]
@@ -131,7 +104,7 @@ namespace UnityEngine
     {
         Dictionary<int, object> values = new Dictionary<int, object>(); Animator owner;
         Dictionary<int, object> V { get { if (owner != this) { values = new Dictionary<int, object>(values); owner = this; } return values; } }
-        int state; float stateTime; float layerWeight1 = 0f;
+        int state; float stateTime;
         public static int StringToHash(string name)
         {
             unchecked { uint h = 0xFFFFFFFFu; foreach (char c in name ?? "") { h ^= c; for (int k = 0; k < 8; k++) h = (h & 1) != 0 ? 0xEDB88320u ^ (h >> 1) : h >> 1; } return (int)~h; }
@@ -172,7 +145,6 @@ namespace UnityEngine
         {
             if (stateNameHash != state || !float.IsNegativeInfinity(normalizedTime)) { state = stateNameHash; var c = Clip; stateTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime * (c != null ? c.length : 1f); }
         }
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = 0f) { state = H(stateName); stateTime = fixedTime; }
         public void Update(float deltaTime)
         {
             stateTime += deltaTime * speed; var c = Clip;
@@ -185,7 +157,6 @@ namespace UnityEngine
         }
         public Vector3 velocity => Vector3.zero;
     }
-    public enum AvatarIKGoal { LeftFoot, RightFoot, LeftHand, RightHand }
     public class AnimationEvent
     {
         public string functionName { get; set; } = "";
@@ -219,31 +190,10 @@ namespace UnityEngine
         static Vector3 SetAxis(Vector3 v, char axis, float value) { if (axis == 'x') v.x = value; else if (axis == 'y') v.y = value; else if (axis == 'z') v.z = value; return v; }
     }
     public class Motion : Object { }
-    public enum PlayMode { StopSameLayer = 0, StopAll = 4 }
-    public class AnimationState
-    {
-        public AnimationClip clip { get; internal set; }
-        public string name { get; set; }
-        public float time { get; set; }
-        public float normalizedTime { get => clip != null && clip.length > 0 ? time / clip.length : 0f; set => time = value * (clip != null ? clip.length : 0f); }
-        public float speed { get; set; } = 1f;
-        public float weight { get; set; } = 1f;
-        public bool enabled { get; set; }
-        public float length => clip != null ? clip.length : 0f;
-        public WrapMode wrapMode { get; set; }
-    }
-    public enum AnimationCullingType { AlwaysAnimate, BasedOnRenderers }
 }
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixer : Object
-    {
-        readonly Dictionary<string, float> p = new Dictionary<string, float>();
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public bool SetFloat(string name, float value) { p[name] = value; return true; }
-        public bool GetFloat(string name, out float value) => p.TryGetValue(name, out value);
-    }
     public class AudioMixerGroup : Object { }
 }
 
@@ -344,9 +294,8 @@ namespace UnityEngine.Networking
     public class UploadHandler : IDisposable { public byte[] data { get; internal set; } public void Dispose() { } }
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, DataProcessingError }
         public const string kHttpVerbGET = "GET";
-        readonly Dictionary<string, string> headers = new Dictionary<string, string>();
         public string url { get; set; }
         public Uri uri { get => new Uri(url); set => url = value.AbsoluteUri; }
         public string method { get; set; } = kHttpVerbGET;

@@ -10,34 +10,27 @@ namespace UnityEngine
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
     public enum ParticleSystemShapeType { Sphere = 0, SphereShell = 1, Hemisphere = 2, HemisphereShell = 3, Cone = 4, Box = 5, Mesh = 6, ConeShell = 7, ConeVolume = 8, ConeVolumeShell = 9, Circle = 10, CircleEdge = 11, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, Mesh, None }
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
-    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
-    public enum ParticleSystemCullingMode { Automatic, PauseAndCatchup, Pause, AlwaysSimulate }
+    public enum ParticleSystemStopAction { None, Destroy }
+    public enum ParticleSystemCullingMode { Automatic, Pause, AlwaysSimulate }
     public enum ParticleSystemCollisionType { Planes, World }
-    public enum ParticleSystemCollisionMode { Collision3D, Collision2D }
-    public enum ParticleSystemCollisionQuality { High, Medium, Low }
-    public enum ParticleSystemSubEmitterType { Birth, Collision, Death, Trigger, Manual }
+    public enum ParticleSystemCollisionMode { Collision3D }
+    public enum ParticleSystemCollisionQuality { High, Low }
+    public enum ParticleSystemSubEmitterType { Death, Trigger }
     [Flags] public enum ParticleSystemSubEmitterProperties { InheritNothing = 0, InheritColor = 1, InheritSize = 2, InheritRotation = 4, InheritLifetime = 8, InheritDuration = 16, InheritEverything = 31 }
     public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
-    public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront, Depth }
+    public enum ParticleSystemSortMode { None, Distance, Depth }
     public enum ParticleSystemAnimationMode { Grid, Sprites }
-    public enum ParticleSystemAnimationType { WholeSheet, SingleRow }
-    public enum ParticleSystemAnimationTimeMode { Lifetime, Speed, FPS }
-    public enum ParticleSystemAnimationRowMode { Custom, Random, MeshIndex }
-    public enum ParticleSystemTrailMode { PerParticle, Ribbon }
-    public enum ParticleSystemTrailTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
-    public enum ParticleSystemEmitterVelocityMode { Transform, Rigidbody, Custom }
-    public enum ParticleSystemShapeMultiModeValue { Random, Loop, PingPong, BurstSpread }
-    public enum ParticleSystemMeshShapeType { Vertex, Edge, Triangle }
-    public enum ParticleSystemNoiseQuality { Low, Medium, High }
+    public enum ParticleSystemAnimationType { WholeSheet }
+    public enum ParticleSystemTrailMode { PerParticle }
+    public enum ParticleSystemTrailTextureMode { Stretch }
+    public enum ParticleSystemNoiseQuality { Low, High }
     public enum ParticleSystemInheritVelocityMode { Initial, Current }
-    public enum ParticleSystemOverlapAction { Ignore, Kill, Callback }
-    public enum ParticleSystemRingBufferMode { Disabled, PauseUntilReplaced, LoopUntilReplaced }
+    public enum ParticleSystemOverlapAction { Ignore, Kill }
     public enum ParticleSystemCustomData { Custom1, Custom2 }
-    public enum ParticleSystemCustomDataMode { Disabled, Vector, Color }
-    public enum ParticleSystemVertexStream { Position, Normal, Tangent, Color, UV, UV2, UV3, UV4, AnimBlend, AnimFrame, Center, VertexID, SizeX, SizeXY, SizeXYZ, Rotation, Rotation3D, RotationSpeed, RotationSpeed3D, Velocity, Speed, AgePercent, InvStartLifetime, StableRandomX }
+    public enum ParticleSystemVertexStream { Position, Normal, Tangent, Color, UV, Center, Rotation, Velocity, Speed }
 
     // Named values of one module, kept on the ParticleSystem so a copied module struct still writes through.
     internal sealed class PBag
@@ -141,7 +134,6 @@ namespace UnityEngine
             public Vector3 angularVelocity3D { get; set; }
             public uint randomSeed { get; set; }
             internal float Age01 => startLifetime > 0 ? 1f - remainingLifetime / startLifetime : 1f;
-            public float GetCurrentSize(ParticleSystem system) { var s = system.sizeOverLifetime; return startSize * (s.enabled ? s.size.Evaluate(Age01, (randomSeed % 1000) / 1000f) : 1f); }
         }
         public struct EmitParams
         {
@@ -171,7 +163,6 @@ namespace UnityEngine
             public MinMaxCurve startSpeed { get => b.G(new MinMaxCurve(5f)); set => b.S(value); }
             public bool startSize3D { get => b.G(false); set => b.S(value); }
             public MinMaxCurve startSize { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public float startSizeMultiplier { get => startSize.M; set { var c = startSize; c.M = value; startSize = c; } }
             public MinMaxCurve startSizeX { get => startSize; set => startSize = value; }
             public MinMaxCurve startSizeY { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
             public MinMaxCurve startSizeZ { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
@@ -232,7 +223,6 @@ namespace UnityEngine
             public MinMaxCurve y { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
             public MinMaxCurve z { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
             public MinMaxCurve radial { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public MinMaxCurve speedModifier { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
             public ParticleSystemSimulationSpace space { get => b.G(ParticleSystemSimulationSpace.Local); set => b.S(value); }
         }
         public struct LimitVelocityOverLifetimeModule
@@ -240,7 +230,6 @@ namespace UnityEngine
             internal PBag b; internal ParticleSystem ps;
             public bool enabled { get => b.G(false); set => b.S(value); }
             public MinMaxCurve limit { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public float dampen { get => b.G(0f); set => b.S(value); }
             public MinMaxCurve drag { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
             public ParticleSystemSimulationSpace space { get => b.G(ParticleSystemSimulationSpace.Local); set => b.S(value); }
         }
@@ -279,7 +268,6 @@ namespace UnityEngine
             internal PBag b; internal ParticleSystem ps;
             public bool enabled { get => b.G(false); set => b.S(value); }
             public MinMaxCurve size { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public float sizeMultiplier { get => size.M; set { var c = size; c.M = value; size = c; } }
             public MinMaxCurve x { get => size; set => size = value; }
             public MinMaxCurve y { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
             public MinMaxCurve z { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
@@ -289,7 +277,6 @@ namespace UnityEngine
             internal PBag b; internal ParticleSystem ps;
             public bool enabled { get => b.G(false); set => b.S(value); }
             public MinMaxCurve size { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public float sizeMultiplier { get => size.M; set { var c = size; c.M = value; size = c; } }
             public Vector2 range { get => b.G(new Vector2(0f, 1f)); set => b.S(value); }
         }
         public struct RotationOverLifetimeModule
@@ -320,7 +307,6 @@ namespace UnityEngine
             public MinMaxCurve strength { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
             public float frequency { get => b.G(0.5f); set => b.S(value); }
             public ParticleSystemNoiseQuality quality { get => b.G(ParticleSystemNoiseQuality.High); set => b.S(value); }
-            public MinMaxCurve scrollSpeed { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
         }
         public struct CollisionModule
         {
@@ -330,10 +316,8 @@ namespace UnityEngine
             public ParticleSystemCollisionMode mode { get => b.G(ParticleSystemCollisionMode.Collision3D); set => b.S(value); }
             public ParticleSystemCollisionQuality quality { get => b.G(ParticleSystemCollisionQuality.High); set => b.S(value); }
             public LayerMask collidesWith { get => b.G((LayerMask)(-1)); set => b.S(value); }
-            public MinMaxCurve dampen { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
             public MinMaxCurve bounce { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
             public MinMaxCurve lifetimeLoss { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            internal Transform[] planes { get => b.G(new Transform[0]); set => b.S(value); }
         }
         public struct TriggerModule
         {
@@ -366,11 +350,9 @@ namespace UnityEngine
             public int numTilesX { get => b.G(1); set => b.S(value); }
             public int numTilesY { get => b.G(1); set => b.S(value); }
             public ParticleSystemAnimationType animation { get => b.G(ParticleSystemAnimationType.WholeSheet); set => b.S(value); }
-            public ParticleSystemAnimationRowMode rowMode { get => b.G(ParticleSystemAnimationRowMode.Custom); set => b.S(value); }
             public MinMaxCurve frameOverTime { get => b.G(new MinMaxCurve(1f, AnimationCurve.Linear(0f, 0f, 1f, 1f))); set => b.S(value); }
             public MinMaxCurve startFrame { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
             public int cycleCount { get => b.G(1); set => b.S(value); }
-            internal Sprite[] sprites { get => b.G(new Sprite[0]); set => b.S(value); }
         }
         public struct LightsModule
         {
@@ -392,7 +374,6 @@ namespace UnityEngine
             public ParticleSystemTrailTextureMode textureMode { get => b.G(ParticleSystemTrailTextureMode.Stretch); set => b.S(value); }
             public bool worldSpace { get => b.G(false); set => b.S(value); }
             public MinMaxGradient colorOverLifetime { get => b.G(new MinMaxGradient(Color.white)); set => b.S(value); }
-            public MinMaxCurve widthOverTrail { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
         }
         public struct CustomDataModule
         {

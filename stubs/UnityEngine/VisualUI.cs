@@ -6,15 +6,14 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum TextAnchor { UpperCenter, MiddleCenter }
+    public enum FontStyle { Normal, Bold, BoldAndItalic }
+    public enum ScaleMode { StretchToFill }
     public enum TextClipping { Overflow, Clip }
     public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, DragUpdated = 9, DragPerform = 10, Ignore = 11, Used = 12, ValidateCommand = 13, ExecuteCommand = 14, DragExited = 15, ContextClick = 16, MouseEnterWindow = 20, MouseLeaveWindow = 21 }
-    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
+    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, CapsLock = 32 }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    [Flags] public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
 
     public class Event
     {
@@ -111,15 +110,7 @@ namespace UnityEngine
             normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
             onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
         }
-        public float lineHeight => Mathf.Round((fontSize > 0 ? fontSize : 13) * 1.15f);
         internal static string Strip(string s) => System.Text.RegularExpressions.Regex.Replace(s ?? "", "<[^>]+>", "");
-        public Vector2 CalcSize(GUIContent content)
-        {
-            float fs = fontSize > 0 ? fontSize : 13; var lines = Strip(content?.text).Split('\n');
-            float w = lines.Max(l => l.Length) * fs * (fontStyle == FontStyle.Bold || fontStyle == FontStyle.BoldAndItalic ? 0.58f : 0.53f);
-            if (content?.image != null) w += content.image.width;
-            return new Vector2(fixedWidth > 0 ? fixedWidth : w + padding.horizontal, fixedHeight > 0 ? fixedHeight : lines.Length * lineHeight + padding.vertical);
-        }
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
         public static implicit operator GUIStyle(string str) => GUI.skin.FindStyle(str) ?? new GUIStyle { name = str };
     }
@@ -145,12 +136,10 @@ namespace UnityEngine
         public static int keyboardControl { get; set; }
         static int next = 1;
     }
-    public sealed class ExitGUIException : Exception { }
-    public enum FocusType { Passive = 2, Keyboard = 1 }
     // Immediate-mode GUI: draws nothing; controls answer from Event.current (a mouse press inside a button's rect, through GUI.matrix, clicks it).
     public static class GUI
     {
-        static GUISkin sk; static readonly Stack<Vector2> groups = new Stack<Vector2>(); static string nextName; static int windowDepth;
+        static GUISkin sk; static readonly Stack<Vector2> groups = new Stack<Vector2>(); static int windowDepth;
         public static GUISkin skin { get => sk ? sk : sk = ScriptableObject.CreateInstance<GUISkin>(); set => sk = value; }
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
@@ -199,20 +188,6 @@ namespace UnityEngine
             }
             return text;
         }
-        public static string TextArea(Rect position, string text) => TextField(position, text);
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
-        {
-            Record("Slider", position, value.ToString()); var e = Event.current;
-            if (enabled && (e.type == EventType.MouseDown || e.type == EventType.MouseDrag) && e.button == 0 && position.Contains(Mouse))
-            { value = Mathf.Lerp(leftValue, rightValue, (Mouse.x - position.x) / Mathf.Max(1f, position.width)); changed = true; e.Use(); }
-            return value;
-        }
-        public static int Toolbar(Rect position, int selected, string[] texts)
-        {
-            float w = position.width / Math.Max(1, texts.Length);
-            for (int i = 0; i < texts.Length; i++) if (Button(new Rect(position.x + i * w, position.y, w, position.height), texts[i])) selected = i;
-            return selected;
-        }
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill, true, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image, scaleMode, true, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image, scaleMode, alphaBlend, 0f);
@@ -227,9 +202,7 @@ namespace UnityEngine
         public static void BeginGroup(Rect position, string text) => BeginGroup(position);
         public static void BeginGroup(Rect position, GUIStyle style) => BeginGroup(position);
         public static void EndGroup() { if (groups.Count > 0) groups.Pop(); }
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) { BeginGroup(new Rect(position.x - scrollPosition.x, position.y - scrollPosition.y, viewRect.width, viewRect.height)); return scrollPosition; }
     }
-    public sealed class GUILayoutOption { internal readonly string kind; internal readonly float value; internal GUILayoutOption(string k, float v) { kind = k; value = v; } }
     // Automatic layout: stacks controls top to bottom (or left to right inside a horizontal group) from the current area.
 
     public class Font : Object
@@ -237,16 +210,14 @@ namespace UnityEngine
         public Font() { name = ""; }
         public Font(string name) { this.name = name; }
         public int fontSize { get; internal set; } = 16;
-        public int lineHeight => (int)Math.Round(fontSize * 1.15f);
         public int ascent => fontSize;
         public Material material { get; set; }
-        public string[] fontNames { get; set; } = new string[0];
     }
 
     public class RectTransform : Transform
     {
         public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
+        public enum Edge { Left, Right, Top }
         Vector2 aMin = new Vector2(0.5f, 0.5f), aMax = new Vector2(0.5f, 0.5f), pv = new Vector2(0.5f, 0.5f), size = new Vector2(100f, 100f);
         internal RectTransform ParentRect => parent as RectTransform;
         internal Vector2 ParentSize { get { var p = ParentRect; if (p != null) return p.rect.size; var c = GetComponent<Canvas>(); return c != null && c.renderMode != RenderMode.WorldSpace ? new Vector2(Screen.width, Screen.height) / Mathf.Max(0.0001f, c.scaleFactor) : Vector2.zero; } }
@@ -380,13 +351,11 @@ namespace UnityEngine.UI
             return true;
         }
         public virtual float preferredWidth => rectTransform != null ? rectTransform.rect.width : 0f;
-        public virtual float preferredHeight => rectTransform != null ? rectTransform.rect.height : 0f;
     }
     public abstract class MaskableGraphic : Graphic { }
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public enum Type { Simple, Filled }
         float fill = 1f;
         public Sprite sprite { get; set; }
         Sprite ov; Sprite activeSprite => ov != null ? ov : sprite;
@@ -395,10 +364,9 @@ namespace UnityEngine.UI
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
         public override Texture mainTexture => activeSprite != null ? activeSprite.texture : base.mainTexture;
         public override float preferredWidth => activeSprite != null ? activeSprite.rect.width / pixelsPerUnitMultiplier : 0f;
-        public override float preferredHeight => activeSprite != null ? activeSprite.rect.height / pixelsPerUnitMultiplier : 0f;
     }
     public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
+    public enum VerticalWrapMode { Overflow }
     public class Text : MaskableGraphic
     {
         string txt = "";
@@ -408,23 +376,12 @@ namespace UnityEngine.UI
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool supportRichText { get; set; } = true;
-        public float lineSpacing { get; set; } = 1f;
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
         public override Texture mainTexture => font != null && font.material != null ? font.material.mainTexture : base.mainTexture;
         string Plain => supportRichText ? GUIStyle.Strip(txt) : txt;
         float CharWidth => fontSize * (fontStyle == FontStyle.Bold || fontStyle == FontStyle.BoldAndItalic ? 0.58f : 0.53f);
         public override float preferredWidth => Plain.Split('\n').Max(l => l.Length) * CharWidth;
-        public override float preferredHeight
-        {
-            get
-            {
-                var lines = Plain.Split('\n'); int n = lines.Length;
-                if (horizontalOverflow == HorizontalWrapMode.Wrap && rectTransform != null && rectTransform.rect.width > 0)
-                { int per = Math.Max(1, (int)(rectTransform.rect.width / CharWidth)); n = lines.Sum(l => Math.Max(1, (l.Length + per - 1) / per)); }
-                return n * fontSize * 1.15f * lineSpacing;
-            }
-        }
         public float pixelsPerUnit => canvas != null ? canvas.scaleFactor : 1f;
     }
     public abstract class BaseMeshEffect : UIBehaviour { }
@@ -445,7 +402,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects { None, TwoD, ThreeD, All }
         public override Camera eventCamera { get { var c = GetComponent<Canvas>(); return c == null || c.renderMode == RenderMode.ScreenSpaceOverlay ? null : c.worldCamera; } }
         public override int sortOrderPriority { get { var c = GetComponent<Canvas>(); return c != null && c.renderMode == RenderMode.ScreenSpaceOverlay ? c.sortingOrder : base.sortOrderPriority; } }
         public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
@@ -473,7 +429,6 @@ namespace UnityEngine.EventSystems
     {
         public virtual bool IsActive() => isActiveAndEnabled;
     }
-    public enum MoveDirection { Left, Up, Right, Down, None }
     public abstract class AbstractEventData
     {
         protected bool m_Used;
@@ -495,19 +450,15 @@ namespace UnityEngine.EventSystems
         public GameObject lastPress { get; private set; }
         GameObject press;
         public GameObject pointerPress { get => press; set { if (press != value) { lastPress = press; press = value; } } }
-        public RaycastResult pointerCurrentRaycast { get; set; }
-        public RaycastResult pointerPressRaycast { get; set; }
         public List<GameObject> hovered = new List<GameObject>();
         public int pointerId { get; set; } = -1;
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public int clickCount { get; set; }
-        public Vector2 scrollDelta { get; set; }
         public bool dragging { get; set; }
         public InputButton button { get; set; }
         public override string ToString() => "<b>Position</b>: " + position + "\n<b>button</b>: " + button + "\n<b>pointerEnter</b>: " + (pointerEnter ? pointerEnter.name : "null") + "\n<b>pointerPress</b>: " + (pointerPress ? pointerPress.name : "null");
     }
-    public class AxisEventData : BaseEventData { public AxisEventData(EventSystem eventSystem) : base(eventSystem) { } public MoveDirection moveDir { get; set; } }
     public struct RaycastResult
     {
         GameObject go;
@@ -554,7 +505,6 @@ namespace UnityEngine.EventSystems
         protected virtual void Awake() { if (cur == null) cur = this; }
         protected virtual void OnEnable() { if (cur == null) cur = this; }
         protected virtual void OnDisable() { if (cur == this) cur = null; }
-        public GameObject currentSelectedGameObject => selected;
         public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
         public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
@@ -580,22 +530,10 @@ namespace UnityEngine.EventSystems
     public interface IEventSystemHandler { }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IPointerMoveHandler : IEventSystemHandler { void OnPointerMove(PointerEventData eventData); }
-    public interface IInitializePotentialDragHandler : IEventSystemHandler { void OnInitializePotentialDrag(PointerEventData eventData); }
-    public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
-    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
-    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
     public interface IDropHandler : IEventSystemHandler { void OnDrop(PointerEventData eventData); }
-    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
-    public interface IUpdateSelectedHandler : IEventSystemHandler { void OnUpdateSelected(BaseEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
-    public interface IMoveHandler : IEventSystemHandler { void OnMove(AxisEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-    public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
     public static class ExecuteEvents
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
@@ -617,7 +555,6 @@ namespace UnityEngine.EventSystems
             for (var t = root != null ? root.transform : null; t != null; t = t.parent) if (Handlers<T>(t.gameObject).Count > 0) { Execute(t.gameObject, eventData, callbackFunction); return t.gameObject; }
             return null;
         }
-        public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler => Handlers<T>(go).Count > 0;
     }
 }
 
@@ -633,7 +570,7 @@ namespace UnityEngine.PostProcessing
     [Serializable]
     public class ColorGradingModel : PostProcessingModel
     {
-        public enum Tonemapper { None, ACES, Neutral }
+        public enum Tonemapper { None, Neutral }
         [Serializable] public struct TonemappingSettings { public Tonemapper tonemapper; public float neutralBlackIn, neutralWhiteIn, neutralWhiteLevel, neutralWhiteClip; public static TonemappingSettings defaultSettings => new TonemappingSettings { tonemapper = Tonemapper.Neutral, neutralBlackIn = 0.02f, neutralWhiteIn = 10f, neutralWhiteLevel = 5.3f, neutralWhiteClip = 10f }; }
         [Serializable] public struct BasicSettings { public float tint, saturation, contrast; public static BasicSettings defaultSettings => new BasicSettings { saturation = 1f, contrast = 1f }; }
         [Serializable] public struct ChannelMixerSettings { public Vector3 red, green, blue; public static ChannelMixerSettings defaultSettings => new ChannelMixerSettings { red = new Vector3(1f, 0f, 0f), green = new Vector3(0f, 1f, 0f), blue = new Vector3(0f, 0f, 1f) }; }
@@ -703,9 +640,4 @@ namespace UnityEngine.Rendering.PostProcessing
         public BoolParameter enabled = new BoolParameter { value = false, overrideState = true };
     }
     public sealed class Bloom : PostProcessEffectSettings { public FloatParameter intensity = new FloatParameter(), threshold = new FloatParameter { value = 1f }; public ColorParameter color = new ColorParameter { value = Color.white }; }
-    public sealed class PostProcessProfile : ScriptableObject
-    {
-        public List<PostProcessEffectSettings> settings = new List<PostProcessEffectSettings>();
-        public T GetSetting<T>() where T : PostProcessEffectSettings => settings.OfType<T>().FirstOrDefault();
-    }
 }
