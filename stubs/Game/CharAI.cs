@@ -201,8 +201,6 @@ public class Tameable : MonoBehaviour, Interactable
     }
     public bool Interact(Humanoid user, bool hold, bool alt) { if (hold || !m_character || !m_character.IsTamed()) return false; if (m_commandable) Command(user, true); else m_petEffect.Create(transform.position, transform.rotation); return true; }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public bool IsTamed() => m_character && m_character.IsTamed();
-    public void Tame() { if (m_character && !m_character.IsTamed()) { m_character.SetTamed(true); m_tamedEffect.Create(transform.position, transform.rotation); } }
     // Follow the commanding player, or stop following when already following them (that does not make them the summoner).
     public void Command(Humanoid user, bool message = true)
     {

@@ -73,7 +73,6 @@ public class HitData
     public HitData Clone() => (HitData)MemberwiseClone();
     public float GetTotalDamage() => m_damage.GetTotalDamage();
     public float GetTotalPhysicalDamage() => m_damage.GetTotalPhysicalDamage();
-    public float GetTotalElementalDamage() => m_damage.GetTotalElementalDamage();
     // Scales every typed damage; the untyped m_damage part is left as it is.
     public void ApplyModifier(float multiplier)
     {
@@ -209,7 +208,6 @@ public delegate void OnProjectileHit(Collider collider, Vector3 hitPoint, bool w
 
 public interface IProjectile
 {
-    void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo);
 }
 
 public class Projectile : MonoBehaviour, IProjectile
@@ -239,7 +237,6 @@ public class Projectile : MonoBehaviour, IProjectile
         m_nview = GetComponent<ZNetView>();
         if (s_rayMaskSolids == 0) s_rayMaskSolids = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "character", "character_net", "character_ghost", "hitbox", "character_noenv", "vehicle");
     }
-    public Vector3 GetVelocity() => m_vel;
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
         m_owner = owner; m_vel = velocity; m_startPoint = transform.position; m_weapon = item; m_ammo = ammo; m_lifetime = 0f;
@@ -391,11 +388,6 @@ public class Aoe : MonoBehaviour, IProjectile
     HitData m_hitData;
     float m_timer, m_hitTimer;
     readonly HashSet<GameObject> m_hitList = new HashSet<GameObject>();
-    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
-    {
-        m_owner = owner; m_hitData = hitData;
-        if (hitData != null && m_useAttackSettings) { m_dodgeable = hitData.m_dodgeable; m_blockable = hitData.m_blockable; m_attackForce = hitData.m_pushForce; m_skill = hitData.m_skill; }
-    }
     void Start() { if (m_hitInterval <= 0f) CheckHits(); }
     void FixedUpdate()
     {

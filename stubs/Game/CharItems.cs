@@ -127,7 +127,6 @@ public class Inventory
     public Action m_onChanged;
     public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
     public string GetName() => m_name;
-    public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;

@@ -73,7 +73,7 @@ public class SE_Stats : StatusEffect
     public float m_tickInterval, m_healthPerTickMinHealthPercentage, m_healthPerTick, m_healthOverTime, m_healthOverTimeDuration, m_healthOverTimeInterval = 5f, m_healthUpFront;
     public float m_staminaOverTime, m_staminaOverTimeDuration, m_staminaDrainPerSec, m_staminaUpFront;
     public float m_healthRegenMultiplier = 1f, m_staminaRegenMultiplier = 1f, m_runStaminaDrainModifier;
-    public float m_speedModifier, m_maxMaxFallSpeed, m_fallDamageModifier, m_damageModifier = 1f, m_skillLevel;
+    public float m_speedModifier, m_maxMaxFallSpeed, m_fallDamageModifier, m_damageModifier = 1f;
     public Vector3 m_jumpModifier;
     public List<HitData.DamageModPair> m_mods = new List<HitData.DamageModPair>();
     float m_tickTimer, m_healthOverTimeTimer, m_healthOverTimeTickHP, m_staminaOverTimeRate;
@@ -246,9 +246,7 @@ public class SEMan
     }
     public void RemoveAllStatusEffects(bool quiet = false) { foreach (var se in m_statusEffects.ToArray()) RemoveStatusEffect(se, quiet); }
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash);
-    public bool HaveStatusEffect(string name) => HaveStatusEffect(name.GetStableHashCode());
     public StatusEffect GetStatusEffect(int nameHash) { foreach (var se in m_statusEffects) if (se && !se.IsStopped() && se.NameHash() == nameHash) return se; return null; }
-    public StatusEffect GetStatusEffect(string name) => GetStatusEffect(name.GetStableHashCode());
     // Ticks every effect and drops the ones that are done.
     public void Update(float dt)
     {
@@ -270,10 +268,7 @@ public class SEMan
         if (minZero && drain < 0f) drain = 0f;
     }
     public void ModifyStaminaRegen(ref float staminaRegen) { foreach (var se in m_statusEffects.ToArray()) if (se) se.ModifyStaminaRegen(ref staminaRegen); }
-    public void ModifyHealthRegen(ref float regenMultiplier) { foreach (var se in m_statusEffects.ToArray()) if (se) se.ModifyHealthRegen(ref regenMultiplier); }
     public void ModifyFallDamage(float baseDamage, ref float damage) { foreach (var se in m_statusEffects.ToArray()) if (se) se.ModifyFallDamage(baseDamage, ref damage); if (damage < 0f) damage = 0f; }
     public float GetMaxFallSpeed() { float max = 0f; foreach (var se in m_statusEffects.ToArray()) if (se) se.ModifyMaxFallSpeed(ref max); return max; }
     public void ApplyDamageMods(ref HitData.DamageModifiers mods) { foreach (var se in m_statusEffects.ToArray()) if (se) se.ModifyDamageMods(ref mods); }
-    public void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { foreach (var se in m_statusEffects.ToArray()) if (se) se.ModifyAttack(skill, ref hitData); }
-    public void ModifyJump(Vector3 baseJump, ref Vector3 jump) { foreach (var se in m_statusEffects.ToArray()) if (se) se.ModifyJump(baseJump, ref jump); }
 }

@@ -33,7 +33,6 @@ public class Destructible : MonoBehaviour, IDestructible
     public HitData.DamageModifiers m_damages;
     public float m_minDamageTreshold;
     public int m_minToolTier;
-    public float m_hitNoise, m_ttl;
     public EffectList m_hitEffect = new EffectList(), m_destroyedEffect = new EffectList();
     public GameObject m_spawnWhenDestroyed;
     public Action m_onDestroyed, m_onDamaged;
@@ -62,7 +61,7 @@ public class Destructible : MonoBehaviour, IDestructible
 
 public class TreeBase : MonoBehaviour, IDestructible
 {
-    public float m_health = 100f, m_hitNoise = 100f;
+    public float m_health = 100f;
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
     public EffectList m_destroyedEffect = new EffectList(), m_hitEffect = new EffectList(), m_respawnEffect = new EffectList();
@@ -90,7 +89,7 @@ public class TreeBase : MonoBehaviour, IDestructible
 
 public class TreeLog : MonoBehaviour, IDestructible
 {
-    public float m_health = 60f, m_hitNoise = 100f;
+    public float m_health = 60f;
     public EffectList m_destroyedEffect = new EffectList(), m_hitEffect = new EffectList();
     public GameObject m_subLogPrefab;
     public Transform[] m_subLogPoints = new Transform[0];
@@ -136,34 +135,13 @@ public class MineRock : MonoBehaviour, IDestructible, Hoverable
     }
 }
 
-public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
-{
-    public string m_name = "";
-    public float m_health = 2f;
-    public HitData.DamageModifiers m_damageModifiers;
-    public int m_minToolTier;
-    public EffectList m_destroyedEffect = new EffectList(), m_hitEffect = new EffectList();
-    float m_localHealth = -1f; bool m_dead;
-    public string GetHoverText() => m_name; public string GetHoverName() => m_name;
-    public DestructibleType GetDestructibleType() => DestructibleType.Default;
-    public float GetHealth() => CharHealth.Zdo(this) != null ? CharHealth.Get(this, m_health) : m_localHealth < 0f ? m_health : m_localHealth;
-    public void Damage(HitData hit)
-    {
-        if (m_dead || !CharHealth.Owner(this) || hit.m_toolTier < m_minToolTier) return;
-        float dmg = CharHealth.Amount(hit, m_damageModifiers, false, true); if (dmg <= 0f) return;
-        float hp = GetHealth() - dmg; m_localHealth = hp; CharHealth.Set(this, hp);
-        m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
-        if (hp <= 0f) { m_dead = true; m_destroyedEffect.Create(transform.position, transform.rotation, transform); CharHealth.Remove(gameObject); }
-    }
-}
+// A rock of several parts; here it breaks as one, like MineRock.
+public class MineRock5 : MineRock { }
 
 public class Piece : MonoBehaviour, Hoverable
 {
-    public string m_name = "", m_description = "";
-    public Sprite m_icon;
-    public bool m_enabled = true;
+    public string m_name = "";
     public EffectList m_placeEffect = new EffectList();
-    public long m_creator;
     public string GetHoverText() => m_name; public string GetHoverName() => m_name;
 }
 
@@ -181,7 +159,6 @@ public class WearNTear : MonoBehaviour, IDestructible
     void OnDestroy() => s_allInstances.Remove(this);
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
     public float GetHealth() => CharHealth.Zdo(this) != null ? CharHealth.Get(this, m_health) : m_localHealth < 0f ? m_health : m_localHealth;
-    public float GetHealthPercentage() => m_health > 0f ? Mathf.Clamp01(GetHealth() / m_health) : 1f;
     public void Damage(HitData hit)
     {
         if (m_dead || !CharHealth.Owner(this)) return;
@@ -289,7 +266,6 @@ public class SpawnAbility : MonoBehaviour
     public EffectList m_spawnEffects = new EffectList();
     Character m_owner;
     void Awake() { if (m_spawnOnAwake) Spawn(); }
-    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo) { m_owner = owner; Spawn(); }
     public void Spawn()
     {
         int n = UnityEngine.Random.Range(m_minToSpawn, m_maxToSpawn + 1);
@@ -344,7 +320,6 @@ public class PrivateArea : MonoBehaviour
     void Awake() => s_allAreas.Add(this);
     void OnDestroy() => s_allAreas.Remove(this);
     public bool IsEnabled() { var z = CharHealth.Zdo(this); return z != null ? z.GetBool("enabled", m_enabledByDefault) : m_enabledByDefault; }
-    public void Setup(long creator) { m_creator = creator; CharHealth.Zdo(this)?.Set("creator", creator); }
     public bool IsPermitted(long playerID) { var z = CharHealth.Zdo(this); long creator = z != null ? z.GetLong("creator", m_creator) : m_creator; return playerID == creator || m_permitted.Contains(playerID); }
     public bool IsInside(Vector3 point, float radius) => Vector3.Distance(new Vector3(point.x, 0f, point.z), new Vector3(transform.position.x, 0f, transform.position.z)) < m_radius + radius;
     // True when no enabled ward of someone else covers the point for the local player.

@@ -366,7 +366,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
         if (effects) m_jumpEffects.Create(transform.position, transform.rotation, transform);
     }
     public void StandUpOnNextGround() => m_standUp = 1f;
-    public void Stagger(Vector3 forceDirection) => m_staggerTimer = 1f;
 }
 
 public class Humanoid : Character
@@ -759,19 +758,12 @@ public class ZSyncAnimation : MonoBehaviour
     Animator m_animator;
     readonly Dictionary<int, bool> m_bools = new Dictionary<int, bool>(); readonly Dictionary<int, float> m_floats = new Dictionary<int, float>(); readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     readonly List<string> m_triggers = new List<string>();
-    float m_speed = 1f;
     void Awake() { m_animator = GetComponentInChildren<Animator>(); }
     Animator Anim() { if (!m_animator) m_animator = GetComponentInChildren<Animator>(); return m_animator; }
     public static int GetHash(string name) => Animator.StringToHash(name);
-    public void SetTrigger(string name) { m_triggers.Add(name); if (Anim()) m_animator.SetTrigger(name); }
-    public void SetBool(string name, bool value) => SetBool(GetHash(name), value);
     public void SetBool(int hash, bool value) { m_bools[hash] = value; if (Anim()) m_animator.SetBool(hash, value); }
-    public void SetFloat(string name, float value) => SetFloat(GetHash(name), value);
     public void SetFloat(int hash, float value) { m_floats[hash] = value; if (Anim()) m_animator.SetFloat(hash, value); }
-    public void SetInt(string name, int value) => SetInt(GetHash(name), value);
     public void SetInt(int hash, int value) { m_ints[hash] = value; if (Anim()) m_animator.SetInteger(hash, value); }
-    public bool GetBool(int hash) => m_bools.TryGetValue(hash, out var v) && v;
-    public float GetFloat(int hash) => m_floats.TryGetValue(hash, out var v) ? v : 0f;
 }
 
 public class CharacterAnimEvent : MonoBehaviour
@@ -789,7 +781,6 @@ public class CharacterAnimEvent : MonoBehaviour
         if (m_pauseTimer > 0f) m_pauseTimer -= fixedDeltaTime;
         if (m_pauseTimer <= 0f) m_animator.speed = 1f;
     }
-    public void Pause(float duration) { m_pauseTimer = duration; if (m_animator) m_animator.speed = .0001f; }
 }
 
 public class VisEquipment : MonoBehaviour

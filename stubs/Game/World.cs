@@ -99,9 +99,7 @@ public class PlayerProfile
     string m_playerName = "Stranger"; long m_playerID;
     public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Local)
     { m_filename = filename ?? "player"; m_fileSource = fileSource; m_playerID = ("profile:" + m_filename).GetStableHashCode() & 0x7fffffffL; }
-    public string GetName() => m_playerName;
     public void SetName(string name) { m_playerName = name; }
-    public long GetPlayerID() => m_playerID;
     public string GetPath() => Path.Combine(Utils.GetSaveDataPath(m_fileSource), "characters_local", m_filename + ".fch");
     string m_inventoryData = "", m_customData = "";
     public bool Save()
@@ -339,8 +337,6 @@ public class Heightmap : MonoBehaviour
     void Awake() { Instances.Add(this); }
     void OnDestroy() { Instances.Remove(this); }
     public static Biome FindBiome(Vector3 point) => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.Meadows;
-    public Biome GetBiome(Vector3 point) => FindBiome(point);
-    public float GetHeight(float x, float z) => WorldGenerator.GetTerrainHeight(x, z);
 }
 
 // The world's shape: flat land at the physics ground level around the spawn (meadows, forest further out), a coast from
@@ -462,7 +458,6 @@ public class ZSFX : MonoBehaviour
         m_audioSource.volume = UnityEngine.Random.Range(m_minVol, m_maxVol);
         m_audioSource.Play();
     }
-    public void Stop() { if (m_audioSource) m_audioSource.Stop(); }
 }
 
 public class LightFlicker : MonoBehaviour

@@ -60,10 +60,6 @@ public class Localization
         }
         return sb.ToString();
     }
-    public string Localize(string text, params string[] words)
-    {
-        string s = Localize(text); for (int i = 0; i < words.Length; i++) s = s.Replace("$" + (i + 1), Localize(words[i])); return s;
-    }
 }
 
 public class MessageHud : MonoBehaviour

@@ -102,8 +102,7 @@ public static class ZDOVars
         s_emote = "emote".GetStableHashCode(), s_emoteID = "emoteID".GetStableHashCode(), s_emoteOneshot = "emote_oneshot".GetStableHashCode(),
         s_tamed = "tamed".GetStableHashCode(), s_scaleHash = "scale".GetStableHashCode(),
         s_fuel = "fuel".GetStableHashCode(), s_level = "level".GetStableHashCode(), s_noise = "noise".GetStableHashCode(), s_playerID = "playerID".GetStableHashCode(),
-        s_playerName = "playerName".GetStableHashCode(), s_items = "items".GetStableHashCode(), s_inUse = "InUse".GetStableHashCode(),
-        s_dead = "dead".GetStableHashCode();
+        s_playerName = "playerName".GetStableHashCode(), s_items = "items".GetStableHashCode(), s_inUse = "InUse".GetStableHashCode();
 }
 
 public class ZDO
@@ -139,7 +138,6 @@ public class ZDO
     public void Set(string name, string value) => Set(H(name), value);
     public void Set(string name, Vector3 value) => Set(H(name), value);
     public void Set(string name, Quaternion value) => Set(H(name), value);
-    public void Set(string name, byte[] value) => Set(H(name), value);
     public void Set(string name, ZDOID id) => Set(GetHashZDOID(name), id);
     public void Set(int hash, float value) { m_floats[hash] = value; Changed(); }
     public void Set(int hash, int value, bool okForNotOwner = false) { m_ints[hash] = value; Changed(); }
@@ -150,7 +148,6 @@ public class ZDO
     public void Set(int hash, Quaternion value) { m_quats[hash] = value; Changed(); }
     public void Set(int hash, byte[] value) { m_bytes[hash] = value; Changed(); }
     public void Set(KeyValuePair<int, int> hash, ZDOID id) { Set(hash.Key, id.UserID); Set(hash.Value, (long)id.ID); }
-    public void Set(int hash, ZDOID id) { Set(hash, id.UserID); Set(hash + 1, (long)id.ID); }
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(H(name), defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(H(name), defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(H(name), defaultValue);
@@ -158,7 +155,6 @@ public class ZDO
     public string GetString(string name, string defaultValue = "") => GetString(H(name), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(H(name), defaultValue);
     public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(H(name), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(H(name), defaultValue);
     public ZDOID GetZDOID(string name) => GetZDOID(GetHashZDOID(name));
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out var v) ? v : defaultValue;
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out var v) ? v : defaultValue;
@@ -170,7 +166,6 @@ public class ZDO
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out var v) ? v : defaultValue;
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_bytes.TryGetValue(hash, out var v) ? v : defaultValue;
     public ZDOID GetZDOID(KeyValuePair<int, int> hash) { long u = GetLong(hash.Key), i = GetLong(hash.Value); return new ZDOID(u, (uint)i); }
-    public ZDOID GetZDOID(int hash) { long u = GetLong(hash), i = GetLong(hash + 1); return new ZDOID(u, (uint)i); }
     public override string ToString() => "ZDO " + m_uid + " prefab " + m_prefab + " owner " + m_owner;
 }
 
@@ -270,11 +265,6 @@ public class ZNetView : MonoBehaviour
     public void ClaimOwnership() { if (m_zdo != null) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO() { m_zdo = null; }
     public void SetLocalScale(Vector3 scale) { transform.localScale = scale; if (m_zdo != null) m_zdo.Set(ZDOVars.s_scaleHash, scale); }
-    public GameObject GetPrefab() => ZNetScene.instance ? ZNetScene.instance.GetPrefab(m_zdo != null ? m_zdo.GetPrefab() : Utils.GetPrefabName(gameObject).GetStableHashCode()) : null;
-    public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = f; }
     // One process: a call for everybody or for this peer runs here; a call for the object goes to its owner, so it runs here only when this peer owns it.
 }
 
@@ -286,12 +276,7 @@ public class ZRoutedRpc
     readonly bool m_server; long m_id;
     public ZRoutedRpc(bool server) { m_server = server; m_id = ZDOMan.GetSessionID(); instance = this; }
     public long GetServerPeerID() => m_server ? m_id : (ZNet.instance ? ZNet.instance.GetPeers().Where(p => p.m_server).Select(p => p.m_uid).FirstOrDefault() : 0L);
-    public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
     // Arguments go through a ZPackage as on the wire; a call for everybody or for this peer runs here with sender = this peer,
     // and one for everybody or for a connected peer goes to that peer (the host stands in for its client: m_sendToPeer(peer, method, arguments)).
     public Action<long, string, ZPackage> m_sendToPeer;
@@ -409,5 +394,4 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
     public GameObject GetItemPrefab(int hash) { if (!m_itemByHash.TryGetValue(hash, out var go) || !go) { UpdateRegisters(); m_itemByHash.TryGetValue(hash, out go); } return go ? go : null; }
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(se => se && se.name.GetStableHashCode() == nameHash);
-    public StatusEffect GetStatusEffect(string name) => GetStatusEffect(name.GetStableHashCode());
 }

@@ -12,23 +12,16 @@ using Object = UnityEngine.Object;
 public sealed class ConfigurationManagerAttributes
 {
     public bool? IsAdminOnly;
-    public int? Order;
-    public string Category;
-    public string Description;
 }
 
 namespace Jotunn
 {
-    public static class Main { public const string ModGuid = "com.jotunn.jotunn"; public const string Version = "2.0.0"; }
+    public static class Main { public const string ModGuid = "com.jotunn.jotunn"; }
     public static class Logger
     {
         static readonly BepInEx.Logging.ManualLogSource source = BepInEx.Logging.Logger.CreateLogSource("Jotunn");
-        public static void LogFatal(object data) => source.LogFatal(data);
         public static void LogError(object data) => source.LogError(data);
         public static void LogWarning(object data) => source.LogWarning(data);
-        public static void LogMessage(object data) => source.LogMessage(data);
-        public static void LogInfo(object data) => source.LogInfo(data);
-        public static void LogDebug(object data) => source.LogDebug(data);
     }
 }
 namespace Jotunn.Configs
@@ -171,7 +164,6 @@ namespace Jotunn.Managers
             clone.name = name;
             return clone;
         }
-        public void AddPrefab(GameObject prefab) => AddPrefab(new CustomPrefab(prefab, false));
         public void AddPrefab(CustomPrefab customPrefab)
         {
             var go = customPrefab.Prefab;

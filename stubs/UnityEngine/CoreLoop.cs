@@ -136,11 +136,6 @@ namespace UnityEngine
             r.stack.Push(e); (owner._routines ??= new List<Routine>()).Add(r); s_routines.Add(r);
             Advance(r); return r.handle;
         }
-        internal static void Stop(MonoBehaviour owner, Coroutine c, IEnumerator e)
-        {
-            if (owner._routines == null) return;
-            foreach (var r in owner._routines.ToArray()) if ((c != null && r.handle == c) || (e != null && r.root == e)) Finish(r);
-        }
         internal static void StopAll(MonoBehaviour owner) { if (owner._routines == null) return; foreach (var r in owner._routines.ToArray()) Finish(r); }
         static void Finish(Routine r)
         {
