@@ -14,13 +14,12 @@ namespace RenteNix.Test.Tests
         // its first cell and bound to rune slot 1, and the inventory closed.
         const string Bound = "/play\nrentenix_bag\nrentenix_rune\n/key 1\n/click PlayerGrid 1 0\n/click ContainerGrid 0 0\n/click ContainerGrid 0 0\n/click RuneSlot1\n/key Escape\n";
 
-        static string[] Screens(HostRun run) => run.Output.Split("SCREEN player").Skip(1).ToArray();
 
         [Fact]
         public void BagTakesARuneAndKeepsItWhenReopened()
         {
             var run = HostRun.Start("/play\nrentenix_bag\nrentenix_rune\n/key 1\n/click PlayerGrid 1 0\n/click ContainerGrid 2 1\n/key Escape\n/show\n/key 1\n/show\n");
-            var screens = Screens(run);
+            var screens = run.Screens;
             Assert.Contains("RENTENIX_BAG_OPEN items=0", run.Output);
             Assert.DoesNotContain("SCREEN container", screens[0]);
             Assert.DoesNotContain("RenteNix_LightningRune", screens[0]);
@@ -33,7 +32,7 @@ namespace RenteNix.Test.Tests
         {
             var run = HostRun.Start("/play\nrentenix_bag\nrentenix_rune\nrentenix_surge\n/key 1\n/click PlayerGrid 1 0 shift\n/click PlayerGrid 2 0 shift\n"
                 + "/click ContainerGrid 0 0\n/click Runes\n/click RuneSlot1\n/click ContainerGrid 1 0\n/drop RuneSlot4\n/show\n/rclick RuneSlot1\n/show\n");
-            var screens = Screens(run);
+            var screens = run.Screens;
             // The rune held over the bar's heading stays held (no drop into the world), then binds.
             Assert.Contains("SCREEN runebar 1: Runa do Trovao N1", screens[0]);
             Assert.Contains("SCREEN runebar 4: Runa de Eikthyr Surge N1", screens[0]);
@@ -46,7 +45,7 @@ namespace RenteNix.Test.Tests
         public void RuneModeCastsTheBoundRuneAndLeavesTheHotbarItem()
         {
             var run = HostRun.Start(Bound + "/key CapsLock\nspawn Greydwarf\n/look 0 1 2\n/key 1\n/wait 1\n/show\n/key CapsLock\n/key 1\n/show\n");
-            var screens = Screens(run);
+            var screens = run.Screens;
             Assert.Contains("RENTENIX_HOTBAR_UI_CREATED", run.Output);
             Assert.Contains("RENTENIX_CAST count=1", run.Output);
             Assert.Contains("SCREEN runebar mode=runes", screens[0]);
@@ -62,7 +61,7 @@ namespace RenteNix.Test.Tests
         {
             var run = HostRun.Start("/play\nrentenix_bag\nrentenix_bag\nrentenix_rune\nrentenix_rune\nrentenix_surge\n/key 1\n/click PlayerGrid 1 0 shift\n"
                 + "/click PlayerGrid 2 0 shift\n/click StackAll\n/show\n/click TakeAll\n/show\n/click PlayerGrid 1 0\n/click ContainerGrid 0 0\n/show\n");
-            var screens = Screens(run);
+            var screens = run.Screens;
             Assert.Contains("Esta bolsa nao aceita esse item.", run.Output);
             Assert.Contains("SCREEN item hotbar 2: Bolsa de Runas", screens[0]);
             Assert.Contains("SCREEN container Bolsa de Runas 1,0: Runa do Trovao", screens[0]);
@@ -91,7 +90,7 @@ namespace RenteNix.Test.Tests
             var run = HostRun.Start(Bound + "/key Tab\n/rclick PlayerGrid 0 0\n/click ContainerGrid 0 0 shift\n/key Tab\n/key CapsLock\n/key 1\n/show\n");
             Assert.Contains("Runa indisponivel: mantenha este exemplar em uma bolsa no inventario.", run.Output);
             Assert.DoesNotContain("RENTENIX_CAST", run.Output);
-            Assert.Contains("SCREEN runebar 1: Runa do Trovao Ausente", Screens(run)[0]);
+            Assert.Contains("SCREEN runebar 1: Runa do Trovao Ausente", run.Screens[0]);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace RenteNix.Test.Tests
 {
@@ -22,6 +23,24 @@ namespace RenteNix.Test.Tests
             Directory.CreateDirectory(Path.Combine(root, "game"));
             return Path.Combine(root, "game");
         }
+
+        // A game folder whose parent holds lab.marker, so the plug-in starts in the lab.
+        internal static string NewLabGameFolder()
+        {
+            string game = NewGameFolder();
+            File.WriteAllText(Path.Combine(game, "..", "lab.marker"), "");
+            return game;
+        }
+
+        // A lab start, with the saves isolated beside the game folder as the lab requires.
+        internal static HostRun StartInLab(string input, params string[] args)
+        {
+            string game = NewLabGameFolder();
+            return StartIn(game, input, new[] { "-savedir", Path.Combine(Path.GetDirectoryName(game), "saves") }.Concat(args).ToArray());
+        }
+
+        // Each /show, from its player line on.
+        internal string[] Screens => Output.Split("SCREEN player").Skip(1).ToArray();
 
         internal static HostRun StartIn(string gameFolder, string input, params string[] args)
         {

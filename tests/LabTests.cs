@@ -8,22 +8,13 @@ namespace RenteNix.Test.Tests
     /// <summary>Jobs 2 and 38-41: the lab (lab.marker beside the game folder) and its tools.</summary>
     public class LabTests
     {
-        static string LabGame()
-        {
-            string game = HostRun.NewGameFolder();
-            File.WriteAllText(Path.Combine(game, "..", "lab.marker"), "");
-            return game;
-        }
-
         static string Root(HostRun run) => Path.GetDirectoryName(run.GameFolder);
-
-        static HostRun Lab(string input) { string game = LabGame(); return HostRun.StartIn(game, input, "-savedir", Path.Combine(Path.GetDirectoryName(game), "saves")); }
 
         [Fact]
         public void LabStartIsolatesSavesInTheSavesFolderBesideTheGame()
         {
             // A relative -savedir: only the plug-in's redirect names the full path.
-            var run = HostRun.StartIn(LabGame(), "/play\n", "-savedir", "../saves");
+            var run = HostRun.StartIn(HostRun.NewLabGameFolder(), "/play\n", "-savedir", "../saves");
             string saves = Path.Combine(Root(run), "saves");
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("RENTENIX_ISOLATION_OK cloud=false saves=" + saves + "\n", run.Output);
@@ -34,7 +25,7 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void LabStartWithoutTheIsolatedSaveFolderQuitsWithExitCodeOneBeforeAnyInput()
         {
-            string game = LabGame();
+            string game = HostRun.NewLabGameFolder();
             foreach (var run in new[] { HostRun.StartIn(game, "/play\n"), HostRun.StartIn(game, "/play\n", "-savedir", Path.Combine(game, "..", "other")) })
             {
                 Assert.Equal(1, run.ExitCode);
@@ -47,7 +38,7 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void TargetsAreMarkedWithAThousandHealthAlliesStayIdleAndResetRemovesOnlyMarkedOnesInTheRadius()
         {
-            var run = Lab("/play\nrentenix_targets 2 ally\n/wait 3\n/show\nrentenix_reset\nrentenix_targets 11\nrentenix_targets 10\nspawn Greydwarf\nrentenix_reset 5\nrentenix_reset 10\nrentenix_reset\n/show\n");
+            var run = HostRun.StartInLab("/play\nrentenix_targets 2 ally\n/wait 3\n/show\nrentenix_reset\nrentenix_targets 11\nrentenix_targets 10\nspawn Greydwarf\nrentenix_reset 5\nrentenix_reset 10\nrentenix_reset\n/show\n");
             Assert.Contains("SCREEN creature Greydwarf(Clone) health=1000/1000 tamed status - at (-1.00, 0.00, 7.00)", run.Output);
             Assert.Contains("SCREEN creature Greydwarf(Clone) health=1000/1000 tamed status - at (1.00, 0.00, 7.00)", run.Output);
             Assert.Contains("Uso: rentenix_targets [1-10] [enemy|ally]", run.Output);
@@ -61,7 +52,7 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void FoodCommandAddsItsThreeFoods()
         {
-            var run = Lab("/play\nrentenix_food\nrentenix_food x\n/show\n");
+            var run = HostRun.StartInLab("/play\nrentenix_food\nrentenix_food x\n/show\n");
             Assert.Contains("Comidas de teste adicionadas: 3/3.", run.Output);
             Assert.Contains("Uso: rentenix_food", run.Output);
             foreach (string food in new[] { "LoxPie", "Bread", "BloodPudding" }) Assert.Single(Regex.Matches(run.Output, @"SCREEN item .* x1 \(" + food + @"\)"));
@@ -70,7 +61,7 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void BenchSetsUpTargetsHurtsRefillsFeedsWritesTheCatalogPlaysEffectsAndClears()
         {
-            var run = Lab("/play\nrentenix_lab setup nosuch\nrentenix_lab setup thunder\n/show\nrentenix_lab hurt 30\nrentenix_lab hurt 0\nrentenix_lab refill\nrentenix_lab food\nrentenix_lab catalog\n"
+            var run = HostRun.StartInLab("/play\nrentenix_lab setup nosuch\nrentenix_lab setup thunder\n/show\nrentenix_lab hurt 30\nrentenix_lab hurt 0\nrentenix_lab refill\nrentenix_lab food\nrentenix_lab catalog\n"
                 + "rentenix_lab fx stomp\nrentenix_lab fx beacon\nrentenix_lab fx nature\nrentenix_lab fx smoke\nrentenix_lab clear\n/show\n");
             Assert.Contains("LAB_BENCH Nao concluido: Runa desconhecida: nosuch", run.Output);
             Assert.Contains("LAB_BENCH Cenario pronto: 3 alvos", run.Output);
@@ -95,7 +86,7 @@ namespace RenteNix.Test.Tests
         {
             // The panel is 1.4x at 1920x1080: the board spans x 462-1050, y 264-852; "Gravar" is at 1360 345.
             string draw = "/drag 520 800 990 300\n/drag 520 300 990 800\n/drag 1360 345\n/show\n";
-            var run = Lab("/play\nrentenix_table\n/look 0 0.5 2\n" + draw + "/key Use\n" + draw);
+            var run = HostRun.StartInLab("/play\nrentenix_table\n/look 0 0.5 2\n" + draw + "/key Use\n" + draw);
             Assert.Contains("RENTENIX_DRAWING_REGISTERED", run.Output);
             Assert.Contains("Mesa criada.", run.Output);
             string[] screens = run.Output.Split("SCREEN player");
@@ -106,7 +97,7 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void ProfilerReplacesTheTicksAndWritesItsThreeFiles()
         {
-            var run = Lab("/play\nrentenix_profile 200\nrentenix_profile 5\n/wait 1\nrentenix_profile stop\n");
+            var run = HostRun.StartInLab("/play\nrentenix_profile 200\nrentenix_profile 5\n/wait 1\nrentenix_profile stop\n");
             Assert.Contains("Use rentenix_profile [5-120] ou stop", run.Output);
             Assert.Contains("UPDATE_PROFILE_START manual seconds=5", run.Output);
             string report = Regex.Match(run.Output, @"UPDATE_PROFILE_SAVED (\S+)").Groups[1].Value;

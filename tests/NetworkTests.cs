@@ -44,8 +44,7 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void NetworkSuiteRunsToItsVerdictInTheLab()
         {
-            string game = HostRun.NewGameFolder(), lab = Path.GetDirectoryName(game);
-            File.WriteAllText(Path.Combine(lab, "lab.marker"), "");
+            string game = HostRun.NewLabGameFolder(), lab = Path.GetDirectoryName(game);
             Directory.CreateDirectory(Path.Combine(lab, "evidence"));
             Directory.CreateDirectory(Path.Combine(lab, "vfx"));
             File.WriteAllText(Path.Combine(lab, "vfx", "InnerCombustion.json"), "{\"schema\":2,\"compose\":false,\"prefab\":\"vfx_Burning\"}");

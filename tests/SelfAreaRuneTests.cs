@@ -9,15 +9,6 @@ namespace RenteNix.Test.Tests
     /// <summary>Jobs 6, 12-15, 23, 26, 27 and 32: self, area and status runes used from the hotbar.</summary>
     public class SelfAreaRuneTests
     {
-        static HostRun Lab(string input)
-        {
-            string game = HostRun.NewGameFolder();
-            File.WriteAllText(Path.Combine(game, "..", "lab.marker"), "");
-            return HostRun.StartIn(game, input, "-savedir", Path.Combine(game, "..", "saves"));
-        }
-
-        // Each /show, from its player line on.
-        static string[] Screens(HostRun run) => run.Output.Split("SCREEN player").Skip(1).ToArray();
 
         static float[] At(string screen)
         {
@@ -33,7 +24,7 @@ namespace RenteNix.Test.Tests
         public void SurgeSpeedsUpRunningWithoutDrainAndRefusesARecast()
         {
             var run = HostRun.Start("/play\nrentenix_surge\n/look 0 1.6 -100\n/key AutoRun\n/key Run 2\n/show\n/key 1\n/key 1\n/key Run 2\n/show\n");
-            var s = Screens(run);
+            var s = run.Screens;
             Assert.Contains("[Center] Eikthyr Surge: 10s", run.Output);
             Assert.Contains("RENTENIX_SURGE_CAST mode=ActivationOnly", run.Output);
             Assert.Contains("[Center] Surge ativo ou recarregando.", run.Output);
@@ -46,8 +37,8 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void BlessingOfNatureHealsTheCasterAndTamedCreaturesOverTime()
         {
-            var run = Lab("/play\nrentenix_lab setup nature\nrentenix_lab hurt 50\n/key 1\n/show\n/wait 5\n/show\n/key 1\n");
-            var s = Screens(run);
+            var run = HostRun.StartInLab("/play\nrentenix_lab setup nature\nrentenix_lab hurt 50\n/key 1\n/show\n/wait 5\n/show\n/key 1\n");
+            var s = run.Screens;
             Assert.Contains("RENTENIX_NATURE_CAST targets=4", run.Output);
             Assert.Contains("health=50/100 stamina=80/100", s[0]);
             Assert.Equal(3, Regex.Matches(s[0], "health=500/1000 tamed status Blessing of Nature").Count);
@@ -60,7 +51,7 @@ namespace RenteNix.Test.Tests
         public void InnerCombustionMarksCreaturesAndAHitSetsThemBurning()
         {
             var run = HostRun.Start("/play\nrentenix_combustion\nrentenix_missile\nspawn Greydwarf\n/key 1\n/wait 1\n/show\n/key 1\n/look 0 1 2\n/key 2\n/wait 1\n/show\n/wait 2\n/show\n");
-            var s = Screens(run);
+            var s = run.Screens;
             Assert.Contains("stamina=80/100", s[0]);
             Assert.Matches("creature Greydwarf.* status Ignite", s[0]);
             Assert.Contains("[Center] Inner Combustion recarregando ou estamina insuficiente.", run.Output);
@@ -72,7 +63,7 @@ namespace RenteNix.Test.Tests
         public void CarcassArmorTakesTheCreaturesHitsFromItsReserve()
         {
             var run = HostRun.Start("/play\nrentenix_carcass\n/key 1\nspawn Greydwarf\n/wait 1\n/show\n/key 1\n");
-            var s = Screens(run);
+            var s = run.Screens;
             Assert.Contains("health=100/100", s[0]);
             Assert.True(Number(s[0], @"status Carcass Armor (\d+)") < 200f, s[0]);
             Assert.Contains("[Center] Carcass Armor ainda ativa.", run.Output);
@@ -81,8 +72,8 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void CarcassReserveAbsorbsAtMostFortyAHitUntilItIsSpent()
         {
-            var run = Lab("/play\nrentenix_carcass\n/key 1\nrentenix_lab hurt 60\n/show\nrentenix_lab hurt 40\nrentenix_lab hurt 40\nrentenix_lab hurt 40\nrentenix_lab hurt 40\n/show\nrentenix_lab hurt 30\n/show\n");
-            var s = Screens(run);
+            var run = HostRun.StartInLab("/play\nrentenix_carcass\n/key 1\nrentenix_lab hurt 60\n/show\nrentenix_lab hurt 40\nrentenix_lab hurt 40\nrentenix_lab hurt 40\nrentenix_lab hurt 40\n/show\nrentenix_lab hurt 30\n/show\n");
+            var s = run.Screens;
             Assert.Contains("health=80/100", s[0]);
             Assert.Contains("SCREEN status Carcass Armor 160\n", s[0]);
             Assert.Contains("health=80/100", s[1]);
@@ -94,7 +85,7 @@ namespace RenteNix.Test.Tests
         public void PoisonNovaPoisonsCreaturesThatEnterTheCloud()
         {
             var run = HostRun.Start("/play\nrentenix_poison\n/key 1\nspawn Greydwarf\n/wait 3\n/show\n/key 1\n");
-            var s = Screens(run);
+            var s = run.Screens;
             Assert.Matches(@"creature Greydwarf\S* health=[\d.]+/40 status \$se_poison_name", s[0]);
             Assert.True(Number(s[0], @"creature Greydwarf\S* health=([\d.]+)") < 40f, s[0]);
             Assert.Contains("SCREEN status -\n", s[0]);
@@ -104,8 +95,8 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void CorrosiveRainCorrodesEveryEnemyUnderIt()
         {
-            var run = Lab("/play\nrentenix_corrosive\nrentenix_targets 2 enemy\nrentenix_targets 1 ally\n/key 1\n/wait 1\n/show\n/key 1\n");
-            var s = Screens(run);
+            var run = HostRun.StartInLab("/play\nrentenix_corrosive\nrentenix_targets 2 enemy\nrentenix_targets 1 ally\n/key 1\n/wait 1\n/show\n/key 1\n");
+            var s = run.Screens;
             Assert.Contains("stamina=70/100", s[0]);
             Assert.Matches(@"SCREEN status Chuva acida 29(\.\d)?s", s[0]);
             Assert.Equal(2, Regex.Matches(s[0], "health=1000/1000 status Corroido").Count);
@@ -116,8 +107,8 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void CorrosiveRainMakesTheSameBluntHitDoMoreDamage()
         {
-            var run = Lab("/play\nrentenix_missile\nrentenix_corrosive\nrentenix_targets 2 enemy\n/look -1 1 7\n/key 1\n/wait 2\n/key 2\n/look 1 1 7\n/key 1\n/wait 2\n/show\n");
-            var health = Regex.Matches(Screens(run)[0], @"creature Greydwarf\S* health=([\d.]+)/1000 status Corroido").Select(m => 1000f - float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
+            var run = HostRun.StartInLab("/play\nrentenix_missile\nrentenix_corrosive\nrentenix_targets 2 enemy\n/look -1 1 7\n/key 1\n/wait 2\n/key 2\n/look 1 1 7\n/key 1\n/wait 2\n/show\n");
+            var health = Regex.Matches(run.Screens[0], @"creature Greydwarf\S* health=([\d.]+)/1000 status Corroido").Select(m => 1000f - float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
             Assert.Equal(new[] { 20f, 25f }, health);
         }
 
@@ -125,7 +116,7 @@ namespace RenteNix.Test.Tests
         public void WaterWalkingHoldsThePlayerOnTheSeaWhileStaminaLasts()
         {
             var run = HostRun.Start("/play\nrentenix_waterwalk\n/look 200 1.6 0\n/key Forward 30\n/show\n/key 1\n/key Forward 2\n/show\n/key 1\n/wait 1\n/show\n/key 1\n/wait 4\n/key 1\n/wait 20\n/show\n");
-            var s = Screens(run);
+            var s = run.Screens;
             Assert.True(At(s[0])[0] > 110f && At(s[0])[1] < -3f, s[0]);
             Assert.Contains("WATER_WALKING_START stamina=10 perSecond=5 cooldown=5 level=-2.00", run.Output);
             Assert.Equal(-1.95f, At(s[1])[1], 2);
@@ -142,8 +133,8 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void UndyingWillBoundOnTheRuneBarTurnsHitsIntoHealingFromThirtyPercent()
         {
-            var run = Lab(BindUndying + "/key CapsLock\n/key 1\nrentenix_lab hurt 69\n/show\nrentenix_lab hurt 1\n/wait 0.5\n/show\nrentenix_lab hurt 50\n/show\n");
-            var s = Screens(run);
+            var run = HostRun.StartInLab(BindUndying + "/key CapsLock\n/key 1\nrentenix_lab hurt 69\n/show\nrentenix_lab hurt 1\n/wait 0.5\n/show\nrentenix_lab hurt 50\n/show\n");
+            var s = run.Screens;
             Assert.Contains("[Center] Undying Will e passiva (pronta): dispara sozinha quando sua vida cai a 30% ou menos.", run.Output);
             Assert.Contains("health=31/100", s[0]);
             Assert.Contains("SCREEN runebar 1: Runa de Undying Will Pronta", s[0]);
@@ -156,9 +147,9 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void UndyingWillCarriedButNotBoundNeverTriggers()
         {
-            var run = Lab("/play\nrentenix_undying\n/key 1\nrentenix_lab hurt 80\n/show\n");
+            var run = HostRun.StartInLab("/play\nrentenix_undying\n/key 1\nrentenix_lab hurt 80\n/show\n");
             Assert.Contains("[Center] Undying Will e passiva: vincule-a na barra de runas para que funcione.", run.Output);
-            Assert.Contains("health=20/100", Screens(run)[0]);
+            Assert.Contains("health=20/100", run.Screens[0]);
             Assert.DoesNotContain("UNDYING_WILL_TRIGGER", run.Output);
         }
 
@@ -166,7 +157,7 @@ namespace RenteNix.Test.Tests
         public void EquinoxAsksTheServerAndTurnsTheClockTwelveHours()
         {
             var run = HostRun.Start("/play\nrentenix_equinox\n/show\n/key 1\n/key 1\n/wait 13\n/show\n/key 1\n");
-            var s = Screens(run);
+            var s = run.Screens;
             Assert.Contains("SCREEN clock day 1 08:34", s[0]);
             Assert.Contains("EQUINOX_ACCEPTED from=8h34 to=20h34", run.Output);
             Assert.Contains("[Center] Equinox: 8h34 -> 20h34", run.Output);

@@ -39,8 +39,7 @@ namespace RenteNix.Test.Tests
         public void ThunderclapSuiteFindsThePresetVisualOnTheMissileAndHitsInsideAnEnemyAtTheEnemy()
         {
             // The lab's own Thunderclap checks, with the three preset files the lab keeps in vfx/.
-            string game = HostRun.NewGameFolder(), lab = Path.GetDirectoryName(game);
-            File.WriteAllText(Path.Combine(lab, "lab.marker"), "");
+            string game = HostRun.NewLabGameFolder(), lab = Path.GetDirectoryName(game);
             Directory.CreateDirectory(Path.Combine(lab, "vfx"));
             foreach (string stage in new[] { "ThunderclapLaunch", "ThunderclapProjectile", "ThunderclapImpact" })
                 File.WriteAllText(Path.Combine(lab, "vfx", stage + ".json"), "{\"useDefault\":true}");

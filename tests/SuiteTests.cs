@@ -6,10 +6,9 @@ namespace RenteNix.Test.Tests
     /// <summary>Job 42: the in-game test suites, started in the lab with -rentenix-gameplay-test.</summary>
     public class SuiteTests
     {
-        // A lab folder (lab.marker beside the game folder) and the suite's start with its saves there.
+        // The suite's start in a lab game folder, with its saves beside it.
         static HostRun Suite(string game, params string[] flags)
         {
-            File.WriteAllText(Path.Combine(game, "..", "lab.marker"), "");
             string[] args = new string[flags.Length + 3];
             args[0] = "-savedir"; args[1] = Path.Combine(Path.GetDirectoryName(game), "saves"); args[2] = "-rentenix-gameplay-test";
             flags.CopyTo(args, 3);
@@ -19,7 +18,7 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void RegistrySuiteRunsItsChecksAndTheHotbarTestThenPassesWithExitZero()
         {
-            var run = Suite(HostRun.NewGameFolder(), "-rentenix-registry-test");
+            var run = Suite(HostRun.NewLabGameFolder(), "-rentenix-registry-test");
             Assert.Contains("RENTENIX_ASSERT_PASS all twenty-eight lab runes registered centrally", run.Output);
             Assert.Contains("RENTENIX_HOTBAR_PASS", run.Output);
             Assert.Contains("RENTENIX_GAMEPLAY_PASS: common rune registry and hotbars", run.Output);
@@ -30,7 +29,7 @@ namespace RenteNix.Test.Tests
         public void AFailedCheckEndsWithFailAndExitThreeAndTheConfigFileKeepsItsOwnValues()
         {
             // A world reserved under a name without the MagicTest_ prefix fails the first world check.
-            string game = HostRun.NewGameFolder(), evidence = Path.Combine(game, "..", "evidence");
+            string game = HostRun.NewLabGameFolder(), evidence = Path.Combine(game, "..", "evidence");
             Directory.CreateDirectory(evidence);
             File.WriteAllText(Path.Combine(evidence, "test-world.txt"), "MyWorld");
             Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
