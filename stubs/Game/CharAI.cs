@@ -188,7 +188,7 @@ public class Tameable : MonoBehaviour, Interactable
 {
     public float m_unsummonDistance, m_unsummonOnOwnerLogoutSeconds;
     public bool m_startsTamed, m_commandable;
-    public EffectList m_tamedEffect = new EffectList(), m_petEffect = new EffectList(), m_unSummonEffect = new EffectList();
+    public EffectList m_petEffect = new EffectList(), m_unSummonEffect = new EffectList();
     public List<string> m_randomStartingName = new List<string>();
     Character m_character;
     ZNetView m_nview;

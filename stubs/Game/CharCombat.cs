@@ -15,7 +15,6 @@ public class HitData
         public DamageTypes Clone() => this;
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
-        public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
         public bool HaveDamage() => GetTotalDamage() + m_chop + m_pickaxe > 0f;
         public void Modify(float multiplier) { m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_chop *= multiplier; m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier; }
         public void Add(DamageTypes o, int multiplier = 1) { m_damage += o.m_damage * multiplier; m_blunt += o.m_blunt * multiplier; m_slash += o.m_slash * multiplier; m_pierce += o.m_pierce * multiplier; m_chop += o.m_chop * multiplier; m_pickaxe += o.m_pickaxe * multiplier; m_fire += o.m_fire * multiplier; m_frost += o.m_frost * multiplier; m_lightning += o.m_lightning * multiplier; m_poison += o.m_poison * multiplier; m_spirit += o.m_spirit * multiplier; }
@@ -378,14 +377,13 @@ public class Projectile : MonoBehaviour, IProjectile
 public class Aoe : MonoBehaviour, IProjectile
 {
     public string m_name = "", m_statusEffect = "", m_statusEffectIfBoss = "", m_statusEffectIfPlayer = "";
-    public bool m_useAttackSettings = true, m_dodgeable, m_blockable, m_hitOwner, m_hitFriendly = true, m_hitEnemy = true, m_hitProps = true, m_hitCharacters = true, m_scaleDamageByDistance;
+    public bool m_dodgeable, m_blockable, m_hitOwner, m_hitFriendly = true, m_hitEnemy = true, m_hitProps = true, m_hitCharacters = true, m_scaleDamageByDistance;
     public HitData.DamageTypes m_damage;
     public float m_attackForce, m_backstabBonus = 4f, m_radius = 4f, m_ttl = 4f, m_hitInterval = 1f;
     public int m_toolTier;
     public Skills.SkillType m_skill;
     public EffectList m_hitEffects = new EffectList();
     Character m_owner;
-    HitData m_hitData;
     float m_timer, m_hitTimer;
     readonly HashSet<GameObject> m_hitList = new HashSet<GameObject>();
     void Start() { if (m_hitInterval <= 0f) CheckHits(); }

@@ -59,12 +59,9 @@ public class StatusEffect : ScriptableObject
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
     public virtual void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir) { }
     public virtual void ModifyStaminaRegen(ref float staminaRegen) { }
-    public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
     public virtual void ModifyFallDamage(float baseDamage, ref float damage) { }
     public virtual void ModifyMaxFallSpeed(ref float maxSpeed) { }
     public virtual void ModifyDamageMods(ref HitData.DamageModifiers modifiers) { }
-    public virtual void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
-    public virtual void ModifyJump(Vector3 baseJump, ref Vector3 jump) { }
     public virtual void OnDamaged(HitData hit, Character attacker) { }
 }
 
@@ -72,9 +69,8 @@ public class SE_Stats : StatusEffect
 {
     public float m_tickInterval, m_healthPerTickMinHealthPercentage, m_healthPerTick, m_healthOverTime, m_healthOverTimeDuration, m_healthOverTimeInterval = 5f, m_healthUpFront;
     public float m_staminaOverTime, m_staminaOverTimeDuration, m_staminaDrainPerSec, m_staminaUpFront;
-    public float m_healthRegenMultiplier = 1f, m_staminaRegenMultiplier = 1f, m_runStaminaDrainModifier;
-    public float m_speedModifier, m_maxMaxFallSpeed, m_fallDamageModifier, m_damageModifier = 1f;
-    public Vector3 m_jumpModifier;
+    public float m_staminaRegenMultiplier = 1f, m_runStaminaDrainModifier;
+    public float m_speedModifier, m_maxMaxFallSpeed, m_fallDamageModifier;
     public List<HitData.DamageModPair> m_mods = new List<HitData.DamageModPair>();
     float m_tickTimer, m_healthOverTimeTimer, m_healthOverTimeTickHP, m_staminaOverTimeRate;
     int m_healthTicksDone, m_healthTicksTotal;
@@ -118,12 +114,9 @@ public class SE_Stats : StatusEffect
     public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { speed += baseSpeed * m_speedModifier; }
     public override void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir) { drain += baseDrain * m_runStaminaDrainModifier; }
     public override void ModifyStaminaRegen(ref float staminaRegen) { staminaRegen *= m_staminaRegenMultiplier; }
-    public override void ModifyHealthRegen(ref float regenMultiplier) { regenMultiplier *= m_healthRegenMultiplier; }
     public override void ModifyFallDamage(float baseDamage, ref float damage) { damage += baseDamage * m_fallDamageModifier; if (damage < 0f) damage = 0f; }
     public override void ModifyMaxFallSpeed(ref float maxSpeed) { if (m_maxMaxFallSpeed > 0f && (maxSpeed <= 0f || m_maxMaxFallSpeed < maxSpeed)) maxSpeed = m_maxMaxFallSpeed; }
     public override void ModifyDamageMods(ref HitData.DamageModifiers modifiers) => modifiers.Apply(m_mods);
-    public override void ModifyJump(Vector3 baseJump, ref Vector3 jump) { jump += new Vector3(baseJump.x * m_jumpModifier.x, baseJump.y * m_jumpModifier.y, baseJump.z * m_jumpModifier.z); }
-    public override void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { if (m_damageModifier != 1f) hitData.m_damage.Modify(m_damageModifier); }
 }
 
 public class SE_Frost : StatusEffect

@@ -756,14 +756,12 @@ public class PlayerController : MonoBehaviour
 public class ZSyncAnimation : MonoBehaviour
 {
     Animator m_animator;
-    readonly Dictionary<int, bool> m_bools = new Dictionary<int, bool>(); readonly Dictionary<int, float> m_floats = new Dictionary<int, float>(); readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
-    readonly List<string> m_triggers = new List<string>();
+    readonly Dictionary<int, bool> m_bools = new Dictionary<int, bool>(); readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     void Awake() { m_animator = GetComponentInChildren<Animator>(); }
     Animator Anim() { if (!m_animator) m_animator = GetComponentInChildren<Animator>(); return m_animator; }
     public static int GetHash(string name) => Animator.StringToHash(name);
     public void SetBool(int hash, bool value) { m_bools[hash] = value; if (Anim()) m_animator.SetBool(hash, value); }
     public void SetFloat(int hash, float value) { m_floats[hash] = value; if (Anim()) m_animator.SetFloat(hash, value); }
-    public void SetInt(int hash, int value) { m_ints[hash] = value; if (Anim()) m_animator.SetInteger(hash, value); }
 }
 
 public class CharacterAnimEvent : MonoBehaviour

@@ -336,7 +336,6 @@ public class Heightmap : MonoBehaviour
     public int m_width = 64;
     void Awake() { Instances.Add(this); }
     void OnDestroy() { Instances.Remove(this); }
-    public static Biome FindBiome(Vector3 point) => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.Meadows;
 }
 
 // The world's shape: flat land at the physics ground level around the spawn (meadows, forest further out), a coast from

@@ -113,7 +113,6 @@ public class ZDO
     readonly Dictionary<int, float> m_floats = new Dictionary<int, float>(); readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     readonly Dictionary<int, long> m_longs = new Dictionary<int, long>(); readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     readonly Dictionary<int, Vector3> m_vecs = new Dictionary<int, Vector3>(); readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
-    readonly Dictionary<int, byte[]> m_bytes = new Dictionary<int, byte[]>();
     public ZDO() { }
     public ZDO(ZDOID id, Vector3 position) { m_uid = id; m_position = position; }
     public static KeyValuePair<int, int> GetHashZDOID(string name) => new KeyValuePair<int, int>((name + "_u").GetStableHashCode(), (name + "_i").GetStableHashCode());
@@ -146,7 +145,6 @@ public class ZDO
     public void Set(int hash, string value) { m_strings[hash] = value; Changed(); }
     public void Set(int hash, Vector3 value) { m_vecs[hash] = value; Changed(); }
     public void Set(int hash, Quaternion value) { m_quats[hash] = value; Changed(); }
-    public void Set(int hash, byte[] value) { m_bytes[hash] = value; Changed(); }
     public void Set(KeyValuePair<int, int> hash, ZDOID id) { Set(hash.Key, id.UserID); Set(hash.Value, (long)id.ID); }
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(H(name), defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(H(name), defaultValue);
@@ -164,7 +162,6 @@ public class ZDO
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vecs.TryGetValue(hash, out var v) ? v : defaultValue;
     public bool GetVec3(int hash, out Vector3 value) => m_vecs.TryGetValue(hash, out value);
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out var v) ? v : defaultValue;
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_bytes.TryGetValue(hash, out var v) ? v : defaultValue;
     public ZDOID GetZDOID(KeyValuePair<int, int> hash) { long u = GetLong(hash.Key), i = GetLong(hash.Value); return new ZDOID(u, (uint)i); }
     public override string ToString() => "ZDO " + m_uid + " prefab " + m_prefab + " owner " + m_owner;
 }
@@ -240,7 +237,6 @@ public class ZNetView : MonoBehaviour
     public static ZDO m_initZDO;
     public bool m_persistent = true, m_syncInitialScale;
     ZDO m_zdo;
-    readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
     void Awake()
     {
         if (m_initZDO != null)

@@ -15,11 +15,9 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
         public static event Action quitting;
-        public static bool isPlaying => true;
         public static bool runInBackground { get; set; } = true;
         public static string version { get; set; } = "0.219.16";
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static void Quit() => Quit(0);
         public static void Quit(int exitCode)
         {
             if (FrameLoop.Quitting) return;
@@ -33,22 +31,9 @@ namespace UnityEngine
         }
     }
 
-    public interface ILogHandler { void LogException(Exception exception, Object context); }
-    public interface ILogger : ILogHandler { bool logEnabled { get; set; } void Log(LogType logType, object message); }
-    public sealed class Logger : ILogger
-    {
-        public bool logEnabled { get; set; } = true;
-        public void Log(LogType logType, object message) { if (logEnabled) Debug.Write(logType, message); }
-        public void Log(object message) => Log(LogType.Log, message);
-        public void LogWarning(string tag, object message) => Log(LogType.Warning, tag + ": " + message);
-        public void LogError(string tag, object message) => Log(LogType.Error, tag + ": " + message);
-        public void LogException(Exception exception, Object context) => Debug.LogException(exception, context);
-    }
 
     public static class Debug
     {
-        public static ILogger unityLogger { get; } = new Logger();
-        public static ILogger logger => unityLogger;
         static readonly object s_lock = new object();
         internal static void Write(LogType type, object message, string stack = "")
         {
@@ -56,18 +41,10 @@ namespace UnityEngine
             lock (s_lock) System.Console.Out.WriteLine((type == LogType.Log ? text : type + ": " + text) + (type == LogType.Exception && !string.IsNullOrEmpty(stack) ? "\n" + stack : ""));
             Application.RaiseLog(text, stack ?? "", type);
         }
-        public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception.GetType().FullName + ": " + exception.Message, exception.StackTrace);
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
-        public static void Assert(bool condition, string message) { if (!condition) Write(LogType.Assert, message); }
-        public static void Assert(bool condition, object message, Object context) { if (!condition) Write(LogType.Assert, message); }
     }
 
     public enum KeyCode
@@ -94,12 +71,9 @@ namespace UnityEngine
     public static class Input
     {
         static readonly HashSet<KeyCode> s_held = new(), s_pulse = new(), s_now = new(), s_prev = new(), s_down = new(), s_up = new();
-        static readonly Dictionary<string, float> s_axes = new();
         static readonly HashSet<string> s_buttons = new(), s_buttonsPrev = new(), s_buttonsNow = new(), s_buttonPulse = new();
         public static Vector3 mousePosition { get; set; }
         public static void SetKey(KeyCode key, bool down) { if (down) s_held.Add(key); else s_held.Remove(key); }
-        public static void SetAxis(string axisName, float value) => s_axes[axisName] = value;
-        public static void SetButton(string buttonName, bool down) { if (down) s_buttons.Add(buttonName); else s_buttons.Remove(buttonName); }
         internal static void BeginFrame()
         {
             s_prev.Clear(); s_prev.UnionWith(s_now);
@@ -109,22 +83,7 @@ namespace UnityEngine
             s_buttonsPrev.Clear(); s_buttonsPrev.UnionWith(s_buttonsNow);
             s_buttonsNow.Clear(); s_buttonsNow.UnionWith(s_buttons); s_buttonsNow.UnionWith(s_buttonPulse); s_buttonPulse.Clear();
         }
-        static KeyCode Parse(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return KeyCode.None;
-            if (name.Length == 1 && char.IsLetter(name[0])) return (KeyCode)char.ToLowerInvariant(name[0]);
-            if (name.Length == 1 && char.IsDigit(name[0])) return KeyCode.Alpha0 + (name[0] - '0');
-            switch (name.ToLowerInvariant()) { case "space": return KeyCode.Space; case "escape": return KeyCode.Escape; case "return": case "enter": return KeyCode.Return; case "tab": return KeyCode.Tab; case "backspace": return KeyCode.Backspace; case "left shift": return KeyCode.LeftShift; case "right shift": return KeyCode.RightShift; case "left ctrl": return KeyCode.LeftControl; case "right ctrl": return KeyCode.RightControl; case "left alt": return KeyCode.LeftAlt; case "right alt": return KeyCode.RightAlt; case "up": return KeyCode.UpArrow; case "down": return KeyCode.DownArrow; case "left": return KeyCode.LeftArrow; case "right": return KeyCode.RightArrow; case "caps lock": return KeyCode.CapsLock; }
-            return Enum.TryParse<KeyCode>(name, true, out var k) ? k : throw new ArgumentException("Input Key named: " + name + " is unknown");
-        }
-        public static bool GetKey(KeyCode key) => s_now.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static bool GetKey(string name) => GetKey(Parse(name));
-        public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
-        public static bool GetButton(string buttonName) => s_buttonsNow.Contains(buttonName);
-        public static bool GetButtonDown(string buttonName) => s_buttonsNow.Contains(buttonName) && !s_buttonsPrev.Contains(buttonName);
     }
 
     public enum CursorLockMode { None, Locked }
@@ -134,17 +93,10 @@ namespace UnityEngine
         public static CursorLockMode lockState { get; set; }
     }
 
-    public enum FullScreenMode { Windowed }
-    public enum ScreenOrientation { LandscapeLeft = 3 }
     public static class Screen
     {
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        public static bool fullScreen { get; set; }
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-        public static void SetResolution(int w, int h, bool fullscreen) { width = Math.Max(1, w); height = Math.Max(1, h); fullScreen = fullscreen; }
-        public static void SetResolution(int w, int h, FullScreenMode mode) { SetResolution(w, h, mode != FullScreenMode.Windowed); fullScreenMode = mode; }
     }
 
     public struct LayerMask
@@ -166,7 +118,6 @@ namespace UnityEngine
         public override string ToString() => m_Mask.ToString();
     }
 
-    public enum CameraClearFlags { Skybox = 1, Color = 2, Depth = 3, Nothing = 4 }
     public enum RenderingPath { UsePlayerSettings = -1, Forward = 1 }
     public class Camera : Behaviour
     {
@@ -178,13 +129,9 @@ namespace UnityEngine
         static List<Camera> allLive() { s_all.RemoveAll(c => c._destroyed); return s_all.FindAll(c => c.isActiveAndEnabled); }
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
         public Rect pixelRect { get => new Rect(rect.x * ScreenW, rect.y * ScreenH, rect.width * ScreenW, rect.height * ScreenH); set => rect = new Rect(value.x / ScreenW, value.y / ScreenH, value.width / ScreenW, value.height / ScreenH); }
@@ -198,7 +145,6 @@ namespace UnityEngine
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
         public void Render() { current = this; current = null; }
-        public void CopyFrom(Camera other) { fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; orthographic = other.orthographic; orthographicSize = other.orthographicSize; cullingMask = other.cullingMask; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; rect = other.rect; depth = other.depth; }
         public void AddCommandBuffer(UnityEngine.Rendering.CameraEvent evt, UnityEngine.Rendering.CommandBuffer buffer) => _buffers.Add((evt, buffer));
         public void RemoveCommandBuffer(UnityEngine.Rendering.CameraEvent evt, UnityEngine.Rendering.CommandBuffer buffer) => _buffers.RemoveAll(b => b.Item1 == evt && b.Item2 == buffer);
         // Camera space: x right, y up, z forward (distance in front of the camera).
@@ -265,15 +211,11 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
     public struct Scene : IEquatable<Scene>
     {
         internal int m_Handle; internal string m_Name;
-        public int handle => m_Handle;
         public string name { get => m_Name ?? ""; set => m_Name = value; }
         public string path => "Assets/Scenes/" + name + ".unity";
-        public bool isDirty => false;
-        public bool IsValid() => m_Handle != 0;
         public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
         public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
         public bool Equals(Scene o) => m_Handle == o.m_Handle;
@@ -283,26 +225,6 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         static Scene s_active = new Scene { m_Handle = 1, m_Name = "start" };
-        static int s_next = 1;
-        public static readonly System.Collections.Generic.List<string> BuildScenes = new() { "start", "main" };
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
-        internal static int IndexOf(string n) => BuildScenes.IndexOf(n);
         public static Scene GetActiveScene() => s_active;
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(BuildScenes[sceneBuildIndex], LoadSceneMode.Single);
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
-        {
-            var old = s_active;
-            if (mode == LoadSceneMode.Single)
-                foreach (var g in GameObject.All()) if (g._tr._parent is null && !g._dontDestroy) Object.DestroyNow(g);
-            s_active = new Scene { m_Handle = ++s_next, m_Name = sceneName };
-            if (mode == LoadSceneMode.Single) sceneUnloaded?.Invoke(old);
-            activeSceneChanged?.Invoke(old, s_active);
-            sceneLoaded?.Invoke(s_active, mode);
-        }
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) { LoadScene(sceneName, mode); var op = new AsyncOperation(); op.Finish(); return op; }
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => LoadSceneAsync(BuildScenes[sceneBuildIndex], mode);
     }
 }

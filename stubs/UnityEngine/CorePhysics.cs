@@ -8,7 +8,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Impulse = 1, Acceleration = 5 }
     [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64 }
 
     public class PhysicMaterial : Object
@@ -67,7 +66,6 @@ namespace UnityEngine
                 default: return c;
             }
         }
-        public bool Contains(Vector3 p) => (Closest(p) - p).sqrMagnitude < 1e-10f;
         // First entry of a ray (unit dir) into this shape grown by infl; false when the origin starts inside.
         public bool Ray(Vector3 o, Vector3 d, float infl, out float t, out Vector3 n)
         {
@@ -264,21 +262,6 @@ namespace UnityEngine
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         bool _sleeping;
-        public bool IsSleeping() => _sleeping;
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            if (isKinematic) return; _sleeping = false;
-            switch (mode) { case ForceMode.Force: _accel += force / mass; break; case ForceMode.Acceleration: _accel += force; break; case ForceMode.Impulse: _dv += force / mass; break; default: _dv += force; break; }
-        }
-        public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z), ForceMode.Force);
-        public void AddForce(float x, float y, float z, ForceMode mode) => AddForce(new Vector3(x, y, z), mode);
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            switch (mode) { case ForceMode.Force: _dw += torque / mass * Time.fixedDeltaTime; break; case ForceMode.Acceleration: _dw += torque * Time.fixedDeltaTime; break; case ForceMode.Impulse: _dw += torque / mass; break; default: _dw += torque; break; }
-        }
-        public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddTorque(new Vector3(x, y, z), mode);
         internal void Integrate(float dt)
         {
             if (isKinematic || !Live) { _accel = _dv = _dw = Vector3.zero; return; }
@@ -312,7 +295,6 @@ namespace UnityEngine
 
     public class Joint : Component
     {
-        public Vector3 anchor { get; set; }
         public Vector3 axis { get; set; } = Vector3.right;
     }
 
@@ -453,17 +435,10 @@ namespace UnityEngine
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Cast(origin, direction, 0, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(Cast(origin, direction, 0, maxDistance, layerMask, queryTriggerInteraction, true), results);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => First(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Cast(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction, false).Count > 0;
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, true), results);
-        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
         static List<RaycastHit> CapsuleSweep(Vector3 p1, Vector3 p2, float radius, Vector3 dir, float max, int mask, QueryTriggerInteraction q, bool all)
         {
             var best = new Dictionary<Collider, RaycastHit>();
@@ -485,13 +460,6 @@ namespace UnityEngine
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Overlap(Shape.Capsule(start, end, radius), layerMask, queryTriggerInteraction).Count > 0;
         static Quaternion Q(Quaternion q) => q.x == 0 && q.y == 0 && q.z == 0 && q.w == 0 ? Quaternion.identity : q;
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(Overlap(Shape.Box(center, halfExtents, Q(orientation)), mask, queryTriggerInteraction), results);
-        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)
-        {
-            var t = collider.transform; var s = collider.GetShape(); var local = Quaternion.Inverse(t.rotation) * (s.c - t.position);
-            var shift = position + rotation * local - s.c; var rot = rotation * Quaternion.Inverse(t.rotation);
-            var inv = Quaternion.Inverse(rot); var p = s.c + inv * (point - s.c - shift);
-            return s.c + shift + rot * (s.Closest(p) - s.c);
-        }
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { if (!collider1 || !collider2) return; var k = Key(collider1, collider2); if (ignore) s_ignorePairs.Add(k); else s_ignorePairs.Remove(k); }
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => layer1 >= 0 && layer1 < 32 && layer2 >= 0 && layer2 < 32 && (s_layerIgnore[layer1] & (1 << layer2)) != 0;
     }

@@ -14,13 +14,11 @@ namespace UnityEngine
     public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum LightType { Spot, Point, Area, Rectangle = 3 }
-    public enum LightRenderMode { Auto }
     public enum GradientMode { Blend, Fixed }
     public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, ClampForever = 8 }
     public enum SpriteMeshType { Tight }
     public enum SkinQuality { Auto = 0 }
     public enum LineTextureMode { Stretch, Static }
-    public enum LineAlignment { View, Local }
 
     [DisallowMultipleComponent]
     public class Renderer : Component
@@ -58,14 +56,12 @@ namespace UnityEngine
             }
         }
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.CopyFrom(block); }
-        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
         public void SetPropertyBlock(MaterialPropertyBlock properties) { block = properties == null ? null : new MaterialPropertyBlock(); block?.CopyFrom(properties); }
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
     }
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer
     {
-        Transform[] boneArr = new Transform[0]; Bounds? local; Dictionary<int, float> blend = new Dictionary<int, float>();
+        Transform[] boneArr = new Transform[0]; Bounds? local;
         public Mesh sharedMesh { get; set; }
         public Transform rootBone { get; set; }
         public Transform[] bones { get => (Transform[])boneArr.Clone(); set => boneArr = value == null ? new Transform[0] : (Transform[])value.Clone(); }
@@ -96,7 +92,6 @@ namespace UnityEngine
         public Color endColor { get => colorGradient.Evaluate(1f); set => SetColors(startColor, value); }
         void SetColors(Color s, Color e) { var g = new Gradient(); g.SetKeys(new[] { new GradientColorKey(s, 0f), new GradientColorKey(e, 1f) }, new[] { new GradientAlphaKey(s.a, 0f), new GradientAlphaKey(e.a, 1f) }); colorGradient = g; }
         public LineTextureMode textureMode { get; set; }
-        public LineAlignment alignment { get; set; }
         protected List<Vector3> points = new List<Vector3>(); LineRendererBase pointsOwner;
         protected List<Vector3> P { get { if (pointsOwner != this) { points = new List<Vector3>(points); pointsOwner = this; } return points; } }
         public int positionCount { get => P.Count; set { var p = P; while (p.Count < value) p.Add(Vector3.zero); if (p.Count > value) p.RemoveRange(value, p.Count - value); } }
@@ -112,7 +107,6 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public void SetPosition(int index, Vector3 position) { P[index] = position; }
-        public void BakeMesh(Mesh mesh, bool useTransform = false) { mesh.Clear(); mesh.vertices = P.ToArray(); }
     }
     public class TrailRenderer : LineRendererBase
     {
@@ -120,7 +114,6 @@ namespace UnityEngine
         public float minVertexDistance { get; set; } = 0.1f;
         public bool emitting { get; set; } = true;
         public void Clear() => P.Clear();
-        public void SetPosition(int index, Vector3 position) { P[index] = position; }
     }
     public class SpriteRenderer : Renderer
     {
@@ -162,8 +155,6 @@ namespace UnityEngine
         public string GetPropertyName(int propertyIndex) => props[propertyIndex].name;
         public ShaderPropertyType GetPropertyType(int propertyIndex) => props[propertyIndex].type;
         public int FindPropertyIndex(string propertyName) => Array.FindIndex(props, p => p.name == propertyName);
-        public static void EnableKeyword(string keyword) { }
-        public static void DisableKeyword(string keyword) { }
         public static void SetGlobalFloat(string name, float value) { }
         public static void SetGlobalColor(string name, Color value) { }
         public static void SetGlobalTexture(string name, Texture value) { }
@@ -185,30 +176,16 @@ namespace UnityEngine
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public string[] shaderKeywords { get => K.ToArray(); set { K.Clear(); foreach (var k in value ?? new string[0]) K.Add(k); } }
         public bool HasProperty(string name) => V.ContainsKey(name) || (sh != null && sh.FindPropertyIndex(name) >= 0);
-        public bool HasProperty(int nameID) => HasProperty(Shader.IDToName(nameID) ?? "");
         T Get<T>(string n, T def) => V.TryGetValue(n, out var o) && o is T t ? t : def;
         public void SetFloat(string name, float value) => V[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.IDToName(nameID), value);
         public float GetFloat(string name) => V.TryGetValue(name, out var o) ? o is float f ? f : o is int i ? i : 0f : name == "_Cull" ? 2f : name == "_ZWrite" ? 1f : name == "_SrcBlend" ? 1f : name == "_ZTest" ? 4f : 0f;
-        public float GetFloat(int nameID) => GetFloat(Shader.IDToName(nameID) ?? "");
         public void SetInt(string name, int value) => V[name] = (float)value;
-        public void SetInt(int nameID, int value) => SetInt(Shader.IDToName(nameID), value);
         public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
-        public void SetInteger(string name, int value) => SetInt(name, value);
-        public int GetInteger(string name) => GetInt(name);
         public void SetColor(string name, Color value) => V[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.IDToName(nameID), value);
         public Color GetColor(string name) => Get(name, name.StartsWith("_Emission") ? Color.black : Color.white);
-        public Color GetColor(int nameID) => GetColor(Shader.IDToName(nameID) ?? "");
-        public void SetVector(string name, Vector4 value) => V[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IDToName(nameID), value);
         public Vector4 GetVector(string name) => V.TryGetValue(name, out var o) && o is Color c ? new Vector4(c.r, c.g, c.b, c.a) : Get(name, Vector4.zero);
-        public Vector4 GetVector(int nameID) => GetVector(Shader.IDToName(nameID) ?? "");
         public void SetTexture(string name, Texture value) => V[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IDToName(nameID), value);
         public Texture GetTexture(string name) => Get<Texture>(name, null);
-        public Texture GetTexture(int nameID) => GetTexture(Shader.IDToName(nameID) ?? "");
         public string[] GetTexturePropertyNames()
         {
             var n = new List<string>(); if (sh != null) n.AddRange(sh.props.Where(p => p.type == ShaderPropertyType.Texture).Select(p => p.name));
@@ -216,12 +193,6 @@ namespace UnityEngine
         }
         public void EnableKeyword(string keyword) => K.Add(keyword);
         public void DisableKeyword(string keyword) => K.Remove(keyword);
-        public void Lerp(Material start, Material end, float t)
-        {
-            foreach (var kv in start.V)
-                if (kv.Value is float a && end.V.TryGetValue(kv.Key, out var b) && b is float fb) V[kv.Key] = Mathf.Lerp(a, fb, t);
-                else if (kv.Value is Color ca && end.V.TryGetValue(kv.Key, out var c) && c is Color cb) V[kv.Key] = Color.Lerp(ca, cb, t);
-        }
     }
     public enum MaterialGlobalIlluminationFlags { None = 0, EmissiveIsBlack = 4 }
     public sealed class MaterialPropertyBlock
@@ -230,23 +201,7 @@ namespace UnityEngine
         public void Clear() => v.Clear();
         internal void CopyFrom(MaterialPropertyBlock o) { v.Clear(); if (o != null) foreach (var kv in o.v) v[kv.Key] = kv.Value; }
         static string N(int id) => Shader.IDToName(id) ?? ("#" + id);
-        public void SetFloat(string name, float value) => v[name] = value;
-        public void SetFloat(int nameID, float value) => v[N(nameID)] = value;
-        public void SetInt(string name, int value) => v[name] = (float)value;
         public void SetColor(string name, Color value) => v[name] = value;
-        public void SetColor(int nameID, Color value) => v[N(nameID)] = value;
-        public void SetVector(string name, Vector4 value) => v[name] = value;
-        public void SetVector(int nameID, Vector4 value) => v[N(nameID)] = value;
-        public void SetTexture(string name, Texture value) => v[name] = value;
-        public void SetTexture(int nameID, Texture value) => v[N(nameID)] = value;
-        public float GetFloat(string name) => v.TryGetValue(name, out var o) && o is float f ? f : 0f;
-        public float GetFloat(int nameID) => GetFloat(N(nameID));
-        public int GetInt(string name) => (int)GetFloat(name);
-        public Color GetColor(string name) => v.TryGetValue(name, out var o) && o is Color c ? c : default;
-        public Color GetColor(int nameID) => GetColor(N(nameID));
-        public Vector4 GetVector(string name) => v.TryGetValue(name, out var o) && o is Vector4 c ? c : default;
-        public Texture GetTexture(string name) => v.TryGetValue(name, out var o) ? o as Texture : null;
-        public bool HasProperty(string name) => v.ContainsKey(name);
     }
 
     public class Texture : Object
@@ -257,14 +212,12 @@ namespace UnityEngine
         public TextureWrapMode wrapModeV { get; set; }
         public TextureWrapMode wrapModeW { get; set; }
         public TextureWrapMode wrapMode { get => wrapModeU; set { wrapModeU = wrapModeV = wrapModeW = value; } }
-        public virtual bool isReadable => false;
     }
     public class Texture2D : Texture
     {
         Color[] px; Texture2D owner; bool readable = true; bool mips;
         Color[] Px { get { if (owner != this) { px = (Color[])px.Clone(); owner = this; } return px; } }
         public TextureFormat format { get; private set; }
-        public override bool isReadable => readable;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
@@ -272,33 +225,18 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear) : this(width, height, textureFormat, mipCount != 1, linear) { }
         public override int width { get => base.width; set { } }
         public override int height { get => base.height; set { } }
-        static Texture2D white, black, gray, red, normal;
+        static Texture2D white, red, normal;
         static Texture2D Solid(Color c, string n) { var t = new Texture2D(4, 4) { name = n }; t.SetPixels(Enumerable.Repeat(c, 16).ToArray()); t.Apply(); return t; }
         public static Texture2D whiteTexture => white ? white : white = Solid(Color.white, "UnityWhite");
         int Wrap(int v, int n) => wrapModeU == TextureWrapMode.Repeat ? ((v % n) + n) % n : Mathf.Clamp(v, 0, n - 1);
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) Px[y * width + x] = color; }
-        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
         public Color GetPixel(int x, int y) => Px[Wrap(y, height) * width + Wrap(x, width)];
-        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
         public void SetPixels(Color[] colors) => SetPixels(0, 0, width, height, colors);
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         { var p = Px; for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) p[(y + j) * width + x + i] = colors[j * blockWidth + i]; }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel) => SetPixels(x, y, blockWidth, blockHeight, colors);
-        public Color[] GetPixels() => (Color[])Px.Clone();
-        public Color[] GetPixels(int miplevel) => GetPixels();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        { var r = new Color[blockWidth * blockHeight]; for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = Px[(y + j) * width + x + i]; return r; }
-        public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
-        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
-        public Color32[] GetPixels32() => Px.Select(c => (Color32)c).ToArray();
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) readable = false; }
         public bool Reinitialize(int width, int height) { base.width = width; base.height = height; px = new Color[width * height]; owner = this; return true; }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; mips = hasMipMap; return Reinitialize(width, height); }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
@@ -313,12 +251,6 @@ namespace UnityEngine
             if (!Png.TryDecode(data, out int w, out int h, out Color[] c)) { Reinitialize(8, 8); for (int i = 0; i < 64; i++) px[i] = new Color(1f, 0f, 1f, 1f); return false; }
             Reinitialize(w, h); px = c; format = TextureFormat.RGBA32; readable = !markNonReadable; return true;
         }
-    }
-    public static class ImageConversion
-    {
-        public static byte[] EncodeToPNG(this Texture2D tex) => tex.EncodeToPNG();
-        public static bool LoadImage(this Texture2D tex, byte[] data) => tex.LoadImage(data);
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => tex.LoadImage(data, markNonReadable);
     }
     // Minimal PNG codec: writes 8-bit RGBA, reads 8-bit gray/RGB/palette/gray-alpha/RGBA, non-interlaced.
     internal static class Png
@@ -419,7 +351,6 @@ namespace UnityEngine
             created = true; px = new Color[width * height];
             for (int y = 0; y < height; y++) for (int x = 0; x < width; x++) px[y * width + x] = src.GetPixel(x * src.width / Math.Max(1, width), y * src.height / Math.Max(1, height));
         }
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
         {
@@ -430,7 +361,6 @@ namespace UnityEngine
             }
             return new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer " + width + "x" + height };
         }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => GetTemporary(width, height, depthBuffer, format);
         public static void ReleaseTemporary(RenderTexture temp) { if (temp == null) return; lock (pool) if (!temp.pooled) { temp.pooled = true; temp.DiscardContents(); pool.Add(temp); } }
     }
     public static class Graphics
@@ -441,8 +371,6 @@ namespace UnityEngine
         public static void Blit(Texture source, Material mat) => Blit(source, (RenderTexture)null);
         public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-        public static void DrawTexture(Rect screenRect, Texture texture) { }
-        public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
     }
     public static class ScreenCapture
     {
@@ -452,12 +380,6 @@ namespace UnityEngine
             int s = Math.Max(1, superSize), w = Math.Max(1, Screen.width) * s, h = Math.Max(1, Screen.height) * s;
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filename)));
             File.WriteAllBytes(filename, Png.Encode(w, h, null, Color.black));
-        }
-        public static Texture2D CaptureScreenshotAsTexture() => CaptureScreenshotAsTexture(1);
-        public static Texture2D CaptureScreenshotAsTexture(int superSize)
-        {
-            int s = Math.Max(1, superSize); var t = new Texture2D(Math.Max(1, Screen.width) * s, Math.Max(1, Screen.height) * s, TextureFormat.RGB24, false);
-            t.SetPixels(Enumerable.Repeat(Color.black, t.width * t.height).ToArray()); t.Apply(); return t;
         }
     }
 
@@ -472,7 +394,6 @@ namespace UnityEngine
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set { Own(); verts = (Vector3[])value.Clone(); } }
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set { Own(); norms = (Vector3[])value.Clone(); } }
         public Color[] colors { get => (Color[])cols.Clone(); set { Own(); cols = (Color[])value.Clone(); } }
-        public Color32[] colors32 { get => cols.Select(c => (Color32)c).ToArray(); set => colors = value.Select(c => (Color)c).ToArray(); }
         Vector2[] UV(int ch) => uvs[ch] == null ? new Vector2[0] : (Vector2[])uvs[ch].Clone();
         public Vector2[] uv { get => UV(0); set { Own(); uvs[0] = (Vector2[])value.Clone(); } }
         public int[] triangles { get => subs.SelectMany(s => s).ToArray(); set { Own(); subs = new List<int[]> { (int[])value.Clone() }; } }
@@ -481,19 +402,12 @@ namespace UnityEngine
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) { Own(); if (submesh >= subs.Count) subMeshCount = submesh + 1; subs[submesh] = (int[])triangles.Clone(); if (calculateBounds) RecalculateBounds(); }
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true);
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
         public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
         public uint GetIndexCount(int submesh) => (uint)subs[submesh].Length;
-        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(subs[submesh]); }
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
-        public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { Own(); this.uvs[channel] = uvs.ToArray(); }
-        public void SetUVs(int channel, Vector2[] uvs) { Own(); this.uvs[channel] = (Vector2[])uvs.Clone(); }
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout) { Own(); verts = new Vector3[0]; norms = new Vector3[0]; tans = new Vector4[0]; cols = new Color[0]; uvs = new Vector2[8][]; subs = new List<int[]> { new int[0] }; b = default; }
         public void RecalculateBounds()
@@ -553,7 +467,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public float size { get; set; } = 1f;
         public void SetLODs(LOD[] lods) => this.lods = (LOD[])lods.Clone();
-        public void RecalculateBounds() { }
     }
     public struct LOD { public float screenRelativeTransitionHeight; public float fadeTransitionWidth; public Renderer[] renderers; public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; fadeTransitionWidth = 0; } }
 
@@ -564,11 +477,7 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public LightRenderMode renderMode { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public Flare flare { get; set; }
     }
-    public class Flare : Object { }
 
     public class Sprite : Object
     {
@@ -577,13 +486,8 @@ namespace UnityEngine
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public Vector4 border { get; private set; }
-        public bool packed => false;
         public Bounds bounds => new Bounds(new Vector3((rect.width / 2 - pivot.x) / pixelsPerUnit, (rect.height / 2 - pivot.y) / pixelsPerUnit, 0), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f));
-        public Vector2[] uv => new[] { new Vector2(rect.xMin / texture.width, rect.yMax / texture.height), new Vector2(rect.xMax / texture.width, rect.yMax / texture.height), new Vector2(rect.xMin / texture.width, rect.yMin / texture.height), new Vector2(rect.xMax / texture.width, rect.yMin / texture.height) };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
             if (texture == null) return null;
@@ -630,12 +534,9 @@ namespace UnityEngine
         Keyframe[] k;
         public AnimationCurve() { k = new Keyframe[0]; }
         public AnimationCurve(params Keyframe[] keys) { k = keys.OrderBy(x => x.time).ToArray(); }
-        public Keyframe[] keys { get => (Keyframe[])k.Clone(); set => k = value.OrderBy(x => x.time).ToArray(); }
         public int length => k.Length;
         public Keyframe this[int index] => k[index];
         public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key) { var l = k.ToList(); l.Add(key); k = l.OrderBy(x => x.time).ToArray(); return Array.IndexOf(k, key); }
         public float Evaluate(float time)
         {
             if (k.Length == 0) return 0f;
@@ -653,7 +554,6 @@ namespace UnityEngine
         }
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         { float s = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart); return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, s), new Keyframe(timeEnd, valueEnd, s, 0f)); }
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
         public bool Equals(AnimationCurve other) => other != null && k.SequenceEqual(other.k);
     }
 }

@@ -9,7 +9,6 @@ namespace UnityEngine
 {
     public enum AudioType { UNKNOWN = 0, IT = 10, OGGVORBIS = 14, WAV = 20 }
     public enum AudioRolloffMode { Linear, Custom }
-    public enum AudioSourceCurveType { Spread }
 
     public sealed class AudioClip : Object
     {
@@ -21,7 +20,6 @@ namespace UnityEngine
         public int frequency { get; private set; } = 44100;
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => Create(name, lengthSamples, channels, frequency, stream, null, null);
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) => Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
         {
             var c = new AudioClip { name = name, samples = Math.Max(0, lengthSamples), channels = Math.Max(1, channels), frequency = Math.Max(1, frequency) };
@@ -39,7 +37,6 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         float startedAt = float.NaN, pausedAt = float.NaN, offset; bool playing; int owner;
-        readonly Dictionary<AudioSourceCurveType, AnimationCurve> curves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
         List<(AudioClip clip, float end)> shots = new List<(AudioClip, float)>();
         void Own() { if (owner != GetInstanceID()) { shots = new List<(AudioClip, float)>(); playing = false; startedAt = pausedAt = float.NaN; owner = GetInstanceID(); } }
         public AudioClip clip { get; set; }
@@ -48,9 +45,7 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public int priority { get; set; } = 128;
         public float spatialBlend { get; set; }
-        public float spread { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
@@ -72,23 +67,10 @@ namespace UnityEngine
             set { Own(); offset = value; startedAt = Time.time; if (!float.IsNaN(pausedAt)) pausedAt = value; }
         }
         public void Play() { Own(); playing = true; startedAt = Time.time; pausedAt = float.NaN; offset = 0f; }
-        public void Play(ulong delay) => PlayDelayed(clip != null ? delay / (float)clip.frequency : 0f);
-        public void PlayDelayed(float delay) { Own(); playing = true; startedAt = Time.time + delay; pausedAt = float.NaN; offset = 0f; }
         public void Stop() { Own(); playing = false; startedAt = pausedAt = float.NaN; offset = 0f; shots.Clear(); }
-        public void Pause() { Own(); if (playing && float.IsNaN(pausedAt)) pausedAt = Elapsed; }
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-        public void PlayOneShot(AudioClip clip, float volumeScale) { Own(); if (clip != null) shots.Add((clip, Time.time + clip.length / Math.Max(0.01f, Math.Abs(pitch)))); }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
-        {
-            var go = new GameObject("One shot audio"); go.transform.position = position;
-            var s = go.AddComponent<AudioSource>(); s.clip = clip; s.volume = volume; s.spatialBlend = 1f; s.Play();
-            Object.Destroy(go, clip != null ? clip.length * Math.Max(1f, Time.timeScale) : 0f);
-        }
     }
 
     // ---- animation ----
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
     public enum HumanBodyBones { Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand }
     public class AnimatorControllerParameter
@@ -98,7 +80,7 @@ namespace UnityEngine
         public AnimatorControllerParameterType type { get; set; } = AnimatorControllerParameterType.Float;
     }
     public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips { get; set; } = new AnimationClip[0]; }
-    public class Avatar : Object { public bool isHuman { get; internal set; } public bool isValid => true; }
+    public class Avatar : Object { public bool isHuman { get; internal set; } }
     [DisallowMultipleComponent]
     public class Animator : Behaviour
     {
@@ -110,41 +92,18 @@ namespace UnityEngine
             unchecked { uint h = 0xFFFFFFFFu; foreach (char c in name ?? "") { h ^= c; for (int k = 0; k < 8; k++) h = (h & 1) != 0 ? 0xEDB88320u ^ (h >> 1) : h >> 1; } return (int)~h; }
         }
         public float speed { get; set; } = 1f;
-        public AnimatorCullingMode cullingMode { get; set; }
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public Avatar avatar { get; set; }
         public bool isHuman => avatar != null ? avatar.isHuman : GetBoneTransform(HumanBodyBones.Hips) != null || GetBoneTransform(HumanBodyBones.LeftFoot) != null;
         internal List<AnimatorControllerParameter> declared = new List<AnimatorControllerParameter>();
         public AnimatorControllerParameter[] parameters => declared.Concat(values.Keys.Where(k => declared.All(d => d.nameHash != k)).Select(k => new AnimatorControllerParameter { name = names.TryGetValue(k, out var n) ? n : k.ToString(), type = values[k] is bool ? AnimatorControllerParameterType.Bool : values[k] is int ? AnimatorControllerParameterType.Int : AnimatorControllerParameterType.Float })).ToArray();
         static readonly Dictionary<int, string> names = new Dictionary<int, string>();
-        static int H(string n) { int h = StringToHash(n); lock (names) names[h] = n; return h; }
         T Get<T>(int id, T def) => V.TryGetValue(id, out var o) && o is T t ? t : def;
-        public void SetFloat(string name, float value) => SetFloat(H(name), value);
         public void SetFloat(int id, float value) => V[id] = value;
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(name, value);
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public float GetFloat(int id) => Get(id, 0f);
-        public void SetBool(string name, bool value) => SetBool(H(name), value);
         public void SetBool(int id, bool value) => V[id] = value;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => Get(id, false);
-        public void SetInteger(string name, int value) => SetInteger(H(name), value);
-        public void SetInteger(int id, int value) => V[id] = value;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => Get(id, 0);
-        public void SetTrigger(string name) => SetTrigger(H(name));
-        public void SetTrigger(int id) => V[id] = true;
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
-        public void ResetTrigger(int id) => V[id] = false;
         AnimationClip Clip => runtimeAnimatorController?.animationClips?.FirstOrDefault(c => c != null && (StringToHash(c.name) == state || StringToHash("Base Layer." + c.name) == state))
             ?? runtimeAnimatorController?.animationClips?.FirstOrDefault(c => c != null);
-        public void Play(string stateName) => Play(stateName, -1, float.NegativeInfinity);
-        public void Play(string stateName, int layer) => Play(stateName, layer, float.NegativeInfinity);
-        public void Play(string stateName, int layer, float normalizedTime) => Play(H(stateName), layer, normalizedTime);
-        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
-        {
-            if (stateNameHash != state || !float.IsNegativeInfinity(normalizedTime)) { state = stateNameHash; var c = Clip; stateTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime * (c != null ? c.length : 1f); }
-        }
         public void Update(float deltaTime)
         {
             stateTime += deltaTime * speed; var c = Clip;
@@ -170,11 +129,8 @@ namespace UnityEngine
         readonly List<(string path, Type type, string prop, AnimationCurve curve)> curves = new List<(string, Type, string, AnimationCurve)>();
         float len = -1f;
         public float length { get => len >= 0 ? len : curves.Count == 0 ? 0f : curves.Max(c => c.curve.length > 0 ? c.curve[c.curve.length - 1].time : 0f); set => len = value; }
-        public WrapMode wrapMode { get; set; }
-        public bool legacy { get; set; }
         public bool isLooping { get; set; }
         public bool empty => curves.Count == 0;
-        public Bounds localBounds { get; set; }
         public AnimationEvent[] events { get => (AnimationEvent[])ev.Clone(); set => ev = (AnimationEvent[])value.Clone(); }
         public void SampleAnimation(GameObject go, float time)
         {
@@ -202,10 +158,7 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
-        public float progress => isDone ? 1f : 0f;
-        public int priority { get; set; }
         Action<AsyncOperation> done;
-        public event Action<AsyncOperation> completed { add { if (isDone) value(this); else done += value; } remove => done -= value; }
         internal void Finish() { isDone = true; done?.Invoke(this); done = null; }
     }
 }
@@ -223,14 +176,12 @@ namespace UnityEngine.Networking
         internal virtual void Receive(byte[] b, UnityWebRequest req) { bytes = b; isDone = true; }
         public void Dispose() { }
     }
-    public class DownloadHandlerBuffer : DownloadHandler { public static string GetContent(UnityWebRequest www) => www.downloadHandler?.text; }
     public class DownloadHandlerTexture : DownloadHandler
     {
         public Texture2D texture { get; private set; }
         public DownloadHandlerTexture() { }
         public DownloadHandlerTexture(bool readable) { }
         internal override void Receive(byte[] b, UnityWebRequest req) { base.Receive(b, req); var t = new Texture2D(2, 2); if (t.LoadImage(b)) texture = t; else error = "Failed to decode texture"; }
-        public static Texture2D GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerTexture)?.texture;
     }
     public sealed class DownloadHandlerAudioClip : DownloadHandler
     {
@@ -297,7 +248,6 @@ namespace UnityEngine.Networking
         public enum Result { InProgress, Success, ConnectionError, DataProcessingError }
         public const string kHttpVerbGET = "GET";
         public string url { get; set; }
-        public Uri uri { get => new Uri(url); set => url = value.AbsoluteUri; }
         public string method { get; set; } = kHttpVerbGET;
         public int timeout { get; set; }
         public DownloadHandler downloadHandler { get; set; }
@@ -313,7 +263,6 @@ namespace UnityEngine.Networking
         public UnityWebRequest(string url) { this.url = url; }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler) { this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             var op = new UnityWebRequestAsyncOperation { webRequest = this };
@@ -338,6 +287,5 @@ namespace UnityEngine.Networking
     public static class UnityWebRequestMultimedia
     {
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
-        public static UnityWebRequest GetAudioClip(Uri uri, AudioType audioType) => GetAudioClip(uri.AbsoluteUri, audioType);
     }
 }

@@ -19,18 +19,12 @@ namespace UnityEngine
     public enum ParticleSystemCollisionMode { Collision3D }
     public enum ParticleSystemCollisionQuality { High, Low }
     public enum ParticleSystemSubEmitterType { Death, Trigger }
-    [Flags] public enum ParticleSystemSubEmitterProperties { InheritNothing = 0, InheritColor = 1, InheritSize = 2, InheritRotation = 4, InheritLifetime = 8, InheritDuration = 16, InheritEverything = 31 }
-    public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
-    public enum ParticleSystemSortMode { None, Distance, Depth }
     public enum ParticleSystemAnimationMode { Grid, Sprites }
     public enum ParticleSystemAnimationType { WholeSheet }
     public enum ParticleSystemTrailMode { PerParticle }
-    public enum ParticleSystemTrailTextureMode { Stretch }
     public enum ParticleSystemNoiseQuality { Low, High }
     public enum ParticleSystemInheritVelocityMode { Initial, Current }
     public enum ParticleSystemOverlapAction { Ignore, Kill }
-    public enum ParticleSystemCustomData { Custom1, Custom2 }
-    public enum ParticleSystemVertexStream { Position, Normal, Tangent, Color, UV, Center, Rotation, Velocity, Speed }
 
     // Named values of one module, kept on the ParticleSystem so a copied module struct still writes through.
     internal sealed class PBag
@@ -62,7 +56,6 @@ namespace UnityEngine
                 get => m == ParticleSystemCurveMode.Constant || m == ParticleSystemCurveMode.TwoConstants ? cMax : mult;
                 set { if (m == ParticleSystemCurveMode.Constant) cMin = cMax = value; else if (m == ParticleSystemCurveMode.TwoConstants) { if (cMax != 0f) cMin *= value / cMax; cMax = value; } else mult = value; }
             }
-            public float Evaluate(float time) => Evaluate(time, 1f);
             public float Evaluate(float time, float lerpFactor)
             {
                 switch (m)
@@ -89,7 +82,6 @@ namespace UnityEngine
             public Gradient gradient { get => g1; set => g1 = value; }
             public Gradient gradientMin { get => g0; set => g0 = value; }
             public Gradient gradientMax { get => g1; set => g1 = value; }
-            public Color Evaluate(float time) => Evaluate(time, 1f);
             public Color Evaluate(float time, float lerpFactor)
             {
                 switch (m)
@@ -125,12 +117,10 @@ namespace UnityEngine
             public Vector3 totalVelocity => velocity + animatedVelocity;
             public float remainingLifetime { get; set; }
             public float startLifetime { get; set; }
-            public float startSize { get => startSize3D.x; set => startSize3D = new Vector3(value, value, value); }
             public Vector3 startSize3D { get; set; }
             public Color32 startColor { get; set; }
             public float rotation { get => rotation3D.z; set => rotation3D = new Vector3(0, 0, value); }
             public Vector3 rotation3D { get; set; }
-            public float angularVelocity { get => angularVelocity3D.z; set => angularVelocity3D = new Vector3(0, 0, value); }
             public Vector3 angularVelocity3D { get; set; }
             public uint randomSeed { get; set; }
             internal float Age01 => startLifetime > 0 ? 1f - remainingLifetime / startLifetime : 1f;
@@ -140,15 +130,8 @@ namespace UnityEngine
             internal Vector3? pos, vel, size3, rot3, ang3; internal float? life; internal Color32? col; internal uint? seed;
             public Vector3 position { get => pos ?? Vector3.zero; set => pos = value; }
             public Vector3 velocity { get => vel ?? Vector3.zero; set => vel = value; }
-            public float startLifetime { get => life ?? 0f; set => life = value; }
             public float startSize { get => size3?.x ?? 0f; set => size3 = new Vector3(value, value, value); }
-            public Vector3 startSize3D { get => size3 ?? Vector3.zero; set => size3 = value; }
-            public Color32 startColor { get => col ?? new Color32(255, 255, 255, 255); set => col = value; }
             public float rotation { get => rot3?.z ?? 0f; set => rot3 = new Vector3(0, 0, value); }
-            public Vector3 rotation3D { get => rot3 ?? Vector3.zero; set => rot3 = value; }
-            public float angularVelocity { get => ang3?.z ?? 0f; set => ang3 = new Vector3(0, 0, value); }
-            public Vector3 angularVelocity3D { get => ang3 ?? Vector3.zero; set => ang3 = value; }
-            public uint randomSeed { get => seed ?? 0; set => seed = value; }
             public bool applyShapeToPosition { get; set; }
         }
 
@@ -212,7 +195,6 @@ namespace UnityEngine
             public Mesh mesh { get => b.G<Mesh>(null); set => b.S(value); }
             public MeshRenderer meshRenderer { get => b.G<MeshRenderer>(null); set => b.S(value); }
             public SkinnedMeshRenderer skinnedMeshRenderer { get => b.G<SkinnedMeshRenderer>(null); set => b.S(value); }
-            public Sprite sprite { get => b.G<Sprite>(null); set => b.S(value); }
             public Texture2D texture { get => b.G<Texture2D>(null); set => b.S(value); }
         }
         public struct VelocityOverLifetimeModule
@@ -222,7 +204,6 @@ namespace UnityEngine
             public MinMaxCurve x { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
             public MinMaxCurve y { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
             public MinMaxCurve z { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public MinMaxCurve radial { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
             public ParticleSystemSimulationSpace space { get => b.G(ParticleSystemSimulationSpace.Local); set => b.S(value); }
         }
         public struct LimitVelocityOverLifetimeModule
@@ -239,7 +220,6 @@ namespace UnityEngine
             public bool enabled { get => b.G(false); set => b.S(value); }
             public ParticleSystemInheritVelocityMode mode { get => b.G(ParticleSystemInheritVelocityMode.Initial); set => b.S(value); }
             public MinMaxCurve curve { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
-            public float curveMultiplier { get => curve.M; set { var c = curve; c.M = value; curve = c; } }
         }
         public struct ForceOverLifetimeModule
         {
@@ -316,7 +296,6 @@ namespace UnityEngine
             public ParticleSystemCollisionMode mode { get => b.G(ParticleSystemCollisionMode.Collision3D); set => b.S(value); }
             public ParticleSystemCollisionQuality quality { get => b.G(ParticleSystemCollisionQuality.High); set => b.S(value); }
             public LayerMask collidesWith { get => b.G((LayerMask)(-1)); set => b.S(value); }
-            public MinMaxCurve bounce { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
             public MinMaxCurve lifetimeLoss { get => b.G(new MinMaxCurve(0f)); set => b.S(value); }
         }
         public struct TriggerModule
@@ -329,16 +308,13 @@ namespace UnityEngine
             public ParticleSystemOverlapAction exit { get => b.G(ParticleSystemOverlapAction.Ignore); set => b.S(value); }
             internal Component[] colliders { get => b.G(new Component[0]); set => b.S(value); }
         }
-        internal struct SubEmitter { public ParticleSystem system; public ParticleSystemSubEmitterType type; public ParticleSystemSubEmitterProperties properties; public float probability; }
+        internal struct SubEmitter { public ParticleSystem system; public ParticleSystemSubEmitterType type; }
         public struct SubEmittersModule
         {
             internal PBag b; internal ParticleSystem ps;
             public bool enabled { get => b.G(false); set => b.S(value); }
             internal SubEmitter[] list { get => b.G(new SubEmitter[0]); set => b.S(value); }
             public int subEmittersCount => list.Length;
-            public void AddSubEmitter(ParticleSystem subEmitter, ParticleSystemSubEmitterType type, ParticleSystemSubEmitterProperties properties) => AddSubEmitter(subEmitter, type, properties, 1f);
-            public void AddSubEmitter(ParticleSystem subEmitter, ParticleSystemSubEmitterType type, ParticleSystemSubEmitterProperties properties, float emitProbability)
-                => list = list.Append(new SubEmitter { system = subEmitter, type = type, properties = properties, probability = emitProbability }).ToArray();
             public ParticleSystem GetSubEmitterSystem(int index) => list[index].system;
         }
         public struct TextureSheetAnimationModule
@@ -346,7 +322,6 @@ namespace UnityEngine
             internal PBag b; internal ParticleSystem ps;
             public bool enabled { get => b.G(false); set => b.S(value); }
             public ParticleSystemAnimationMode mode { get => b.G(ParticleSystemAnimationMode.Grid); set => b.S(value); }
-            public float fps { get => b.G(30f); set => b.S(value); }
             public int numTilesX { get => b.G(1); set => b.S(value); }
             public int numTilesY { get => b.G(1); set => b.S(value); }
             public ParticleSystemAnimationType animation { get => b.G(ParticleSystemAnimationType.WholeSheet); set => b.S(value); }
@@ -359,7 +334,6 @@ namespace UnityEngine
             internal PBag b; internal ParticleSystem ps;
             public bool enabled { get => b.G(false); set => b.S(value); }
             public Light light { get => b.G<Light>(null); set => b.S(value); }
-            public float ratio { get => b.G(0f); set => b.S(value); }
             public MinMaxCurve range { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
             public MinMaxCurve intensity { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
         }
@@ -368,10 +342,7 @@ namespace UnityEngine
             internal PBag b; internal ParticleSystem ps;
             public bool enabled { get => b.G(false); set => b.S(value); }
             public ParticleSystemTrailMode mode { get => b.G(ParticleSystemTrailMode.PerParticle); set => b.S(value); }
-            public float ratio { get => b.G(1f); set => b.S(value); }
             public MinMaxCurve lifetime { get => b.G(new MinMaxCurve(1f)); set => b.S(value); }
-            public float minVertexDistance { get => b.G(0.2f); set => b.S(value); }
-            public ParticleSystemTrailTextureMode textureMode { get => b.G(ParticleSystemTrailTextureMode.Stretch); set => b.S(value); }
             public bool worldSpace { get => b.G(false); set => b.S(value); }
             public MinMaxGradient colorOverLifetime { get => b.G(new MinMaxGradient(Color.white)); set => b.S(value); }
         }
@@ -379,8 +350,6 @@ namespace UnityEngine
         {
             internal PBag b; internal ParticleSystem ps;
             public bool enabled { get => b.G(false); set => b.S(value); }
-            public void SetColor(ParticleSystemCustomData stream, MinMaxGradient gradient) => b.d["color" + stream] = gradient;
-            public MinMaxGradient GetColor(ParticleSystemCustomData stream) => b.d.TryGetValue("color" + stream, out var o) ? (MinMaxGradient)o : new MinMaxGradient(Color.white);
         }
 
         // Settings and run-time state; a copy made by Instantiate notices it is a copy (owner != this) and takes its own.
@@ -548,63 +517,31 @@ namespace UnityEngine
         public void Play() => Play(true);
         public void Play(bool withChildren) { foreach (var s in Family(withChildren)) s.PlaySelf(); }
         void PlaySelf() { Sync(); started = true; if (paused) { paused = false; return; } if (!playing || !emitting) Begin(); }
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var s in Family(withChildren)) { s.Sync(); s.started = true; s.playing = s.emitting = s.paused = false; s.t = 0f; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) s.parts.Clear(); }
         }
-        public void Pause() => Pause(true);
-        public void Pause(bool withChildren) { foreach (var s in Family(withChildren)) { s.Sync(); s.started = true; s.paused = true; } }
         public void Clear() => Clear(true);
         public void Clear(bool withChildren) { foreach (var s in Family(withChildren)) { s.Sync(); s.parts.Clear(); } }
-        public bool IsAlive() => IsAlive(true);
         public bool IsAlive(bool withChildren) => Family(withChildren).Any(s => { s.Sync(); return s.parts.Count > 0 || (s.playing && s.emitting); });
         public void Emit(int count) { Sync(); started = true; EmitN(count, null); }
         public void Emit(EmitParams emitParams, int count) { Sync(); started = true; EmitN(count, emitParams); }
-        public void Simulate(float t) => Simulate(t, true, true, true);
-        public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true, true);
-        public void Simulate(float t, bool withChildren, bool restart) => Simulate(t, withChildren, restart, true);
-        public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
-        {
-            foreach (var s in Family(withChildren))
-            {
-                s.Sync(); s.started = true;
-                if (restart) { s.parts.Clear(); s.Begin(); }
-                else if (!s.playing) s.Begin();
-                s.paused = false; s.Advance(t); s.paused = true;
-            }
-        }
         public int GetParticles(Particle[] particles) => GetParticles(particles, particles.Length, 0);
-        public int GetParticles(Particle[] particles, int size) => GetParticles(particles, size, 0);
         public int GetParticles(Particle[] particles, int size, int offset)
         {
             Sync(); int n = Math.Max(0, Math.Min(Math.Min(size, particles.Length), parts.Count - offset));
             for (int i = 0; i < n; i++) particles[i] = parts[offset + i];
             return n;
         }
-        public void SetParticles(Particle[] particles) => SetParticles(particles, particles.Length, 0);
-        public void SetParticles(Particle[] particles, int size) => SetParticles(particles, size, 0);
-        public void SetParticles(Particle[] particles, int size, int offset)
-        {
-            Sync(); var l = parts.Take(offset).ToList();
-            for (int i = 0; i < size && i < particles.Length; i++) if (particles[i].remainingLifetime > 0f) l.Add(particles[i]);
-            parts = l;
-        }
     }
 
     public class ParticleSystemRenderer : Renderer
     {
-        Mesh[] meshes = new Mesh[0]; List<ParticleSystemVertexStream> streams = new List<ParticleSystemVertexStream> { ParticleSystemVertexStream.Position, ParticleSystemVertexStream.Normal, ParticleSystemVertexStream.Color, ParticleSystemVertexStream.UV };
+        Mesh[] meshes = new Mesh[0];
         public ParticleSystemRenderMode renderMode { get; set; } = ParticleSystemRenderMode.Billboard;
-        public ParticleSystemRenderSpace alignment { get; set; }
-        public ParticleSystemSortMode sortMode { get; set; }
         public Material trailMaterial { get; set; }
         public Mesh mesh { get => meshes.Length > 0 ? meshes[0] : null; set => meshes = value == null ? new Mesh[0] : new[] { value }; }
         public float velocityScale { get; set; }
         public float lengthScale { get; set; } = 2f;
-        public Vector3 pivot { get; set; }
-        public Vector3 flip { get; set; }
-        public void BakeMesh(Mesh mesh, bool useTransform = false) { mesh.Clear(); var ps = GetComponent<ParticleSystem>(); if (ps == null) return; var a = new ParticleSystem.Particle[ps.particleCount]; int n = ps.GetParticles(a); mesh.vertices = a.Take(n).Select(p => p.position).ToArray(); }
     }
 }

@@ -29,9 +29,7 @@ namespace UnityEngine
         public EventModifiers modifiers { get; set; }
         public bool shift => (modifiers & EventModifiers.Shift) != 0;
         public bool control => (modifiers & EventModifiers.Control) != 0;
-        public bool alt => (modifiers & EventModifiers.Alt) != 0;
         public bool command => (modifiers & EventModifiers.Command) != 0;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
         public Event() { }
         public Event(Event other) { type = other.type; mousePosition = other.mousePosition; delta = other.delta; button = other.button; clickCount = other.clickCount; keyCode = other.keyCode; character = other.character; modifiers = other.modifiers; }
         public void Use() { if (type != EventType.Repaint && type != EventType.Layout) type = EventType.Used; }
@@ -111,12 +109,10 @@ namespace UnityEngine
             onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
         }
         internal static string Strip(string s) => System.Text.RegularExpressions.Regex.Replace(s ?? "", "<[^>]+>", "");
-        public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
         public static implicit operator GUIStyle(string str) => GUI.skin.FindStyle(str) ?? new GUIStyle { name = str };
     }
     public sealed class GUISkin : ScriptableObject
     {
-        public Font font { get; set; }
         public GUIStyle box { get; set; } = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter, padding = new RectOffset(4, 4, 4, 4), normal = new GUIStyleState { textColor = new Color(0.8f, 0.8f, 0.8f, 1f) } };
         public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true, padding = new RectOffset(0, 0, 3, 3), normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) } };
         public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3), normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) } };
@@ -142,11 +138,9 @@ namespace UnityEngine
         static GUISkin sk; static readonly Stack<Vector2> groups = new Stack<Vector2>(); static int windowDepth;
         public static GUISkin skin { get => sk ? sk : sk = ScriptableObject.CreateInstance<GUISkin>(); set => sk = value; }
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static bool changed { get; set; }
         public static int depth { get; set; }
-        public static string tooltip { get; set; } = "";
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         internal static List<string> Drawn { get; } = new List<string>();
         static void Record(string kind, Rect r, string text) { if (Event.current.type == EventType.Repaint) { if (Drawn.Count > 4096) Drawn.Clear(); Drawn.Add(kind + " " + r + " " + text); } }
@@ -189,18 +183,13 @@ namespace UnityEngine
             return text;
         }
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill, true, 0f);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image, scaleMode, true, 0f);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image, scaleMode, alphaBlend, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) => Record("Texture", position, image ? image.name : "");
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) => Record("Texture", position, image ? image.name : "");
         public delegate void WindowFunction(int id);
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, new GUIContent(text), skin.window);
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) => Window(id, clientRect, func, new GUIContent(text), style);
         public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content, GUIStyle style)
         { Record("Window", clientRect, content?.text); BeginGroup(clientRect); windowDepth++; try { func(id); } finally { windowDepth--; EndGroup(); } return clientRect; }
         public static void BeginGroup(Rect position) => groups.Push((groups.Count > 0 ? groups.Peek() : Vector2.zero) + new Vector2(position.x, position.y));
-        public static void BeginGroup(Rect position, string text) => BeginGroup(position);
-        public static void BeginGroup(Rect position, GUIStyle style) => BeginGroup(position);
         public static void EndGroup() { if (groups.Count > 0) groups.Pop(); }
     }
     // Automatic layout: stacks controls top to bottom (or left to right inside a horizontal group) from the current area.
@@ -209,14 +198,11 @@ namespace UnityEngine
     {
         public Font() { name = ""; }
         public Font(string name) { this.name = name; }
-        public int fontSize { get; internal set; } = 16;
-        public int ascent => fontSize;
         public Material material { get; set; }
     }
 
     public class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
         public enum Edge { Left, Right, Top }
         Vector2 aMin = new Vector2(0.5f, 0.5f), aMax = new Vector2(0.5f, 0.5f), pv = new Vector2(0.5f, 0.5f), size = new Vector2(100f, 100f);
         internal RectTransform ParentRect => parent as RectTransform;
@@ -242,16 +228,6 @@ namespace UnityEngine
                 return new Rect(-pv.x * s.x, -pv.y * s.y, s.x, s.y);
             }
         }
-        public Vector2 offsetMin
-        {
-            get => anchoredPosition - Vector2.Scale(size, pv);
-            set { Vector2 d = value - offsetMin; size -= d; anchoredPosition += Vector2.Scale(d, Vector2.one - pv); }
-        }
-        public Vector2 offsetMax
-        {
-            get => anchoredPosition + Vector2.Scale(size, Vector2.one - pv);
-            set { Vector2 d = value - offsetMax; size += d; anchoredPosition += Vector2.Scale(d, pv); }
-        }
         public void GetLocalCorners(Vector3[] fourCornersArray)
         {
             Rect r = rect; fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0); fourCornersArray[1] = new Vector3(r.xMin, r.yMax, 0);
@@ -270,7 +246,6 @@ namespace UnityEngine
         public float scaleFactor { get => scale; set { scale = Mathf.Max(0.0001f, value); Place(); } }
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
         public Canvas rootCanvas { get { var c = this; while (!c.isRootCanvas) c = c.transform.parent.GetComponentInParent<Canvas>(); return c; } }
-        public Rect pixelRect => new Rect(0, 0, Screen.width, Screen.height);
         // A root overlay canvas covers the screen: centred on it, unscaled beyond scaleFactor, so world units are pixels.
         internal void Place()
         {
@@ -285,15 +260,12 @@ namespace UnityEngine
     [DisallowMultipleComponent]
     public sealed class CanvasGroup : Behaviour
     {
-        public float alpha { get; set; } = 1f;
         public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
     }
     public sealed class CanvasRenderer : Component
     {
         Color c = Color.white;
-        public void SetColor(Color color) => c = color;
-        public Color GetColor() => c;
         public void Clear() { }
     }
     public static class RectTransformUtility
@@ -318,13 +290,6 @@ namespace UnityEngine
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
             => ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 l) && rect.rect.Contains(l);
-        public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)
-        {
-            var corners = new Vector3[4]; Bounds? b = null;
-            foreach (var rt in child.GetComponentsInChildren<RectTransform>(true)) { rt.GetWorldCorners(corners); foreach (var c in corners) { var p = root.InverseTransformPoint(c); if (b == null) b = new Bounds(p, Vector3.zero); else { var bb = b.Value; bb.Encapsulate(p); b = bb; } } }
-            return b ?? new Bounds(Vector3.zero, Vector3.zero);
-        }
-        public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => CalculateRelativeRectTransformBounds(trans, trans);
     }
 }
 
@@ -342,7 +307,6 @@ namespace UnityEngine.UI
         public static Material defaultGraphicMaterial => defMat ? defMat : defMat = Canvas.GetDefaultCanvasMaterial();
         public virtual Texture mainTexture => Texture2D.whiteTexture;
         public RectTransform rectTransform => transform as RectTransform ?? GetComponent<RectTransform>();
-        public Canvas canvas => GetComponentInParent<Canvas>();
         public int depth { get { int d = 0; for (var t = transform; t != null; t = t.parent) d++; return d; } }
         public virtual bool Raycast(Vector2 sp, Camera eventCamera)
         {
@@ -356,7 +320,6 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Filled }
-        float fill = 1f;
         public Sprite sprite { get; set; }
         Sprite ov; Sprite activeSprite => ov != null ? ov : sprite;
         public Type type { get; set; }
@@ -374,7 +337,6 @@ namespace UnityEngine.UI
         public Font font { get; set; }
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; }
-        public TextAnchor alignment { get; set; }
         public bool supportRichText { get; set; } = true;
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
@@ -382,7 +344,6 @@ namespace UnityEngine.UI
         string Plain => supportRichText ? GUIStyle.Strip(txt) : txt;
         float CharWidth => fontSize * (fontStyle == FontStyle.Bold || fontStyle == FontStyle.BoldAndItalic ? 0.58f : 0.53f);
         public override float preferredWidth => Plain.Split('\n').Max(l => l.Length) * CharWidth;
-        public float pixelsPerUnit => canvas != null ? canvas.scaleFactor : 1f;
     }
     public abstract class BaseMeshEffect : UIBehaviour { }
     public class Shadow : BaseMeshEffect
@@ -440,7 +401,6 @@ namespace UnityEngine.EventSystems
     {
         readonly EventSystem es;
         public BaseEventData(EventSystem eventSystem) { es = eventSystem; }
-        public BaseInputModule currentInputModule => es != null ? es.currentInputModule : null;
     }
     public class PointerEventData : BaseEventData
     {
@@ -450,12 +410,7 @@ namespace UnityEngine.EventSystems
         public GameObject lastPress { get; private set; }
         GameObject press;
         public GameObject pointerPress { get => press; set { if (press != value) { lastPress = press; press = value; } } }
-        public List<GameObject> hovered = new List<GameObject>();
-        public int pointerId { get; set; } = -1;
         public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
-        public int clickCount { get; set; }
-        public bool dragging { get; set; }
         public InputButton button { get; set; }
         public override string ToString() => "<b>Position</b>: " + position + "\n<b>button</b>: " + button + "\n<b>pointerEnter</b>: " + (pointerEnter ? pointerEnter.name : "null") + "\n<b>pointerPress</b>: " + (pointerPress ? pointerPress.name : "null");
     }
@@ -484,14 +439,10 @@ namespace UnityEngine.EventSystems
     }
     public abstract class BaseInputModule : UIBehaviour
     {
-        public virtual void Process() { }
-        public virtual bool IsPointerOverGameObject(int pointerId) => false;
     }
-    public abstract class PointerInputModule : BaseInputModule { public const int kMouseLeftId = -1; }
+    public abstract class PointerInputModule : BaseInputModule { }
     public class StandaloneInputModule : PointerInputModule
     {
-        public override bool IsPointerOverGameObject(int pointerId)
-        { var es = GetComponent<EventSystem>(); if (es == null) return false; var l = new List<RaycastResult>(); es.RaycastAll(new PointerEventData(es) { position = Input.mousePosition }, l); return l.Count > 0; }
     }
     public class EventSystem : UIBehaviour
     {
@@ -505,14 +456,6 @@ namespace UnityEngine.EventSystems
         protected virtual void Awake() { if (cur == null) cur = this; }
         protected virtual void OnEnable() { if (cur == null) cur = this; }
         protected virtual void OnDisable() { if (cur == this) cur = null; }
-        public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
-        public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
-        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
-        {
-            if (selecting || this.selected == selected) return; selecting = true;
-            try { ExecuteEvents.Execute(this.selected, pointer, ExecuteEvents.deselectHandler); this.selected = selected; ExecuteEvents.Execute(selected, pointer, ExecuteEvents.selectHandler); }
-            finally { selecting = false; }
-        }
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
@@ -520,28 +463,18 @@ namespace UnityEngine.EventSystems
             foreach (var r in casters) r.Raycast(eventData, raycastResults);
             for (int i = 0; i < raycastResults.Count; i++) { var x = raycastResults[i]; x.index = i; raycastResults[i] = x; }
         }
-        public bool IsPointerOverGameObject() => IsPointerOverGameObject(PointerInputModule.kMouseLeftId);
-        public bool IsPointerOverGameObject(int pointerId)
-        {
-            var m = currentInputModule; if (m != null) return m.IsPointerOverGameObject(pointerId);
-            var l = new List<RaycastResult>(); RaycastAll(new PointerEventData(this) { position = Input.mousePosition }, l); return l.Count > 0;
-        }
     }
     public interface IEventSystemHandler { }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public interface IDropHandler : IEventSystemHandler { void OnDrop(PointerEventData eventData); }
-    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
-    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
     public static class ExecuteEvents
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
         public static T ValidateEventData<T>(BaseEventData data) where T : class => data as T ?? throw new ArgumentException("Invalid type: " + data.GetType() + " passed to event expecting " + typeof(T));
         public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick(ValidateEventData<PointerEventData>(d));
         public static EventFunction<IDropHandler> dropHandler { get; } = (h, d) => h.OnDrop(ValidateEventData<PointerEventData>(d));
-        public static EventFunction<ISelectHandler> selectHandler { get; } = (h, d) => h.OnSelect(d);
-        public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, d) => h.OnDeselect(d);
         static List<T> Handlers<T>(GameObject go) where T : IEventSystemHandler
             => go == null || !go.activeInHierarchy ? new List<T>() : go.GetComponents<Component>().Where(c => c is T && (!(c is Behaviour b) || b.isActiveAndEnabled)).Cast<T>().ToList();
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
@@ -572,7 +505,7 @@ namespace UnityEngine.PostProcessing
     {
         public enum Tonemapper { None, Neutral }
         [Serializable] public struct TonemappingSettings { public Tonemapper tonemapper; public float neutralBlackIn, neutralWhiteIn, neutralWhiteLevel, neutralWhiteClip; public static TonemappingSettings defaultSettings => new TonemappingSettings { tonemapper = Tonemapper.Neutral, neutralBlackIn = 0.02f, neutralWhiteIn = 10f, neutralWhiteLevel = 5.3f, neutralWhiteClip = 10f }; }
-        [Serializable] public struct BasicSettings { public float tint, saturation, contrast; public static BasicSettings defaultSettings => new BasicSettings { saturation = 1f, contrast = 1f }; }
+        [Serializable] public struct BasicSettings { public float saturation, contrast; public static BasicSettings defaultSettings => new BasicSettings { saturation = 1f, contrast = 1f }; }
         [Serializable] public struct ChannelMixerSettings { public Vector3 red, green, blue; public static ChannelMixerSettings defaultSettings => new ChannelMixerSettings { red = new Vector3(1f, 0f, 0f), green = new Vector3(0f, 1f, 0f), blue = new Vector3(0f, 0f, 1f) }; }
         [Serializable] public struct Settings { public TonemappingSettings tonemapping; public BasicSettings basic; public ChannelMixerSettings channelMixer; public static Settings defaultSettings => new Settings { tonemapping = TonemappingSettings.defaultSettings, basic = BasicSettings.defaultSettings, channelMixer = ChannelMixerSettings.defaultSettings }; }
         Settings s = Settings.defaultSettings;
@@ -592,7 +525,7 @@ namespace UnityEngine.PostProcessing
     public class VignetteModel : PostProcessingModel
     {
         public enum Mode { Classic, Masked }
-        [Serializable] public struct Settings { public Mode mode; public Color color; public Vector2 center; public float intensity, smoothness, roundness, opacity; public bool rounded; public static Settings defaultSettings => new Settings { color = new Color(0f, 0f, 0f, 1f), center = new Vector2(0.5f, 0.5f), intensity = 0.45f, smoothness = 0.2f, roundness = 1f, opacity = 1f }; }
+        [Serializable] public struct Settings { public Mode mode; public Color color; public Vector2 center; public float intensity, smoothness, roundness, opacity; public static Settings defaultSettings => new Settings { color = new Color(0f, 0f, 0f, 1f), center = new Vector2(0.5f, 0.5f), intensity = 0.45f, smoothness = 0.2f, roundness = 1f, opacity = 1f }; }
         public Settings settings { get; set; } = Settings.defaultSettings;
         public override void Reset() => settings = Settings.defaultSettings;
     }
@@ -620,7 +553,6 @@ namespace UnityEngine.PostProcessing
             owner = this;
         }
         public ColorGradingModel colorGrading { get { Own(); return cg; } set { Own(); cg = value; } }
-        public BloomModel bloom { get { Own(); return bl; } set { Own(); bl = value; } }
     }
     public class PostProcessingBehaviour : MonoBehaviour
     {
@@ -639,5 +571,5 @@ namespace UnityEngine.Rendering.PostProcessing
         public bool active { get; set; } = true;
         public BoolParameter enabled = new BoolParameter { value = false, overrideState = true };
     }
-    public sealed class Bloom : PostProcessEffectSettings { public FloatParameter intensity = new FloatParameter(), threshold = new FloatParameter { value = 1f }; public ColorParameter color = new ColorParameter { value = Color.white }; }
+    public sealed class Bloom : PostProcessEffectSettings { public FloatParameter intensity = new FloatParameter(); public ColorParameter color = new ColorParameter { value = Color.white }; }
 }
