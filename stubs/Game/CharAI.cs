@@ -17,7 +17,7 @@ public class BaseAI : MonoBehaviour
     protected Character m_character;
     protected ZNetView m_nview;
     protected Rigidbody m_body;
-    protected bool m_alerted, m_huntPlayer;
+    protected bool m_alerted;
     protected float m_timeSinceHurt = 99999f, m_randomMoveUpdateTimer;
     protected Vector3 m_randomMoveTarget, m_spawnPoint;
     protected virtual void Awake()
@@ -25,7 +25,7 @@ public class BaseAI : MonoBehaviour
         s_instances.Add(this);
         m_character = GetComponent<Character>(); m_nview = GetComponent<ZNetView>(); m_body = GetComponent<Rigidbody>();
         m_spawnPoint = transform.position; m_randomMoveTarget = m_spawnPoint;
-        if (m_nview && m_nview.IsValid()) { m_alerted = m_nview.GetZDO().GetBool("alert", false); m_huntPlayer = m_nview.GetZDO().GetBool("huntplayer", false); }
+        if (m_nview && m_nview.IsValid()) { m_alerted = m_nview.GetZDO().GetBool("alert", false); }
     }
     protected virtual void OnDestroy() => s_instances.Remove(this);
     protected bool IsOwnerView() => !m_nview || !m_nview.IsValid() || m_nview.IsOwner();
@@ -117,7 +117,6 @@ public class MonsterAI : BaseAI
     public EffectList m_wakeupEffects = new EffectList();
     Character m_targetCreature;
     float m_updateTargetTimer, m_updateWeaponTimer;
-    string m_aiStatus = "";
     protected override void Awake()
     {
         base.Awake();
@@ -149,7 +148,7 @@ public class MonsterAI : BaseAI
             StopMoving();
             var near = FindEnemy();
             if (near && Vector3.Distance(near.transform.position, transform.position) < m_wakeupRange) Wakeup();
-            m_aiStatus = "sleeping"; return true;
+            return true;
         }
         m_updateTargetTimer -= dt;
         if (m_updateTargetTimer <= 0f)
@@ -162,8 +161,8 @@ public class MonsterAI : BaseAI
         }
         if (!m_targetCreature)
         {
-            if (m_follow) { m_aiStatus = "follow"; Follow(m_follow, dt); }
-            else { m_aiStatus = "idle"; RandomMovement(dt); }
+            if (m_follow) { Follow(m_follow, dt); }
+            else { RandomMovement(dt); }
             return true;
         }
         var humanoid = m_character as Humanoid;
@@ -171,8 +170,8 @@ public class MonsterAI : BaseAI
         float range = weapon != null ? weapon.m_shared.m_aiAttackRange : 2f;
         float dist = Vector3.Distance(m_targetCreature.transform.position, transform.position) - m_targetCreature.GetRadius();
         LookAt(m_targetCreature.GetCenterPoint());
-        if (dist > range) { m_aiStatus = "chase"; MoveTo(dt, m_targetCreature.transform.position, range * .8f, true); return true; }
-        StopMoving(); m_aiStatus = "attack";
+        if (dist > range) { MoveTo(dt, m_targetCreature.transform.position, range * .8f, true); return true; }
+        StopMoving();
         m_updateWeaponTimer -= dt;
         if (humanoid && m_updateWeaponTimer <= 0f && !humanoid.InAttack() && IsLookingAt(m_targetCreature.transform.position, 30f))
         {

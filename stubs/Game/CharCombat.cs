@@ -225,10 +225,10 @@ public class Projectile : MonoBehaviour, IProjectile
     public OnProjectileHit m_onHit;
     Character m_owner;
     int m_bounceCount;
-    Vector3 m_vel, m_startPoint;
+    Vector3 m_vel;
     HitData m_originalHitData;
     ItemDrop.ItemData m_weapon, m_ammo;
-    bool m_didHit, m_stopped;
+    bool m_stopped;
     float m_lifetime;
     ZNetView m_nview;
     void Awake()
@@ -238,7 +238,7 @@ public class Projectile : MonoBehaviour, IProjectile
     }
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
-        m_owner = owner; m_vel = velocity; m_startPoint = transform.position; m_weapon = item; m_ammo = ammo; m_lifetime = 0f;
+        m_owner = owner; m_vel = velocity; m_weapon = item; m_ammo = ammo; m_lifetime = 0f;
         if (hitNoise >= 0f) m_hitNoise = hitNoise;
         if (hitData != null)
         {
@@ -304,7 +304,6 @@ public class Projectile : MonoBehaviour, IProjectile
             m_vel = dir * m_vel.magnitude * m_bouncePower; transform.position = point + normal * .05f;
             return;
         }
-        m_didHit = true;
         if (m_aoe > 0f && canDamage) DoAOE(point);
         else if (canDamage && target) DamageTarget(target, point);
         (water ? m_hitWaterEffects : m_hitEffects).Create(point, Quaternion.identity);

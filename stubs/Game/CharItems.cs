@@ -14,11 +14,11 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         [Serializable]
         public class SharedData
         {
-            public string m_name = "", m_description = "";
+            public string m_name = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1, m_maxQuality = 1, m_toolTier;
-            public float m_weight = 1f, m_food, m_foodStamina, m_foodBurnTime, m_foodRegen, m_armor = 10f, m_armorPerLevel = 1f,
+            public float m_weight = 1f, m_food, m_foodStamina, m_armor = 10f, m_armorPerLevel = 1f,
                 m_blockPower = 10f, m_blockPowerPerLevel,
                 m_attackForce = 30f, m_backstabBonus = 4f, m_aiAttackRange = 2f, m_aiAttackRangeMin, m_aiAttackInterval = 2f, m_aiAttackMaxAngle = 5f, m_attackDuration = .6f;
             public bool m_teleportable = true, m_dodgeable, m_blockable;
@@ -121,11 +121,10 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 public class Inventory
 {
     readonly string m_name;
-    readonly Sprite m_bkg;
     readonly int m_width, m_height;
     List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
+    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
     public string GetName() => m_name;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;

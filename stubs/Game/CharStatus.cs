@@ -11,14 +11,13 @@ public class StatusEffect : ScriptableObject
     public string m_name = "", m_tooltip = "", m_startMessage = "", m_stopMessage = "", m_repeatMessage = "";
     public Sprite m_icon;
     public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft, m_stopMessageType = MessageHud.MessageType.TopLeft, m_repeatMessageType = MessageHud.MessageType.TopLeft;
-    public float m_repeatInterval, m_cooldown, m_ttl;
+    public float m_repeatInterval, m_ttl;
     public StatusAttribute m_attributes;
     public EffectList m_startEffects = new EffectList(), m_stopEffects = new EffectList();
     [NonSerialized] public float m_time;
     protected Character m_character;
     protected bool m_stopped;
     protected float m_msgTimer;
-    protected int m_level;
     protected GameObject[] m_startEffectInstances = new GameObject[0];
     public StatusEffect Clone() { var c = Instantiate(this); c.name = name; return c; }
     public int NameHash() => name.GetStableHashCode();
@@ -31,7 +30,7 @@ public class StatusEffect : ScriptableObject
         TriggerStartEffects();
     }
     public virtual void SetAttacker(Character attacker) { }
-    public virtual void SetLevel(int itemLevel, float skillLevel) { m_level = itemLevel; }
+    public virtual void SetLevel(int itemLevel, float skillLevel) { }
     public virtual void UpdateStatusEffect(float dt)
     {
         m_time += dt;

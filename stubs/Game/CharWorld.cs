@@ -65,7 +65,7 @@ public class TreeBase : MonoBehaviour, IDestructible
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
     public EffectList m_destroyedEffect = new EffectList(), m_hitEffect = new EffectList(), m_respawnEffect = new EffectList();
-    public GameObject m_trunk, m_stubPrefab, m_logPrefab;
+    public GameObject m_stubPrefab, m_logPrefab;
     public Transform m_logSpawnPoint;
     float m_localHealth = -1f; bool m_dead;
     public DestructibleType GetDestructibleType() => DestructibleType.Tree;
@@ -149,7 +149,6 @@ public class WearNTear : MonoBehaviour, IDestructible
 {
     public enum MaterialType { Wood, Stone, Ancient }
     public float m_health = 100f;
-    public MaterialType m_materialType;
     public HitData.DamageModifiers m_damages;
     public EffectList m_destroyedEffect = new EffectList(), m_hitEffect = new EffectList();
     public Action m_onDestroyed, m_onDamaged;

@@ -38,14 +38,13 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
     protected BaseAI m_baseAI;
     protected SEMan m_seman;
     protected Collider m_collider, m_lastGroundCollider;
-    protected Vector3 m_currentVel, m_moveDir, m_lookDir = Vector3.forward, m_pushForce, m_lastGroundNormal = Vector3.up, m_lastGroundPoint;
+    protected Vector3 m_currentVel, m_moveDir, m_lookDir = Vector3.forward, m_pushForce;
     protected Quaternion m_lookYaw = Quaternion.identity;
-    protected float m_lastGroundTouch, m_jumpTimer, m_maxAirAltitude = -10000f, m_swimTimer = 999f, m_liquidLevel = -10000f, m_cashedInLiquidDepth, m_standUp, m_staggerDamage, m_staggerTimer, m_lookTransitionTime;
+    protected float m_lastGroundTouch, m_jumpTimer, m_maxAirAltitude = -10000f, m_swimTimer = 999f, m_liquidLevel = -10000f, m_cashedInLiquidDepth, m_standUp, m_staggerDamage, m_staggerTimer;
     protected LiquidType m_liquidType = LiquidType.Water;
-    protected bool m_run, m_walk, m_crouchToggled, m_groundContact, m_dead, m_godMode, m_ghostMode, m_tamed, m_inWater, m_flyUp, m_flyDown;
+    protected bool m_run, m_walk, m_crouchToggled, m_groundContact, m_dead, m_godMode, m_ghostMode, m_tamed, m_flyUp, m_flyDown;
     protected float m_stamina = 100f, m_staminaRegenTimer, m_localHealth = -1f, m_localMaxHealth = -1f;
     protected int m_level = 1;
-    protected HitData m_lastHit;
 
     // ---- registry and lifecycle ----
     protected virtual void Awake()
@@ -109,7 +108,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
     public void SetLookDir(Vector3 dir, float transitionTime = 0f)
     {
         if (dir.sqrMagnitude < 1e-6f) return;
-        m_lookDir = dir.normalized; m_lookTransitionTime = transitionTime;
+        m_lookDir = dir.normalized;
         Vector3 flat = new Vector3(m_lookDir.x, 0f, m_lookDir.z); if (flat.sqrMagnitude > 1e-6f) m_lookYaw = Quaternion.LookRotation(flat);
     }
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
@@ -151,7 +150,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
         if (hit.m_dodgeable && IsDodgeInvincible()) return;
         Character attacker = hit.GetAttacker();
         if (IsPlayer() && attacker && attacker.IsPlayer() && !hit.m_ignorePVP && (!IsPVPEnabled() || !attacker.IsPVPEnabled()) && attacker != this) return;
-        m_lastHit = hit;
         GetSEMan().OnDamaged(hit, attacker);
         if (this is Humanoid h && hit.m_blockable && h.BlockAttack(hit, attacker)) return;
         if (m_baseAI && attacker) m_baseAI.OnDamaged(hit.GetTotalDamage(), attacker);
@@ -231,7 +229,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
     public void UpdateWater(float dt)
     {
         m_swimTimer += dt;
-        m_inWater = m_cashedInLiquidDepth > 0f;
         if (m_canSwim && m_cashedInLiquidDepth > m_swimDepth) m_swimTimer = 0f;
         if (m_zanim && IsOwner()) m_zanim.SetBool(s_inWater, IsSwimming());
     }
@@ -260,7 +257,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
         else if (grounded && vel.y <= .01f)
         {
             if (!m_groundContact) Landed(pos);
-            m_groundContact = true; m_lastGroundTouch = 0f; m_lastGroundCollider = ground.collider; m_lastGroundNormal = ground.normal; m_lastGroundPoint = ground.point;
+            m_groundContact = true; m_lastGroundTouch = 0f; m_lastGroundCollider = ground.collider;
             pos.y = ground.point.y; transform.position = pos; vel.y = 0f; m_maxAirAltitude = pos.y;
         }
         else
@@ -310,7 +307,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
         ProbeGround(pos, out bool grounded, out RaycastHit ground);
         if (!grounded) return;
         if (!m_groundContact) Landed(pos);
-        m_groundContact = true; m_lastGroundTouch = 0f; m_lastGroundCollider = ground.collider; m_lastGroundNormal = ground.normal; m_lastGroundPoint = ground.point;
+        m_groundContact = true; m_lastGroundTouch = 0f; m_lastGroundCollider = ground.collider;
         pos.y = ground.point.y; transform.position = pos; m_maxAirAltitude = pos.y; m_currentVel.y = 0f;
         if (m_body && !m_body.isKinematic && m_body.linearVelocity.y < 0f) m_body.linearVelocity = new Vector3(m_body.linearVelocity.x, 0f, m_body.linearVelocity.z);
     }
@@ -546,18 +543,16 @@ public class Player : Humanoid
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     int m_placeRayMask, m_placeGroundRayMask, m_removeRayMask, m_interactMask;
     float m_queuedAttackTimer, m_queuedSecondAttackTimer, m_dodgeTimer, m_teleportTimer;
-    bool m_autoRun, m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_blockHold, m_pvp, m_teleporting, m_inCutscene;
+    bool m_autoRun, m_attack, m_secondaryAttack, m_pvp, m_teleporting, m_inCutscene;
     GameObject m_hovering;
     Character m_hoveringCreature;
     long m_playerID;
     string m_playerName = "Player";
-    Skills m_skills;
     public Player() { m_faction = Faction.Players; m_health = 100f; m_name = "Human"; m_jumpForce = 8f; m_speed = 4f; m_runSpeed = 7f; m_swimDepth = 1.3f; }
     protected override void Awake()
     {
         base.Awake();
         s_players.Add(this);
-        m_skills = GetComponent<Skills>();
         m_stamina = GetMaxStamina();
         int Mask(params string[] names) => LayerMask.GetMask(names);
         if (s_attackMask == 0) s_attackMask = Mask("Default", "static_solid", "Default_small", "piece", "terrain", "character", "character_net", "character_ghost", "hitbox", "character_noenv", "vehicle");
@@ -635,8 +630,8 @@ public class Player : Humanoid
         Vector3 world = m_lookYaw * movedir; world.y = 0f; if (world.sqrMagnitude > 1f) world.Normalize();
         m_moveDir = CanMove() ? world : Vector3.zero;
         if (m_moveDir.sqrMagnitude > .01f && InEmote()) StopEmote();
-        m_run = run; m_blocking = blockHold || block; m_blockHold = blockHold;
-        m_attack = attack; m_attackHold = attackHold; m_secondaryAttack = secondaryAttack; m_secondaryAttackHold = secondaryAttackHold;
+        m_run = run; m_blocking = blockHold || block;
+        m_attack = attack; m_secondaryAttack = secondaryAttack;
         if (crouch) m_crouchToggled = !m_crouchToggled;
         if (dodge && IsOnGround() && HaveStamina(m_dodgeStaminaUsage)) { UseStamina(m_dodgeStaminaUsage); m_dodgeTimer = .5f; }
         if (jump) Jump();
@@ -785,14 +780,13 @@ public class VisEquipment : MonoBehaviour
 {
     public SkinnedMeshRenderer m_bodyModel;
     public Transform m_leftHand, m_rightHand;
-    public bool m_isPlayer;
-    public string m_rightItem = "", m_leftItem = "", m_chestItem = "", m_legItem = "", m_helmetItem = "";
+    public string m_rightItem = "", m_leftItem = "";
     readonly Dictionary<string, GameObject> m_instances = new Dictionary<string, GameObject>();
     void Awake() { if (!m_bodyModel) m_bodyModel = GetComponentInChildren<SkinnedMeshRenderer>(true); }
     public void SetItems(Humanoid h)
     {
         string Name(ItemDrop.ItemData i) => i?.m_dropPrefab ? i.m_dropPrefab.name : "";
-        m_rightItem = Name(h.m_rightItem); m_leftItem = Name(h.m_leftItem); m_chestItem = Name(h.m_chestItem); m_legItem = Name(h.m_legItem); m_helmetItem = Name(h.m_helmetItem);
+        m_rightItem = Name(h.m_rightItem); m_leftItem = Name(h.m_leftItem);
         Attach("right", h.m_rightItem, m_rightHand); Attach("left", h.m_leftItem, m_leftHand);
     }
     void Attach(string slot, ItemDrop.ItemData item, Transform hand)
@@ -812,7 +806,6 @@ public class FootStep : MonoBehaviour
     public enum MotionType { Jog = 1, Run = 2, Swimming = 16, Land = 32, Walk = 64 }
     [Serializable] public class StepEffect { public string m_name = ""; public MotionType m_motionType = MotionType.Jog; public GroundMaterial m_material = GroundMaterial.Default; public GameObject[] m_effectPrefabs = new GameObject[0]; }
     public List<StepEffect> m_effects = new List<StepEffect>();
-    public Transform[] m_feet = new Transform[0];
     Character m_character;
     float m_distance;
     void Awake() { m_character = GetComponent<Character>(); }

@@ -63,11 +63,11 @@ public static class Utils
 
 public class World
 {
-    public string m_name = "", m_seedName = ""; public int m_seed; public double m_netTime;
+    public string m_name = "", m_seedName = ""; public double m_netTime;
     public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
     static readonly Dictionary<string, World> s_loaded = new Dictionary<string, World>();
     public World() { }
-    public World(string name, string seedName) { m_name = name; m_seedName = seedName; m_seed = seedName.GetStableHashCode(); }
+    public World(string name, string seedName) { m_name = name; m_seedName = seedName; }
     public string GetPath() => Path.Combine(Utils.GetSaveDataPath(m_fileSource), "worlds_local", m_name + ".fwl");
     // Finds the world by name, from memory or its .fwl file, or creates and saves a new one.
     public static World GetCreateWorld(string name, FileHelpers.FileSource source)
@@ -79,7 +79,7 @@ public class World
             foreach (var line in File.ReadAllLines(path))
             {
                 int i = line.IndexOf('='); if (i < 0) continue; string k = line.Substring(0, i), v = line.Substring(i + 1);
-                if (k == "seedName") { w.m_seedName = v; w.m_seed = v.GetStableHashCode(); }
+                if (k == "seedName") { w.m_seedName = v; }
                 else if (k == "netTime") w.m_netTime = double.Parse(v, System.Globalization.CultureInfo.InvariantCulture);
             }
         else w.SaveWorldMetaData();
@@ -192,7 +192,6 @@ public class FejdStartup : MonoBehaviour
     public static FejdStartup instance;
     static readonly List<GameObject> s_mainScene = new List<GameObject>();
     static GameObject s_menuRoot;
-    public bool m_menuReady;
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
     // The main menu comes up: the game's data (ObjectDB, ZNetScene with its prefabs) and the menu's own screens exist from here on.
@@ -201,7 +200,6 @@ public class FejdStartup : MonoBehaviour
     {
         instance = this;
         SetupObjectDB();
-        m_menuReady = true;
         System.Console.WriteLine("Main menu: type /play to enter a world.");
     }
     public static void SetupObjectDB()
@@ -333,7 +331,6 @@ public class Heightmap : MonoBehaviour
 {
     [Flags] public enum Biome { None = 0, Meadows = 1, Mountain = 4, BlackForest = 8, Plains = 16, Ocean = 256, All = 895 }
     public static readonly List<Heightmap> Instances = new List<Heightmap>();
-    public int m_width = 64;
     void Awake() { Instances.Add(this); }
     void OnDestroy() { Instances.Remove(this); }
 }
@@ -386,7 +383,7 @@ public class ZoneSystem : MonoBehaviour
     {
         instance = this; m_waterLevel = WorldGenerator.WaterLevel;
         m_zonePrefab = WorldPrefabs.ZonePrefab; m_vegetation = WorldPrefabs.Vegetation.ToList(); m_locations = WorldPrefabs.Locations.ToList();
-        m_terrain = Physics.Ground; if (!m_terrain.GetComponent<Heightmap>()) m_terrain.AddComponent<Heightmap>().m_width = 100000;
+        m_terrain = Physics.Ground; if (!m_terrain.GetComponent<Heightmap>()) m_terrain.AddComponent<Heightmap>();
         // The physics ground follows the terrain, so the coast slopes down into the sea.
         Physics.groundHeight = WorldGenerator.GetTerrainHeight;
         m_sea = new GameObject("Water"); m_sea.transform.SetParent(transform, false);

@@ -164,7 +164,7 @@ public static class VanillaContent
         var poison = SE<SE_Poison>("Poison", "$se_poison_name", new Color(.4f, .8f, .2f), 5f, FxScaled("vfx_Poison"));
         SE<SE_Stats>("Lightning", "$se_lightning_name", new Color(.7f, .8f, 1f), 2f, FxScaled("fx_Lightning"));
         var slow = SE<SE_Stats>("SlowFall", "$se_slowfall_name", new Color(.9f, .9f, 1f), 0f); slow.m_maxMaxFallSpeed = 5f; slow.m_fallDamageModifier = -1f;
-        var yag = SE<SE_Stats>("GP_Yagluth", "$se_yagluth_name", new Color(.8f, .3f, .1f), 300f); yag.m_cooldown = 1200f;
+        var yag = SE<SE_Stats>("GP_Yagluth", "$se_yagluth_name", new Color(.8f, .3f, .1f), 300f);
         SE<SE_Stats>("Wet", "$se_wet_name", new Color(.3f, .5f, 1f), 120f, FxScaled("vfx_Wet"));
         var heal = SE<SE_Stats>("SE_Greydwarf_shaman_heal", "$se_shamanheal_name", new Color(.5f, 1f, .5f), 5f); heal.m_ttl = 4f; heal.m_healthOverTime = 20f; heal.m_healthOverTimeDuration = 4f; heal.m_healthOverTimeInterval = 1f;
         foreach (var n in new[] { "Rested", "Cold", "Freezing", "Smoked", "Tared", "Resting", "Shelter", "CampFire", "Encumbered" }) SE<SE_Stats>(n, "$se_" + n.ToLowerInvariant() + "_name", Color.gray, 0f);
@@ -189,7 +189,7 @@ public static class VanillaContent
         var shield = Shared(Item("ShieldWood", IT.Shield, "$item_shield_wood", 1, 4f)); shield.m_blockPower = 10f; shield.m_skillType = Skills.SkillType.Blocking;
         var cape = Shared(Item("CapeFeather", IT.Shoulder, "$item_cape_feather", 1, 2f)); cape.m_equipStatusEffect = StatusEffects.First(s => s.name == "SlowFall");
         foreach (var (n, hp, st) in new[] { ("LoxPie", 80f, 40f), ("Bread", 23f, 70f), ("BloodPudding", 25f, 75f) })
-        { var f = Shared(Item(n, IT.Consumable, "$item_" + n.ToLowerInvariant(), 10, 1f)); f.m_food = hp; f.m_foodStamina = st; f.m_foodBurnTime = 1800f; f.m_foodRegen = 4f; }
+        { var f = Shared(Item(n, IT.Consumable, "$item_" + n.ToLowerInvariant(), 10, 1f)); f.m_food = hp; f.m_foodStamina = st; }
         foreach (var (n, fx) in new[] { ("SledgeIron", "vfx_sledge_iron_hit"), ("SledgeStagbreaker", "vfx_sledge_hit") })
         {
             var s = Shared(Item(n, IT.TwoHandedWeapon, "$item_" + n.ToLowerInvariant(), 1, 4f)); s.m_damages.m_blunt = 50f; s.m_skillType = Skills.SkillType.Clubs; s.m_toolTier = 2;
@@ -356,8 +356,8 @@ public static class VanillaContent
         var bones = Skeleton(Node(visual, "Armature"), 1.8f);
         var body = Skin(visual, "body", bones, Box("player_body", new Vector3(.5f, 1.8f, .3f), new Vector3(0, .9f, 0)), Mat("PlayerSkin", "Custom/Player"));
         Node(go, "EyePos").transform.localPosition = new Vector3(0, 1.7f, .1f);
-        var vis = go.AddComponent<VisEquipment>(); vis.m_bodyModel = body; vis.m_isPlayer = true; vis.m_rightHand = bones.First(b => b.name == "RightHand"); vis.m_leftHand = bones.First(b => b.name == "LeftHand");
-        var steps = go.AddComponent<FootStep>(); steps.m_feet = bones.Where(b => b.name.EndsWith("Foot")).ToArray();
+        var vis = go.AddComponent<VisEquipment>(); vis.m_bodyModel = body; vis.m_rightHand = bones.First(b => b.name == "RightHand"); vis.m_leftHand = bones.First(b => b.name == "LeftHand");
+        var steps = go.AddComponent<FootStep>();
         steps.m_effects.Add(new FootStep.StepEffect { m_name = "water", m_motionType = FootStep.MotionType.Jog | FootStep.MotionType.Run | FootStep.MotionType.Swimming, m_material = FootStep.GroundMaterial.Water, m_effectPrefabs = new[] { Get("sfx_footstep_water"), Get("vfx_footstep_water") } });
         var p = go.AddComponent<Player>(); p.m_waterEffects = Fx("vfx_water_surface"); p.m_jumpEffects = Fx("sfx_land");
         go.AddComponent<PlayerController>();
@@ -379,12 +379,12 @@ public static class VanillaContent
         tl.m_hitEffect = Fx("vfx_SawDust", "sfx_wood_hit"); tl.m_destroyedEffect = Fx("vfx_tree_fall");
         var stubGo = Static(stub, new Vector3(.7f, .5f, .7f), "beech_bark", "Custom/Vegetation"); Breakable(stubGo, 40f, 0, DestructibleType.Tree).m_hitEffect = Fx("vfx_SawDust", "sfx_wood_hit");
         var tree = Static(name, new Vector3(.7f, 8f, .7f), "beech_bark", "Custom/Vegetation"); Model(tree, "leaves", Box(name + "_leaves", new Vector3(4f, 3f, 4f), new Vector3(0, 7f, 0)), Mat("beech_leaf", "Custom/Vegetation"));
-        var tb = tree.AddComponent<TreeBase>(); tb.m_health = health; tb.m_logPrefab = logGo; tb.m_stubPrefab = stubGo; tb.m_trunk = tree.transform.Find("model").gameObject;
+        var tb = tree.AddComponent<TreeBase>(); tb.m_health = health; tb.m_logPrefab = logGo; tb.m_stubPrefab = stubGo;
         tb.m_hitEffect = Fx("vfx_SawDust", "sfx_tree_hit"); tb.m_destroyedEffect = Fx("vfx_tree_fall");
     }
     static Piece Building(string name, Vector3 size, string material, float health, WearNTear.MaterialType type, string place = "vfx_Place_wood")
     {
-        var go = Static(name, size, material, "Custom/Piece", "piece"); var w = go.AddComponent<WearNTear>(); w.m_health = health; w.m_materialType = type;
+        var go = Static(name, size, material, "Custom/Piece", "piece"); var w = go.AddComponent<WearNTear>(); w.m_health = health;
         w.m_hitEffect = Fx("vfx_SawDust", "sfx_wood_hit"); w.m_destroyedEffect = Fx("vfx_RockDestroyed");
         var p = go.AddComponent<Piece>(); p.m_name = "$piece_" + name; p.m_placeEffect = Fx(place); return p;
     }

@@ -12,14 +12,14 @@ public class ZInput
 {
     public static ZInput instance = new ZInput();
     // Button state set by the host (key presses) and read by the game: a press counts as "down" for the frame it is first seen.
-    class State { public bool held; public int downFrame = -10, upFrame = -10, downSeen = -1, upSeen = -1; }
+    class State { public bool held; public int downFrame = -10, downSeen = -1; }
     static readonly Dictionary<string, State> s_buttons = new Dictionary<string, State>(StringComparer.OrdinalIgnoreCase);
     public static Vector2 s_mouseDelta, s_joyLeftStick; public static float s_joyRightStickX, s_joyRightStickY; public static bool s_mouseActive = true;
     static State Get(string name) { if (!s_buttons.TryGetValue(name, out var s)) s_buttons[name] = s = new State(); return s; }
     public static void SetButton(string name, bool down)
     {
         var s = Get(name); if (s.held == down) return; s.held = down;
-        if (down) { s.downFrame = Time.frameCount; s.downSeen = -1; } else { s.upFrame = Time.frameCount; s.upSeen = -1; }
+        if (down) { s.downFrame = Time.frameCount; s.downSeen = -1; }
     }
     static bool Edge(ref int seen, int frame)
     {
@@ -181,14 +181,14 @@ public class HotkeyBar : MonoBehaviour
 public class Hud : MonoBehaviour
 {
     public static Hud instance;
-    public GameObject m_rootObject; public bool m_userHidden; public HotkeyBar m_hotKeyBar;
+    public GameObject m_rootObject; public bool m_userHidden;
     void Awake()
     {
         instance = this;
         m_rootObject = new GameObject("hudroot", typeof(RectTransform)); m_rootObject.transform.SetParent(transform, false);
         var bar = new GameObject("HotKeyBar", typeof(RectTransform)); bar.transform.SetParent(m_rootObject.transform, false);
         ((RectTransform)bar.transform).anchoredPosition = new Vector2(70f, -70f);
-        m_hotKeyBar = bar.AddComponent<HotkeyBar>();
+        bar.AddComponent<HotkeyBar>();
     }
     void OnDestroy() { if (instance == this) instance = null; }
     void Update() { bool show = !m_userHidden; if (m_rootObject.activeSelf != show) m_rootObject.SetActive(show); }
@@ -218,7 +218,7 @@ public class InventoryGui : MonoBehaviour
     public Container m_currentContainer; public bool m_firstContainerUpdate = true;
     public ItemDrop.ItemData m_dragItem; public Inventory m_dragInventory; public int m_dragAmount = 1;
     public RectTransform m_player, m_container; public InventoryGrid m_playerGrid, m_containerGrid;
-    public int m_activeGroup = 1; public Button m_takeAllButton, m_stackAllButton;
+    public Button m_takeAllButton, m_stackAllButton;
     internal int m_escapeFrame = -1; // the frame Escape closed this screen: that press opens no menu
     bool m_visible;
     void Awake()
@@ -241,7 +241,7 @@ public class InventoryGui : MonoBehaviour
     public bool IsContainerOpen() => m_currentContainer != null;
     public void Show(Container container, int activeGroup = 1)
     {
-        m_visible = true; m_activeGroup = activeGroup;
+        m_visible = true;
         if (Player.m_localPlayer) m_playerGrid.UpdateInventory(Player.m_localPlayer.GetInventory(), Player.m_localPlayer, m_dragItem);
         if (container != m_currentContainer) { CloseContainer(); m_currentContainer = container; m_firstContainerUpdate = true; }
         if (m_currentContainer) { m_currentContainer.SetInUse(true); m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), null, m_dragItem); }
@@ -277,7 +277,7 @@ public class EnemyHud : MonoBehaviour
     public static EnemyHud instance;
     public class HudData
     {
-        public Character m_character; public GameObject m_gui; public Text m_name; public float m_health, m_maxHealth;
+        public Character m_character; public GameObject m_gui; public Text m_name;
     }
     public float m_maxShowDistance = 30f;
     public GameObject m_hudRoot;
@@ -301,7 +301,6 @@ public class EnemyHud : MonoBehaviour
             HudData hud = pair.Value; Character c = hud.m_character;
             if (!player || !c || c.IsDead() || Vector3.Distance(c.transform.position, player.transform.position) > m_maxShowDistance)
             { if (hud.m_gui) Destroy(hud.m_gui); m_huds.Remove(pair.Key); continue; }
-            hud.m_health = c.GetHealth(); hud.m_maxHealth = c.GetMaxHealth();
             hud.m_name.text = Localization.instance.Localize(c.m_name);
         }
     }

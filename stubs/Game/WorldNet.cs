@@ -109,7 +109,7 @@ public class ZDO
 {
     public ZDOID m_uid;
     long m_owner; int m_prefab; Vector3 m_position; Quaternion m_rotation = Quaternion.identity;
-    public bool Persistent = true; public uint DataRevision, OwnerRevision;
+    public uint DataRevision, OwnerRevision;
     readonly Dictionary<int, float> m_floats = new Dictionary<int, float>(); readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     readonly Dictionary<int, long> m_longs = new Dictionary<int, long>(); readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     readonly Dictionary<int, Vector3> m_vecs = new Dictionary<int, Vector3>(); readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
@@ -199,14 +199,14 @@ public class ZDOMan
 
 public class ZNetPeer
 {
-    public long m_uid; public string m_playerName = ""; public bool m_server;
-    public ZNetPeer(long uid, string name) { m_uid = uid; m_playerName = name; }
+    public long m_uid; public bool m_server;
+    public ZNetPeer(long uid, string name) { m_uid = uid; }
 }
 
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
-    public static World m_world; public static bool m_isServer = true, m_openServer, m_publicServer; public static string m_serverName = "", m_serverPassword = "";
+    public static World m_world; public static bool m_isServer = true, m_openServer;
     public double m_netTime = 1560.0;
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public ZDOMan m_zdoMan; public ZRoutedRpc m_routedRpc;
@@ -218,7 +218,7 @@ public class ZNet : MonoBehaviour
     void Update() { m_netTime += Time.deltaTime; if (m_world != null) m_world.m_netTime = m_netTime; }
     void OnDestroy() { if (instance == this) { instance = null; if (ZRoutedRpc.instance == m_routedRpc) ZRoutedRpc.instance = null; if (ZDOMan.instance == m_zdoMan) ZDOMan.instance = null; } }
     public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
-    { m_isServer = server; m_openServer = openServer; m_publicServer = publicServer; m_serverName = serverName; m_serverPassword = password; m_world = world; }
+    { m_isServer = server; m_openServer = openServer; m_world = world; }
     public static void ResetServerHost() { m_isServer = true; }
     public bool IsServer() => m_isServer;
     public static bool IsSinglePlayer => m_isServer && !m_openServer;
@@ -235,7 +235,7 @@ public class ZNet : MonoBehaviour
 public class ZNetView : MonoBehaviour
 {
     public static ZDO m_initZDO;
-    public bool m_persistent = true, m_syncInitialScale;
+    public bool m_syncInitialScale;
     ZDO m_zdo;
     void Awake()
     {
@@ -248,7 +248,7 @@ public class ZNetView : MonoBehaviour
         else if (ZDOMan.instance != null)
         {
             m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
-            m_zdo.Persistent = m_persistent; m_zdo.SetRotation(transform.rotation);
+            m_zdo.SetRotation(transform.rotation);
             if (m_syncInitialScale) m_zdo.Set(ZDOVars.s_scaleHash, transform.localScale);
         }
         if (m_zdo != null && ZNetScene.instance) ZNetScene.instance.AddInstance(m_zdo, this);
@@ -261,7 +261,6 @@ public class ZNetView : MonoBehaviour
     public void ClaimOwnership() { if (m_zdo != null) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO() { m_zdo = null; }
     public void SetLocalScale(Vector3 scale) { transform.localScale = scale; if (m_zdo != null) m_zdo.Set(ZDOVars.s_scaleHash, scale); }
-    // One process: a call for everybody or for this peer runs here; a call for the object goes to its owner, so it runs here only when this peer owns it.
 }
 
 public class ZRoutedRpc

@@ -72,7 +72,6 @@ namespace Jotunn.Entities
             ItemDrop = ItemPrefab.GetComponent<ItemDrop>();
             ItemDrop.m_itemData.m_dropPrefab = ItemPrefab;
             if (itemConfig?.Name != null) ItemDrop.m_itemData.m_shared.m_name = itemConfig.Name;
-            if (itemConfig?.Description != null) ItemDrop.m_itemData.m_shared.m_description = itemConfig.Description;
         }
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }

@@ -289,7 +289,7 @@ namespace UnityEngine
         }
         static GameObject Build(GameObject s, Dictionary<object, object> map)
         {
-            var d = new GameObject(s._name) { _activeSelf = s._activeSelf, layer = s.layer, tag = s.tag, isStatic = s.isStatic, hideFlags = s.hideFlags };
+            var d = new GameObject(s._name) { _activeSelf = s._activeSelf, layer = s.layer, tag = s.tag, hideFlags = s.hideFlags };
             map[s] = d;
             if (s._tr.GetType() != typeof(Transform)) d.AddComponent(s._tr.GetType());
             d._tr._lp = s._tr._lp; d._tr._lr = s._tr._lr; d._tr._ls = s._tr._ls;

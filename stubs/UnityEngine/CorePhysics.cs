@@ -313,15 +313,14 @@ namespace UnityEngine
         static readonly int[] s_layerIgnore = new int[32];
         static readonly HashSet<long> s_touching = new();
         static GameObject s_ground;
-        static Collider s_groundCol;
 
         public static GameObject Ground { get { EnsureGround(); return s_ground; } }
         static void EnsureGround()
         {
             if (s_ground) return;
-            s_ground = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain"), isStatic = true };
+            s_ground = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") };
             Object.DontDestroyOnLoad(s_ground);
-            s_groundCol = s_ground.AddComponent<GroundCollider>();
+            s_ground.AddComponent<GroundCollider>();
         }
         static int s_version = 1, s_liveVersion;
         static readonly List<Collider> s_live = new();

@@ -167,11 +167,9 @@ namespace UnityEngine
         HashSet<string> K { get { var _ = V; return keywords; } }
         Shader sh; int queue = -1;
         public Material(Shader shader) { sh = shader; owner = this; name = ""; }
-        public Material(Material source) { sh = source.sh; queue = source.queue; values = new Dictionary<string, object>(source.V); keywords = new HashSet<string>(source.K); owner = this; name = source.name; enableInstancing = source.enableInstancing; globalIlluminationFlags = source.globalIlluminationFlags; }
+        public Material(Material source) { sh = source.sh; queue = source.queue; values = new Dictionary<string, object>(source.V); keywords = new HashSet<string>(source.K); owner = this; name = source.name; }
         public Shader shader { get => sh; set => sh = value; }
         public int renderQueue { get => queue >= 0 ? queue : sh != null ? sh.renderQueue : 2000; set => queue = value; }
-        public bool enableInstancing { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public string[] shaderKeywords { get => K.ToArray(); set { K.Clear(); foreach (var k in value ?? new string[0]) K.Add(k); } }
@@ -194,7 +192,6 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) => K.Add(keyword);
         public void DisableKeyword(string keyword) => K.Remove(keyword);
     }
-    public enum MaterialGlobalIlluminationFlags { None = 0, EmissiveIsBlack = 4 }
     public sealed class MaterialPropertyBlock
     {
         readonly Dictionary<string, object> v = new Dictionary<string, object>();
@@ -215,13 +212,12 @@ namespace UnityEngine
     }
     public class Texture2D : Texture
     {
-        Color[] px; Texture2D owner; bool readable = true; bool mips;
+        Color[] px; Texture2D owner; bool readable = true;
         Color[] Px { get { if (owner != this) { px = (Color[])px.Clone(); owner = this; } return px; } }
-        public TextureFormat format { get; private set; }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
-        { base.width = Math.Max(1, width); base.height = Math.Max(1, height); format = textureFormat; mips = mipChain; px = new Color[base.width * base.height]; owner = this; name = ""; }
+        { base.width = Math.Max(1, width); base.height = Math.Max(1, height); px = new Color[base.width * base.height]; owner = this; name = ""; }
         public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear) : this(width, height, textureFormat, mipCount != 1, linear) { }
         public override int width { get => base.width; set { } }
         public override int height { get => base.height; set { } }
@@ -249,7 +245,7 @@ namespace UnityEngine
         public bool LoadImage(byte[] data, bool markNonReadable)
         {
             if (!Png.TryDecode(data, out int w, out int h, out Color[] c)) { Reinitialize(8, 8); for (int i = 0; i < 64; i++) px[i] = new Color(1f, 0f, 1f, 1f); return false; }
-            Reinitialize(w, h); px = c; format = TextureFormat.RGBA32; readable = !markNonReadable; return true;
+            Reinitialize(w, h); px = c; readable = !markNonReadable; return true;
         }
     }
     // Minimal PNG codec: writes 8-bit RGBA, reads 8-bit gray/RGB/palette/gray-alpha/RGBA, non-interlaced.
@@ -336,11 +332,10 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public bool sRGB { get; set; }
         bool created; internal bool pooled;
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; this.depth = depth; this.format = format; name = ""; }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { sRGB = readWrite == RenderTextureReadWrite.sRGB; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
         public RenderTexture(RenderTexture textureToCopy) : this(textureToCopy.width, textureToCopy.height, textureToCopy.depth, textureToCopy.format) { }
         public bool Create() { created = true; px = null; return true; }
         public void Release() { created = false; px = null; }
@@ -444,11 +439,8 @@ namespace UnityEngine
             for (int i = 0; i < 8; i++) if (uvs[i] != null && uvs[i].Length > 0) l.Add(new VertexAttributeDescriptor(VertexAttribute.TexCoord0 + i, VertexAttributeFormat.Float32, 2));
             return l.ToArray();
         }
-        public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
-        public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
-        internal Mesh Copy() { var m = new Mesh { name = name }; m.verts = verts; m.norms = norms; m.tans = tans; m.cols = cols; m.uvs = (Vector2[][])uvs.Clone(); m.subs = new List<int[]>(subs); m.b = b; m.bindposes = bindposes; m.boneWeights = boneWeights; return m; }
+        internal Mesh Copy() { var m = new Mesh { name = name }; m.verts = verts; m.norms = norms; m.tans = tans; m.cols = cols; m.uvs = (Vector2[][])uvs.Clone(); m.subs = new List<int[]>(subs); m.b = b; return m; }
     }
-    public struct BoneWeight { }
     [DisallowMultipleComponent]
     public sealed class MeshFilter : Component
     {
@@ -468,7 +460,7 @@ namespace UnityEngine
         public float size { get; set; } = 1f;
         public void SetLODs(LOD[] lods) => this.lods = (LOD[])lods.Clone();
     }
-    public struct LOD { public float screenRelativeTransitionHeight; public float fadeTransitionWidth; public Renderer[] renderers; public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; fadeTransitionWidth = 0; } }
+    public struct LOD { public Renderer[] renderers; public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.renderers = renderers; } }
 
     [DisallowMultipleComponent]
     public class Light : Behaviour
@@ -485,13 +477,12 @@ namespace UnityEngine
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
-        public Vector4 border { get; private set; }
         public Bounds bounds => new Bounds(new Vector3((rect.width / 2 - pivot.x) / pixelsPerUnit, (rect.height / 2 - pivot.y) / pixelsPerUnit, 0), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f));
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
             if (texture == null) return null;
-            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border, name = texture.name };
+            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture.name };
         }
     }
 
@@ -523,12 +514,10 @@ namespace UnityEngine
     }
     public struct Keyframe
     {
-        public float time, value, inTangent, outTangent, inWeight, outWeight;
-        public WeightedMode weightedMode;
+        public float time, value, inTangent, outTangent;
         public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
-        public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; inWeight = outWeight = 1f / 3f; weightedMode = WeightedMode.None; }
+        public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
     }
-    public enum WeightedMode { None, In, Out, Both }
     public class AnimationCurve : IEquatable<AnimationCurve>
     {
         Keyframe[] k;

@@ -165,15 +165,14 @@ namespace UnityEngine
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequestAsyncOperation : AsyncOperation { public UnityWebRequest webRequest { get; internal set; } }
+    public class UnityWebRequestAsyncOperation : AsyncOperation { }
     public class DownloadHandler : IDisposable
     {
         internal byte[] bytes;
         public byte[] data => bytes;
         public string text => bytes == null ? null : System.Text.Encoding.UTF8.GetString(bytes);
-        public bool isDone { get; internal set; }
         public string error { get; internal set; }
-        internal virtual void Receive(byte[] b, UnityWebRequest req) { bytes = b; isDone = true; }
+        internal virtual void Receive(byte[] b, UnityWebRequest req) { bytes = b; }
         public void Dispose() { }
     }
     public class DownloadHandlerTexture : DownloadHandler
@@ -248,7 +247,6 @@ namespace UnityEngine.Networking
         public enum Result { InProgress, Success, ConnectionError, DataProcessingError }
         public const string kHttpVerbGET = "GET";
         public string url { get; set; }
-        public string method { get; set; } = kHttpVerbGET;
         public int timeout { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
@@ -256,24 +254,22 @@ namespace UnityEngine.Networking
         public bool disposeUploadHandlerOnDispose { get; set; } = true;
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public long responseCode { get; private set; }
         public bool isDone { get; private set; }
-        public ulong downloadedBytes { get; private set; }
         public UnityWebRequest() { }
         public UnityWebRequest(string url) { this.url = url; }
-        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
-        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler) { this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
+        public UnityWebRequest(string url, string method) { this.url = url; }
+        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler) { this.url = url; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            var op = new UnityWebRequestAsyncOperation { webRequest = this };
+            var op = new UnityWebRequestAsyncOperation();
             try
             {
                 var u = new Uri(url);
                 if (!u.IsFile) { result = Result.ConnectionError; error = "Cannot connect to destination host"; }
-                else if (!File.Exists(u.LocalPath)) { result = Result.ConnectionError; error = "Cannot connect to destination host"; responseCode = 0; }
+                else if (!File.Exists(u.LocalPath)) { result = Result.ConnectionError; error = "Cannot connect to destination host"; }
                 else
                 {
-                    byte[] b = File.ReadAllBytes(u.LocalPath); downloadedBytes = (ulong)b.Length; responseCode = 200;
+                    byte[] b = File.ReadAllBytes(u.LocalPath);
                     downloadHandler?.Receive(b, this);
                     if (downloadHandler?.error != null) { result = Result.DataProcessingError; error = downloadHandler.error; } else result = Result.Success;
                 }

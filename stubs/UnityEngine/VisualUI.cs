@@ -9,8 +9,6 @@ namespace UnityEngine
     public enum TextAnchor { UpperCenter, MiddleCenter }
     public enum FontStyle { Normal, Bold, BoldAndItalic }
     public enum ScaleMode { StretchToFill }
-    public enum TextClipping { Overflow, Clip }
-    public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
     [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, CapsLock = 32 }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
@@ -21,9 +19,7 @@ namespace UnityEngine
         public static Event current { get => cur ??= new Event { type = EventType.Repaint }; set => cur = value; }
         public EventType type { get; set; } = EventType.Layout;
         public Vector2 mousePosition { get; set; }
-        public Vector2 delta { get; set; }
         public int button { get; set; }
-        public int clickCount { get; set; }
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
         public EventModifiers modifiers { get; set; }
@@ -31,22 +27,20 @@ namespace UnityEngine
         public bool control => (modifiers & EventModifiers.Control) != 0;
         public bool command => (modifiers & EventModifiers.Command) != 0;
         public Event() { }
-        public Event(Event other) { type = other.type; mousePosition = other.mousePosition; delta = other.delta; button = other.button; clickCount = other.clickCount; keyCode = other.keyCode; character = other.character; modifiers = other.modifiers; }
+        public Event(Event other) { type = other.type; mousePosition = other.mousePosition; button = other.button; keyCode = other.keyCode; character = other.character; modifiers = other.modifiers; }
         public void Use() { if (type != EventType.Repaint && type != EventType.Layout) type = EventType.Used; }
     }
     public class GUIContent
     {
         public static GUIContent none => new GUIContent("");
         public string text { get; set; } = "";
-        public Texture image { get; set; }
-        public string tooltip { get; set; } = "";
         public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
-        public GUIContent(Texture image) { this.image = image; }
-        public GUIContent(string text, Texture image) { this.text = text ?? ""; this.image = image; }
-        public GUIContent(string text, string tooltip) { this.text = text ?? ""; this.tooltip = tooltip ?? ""; }
-        public GUIContent(string text, Texture image, string tooltip) { this.text = text ?? ""; this.image = image; this.tooltip = tooltip ?? ""; }
-        public GUIContent(GUIContent src) { text = src.text; image = src.image; tooltip = src.tooltip; }
+        public GUIContent(Texture image) { }
+        public GUIContent(string text, Texture image) { this.text = text ?? ""; }
+        public GUIContent(string text, string tooltip) { this.text = text ?? ""; }
+        public GUIContent(string text, Texture image, string tooltip) { this.text = text ?? ""; }
+        public GUIContent(GUIContent src) { text = src.text; }
     }
     public class RectOffset
     {
@@ -64,28 +58,15 @@ namespace UnityEngine
     }
     public class GUIStyleState
     {
-        public Texture2D background { get; set; }
         public Color textColor { get; set; } = Color.black;
-        public Texture2D[] scaledBackgrounds { get; set; } = new Texture2D[0];
-        internal GUIStyleState Copy() => new GUIStyleState { background = background, textColor = textColor, scaledBackgrounds = scaledBackgrounds };
+        internal GUIStyleState Copy() => new GUIStyleState { textColor = textColor };
     }
     public class GUIStyle
     {
         public static GUIStyle none => new GUIStyle();
         public string name { get; set; } = "";
-        public Font font { get; set; }
         public int fontSize { get; set; }
-        public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool wordWrap { get; set; }
-        public bool richText { get; set; } = true;
-        public TextClipping clipping { get; set; }
-        public ImagePosition imagePosition { get; set; }
-        public Vector2 contentOffset { get; set; }
-        public float fixedWidth { get; set; }
-        public float fixedHeight { get; set; }
-        public bool stretchWidth { get; set; } = true;
-        public bool stretchHeight { get; set; }
         public RectOffset border { get; set; } = new RectOffset();
         public RectOffset margin { get; set; } = new RectOffset();
         public RectOffset padding { get; set; } = new RectOffset();
@@ -102,9 +83,8 @@ namespace UnityEngine
         public GUIStyle(GUIStyle other)
         {
             if (other == null) return;
-            name = other.name; font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; wordWrap = other.wordWrap; richText = other.richText;
-            clipping = other.clipping; imagePosition = other.imagePosition; contentOffset = other.contentOffset; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
-            stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight; border = other.border.Copy(); margin = other.margin.Copy(); padding = other.padding.Copy(); overflow = other.overflow.Copy();
+            name = other.name; fontSize = other.fontSize; alignment = other.alignment;
+            border = other.border.Copy(); margin = other.margin.Copy(); padding = other.padding.Copy(); overflow = other.overflow.Copy();
             normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
             onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
         }
@@ -114,11 +94,11 @@ namespace UnityEngine
     public sealed class GUISkin : ScriptableObject
     {
         public GUIStyle box { get; set; } = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter, padding = new RectOffset(4, 4, 4, 4), normal = new GUIStyleState { textColor = new Color(0.8f, 0.8f, 0.8f, 1f) } };
-        public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true, padding = new RectOffset(0, 0, 3, 3), normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) } };
+        public GUIStyle label { get; set; } = new GUIStyle { name = "label", padding = new RectOffset(0, 0, 3, 3), normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) } };
         public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3), normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f, 1f) } };
         public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle", padding = new RectOffset(15, 0, 3, 0) };
         public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield", padding = new RectOffset(3, 3, 3, 3) };
-        public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea", wordWrap = true, padding = new RectOffset(3, 3, 3, 3) };
+        public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea", padding = new RectOffset(3, 3, 3, 3) };
         public GUIStyle window { get; set; } = new GUIStyle { name = "window", alignment = TextAnchor.UpperCenter, padding = new RectOffset(8, 8, 18, 8) };
         public GUIStyle horizontalSlider { get; set; } = new GUIStyle { name = "horizontalslider" };
         public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle { name = "horizontalsliderthumb" };
@@ -192,8 +172,6 @@ namespace UnityEngine
         public static void BeginGroup(Rect position) => groups.Push((groups.Count > 0 ? groups.Peek() : Vector2.zero) + new Vector2(position.x, position.y));
         public static void EndGroup() { if (groups.Count > 0) groups.Pop(); }
     }
-    // Automatic layout: stacks controls top to bottom (or left to right inside a horizontal group) from the current area.
-
     public class Font : Object
     {
         public Font() { name = ""; }
@@ -377,7 +355,7 @@ namespace UnityEngine.UI
                 hits.Add((g, Order(g.transform)));
             }
             foreach (var h in hits.OrderByDescending(h => h.key, StringComparer.Ordinal))
-                resultAppendList.Add(new RaycastResult { gameObject = h.g.gameObject, module = this, distance = 0f, index = resultAppendList.Count, depth = h.g.depth, sortingOrder = canvas.sortingOrder, screenPosition = eventData.position, worldPosition = h.g.transform.position });
+                resultAppendList.Add(new RaycastResult { gameObject = h.g.gameObject, module = this, distance = 0f, index = resultAppendList.Count, depth = h.g.depth });
         }
         // Later siblings draw on top: a key of zero-padded sibling indices from the root orders graphics front to back.
         static string Order(Transform t) { var parts = new List<string>(); for (; t != null; t = t.parent) parts.Insert(0, t.GetSiblingIndex().ToString("D6")); return string.Join("/", parts); }
@@ -407,9 +385,8 @@ namespace UnityEngine.EventSystems
         public enum InputButton { Left, Right, Middle }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public GameObject pointerEnter { get; set; }
-        public GameObject lastPress { get; private set; }
         GameObject press;
-        public GameObject pointerPress { get => press; set { if (press != value) { lastPress = press; press = value; } } }
+        public GameObject pointerPress { get => press; set { if (press != value) { press = value; } } }
         public Vector2 position { get; set; }
         public InputButton button { get; set; }
         public override string ToString() => "<b>Position</b>: " + position + "\n<b>button</b>: " + button + "\n<b>pointerEnter</b>: " + (pointerEnter ? pointerEnter.name : "null") + "\n<b>pointerPress</b>: " + (pointerPress ? pointerPress.name : "null");
@@ -422,13 +399,8 @@ namespace UnityEngine.EventSystems
         public float distance;
         public float index;
         public int depth;
-        public int sortingLayer;
-        public int sortingOrder;
-        public Vector3 worldPosition;
-        public Vector3 worldNormal;
-        public Vector2 screenPosition;
         public bool isValid => module != null && go != null;
-        public void Clear() { go = null; module = null; distance = 0; index = 0; depth = 0; sortingLayer = 0; sortingOrder = 0; worldNormal = Vector3.up; worldPosition = Vector3.zero; screenPosition = Vector2.zero; }
+        public void Clear() { go = null; module = null; distance = 0; index = 0; depth = 0; }
         public override string ToString() => isValid ? "Name: " + go.name + "\nmodule: " + module + "\ndistance: " + distance + "\ndepth: " + depth : "";
     }
     public abstract class BaseRaycaster : UIBehaviour
@@ -504,20 +476,17 @@ namespace UnityEngine.PostProcessing
     public class ColorGradingModel : PostProcessingModel
     {
         public enum Tonemapper { None, Neutral }
-        [Serializable] public struct TonemappingSettings { public Tonemapper tonemapper; public float neutralBlackIn, neutralWhiteIn, neutralWhiteLevel, neutralWhiteClip; public static TonemappingSettings defaultSettings => new TonemappingSettings { tonemapper = Tonemapper.Neutral, neutralBlackIn = 0.02f, neutralWhiteIn = 10f, neutralWhiteLevel = 5.3f, neutralWhiteClip = 10f }; }
-        [Serializable] public struct BasicSettings { public float saturation, contrast; public static BasicSettings defaultSettings => new BasicSettings { saturation = 1f, contrast = 1f }; }
+        [Serializable] public struct TonemappingSettings { public Tonemapper tonemapper; public static TonemappingSettings defaultSettings => new TonemappingSettings { tonemapper = Tonemapper.Neutral }; }
         [Serializable] public struct ChannelMixerSettings { public Vector3 red, green, blue; public static ChannelMixerSettings defaultSettings => new ChannelMixerSettings { red = new Vector3(1f, 0f, 0f), green = new Vector3(0f, 1f, 0f), blue = new Vector3(0f, 0f, 1f) }; }
-        [Serializable] public struct Settings { public TonemappingSettings tonemapping; public BasicSettings basic; public ChannelMixerSettings channelMixer; public static Settings defaultSettings => new Settings { tonemapping = TonemappingSettings.defaultSettings, basic = BasicSettings.defaultSettings, channelMixer = ChannelMixerSettings.defaultSettings }; }
+        [Serializable] public struct Settings { public TonemappingSettings tonemapping; public ChannelMixerSettings channelMixer; public static Settings defaultSettings => new Settings { tonemapping = TonemappingSettings.defaultSettings, channelMixer = ChannelMixerSettings.defaultSettings }; }
         Settings s = Settings.defaultSettings;
-        public Settings settings { get => s; set { s = value; isDirty = true; } }
-        public bool isDirty { get; internal set; }
-        public override void Reset() { s = Settings.defaultSettings; isDirty = true; }
+        public Settings settings { get => s; set { s = value; } }
+        public override void Reset() { s = Settings.defaultSettings; }
     }
     [Serializable]
     public class BloomModel : PostProcessingModel
     {
-        [Serializable] public struct BloomSettings { public float intensity, threshold, softKnee, radius; }
-        [Serializable] public struct Settings { public BloomSettings bloom; public static Settings defaultSettings => new Settings { bloom = new BloomSettings { intensity = 0.5f, threshold = 1.1f, softKnee = 0.5f, radius = 4f } }; }
+        [Serializable] public struct Settings { public static Settings defaultSettings => new Settings(); }
         public Settings settings { get; set; } = Settings.defaultSettings;
         public override void Reset() => settings = Settings.defaultSettings;
     }
@@ -525,7 +494,7 @@ namespace UnityEngine.PostProcessing
     public class VignetteModel : PostProcessingModel
     {
         public enum Mode { Classic, Masked }
-        [Serializable] public struct Settings { public Mode mode; public Color color; public Vector2 center; public float intensity, smoothness, roundness, opacity; public static Settings defaultSettings => new Settings { color = new Color(0f, 0f, 0f, 1f), center = new Vector2(0.5f, 0.5f), intensity = 0.45f, smoothness = 0.2f, roundness = 1f, opacity = 1f }; }
+        [Serializable] public struct Settings { public Mode mode; public Color color; public Vector2 center; public float intensity, opacity; public static Settings defaultSettings => new Settings { color = new Color(0f, 0f, 0f, 1f), center = new Vector2(0.5f, 0.5f), intensity = 0.45f, opacity = 1f }; }
         public Settings settings { get; set; } = Settings.defaultSettings;
         public override void Reset() => settings = Settings.defaultSettings;
     }
@@ -562,14 +531,14 @@ namespace UnityEngine.PostProcessing
 
 namespace UnityEngine.Rendering.PostProcessing
 {
-    public class ParameterOverride<T> { public T value; public bool overrideState; public ParameterOverride() { } public ParameterOverride(T value) { this.value = value; } public static implicit operator T(ParameterOverride<T> prop) => prop.value; }
+    public class ParameterOverride<T> { public T value; public ParameterOverride() { } public ParameterOverride(T value) { this.value = value; } public static implicit operator T(ParameterOverride<T> prop) => prop.value; }
     public sealed class FloatParameter : ParameterOverride<float> { }
     public sealed class BoolParameter : ParameterOverride<bool> { }
     public sealed class ColorParameter : ParameterOverride<Color> { }
     public abstract class PostProcessEffectSettings : ScriptableObject
     {
         public bool active { get; set; } = true;
-        public BoolParameter enabled = new BoolParameter { value = false, overrideState = true };
+        public BoolParameter enabled = new BoolParameter { value = false };
     }
     public sealed class Bloom : PostProcessEffectSettings { public FloatParameter intensity = new FloatParameter(); public ColorParameter color = new ColorParameter { value = Color.white }; }
 }
