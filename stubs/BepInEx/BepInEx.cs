@@ -78,7 +78,7 @@ namespace BepInEx.Bootstrap
 }
 namespace BepInEx.Logging
 {
-    [Flags] public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    [Flags] public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Info = 16, Debug = 32, All = 63 }
     public class ManualLogSource
     {
         public ManualLogSource(string sourceName) { SourceName = sourceName; }

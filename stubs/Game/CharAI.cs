@@ -1,4 +1,4 @@
-// Stand-in for the game's creature AI (BaseAI, MonsterAI, AnimalAI) and taming: simple sense-chase-attack rules, not the game.
+// Stand-in for the game's creature AI (BaseAI, MonsterAI) and taming: simple sense-chase-attack rules, not the game.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,7 +7,7 @@ public class HitData
 {
     [Flags] public enum DamageType { Damage = 1, Blunt = 2, Slash = 4, Pierce = 8, Chop = 16, Pickaxe = 32, Fire = 64, Frost = 128, Lightning = 256, Poison = 512, Spirit = 1024 }
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
-    public enum HitType { EnemyHit, PlayerHit, Fall, Burning, Freezing, Poisoned, Water, Smoke, Impact, Tree, Self, Catapult }
+    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Burning, Freezing, Poisoned, Water, Self, Catapult }
     [Serializable]
     public struct DamageTypes
     {
@@ -139,12 +139,12 @@ public class EffectList
 
 public class Skills : MonoBehaviour
 {
-    public enum SkillType { None = 0, Swords = 1, Clubs = 3, Blocking = 6, Axes = 7, Unarmed = 11, Jump = 100, Run = 102, All = 999 }
+    public enum SkillType { None = 0, Swords = 1, Clubs = 3, Blocking = 6, Unarmed = 11, Jump = 100, Run = 102, All = 999 }
 }
 
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area }
+    public enum AttackType { Horizontal, Projectile, None, Area }
     public AttackType m_attackType;
     public string m_attackAnimation = "";
     public bool m_hitFriendly;
@@ -382,7 +382,6 @@ public class Aoe : MonoBehaviour, IProjectile
     public int m_toolTier;
     public Skills.SkillType m_skill;
     public EffectList m_hitEffects = new EffectList();
-    Character m_owner;
     float m_timer, m_hitTimer;
     readonly HashSet<GameObject> m_hitList = new HashSet<GameObject>();
     void Start() { if (m_hitInterval <= 0f) CheckHits(); }
@@ -400,8 +399,6 @@ public class Aoe : MonoBehaviour, IProjectile
             if (!c || c.IsDead() || Vector3.Distance(c.GetCenterPoint(), transform.position) > m_radius + c.GetRadius()) continue;
             seen.Add(c.gameObject);
             if (!m_hitList.Add(c.gameObject)) continue;
-            if (c == m_owner && !m_hitOwner) continue;
-            if (m_owner && c != m_owner) { bool enemy = BaseAI.IsEnemy(m_owner, c); if (enemy && !m_hitEnemy || !enemy && !m_hitFriendly) continue; }
             if (!m_hitCharacters) continue;
             Apply(c.gameObject, c.GetCenterPoint());
         }
@@ -414,12 +411,11 @@ public class Aoe : MonoBehaviour, IProjectile
     }
     void Apply(GameObject go, Vector3 point)
     {
-        var hit = new HitData { m_damage = m_damage, m_point = point, m_dir = (point - transform.position).normalized, m_pushForce = m_attackForce, m_backstabBonus = m_backstabBonus, m_dodgeable = m_dodgeable, m_blockable = m_blockable, m_toolTier = (short)m_toolTier, m_skill = m_skill, m_hitType = m_owner is Player ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit };
+        var hit = new HitData { m_damage = m_damage, m_point = point, m_dir = (point - transform.position).normalized, m_pushForce = m_attackForce, m_backstabBonus = m_backstabBonus, m_dodgeable = m_dodgeable, m_blockable = m_blockable, m_toolTier = (short)m_toolTier, m_skill = m_skill, m_hitType = HitData.HitType.EnemyHit };
         if (m_scaleDamageByDistance) hit.m_damage.Modify(Mathf.Clamp01(1f - Vector3.Distance(point, transform.position) / Mathf.Max(.01f, m_radius)));
         var ch = go.GetComponent<Character>();
         string se = ch && ch.IsBoss() && m_statusEffectIfBoss != "" ? m_statusEffectIfBoss : ch && ch.IsPlayer() && m_statusEffectIfPlayer != "" ? m_statusEffectIfPlayer : m_statusEffect;
         if (!string.IsNullOrEmpty(se)) hit.m_statusEffectHash = se.GetStableHashCode();
-        if (m_owner) hit.SetAttacker(m_owner);
         m_hitEffects.Create(point, Quaternion.identity);
         if (ch) ch.Damage(hit); else go.GetComponent<IDestructible>()?.Damage(hit);
     }

@@ -171,24 +171,9 @@ public class SE_Poison : StatusEffect
 
 public class SE_Burning : StatusEffect
 {
+    // Read by the plug-in's reports; the stand-in's burning itself deals no damage over time.
     public float m_damageInterval = 1f;
     public EffectList m_tickEffect = new EffectList();
-    float m_timer, m_fireDamageLeft, m_fireDamagePerHit, m_spiritDamageLeft, m_spiritDamagePerHit;
-    public override void UpdateStatusEffect(float dt)
-    {
-        base.UpdateStatusEffect(dt);
-        m_timer += dt;
-        if (m_timer < m_damageInterval || !m_character) return;
-        m_timer -= m_damageInterval;
-        var hit = new HitData { m_point = m_character.GetCenterPoint(), m_hitType = HitData.HitType.Burning, m_dodgeable = false, m_blockable = false };
-        float fire = Mathf.Min(m_fireDamagePerHit, m_fireDamageLeft), spirit = Mathf.Min(m_spiritDamagePerHit, m_spiritDamageLeft);
-        m_fireDamageLeft -= fire; m_spiritDamageLeft -= spirit;
-        if (fire + spirit <= 0f) return;
-        hit.m_damage.m_fire = fire; hit.m_damage.m_spirit = spirit;
-        hit.ApplyResistance(m_character.GetDamageModifiers(), out var mod);
-        m_tickEffect.Create(m_character.GetCenterPoint(), Quaternion.identity, m_character.transform);
-        m_character.ApplyDamage(hit, true, false, mod);
-    }
 }
 
 public class SEMan

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, Everything = 7 }
+public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4 }
 public interface IDestructible { void Damage(HitData hit); DestructibleType GetDestructibleType(); }
 public interface Hoverable { string GetHoverText(); string GetHoverName(); }
 public interface Interactable { bool Interact(Humanoid user, bool hold, bool alt); bool UseItem(Humanoid user, ItemDrop.ItemData item); }
@@ -263,7 +263,6 @@ public class SpawnAbility : MonoBehaviour
     public float m_spawnRadius = 3f;
     public bool m_alertSpawnedCreature = true, m_setTamed, m_spawnOnAwake;
     public EffectList m_spawnEffects = new EffectList();
-    Character m_owner;
     void Awake() { if (m_spawnOnAwake) Spawn(); }
     public void Spawn()
     {
@@ -281,24 +280,8 @@ public class SpawnAbility : MonoBehaviour
     }
 }
 
-public class CharacterDrop : MonoBehaviour
-{
-    [Serializable] public class Drop { public GameObject m_prefab; public int m_amountMin = 1, m_amountMax = 1; public float m_chance = 1f; }
-    public Vector3 m_spawnOffset = Vector3.zero;
-    public List<Drop> m_drops = new List<Drop>();
-    bool m_dropsEnabled = true;
-    // Called by Character on death: places the loot.
-    public void OnDeath()
-    {
-        if (!m_dropsEnabled) return;
-        foreach (var d in m_drops)
-        {
-            if (d?.m_prefab == null || UnityEngine.Random.value > d.m_chance) continue;
-            int n = UnityEngine.Random.Range(d.m_amountMin, d.m_amountMax + 1);
-            for (int i = 0; i < n; i++) UnityEngine.Object.Instantiate(d.m_prefab, transform.position + m_spawnOffset + Vector3.up * .5f, Quaternion.identity);
-        }
-    }
-}
+// Loot on death: the stand-in creatures carry none, so the component only marks a creature as one that would drop loot.
+public class CharacterDrop : MonoBehaviour { }
 
 public class RandomMovement : MonoBehaviour
 {
@@ -314,12 +297,10 @@ public class PrivateArea : MonoBehaviour
     public float m_radius = 10f;
     public bool m_enabledByDefault;
     public EffectList m_flashEffect = new EffectList();
-    readonly List<long> m_permitted = new List<long>();
-    long m_creator;
     void Awake() => s_allAreas.Add(this);
     void OnDestroy() => s_allAreas.Remove(this);
     public bool IsEnabled() { var z = CharHealth.Zdo(this); return z != null ? z.GetBool("enabled", m_enabledByDefault) : m_enabledByDefault; }
-    public bool IsPermitted(long playerID) { var z = CharHealth.Zdo(this); long creator = z != null ? z.GetLong("creator", m_creator) : m_creator; return playerID == creator || m_permitted.Contains(playerID); }
+    public bool IsPermitted(long playerID) { var z = CharHealth.Zdo(this); long creator = z != null ? z.GetLong("creator", 0L) : 0L; return playerID == creator; }
     public bool IsInside(Vector3 point, float radius) => Vector3.Distance(new Vector3(point.x, 0f, point.z), new Vector3(transform.position.x, 0f, transform.position.z)) < m_radius + radius;
     // True when no enabled ward of someone else covers the point for the local player.
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)

@@ -189,7 +189,6 @@ public class Character : MonoBehaviour, Hoverable, IDestructible, IWaterInteract
         if (m_dead) return; m_dead = true;
         m_deathEffects.Create(transform.position, transform.rotation, transform);
         m_onDeath?.Invoke();
-        var drop = GetComponent<CharacterDrop>(); if (drop) drop.OnDeath();
         if (ZNetScene.instance && m_nview && m_nview.IsValid()) ZNetScene.instance.Destroy(gameObject); else Destroy(gameObject);
     }
     public virtual bool IsPVPEnabled() => false;
@@ -543,7 +542,7 @@ public class Player : Humanoid
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     int m_placeRayMask, m_placeGroundRayMask, m_removeRayMask, m_interactMask;
     float m_queuedAttackTimer, m_queuedSecondAttackTimer, m_dodgeTimer, m_teleportTimer;
-    bool m_autoRun, m_attack, m_secondaryAttack, m_pvp, m_teleporting, m_inCutscene;
+    bool m_autoRun, m_attack, m_secondaryAttack, m_teleporting;
     GameObject m_hovering;
     Character m_hoveringCreature;
     long m_playerID;
@@ -573,9 +572,7 @@ public class Player : Humanoid
     public string GetPlayerName() => Zdo() is ZDO z ? z.GetString(ZDOVars.s_playerName, m_playerName) : m_playerName;
     public override string GetHoverName() => GetPlayerName();
     public override bool IsPlayer() => true;
-    public override bool IsPVPEnabled() => m_pvp;
     public override bool IsTeleporting() => m_teleporting;
-    public override bool InCutscene() => m_inCutscene;
     public bool InPlaceMode() => false;
     public override bool IsDodgeInvincible() => m_dodgeTimer > 0f;
     public GameObject GetHoverObject() => m_hovering;
@@ -601,7 +598,7 @@ public class Player : Humanoid
     }
     public void StopEmote() { if (Zdo() is ZDO z && z.GetString(ZDOVars.s_emote) != "") { z.Set(ZDOVars.s_emote, ""); z.Set(ZDOVars.s_emoteID, z.GetInt(ZDOVars.s_emoteID) + 1); } }
     public override bool InEmote() => Zdo() is ZDO z && z.GetString(ZDOVars.s_emote) != "";
-    public override bool CanMove() => !IsStaggering() && !IsDead() && !m_teleporting && !m_inCutscene;
+    public override bool CanMove() => !IsStaggering() && !IsDead() && !m_teleporting;
 
     // A teleport lasts half a second: the player is moved at once and IsTeleporting holds until Update ends it.
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
@@ -617,7 +614,7 @@ public class Player : Humanoid
     // ---- input ----
     public override bool TakeInput()
     {
-        if (this != m_localPlayer || IsDead() || m_teleporting || m_inCutscene) return false;
+        if (this != m_localPlayer || IsDead() || m_teleporting) return false;
         return !(Console.instance && Console.IsVisible()) && !(Chat.instance && Chat.instance.HasFocus()) && !Menu.IsVisible() && !InventoryGui.IsVisible() && !TextInput.IsVisible();
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -802,8 +799,8 @@ public class FootStepCollider : MonoBehaviour { public FootStep.GroundMaterial m
 
 public class FootStep : MonoBehaviour
 {
-    [Flags] public enum GroundMaterial { None = 0, Default = 1, Water = 2, Stone = 4, Wood = 8, Snow = 16, Grass = 64, GenericGround = 128, Tar = 512, Ashlands = 1024, Everything = 4095 }
-    public enum MotionType { Jog = 1, Run = 2, Swimming = 16, Land = 32, Walk = 64 }
+    [Flags] public enum GroundMaterial { None = 0, Default = 1, Water = 2, Stone = 4, Wood = 8, Snow = 16, Grass = 64, GenericGround = 128, Ashlands = 1024 }
+    public enum MotionType { Jog = 1, Run = 2, Swimming = 16, Walk = 64 }
     [Serializable] public class StepEffect { public string m_name = ""; public MotionType m_motionType = MotionType.Jog; public GroundMaterial m_material = GroundMaterial.Default; public GameObject[] m_effectPrefabs = new GameObject[0]; }
     public List<StepEffect> m_effects = new List<StepEffect>();
     Character m_character;

@@ -293,7 +293,7 @@ public class EnvMan : MonoBehaviour
     public static bool IsWet() => instance && (instance.GetCurrentEnvironment()?.m_isWet ?? false);
 }
 
-public enum LiquidType { Water = 0, Tar = 1, All = 10 }
+public enum LiquidType { Water = 0, All = 10 }
 
 public class WaterVolume : MonoBehaviour
 {
@@ -330,9 +330,6 @@ public class Floating : MonoBehaviour
 public class Heightmap : MonoBehaviour
 {
     [Flags] public enum Biome { None = 0, Meadows = 1, Mountain = 4, BlackForest = 8, Plains = 16, Ocean = 256, All = 895 }
-    public static readonly List<Heightmap> Instances = new List<Heightmap>();
-    void Awake() { Instances.Add(this); }
-    void OnDestroy() { Instances.Remove(this); }
 }
 
 // The world's shape: flat land at the physics ground level around the spawn (meadows, forest further out), a coast from

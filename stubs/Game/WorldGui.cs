@@ -66,13 +66,12 @@ public class MessageHud : MonoBehaviour
 {
     public static MessageHud instance;
     public enum MessageType { TopLeft = 1, Center = 2 }
-    public readonly List<string> m_log = new List<string>();
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool showDespiteHudHidden = false)
     {
         text = Localization.instance.Localize(text); if (amount > 1) text += " x" + amount;
-        m_log.Add(text); System.Console.WriteLine("[" + type + "] " + text);
+        System.Console.WriteLine("[" + type + "] " + text);
     }
 }
 
@@ -81,8 +80,6 @@ public class Console : MonoBehaviour
     public static Console instance;
     // Set by the mod loader's command manager: gets the command name and its arguments, returns true when it ran the command.
     public static Func<string, string[], bool> CommandHandler;
-    public readonly List<string> m_chatBuffer = new List<string>();
-    bool m_visible;
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
     public static Console GetOrCreate()
@@ -90,8 +87,8 @@ public class Console : MonoBehaviour
         if (!instance) { var go = new GameObject("_Console"); DontDestroyOnLoad(go); go.AddComponent<Console>(); }
         return instance;
     }
-    public static bool IsVisible() => instance && instance.m_visible;
-    public void Print(string text) { m_chatBuffer.Add(text); System.Console.WriteLine(text); }
+    public static bool IsVisible() => false;
+    public void Print(string text) { System.Console.WriteLine(text); }
     // One line typed into the console: echoed, then run.
     public void InputText(string text) { Print("> " + text); TryRunCommand(text); }
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)

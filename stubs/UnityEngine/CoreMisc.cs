@@ -6,7 +6,7 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
     public enum RuntimePlatform { LinuxPlayer = 13 }
 
     public static class Application
@@ -67,21 +67,17 @@ namespace UnityEngine
         JoystickButton10 = 340, JoystickButton11 = 341, JoystickButton12 = 342, JoystickButton13 = 343, JoystickButton14 = 344, JoystickButton15 = 345, JoystickButton16 = 346, JoystickButton17 = 347, JoystickButton18 = 348, JoystickButton19 = 349,
     }
 
-    // Input is driven by the host: SetKey/PressKey/SetAxis/SetButton/mousePosition between frames; edges are computed per frame.
+    // Input is driven by the host: SetKey/mousePosition between frames; edges are computed per frame.
     public static class Input
     {
-        static readonly HashSet<KeyCode> s_held = new(), s_pulse = new(), s_now = new(), s_prev = new(), s_down = new(), s_up = new();
-        static readonly HashSet<string> s_buttons = new(), s_buttonsPrev = new(), s_buttonsNow = new(), s_buttonPulse = new();
+        static readonly HashSet<KeyCode> s_held = new(), s_now = new(), s_prev = new(), s_down = new();
         public static Vector3 mousePosition { get; set; }
         public static void SetKey(KeyCode key, bool down) { if (down) s_held.Add(key); else s_held.Remove(key); }
         internal static void BeginFrame()
         {
             s_prev.Clear(); s_prev.UnionWith(s_now);
-            s_now.Clear(); s_now.UnionWith(s_held); s_now.UnionWith(s_pulse); s_pulse.Clear();
+            s_now.Clear(); s_now.UnionWith(s_held);
             s_down.Clear(); foreach (var k in s_now) if (!s_prev.Contains(k)) s_down.Add(k);
-            s_up.Clear(); foreach (var k in s_prev) if (!s_now.Contains(k)) s_up.Add(k);
-            s_buttonsPrev.Clear(); s_buttonsPrev.UnionWith(s_buttonsNow);
-            s_buttonsNow.Clear(); s_buttonsNow.UnionWith(s_buttons); s_buttonsNow.UnionWith(s_buttonPulse); s_buttonPulse.Clear();
         }
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
     }

@@ -228,10 +228,9 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }
-        internal Bounds? m_localBounds;
         internal override Shape GetShape()
         {
-            Bounds? b = m_localBounds ?? (sharedMesh ? sharedMesh.bounds : null);
+            Bounds? b = sharedMesh ? sharedMesh.bounds : null;
             if (b == null) return new Shape { kind = ShapeKind.None, c = transform.position };
             var t = transform; var lb = b.Value;
             return Shape.Box(t.TransformPoint(lb.center), Vector3.Scale(lb.extents, Abs(t.lossyScale)), t.rotation);
@@ -261,11 +260,9 @@ namespace UnityEngine
         public float maxAngularVelocity { get; set; } = 7f;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        bool _sleeping;
         internal void Integrate(float dt)
         {
             if (isKinematic || !Live) { _accel = _dv = _dw = Vector3.zero; return; }
-            if (_sleeping && _accel == Vector3.zero && _dv == Vector3.zero) return;
             var v = _vel + _dv + (_accel + (useGravity ? Physics.gravity : Vector3.zero)) * dt;
             _accel = _dv = Vector3.zero;
             v *= Mathf.Clamp01(1f - drag * dt);

@@ -8,17 +8,17 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, Default = 7 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum RenderTextureReadWrite { Default }
     public enum FilterMode { Point, Bilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum LightType { Spot, Point, Area, Rectangle = 3 }
+    public enum TextureWrapMode { Repeat }
+    public enum LightType { Spot, Point, Area }
     public enum GradientMode { Blend, Fixed }
-    public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, ClampForever = 8 }
+    public enum WrapMode { Default = 0, Loop = 2, ClampForever = 8 }
     public enum SpriteMeshType { Tight }
     public enum SkinQuality { Auto = 0 }
-    public enum LineTextureMode { Stretch, Static }
+    public enum LineTextureMode { Stretch }
 
     [DisallowMultipleComponent]
     public class Renderer : Component
@@ -221,7 +221,7 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear) : this(width, height, textureFormat, mipCount != 1, linear) { }
         public override int width { get => base.width; set { } }
         public override int height { get => base.height; set { } }
-        static Texture2D white, red, normal;
+        static Texture2D white;
         static Texture2D Solid(Color c, string n) { var t = new Texture2D(4, 4) { name = n }; t.SetPixels(Enumerable.Repeat(c, 16).ToArray()); t.Apply(); return t; }
         public static Texture2D whiteTexture => white ? white : white = Solid(Color.white, "UnityWhite");
         int Wrap(int v, int n) => wrapModeU == TextureWrapMode.Repeat ? ((v % n) + n) % n : Mathf.Clamp(v, 0, n - 1);
@@ -332,18 +332,18 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        bool created; internal bool pooled;
+        internal bool pooled;
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; this.depth = depth; this.format = format; name = ""; }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
         public RenderTexture(RenderTexture textureToCopy) : this(textureToCopy.width, textureToCopy.height, textureToCopy.depth, textureToCopy.format) { }
-        public bool Create() { created = true; px = null; return true; }
-        public void Release() { created = false; px = null; }
+        public bool Create() { px = null; return true; }
+        public void Release() { px = null; }
         public void DiscardContents() { px = null; }
         internal Color Read(int x, int y) => px == null || x < 0 || y < 0 || x >= width || y >= height ? Color.black : px[y * width + x];
         internal void Write(Texture2D src)
         {
-            created = true; px = new Color[width * height];
+            px = new Color[width * height];
             for (int y = 0; y < height; y++) for (int x = 0; x < width; x++) px[y * width + x] = src.GetPixel(x * src.width / Math.Max(1, width), y * src.height / Math.Max(1, height));
         }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
@@ -553,9 +553,9 @@ namespace UnityEngine.Rendering
     public enum BlendMode { Zero, One }
     public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
     public enum CullMode { Off, Front, Back }
-    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture }
     public enum CameraEvent { BeforeImageEffects, AfterImageEffects }
-    public enum BuiltinRenderTextureType { PropertyName = -4, RenderTexture = -2, None = 0, CameraTarget = 2, Depth = 3 }
+    public enum BuiltinRenderTextureType { PropertyName = -4, RenderTexture = -2, None = 0, CameraTarget = 2 }
     public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0 }
     public enum VertexAttributeFormat { Float32 }
     public struct VertexAttributeDescriptor
@@ -588,10 +588,10 @@ namespace UnityEngine.Rendering
     }
     public class CommandBuffer : IDisposable
     {
-        readonly List<string> cmds = new List<string>(); readonly HashSet<int> temps = new HashSet<int>();
+        readonly List<string> cmds = new List<string>();
         public string name { get; set; } = "";
         void Add(string c) => cmds.Add(c);
-        public void Clear() { cmds.Clear(); temps.Clear(); }
+        public void Clear() { cmds.Clear(); }
         public void Release() => Clear();
         public void Dispose() => Release();
         public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest) => Add("Blit " + source + " -> " + dest);
@@ -606,8 +606,8 @@ namespace UnityEngine.Rendering
         public void GetTemporaryRT(int nameID, int width, int height) => GetTemporaryRT(nameID, width, height, 0, FilterMode.Point, RenderTextureFormat.Default);
         public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer) => GetTemporaryRT(nameID, width, height, depthBuffer, FilterMode.Point, RenderTextureFormat.Default);
         public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter) => GetTemporaryRT(nameID, width, height, depthBuffer, filter, RenderTextureFormat.Default);
-        public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter, RenderTextureFormat format) { temps.Add(nameID); Add("GetTemporaryRT " + nameID + " " + width + "x" + height + " " + filter + " " + format); }
-        public void ReleaseTemporaryRT(int nameID) { temps.Remove(nameID); Add("ReleaseTemporaryRT " + nameID); }
+        public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer, FilterMode filter, RenderTextureFormat format) { Add("GetTemporaryRT " + nameID + " " + width + "x" + height + " " + filter + " " + format); }
+        public void ReleaseTemporaryRT(int nameID) { Add("ReleaseTemporaryRT " + nameID); }
         public void DrawRenderer(Renderer renderer, Material material) => DrawRenderer(renderer, material, 0, -1);
         public void DrawRenderer(Renderer renderer, Material material, int submeshIndex) => DrawRenderer(renderer, material, submeshIndex, -1);
         public void DrawRenderer(Renderer renderer, Material material, int submeshIndex, int shaderPass) => Add("DrawRenderer " + renderer?.name + " " + material?.name + " " + submeshIndex + " " + shaderPass);

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's audio (AudioClip with real sample data, AudioSource timed by Time.time, AudioListener), animation (Animator, clips, curves) and UnityEngine.Networking (UnityWebRequest reading file:// URIs, WAV decoding).
+// Stand-in for UnityEngine's audio (AudioClip with real sample data, AudioSource timed by Time.time), animation (Animator, clips, curves) and UnityEngine.Networking (UnityWebRequest reading file:// URIs, WAV decoding).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -7,8 +7,8 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, IT = 10, OGGVORBIS = 14, WAV = 20 }
-    public enum AudioRolloffMode { Linear, Custom }
+    public enum AudioType { UNKNOWN = 0, OGGVORBIS = 14, WAV = 20 }
+    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
 
     public sealed class AudioClip : Object
     {
@@ -71,7 +71,7 @@ namespace UnityEngine
     }
 
     // ---- animation ----
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4 }
     public enum HumanBodyBones { Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand }
     public class AnimatorControllerParameter
     {
@@ -86,7 +86,6 @@ namespace UnityEngine
     {
         Dictionary<int, object> values = new Dictionary<int, object>(); Animator owner;
         Dictionary<int, object> V { get { if (owner != this) { values = new Dictionary<int, object>(values); owner = this; } return values; } }
-        int state; float stateTime;
         public static int StringToHash(string name)
         {
             unchecked { uint h = 0xFFFFFFFFu; foreach (char c in name ?? "") { h ^= c; for (int k = 0; k < 8; k++) h = (h & 1) != 0 ? 0xEDB88320u ^ (h >> 1) : h >> 1; } return (int)~h; }
@@ -95,20 +94,13 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public Avatar avatar { get; set; }
         public bool isHuman => avatar != null ? avatar.isHuman : GetBoneTransform(HumanBodyBones.Hips) != null || GetBoneTransform(HumanBodyBones.LeftFoot) != null;
-        internal List<AnimatorControllerParameter> declared = new List<AnimatorControllerParameter>();
-        public AnimatorControllerParameter[] parameters => declared.Concat(values.Keys.Where(k => declared.All(d => d.nameHash != k)).Select(k => new AnimatorControllerParameter { name = names.TryGetValue(k, out var n) ? n : k.ToString(), type = values[k] is bool ? AnimatorControllerParameterType.Bool : values[k] is int ? AnimatorControllerParameterType.Int : AnimatorControllerParameterType.Float })).ToArray();
-        static readonly Dictionary<int, string> names = new Dictionary<int, string>();
+        public AnimatorControllerParameter[] parameters => values.Keys.Select(k => new AnimatorControllerParameter { name = k.ToString(), type = values[k] is bool ? AnimatorControllerParameterType.Bool : values[k] is int ? AnimatorControllerParameterType.Int : AnimatorControllerParameterType.Float }).ToArray();
         T Get<T>(int id, T def) => V.TryGetValue(id, out var o) && o is T t ? t : def;
         public void SetFloat(int id, float value) => V[id] = value;
         public void SetBool(int id, bool value) => V[id] = value;
         public bool GetBool(int id) => Get(id, false);
-        AnimationClip Clip => runtimeAnimatorController?.animationClips?.FirstOrDefault(c => c != null && (StringToHash(c.name) == state || StringToHash("Base Layer." + c.name) == state))
-            ?? runtimeAnimatorController?.animationClips?.FirstOrDefault(c => c != null);
-        public void Update(float deltaTime)
-        {
-            stateTime += deltaTime * speed; var c = Clip;
-            if (c != null && gameObject != null) c.SampleAnimation(gameObject, c.isLooping && c.length > 0 ? stateTime % c.length : Math.Min(stateTime, c.length));
-        }
+        // Clips carry no curves here, so stepping the animator moves nothing.
+        public void Update(float deltaTime) { }
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)
         {
             string n = humanBoneId.ToString();
@@ -126,24 +118,12 @@ namespace UnityEngine
     public class AnimationClip : Motion
     {
         AnimationEvent[] ev = new AnimationEvent[0];
-        readonly List<(string path, Type type, string prop, AnimationCurve curve)> curves = new List<(string, Type, string, AnimationCurve)>();
         float len = -1f;
-        public float length { get => len >= 0 ? len : curves.Count == 0 ? 0f : curves.Max(c => c.curve.length > 0 ? c.curve[c.curve.length - 1].time : 0f); set => len = value; }
+        public float length { get => len >= 0 ? len : 0f; set => len = value; }
         public bool isLooping { get; set; }
-        public bool empty => curves.Count == 0;
         public AnimationEvent[] events { get => (AnimationEvent[])ev.Clone(); set => ev = (AnimationEvent[])value.Clone(); }
-        public void SampleAnimation(GameObject go, float time)
-        {
-            foreach (var c in curves)
-            {
-                Transform t = string.IsNullOrEmpty(c.path) ? go.transform : go.transform.Find(c.path); if (t == null || c.type != typeof(Transform)) continue;
-                float v = c.curve.Evaluate(time); string p = c.prop;
-                if (p.StartsWith("localPosition.") || p.StartsWith("m_LocalPosition.")) t.localPosition = SetAxis(t.localPosition, p[p.Length - 1], v);
-                else if (p.StartsWith("localScale.") || p.StartsWith("m_LocalScale.")) t.localScale = SetAxis(t.localScale, p[p.Length - 1], v);
-                else if (p.StartsWith("localEulerAngles.") || p.StartsWith("localEulerAnglesRaw.")) t.localEulerAngles = SetAxis(t.localEulerAngles, p[p.Length - 1], v);
-            }
-        }
-        static Vector3 SetAxis(Vector3 v, char axis, float value) { if (axis == 'x') v.x = value; else if (axis == 'y') v.y = value; else if (axis == 'z') v.z = value; return v; }
+        // A clip carries no curves here, so sampling leaves the object as it is.
+        public void SampleAnimation(GameObject go, float time) { }
     }
     public class Motion : Object { }
 }

@@ -7,24 +7,24 @@ using System.Runtime.CompilerServices;
 namespace UnityEngine
 {
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemShapeType { Sphere = 0, SphereShell = 1, Hemisphere = 2, HemisphereShell = 3, Cone = 4, Box = 5, Mesh = 6, ConeShell = 7, ConeVolume = 8, ConeVolumeShell = 9, Circle = 10, CircleEdge = 11, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20 }
+    public enum ParticleSystemScalingMode { Hierarchy, Local }
+    public enum ParticleSystemShapeType { Sphere = 0, SphereShell = 1, Hemisphere = 2, HemisphereShell = 3, Cone = 4, Box = 5, Mesh = 6, ConeShell = 7, ConeVolume = 8, ConeVolumeShell = 9, Circle = 10, CircleEdge = 11, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, Mesh, None }
+    public enum ParticleSystemRenderMode { Billboard, Mesh }
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
     public enum ParticleSystemStopAction { None, Destroy }
-    public enum ParticleSystemCullingMode { Automatic, Pause, AlwaysSimulate }
+    public enum ParticleSystemCullingMode { Automatic, AlwaysSimulate }
     public enum ParticleSystemCollisionType { Planes, World }
     public enum ParticleSystemCollisionMode { Collision3D }
-    public enum ParticleSystemCollisionQuality { High, Low }
-    public enum ParticleSystemSubEmitterType { Death, Trigger }
+    public enum ParticleSystemCollisionQuality { High }
+    public enum ParticleSystemSubEmitterType { Death }
     public enum ParticleSystemAnimationMode { Grid, Sprites }
     public enum ParticleSystemAnimationType { WholeSheet }
     public enum ParticleSystemTrailMode { PerParticle }
     public enum ParticleSystemNoiseQuality { Low, High }
     public enum ParticleSystemInheritVelocityMode { Initial, Current }
-    public enum ParticleSystemOverlapAction { Ignore, Kill }
+    public enum ParticleSystemOverlapAction { Ignore }
 
     // Named values of one module, kept on the ParticleSystem so a copied module struct still writes through.
     internal sealed class PBag
@@ -127,7 +127,7 @@ namespace UnityEngine
         }
         public struct EmitParams
         {
-            internal Vector3? pos, vel, size3, rot3, ang3; internal float? life; internal Color32? col; internal uint? seed;
+            internal Vector3? pos, vel, size3, rot3;
             public Vector3 position { get => pos ?? Vector3.zero; set => pos = value; }
             public Vector3 velocity { get => vel ?? Vector3.zero; set => vel = value; }
             public float startSize { get => size3?.x ?? 0f; set => size3 = new Vector3(value, value, value); }
@@ -500,9 +500,8 @@ namespace UnityEngine
                 if (ep is EmitParams e)
                 {
                     if (e.pos.HasValue) pos += e.pos.Value; if (e.vel.HasValue) vel = e.vel.Value;
-                    if (e.life.HasValue) p.startLifetime = p.remainingLifetime = e.life.Value; if (e.size3.HasValue) p.startSize3D = e.size3.Value;
-                    if (e.col.HasValue) p.startColor = e.col.Value; if (e.rot3.HasValue) p.rotation3D = e.rot3.Value;
-                    if (e.ang3.HasValue) p.angularVelocity3D = e.ang3.Value; if (e.seed.HasValue) p.randomSeed = e.seed.Value;
+                    if (e.size3.HasValue) p.startSize3D = e.size3.Value;
+                    if (e.rot3.HasValue) p.rotation3D = e.rot3.Value;
                 }
                 p.position = pos; p.velocity = vel;
                 if (p.remainingLifetime > 0f) parts.Add(p);

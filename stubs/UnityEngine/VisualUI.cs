@@ -6,11 +6,11 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperCenter, MiddleCenter }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleCenter }
     public enum FontStyle { Normal, Bold, BoldAndItalic }
     public enum ScaleMode { StretchToFill }
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
-    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, CapsLock = 32 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
+    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Command = 8, CapsLock = 32 }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
     public class Event
@@ -110,7 +110,6 @@ namespace UnityEngine
     public static class GUIUtility
     {
         public static int keyboardControl { get; set; }
-        static int next = 1;
     }
     // Immediate-mode GUI: draws nothing; controls answer from Event.current (a mouse press inside a button's rect, through GUI.matrix, clicks it).
     public static class GUI
@@ -297,17 +296,16 @@ namespace UnityEngine.UI
     public abstract class MaskableGraphic : Graphic { }
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Filled }
+        public enum Type { Simple }
         public Sprite sprite { get; set; }
-        Sprite ov; Sprite activeSprite => ov != null ? ov : sprite;
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public override Texture mainTexture => activeSprite != null ? activeSprite.texture : base.mainTexture;
-        public override float preferredWidth => activeSprite != null ? activeSprite.rect.width / pixelsPerUnitMultiplier : 0f;
+        public override Texture mainTexture => sprite != null ? sprite.texture : base.mainTexture;
+        public override float preferredWidth => sprite != null ? sprite.rect.width / pixelsPerUnitMultiplier : 0f;
     }
     public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Overflow }
+    public enum VerticalWrapMode { Truncate, Overflow }
     public class Text : MaskableGraphic
     {
         string txt = "";
@@ -382,7 +380,7 @@ namespace UnityEngine.EventSystems
     }
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left, Right, Middle }
+        public enum InputButton { Left, Right }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public GameObject pointerEnter { get; set; }
         GameObject press;
@@ -419,7 +417,6 @@ namespace UnityEngine.EventSystems
     public class EventSystem : UIBehaviour
     {
         static EventSystem cur;
-        GameObject selected; bool selecting;
         public static EventSystem current
         {
             get { if (cur == null) cur = Object.FindObjectsByType<EventSystem>(FindObjectsSortMode.None).FirstOrDefault(e => e.isActiveAndEnabled); return cur; }
@@ -493,7 +490,7 @@ namespace UnityEngine.PostProcessing
     [Serializable]
     public class VignetteModel : PostProcessingModel
     {
-        public enum Mode { Classic, Masked }
+        public enum Mode { Classic }
         [Serializable] public struct Settings { public Mode mode; public Color color; public Vector2 center; public float intensity, opacity; public static Settings defaultSettings => new Settings { color = new Color(0f, 0f, 0f, 1f), center = new Vector2(0.5f, 0.5f), intensity = 0.45f, opacity = 1f }; }
         public Settings settings { get; set; } = Settings.defaultSettings;
         public override void Reset() => settings = Settings.defaultSettings;
