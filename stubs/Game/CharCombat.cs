@@ -376,7 +376,7 @@ public class Projectile : MonoBehaviour, IProjectile
 public class Aoe : MonoBehaviour, IProjectile
 {
     public string m_name = "", m_statusEffect = "", m_statusEffectIfBoss = "", m_statusEffectIfPlayer = "";
-    public bool m_dodgeable, m_blockable, m_hitOwner, m_hitFriendly = true, m_hitEnemy = true, m_hitProps = true, m_hitCharacters = true, m_scaleDamageByDistance;
+    public bool m_dodgeable, m_blockable, m_hitProps = true, m_hitCharacters = true, m_scaleDamageByDistance;
     public HitData.DamageTypes m_damage;
     public float m_attackForce, m_backstabBonus = 4f, m_radius = 4f, m_ttl = 4f, m_hitInterval = 1f;
     public int m_toolTier;

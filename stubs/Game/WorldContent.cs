@@ -271,8 +271,8 @@ public static class VanillaContent
         var wobble = Node(root.gameObject, "visual/wobble").AddComponent<RandomMovement>(); wobble.m_frequency = 4f; wobble.m_movement = .2f;
         Shot("gdking_scatter_projectile", Fx("vfx_gdking_root_hit"), "gdking_root").m_damage.m_pierce = 15f;
         var smoke = Area("bonemass_aoe", 6f, "Poison", "smoke:bonemass_aoe_smoke", "bubbles:bonemass_bubbles"); smoke.GetComponent<Aoe>().m_damage.m_poison = 30f; Glow(smoke, "light", new Color(.4f, .8f, .2f));
-        Area("shaman_heal_aoe", 8f, "SE_Greydwarf_shaman_heal", "heal:shaman_heal").GetComponent<Aoe>().m_hitEnemy = false;
-        Area("blob_aoe", 2f, "Poison", "splash:blob_splash").GetComponent<Aoe>().m_hitFriendly = false;
+        Area("shaman_heal_aoe", 8f, "SE_Greydwarf_shaman_heal", "heal:shaman_heal");
+        Area("blob_aoe", 2f, "Poison", "splash:blob_splash");
         var spawn = Prefab("bonemass_spawn", true); spawn.AddComponent<SpawnAbility>();
     }
 

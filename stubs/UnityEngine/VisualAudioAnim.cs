@@ -76,7 +76,6 @@ namespace UnityEngine
     public class AnimatorControllerParameter
     {
         public string name { get; set; } = "";
-        public int nameHash => Animator.StringToHash(name);
         public AnimatorControllerParameterType type { get; set; } = AnimatorControllerParameterType.Float;
     }
     public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips { get; set; } = new AnimationClip[0]; }
@@ -120,7 +119,6 @@ namespace UnityEngine
         AnimationEvent[] ev = new AnimationEvent[0];
         float len = -1f;
         public float length { get => len >= 0 ? len : 0f; set => len = value; }
-        public bool isLooping { get; set; }
         public AnimationEvent[] events { get => (AnimationEvent[])ev.Clone(); set => ev = (AnimationEvent[])value.Clone(); }
         // A clip carries no curves here, so sampling leaves the object as it is.
         public void SampleAnimation(GameObject go, float time) { }

@@ -18,7 +18,6 @@ namespace UnityEngine
     public enum ParticleSystemCollisionType { Planes, World }
     public enum ParticleSystemCollisionMode { Collision3D }
     public enum ParticleSystemCollisionQuality { High }
-    public enum ParticleSystemSubEmitterType { Death }
     public enum ParticleSystemAnimationMode { Grid, Sprites }
     public enum ParticleSystemAnimationType { WholeSheet }
     public enum ParticleSystemTrailMode { PerParticle }
@@ -308,14 +307,13 @@ namespace UnityEngine
             public ParticleSystemOverlapAction exit { get => b.G(ParticleSystemOverlapAction.Ignore); set => b.S(value); }
             internal Component[] colliders { get => b.G(new Component[0]); set => b.S(value); }
         }
-        internal struct SubEmitter { public ParticleSystem system; public ParticleSystemSubEmitterType type; }
         public struct SubEmittersModule
         {
             internal PBag b; internal ParticleSystem ps;
             public bool enabled { get => b.G(false); set => b.S(value); }
-            internal SubEmitter[] list { get => b.G(new SubEmitter[0]); set => b.S(value); }
-            public int subEmittersCount => list.Length;
-            public ParticleSystem GetSubEmitterSystem(int index) => list[index].system;
+            // No stand-in system carries sub-emitters.
+            public int subEmittersCount => 0;
+            public ParticleSystem GetSubEmitterSystem(int index) => throw new IndexOutOfRangeException();
         }
         public struct TextureSheetAnimationModule
         {
