@@ -86,11 +86,15 @@ namespace RenteNix.Test.PresetVfx
             Factor = fadeSeconds <= 0 ? (remaining > 0 ? 1 : 0) : Mathf.Clamp01(remaining / fadeSeconds);
             var preview = GetComponent<CompositionPreview>();
             if (preview) preview.FadeMultiplier = Factor;
-            foreach (ParticleSystem system in GetComponentsInChildren<ParticleSystem>(true))
+            // The effect's systems are fixed once it plays, so their own rates are read on the first frame.
+            if (rates.Count == 0)
+                foreach (ParticleSystem system in GetComponentsInChildren<ParticleSystem>(true))
+                    rates[system] = system.emission.rateOverTimeMultiplier;
+            foreach (var pair in rates)
             {
-                var emission = system.emission;
-                if (!rates.TryGetValue(system, out float rate)) rates[system] = rate = emission.rateOverTimeMultiplier;
-                emission.rateOverTimeMultiplier = rate * Factor;
+                if (!pair.Key) continue;
+                var emission = pair.Key.emission;
+                emission.rateOverTimeMultiplier = pair.Value * Factor;
             }
         }
     }
