@@ -96,12 +96,17 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void AstralProjectionMovesOnlyTheCameraUntilTheCancelKey()
         {
-            string o = Play("rentenix_astral\n/key 1\n/key Forward 1\n/show\n/key Backspace\n/key 1\n/key Forward 1\n/show\n");
+            string o = Play("rentenix_astral\n/show\n/key 1\n/key Forward 1\n/show\n/key Backspace\n/show\n/key 1\n/key Forward 1\n/show\n");
             Assert.Contains("ASTRAL_START duration=30", o);
             Assert.Matches("stamina=75[\\d.]*/100 at \\(0.00, 0.00, 0.00\\)", o);
             Assert.Contains("ASTRAL_STOP reason=cancel key", o);
             Assert.Contains("Astral Projection recarregando", o);
             Assert.DoesNotContain("at (0.00, 0.00, 0.00)", o.Substring(o.LastIndexOf("SCREEN player")));
+            // The camera leaves the body (behind it, as the game camera stands) and comes back.
+            var cameras = Regex.Matches(o, @"SCREEN camera at (.+)").Select(m => m.Groups[1].Value).ToArray();
+            Assert.Equal("(0.00, 1.70, -3.90)", cameras[0]);
+            Assert.Equal("(0.00, 1.70, 4.10)", cameras[1]);
+            Assert.Equal(cameras[0], cameras[2]);
         }
 
         [Fact]

@@ -86,12 +86,15 @@ namespace RenteNix.Test.Tests
         {
             // The panel is 1.4x at 1920x1080: the board spans x 462-1050, y 264-852; "Gravar" is at 1360 345.
             string draw = "/drag 520 800 990 300\n/drag 520 300 990 800\n/drag 1360 345\n/show\n";
-            var run = HostRun.StartInLab("/play\nrentenix_table\n/look 0 0.5 2\n" + draw + "/key Use\n" + draw);
+            var run = HostRun.StartInLab("/play\nrentenix_table\n/look 0 0.5 2\n" + draw + "/key Use\n/drag 520 800 990 300\n/drag 1360 345\n/show\n" + draw);
             Assert.Contains("RENTENIX_DRAWING_REGISTERED", run.Output);
             Assert.Contains("Mesa criada.", run.Output);
             string[] screens = run.Output.Split("SCREEN player");
             Assert.DoesNotContain("RenteNix_WindScarRune", screens[1]);
-            Assert.Contains("SCREEN item hotbar 1: Runa de Wind Scar x1 (RenteNix_WindScarRune)", screens[2]);
+            Assert.Contains("SCREEN text Desenho nao reconhecido. Tente duas diagonais cruzadas, formando X. / Esc: fechar mesa", screens[2]);
+            Assert.DoesNotContain("RenteNix_WindScarRune", screens[2]);
+            Assert.Contains("SCREEN item hotbar 1: Runa de Wind Scar x1 (RenteNix_WindScarRune)", screens[3]);
+            Assert.Contains("SCREEN text Wind Scar criada! A runa esta no seu inventario. / Esc: fechar mesa", screens[3]);
         }
 
         [Fact]

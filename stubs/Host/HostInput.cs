@@ -139,6 +139,7 @@ static class HostInput
         if (!player) { System.Console.WriteLine("SCREEN main menu"); return; }
         System.Console.WriteLine(FormattableString.Invariant($"SCREEN player health={player.GetHealth():0.#}/{player.GetMaxHealth():0.#} stamina={player.GetStamina():0.#}/{player.GetMaxStamina():0.#} at {player.transform.position}"));
         System.Console.WriteLine("SCREEN status " + Effects(player));
+        if (Camera.main) System.Console.WriteLine(FormattableString.Invariant($"SCREEN camera at {Camera.main.transform.position}"));
         if (EnvMan.instance) { int minutes = (int)(EnvMan.instance.GetDayFraction() * 1440f) % 1440; System.Console.WriteLine(FormattableString.Invariant($"SCREEN clock day {(int)(ZNet.instance.GetTimeSeconds() / EnvMan.instance.m_dayLengthSec)} {minutes / 60:00}:{minutes % 60:00}")); }
         foreach (var item in player.GetInventory().GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
             System.Console.WriteLine($"SCREEN item {(item.m_gridPos.y == 0 ? "hotbar " + (item.m_gridPos.x + 1) : "inventory")}: {item.m_shared.m_name} x{item.m_stack} ({(item.m_dropPrefab ? item.m_dropPrefab.name : "?")})");
@@ -166,6 +167,9 @@ static class HostInput
         // Trees, logs and stumps near by: they stand until their health is gone, then fall or break.
         foreach (Component o in new[] { typeof(TreeBase), typeof(TreeLog), typeof(Destructible) }.SelectMany(t => UnityEngine.Object.FindObjectsByType(t, FindObjectsSortMode.None)).Cast<Component>().Where(o => Vector3.Distance(o.transform.position, player.transform.position) < 40f))
             System.Console.WriteLine(FormattableString.Invariant($"SCREEN object {o.name} health={(float)o.GetType().GetMethod("GetHealth").Invoke(o, null):0.#} at {o.transform.position}"));
+        // Texts that OnGUI drew in the last frame (labels, buttons, boxes), a line each.
+        foreach (var drawn in GUI.Drawn.Where(d => d.kind != "Texture" && !string.IsNullOrEmpty(d.text)))
+            System.Console.WriteLine("SCREEN text " + drawn.text.Replace("\n", " / "));
     }
 
     static string Effects(Character c)

@@ -14,7 +14,6 @@ namespace UnityEngine
         public static int ExitCode;
         public static bool Quitting;
         public static event Action BeforeFrame, AfterFixedUpdate, AfterUpdate, AfterFrame;
-        public static Action OnGUIHook;
         public static bool CallOnGUI = true;
         internal static bool InPhysicsCallback;
         internal static long FixedSteps;
@@ -54,7 +53,14 @@ namespace UnityEngine
             ResumeRoutines(Wait.Frame);
             AfterUpdate?.Invoke();
             ForEach(s_late, m => m.LateUpdate);
-            if (CallOnGUI) { OnGUIHook?.Invoke(); ForEach(s_gui, m => m.OnGUI); }
+            if (CallOnGUI)
+            {
+                // As in Unity, OnGUI gets the frame's input event (if any), then a repaint.
+                Event input = Event.current;
+                if (input.type != EventType.Repaint) { ForEach(s_gui, m => m.OnGUI); Event.current = new Event { type = EventType.Repaint, mousePosition = input.mousePosition }; }
+                GUI.Drawn.Clear(); ForEach(s_gui, m => m.OnGUI);
+                if (input.type != EventType.Repaint) Event.current = input;
+            }
             s_inEnd = true;
             try { ResumeRoutines(Wait.EndOfFrame); ProcessDestroys(); }
             finally { s_inEnd = false; }

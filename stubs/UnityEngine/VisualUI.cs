@@ -121,8 +121,8 @@ namespace UnityEngine
         public static bool changed { get; set; }
         public static int depth { get; set; }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
-        internal static List<string> Drawn { get; } = new List<string>();
-        static void Record(string kind, Rect r, string text) { if (Event.current.type == EventType.Repaint) { if (Drawn.Count > 4096) Drawn.Clear(); Drawn.Add(kind + " " + r + " " + text); } }
+        internal static List<(string kind, Rect rect, string text)> Drawn { get; } = new List<(string, Rect, string)>();
+        static void Record(string kind, Rect r, string text) { if (Event.current.type == EventType.Repaint) { if (Drawn.Count > 4096) Drawn.Clear(); Drawn.Add((kind, r, text)); } }
         static Vector2 Mouse => (Vector2)matrix.inverse.MultiplyPoint3x4(Event.current.mousePosition) - (groups.Count > 0 ? groups.Peek() : Vector2.zero);
         internal static bool Clicked(Rect position)
         {
