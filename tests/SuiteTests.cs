@@ -26,6 +26,18 @@ namespace RenteNix.Test.Tests
         }
 
         [Fact]
+        public void AwakenSuitePassesWithTheShippedRulesCopiedIntoTheLab()
+        {
+            string game = HostRun.NewLabGameFolder(), creatures = Path.Combine(game, "..", "creatures");
+            Directory.CreateDirectory(creatures);
+            using (var shipped = typeof(Plugin).Assembly.GetManifestResourceStream("CreaturesNatureAwakening.json"))
+            using (var copy = File.Create(Path.Combine(creatures, "NatureAwakening.json"))) shipped.CopyTo(copy);
+            var run = Suite(game, "-rentenix-awaken-test");
+            Assert.Contains("RENTENIX_GAMEPLAY_PASS: Nature's Awakening only", run.Output);
+            Assert.Equal(0, run.ExitCode);
+        }
+
+        [Fact]
         public void AFailedCheckEndsWithFailAndExitThreeAndTheConfigFileKeepsItsOwnValues()
         {
             // A world reserved under a name without the MagicTest_ prefix fails the first world check.
