@@ -86,7 +86,7 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void SoulLinkNeedsAnAllyAndMovesPartOfEachHitToIt()
         {
-            string o = Play("rentenix_soul\n/key 1\nspawn Skeleton_Friendly\n/look 0 1 2\n/key 1\n/look 0 1 -2\n/wait 0.5\nspawn Greydwarf\n/wait 0.5\n/show\n");
+            string o = Play("rentenix_soul\n/key 1\nspawn Skeleton_Friendly\n/look 0 1 2\n/key 1\n/look 0 1 -2\n/wait 0.5\nspawn Greydwarf\n/wait 1\n/show\n");
             Assert.Contains("Mire em um aliado (jogador ou criatura domada) com caminho livre.", o);
             Assert.Contains("SOUL_LINK_CAST", o);
             Assert.Contains("tamed status Soul Link", o);

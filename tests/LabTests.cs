@@ -86,7 +86,7 @@ namespace RenteNix.Test.Tests
         {
             // The panel is 1.4x at 1920x1080: the board spans x 462-1050, y 264-852; "Gravar" is at 1360 345.
             string draw = "/drag 520 800 990 300\n/drag 520 300 990 800\n/drag 1360 345\n/show\n";
-            var run = HostRun.StartInLab("/play\nrentenix_table\n/look 0 0.5 2\n" + draw + "/key Use\n/drag 520 800 990 300\n/drag 1360 345\n/show\n" + draw);
+            var run = HostRun.StartInLab("/play\nrentenix_table\n/look 0 0.5 2\n" + draw + "/key Use\n/drag 520 800 990 300\n/drag 1360 345\n/show\n" + draw + "/key 1\n/wait 1\n/show\n");
             Assert.Contains("RENTENIX_DRAWING_REGISTERED", run.Output);
             Assert.Contains("Mesa criada.", run.Output);
             string[] screens = run.Output.Split("SCREEN player");
@@ -95,6 +95,9 @@ namespace RenteNix.Test.Tests
             Assert.DoesNotContain("RenteNix_WindScarRune", screens[2]);
             Assert.Contains("SCREEN item hotbar 1: Runa de Wind Scar x1 (RenteNix_WindScarRune)", screens[3]);
             Assert.Contains("SCREEN text Wind Scar criada! A runa esta no seu inventario. / Esc: fechar mesa", screens[3]);
+            // The open table blocks the game's input: the hotbar key casts nothing.
+            Assert.StartsWith(" health=100/100 stamina=100/100", screens[4]);
+            Assert.Contains("SCREEN item hotbar 1: Runa de Wind Scar x1", screens[4]);
         }
 
         [Fact]

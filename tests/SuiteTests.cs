@@ -38,6 +38,15 @@ namespace RenteNix.Test.Tests
         }
 
         [Fact]
+        public void IceBreathSuitePassesAFrozenMonstersAttackIsHeldByItsPausedAnimation()
+        {
+            var run = Suite(HostRun.NewLabGameFolder(), "-rentenix-ice-breath-test");
+            Assert.Contains("frozen monster starts no attacks, lands no hits and its animation is paused", run.Output);
+            Assert.Contains("RENTENIX_GAMEPLAY_PASS: Ice Breath only", run.Output);
+            Assert.Equal(0, run.ExitCode);
+        }
+
+        [Fact]
         public void AFailedCheckEndsWithFailAndExitThreeAndTheConfigFileKeepsItsOwnValues()
         {
             // A world reserved under a name without the MagicTest_ prefix fails the first world check.

@@ -157,14 +157,22 @@ public class Attack
 
     [NonSerialized] public Humanoid m_character;
     [NonSerialized] public ItemDrop.ItemData m_weapon;
-    // Plain attack: melee hits every target within range in front of the attacker; ranged kinds launch the projectile.
+    // The attack animation's wind-up (seconds at the animator's speed) before the attack strikes or launches.
+    internal const float WindUp = .5f;
+    [NonSerialized] internal float m_windUpTimer = WindUp;
     public bool Start(Humanoid character, ItemDrop.ItemData weapon)
     {
         m_character = character; m_weapon = weapon;
         if (m_attackStamina > 0f && !character.HaveStamina(m_attackStamina)) return false;
         character.UseStamina(m_attackStamina);
         m_startEffect.Create(character.transform.position, character.transform.rotation, character.transform);
-        if (m_attackProjectile) { FireProjectiles(); return true; }
+        return true;
+    }
+    // Plain attack, at the end of the wind-up: melee hits every target within range in front of the attacker; ranged kinds launch the projectile.
+    internal void Strike()
+    {
+        var character = m_character;
+        if (m_attackProjectile) { FireProjectiles(); return; }
         Vector3 origin = character.transform.position + Vector3.up * m_attackHeight, fwd = character.GetLookDir(); fwd.y = 0f; if (fwd.sqrMagnitude < 1e-4f) fwd = character.transform.forward; fwd.Normalize();
         foreach (var c in Character.GetAllCharacters().ToArray())
         {
@@ -177,7 +185,6 @@ public class Attack
             c.Damage(hit);
         }
         m_triggerEffect.Create(character.transform.position, character.transform.rotation, character.transform);
-        return true;
     }
     HitData MakeHit(Vector3 point, Vector3 dir)
     {
@@ -279,7 +286,8 @@ public class Projectile : MonoBehaviour, IProjectile
             {
                 if (!h.collider) continue;
                 var ch = h.collider.GetComponentInParent<Character>();
-                if (ch && (ch == m_owner || ch.IsDead())) continue;
+                // A projectile that may not hit friends passes through its owner's friends.
+                if (ch && (ch == m_owner || ch.IsDead() || (!m_hitFriendly && m_owner && !BaseAI.IsEnemy(m_owner, ch)))) continue;
                 if (h.collider.GetComponentInParent<Projectile>() == this) continue;
                 if (!found || h.distance < best.distance) { best = h; found = true; }
             }
@@ -352,12 +360,13 @@ public class Projectile : MonoBehaviour, IProjectile
         if (m_spawnOnHit && UnityEngine.Random.value <= m_spawnOnHitChance)
             for (int i = 0; i < m_spawnCount; i++)
             {
-                var go = UnityEngine.Object.Instantiate(m_spawnOnHit, point + normal * .1f, Quaternion.identity);
+                // Clear of the surface by the spawned projectile's own radius, so its first sweep does not start in it.
+                var go = UnityEngine.Object.Instantiate(m_spawnOnHit, point + normal * (.1f + (m_spawnOnHit.GetComponent<Projectile>()?.m_rayRadius ?? 0f)), Quaternion.identity);
                 var p = go.GetComponent<Projectile>();
                 if (!p) continue;
                 Vector3 dir = m_spawnProjectileNewVelocity ? UnityEngine.Random.onUnitSphere : m_vel.normalized;
-                if (m_spawnProjectileHemisphereDir && Vector3.Dot(dir, normal) < 0f) dir = -dir;
                 dir = Vector3.Lerp(dir, UnityEngine.Random.onUnitSphere, m_spawnProjectileRandomDir).normalized;
+                if (m_spawnProjectileHemisphereDir && Vector3.Dot(dir, normal) < 0f) dir = -dir;
                 var hit = m_projectilesInheritHitData ? Hit(point) : null;
                 if (hit != null && m_divideDamageBetweenProjectiles && m_spawnCount > 0) hit.m_damage.Modify(1f / m_spawnCount);
                 p.Setup(m_owner, dir * UnityEngine.Random.Range(m_spawnProjectileMinVel, m_spawnProjectileMaxVel), m_hitNoise, hit, m_weapon, m_ammo);

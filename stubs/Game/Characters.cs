@@ -386,7 +386,18 @@ public class Humanoid : Character
         m_inventory.m_onChanged += OnInventoryChanged;
     }
     protected override void Start() { base.Start(); if (!IsPlayer() && IsOwner()) GiveDefaultItems(); }
-    protected virtual void Update() { if (m_attackTimer > 0f) { m_attackTimer -= Time.deltaTime; if (m_attackTimer <= 0f) m_currentAttack = null; } m_blockTimer += Time.deltaTime; }
+    // The attack runs at the animator's speed (a paused animator holds it) and strikes once its wind-up is over, unless the attacker died.
+    protected virtual void Update()
+    {
+        if (m_attackTimer > 0f)
+        {
+            float step = Time.deltaTime * (m_animator ? m_animator.speed : 1f);
+            m_attackTimer -= step;
+            if (m_currentAttack != null && m_currentAttack.m_windUpTimer > 0f && (m_currentAttack.m_windUpTimer -= step) <= 0f && !IsDead()) m_currentAttack.Strike();
+            if (m_attackTimer <= 0f) m_currentAttack = null;
+        }
+        m_blockTimer += Time.deltaTime;
+    }
     public Inventory GetInventory() => m_inventory;
     void OnInventoryChanged()
     {
@@ -506,7 +517,7 @@ public class Humanoid : Character
         var attack = template.Clone();
         if (target) SetLookDir(target.GetCenterPoint() - GetEyePoint());
         if (!attack.Start(this, weapon)) return false;
-        m_currentAttack = attack; m_attackTimer = Mathf.Max(.3f, weapon?.m_shared.m_attackDuration ?? .6f);
+        m_currentAttack = attack; m_attackTimer = Mathf.Max(Attack.WindUp + .1f, weapon?.m_shared.m_attackDuration ?? .6f);
         return true;
     }
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
@@ -615,7 +626,7 @@ public class Player : Humanoid
     public override bool TakeInput()
     {
         if (this != m_localPlayer || IsDead() || m_teleporting) return false;
-        return !(Console.instance && Console.IsVisible()) && !(Chat.instance && Chat.instance.HasFocus()) && !Menu.IsVisible() && !InventoryGui.IsVisible() && !TextInput.IsVisible();
+        return !Jotunn.Managers.GUIManager.IsInputBlocked() && !(Console.instance && Console.IsVisible()) && !(Chat.instance && Chat.instance.HasFocus()) && !Menu.IsVisible() && !InventoryGui.IsVisible() && !TextInput.IsVisible();
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
@@ -655,9 +666,9 @@ public class Player : Humanoid
     {
         base.FixedUpdate();
         if (IsDead() || !IsOwner() || !IsRunning() || m_godMode) return;
-        float drain = m_runStaminaDrain * Time.fixedDeltaTime;
+        float drain = m_runStaminaDrain;
         GetSEMan().ModifyRunStaminaDrain(drain, ref drain, m_moveDir, true);
-        UseStamina(drain); if (m_stamina <= 0f) m_run = false;
+        UseStamina(drain * Time.fixedDeltaTime); if (m_stamina <= 0f) m_run = false;
     }
     protected override float GetMoveSpeed(bool swimming) => m_run && !HaveStamina(0f) ? m_speed : base.GetMoveSpeed(swimming);
     void UpdateStaminaRegen(float dt)

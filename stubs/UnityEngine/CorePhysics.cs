@@ -276,7 +276,7 @@ namespace UnityEngine
             if ((c & RigidbodyConstraints.FreezeRotationZ) != 0) w.z = 0;
             if (w.magnitude > maxAngularVelocity) w = w.normalized * maxAngularVelocity;
             var t = transform;
-            t.position += v * dt;
+            t.position += Sweep(v, dt, ref v);
             if (w.sqrMagnitude > 1e-12f) t.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w) * t.rotation;
             if (Physics.groundEnabled && detectCollisions)
             {
@@ -288,6 +288,44 @@ namespace UnityEngine
             _vel = v; _ang = w;
         }
         internal bool Live => !_destroyed && _go != null && _go.activeInHierarchy;
+        // The body's own solid colliders.
+        internal List<Collider> Solids() { var l = new List<Collider>(); if (detectCollisions) foreach (var col in GetComponentsInChildren<Collider>()) if (!col.isTrigger && col.Live && col.attachedRigidbody == this) l.Add(col); return l; }
+        // How far the body moves this step: each own collider is swept along it (a sphere as itself, a capsule by its
+        // spheres, a box by its inner sphere) against the solid colliders its layer meets, except the ground. It moves no
+        // further into those it already touches, and stops at the first new contact; either way it loses the velocity
+        // into that surface.
+        Vector3 Sweep(Vector3 v, float dt, ref Vector3 vel)
+        {
+            Vector3 step = v * dt;
+            for (int pass = 0; pass < 2; pass++)
+            {
+                float len = step.magnitude, best = len; Vector3 normal = Vector3.zero;
+                if (len < 1e-6f) return step;
+                foreach (var own in Solids())
+                {
+                    var s = own.GetShape();
+                    List<RaycastHit> hits = s.kind == ShapeKind.Capsule ? Physics.SweepCapsule(s.a, s.b, s.radius, step, len) : Physics.SweepSphere(s.c, s.kind == ShapeKind.Sphere ? s.radius : Math.Min(s.half.x, Math.Min(s.half.y, s.half.z)), step, len);
+                    foreach (var h in hits)
+                    {
+                        var c = h.collider;
+                        if (c is GroundCollider || c.attachedRigidbody == this || Physics.GetIgnoreLayerCollision(_go.layer, c._go.layer) || Physics.Ignored(own, c)) continue;
+                        if (pass == 0 && h.distance <= 0f)
+                        {
+                            Vector3 n = s.c - c.ClosestPoint(s.c); if (n.sqrMagnitude < 1e-8f) n = s.c - c.bounds.center;
+                            if (n.sqrMagnitude > 1e-8f) Block(n.normalized, ref step, ref vel);
+                        }
+                        else if (pass == 1 && h.distance > 0f && h.distance < best) { best = h.distance; normal = h.normal; }
+                    }
+                }
+                if (normal != Vector3.zero) { var moved = step / len * Math.Max(0f, best - .01f); Block(normal, ref step, ref vel); return moved; }
+            }
+            return step;
+        }
+        static void Block(Vector3 n, ref Vector3 step, ref Vector3 vel)
+        {
+            float into = Vector3.Dot(step, n); if (into < 0f) step -= n * into;
+            into = Vector3.Dot(vel, n); if (into < 0f) vel -= n * into;
+        }
     }
 
     public class Joint : Component
@@ -347,7 +385,32 @@ namespace UnityEngine
         {
             foreach (var rb in Rigidbody.s_all.ToArray()) if (!rb._destroyed) rb.Integrate(step);
             Rigidbody.s_all.RemoveAll(rb => rb._destroyed);
+            Separate();
             Triggers();
+        }
+        internal static bool Ignored(Collider a, Collider b) => s_ignorePairs.Contains(Key(a, b));
+        internal static List<RaycastHit> SweepSphere(Vector3 c, float radius, Vector3 dir, float max) => Cast(c, dir, radius, max, AllLayers, QueryTriggerInteraction.Ignore, true);
+        internal static List<RaycastHit> SweepCapsule(Vector3 a, Vector3 b, float radius, Vector3 dir, float max) => CapsuleSweep(a, b, radius, dir, max, AllLayers, QueryTriggerInteraction.Ignore, true);
+        // Two moving bodies whose solid colliders overlap are pushed apart sideways, each half the overlap of their
+        // horizontal radii (the whole of it when the other is kinematic).
+        static void Separate()
+        {
+            var bodies = new List<(Rigidbody rb, Collider col, Shape s, float r)>();
+            foreach (var rb in Rigidbody.s_all)
+                if (rb.Live) foreach (var col in rb.Solids()) { var s = col.GetShape(); if (s.kind == ShapeKind.None) continue; var e = s.Bounds().extents; bodies.Add((rb, col, s, s.kind == ShapeKind.Box ? Math.Min(e.x, e.z) : s.radius)); }
+            for (int i = 0; i < bodies.Count; i++)
+                for (int j = i + 1; j < bodies.Count; j++)
+                {
+                    var (a, b) = (bodies[i], bodies[j]);
+                    if (a.rb == b.rb || (a.rb.isKinematic && b.rb.isKinematic) || GetIgnoreLayerCollision(a.col._go.layer, b.col._go.layer) || Ignored(a.col, b.col)) continue;
+                    if (!a.s.Bounds().Intersects(b.s.Bounds()) || !a.s.Overlaps(b.s)) continue;
+                    Vector3 d = b.s.c - a.s.c; d.y = 0f;
+                    float depth = a.r + b.r - d.magnitude; if (depth <= 0f) continue;
+                    d = d.sqrMagnitude > 1e-8f ? d.normalized : Vector3.right;
+                    float share = a.rb.isKinematic || b.rb.isKinematic ? 1f : .5f;
+                    if (!a.rb.isKinematic) a.rb.transform.position -= d * depth * share;
+                    if (!b.rb.isKinematic) b.rb.transform.position += d * depth * share;
+                }
         }
         static long Key(Collider a, Collider b) { int x = a.GetInstanceID(), y = b.GetInstanceID(); if (x > y) (x, y) = (y, x); return ((long)x << 32) | (uint)y; }
         static void Triggers()
