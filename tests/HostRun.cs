@@ -24,6 +24,15 @@ namespace RenteNix.Test.Tests
             return Path.Combine(root, "game");
         }
 
+        // A game folder whose plug-in config file starts with these lines.
+        internal static string NewGameFolderWithConfig(string config)
+        {
+            string game = NewGameFolder();
+            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(game, "BepInEx", "config", "local.rentenix.test.cfg"), config);
+            return game;
+        }
+
         // A game folder whose parent holds lab.marker, so the plug-in starts in the lab.
         internal static string NewLabGameFolder()
         {
