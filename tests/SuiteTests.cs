@@ -38,6 +38,16 @@ namespace RenteNix.Test.Tests
         }
 
         [Fact]
+        public void FullScenarioPassesARigidBodyStopsAtTheRootCage()
+        {
+            var run = Suite(HostRun.NewLabGameFolder());
+            Assert.Contains("Root Cage blocks moving physics body", run.Output);
+            Assert.Contains("Vine Swarm projectiles damage hostile target", run.Output);
+            Assert.Contains("RENTENIX_GAMEPLAY_PASS: hotbar, equipment", run.Output);
+            Assert.Equal(0, run.ExitCode);
+        }
+
+        [Fact]
         public void IceBreathSuitePassesAFrozenMonstersAttackIsHeldByItsPausedAnimation()
         {
             var run = Suite(HostRun.NewLabGameFolder(), "-rentenix-ice-breath-test");

@@ -329,7 +329,7 @@ public class Floating : MonoBehaviour
 
 public class Heightmap : MonoBehaviour
 {
-    [Flags] public enum Biome { None = 0, Meadows = 1, Mountain = 4, BlackForest = 8, Plains = 16, Ocean = 256, All = 895 }
+    [Flags] public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, Ocean = 256, Mistlands = 512, All = 895 }
 }
 
 // The world's shape: flat land at the physics ground level around the spawn (meadows, forest further out), a coast from

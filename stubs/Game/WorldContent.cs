@@ -6,6 +6,7 @@ using UnityEngine;
 using Object = UnityEngine.Object;
 using IT = ItemDrop.ItemData.ItemType;
 using F = Character.Faction;
+using B = Heightmap.Biome;
 
 public static class VanillaContent
 {
@@ -286,6 +287,8 @@ public static class VanillaContent
         anim.runtimeAnimatorController = new RuntimeAnimatorController { name = name + "_controller", animationClips = new[] { "Idle", "Walk", "Run", "Attack", "Death" }.Select(c => new AnimationClip { name = c, length = 1f }).ToArray() };
         var bones = Skeleton(Node(visual, "Armature"), height);
         Skin(visual, "Body", bones, Box(name + "_body", new Vector3(height * .5f, height, height * .4f), new Vector3(0, height * .5f, 0)), Mat(name + "_mat", "Custom/Creature"));
+        // The body's plain mesh, the size of its capsule.
+        Model(visual, "Capsule", Box(name + "_capsule", new Vector3(cap.radius * 2f, height, cap.radius * 2f), cap.center), Mat(name + "_mat", "Custom/Creature"));
         Node(go, "EyePos").transform.localPosition = new Vector3(0, height * .9f, height * .15f);
         var h = go.AddComponent<Humanoid>(); h.m_name = title; h.m_health = health; h.m_faction = faction; h.m_defaultItems = items;
         h.m_hitEffects = Fx("vfx_HitSparks"); h.m_deathEffects = Fx("vfx_blob_death");
@@ -414,6 +417,15 @@ public static class VanillaContent
         Model(crystal, "crystal", Box("cave_crystal", new Vector3(.6f, 1.6f, .6f), new Vector3(0, 1f, 0)), Mat("crystal_exterior", "Standard"), Mat("crystal_interior", "Standard"));
         crystal.AddComponent<LODGroup>(); Sound(crystal, "crystal_hum_01").m_playOnAwake = false;
         var incin = Static("incinerator", new Vector3(3f, 4f, 3f), "incinerator_stone", "Custom/Piece", "piece"); var inc = incin.AddComponent<Incinerator>(); inc.m_lightingAOEs = Get("lightningAOE");
+        // The zones' vegetation (rocks, trees, bushes) and the creatures' spawn list, by biome: lists only, the stand-in world places none.
+        foreach (var (n, biome) in new[] { ("Rock_3", B.Meadows), ("Rock_4", B.Meadows), ("Rock_7_meadows", B.Meadows), ("rock4_coast", B.Meadows), ("Beech1", B.Meadows), ("Beech_small1", B.Meadows),
+            ("Rock_7", B.BlackForest), ("MineRock_Tin", B.BlackForest), ("Pinetree_01", B.BlackForest), ("rock1_mountain", B.Mountain), ("rock2_mountain", B.Mountain), ("rock3_mountain", B.Mountain),
+            ("caverock_ice_stalagmite", B.Mountain), ("MineRock_Obsidian", B.Mountain), ("rock2_heath", B.Plains), ("HeathRockPillar", B.Plains), ("rock_mistlands1", B.Mistlands) })
+            WorldPrefabs.Vegetation.Add(new ZoneSystem.ZoneVegetation { m_name = n, m_prefab = Get(n), m_biome = biome, m_inForest = biome == B.BlackForest });
+        var spawns = Node(Root, "SpawnSystemList").AddComponent<SpawnSystemList>();
+        foreach (var (n, biome) in new[] { ("Greyling", B.Meadows), ("Greydwarf", B.BlackForest), ("Greydwarf_Elite", B.BlackForest), ("Greydwarf_Shaman", B.BlackForest), ("Greydwarf_Frozen", B.Mountain),
+            ("Greydwarf_Shaman_Frozen", B.Mountain), ("StoneGolem", B.Mountain), ("Blob", B.Swamp), ("Abomination", B.Swamp), ("BlobTar", B.Plains), ("Serpent", B.Ocean) })
+            spawns.m_spawners.Add(new SpawnSystem.SpawnData { m_name = n, m_prefab = Get(n), m_biome = biome });
     }
 
     // The Bonemass environment's rain (a particle prefab) and ambient loop, on the world's environment list.
