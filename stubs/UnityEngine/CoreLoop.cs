@@ -59,7 +59,7 @@ namespace UnityEngine
                 Event input = Event.current;
                 if (input.type != EventType.Repaint) { ForEach(s_gui, m => m.OnGUI); Event.current = new Event { type = EventType.Repaint, mousePosition = input.mousePosition }; }
                 GUI.Drawn.Clear(); ForEach(s_gui, m => m.OnGUI);
-                if (input.type != EventType.Repaint) Event.current = input;
+                Event.current = input;
             }
             s_inEnd = true;
             try { ResumeRoutines(Wait.EndOfFrame); ProcessDestroys(); }

@@ -275,13 +275,13 @@ namespace UnityEngine
             if ((c & RigidbodyConstraints.FreezeRotationY) != 0) w.y = 0;
             if ((c & RigidbodyConstraints.FreezeRotationZ) != 0) w.z = 0;
             if (w.magnitude > maxAngularVelocity) w = w.normalized * maxAngularVelocity;
-            var t = transform;
-            t.position += Sweep(v, dt, ref v);
+            var t = transform; var solids = Solids();
+            t.position += Sweep(solids, v, dt, ref v);
             if (w.sqrMagnitude > 1e-12f) t.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w) * t.rotation;
             if (Physics.groundEnabled && detectCollisions)
             {
                 float low = float.PositiveInfinity;
-                foreach (var col in GetComponentsInChildren<Collider>()) if (!col.isTrigger && col.enabled && col.attachedRigidbody == this) low = Math.Min(low, col.bounds.min.y);
+                foreach (var col in solids) low = Math.Min(low, col.bounds.min.y);
                 float ground = Physics.GroundAt(t.position.x, t.position.z);
                 if (!float.IsPositiveInfinity(low) && low < ground) { t.position += Vector3.up * (ground - low); if (v.y < 0) v.y = 0; }
             }
@@ -294,16 +294,17 @@ namespace UnityEngine
         // spheres, a box by its inner sphere) against the solid colliders its layer meets, except the ground. It moves no
         // further into those it already touches, and stops at the first new contact; either way it loses the velocity
         // into that surface.
-        Vector3 Sweep(Vector3 v, float dt, ref Vector3 vel)
+        Vector3 Sweep(List<Collider> solids, Vector3 v, float dt, ref Vector3 vel)
         {
             Vector3 step = v * dt;
+            var shapes = solids.ConvertAll(own => own.GetShape());
             for (int pass = 0; pass < 2; pass++)
             {
                 float len = step.magnitude, best = len; Vector3 normal = Vector3.zero;
                 if (len < 1e-6f) return step;
-                foreach (var own in Solids())
+                for (int i = 0; i < solids.Count; i++)
                 {
-                    var s = own.GetShape();
+                    var own = solids[i]; var s = shapes[i];
                     List<RaycastHit> hits = s.kind == ShapeKind.Capsule ? Physics.SweepCapsule(s.a, s.b, s.radius, step, len) : Physics.SweepSphere(s.c, s.kind == ShapeKind.Sphere ? s.radius : Math.Min(s.half.x, Math.Min(s.half.y, s.half.z)), step, len);
                     foreach (var h in hits)
                     {
