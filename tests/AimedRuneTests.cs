@@ -57,17 +57,18 @@ namespace RenteNix.Test.Tests
         public void NatureAwakeningTurnsRockFireAndWaterIntoCreaturesThatRevert()
         {
             string game = HostRun.NewGameFolderWithConfig("[NatureAwakening]\nCooldown = 0\n");
-            string o = World(HostRun.StartIn(game, "/play\nrentenix_awaken\n/key 1\nspawn Rock_4\n/look 0 0.5 2\n/key 1\n/show\n/wait 1\nspawn fire_pit\n/key 1\n/wait 1\nspawn Water\n/key 1\n/show\n/wait 60\n/show\n/look 200 1.6 0\n/key Forward 35\n/look 130 -2.3 0\n/key 1\n/show\n"));
+            var run = HostRun.StartIn(game, "/play\nrentenix_awaken\n/key 1\nspawn Rock_4\n/look 0 0.5 2\n/key 1\n/show\n/wait 1\nspawn fire_pit\n/key 1\n/wait 1\nspawn Water\n/key 1\n/show\n/wait 60\n/show\n/look 200 1.6 0\n/key Forward 35\n/look 130 -2.3 0\n/key 1\n/show\n");
+            string o = World(run);
             Assert.Contains("Toque uma pedra, arvore, arbusto, fogueira acesa ou poca de piche, ou mire em agua funda.", o);
             Assert.Contains("stamina=70/100", o);
             Assert.Contains("creature RenteNix_Awakened_StoneGolem(Clone) health=100/100", o);
             Assert.Contains("creature RenteNix_Awakened_Surtling(Clone) health=20/20", o);
             // A pond is too shallow for a serpent; the sea 18 m deep wakes one.
-            string[] screens = o.Split("SCREEN player");
-            Assert.DoesNotContain("Serpent", screens[2]);
-            Assert.Contains("creature RenteNix_Awakened_Serpent(Clone) health=200/200", screens[4]);
-            Assert.DoesNotContain("RenteNix_Awakened", screens[3]);
-            Assert.Contains("SCREEN object Rock_4(Clone)", screens[3]);
+            string[] screens = run.Screens;
+            Assert.DoesNotContain("Serpent", screens[1]);
+            Assert.Contains("creature RenteNix_Awakened_Serpent(Clone) health=200/200", screens[3]);
+            Assert.DoesNotContain("RenteNix_Awakened", screens[2]);
+            Assert.Contains("SCREEN object Rock_4(Clone)", screens[2]);
         }
 
         [Fact]

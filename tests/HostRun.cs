@@ -28,9 +28,17 @@ namespace RenteNix.Test.Tests
         internal static string NewGameFolderWithConfig(string config)
         {
             string game = NewGameFolder();
-            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(game, "BepInEx", "config", "local.rentenix.test.cfg"), config);
+            WriteConfig(game, config);
             return game;
+        }
+
+        // Writes the plug-in's config file into the game folder and returns its path.
+        internal static string WriteConfig(string game, string config)
+        {
+            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
+            string path = Path.Combine(game, "BepInEx", "config", "local.rentenix.test.cfg");
+            File.WriteAllText(path, config);
+            return path;
         }
 
         // A game folder whose parent holds lab.marker, so the plug-in starts in the lab.
@@ -47,6 +55,10 @@ namespace RenteNix.Test.Tests
             string game = NewLabGameFolder();
             return StartIn(game, input, new[] { "-savedir", Path.Combine(Path.GetDirectoryName(game), "saves") }.Concat(args).ToArray());
         }
+
+        // An in-game suite's start in a lab game folder, with its saves beside it, and no input.
+        internal static HostRun Suite(string game, params string[] flags) =>
+            StartIn(game, "", new[] { "-savedir", Path.Combine(Path.GetDirectoryName(game), "saves"), "-rentenix-gameplay-test" }.Concat(flags).ToArray());
 
         // Each /show, from its player line on.
         internal string[] Screens => Output.Split("SCREEN player").Skip(1).ToArray();

@@ -48,7 +48,7 @@ namespace RenteNix.Test.Tests
             Directory.CreateDirectory(Path.Combine(lab, "evidence"));
             Directory.CreateDirectory(Path.Combine(lab, "vfx"));
             File.WriteAllText(Path.Combine(lab, "vfx", "InnerCombustion.json"), "{\"schema\":2,\"compose\":false,\"prefab\":\"vfx_Burning\"}");
-            var run = HostRun.StartIn(game, "", "-savedir", Path.Combine(lab, "saves"), "-rentenix-gameplay-test", "-rentenix-network-test");
+            var run = HostRun.Suite(game, "-rentenix-network-test");
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("NETWORK_ASSERT hit on a creature owned elsewhere is routed to its owner", run.Output);
             Assert.Contains("RENTENIX_GAMEPLAY_PASS: network receiver test", run.Output);

@@ -43,7 +43,7 @@ namespace RenteNix.Test.Tests
             Directory.CreateDirectory(Path.Combine(lab, "vfx"));
             foreach (string stage in new[] { "ThunderclapLaunch", "ThunderclapProjectile", "ThunderclapImpact" })
                 File.WriteAllText(Path.Combine(lab, "vfx", stage + ".json"), "{\"useDefault\":true}");
-            var run = HostRun.StartIn(game, "", "-savedir", Path.Combine(lab, "saves"), "-rentenix-gameplay-test", "-rentenix-thunderclap-test");
+            var run = HostRun.Suite(game, "-rentenix-thunderclap-test");
             Assert.Contains("THUNDERCLAP_EFFECT_PASS overlapping hit stays at enemy, not world origin", run.Output);
             Assert.Contains("THUNDERCLAP_EFFECT_PASS preset replaces projectile without rebuild", run.Output);
             Assert.Contains("RENTENIX_GAMEPLAY_PASS: Thunderclap effects only", run.Output);

@@ -6,19 +6,10 @@ namespace RenteNix.Test.Tests
     /// <summary>Job 42: the in-game test suites, started in the lab with -rentenix-gameplay-test.</summary>
     public class SuiteTests
     {
-        // The suite's start in a lab game folder, with its saves beside it.
-        static HostRun Suite(string game, params string[] flags)
-        {
-            string[] args = new string[flags.Length + 3];
-            args[0] = "-savedir"; args[1] = Path.Combine(Path.GetDirectoryName(game), "saves"); args[2] = "-rentenix-gameplay-test";
-            flags.CopyTo(args, 3);
-            return HostRun.StartIn(game, "", args);
-        }
-
         [Fact]
         public void RegistrySuiteRunsItsChecksAndTheHotbarTestThenPassesWithExitZero()
         {
-            var run = Suite(HostRun.NewLabGameFolder(), "-rentenix-registry-test");
+            var run = HostRun.Suite(HostRun.NewLabGameFolder(), "-rentenix-registry-test");
             Assert.Contains("RENTENIX_ASSERT_PASS all twenty-eight lab runes registered centrally", run.Output);
             Assert.Contains("RENTENIX_HOTBAR_PASS", run.Output);
             Assert.Contains("RENTENIX_GAMEPLAY_PASS: common rune registry and hotbars", run.Output);
@@ -32,7 +23,7 @@ namespace RenteNix.Test.Tests
             Directory.CreateDirectory(creatures);
             using (var shipped = typeof(Plugin).Assembly.GetManifestResourceStream("CreaturesNatureAwakening.json"))
             using (var copy = File.Create(Path.Combine(creatures, "NatureAwakening.json"))) shipped.CopyTo(copy);
-            var run = Suite(game, "-rentenix-awaken-test");
+            var run = HostRun.Suite(game, "-rentenix-awaken-test");
             Assert.Contains("RENTENIX_GAMEPLAY_PASS: Nature's Awakening only", run.Output);
             Assert.Equal(0, run.ExitCode);
         }
@@ -40,7 +31,7 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void FullScenarioPassesARigidBodyStopsAtTheRootCage()
         {
-            var run = Suite(HostRun.NewLabGameFolder());
+            var run = HostRun.Suite(HostRun.NewLabGameFolder());
             Assert.Contains("Root Cage blocks moving physics body", run.Output);
             Assert.Contains("Vine Swarm projectiles damage hostile target", run.Output);
             Assert.Contains("RENTENIX_GAMEPLAY_PASS: hotbar, equipment", run.Output);
@@ -50,7 +41,7 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void IceBreathSuitePassesAFrozenMonstersAttackIsHeldByItsPausedAnimation()
         {
-            var run = Suite(HostRun.NewLabGameFolder(), "-rentenix-ice-breath-test");
+            var run = HostRun.Suite(HostRun.NewLabGameFolder(), "-rentenix-ice-breath-test");
             Assert.Contains("frozen monster starts no attacks, lands no hits and its animation is paused", run.Output);
             Assert.Contains("RENTENIX_GAMEPLAY_PASS: Ice Breath only", run.Output);
             Assert.Equal(0, run.ExitCode);
@@ -63,10 +54,8 @@ namespace RenteNix.Test.Tests
             string game = HostRun.NewLabGameFolder(), evidence = Path.Combine(game, "..", "evidence");
             Directory.CreateDirectory(evidence);
             File.WriteAllText(Path.Combine(evidence, "test-world.txt"), "MyWorld");
-            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-            string config = Path.Combine(game, "BepInEx", "config", "local.rentenix.test.cfg");
-            File.WriteAllText(config, "[VineSwarm]\nSpreadDegrees = 20\n");
-            var run = Suite(game, "-rentenix-registry-test");
+            string config = HostRun.WriteConfig(game, "[VineSwarm]\nSpreadDegrees = 20\n");
+            var run = HostRun.Suite(game, "-rentenix-registry-test");
             Assert.Contains("RENTENIX_GAMEPLAY_FAIL System.InvalidOperationException: integration world has reserved name", run.Output);
             Assert.DoesNotContain("RENTENIX_GAMEPLAY_WORLD", run.Output);
             Assert.Equal(3, run.ExitCode);
