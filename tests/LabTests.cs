@@ -61,11 +61,12 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void BenchSetsUpTargetsHurtsRefillsFeedsWritesTheCatalogPlaysEffectsAndClears()
         {
-            var run = HostRun.StartInLab("/play\nrentenix_lab setup nosuch\nrentenix_lab setup thunder\n/show\nrentenix_lab hurt 30\nrentenix_lab hurt 0\nrentenix_lab refill\nrentenix_lab food\nrentenix_lab catalog\n"
+            var run = HostRun.StartInLab("/play\nrentenix_lab setup nosuch\nrentenix_lab setup thunder\nrentenix_lab setup thunder\n/show\nrentenix_lab hurt 30\nrentenix_lab hurt 0\nrentenix_lab refill\nrentenix_lab food\nrentenix_lab catalog\n"
                 + "rentenix_lab fx stomp\nrentenix_lab fx beacon\nrentenix_lab fx nature\nrentenix_lab fx smoke\nrentenix_lab clear\n/show\n");
             Assert.Contains("LAB_BENCH Nao concluido: Runa desconhecida: nosuch", run.Output);
             Assert.Contains("LAB_BENCH Cenario pronto: 3 alvos", run.Output);
-            Assert.Equal(3, Regex.Matches(run.Output, @"SCREEN creature Greydwarf\(Clone\) health=500/1000").Count);
+            // A second setup replaces the first one's targets, which are gone before the next physics step.
+            foreach (string x in new[] { "-1.80", "0.00", "1.80" }) Assert.Single(Regex.Matches(run.Output, @"SCREEN creature Greydwarf\(Clone\) health=500/1000 .* at \(" + x + @", [-\d.]+, 3.00\)"));
             Assert.Contains("(RenteNix_LightningRune)", run.Output);
             Assert.Contains("LAB_BENCH Dano de teste solicitado=30, limitado=30, perda de vida=30.", run.Output);
             Assert.Contains("LAB_BENCH Nao concluido: Uso: rentenix_lab hurt <1-200>", run.Output);

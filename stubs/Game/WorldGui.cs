@@ -89,6 +89,9 @@ public class Console : MonoBehaviour
     }
     public static bool IsVisible() => false;
     public void Print(string text) { System.Console.WriteLine(text); }
+    // Lines typed into the console, read in Update as the game's console reads its input field.
+    internal readonly Queue<string> m_typed = new Queue<string>();
+    void Update() { while (m_typed.Count > 0) InputText(m_typed.Dequeue()); }
     // One line typed into the console: echoed, then run.
     public void InputText(string text) { Print("> " + text); TryRunCommand(text); }
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)

@@ -14,7 +14,7 @@ static class HostInput
     {
         string[] parts = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0) { FrameLoop.Step(); return; }
-        if (!parts[0].StartsWith("/")) { global::Console.GetOrCreate().InputText(line.Trim()); FrameLoop.Step(); return; }
+        if (!parts[0].StartsWith("/")) { global::Console.GetOrCreate().m_typed.Enqueue(line.Trim()); FrameLoop.Step(); return; }
         switch (parts[0])
         {
             case "/play": if (FejdStartup.instance) FejdStartup.instance.Play(); FrameLoop.RunFrames(2); break;

@@ -16,9 +16,10 @@ static class Program
         string line;
         while (!FrameLoop.Quitting && (line = System.Console.In.ReadLine()) != null) HostInput.Run(line);
         // A smoke or in-game test start ends itself with its own time-outs; a start that never
-        // ends itself (an in-game test outside the lab) is given ten simulated minutes.
+        // ends itself (an in-game test outside the lab) is given ten minutes by the wall clock.
+        float end = Time.realtimeSinceStartup + 600f;
         if (args.Any(a => a == "-rentenix-smoke" || a == "-rentenix-gameplay-test"))
-            FrameLoop.RunSeconds(600f);
+            while (!FrameLoop.Quitting && Time.realtimeSinceStartup < end) FrameLoop.Step();
         FrameLoop.Shutdown();
         return FrameLoop.ExitCode;
     }

@@ -199,14 +199,15 @@ namespace UnityEngine
 
     public static class Time
     {
-        static double s_time, s_unscaled, s_fixedTime, s_realtime;
+        static double s_time, s_unscaled, s_fixedTime;
+        static readonly DateTime s_start = System.Diagnostics.Process.GetCurrentProcess().StartTime;
         static float s_delta, s_unscaledDelta, s_timeScale = 1f, s_fixedDelta = 0.02f;
         static int s_frame;
         static bool s_inFixed;
         internal static void BeginFrame(float step)
         {
             s_frame++; s_unscaledDelta = step; s_delta = Math.Min(step, maximumDeltaTime) * s_timeScale;
-            s_time += s_delta; s_unscaled += step; s_realtime += step;
+            s_time += s_delta; s_unscaled += step;
         }
         internal static void BeginFixed() { s_inFixed = true; s_fixedTime += s_fixedDelta; }
         internal static void EndFixed() { s_inFixed = false; }
@@ -220,7 +221,8 @@ namespace UnityEngine
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get => s_timeScale; set => s_timeScale = Math.Max(0f, value); }
         public static int frameCount => s_frame;
-        public static float realtimeSinceStartup => (float)s_realtime;
+        // As in Unity, the wall clock since the start, not the simulated time.
+        public static float realtimeSinceStartup => (float)(DateTime.Now - s_start).TotalSeconds;
     }
 
     public class YieldInstruction { }
