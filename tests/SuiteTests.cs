@@ -48,6 +48,23 @@ namespace RenteNix.Test.Tests
         }
 
         [Fact]
+        public void ProjectileCatalogSuitePassesThroughTheWorkbenchAndPutsThePresetBack()
+        {
+            string game = HostRun.NewLabGameFolder(), lab = Path.Combine(game, "..");
+            Directory.CreateDirectory(Path.Combine(lab, "vfx"));
+            File.WriteAllText(Path.Combine(lab, "vfx", "ThunderclapProjectile.json"), "{\"useDefault\":true}");
+            var run = HostRun.Suite(game, "-rentenix-projectile-catalog-test");
+            Assert.Contains("PROJECTILE_CATALOG_PASS safe appearance preview GoblinShaman_projectile_fireball", run.Output);
+            Assert.Contains("RENTENIX_GAMEPLAY_PASS: projectile catalog", run.Output);
+            Assert.Equal(0, run.ExitCode);
+            // The game's own projectiles only, not the plug-in's clones.
+            string[] catalog = File.ReadAllLines(Path.Combine(lab, "evidence", "native-projectiles.txt"));
+            Assert.Contains("BombBlob_Poison_projectile", catalog);
+            Assert.DoesNotContain("RenteNix_BlobBombProjectile", catalog);
+            Assert.Equal("{\"useDefault\":true}", File.ReadAllText(Path.Combine(lab, "vfx", "ThunderclapProjectile.json")));
+        }
+
+        [Fact]
         public void AFailedCheckEndsWithFailAndExitThreeAndTheConfigFileKeepsItsOwnValues()
         {
             // A world reserved under a name without the MagicTest_ prefix fails the first world check.
