@@ -971,13 +971,13 @@ internal static class AstralProjectionTest
       Place(p, deck + (Vector3.up * 0.5f));
     }
 
-    // Screenshots run only with this command-line flag, after cleanup, starting from the body's
-    // recorded cast position.
+    // Screenshots run only with this command-line flag, after cleanup, starting from the original
+    // start point on the ground.
     string[] args = Environment.GetCommandLineArgs();
     if (Array.IndexOf(args, "-rentenix-astral-capture") >= 0)
     {
-      Place(p, body0);
-      IEnumerator shots = Capture(p, anchor, forward, right, tamed);
+      Place(p, deck + (Vector3.up * 0.5f));
+      IEnumerator shots = Capture(p, deck, forward, right, tamed);
       // Each step of Capture is yielded from here, so its waits run inside this coroutine.
       while (shots.MoveNext())
       {
