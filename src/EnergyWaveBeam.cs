@@ -273,6 +273,16 @@ namespace RenteNix.Test
             }
             ZNetScene.Destroy(gameObject);
         }
+
+        private void OnDestroy()
+        {
+            // The impact holder is a scene-root object, so it is removed here as well when the
+            // beam goes away with its caster.
+            if (impact)
+            {
+                UnityEngine.Object.Destroy(impact.gameObject);
+            }
+        }
     }
 
     internal sealed class EnergyWaveBolt : MonoBehaviour
