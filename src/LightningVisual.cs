@@ -44,14 +44,14 @@ namespace RenteNix.Test
             // 49 points at steps of 2π/48, so the last point repeats the first and closes the
             // ring. The .04 lift is scaled by the radius too.
             for (var i = 0; i < 49; i++) { var angle = i * Mathf.PI * 2f / 48f; ring.SetPosition(i, center + new Vector3(Mathf.Cos(angle), .04f, Mathf.Sin(angle)) * currentRadius); }
-            ring.widthMultiplier = .12f * intensity;
+            ring.widthMultiplier = intensity;
             for (var r = 0; r < rays.Length; r++)
             {
                 var angle = r * Mathf.PI * 2f / rays.Length;
                 var dir = new Vector3(Mathf.Cos(angle), .15f, Mathf.Sin(angle));
                 // Five points at i/4 of the current radius run from the center to the ring.
                 for (var i = 0; i < 5; i++) rays[r].SetPosition(i, center + dir * (currentRadius * i / 4f) + Vector3.up * Mathf.Sin(i * 2f + age * 90f + r) * .15f);
-                rays[r].widthMultiplier = .09f * intensity;
+                rays[r].widthMultiplier = intensity;
             }
             flash.intensity = intensity * 5f;
         }
