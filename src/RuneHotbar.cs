@@ -576,7 +576,7 @@ internal static class RuneHotbar
         // Outside edit mode the layout is skipped while the origin, scale, spacing, gap and screen
         // size all match the last pass. Edit mode, or the pass right after it, is always
         // recomputed.
-        if (!edit && layoutValid && !layoutEditing && origin == layoutOrigin && scale == layoutScale && vanillaBar.m_elementSpace == layoutSpace && BarGap.Value == layoutGap && Screen.width == layoutWidth && Screen.height == layoutHeight) return;
+        if (!edit && layoutValid && !layoutEditing && (Vector3)origin == layoutOrigin && scale == layoutScale && vanillaBar.m_elementSpace == layoutSpace && BarGap.Value == layoutGap && Screen.width == layoutWidth && Screen.height == layoutHeight) return;
         layoutValid = true; layoutEditing = edit; layoutOrigin = origin; layoutScale = scale; layoutSpace = vanillaBar.m_elementSpace; layoutGap = BarGap.Value; layoutWidth = Screen.width; layoutHeight = Screen.height;
         // x is kept at least 8 pixels from the left edge, and y at most 4 pixels below the top of
         // the screen.

@@ -99,10 +99,6 @@ namespace UnityEngine
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-        public static bool operator ==(Vector2 a, Vector3 b) => (Vector3)a == b;
-        public static bool operator !=(Vector2 a, Vector3 b) => !((Vector3)a == b);
-        public static bool operator ==(Vector3 a, Vector2 b) => a == (Vector3)b;
-        public static bool operator !=(Vector3 a, Vector2 b) => !(a == (Vector3)b);
         public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
         public override bool Equals(object o) => o is Vector3 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
