@@ -30,17 +30,17 @@ internal sealed class BondMark : MonoBehaviour
         {
             material = new UnityEngine.Material(UnityEngine.Shader.Find("Sprites/Default"));
         }
-        GameObject gameObject = new GameObject("AncientRunes_FatalBondsSkull");
-        gameObject.transform.SetParent(base.transform, false);
-        skull = gameObject.AddComponent<UnityEngine.SpriteRenderer>();
+        GameObject skullObject = new GameObject("AncientRunes_FatalBondsSkull");
+        skullObject.transform.SetParent(base.transform, false);
+        skull = skullObject.AddComponent<UnityEngine.SpriteRenderer>();
         skull.sprite = FatalBonds.Icon;
         skull.sharedMaterial = material;
         skull.color = new Color(1f, 1f, 1f, 0.92f);
         skull.sortingOrder = 30;
         // Scales the sprite to a world width of 0.5: a 128 pixel icon at 100 pixels per unit is
         // 1.28 wide, giving scale 0.39.
-        float num = FatalBonds.Icon.rect.width / FatalBonds.Icon.pixelsPerUnit;
-        gameObject.transform.localScale = UnityEngine.Vector3.one * (0.5f / Mathf.Max(0.01f, num));
+        float iconWidth = FatalBonds.Icon.rect.width / FatalBonds.Icon.pixelsPerUnit;
+        skullObject.transform.localScale = UnityEngine.Vector3.one * (0.5f / Mathf.Max(0.01f, iconWidth));
         // Positions the mark immediately so it doesn't sit at the holder's spawn point for a
         // frame.
         LateUpdate();

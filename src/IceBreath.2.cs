@@ -53,7 +53,7 @@ namespace RenteNix.Test
             }
             // Converts seconds to 100-nanosecond ticks at 10,000,000 per second; for example, 4
             // seconds adds 40,000,000 ticks to the current time.
-            netView.GetZDO().Set(IceBreath.FrozenZdoHash, IceBreath.Now + (long)(m_ttl * 10000000f));
+            netView.GetZDO().Set(IceBreath.FrozenZdoHash, IceBreath.Now + (long)(m_ttl * TimeSpan.TicksPerSecond));
             IceBreathFreeze.Register(character);
             Plugin.instance.InfoLog("ICE_BREATH_FROZEN target=" + character.name + " seconds=" + m_ttl);
         }
@@ -275,16 +275,16 @@ namespace RenteNix.Test
                 float life = Max(main.startLifetime);
                 main.startSpeed = NativeAdjustments.Multiply(main.startSpeed, s);
                 // shrink size only a little so the stream still blooms into cover.
-                float grow = Mathf.Max(s, 0.3f);
+                float sizeScale = Mathf.Max(s, 0.3f);
                 if (main.startSize3D)
                 {
-                    main.startSizeX = NativeAdjustments.Multiply(main.startSizeX, grow);
-                    main.startSizeY = NativeAdjustments.Multiply(main.startSizeY, grow);
-                    main.startSizeZ = NativeAdjustments.Multiply(main.startSizeZ, grow);
+                    main.startSizeX = NativeAdjustments.Multiply(main.startSizeX, sizeScale);
+                    main.startSizeY = NativeAdjustments.Multiply(main.startSizeY, sizeScale);
+                    main.startSizeZ = NativeAdjustments.Multiply(main.startSizeZ, sizeScale);
                 }
                 else
                 {
-                    main.startSize = NativeAdjustments.Multiply(main.startSize, grow);
+                    main.startSize = NativeAdjustments.Multiply(main.startSize, sizeScale);
                 }
                 // Lifetime is cut only when travel overshoots the range. With speed 10 after
                 // scaling, life 3 and range 18, travel is 30, so lifetime is multiplied by 0.6 and
@@ -610,9 +610,9 @@ namespace RenteNix.Test
                     var holder = new GameObject("AncientRunes_IceBreathFrozenHolder");
                     holder.transform.SetParent(c.transform, false);
                     holder.transform.position = c.GetCenterPoint();
-                    IceBreathFrozenVisual add = holder.AddComponent<IceBreathFrozenVisual>();
-                    add.Target = c;
-                    frozen[c] = add;
+                    IceBreathFrozenVisual visual = holder.AddComponent<IceBreathFrozenVisual>();
+                    visual.Target = c;
+                    frozen[c] = visual;
                 }
             }
         }

@@ -399,15 +399,15 @@ namespace RenteNix.Test
         private static void KillPillars()
         {
             // Iterating a copied array keeps the loop stable while pillars are destroyed.
-            foreach (CrystalPillarCore x in CrystalPillarCore.All.ToArray())
+            foreach (CrystalPillarCore pillar in CrystalPillarCore.All.ToArray())
             {
                 // Invalid pillars, or a missing network scene, are skipped instead of destroyed.
-                if (x && x.Valid && ZNetScene.instance)
+                if (pillar && pillar.Valid && ZNetScene.instance)
                 {
                     // Ownership is claimed first, and the destroy then goes through the network
                     // scene rather than straight through Unity.
-                    x.GetComponent<ZNetView>().ClaimOwnership();
-                    ZNetScene.instance.Destroy(x.gameObject);
+                    pillar.GetComponent<ZNetView>().ClaimOwnership();
+                    ZNetScene.instance.Destroy(pillar.gameObject);
                 }
             }
         }
@@ -442,7 +442,7 @@ namespace RenteNix.Test
             ItemDrop.ItemData rune = PrefabManager.Instance.GetPrefab("RenteNix_IceBreathRune").GetComponent<ItemDrop>().m_itemData;
             Check(RuneHotbar.Supported(rune) && RuneBag.Accepts(rune), "hotbar and rune bag support");
             // The bench alias has to map to the exact rune prefab name, not just be present.
-            Check(LabBench.Runes.TryGetValue("breath", out string oneMove) && oneMove == "RenteNix_IceBreathRune", "bench alias 'breath'");
+            Check(LabBench.Runes.TryGetValue("breath", out string runeName) && runeName == "RenteNix_IceBreathRune", "bench alias 'breath'");
             Check(ObjectDB.instance.GetStatusEffect(IceBreath.FrozenHash) is IceBreathFrozenStatus, "Frozen status registered");
             // Each reference relies on Unity's object truth test, so an asset that failed to load
             // fails this check.
@@ -654,11 +654,11 @@ namespace RenteNix.Test
                 // The cone damages and frosts every targeted creature, and never the others or the caster.
                 yield return WaitFor(() => Time.time - castAt >= 1.05f, 2f);
                 // The elapsed exposure time sets the upper bound on damage that follows.
-                float ticks = Time.time - castAt;
+                float exposure = Time.time - castAt;
                 float frontLost = hpFront - front.GetHealth();
                 // The damage must be positive and no more than FrostDamagePerSecond times the
                 // exposure plus 0.3 s of slack. At 20 per second over 1.05 s, that caps it at 27.
-                Check(frontLost > 0f && frontLost <= IceBreath.FrostDamagePerSecond.Value * (ticks + 0.3f), "native Frost damage on the enemy in the cone (" + frontLost.ToString("0.0") + " in " + ticks.ToString("0.00") + " s)");
+                Check(frontLost > 0f && frontLost <= IceBreath.FrostDamagePerSecond.Value * (exposure + 0.3f), "native Frost damage on the enemy in the cone (" + frontLost.ToString("0.0") + " in " + exposure.ToString("0.00") + " s)");
                 Check(Frosted(front), "native Frost status applied by the frost damage");
                 float slowed = SlowedSpeed(front);
                 // A result below 7 out of 10 means Frost slows the target by more than 30 percent.
@@ -687,7 +687,7 @@ namespace RenteNix.Test
                 // that it did not reach the threshold.
                 Check(!IceBreath.IsFrozen(boss) && !FrozenSE(boss) && IceBreath.Cold(boss) == 0f, "boss does not freeze (BossesCanFreeze off)");
 
-                // Finding 3: the frozen creature's own animation stops while its AI is suspended.
+                // The frozen creature's own animation stops while its AI is suspended.
                 yield return new WaitForSeconds(0.4f);
                 // The short wait gives the freeze owner time to pause the animator before this is
                 // checked.
@@ -707,9 +707,9 @@ namespace RenteNix.Test
                 // The rune again ends the breath early and starts the cooldown.
                 Check(IceBreath.TryCast(p) && !IceBreath.Active && IceBreath.LastStopReason == "rune", "reusing the rune stops the breath");
                 // The cooldown is measured from this moment, when the breath is stopped by hand.
-                float cooled = Time.time;
+                float stoppedAt = Time.time;
                 // With a cooldown of 8 s, NextCast must be within 0.05 s of the stop time plus 8.
-                Check(Mathf.Abs(IceBreath.NextCast - (cooled + 8f)) < 0.05f, "cooldown counted from the end");
+                Check(Mathf.Abs(IceBreath.NextCast - (stoppedAt + 8f)) < 0.05f, "cooldown counted from the end");
                 Check(net.GetLong("AncientRunes.breath.until", 0) == 0, "breath state cleared on the ZDO");
                 // Allows time for the stream object to be removed before it is checked.
                 yield return new WaitForSeconds(0.3f);
@@ -758,7 +758,7 @@ namespace RenteNix.Test
                 yield return new WaitForSeconds(0.2f);
                 Check(IceBreath.CanFreeze(front), "immunity length from F1");
 
-                // Finding 6: no breath means no cold starts, and accumulated cold melts away.
+                // No breath means no cold starts, and accumulated cold melts away.
                 IceBreath.FreezeImmunity.Value = 4f;
                 // Clears the cooldown from the earlier stop so the recast can succeed.
                 IceBreath.NextCast = 0f;
@@ -827,10 +827,10 @@ namespace RenteNix.Test
                 IceBreath.NextCast = 0f;
                 // Stamina is measured from just before the cast, so the figure includes the
                 // activation cost.
-                float start5s = p.GetStamina();
+                float staminaBefore = p.GetStamina();
                 Check(IceBreath.TryCast(p), "recast for drain");
                 yield return new WaitForSeconds(1f);
-                float drained = start5s - p.GetStamina();
+                float drained = staminaBefore - p.GetStamina();
                 // The expected figure is 10 to start plus 15 for about one second, or 25. The
                 // check allows 22 to 28.
                 Check(drained >= 22f && drained < 28f, "StaminaPerSecond 15 drains while breathing (" + drained.ToString("0.0") + " in ~1 s incl. 10 to start)");
@@ -851,7 +851,7 @@ namespace RenteNix.Test
                 IceBreath.MaxDuration.Value = 5f;
                 IceBreath.StaminaPerSecond.Value = 15f;
 
-                // Finding 12: bosses only freeze when the session option allows it (default: off).
+                // Bosses only freeze when the session option allows it (default: off).
                 IceBreath.BossesCanFreeze.Value = true;
                 // CanFreeze is asked directly with the option on and off. The boss's cold and
                 // immunity play no part in this check.
@@ -896,33 +896,33 @@ namespace RenteNix.Test
                 Place(p, start + Vector3.up * 0.5f);
             }
 
-            // Finding 11: an active unfrozen monster really does move and attack, and a frozen one
+            // An active unfrozen monster really does move and attack, and a frozen one
             // stops — no movement, no turning, no attack, paused animation, no hit.
             yield return new WaitForSeconds(1f);
             // The search centres on the player's horizontal look direction. A near-vertical look
             // falls back to world forward.
             Vector3 look = p.GetLookDir();
-            Vector3 e = Vector3.ProjectOnPlane(look, Vector3.up).normalized;
-            if (e.sqrMagnitude < 0.1f)
-                e = Vector3.forward;
-            Vector3 atk = Vector3.zero, bag = Vector3.zero;
+            Vector3 flatLook = Vector3.ProjectOnPlane(look, Vector3.up).normalized;
+            if (flatLook.sqrMagnitude < 0.1f)
+                flatLook = Vector3.forward;
+            Vector3 monsterSpot = Vector3.zero, lureSpot = Vector3.zero;
             bool fits = false;
             // Distances are tried in the order 22, 26, 30, 18 m, and each distance tries eight
             // headings. The first spot that fits wins.
-            foreach (float aim in new[] { 22f, 26f, 30f, 18f })
+            foreach (float distance in new[] { 22f, 26f, 30f, 18f })
             {
                 foreach (int deg in new[] { 0, 45, -45, 90, -90, 135, -135, 180 })
                 {
-                    Vector3 arc = Quaternion.Euler(0f, deg, 0f) * e;
+                    Vector3 heading = Quaternion.Euler(0f, deg, 0f) * flatLook;
                     // A spot fits when the ground there and 6 m further out are both standable.
                     // The spot must be within 8 m of the start's height, and the lure spot within
                     // 2 m of the spot.
-                    if (!Ground(start + arc * aim, out Vector3 spot) || !Ground(spot + arc * 6f, out Vector3 lureSpot) || Mathf.Abs(spot.y - start.y) >= 8f || Mathf.Abs(lureSpot.y - spot.y) >= 2f)
+                    if (!Ground(start + heading * distance, out Vector3 spot) || !Ground(spot + heading * 6f, out Vector3 lurePoint) || Mathf.Abs(spot.y - start.y) >= 8f || Mathf.Abs(lurePoint.y - spot.y) >= 2f)
                         continue;
-                    // The monster stands at atk, and the pillar lure goes 6 m beyond it along the
-                    // same line.
-                    atk = spot;
-                    bag = lureSpot;
+                    // The monster stands at monsterSpot, and the pillar lure goes 6 m beyond it along
+                    // the same line.
+                    monsterSpot = spot;
+                    lureSpot = lurePoint;
                     fits = true;
                     break;
                 }
@@ -934,9 +934,9 @@ namespace RenteNix.Test
             Check(fits, "open ground for the AI test");
             // The pillar gives the monster something to move towards and attack, and its health
             // shows whether a hit landed.
-            Character lure = CrystalPillar.Summon(p, bag);
+            Character lure = CrystalPillar.Summon(p, lureSpot);
             lure.GetHealth();
-            Character monster = TestArea.Spawn(atk + Vector3.up * 0.3f, false, false);
+            Character monster = TestArea.Spawn(monsterSpot + Vector3.up * 0.3f, false, false);
             MonsterAI ai = monster.GetComponent<MonsterAI>();
             Vector3 m0 = monster.transform.position;
             // Allows up to 15 s for the monster to move 1.5 m or start an attack. This proves it

@@ -38,7 +38,7 @@ namespace RenteNix.Test
         /// <summary>
         /// Last player that cast. A different player resets the cooldown.
         /// </summary>
-        static Player last;
+        static Player lastCaster;
         static GameObject holder, template;
         /// <summary>
         /// Radius that the vanilla AoE was authored for, used to scale the copied visual.
@@ -130,10 +130,10 @@ namespace RenteNix.Test
         internal static void Prepare()
         {
             if (template) return;
-            var shaman = PrefabManager.Instance.GetPrefab("Bonemass").GetComponent<Humanoid>();
+            var bonemass = PrefabManager.Instance.GetPrefab("Bonemass").GetComponent<Humanoid>();
             // m_defaultItems is private, so it is read through reflection. Single throws if the
             // named attack item is missing or duplicated.
-            var items = (GameObject[])AccessTools.Field(typeof(Humanoid), "m_defaultItems").GetValue(shaman);
+            var items = (GameObject[])AccessTools.Field(typeof(Humanoid), "m_defaultItems").GetValue(bonemass);
             var attack = items.Single(i => i.name == "bonemass_attack_aoe").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile;
             nativeRadius = (float)AccessTools.Field(typeof(Aoe), "m_radius").GetValue(attack.GetComponent<Aoe>());
             // A zero radius would make the scale divisor in Visual invalid, so 6 is used instead.
@@ -208,20 +208,20 @@ namespace RenteNix.Test
             // Only the local player may cast, and only when not dead, attacking, attached,
             // teleporting or in a cutscene.
             if (!p || !ZNet.instance || p != Player.m_localPlayer || p.IsDead() || p.InAttack() || p.IsAttached() || p.IsTeleporting() || p.InCutscene()) return false;
-            if (last != p) { last = p; NextCast = 0; }
+            if (lastCaster != p) { lastCaster = p; NextCast = 0; }
             // Only this branch reports to the player; the other refusals stay silent.
             if (Time.time < NextCast) { MagicSystem.Say(p, "Poison Nova recarregando."); return false; }
             // No more than 32 of the caster's own non-replica clouds can exist at once, the same
             // cap Tick uses when publishing.
             if (LocalCloudCount(p) >= 32) return false;
-            var holder = new GameObject("AncientRunes_PoisonNova");
-            holder.transform.position = p.transform.position;
+            var cloudObject = new GameObject("AncientRunes_PoisonNova");
+            cloudObject.transform.position = p.transform.position;
             // AddComponent runs Awake, which registers the cloud before Initialize sets its caster
             // and times.
-            holder.AddComponent<PoisonCloud>().Initialize(p);
+            cloudObject.AddComponent<PoisonCloud>().Initialize(p);
             // The debug area is parented to the cloud object, so it is destroyed along with the
             // cloud.
-            RuneAreaDebug.Show(holder.transform.position + Vector3.up, Radius.Value, RuneAreaDebug.Poison, new(.4f, 1, .15f), 0, holder.transform);
+            RuneAreaDebug.Show(cloudObject.transform.position + Vector3.up, Radius.Value, RuneAreaDebug.Poison, new(.4f, 1, .15f), 0, cloudObject.transform);
             // The cooldown starts only after a successful cast.
             NextCast = Time.time + Cooldown.Value;
             return true;
@@ -562,10 +562,10 @@ namespace RenteNix.Test
             // 1.2 s covers at least one new one-second pulse for the entrant.
             yield return new WaitForSeconds(1.2f);
             Check(marks(entrant), "entrant receives native poison");
-            float twelve = marks(enemy) ? marks(enemy).GetRemaningTime() : 0;
+            float enemyRemaining = marks(enemy) ? marks(enemy).GetRemaningTime() : 0;
             // Waits out the enemy's remaining poison. Now 20 m away, it should not be poisoned
             // again.
-            yield return new WaitForSeconds(twelve + 1.2f);
+            yield return new WaitForSeconds(enemyRemaining + 1.2f);
             Check(!marks(enemy), "native poison expires after leaving");
             // By now more than the 10 s default duration has passed since the cast.
             yield return new WaitForSeconds(5);
@@ -579,9 +579,9 @@ namespace RenteNix.Test
             {
                 // Backs up both preset files before the try, and the finally block restores them
                 // even when a check throws.
-                string oldDirectory = Path.GetDirectoryName(CombustionPreset.LabOverride);
-                string burstPath = Path.Combine(oldDirectory, "PoisonNovaBurst.json");
-                string cloudPath = Path.Combine(oldDirectory, "PoisonNovaCloud.json");
+                string presetDirectory = Path.GetDirectoryName(CombustionPreset.LabOverride);
+                string burstPath = Path.Combine(presetDirectory, "PoisonNovaBurst.json");
+                string cloudPath = Path.Combine(presetDirectory, "PoisonNovaCloud.json");
                 byte[] oldBurst = File.ReadAllBytes(burstPath), oldCloud = File.ReadAllBytes(cloudPath);
                 try
                 {

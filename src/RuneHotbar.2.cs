@@ -92,19 +92,19 @@ namespace RenteNix.Test
       // takes the click.
       Check(raycasts.Count > 0 && raycasts[0].gameObject.GetComponentInParent<RuneHotbarSlot>() == slot, "blue slot receives pointer above native inventory UI");
       Check(!RectTransformUtility.RectangleContainsScreenPoint(((InventoryGrid)AccessTools.Field(typeof(InventoryGui), "m_playerGrid").GetValue(InventoryGui.instance)).GetComponent<RectTransform>(), hover.position, null), "binding bar does not cover player inventory slots");
-      RectTransform pl = (RectTransform)AccessTools.Field(typeof(InventoryGui), "m_player").GetValue(InventoryGui.instance),
-          cl = (RectTransform)AccessTools.Field(typeof(InventoryGui), "m_container").GetValue(InventoryGui.instance);
-      Vector3[] pc = new Vector3[4], cc = new Vector3[4], bc = new Vector3[4];
-      pl.GetWorldCorners(pc); cl.GetWorldCorners(cc); RuneHotbar.Panel.GetWorldCorners(bc);
+      RectTransform playerPanel = (RectTransform)AccessTools.Field(typeof(InventoryGui), "m_player").GetValue(InventoryGui.instance),
+          bagPanel = (RectTransform)AccessTools.Field(typeof(InventoryGui), "m_container").GetValue(InventoryGui.instance);
+      Vector3[] playerCorners = new Vector3[4], bagCorners = new Vector3[4], barCorners = new Vector3[4];
+      playerPanel.GetWorldCorners(playerCorners); bagPanel.GetWorldCorners(bagCorners); RuneHotbar.Panel.GetWorldCorners(barCorners);
       // GetWorldCorners fills bottom-left, top-left, top-right, bottom-right, so the bar's top
       // edge must sit below the player panel's bottom and its bottom edge above the bag panel's
       // top.
-      Check(bc[1].y < pc[0].y && bc[0].y > cc[1].y, "rune shortcuts fit between inventory and bag panels");
+      Check(barCorners[1].y < playerCorners[0].y && barCorners[0].y > bagCorners[1].y, "rune shortcuts fit between inventory and bag panels");
       ExecuteEvents.Execute(slot.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler);
       Check(first.m_customData.ContainsKey("RenteNix.RuneIdentity.v1"), "native dragged rune binds through slot click event");
       setup.Invoke(InventoryGui.instance, new object[] { second, RuneBag.Contents, 1 });
-      var slot4 = RuneHotbar.Panel.GetComponentsInChildren<RuneHotbarSlot>().Single(s => s.Slot == 3);
-      ExecuteEvents.Execute(slot4.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.dropHandler);
+      var slot3 = RuneHotbar.Panel.GetComponentsInChildren<RuneHotbarSlot>().Single(s => s.Slot == 3);
+      ExecuteEvents.Execute(slot3.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.dropHandler);
       string firstId = first.m_customData["RenteNix.RuneIdentity.v1"], secondId = second.m_customData["RenteNix.RuneIdentity.v1"];
       Check(firstId != secondId && RuneHotbar.Resolve(player, 0) == first && RuneHotbar.Resolve(player, 3) == second, "same spell different exemplars stay in separate slots");
       Check(RuneBag.Contents.GetAllItems().Count == 2 && !player.GetInventory().ContainsItem(first), "binding creates a shortcut without moving or duplicating a rune");
@@ -178,8 +178,8 @@ namespace RenteNix.Test
       Check(RuneHotbar.Resolve(player, 0) != null, "returning bag from another inventory restores binding");
       Check(RuneBag.Open(player, bag), "open inventory to remove shortcut");
       int beforeRemoveCount = RuneBag.Contents.GetAllItems().Count;
-      // slot4 is slot index 3, which still holds the second rune.
-      ExecuteEvents.Execute(slot4.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right }, ExecuteEvents.pointerClickHandler);
+      // Slot index 3 still holds the second rune.
+      ExecuteEvents.Execute(slot3.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right }, ExecuteEvents.pointerClickHandler);
       Check(RuneHotbar.Resolve(player, 3) == null && RuneBag.Contents.GetAllItems().Count == beforeRemoveCount, "right click clears shortcut without deleting rune");
       // Rune mode is cleared directly and the bar ticked so the last screenshot shows equipment
       // mode.

@@ -121,7 +121,7 @@ public sealed class SpiritBallProjectile : MonoBehaviour
         custom = RuneStageVisual.Attach(transform, "SpiritBallProjectile");
 
         float scale = SpiritBall.VisualScale.Value;
-        wisp = SpiritBall.WispCopy(transform, 2.5f * scale);
+        wisp = SpiritBall.WispCopy(transform, SpiritBall.WispScale * scale);
         if (wisp) wisp.SetActive(true);
         core = Orb("SpiritBallCore", 0.46f * scale, MagicMaterials.Get(0));
         halo = Orb("SpiritBallHalo", 0.95f * scale, MagicMaterials.Get(1));

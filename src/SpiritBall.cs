@@ -227,7 +227,7 @@ namespace RenteNix.Test
             if (zdo == null || !zdo.IsOwner()) return;
             // The expiry is in DateTime ticks, 10^7 per second, with a 0.3 s margin. For example,
             // Remaining 5 s gives now plus 53,000,000 ticks.
-            zdo.Set(UntilKey, ZNet.instance.GetTime().Ticks + (long)((ball.Remaining + 0.3f) * 1e7f));
+            zdo.Set(UntilKey, ZNet.instance.GetTime().Ticks + (long)((ball.Remaining + 0.3f) * TimeSpan.TicksPerSecond));
             zdo.Set(PosKey, ball.transform.position);
             zdo.Set(DirKey, ball.Direction);
             zdo.Set(IdKey, ball.Id);

@@ -43,7 +43,7 @@ namespace RenteNix.Test
             // The flag is compared with network time ticks, so a value one second ahead of now
             // stays true for that second and then fails with no reset. A missing key reads 0,
             // which is false.
-            return data != null && ZNet.instance && !((Character)p).IsDead() &&
+            return data != null && ZNet.instance && !p.IsDead() &&
                    data.GetLong("AncientRunes.waterwalk.until", 0L) > ZNet.instance.GetTime().Ticks;
         }
 

@@ -342,7 +342,7 @@ namespace RenteNix.Test
                 // Clearing NextCast removes any earlier cooldown so that only the cast itself is
                 // under test.
                 WaterWalking.NextCast = 0.0f;
-                float spent = p.GetStamina();
+                float staminaBefore = p.GetStamina();
                 // The counters are copied before the cast so later checks can demand an increase
                 // of exactly one.
                 int casts = WaterWalking.CastCount;
@@ -355,8 +355,8 @@ namespace RenteNix.Test
                 float castTime = Time.time;
                 // The stamina drop must be 10 within 0.6. For example, 100 falling to 90.2 passes
                 // and 100 falling to 89 fails.
-                Check(Mathf.Abs(spent - p.GetStamina() - 10.0f) < 0.6f,
-                    "activation spends Stamina 10 (" + spent.ToString("0.0") + " -> " + p.GetStamina().ToString("0.0") + ")");
+                Check(Mathf.Abs(staminaBefore - p.GetStamina() - 10.0f) < 0.6f,
+                    "activation spends Stamina 10 (" + staminaBefore.ToString("0.0") + " -> " + p.GetStamina().ToString("0.0") + ")");
                 // NextCast must lie 5 s after castTime, within 0.05 s.
                 Check(Mathf.Abs(WaterWalking.NextCast - (castTime + 5.0f)) < 0.05f,
                     "cooldown 5 s counted from activation");
@@ -579,13 +579,13 @@ namespace RenteNix.Test
                 Check(WaterWalking.TryCast(p), "cast on land");
                 // The 0.3 s pause lets the cast settle before the stamina baseline is read.
                 yield return new WaitForSeconds(0.3f);
-                float spentLand = p.GetStamina();
+                float landStamina = p.GetStamina();
                 yield return new WaitForSeconds(1.2f);
                 // Over 1.2 s on land, stamina may fall by at most 0.1. The player must be grounded
                 // on something other than the platform collider.
-                Check(p.GetStamina() >= spentLand - 0.1f && !WaterWalking.OnWater(p)
+                Check(p.GetStamina() >= landStamina - 0.1f && !WaterWalking.OnWater(p)
                     && p.IsOnGround() && WaterWalking.lastGroundCollider(p) != WaterWalking.PlatformCollider,
-                    "on land: native ground, no stamina drain (" + spentLand.ToString("0.0") + " -> " + p.GetStamina().ToString("0.0") + ")");
+                    "on land: native ground, no stamina drain (" + landStamina.ToString("0.0") + " -> " + p.GetStamina().ToString("0.0") + ")");
                 WaterWalking.Stop("test");
             }
             finally

@@ -11,7 +11,6 @@ using System.Linq;
 using System.Collections.Generic;
 using RenteNix.Test.PresetVfx;
 using UnityEngine;
-using Vec=UnityEngine.Vector3;
 
 namespace RenteNix.Test;
 internal static class WindChainEffectsTest{
@@ -29,7 +28,7 @@ internal static class WindChainEffectsTest{
   try{
    // The keys of saved are full file paths, so every preset file gets the same content.
    foreach(var k in saved.Keys)File.WriteAllText(k,"{\"useDefault\":true}");
-   var w=WindScar.Launch(player,player.transform.position+Vec.up*15,Vec.up);w.Replica=true;wind=w.gameObject;
+   var w=WindScar.Launch(player,player.transform.position+Vector3.up*15,Vector3.up);w.Replica=true;wind=w.gameObject;
    // Two frames let Start build the ribbons and run Draw before anything is inspected.
    yield return null;yield return null;
    // Without graphics no ribbons are created, so this passes trivially; with graphics, all six
@@ -39,16 +38,16 @@ internal static class WindChainEffectsTest{
    foreach(var k in saved.Keys)File.WriteAllText(k,"{\"schema\":2,\"prefab\":\"fx_Lightning\",\"effectPlayback\":\"continuous\"}");
    // The headless path ends the test here, after confirming that Play creates no RuneStageBurst.
    if(!NetworkMagic.Graphics){RuneStageBurst.Play("WindScarImpact",player.transform.position);Check(!Object.FindObjectsByType<RuneStageBurst>(FindObjectsSortMode.None).Any(),"headless skips visual bursts");yield break;}
-   w=WindScar.Launch(player,player.transform.position+Vec.up*15,Vec.up);w.Replica=true;wind=w.gameObject;yield return null;yield return null;yield return null;
+   w=WindScar.Launch(player,player.transform.position+Vector3.up*15,Vector3.up);w.Replica=true;wind=w.gameObject;yield return null;yield return null;yield return null;
    Check(wind.GetComponentInChildren<RuneStageVisual>().Custom,"custom wind projectile");
    // Replica skips Impact, so WindScar.Hits must be unchanged after 0.1 s of flight.
    Check(wind.GetComponentsInChildren<LineRenderer>().All(l=>!l.enabled),"custom replaces X");var hits=WindScar.Hits;yield return new WaitForSeconds(.1f);Check(hits==WindScar.Hits,"replica no damage");
-   chain=new GameObject("TestChain");var line=LightningVisual.Line(chain,2,.1f);var start=player.GetCenterPoint();ChainStageVisual.Set(line,start,start+Vec.forward*4);
+   chain=new GameObject("TestChain");var line=LightningVisual.Line(chain,2,.1f);var start=player.GetCenterPoint();ChainStageVisual.Set(line,start,start+Vector3.forward*4);
    yield return null;yield return null;yield return null;
    Check(chain.GetComponentsInChildren<RuneStageVisual>().Count(v=>v.Custom)==2,"custom link and target attached");Check(!line.enabled,"custom link replaces default line");
    // The link's z scale tracks the endpoint distance, 4 for start to start plus forward times 4.
    var link=chain.transform.Find("AncientRunes_LightningChainLink");Check(Mathf.Abs(link.localScale.z-4)<.01f,"link length follows endpoints");
-   ChainStageVisual.Set(line,start,start+Vec.right*7);yield return null;yield return null;Check(Mathf.Abs(link.localScale.z-7)<.01f,"moving endpoints resize link");
+   ChainStageVisual.Set(line,start,start+Vector3.right*7);yield return null;yield return null;Check(Mathf.Abs(link.localScale.z-7)<.01f,"moving endpoints resize link");
    // Particle systems are gathered before the destroy calls; two frames later each destroyed
    // object casts to false.
    var visuals=chain.GetComponentsInChildren<ParticleSystem>();Object.Destroy(chain);Object.Destroy(wind);yield return null;yield return null;

@@ -13,7 +13,6 @@ using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
-using Vec=UnityEngine.Vector3;
 namespace RenteNix.Test;
 internal static class WindScar{
  /// <summary>
@@ -50,28 +49,28 @@ internal static class WindScar{
   // cooldown.
   if(lastCaster!=player){NextCast=0;lastCaster=player;}if(Time.time<NextCast){MagicSystem.Say(player,"Wind Scar recarregando.");return false;}
   if(!player.HaveStamina(Cost.Value)){MagicSystem.Say(player,"Estamina insuficiente.");return false;}
-  var origin=player.GetEyePoint()-Vec.up*.3f;var direction=player.GetLookDir();
+  var origin=player.GetEyePoint()-Vector3.up*.3f;var direction=player.GetLookDir();
   // Aim defaults to the point at full range along the screen-centre ray.
-  if(Camera.main){Ray ray=Camera.main.ViewportPointToRay(new Vec(.5f,.5f));Vec target=ray.GetPoint(Range.Value);
+  if(Camera.main){Ray ray=Camera.main.ViewportPointToRay(new Vector3(.5f,.5f));Vector3 target=ray.GetPoint(Range.Value);
    // Hits are tried nearest first. Characters that IsTarget rejects are passed over, and points
    // not ahead of origin along the look direction are skipped, which drops hits between the camera
    // and the caster.
-   foreach(var h in Physics.RaycastAll(ray,Range.Value,MagicSystem.CollisionMask,QueryTriggerInteraction.Ignore).OrderBy(h=>h.distance)){var hit=h.collider.GetComponentInParent<Character>();if(hit&&!MagicSystem.IsTarget(hit,player))continue;if(Vec.Dot(h.point-origin,player.GetLookDir())>0){target=h.point;break;}}
+   foreach(var h in Physics.RaycastAll(ray,Range.Value,MagicSystem.CollisionMask,QueryTriggerInteraction.Ignore).OrderBy(h=>h.distance)){var hit=h.collider.GetComponentInParent<Character>();if(hit&&!MagicSystem.IsTarget(hit,player))continue;if(Vector3.Dot(h.point-origin,player.GetLookDir())>0){target=h.point;break;}}
    direction=(target-origin).normalized;
   }
   // Stamina is spent and the cooldown starts only after the launch and network message.
   Launch(player,origin,direction);NetworkMagic.Projectile(2,player,origin,direction);player.UseStamina(Cost.Value);NextCast=Time.time+Cooldown.Value;CastCount++;return true;
  }
- internal static WindProjectile Launch(Player player,Vec point,Vec direction){var projectile=new GameObject("RenteNix_WindScar"){transform={position=point}}.AddComponent<WindProjectile>();projectile.Initialize(player,direction);return projectile;}
+ internal static WindProjectile Launch(Player player,Vector3 point,Vector3 direction){var projectile=new GameObject("RenteNix_WindScar"){transform={position=point}}.AddComponent<WindProjectile>();projectile.Initialize(player,direction);return projectile;}
  /// <summary>
  /// Stagger is zeroed and the backstab bonus is 1; the tier is narrowed to short.
  /// </summary>
- internal static HitData Hit(Player owner,Vec point,Vec direction,float slash,float wood,int tier){HitData hit=new(){m_point=point,m_dir=direction,m_toolTier=(short)tier,m_ranged=true,m_dodgeable=true,m_blockable=true,m_staggerMultiplier=0,m_backstabBonus=1};hit.m_damage.m_slash=slash;hit.m_damage.m_chop=wood;hit.SetAttacker(owner);return hit;}
+ internal static HitData Hit(Player owner,Vector3 point,Vector3 direction,float slash,float wood,int tier){HitData hit=new(){m_point=point,m_dir=direction,m_toolTier=(short)tier,m_ranged=true,m_dodgeable=true,m_blockable=true,m_staggerMultiplier=0,m_backstabBonus=1};hit.m_damage.m_slash=slash;hit.m_damage.m_chop=wood;hit.SetAttacker(owner);return hit;}
  /// <summary>
  /// Characters are checked first; a character that IsTarget rejects takes no damage and stops the
  /// lookup. Each damaged object adds one to Hits.
  /// </summary>
- internal static void Impact(Player owner,Collider collider,Vec point,Vec direction,float slash,float wood,int tier){var character=collider.GetComponentInParent<Character>();if(character){if(MagicSystem.IsTarget(character,owner)){character.Damage(Hit(owner,point,direction,slash,0,tier));Hits++;}return;}var tree=collider.GetComponentInParent<TreeBase>();if(tree){tree.Damage(Hit(owner,point,direction,0,wood,tier));Hits++;return;}var log=collider.GetComponentInParent<TreeLog>();if(log){log.Damage(Hit(owner,point,direction,0,wood,tier));Hits++;return;}var structure=collider.GetComponentInParent<Destructible>();if(structure&&structure.GetDestructibleType()==DestructibleType.Tree){structure.Damage(Hit(owner,point,direction,0,wood,tier));Hits++;}}
+ internal static void Impact(Player owner,Collider collider,Vector3 point,Vector3 direction,float slash,float wood,int tier){var character=collider.GetComponentInParent<Character>();if(character){if(MagicSystem.IsTarget(character,owner)){character.Damage(Hit(owner,point,direction,slash,0,tier));Hits++;}return;}var tree=collider.GetComponentInParent<TreeBase>();if(tree){tree.Damage(Hit(owner,point,direction,0,wood,tier));Hits++;return;}var log=collider.GetComponentInParent<TreeLog>();if(log){log.Damage(Hit(owner,point,direction,0,wood,tier));Hits++;return;}var structure=collider.GetComponentInParent<Destructible>();if(structure&&structure.GetDestructibleType()==DestructibleType.Tree){structure.Damage(Hit(owner,point,direction,0,wood,tier));Hits++;}}
  /// <summary>
  /// The material is built once and cached. Alpha is sin(pi*y/63)^1.6 times a streak factor between
  /// 0.4 and 1, so rows 0 and 63 are transparent and the middle rows are densest.
@@ -86,12 +85,12 @@ public sealed class WindProjectile:MonoBehaviour{
  /// <summary>
  /// fade below zero means the blade is still flying; from zero it counts the seconds of fade-out.
  /// </summary>
- internal bool Replica;Player owner;Vec direction;float speed,slash,wood,range,distance,age,fade=-1;readonly LineRenderer[]ribbons=new LineRenderer[6];RuneStageVisual custom;bool customReplaced;int tier;
+ internal bool Replica;Player owner;Vector3 direction;float speed,slash,wood,range,distance,age,fade=-1;readonly LineRenderer[]ribbons=new LineRenderer[6];RuneStageVisual custom;bool customReplaced;int tier;
  /// <summary>
  /// Values are copied at launch, so later config edits leave blades already in flight unchanged.
  /// The fallback lifetime is range/speed+2, for example 50/22+2, about 4.3 s.
  /// </summary>
- internal void Initialize(Player player,Vec aim){owner=player;direction=aim.normalized;speed=WindScar.Speed.Value;slash=WindScar.Slash.Value;wood=WindScar.Woodcut.Value;tier=WindScar.ToolTier.Value;range=WindScar.Range.Value;transform.rotation=Quaternion.LookRotation(direction);Destroy(gameObject,range/speed+2);}
+ internal void Initialize(Player player,Vector3 aim){owner=player;direction=aim.normalized;speed=WindScar.Speed.Value;slash=WindScar.Slash.Value;wood=WindScar.Woodcut.Value;tier=WindScar.ToolTier.Value;range=WindScar.Range.Value;transform.rotation=Quaternion.LookRotation(direction);Destroy(gameObject,range/speed+2);}
  void Start(){
   // Without graphics no ribbons or custom visual are created.
   if(!NetworkMagic.Graphics)return;RuneStageBurst.Play("WindScarLaunch",transform.position);custom=RuneStageVisual.Attach(transform,"WindScarProjectile");
@@ -113,5 +112,5 @@ public sealed class WindProjectile:MonoBehaviour{
  /// Even ribbons use side +1 and odd ribbons -1, so each pair draws both diagonals as p runs from
  /// -1 to 1. Alpha falls linearly during the fade, for example 0.5 at fade 0.09.
  /// </summary>
- void Draw(){for(int i=0;i<ribbons.Length;i++)if(ribbons[i]){customReplaced|=custom&&custom.Custom;ribbons[i].enabled=!customReplaced;float alpha=fade<0?1:1-fade/.18f;ribbons[i].startColor=new Color(.75f,1,.9f,alpha*(i<2?1:.5f));ribbons[i].endColor=new Color(1,1,1,alpha*.5f);for(int j=0;j<25;j++){float p=j/24f*2-1;float side=i%2==0?1:-1;float crossing=Mathf.Sin(p*7+age*20+i)*.035f;float drift=i<2?0:(i/2)*.12f*Mathf.Sin(p*3+age*6);ribbons[i].SetPosition(j,new Vec(p*1.05f+drift,side*p*1.05f+crossing,-Mathf.Sin(p*Mathf.PI)*.12f-drift));}}}
+ void Draw(){for(int i=0;i<ribbons.Length;i++)if(ribbons[i]){customReplaced|=custom&&custom.Custom;ribbons[i].enabled=!customReplaced;float alpha=fade<0?1:1-fade/.18f;ribbons[i].startColor=new Color(.75f,1,.9f,alpha*(i<2?1:.5f));ribbons[i].endColor=new Color(1,1,1,alpha*.5f);for(int j=0;j<25;j++){float p=j/24f*2-1;float side=i%2==0?1:-1;float crossing=Mathf.Sin(p*7+age*20+i)*.035f;float drift=i<2?0:(i/2)*.12f*Mathf.Sin(p*3+age*6);ribbons[i].SetPosition(j,new Vector3(p*1.05f+drift,side*p*1.05f+crossing,-Mathf.Sin(p*Mathf.PI)*.12f-drift));}}}
 }

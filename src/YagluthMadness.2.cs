@@ -194,13 +194,13 @@ internal static class MadnessHud
             bool mad = MadnessTracker.Tracked(ch) && YagluthMadness.IsMad(ch);
             // The icon is found by name, so one child per label is made once and reused across
             // passes.
-            Transform t0 = label.transform.Find(Name);
+            Transform icon = label.transform.Find(Name);
             if (!mad)
             {
-                if (t0) t0.gameObject.SetActive(false);
+                if (icon) icon.gameObject.SetActive(false);
                 continue;
             }
-            if (!t0)
+            if (!icon)
             {
                 GameObject go = new GameObject(Name, typeof(RectTransform), typeof(Image));
                 RectTransform rt = (RectTransform)go.transform;
@@ -214,15 +214,15 @@ internal static class MadnessHud
                 img.sprite = YagluthMadness.Icon;
                 img.preserveAspect = true;
                 img.raycastTarget = false;
-                t0 = rt;
+                icon = rt;
             }
             if (widthProp is null)
                 widthProp = AccessTools.Property(label.GetType(), "preferredWidth");
             // With a preferred width of 100, x is -53, so the icon ends 3 units left of centred
             // text. With no such property the 60 fallback gives -33.
             float width = widthProp != null ? (float)widthProp.GetValue(label, null) : 60f;
-            ((RectTransform)t0).anchoredPosition = new Vector2(-width * 0.5f - 3f, 0f);
-            t0.gameObject.SetActive(true);
+            ((RectTransform)icon).anchoredPosition = new Vector2(-width * 0.5f - 3f, 0f);
+            icon.gameObject.SetActive(true);
             Shown++;
         }
     }

@@ -83,7 +83,7 @@ static LineRenderer preview;
 /// Tick clears it once both attack buttons are released.
 /// </summary>
 static bool swallowAttack;
-internal static bool Selecting { get { return (bool)selector; } }
+internal static bool Selecting { get { return selector; } }
 
 internal static void Initialize(Plugin p, Harmony h)
 {
@@ -388,31 +388,31 @@ internal static bool Confirm(Vector3 candidate)
 		MagicSystem.Say(caster, "Estamina insuficiente para Madness of Yagluth.");
 		return false;
 	}
-	int hit = Cast(caster, center);
+	int affected = Cast(caster, center);
 	caster.UseStamina(Cost.Value);
 	NextCast = Time.time + Cooldown.Value;
 	CastCount++;
 	Cancel();
-	MagicSystem.Say(caster, hit == 0 ? "Nenhum inimigo na area." : hit + " inimigo(s) enlouquecido(s).");
+	MagicSystem.Say(caster, affected == 0 ? "Nenhum inimigo na area." : affected + " inimigo(s) enlouquecido(s).");
 	return true;
 }
 
 internal static int Cast(Player caster, Vector3 center)
 {
-	int hit = 0;
+	int affected = 0;
 	// Iterates over a copy of the character list rather than the live list.
 	foreach (var c in Character.GetAllCharacters().ToArray())
 	{
 		if (CanAffect(caster, c) && InArea(center, c))
 		{
 			Apply(c);
-			hit++;
+			affected++;
 		}
 	}
 	PlayCast(center);
 	NetworkMagic.MadnessCast(caster, center);
-	Plugin.instance.InfoLog("YAGLUTH_MADNESS_CAST point=" + center + " targets=" + hit);
-	return hit;
+	Plugin.instance.InfoLog("YAGLUTH_MADNESS_CAST point=" + center + " targets=" + affected);
+	return affected;
 }
 
 /// <summary>
@@ -636,7 +636,7 @@ public sealed class YagluthMadnessStatus : StatusEffect
 			// Remaining seconds are converted to ticks. Example: m_ttl 20 and m_time 0 give Now
 			// plus 200,000,000 ticks, which is 20 s. The 0.05 threshold skips the tiny lifetime
 			// set for rejected targets.
-			view.GetZDO().Set(YagluthMadness.UntilHash, YagluthMadness.Now + (long)((m_ttl - m_time) * 10000000f));
+			view.GetZDO().Set(YagluthMadness.UntilHash, YagluthMadness.Now + (long)((m_ttl - m_time) * TimeSpan.TicksPerSecond));
 		}
 	}
 
@@ -724,26 +724,26 @@ internal static class MadnessTracker
 			return;
 		}
 		// Iterates over a copy because entries are removed inside the loop.
-		foreach (var e in mad.Keys.ToArray())
+		foreach (var creature in mad.Keys.ToArray())
 		{
-			var visual = mad[e];
-			if (!e || e.IsDead() || !YagluthMadness.IsMad(e))
+			var visual = mad[creature];
+			if (!creature || creature.IsDead() || !YagluthMadness.IsMad(creature))
 			{
 				if (visual)
 				{
 					UnityEngine.Object.Destroy(visual);
 				}
-				mad.Remove(e);
+				mad.Remove(creature);
 			}
 			else if (NetworkMagic.Graphics && !visual)
 			{
 				var holder = new GameObject("AncientRunes_YagluthMadnessTargetHolder");
-				holder.transform.SetParent(e.transform, false);
+				holder.transform.SetParent(creature.transform, false);
 				// The holder is parented to the creature and placed at its top point, so it
 				// follows the creature's head.
-				holder.transform.position = e.GetTopPoint();
+				holder.transform.position = creature.GetTopPoint();
 				holder.AddComponent<YagluthMadnessVisual>();
-				mad[e] = holder;
+				mad[creature] = holder;
 			}
 		}
 	}
