@@ -69,7 +69,7 @@ namespace RenteNix.Test
         /// <summary>
         /// Unity's bool conversion of a Player, so a destroyed Owner also counts as inactive.
         /// </summary>
-        internal static bool Active => (bool)Owner;
+        internal static bool Active => Owner;
         internal static Player Owner;
         /// <summary>
         /// All three are Time.time values in seconds, not network time.
@@ -253,7 +253,7 @@ namespace RenteNix.Test
             var data = NetworkMagic.Data(player);
             // Network time is in 100 ns ticks, so seconds × 1e7 gives ticks. For example, 30 s
             // adds 300,000,000 ticks.
-            if (data != null) data.Set(UntilKey, ZNet.instance.GetTime().Ticks + (long)(Duration.Value * 1e7f));
+            if (data != null) data.Set(UntilKey, ZNet.instance.GetTime().Ticks + (long)(Duration.Value * TimeSpan.TicksPerSecond));
             // The vision effect is added only when graphics are on and a main camera exists. Stop
             // destroys it.
             if (NetworkMagic.Graphics && Camera.main) vision = Camera.main.gameObject.AddComponent<AstralVision>();

@@ -47,7 +47,7 @@ internal static class AstralProjectionTest
   {
     p.transform.position = at;
     Rigidbody rb = p.GetComponent<Rigidbody>();
-    if ((bool)rb)
+    if (rb)
     {
       rb.position = at;
       rb.linearVelocity = Vector3.zero;
@@ -438,7 +438,7 @@ internal static class AstralProjectionTest
       string wind = "RenteNix_WindScarRune";
       LabBench.Give(p, wind);
       ItemDrop.ItemData other = p.GetInventory().GetAllItems().Last(i =>
-        (bool)i.m_dropPrefab && i.m_dropPrefab.name == wind
+        i.m_dropPrefab && i.m_dropPrefab.name == wind
       );
       int casts = WindScar.CastCount;
       // Clears the other rune's own cooldown so that a refusal can only come from the projection.
@@ -564,7 +564,7 @@ internal static class AstralProjectionTest
       {
         AstralVision vision = Camera.main.GetComponent<AstralVision>();
         Check(
-          (bool)vision,
+          vision,
           "vision attached to the main camera"
         );
         // Gives the vision time to count hostiles before LastHostiles is read.
@@ -598,10 +598,10 @@ internal static class AstralProjectionTest
             + " drawn=" + AstralVision.LastDrawn
         );
         Check(
-          (bool)vision.Flat,
+          vision.Flat,
           "flat material from a built-in shader (" + AstralVision.ShaderName + ")"
         );
-        if ((bool)vision.Post)
+        if (vision.Post)
         {
           // The camera must render a clone of its original profile, so the filter never edits the
           // shared original asset.
@@ -656,7 +656,7 @@ internal static class AstralProjectionTest
         if (AstralVision.Mode.StartsWith("composite") && AstralVision.LastDrawn > 0)
         {
           Check(
-            (bool)vision.Glow && AstralVision.GlowLayers >= 4,
+            vision.Glow && AstralVision.GlowLayers >= 4,
             "enemy glow drawn by default (EnemyGlow " + AstralProjection.EnemyGlow.Value
               + ", shader " + AstralVision.GlowShader + ", layers " + AstralVision.GlowLayers + ")"
           );
@@ -688,7 +688,7 @@ internal static class AstralProjectionTest
         // AppliedEnemy alone must match.
         Check(
           AstralVision.AppliedEnemy == Color.green
-            && (!(bool)vision.Clone
+            && (!vision.Clone
               || vision.Clone.colorGrading.settings.channelMixer.green.x > 0f),
           "EnemyColor applies live (mixer maps the marker to green)"
         );
@@ -964,8 +964,8 @@ internal static class AstralProjectionTest
       }
 
       AstralProjection.Stop("test cleanup");
-      if ((bool)wall) UnityEngine.Object.Destroy(wall);
-      if ((bool)mouth) UnityEngine.Object.Destroy(mouth);
+      if (wall) UnityEngine.Object.Destroy(wall);
+      if (mouth) UnityEngine.Object.Destroy(mouth);
       UnityEngine.Object.Destroy(platform);
       TestArea.Reset(deck, 150f);
       Place(p, deck + (Vector3.up * 0.5f));

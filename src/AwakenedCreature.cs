@@ -112,7 +112,7 @@ namespace RenteNix.Test
             long now = ZNet.instance.GetTime().Ticks;
             // Zero means no end time is stored yet, so the timer starts at the first owner check.
             if (Until == 0)
-                view.GetZDO().Set("AncientRunes.awaken.until", now + (long)(NatureAwakening.Duration.Value * 1e7f));
+                view.GetZDO().Set("AncientRunes.awaken.until", now + (long)(NatureAwakening.Duration.Value * System.TimeSpan.TicksPerSecond));
             else if (now >= Until) Return();
         }
 

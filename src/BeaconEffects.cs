@@ -35,12 +35,12 @@ internal static class BeaconEffects
         // The template is built once; later calls return here, and a destroyed template counts as
         // missing through Unity's bool conversion.
         if (template) return;
-        Incinerator cataclysm = PrefabManager.Instance.GetPrefab("incinerator")
+        Incinerator incinerator = PrefabManager.Instance.GetPrefab("incinerator")
             .GetComponent<Incinerator>();
         // Reads m_lightingAOEs by field name through reflection; a null result throws below rather
         // than leaving template unset.
         GameObject vanilla = (GameObject)HarmonyLib.AccessTools
-            .Field(typeof(Incinerator), "m_lightingAOEs").GetValue(cataclysm);
+            .Field(typeof(Incinerator), "m_lightingAOEs").GetValue(incinerator);
         if (!vanilla) throw new InvalidOperationException("Obliterator lightning visual missing");
         holder = new GameObject("RenteNix_BeaconTemplates");
         holder.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(holder);

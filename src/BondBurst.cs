@@ -53,16 +53,15 @@ internal sealed class BondBurst : MonoBehaviour
             UnityEngine.Object.Destroy(base.gameObject);
             return;
         }
-        Character component = follow ? follow.GetComponent<Character>() : null;
+        Character character = follow ? follow.GetComponent<Character>() : null;
         // Scale is twice the radius clamped to 0.6 to 4: radius 0.5 gives 1, radius 3 gives 4, and
         // no character gives 1.
-        float num = (component ? Mathf.Clamp(component.GetRadius() * 2f, 0.6f, 4f) : 1f);
-        fx = EnergyWave.Copy(FatalBonds.JumpFx, base.transform, UnityEngine.Vector3.zero, Quaternion.identity, num, false);
+        float scale = (character ? Mathf.Clamp(character.GetRadius() * 2f, 0.6f, 4f) : 1f);
+        fx = EnergyWave.Copy(FatalBonds.JumpFx, base.transform, UnityEngine.Vector3.zero, Quaternion.identity, scale, false);
         if (fx)
         {
             fx.SetActive(true);
-            ParticleSystem[] componentsInChildren = fx.GetComponentsInChildren<ParticleSystem>();
-            foreach (ParticleSystem particleSystem in componentsInChildren)
+            foreach (ParticleSystem particleSystem in fx.GetComponentsInChildren<ParticleSystem>())
             {
                 particleSystem.Play(false);
             }
@@ -75,15 +74,14 @@ internal sealed class BondBurst : MonoBehaviour
     {
         if (follow)
         {
-            Character component = follow.GetComponent<Character>();
-            base.transform.position = component ? component.GetCenterPoint() : follow.position;
+            Character character = follow.GetComponent<Character>();
+            base.transform.position = character ? character.GetCenterPoint() : follow.position;
         }
         if (fx && Time.time >= stopAt)
         {
             // Pushing the deadline to the maximum makes the stop run only once.
             stopAt = float.MaxValue;
-            ParticleSystem[] componentsInChildren = fx.GetComponentsInChildren<ParticleSystem>();
-            foreach (ParticleSystem particleSystem in componentsInChildren)
+            foreach (ParticleSystem particleSystem in fx.GetComponentsInChildren<ParticleSystem>())
             {
                 particleSystem.Stop(true, ParticleSystemStopBehavior.StopEmitting);
             }

@@ -2,7 +2,7 @@
  * Keeps the set of bonded non-player characters, each mapped to a marker holder object that starts
  * as null and is filled in later. Tick polls at most every 0.25 seconds. It adds characters that
  * have just become bonded, and for each fresh one whose group is not drawn locally it looks up the
- * group member whose node index equals the newcomer's next value, then plays the jump between
+ * group member whose node index equals the newcomer's parent index, then plays the jump between
  * them. It then drops dead, destroyed or unbonded entries along with their markers, and gives each
  * survivor a BondMark holder. With no ZNet instance, everything is cleared.
  */
@@ -84,31 +84,31 @@ internal static class BondTracker
         {
             foreach (Character item in list)
             {
-                int num = FatalBonds.Group(item);
+                int group = FatalBonds.Group(item);
                 // Skips groups already drawn locally and bonds with less than Duration minus 1.5
                 // seconds left; seconds are scaled by 10,000,000 to match Until and Now, so
                 // Duration 6 needs over 45,000,000 remaining.
-                if (FatalBonds.DrawnLocally(num) || FatalBonds.Until(item) - FatalBonds.Now < (long)((FatalBonds.Duration.Value - 1.5f) * 10000000f))
+                if (FatalBonds.DrawnLocally(group) || FatalBonds.Until(item) - FatalBonds.Now < (long)((FatalBonds.Duration.Value - 1.5f) * TimeSpan.TicksPerSecond))
                 {
                     continue;
                 }
-                FatalBonds.Unpack(FatalBonds.Node(item), out var _, out var next2);
-                Character character = null;
-                // A negative next value means no successor, so PlayJumpSeen receives a null
+                FatalBonds.Unpack(FatalBonds.Node(item), out var _, out var parentIndex);
+                Character parent = null;
+                // A negative parent index means no parent, so PlayJumpSeen receives a null
                 // source.
-                if (next2 >= 0)
+                if (parentIndex >= 0)
                 {
-                    foreach (Character member in Members(num))
+                    foreach (Character member in Members(group))
                     {
                         FatalBonds.Unpack(FatalBonds.Node(member), out var i, out var _);
-                        if (i == next2)
+                        if (i == parentIndex)
                         {
-                            character = member;
+                            parent = member;
                             break;
                         }
                     }
                 }
-                FatalBonds.PlayJumpSeen(character, item);
+                FatalBonds.PlayJumpSeen(parent, item);
             }
         }
         if (bonded.Count == 0)

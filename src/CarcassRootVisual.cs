@@ -36,7 +36,7 @@ namespace RenteNix.Test;
   /// </summary>
   internal static CarcassRootVisual Create(Character wearer){var root=new GameObject("CarcassRootOverlay");root.transform.SetParent(wearer.transform,false);var visual=root.AddComponent<CarcassRootVisual>();try{visual.Build(wearer);return visual;}catch(Exception exception){Plugin.instance.InfoLog("CARCASS_ROOT_FALLBACK "+exception.Message);Destroy(root);return null;}}
   private void Build(Character wearer){var vis=wearer.GetComponentInChildren<VisEquipment>();var body=vis?(SkinnedMeshRenderer)AccessTools.Field(typeof(VisEquipment),"m_bodyModel").GetValue(vis):null;if(!body)throw new Exception("Player body missing");
-    var mudSource=((MeshRenderer)PrefabManager.Instance.GetPrefab("TrophyBonemass").transform.Find("attach/model").GetComponent<MeshRenderer>()).sharedMaterials[0];material=new Material(mudSource){name="CarcassRoot_BonemassMud"};var proxies=new Dictionary<string,Transform>();
+    var mudSource=PrefabManager.Instance.GetPrefab("TrophyBonemass").transform.Find("attach/model").GetComponent<MeshRenderer>().sharedMaterials[0];material=new Material(mudSource){name="CarcassRoot_BonemassMud"};var proxies=new Dictionary<string,Transform>();
     // Each proxy is childed to its bone, so scaling it swells the skinned mesh around that bone;
     // repeated bone names are ignored.
     foreach(Transform tracked in body.bones)if(tracked&&!proxies.ContainsKey(tracked.name)){var proxy=new GameObject("CarcassVolume_"+tracked.name);objects.Add(proxy);proxy.transform.SetParent(tracked,false);proxy.transform.localScale=Vector3.one*CarcassArmor.VisualVolume.Value;volumeBones.Add(proxy.transform);proxies.Add(tracked.name,proxy.transform);}

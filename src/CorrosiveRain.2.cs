@@ -58,7 +58,7 @@ internal sealed class CorrosiveRainShower : MonoBehaviour
     /// -1 when there is no rain copy, for example under a custom preset or before the rain starts.
     /// </summary>
     internal float RainHeight => native ? native.transform.localPosition.y : -1f;
-    internal bool HasNative => (bool)native;
+    internal bool HasNative => native;
     internal bool Custom => stage && stage.Custom;
     /// <summary>
     /// Destroyed systems are skipped in both counts rather than throwing.
@@ -312,7 +312,7 @@ internal sealed class CorrosiveRainCloudVisual : MonoBehaviour
     private ParticleSystemRenderer[] glowRenderers = System.Array.Empty<ParticleSystemRenderer>();
     internal static readonly Color Glow = new(0.2f, 0.4f, 0.12f, 0.3f);
     private MaterialPropertyBlock block;
-    internal bool HasNative => (bool)native;
+    internal bool HasNative => native;
     internal bool Custom => stage && stage.Custom;
     internal int Puffs => systems.Where(ps => ps && !IsGlow(ps)).Sum(ps => ps.particleCount);
     internal int GlowPuffs => systems.Where(ps => ps && IsGlow(ps)).Sum(ps => ps.particleCount);
@@ -509,7 +509,7 @@ internal sealed class CorrosiveRainMark : MonoBehaviour
     private RuneStageVisual stage;
     private bool ended;
 
-    internal bool HasNative => (bool)native;
+    internal bool HasNative => native;
     internal bool Custom => stage && stage.Custom;
     internal static readonly Color Acid = new(0.55f, 1f, 0.2f, 1f);
 

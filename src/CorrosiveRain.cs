@@ -86,7 +86,7 @@ namespace RenteNix.Test
         internal static bool Active
         {
             // Uses Unity's object-to-bool conversion, so a destroyed Owner also reads as inactive.
-            get { return (bool)Owner; }
+            get { return Owner; }
         }
 
         /// <summary>
@@ -342,7 +342,7 @@ namespace RenteNix.Test
             {
                 // The end time is in network ticks, 10,000,000 per second, so Duration 30 adds
                 // 300,000,000. Only the data owner writes it.
-                data.Set(UntilKey, ZNet.instance.GetTime().Ticks + (long)(Duration.Value * 10000000f));
+                data.Set(UntilKey, ZNet.instance.GetTime().Ticks + (long)(Duration.Value * TimeSpan.TicksPerSecond));
                 data.Set(RadiusKey, Radius.Value);
             }
             SEMan man = player.GetSEMan();

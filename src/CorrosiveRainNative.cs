@@ -143,8 +143,8 @@ internal static class CorrosiveRainNative
             // the "bonemass_aoe missing" report.
             GameObject[] items = (GameObject[])AccessTools.Field(typeof(Humanoid), "m_defaultItems").GetValue(h);
             GameObject staff = items?.FirstOrDefault(i => i && i.name == "bonemass_attack_aoe");
-            GameObject toot = staff ? staff.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile : null;
-            if (!toot)
+            GameObject projectile = staff ? staff.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile : null;
+            if (!projectile)
             {
                 CloudReport = "bonemass_aoe missing";
                 return;
@@ -152,14 +152,14 @@ internal static class CorrosiveRainNative
 
             // The first particle system, inactive ones included, whose renderer's material name
             // contains "smoke" in any case.
-            ParticleSystem ps = toot.GetComponentsInChildren<ParticleSystem>(true).FirstOrDefault(s =>
+            ParticleSystem ps = projectile.GetComponentsInChildren<ParticleSystem>(true).FirstOrDefault(s =>
             {
                 ParticleSystemRenderer r = s.GetComponent<ParticleSystemRenderer>();
                 return r && r.sharedMaterial && r.sharedMaterial.name.IndexOf("smoke", System.StringComparison.OrdinalIgnoreCase) >= 0;
             });
             if (!ps)
             {
-                CloudReport = "no smoke particle in " + toot.name;
+                CloudReport = "no smoke particle in " + projectile.name;
                 return;
             }
 
@@ -192,7 +192,7 @@ internal static class CorrosiveRainNative
             ParticleSystem.MainModule main = ps.main;
             ParticleSystemRenderer src = ps.GetComponent<ParticleSystemRenderer>();
             // The report describes the source system and its renderer, not the stripped copy.
-            CloudReport = "source=" + toot.name + "/" + ps.name
+            CloudReport = "source=" + projectile.name + "/" + ps.name
                           + " material=" + src.sharedMaterial.name + " shader=" + src.sharedMaterial.shader.name
                           + " color=" + main.startColor.color.ToString("F2") + " (" + main.startColor.mode + ")"
                           + " size=" + main.startSize.constantMax.ToString("0.0")
@@ -300,12 +300,12 @@ internal static class CorrosiveRainNative
                 // renders particles.
                 foreach (MonoBehaviour m in copy.GetComponentsInChildren<MonoBehaviour>(true))
                     Object.DestroyImmediate(m);
-                foreach (Collider kv in copy.GetComponentsInChildren<Collider>(true))
-                    Object.DestroyImmediate(kv);
-                foreach (AudioSource kv in copy.GetComponentsInChildren<AudioSource>(true))
-                    Object.DestroyImmediate(kv);
-                foreach (Light kv in copy.GetComponentsInChildren<Light>(true))
-                    Object.DestroyImmediate(kv);
+                foreach (Collider collider in copy.GetComponentsInChildren<Collider>(true))
+                    Object.DestroyImmediate(collider);
+                foreach (AudioSource source in copy.GetComponentsInChildren<AudioSource>(true))
+                    Object.DestroyImmediate(source);
+                foreach (Light light in copy.GetComponentsInChildren<Light>(true))
+                    Object.DestroyImmediate(light);
                 copy.transform.localPosition = Vector3.zero;
                 copy.transform.localRotation = Quaternion.identity;
                 copy.transform.localScale = Vector3.one;

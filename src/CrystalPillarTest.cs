@@ -306,7 +306,7 @@ namespace RenteNix.Test
                 // give Until − Born within 0.1 s of 300,000,000 ticks.
                 var core = pillar.GetComponent<CrystalPillarCore>();
                 // Measured against the spawn time the pillar stored itself, not the clock right here.
-                Check(Math.Abs(core.Until - core.Born - (long)(CrystalPillar.Duration.Value * 10000000f)) < 1000000L,
+                Check(Math.Abs(core.Until - core.Born - (long)(CrystalPillar.Duration.Value * TimeSpan.TicksPerSecond)) < 1000000L,
                     "duration from F1 stored in the ZDO");
                 // The pillar records the caster's player ID and must be the only active pillar for
                 // that ID.

@@ -227,7 +227,7 @@ namespace RenteNix.Test
             Vector3 start = transform.position;
             Vector3 to = Current.End - start;
             float dist = to.magnitude;
-            if (dist < EnergyWaveBeam.ImpactInterval)
+            if (dist < 0.3f)
             {
                 return;
             }

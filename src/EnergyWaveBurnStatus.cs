@@ -137,7 +137,7 @@ namespace RenteNix.Test
             ZDO z = view.GetZDO();
             // Remaining seconds times 10,000,000 gives 100-nanosecond ticks. With m_ttl 5 and
             // m_time 2, the expiry is Now plus 30,000,000.
-            z.Set(EnergyWave.BurnUntilHash, EnergyWave.Now + (long)((m_ttl - m_time) * 10000000));
+            z.Set(EnergyWave.BurnUntilHash, EnergyWave.Now + (long)((m_ttl - m_time) * System.TimeSpan.TicksPerSecond));
             z.Set(EnergyWave.BurnStacksHash, Stacks);
         }
     }

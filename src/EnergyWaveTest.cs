@@ -154,9 +154,9 @@ internal static class EnergyWaveTest
         var character = king ? king.GetComponent<Humanoid>() : null;
         lines.Add("## Yagluth (prefab `GoblinKing`)");
         lines.Add("");
-        // queue collects the starting prefab names taken from the attacks. seen records names
+        // seeds collects the starting prefab names taken from the attacks. seen records names
         // already written, so the crawl and the later name search skip them.
-        var queue = new HashSet<string>();
+        var seeds = new HashSet<string>();
         var seen = new HashSet<string>();
         if (character)
         {
@@ -197,12 +197,12 @@ internal static class EnergyWaveTest
                     " | " + IceBreathTest.Effects(shared.m_triggerEffect) + " | " + IceBreathTest.Effects(shared.m_trailStartEffect));
                 // The attack projectile and every effect prefab from the nine effect lists seed
                 // the crawl. The HashSet drops names that appear in several lists.
-                if (attack.m_attackProjectile) queue.Add(attack.m_attackProjectile.name);
+                if (attack.m_attackProjectile) seeds.Add(attack.m_attackProjectile.name);
                 // Null lists and entries without a prefab are skipped.
                 foreach (var effects in new[] { attack.m_startEffect, attack.m_triggerEffect, attack.m_trailStartEffect, attack.m_burstEffect, attack.m_hitEffect,
                     shared.m_startEffect, shared.m_hitEffect, shared.m_triggerEffect, shared.m_trailStartEffect })
                     foreach (var data in effects?.m_effectPrefabs ?? new EffectList.EffectData[0])
-                        if (data != null && data.m_prefab) queue.Add(data.m_prefab.name);
+                        if (data != null && data.m_prefab) seeds.Add(data.m_prefab.name);
             }
         }
         lines.Add("");
@@ -210,7 +210,7 @@ internal static class EnergyWaveTest
         // spawn-on-hit, projectile hit effects and area hit effects are enqueued. This follows
         // chains such as a bolt that spawns an explosion that spawns further effects, all the way
         // to the end.
-        var pending = new Queue<string>(queue);
+        var pending = new Queue<string>(seeds);
         while (pending.Count > 0)
         {
             var name = pending.Dequeue();
@@ -262,12 +262,12 @@ internal static class EnergyWaveTest
             // Start-effect prefabs not yet written are marked as seen and queued with an SE:
             // prefix. The prefix keeps them apart from the attack names already in the same set.
             foreach (var data in status.m_startEffects?.m_effectPrefabs ?? new EffectList.EffectData[0])
-                if (data != null && data.m_prefab && seen.Add(data.m_prefab.name)) queue.Add("SE:" + data.m_prefab.name);
+                if (data != null && data.m_prefab && seen.Add(data.m_prefab.name)) seeds.Add("SE:" + data.m_prefab.name);
         }
         lines.Add("");
         // ToList takes a snapshot of the prefixed names before their sections are written. The
         // three-character prefix is cut off to get the prefab name back.
-        foreach (var name in queue.Where(x => x.StartsWith("SE:")).Select(x => x.Substring(3)).ToList()) Prefab(lines, name);
+        foreach (var name in seeds.Where(x => x.StartsWith("SE:")).Select(x => x.Substring(3)).ToList()) Prefab(lines, name);
         lines.Add("## Pedras e obstáculos (amostra de ferramentas)");
         lines.Add("");
         foreach (var kv in all.OrderBy(k => k.Key))
@@ -628,7 +628,7 @@ internal static class EnergyWaveTest
             // Channeling locks the rune controls, so other runes are refused on this player.
             LabBench.Give(p, "RenteNix_WindScarRune");
             // Last picks the newest matching stack, so the rune just given is the one cast.
-            var other = ((Humanoid)p).GetInventory().GetAllItems().Last(i => i.m_dropPrefab && i.m_dropPrefab.name == "RenteNix_WindScarRune");
+            var other = p.GetInventory().GetAllItems().Last(i => i.m_dropPrefab && i.m_dropPrefab.name == "RenteNix_WindScarRune");
             WindScar.NextCast = 0f;
             var windBefore = WindScar.CastCount;
             // Casting another rune must fail and leave that rune's cast counter unchanged.
@@ -957,7 +957,7 @@ internal static class EnergyWaveTest
                 .GetComponent<Projectile>();
             // Each bolt is set up at 40 m/s with an empty hit. One screenshot is taken after the
             // seventh bolt, at i equal to 6.
-            reference.Setup(p, (targetPoint - emitter).normalized * 40f, 0f, new HitData(), null, null);
+            reference.Setup(p, (targetPoint - emitter).normalized * EnergyWaveBeam.BoltSpeed, 0f, new HitData(), null, null);
             yield return new WaitForSeconds(0.1f);
             if (i == 6) UnityEngine.ScreenCapture.CaptureScreenshot(Path.GetFullPath(Path.Combine(folder, "energy-wave-0-native-reference-a.png")));
         }

@@ -244,7 +244,7 @@ namespace RenteNix.Test
                 Check(!FatalBonds.Bonded(far) && !FatalBonds.Bonded(ally) && !FatalBonds.Bonded(p), "nothing else bonded");
                 // The timer is read through the ZDO, so the Duration from F1
                 // applies to the whole chain
-                Check(Math.Abs(FatalBonds.Until(a) - FatalBonds.Now - (long)(FatalBonds.Duration.Value * 10000000f)) < 500 * TimeSpan.TicksPerMillisecond,
+                Check(Math.Abs(FatalBonds.Until(a) - FatalBonds.Now - (long)(FatalBonds.Duration.Value * TimeSpan.TicksPerSecond)) < 500 * TimeSpan.TicksPerMillisecond,
                     "duration from F1 (" + FatalBonds.Duration.Value + "s) stored in the ZDO");
                 if (NetworkMagic.Graphics)
                 {
@@ -353,7 +353,7 @@ namespace RenteNix.Test
                 // membership in the old one.
                 FatalBonds.Apply(b, 999, 0, -1);
                 yield return null;
-                Check(FatalBonds.Group(b) == 999 && FatalBonds.Until(b) - FatalBonds.Now > (long)((FatalBonds.Duration.Value - 1f) * 10000000f),
+                Check(FatalBonds.Group(b) == 999 && FatalBonds.Until(b) - FatalBonds.Now > (long)((FatalBonds.Duration.Value - 1f) * TimeSpan.TicksPerSecond),
                     "recasting renews the duration and moves to the new bond");
                 hpB = b.GetHealth();
                 a.Damage(Pure(40f, p));

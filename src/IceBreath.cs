@@ -345,7 +345,7 @@ internal static class IceBreath {
     nextSync = Time.time + .1f;
     ZDO z = NetworkMagic.Data(p);
     if (z == null || !z.IsOwner()) return;
-    z.Set(UntilKey, ZNet.instance.GetTime().Ticks + (long)((EndsAt - Time.time + .5f) * 1e7f));
+    z.Set(UntilKey, ZNet.instance.GetTime().Ticks + (long)((EndsAt - Time.time + .5f) * System.TimeSpan.TicksPerSecond));
     z.Set(DirKey, Aim);
   }
 
@@ -501,7 +501,7 @@ internal static class IceBreath {
   /// </summary>
   internal static bool Immune(Character c) {
     long until = FrozenUntil(c);
-    return until > 0 && Now < until + (long)(FreezeImmunity.Value * 1e7f);
+    return until > 0 && Now < until + (long)(FreezeImmunity.Value * System.TimeSpan.TicksPerSecond);
   }
 
   internal static bool CanFreeze(Character? c) =>

@@ -32,17 +32,17 @@ namespace RenteNix.Test
             // has no Eikthyr_stomp item or the stomp has no fx_eikthyr_stomp effect.
             var defaults = AccessTools.Field(typeof(Humanoid), "m_defaultItems").GetValue(humanoid) as GameObject[];
             var eikthyrWeapon = defaults.First(w => w.name == "Eikthyr_stomp");
-            var stompData = eikthyrWeapon.GetComponent<ItemDrop>().m_itemData.m_shared.m_triggerEffect.m_effectPrefabs
+            var stompPrefab = eikthyrWeapon.GetComponent<ItemDrop>().m_itemData.m_shared.m_triggerEffect.m_effectPrefabs
                 .First(e => e.m_prefab && e.m_prefab.name == "fx_eikthyr_stomp").m_prefab;
-            var sledgeData = PrefabManager.Instance.GetPrefab("SledgeIron").GetComponent<ItemDrop>().m_itemData.m_shared.m_triggerEffect.m_effectPrefabs
+            var sledgePrefab = PrefabManager.Instance.GetPrefab("SledgeIron").GetComponent<ItemDrop>().m_itemData.m_shared.m_triggerEffect.m_effectPrefabs
                 .First(e => e.m_prefab && e.m_prefab.name == "vfx_sledge_iron_hit").m_prefab;
 
             Plugin.instance.InfoLog("RENTENIX_STOMP_COMPONENTS " + string.Join(",",
-                stompData.GetComponentsInChildren<Component>(true).Where(c => c).Select(c => c.GetType().Name).Distinct()));
-            foreach (var child in stompData.GetComponentsInChildren<ZSFX>(true))
+                stompPrefab.GetComponentsInChildren<Component>(true).Where(c => c).Select(c => c.GetType().Name).Distinct()));
+            foreach (var child in stompPrefab.GetComponentsInChildren<ZSFX>(true))
                 Plugin.instance.InfoLog("RENTENIX_STOMP_AUDIO " + child.name + " clips="
                     + string.Join(",", child.m_audioClips.Where(c => c).Select(c => c.name)));
-            var nativeAoe = stompData.GetComponentInChildren<Aoe>(true);
+            var nativeAoe = stompPrefab.GetComponentInChildren<Aoe>(true);
             if (nativeAoe)
             {
                 var radiusField = AccessTools.Field(typeof(Aoe), "m_radius");
@@ -59,8 +59,8 @@ namespace RenteNix.Test
             // This keeps the templates across scene loads, so the holder check in Prepare keeps
             // holding.
             UnityEngine.Object.DontDestroyOnLoad(holder);
-            stomp = VisualOnly(stompData, "RenteNix_StompVisual");
-            sledge = VisualOnly(sledgeData, "RenteNix_SledgeVisual");
+            stomp = VisualOnly(stompPrefab, "RenteNix_StompVisual");
+            sledge = VisualOnly(sledgePrefab, "RenteNix_SledgeVisual");
             SparkSystems = stomp.GetComponentsInChildren<ParticleSystem>(true).Length;
             ThunderClips = stomp.GetComponentsInChildren<ZSFX>(true).Sum(s => s.m_audioClips.Count(c => c));
             SledgeSystems = sledge.GetComponentsInChildren<ParticleSystem>(true).Length;

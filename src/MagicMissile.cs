@@ -634,11 +634,11 @@ internal sealed class MagicMissileImpact : MonoBehaviour
         var disc = new GameObject("MagicMissileImpactFlash");
         disc.transform.SetParent(transform, false);
         disc.AddComponent<MeshFilter>().sharedMesh = MagicMissile.Sphere();
-        var mesh = disc.AddComponent<MeshRenderer>();
+        var flashRenderer = disc.AddComponent<MeshRenderer>();
         // A per-flash copy lets the fade change alpha without touching the shared orb material;
         // OnDestroy frees the copy.
-        mesh.sharedMaterial = new Material(MagicMissile.OrbMaterial(1));
-        mesh.shadowCastingMode = ShadowCastingMode.Off;
+        flashRenderer.sharedMaterial = new Material(MagicMissile.OrbMaterial(1));
+        flashRenderer.shadowCastingMode = ShadowCastingMode.Off;
         flash = disc.transform;
         flare = gameObject.AddComponent<Light>();
         flare.color = new Color(.4f, 1f, .8f);

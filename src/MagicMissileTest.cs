@@ -87,8 +87,8 @@ internal static class MagicMissileTest
             int hits = MagicMissile.Hits, locks = MagicMissile.Locks, impacts = MagicMissile.ImpactVisuals;
             // This takes deck's x and z with the enemy's centre height, so the missile starts over
             // the platform origin at the enemy's height, heading straight forward.
-            Vector3 e = deck + Vector3.up * enemy.GetCenterPoint().y - Vector3.up * deck.y;
-            shot = Fire(p, e, forward);
+            Vector3 launch = deck + Vector3.up * enemy.GetCenterPoint().y - Vector3.up * deck.y;
+            shot = Fire(p, launch, forward);
             // The missile destroys itself on impact, so the wait ends once shot turns Unity-null
             // or after 4 seconds.
             float until = Time.time + 4f;

@@ -109,7 +109,7 @@ namespace RenteNix.Test
         private static ItemDrop.ItemData Item(Player p, string prefab)
         {
             LabBench.Give(p, prefab);
-            return(((Humanoid)p).GetInventory().GetAllItems().Last(i => (bool)i.m_dropPrefab && i.m_dropPrefab.name == prefab));
+            return(p.GetInventory().GetAllItems().Last(i => i.m_dropPrefab && i.m_dropPrefab.name == prefab));
         }
 
         private static Rigidbody Body(Player p)
@@ -125,7 +125,7 @@ namespace RenteNix.Test
         private static string Effects(EffectList list)
         {
             return((list != null && list.m_effectPrefabs != null && list.m_effectPrefabs.Length > 0)
-                ? string.Join(", ", list.m_effectPrefabs.Where(e => e != null && (bool)e.m_prefab).Select(e => e.m_prefab.name))
+                ? string.Join(", ", list.m_effectPrefabs.Where(e => e != null && e.m_prefab).Select(e => e.m_prefab.name))
                 : "—");
         }
 
@@ -158,7 +158,7 @@ namespace RenteNix.Test
                 }
                 else if(value is GameObject[] prefabs && prefabs.Length > 0 && field.Name.ToLowerInvariant().Contains("effect"))
                 {
-                    yield return(prefix + field.Name + ": " + string.Join(", ", prefabs.Where(g => (bool)g).Select(g => g.name)));
+                    yield return(prefix + field.Name + ": " + string.Join(", ", prefabs.Where(g => g).Select(g => g.name)));
                 }
                 else if(value is System.Collections.IList items && !(value is Array a && a.GetType().GetElementType().IsPrimitive))
                 {

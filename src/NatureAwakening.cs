@@ -417,9 +417,9 @@ namespace RenteNix.Test
             Vector3 clamped = new Vector3(b.center.x, Mathf.Clamp(center.y, b.min.y, b.max.y), b.center.z);
             Vector3 toward = clamped - center;
             if (toward.sqrMagnitude < 0.0001f) return center;
-            Vector3 remote = center - toward.normalized * 0.05f;
+            Vector3 rayStart = center - toward.normalized * 0.05f;
             RaycastHit h;
-            return col.Raycast(new Ray(remote, toward.normalized), out h, toward.magnitude + 0.05f) ? h.point : clamped;
+            return col.Raycast(new Ray(rayStart, toward.normalized), out h, toward.magnitude + 0.05f) ? h.point : clamped;
         }
 
         /// <summary>
@@ -485,9 +485,9 @@ namespace RenteNix.Test
             // Water plays the water splash from its own name hash. Tar plays the clone creature's
             // effects, which ObjectBreak finds through its Character death effects. Other objects
             // play their own destroyed effect.
-            int objectSound = choice.Kind == Kind.Water ? objectHash : (reusable ? clone.name.GetStableHashCode() : objectHash);
-            PlayAwaken(choice.Point, objectSound, true);
-            if (Player.m_localPlayer) NetworkMagic.AwakenVisual(Player.m_localPlayer, choice.Point, objectSound);
+            int effectHash = choice.Kind == Kind.Water ? objectHash : (reusable ? clone.name.GetStableHashCode() : objectHash);
+            PlayAwaken(choice.Point, effectHash, true);
+            if (Player.m_localPlayer) NetworkMagic.AwakenVisual(Player.m_localPlayer, choice.Point, effectHash);
             // Ownership is claimed before Destroy so this client is allowed to remove the
             // networked object.
             if (!reusable) { originView.ClaimOwnership(); ZNetScene.instance.Destroy(origin); }
@@ -520,7 +520,7 @@ namespace RenteNix.Test
             z.Set(CasterKey, caster.GetPlayerID()); z.Set(BornKey, now);
             // Lifetime is stored in ticks of 100 ns, so the default 60 s Duration adds 600,000,000
             // ticks to the birth time.
-            z.Set(UntilKey, now + (long)(Duration.Value * 10000000f)); z.Set(AllyKey, ally);
+            z.Set(UntilKey, now + (long)(Duration.Value * TimeSpan.TicksPerSecond)); z.Set(AllyKey, ally);
             // Rocks, trees and bushes record their hash and full transform; water records only the
             // hash; fire and tar record nothing.
             if ((!reusable || choice.Kind == Kind.Water) && choice.Kind != Kind.Fire)
@@ -602,11 +602,9 @@ namespace RenteNix.Test
             {
                 if (waterSplash == null && ZNetScene.instance)
                 {
-                    var made = new EffectList();
-                    made.m_effectPrefabs = new[] { "vfx_WaterImpact_VikingShip", "fx_WaterImpact_Big", "sfx_land_water" }
-                        .Select(n => (GameObject)ZNetScene.instance.GetPrefab(n)).Where(x => x)
-                        .Select(x => new EffectList.EffectData { m_prefab = x, m_enabled = true }).ToArray();
-                    waterSplash = made;
+                    waterSplash = new EffectList { m_effectPrefabs = new[] { "vfx_WaterImpact_VikingShip", "fx_WaterImpact_Big", "sfx_land_water" }
+                        .Select(n => ZNetScene.instance.GetPrefab(n)).Where(x => x)
+                        .Select(x => new EffectList.EffectData { m_prefab = x, m_enabled = true }).ToArray() };
                 }
                 return waterSplash;
             }
@@ -673,8 +671,7 @@ namespace RenteNix.Test
         /// </summary>
         private static EffectList Pick(EffectList list, bool networked)
         {
-            list = new EffectList { m_effectPrefabs = (list?.m_effectPrefabs ?? new EffectList.EffectData[0]).Where(e => e != null && e.m_prefab && (networked || !e.m_prefab.GetComponentInChildren<ZNetView>(true))).ToArray() };
-            return list;
+            return new EffectList { m_effectPrefabs = (list?.m_effectPrefabs ?? new EffectList.EffectData[0]).Where(e => e != null && e.m_prefab && (networked || !e.m_prefab.GetComponentInChildren<ZNetView>(true))).ToArray() };
         }
 
         /// <summary>

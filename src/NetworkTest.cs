@@ -176,7 +176,7 @@ namespace RenteNix.Test
                 // Projection, Ice Breath, Moder Flight, Yagluth Madness, Undying Will, Energy
                 // Wave) reuse it because their events carry only a position. It returns true only
                 // to fit the Func shape.
-                Func<int, Vector3, bool> rain = (kind, pos) =>
+                Func<int, Vector3, bool> sendAt = (kind, pos) =>
                 {
                     NetworkMagic.Data(remote).SetOwner(87654321L);
                     ZPackage package = new ZPackage();
@@ -207,8 +207,8 @@ namespace RenteNix.Test
                 Vector3 feet = remote.transform.position;
                 // Kinds 48 and 49 are sent back to back at the caster's feet. The test expects the
                 // first to raise CastVisuals and the second EndVisuals.
-                rain(48, feet);
-                rain(49, feet);
+                sendAt(48, feet);
+                sendAt(49, feet);
                 // Two frames pass before the counters are read, giving any visual started from the
                 // event time to register.
                 yield return null;
@@ -224,14 +224,14 @@ namespace RenteNix.Test
                 // Rewinds the counter by one so the next send repeats the last sequence number. If
                 // the last packet carried 7, seq becomes 6 and the builder's ++seq writes 7 again,
                 // which the receiver must drop as a duplicate.
-                int before = seq; seq = before - 1;
-                rain(49, feet);
+                seq--;
+                sendAt(49, feet);
                 yield return null;
                 Check(CorrosiveRain.EndVisuals == (NetworkMagic.Graphics ? endVisuals + 1 : endVisuals),
                     "duplicate Corrosive Rain event ignored");
                 // The same cast kind is sent from 12 m above the caster's feet. The count must
                 // stay at its earlier value, so an event this far from the caster is rejected.
-                rain(48, feet + Vector3.up * 12f);
+                sendAt(48, feet + Vector3.up * 12f);
                 yield return null;
                 Check(CorrosiveRain.CastVisuals == (NetworkMagic.Graphics ? castVisuals + 1 : castVisuals),
                     "Corrosive Rain event far from the caster rejected");
@@ -392,7 +392,7 @@ namespace RenteNix.Test
 
                 // Same packet layout as rain. It carries a position, zero direction, no target,
                 // zero value and index 0.
-                Func<int, Vector3, bool> breath = (kind, pos) =>
+                Func<int, Vector3, bool> waterWalk = (kind, pos) =>
                 {
                     NetworkMagic.Data(remote).SetOwner(87654321L);
                     ZPackage package = new ZPackage();
@@ -412,40 +412,40 @@ namespace RenteNix.Test
 
                 // Water Walking registration must hold before its events are tested: the rune
                 // prefab, RuneRegistry support and the WaterWalkingStatus type.
-                GameObject gustItem = PrefabManager.Instance.GetPrefab("RenteNix_WaterWalkingRune");
-                Check(WaterWalking.Ready && gustItem && RuneRegistry.Supports(gustItem.GetComponent<ItemDrop>().m_itemData) &&
+                GameObject walkItem = PrefabManager.Instance.GetPrefab("RenteNix_WaterWalkingRune");
+                Check(WaterWalking.Ready && walkItem && RuneRegistry.Supports(walkItem.GetComponent<ItemDrop>().m_itemData) &&
                     ObjectDB.instance.GetStatusEffect(WaterWalking.StatusHash) is WaterWalkingStatus,
                     "Water Walking rune and its status registered for multiplayer");
-                int gustCast = WaterWalking.CastVisuals, gustSink = WaterWalking.SinkVisuals;
+                int walkCasts = WaterWalking.CastVisuals, walkSinks = WaterWalking.SinkVisuals;
                 feet = remote.transform.position;
                 // The local player's position is kept so the check below can prove that remote
                 // events never moved the local player by half a metre or more.
                 Vector3 localFeet = local.transform.position;
                 // Kinds 46 and 47 are sent at the remote's feet. The test expects them to raise
                 // CastVisuals and SinkVisuals once each with graphics, and neither headless.
-                breath(46, feet);
-                breath(47, feet);
+                waterWalk(46, feet);
+                waterWalk(47, feet);
                 yield return null;
                 yield return null;
                 if (NetworkMagic.Graphics)
-                    Check(WaterWalking.CastVisuals == gustCast + 1 && WaterWalking.SinkVisuals == gustSink + 1,
+                    Check(WaterWalking.CastVisuals == walkCasts + 1 && WaterWalking.SinkVisuals == walkSinks + 1,
                         "remote activation and sink visuals played");
                 else
-                    Check(WaterWalking.CastVisuals == gustCast && WaterWalking.SinkVisuals == gustSink,
+                    Check(WaterWalking.CastVisuals == walkCasts && WaterWalking.SinkVisuals == walkSinks,
                         "headless ignores Water Walking visual events");
 
                 // Rewinds the counter so the next sink event repeats the last sequence number and
                 // must be dropped.
-                before = seq; seq = before - 1;
-                breath(47, feet);
+                seq--;
+                waterWalk(47, feet);
                 yield return null;
-                Check(WaterWalking.SinkVisuals == (NetworkMagic.Graphics ? gustSink + 1 : gustSink),
+                Check(WaterWalking.SinkVisuals == (NetworkMagic.Graphics ? walkSinks + 1 : walkSinks),
                     "duplicate Water Walking event ignored");
                 // A cast event 12 m above the remote's feet must be rejected, leaving CastVisuals
                 // where it was.
-                breath(46, feet + Vector3.up * 12f);
+                waterWalk(46, feet + Vector3.up * 12f);
                 yield return null;
-                Check(WaterWalking.CastVisuals == (NetworkMagic.Graphics ? gustCast + 1 : gustCast),
+                Check(WaterWalking.CastVisuals == (NetworkMagic.Graphics ? walkCasts + 1 : walkCasts),
                     "Water Walking event far from the caster rejected");
                 // An observer must not start the effect, must not create a platform collider and
                 // must not move the local player.
@@ -567,13 +567,12 @@ namespace RenteNix.Test
                 // Far floats 40 m above the remote, 6 m along the heading, so the replica's
                 // straight path later crosses it.
                 far = TestArea.Spawn(remote.transform.position + Vector3.up * 40f + heading * 6f, false, true);
-                // In this section theirs stays owned by this session and mine is handed to the
-                // remote peer id below; the names stand as written. Both float 60 m above the
-                // local player, 5 m apart sideways.
-                theirs = TestArea.Spawn(local.transform.position + Vector3.up * 60f + Vector3.forward * 6f, false, true);
-                mine = TestArea.Spawn(
+                // In this section mine stays owned by this session and theirs is handed to the
+                // remote peer id below. Both float 60 m above the local player, 5 m apart sideways.
+                mine = TestArea.Spawn(local.transform.position + Vector3.up * 60f + Vector3.forward * 6f, false, true);
+                theirs = TestArea.Spawn(
                     local.transform.position + Vector3.up * 60f + Vector3.forward * 6f + Vector3.right * 5f, false, true);
-                Character[] standing = { far, theirs, mine };
+                Character[] standing = { far, mine, theirs };
                 for (int i = 0; i < standing.Length; i++)
                 {
                     // Kinematic bodies are not moved by physics, so the floating creatures stay
@@ -655,7 +654,7 @@ namespace RenteNix.Test
                         "remote end removes the replica and plays the dissipation");
                     // The end event is replayed with the same sequence number, and EndVisuals must
                     // not change.
-                    before = seq; seq = before - 1;
+                    seq--;
                     ball(44, linePos, Vector3.zero);
                     yield return null;
                     Check(SpiritBall.EndVisuals == (NetworkMagic.Graphics ? ballEnds + 1 : ballEnds),
@@ -663,25 +662,25 @@ namespace RenteNix.Test
 
                     // Authority over another owner's creature, checked through the damage path.
                     stream.Set("AncientRunes.spirit.until", 0L);
-                    float theirBefore = theirs.GetHealth(), mineBefore = mine.GetHealth();
-                    // Mine is handed to the remote peer id, so the second local ball hits a
+                    float mineBefore = mine.GetHealth(), theirBefore = theirs.GetHealth();
+                    // Theirs is handed to the remote peer id, so the second local ball hits a
                     // creature this client does not own.
-                    NetworkMagic.Data(mine).SetOwner(87654321L);
+                    NetworkMagic.Data(theirs).SetOwner(87654321L);
                     // Each local ball starts 3 m in front of its target and flies forward. Ids
                     // 4242 and 4243 keep the two apart.
-                    SpiritBallProjectile tested = SpiritBall.Launch(local, theirs.GetCenterPoint() - Vector3.forward * 3f,
+                    SpiritBallProjectile tested = SpiritBall.Launch(local, mine.GetCenterPoint() - Vector3.forward * 3f,
                         Vector3.forward, 4242, false);
                     tested.Controlled = false;
-                    SpiritBallProjectile standoff = SpiritBall.Launch(local, mine.GetCenterPoint() - Vector3.forward * 3f,
+                    SpiritBallProjectile standoff = SpiritBall.Launch(local, theirs.GetCenterPoint() - Vector3.forward * 3f,
                         Vector3.forward, 4243, false);
                     standoff.Controlled = false;
                     // The balls get 0.8 s to reach their targets 3 m away.
                     until = Time.time + 0.8f;
                     while (Time.time < until) yield return null;
-                    Check(theirs.GetHealth() < theirBefore, "local ball damages the creature this client owns");
-                    // Hits rising by at least two shows both balls struck. Mine's health stays the
+                    Check(mine.GetHealth() < mineBefore, "local ball damages the creature this client owns");
+                    // Hits rising by at least two shows both balls struck. Theirs' health stays the
                     // same here because that hit is routed to its owner.
-                    Check(mine.GetHealth() == mineBefore && SpiritBall.Hits >= hits + 2,
+                    Check(theirs.GetHealth() == theirBefore && SpiritBall.Hits >= hits + 2,
                         "hit on a creature owned elsewhere is routed to its owner, not applied here");
                     // Unity's null check skips balls that already destroyed themselves on impact.
                     if (tested) UnityEngine.Object.Destroy(tested.gameObject);
@@ -691,7 +690,7 @@ namespace RenteNix.Test
                 {
                     // Ownership goes back to this session before each destroy, then the ZDO stream
                     // is ended and the SpiritBall state cleared for the next section.
-                    foreach (Character fixture in new[] { far, theirs, mine })
+                    foreach (Character fixture in new[] { far, mine, theirs })
                         if (fixture)
                         {
                             NetworkMagic.Data(fixture).SetOwner(ZDOMan.GetSessionID());
@@ -763,7 +762,7 @@ namespace RenteNix.Test
                     // thrown on this client.
                     if (NetworkMagic.Graphics)
                         Check(TectonicWave.Live.Any(w => !w.Authority), "replayed wave is visual only (no authority)");
-                    before = seq; seq = before - 1;
+                    seq--;
                     spike(40, remote.transform.position, Vector3.forward, 4242);
                     yield return null;
                     Check(TectonicSpike.RemoteWaves == (NetworkMagic.Graphics ? waves + 1 : waves),
@@ -974,7 +973,7 @@ namespace RenteNix.Test
                     yield return null;
                     Check(SoulLink.CastVisuals == (NetworkMagic.Graphics ? soulCasts + 1 : soulCasts),
                         NetworkMagic.Graphics ? "remote Soul Link cast visual played" : "headless ignores the Soul Link cast visual");
-                    before = seq; seq = before - 1;
+                    seq--;
                     soul(38, remote.GetCenterPoint(), ally.GetZDOID());
                     yield return null;
                     Check(SoulLink.CastVisuals == (NetworkMagic.Graphics ? soulCasts + 1 : soulCasts),
@@ -1149,7 +1148,7 @@ namespace RenteNix.Test
                     yield return null;
                     Check(FatalBonds.CastVisuals == (NetworkMagic.Graphics ? bondCasts + 1 : bondCasts),
                         NetworkMagic.Graphics ? "remote Fatal Bonds cast visual played" : "headless ignores the Fatal Bonds cast visual");
-                    before = seq; seq = before - 1;
+                    seq--;
                     bonds(36, remote.GetCenterPoint(), enemy.GetZDOID(), 777);
                     yield return null;
                     Check(FatalBonds.CastVisuals == (NetworkMagic.Graphics ? bondCasts + 1 : bondCasts),
@@ -1307,7 +1306,7 @@ namespace RenteNix.Test
                 Check(NatureAwakening.AwakenVisuals == (NetworkMagic.Graphics ? awakenVisuals + 1 : awakenVisuals) &&
                     NatureAwakening.ReturnVisuals == (NetworkMagic.Graphics ? returnVisuals + 1 : returnVisuals),
                     NetworkMagic.Graphics ? "remote awaken and return visuals played" : "headless ignores Nature's Awakening visual events");
-                before = seq; seq = before - 1;
+                seq--;
                 awaken(34, rockAt, rockHash);
                 yield return null;
                 Check(NatureAwakening.AwakenVisuals == (NetworkMagic.Graphics ? awakenVisuals + 1 : awakenVisuals),
@@ -1430,7 +1429,7 @@ namespace RenteNix.Test
                 if (NetworkMagic.Graphics)
                 {
                     Check(missile, "remote Magic Missile replica created");
-                    before = seq; seq = before - 1;
+                    seq--;
                     send(16, launchAt, Vector3.forward, ZDOID.None, 7);
                     yield return null;
                     Check(MagicMissile.ReplicaCount == 1, "duplicate launch ignored");
@@ -1491,7 +1490,7 @@ namespace RenteNix.Test
                         "headless ignores Blob Bomb visual events");
                 // The index-0 explosion is replayed with the same sequence number; the explosion
                 // count must not change.
-                before = seq; seq = before - 1;
+                seq--;
                 awaken(19, enemy.GetCenterPoint(), 0);
                 yield return null;
                 Check(BlobBomb.ExplosionVisuals == (NetworkMagic.Graphics ? explosions + 2 : explosions),
@@ -1514,8 +1513,8 @@ namespace RenteNix.Test
                 int pillars = CrystalPillarCore.All.Count;
                 // Kinds 21 and 22 at the enemy should raise the pillar summon and break visuals
                 // once each with graphics.
-                rain(21, enemy.transform.position);
-                rain(22, enemy.transform.position);
+                sendAt(21, enemy.transform.position);
+                sendAt(22, enemy.transform.position);
                 yield return null;
                 yield return null;
                 if (NetworkMagic.Graphics)
@@ -1524,8 +1523,8 @@ namespace RenteNix.Test
                 else
                     Check(CrystalPillar.SummonVisuals == pillarSummons && CrystalPillar.BreakVisuals == pillarBreaks,
                         "headless ignores Crystal Pillar visual events");
-                before = seq; seq = before - 1;
-                rain(22, enemy.transform.position);
+                seq--;
+                sendAt(22, enemy.transform.position);
                 yield return null;
                 Check(CrystalPillar.BreakVisuals == (NetworkMagic.Graphics ? pillarBreaks + 1 : pillarBreaks),
                     "duplicate Crystal Pillar event ignored");
@@ -1588,8 +1587,8 @@ namespace RenteNix.Test
                 int astralCasts = AstralProjection.CastVisuals, astralReturns = AstralProjection.ReturnVisuals;
                 // Kinds 23 and 24 at the remote's centre should raise the astral cast and return
                 // visuals once each with graphics.
-                rain(23, remote.GetCenterPoint());
-                rain(24, remote.GetCenterPoint());
+                sendAt(23, remote.GetCenterPoint());
+                sendAt(24, remote.GetCenterPoint());
                 yield return null;
                 yield return null;
                 if (NetworkMagic.Graphics)
@@ -1598,12 +1597,12 @@ namespace RenteNix.Test
                 else
                     Check(AstralProjection.CastVisuals == astralCasts && AstralProjection.ReturnVisuals == astralReturns,
                         "headless ignores Astral Projection visual events");
-                before = seq; seq = before - 1;
-                rain(24, remote.GetCenterPoint());
+                seq--;
+                sendAt(24, remote.GetCenterPoint());
                 yield return null;
                 Check(AstralProjection.ReturnVisuals == (NetworkMagic.Graphics ? astralReturns + 1 : astralReturns),
                     "duplicate Astral Projection event ignored");
-                rain(23, remote.GetCenterPoint() + Vector3.up * 12f);
+                sendAt(23, remote.GetCenterPoint() + Vector3.up * 12f);
                 yield return null;
                 Check(AstralProjection.CastVisuals == (NetworkMagic.Graphics ? astralCasts + 1 : astralCasts),
                     "astral event far from the caster's body rejected");
@@ -1649,18 +1648,18 @@ namespace RenteNix.Test
                 // measures from.
                 Vector3 mouth = IceBreath.Mouth(remote);
                 // Kinds 25 and 26 at the mouth should raise StartVisuals once with graphics.
-                rain(25, mouth);
-                rain(26, mouth);
+                sendAt(25, mouth);
+                sendAt(26, mouth);
                 yield return null;
                 yield return null;
                 Check(IceBreath.StartVisuals == (NetworkMagic.Graphics ? breathStarts + 1 : breathStarts),
                     NetworkMagic.Graphics ? "remote breath start visual played" : "headless ignores Ice Breath visual events");
-                before = seq; seq = before - 1;
-                rain(25, mouth);
+                seq--;
+                sendAt(25, mouth);
                 yield return null;
                 Check(IceBreath.StartVisuals == (NetworkMagic.Graphics ? breathStarts + 1 : breathStarts),
                     "duplicate Ice Breath event ignored");
-                rain(25, mouth + Vector3.up * 12f);
+                sendAt(25, mouth + Vector3.up * 12f);
                 yield return null;
                 Check(IceBreath.StartVisuals == (NetworkMagic.Graphics ? breathStarts + 1 : breathStarts),
                     "Ice Breath event far from the caster rejected");
@@ -1689,7 +1688,7 @@ namespace RenteNix.Test
                 // Clearing the end and sending kind 26 together must remove the stream within 0.3
                 // s.
                 NetworkMagic.Data(remote).Set("AncientRunes.breath.until", 0L);
-                rain(26, mouth);
+                sendAt(26, mouth);
                 yield return new WaitForSeconds(0.3f);
                 Check(!BreathStreams.Breathing(remote) && !remote.GetComponentInChildren<IceBreathStream>(),
                     "remote end removes the stream");
@@ -1772,8 +1771,8 @@ namespace RenteNix.Test
                 localFeet = local.transform.position;
                 // Kinds 27 and 28 at the remote's feet should raise takeoff and landing visuals
                 // once each with graphics.
-                rain(27, feet);
-                rain(28, feet);
+                sendAt(27, feet);
+                sendAt(28, feet);
                 yield return null;
                 yield return null;
                 if (NetworkMagic.Graphics)
@@ -1782,12 +1781,12 @@ namespace RenteNix.Test
                 else
                     Check(ModerFlight.TakeoffVisuals == takeoffs && ModerFlight.LandingVisuals == landings,
                         "headless ignores Moder Flight visual events");
-                before = seq; seq = before - 1;
-                rain(28, feet);
+                seq--;
+                sendAt(28, feet);
                 yield return null;
                 Check(ModerFlight.LandingVisuals == (NetworkMagic.Graphics ? landings + 1 : landings),
                     "duplicate Moder Flight event ignored");
-                rain(27, feet + Vector3.up * 12f);
+                sendAt(27, feet + Vector3.up * 12f);
                 yield return null;
                 Check(ModerFlight.TakeoffVisuals == (NetworkMagic.Graphics ? takeoffs + 1 : takeoffs),
                     "Moder Flight event far from the caster rejected");
@@ -1832,18 +1831,18 @@ namespace RenteNix.Test
                     "Yagluth Madness rune and status registered for multiplayer");
                 int madnessCasts = YagluthMadness.CastVisuals, maddened = YagluthMadness.Applications;
                 // Kind 29 at the enemy should raise CastVisuals once with graphics.
-                rain(29, enemy.transform.position);
+                sendAt(29, enemy.transform.position);
                 yield return null;
                 yield return null;
                 Check(YagluthMadness.CastVisuals == (NetworkMagic.Graphics ? madnessCasts + 1 : madnessCasts),
                     NetworkMagic.Graphics ? "remote madness cast visual played" : "headless ignores the madness cast visual");
-                before = seq; seq = before - 1;
-                rain(29, enemy.transform.position);
+                seq--;
+                sendAt(29, enemy.transform.position);
                 yield return null;
                 Check(YagluthMadness.CastVisuals == (NetworkMagic.Graphics ? madnessCasts + 1 : madnessCasts),
                     "duplicate madness event ignored");
                 // An event placed 20 m beyond the rune's Range from the caster must be rejected.
-                rain(29, remote.transform.position + Vector3.forward * (YagluthMadness.Range.Value + 20f));
+                sendAt(29, remote.transform.position + Vector3.forward * (YagluthMadness.Range.Value + 20f));
                 yield return null;
                 Check(YagluthMadness.CastVisuals == (NetworkMagic.Graphics ? madnessCasts + 1 : madnessCasts),
                     "madness event beyond the rune range rejected");
@@ -1944,19 +1943,19 @@ namespace RenteNix.Test
                 int conversions = UndyingWill.Conversions, triggers = UndyingWill.Triggers;
                 // Kinds 32 and 33 at the remote's centre should raise the trigger and heal visuals
                 // once each with graphics.
-                rain(32, remote.GetCenterPoint());
-                rain(33, remote.GetCenterPoint());
+                sendAt(32, remote.GetCenterPoint());
+                sendAt(33, remote.GetCenterPoint());
                 yield return null;
                 yield return null;
                 Check(UndyingWill.TriggerVisuals == (NetworkMagic.Graphics ? triggerVisuals + 1 : triggerVisuals) &&
                     UndyingWill.HealVisuals == (NetworkMagic.Graphics ? healVisuals + 1 : healVisuals),
                     NetworkMagic.Graphics ? "remote trigger and heal visuals played" : "headless ignores Undying Will visual events");
-                before = seq; seq = before - 1;
-                rain(32, remote.GetCenterPoint());
+                seq--;
+                sendAt(32, remote.GetCenterPoint());
                 yield return null;
                 Check(UndyingWill.TriggerVisuals == (NetworkMagic.Graphics ? triggerVisuals + 1 : triggerVisuals),
                     "duplicate Undying Will event ignored");
-                rain(32, remote.GetCenterPoint() + Vector3.up * 12f);
+                sendAt(32, remote.GetCenterPoint() + Vector3.up * 12f);
                 yield return null;
                 Check(UndyingWill.TriggerVisuals == (NetworkMagic.Graphics ? triggerVisuals + 1 : triggerVisuals),
                     "Undying Will event far from the caster rejected");
@@ -2016,18 +2015,18 @@ namespace RenteNix.Test
                 // measures from.
                 Vector3 emitter = EnergyWave.Emitter(remote);
                 // Kinds 30 and 31 at the emitter should raise StartVisuals once with graphics.
-                rain(30, emitter);
-                rain(31, emitter);
+                sendAt(30, emitter);
+                sendAt(31, emitter);
                 yield return null;
                 yield return null;
                 Check(EnergyWave.StartVisuals == (NetworkMagic.Graphics ? waveStarts + 1 : waveStarts),
                     NetworkMagic.Graphics ? "remote laser start visual played" : "headless ignores Energy Wave visual events");
-                before = seq; seq = before - 1;
-                rain(30, emitter);
+                seq--;
+                sendAt(30, emitter);
                 yield return null;
                 Check(EnergyWave.StartVisuals == (NetworkMagic.Graphics ? waveStarts + 1 : waveStarts),
                     "duplicate Energy Wave event ignored");
-                rain(30, emitter + Vector3.up * 12f);
+                sendAt(30, emitter + Vector3.up * 12f);
                 yield return null;
                 Check(EnergyWave.StartVisuals == (NetworkMagic.Graphics ? waveStarts + 1 : waveStarts),
                     "Energy Wave event far from the caster rejected");
@@ -2055,7 +2054,7 @@ namespace RenteNix.Test
                     !enemy.GetSEMan().HaveStatusEffect(EnergyWave.BurnHash) && !EnergyWave.Burning(enemy) && !EnergyWave.Active,
                     "remote laser never damages, shocks or burns on observers");
                 NetworkMagic.Data(remote).Set("AncientRunes.wave.until", 0L);
-                rain(31, emitter);
+                sendAt(31, emitter);
                 yield return new WaitForSeconds(0.3f);
                 Check(!WaveBeams.Firing(remote) && !remote.GetComponentInChildren<EnergyWaveBeam>(),
                     "remote end removes the beam");
@@ -2145,7 +2144,7 @@ namespace RenteNix.Test
                     deliver(7, enemy.GetZDOID(), 0f, 0);
                     Check(enemy.GetHealth() < beaconBefore, "remote Beacon applies damage on creature owner");
                     float settled = enemy.GetHealth();
-                    before = seq; seq = before - 1;
+                    seq--;
                     deliver(7, enemy.GetZDOID(), 0f, 0);
                     Check(enemy.GetHealth() == settled, "duplicate remote event ignored");
                     // Logs distance, the remote's owner, local ownership, PvP and death state, to
@@ -2267,7 +2266,7 @@ namespace RenteNix.Test
                     deliver(9, local.GetZDOID(), 30f, 99);
                     // One 30-point strike leaves 80 − 30 = 50.
                     Check(Mathf.Abs(cage.Health - 50f) < 0.01f, "remote strike reduces authoritative root health");
-                    before = seq; seq = before - 1;
+                    seq--;
                     deliver(9, local.GetZDOID(), 30f, 99);
                     Check(Mathf.Abs(cage.Health - 50f) < 0.01f, "root hit deduplicated");
                     // A further 60 takes it to −10. Health at or below zero must disable the
@@ -2302,7 +2301,7 @@ namespace RenteNix.Test
                     Check(InnerCombustion.Marked(enemy), "remote Ignite reaches creature owner");
                     // The ignite end is kept to prove the duplicate below did not extend it.
                     long igniteUntil = NetworkMagic.Data(enemy).GetLong("AncientRunes.ignite.until", 0L);
-                    before = seq; seq = before - 1;
+                    seq--;
                     deliver(10, enemy.GetZDOID(), 0f, 0);
                     Check(NetworkMagic.Data(enemy).GetLong("AncientRunes.ignite.until", 0L) == igniteUntil, "Ignite duplicate ignored");
                     HitData ignite = new HitData();
@@ -2360,7 +2359,7 @@ namespace RenteNix.Test
                     // Kind 12 is sent and then replayed with the same sequence number.
                     // HitVisualCount must rise by one with graphics and not at all headless.
                     deliver(12, default(ZDOID), 0f, 0);
-                    before = seq; seq = before - 1;
+                    seq--;
                     deliver(12, default(ZDOID), 0f, 0);
                     yield return null;
                     yield return null;

@@ -409,7 +409,7 @@ namespace RenteNix.Test
         /// </summary>
         internal static float Remaining(Character c)
         {
-            return Mathf.Max(0f, (Until(c) - Now) / 10000000f);
+            return Mathf.Max(0f, (Until(c) - Now) / (float)TimeSpan.TicksPerSecond);
         }
 
         // the bind proper, owned by the caster: ZDO references, a token, an
@@ -420,7 +420,7 @@ namespace RenteNix.Test
             ZDO nz = NetworkMagic.Data(caster);
             nz.Set(PartnerHash, ally.GetZDOID());
             nz.Set(TokenHash, token, false);
-            nz.Set(UntilHash, Now + (long)(Duration.Value * 10000000f));
+            nz.Set(UntilHash, Now + (long)(Duration.Value * TimeSpan.TicksPerSecond));
             caster.GetSEMan().AddStatusEffect(StatusHash, true, token, 0f, (short)-1);
             Bind(ally, token);
             // Opens a 3-second window in which Tick tolerates the ally's token not matching yet,
@@ -705,7 +705,7 @@ namespace RenteNix.Test
             z.Set(SoulLink.TokenHash, token, false);
             // The expiry is the status's remaining time in ticks: with ttl 20 and 0 elapsed it is
             // Now plus 200,000,000.
-            z.Set(SoulLink.UntilHash, SoulLink.Now + (long)((m_ttl - m_time) * 10000000f));
+            z.Set(SoulLink.UntilHash, SoulLink.Now + (long)((m_ttl - m_time) * TimeSpan.TicksPerSecond));
             Plugin.instance.InfoLog("SOUL_LINK_BOUND target=" + c.name + " token=" + token + " seconds=" + m_ttl);
         }
         // once the caster's reference is gone and that lasted a moment, the

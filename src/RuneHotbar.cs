@@ -249,7 +249,7 @@ internal static class RuneHotbar
         return found;
     }
 
-    static bool InWorld => (bool)ZNet.instance;
+    static bool InWorld => ZNet.instance;
     /// <summary>
     /// Input counts only in a running world with the HUD present, when the player's own TakeInput
     /// allows it, with no radial or build-piece menu open and the cursor hidden.

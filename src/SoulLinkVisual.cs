@@ -30,7 +30,7 @@ namespace RenteNix.Test
         private static float next;
 
         internal static int Count => pairs.Count;
-        internal static bool Tracked(Player p) => (bool)p && pairs.ContainsKey(p);
+        internal static bool Tracked(Player p) => p && pairs.ContainsKey(p);
         internal static Character AllyOf(Player p) =>
             (bool)p && pairs.TryGetValue(p, out Pair x) ? x.Ally : null;
 
@@ -50,9 +50,9 @@ namespace RenteNix.Test
 
         private static void Drop(Pair x)
         {
-            if ((bool)x.Thread) UnityEngine.Object.Destroy(x.Thread);
-            if ((bool)x.CasterMark) UnityEngine.Object.Destroy(x.CasterMark);
-            if ((bool)x.AllyMark) UnityEngine.Object.Destroy(x.AllyMark);
+            if (x.Thread) UnityEngine.Object.Destroy(x.Thread);
+            if (x.CasterMark) UnityEngine.Object.Destroy(x.CasterMark);
+            if (x.AllyMark) UnityEngine.Object.Destroy(x.AllyMark);
         }
 
         // A ring mark pinned at a character's centre.
@@ -71,7 +71,7 @@ namespace RenteNix.Test
         internal static void Tick()
         {
             // With no network instance every bond is treated as gone and all visuals are removed.
-            if (!(bool)ZNet.instance)
+            if (!ZNet.instance)
             {
                 if (pairs.Count > 0) Clear();
                 return;
@@ -83,10 +83,10 @@ namespace RenteNix.Test
 
             // Adopt players that already act as a bond source, e.g. after a reload.
             foreach (Player p in Player.GetAllPlayers())
-                if ((bool)p && !pairs.ContainsKey(p) && SoulLink.IsSource(p))
+                if (p && !pairs.ContainsKey(p) && SoulLink.IsSource(p))
                 {
                     Character ally = SoulLink.Partner(p);
-                    if ((bool)ally) pairs[p] = new Pair { Ally = ally };
+                    if (ally) pairs[p] = new Pair { Ally = ally };
                 }
 
             if (pairs.Count == 0) return;
@@ -96,7 +96,7 @@ namespace RenteNix.Test
                 Pair x = pairs[p];
                 // Drop when either side is gone or dead, the source stopped being one or has
                 // another partner, or the bond is unconfirmed while the follower holds a token.
-                if (!(bool)p || p.IsDead() || !SoulLink.IsSource(p) || !(bool)x.Ally ||
+                if (!p || p.IsDead() || !SoulLink.IsSource(p) || !x.Ally ||
                     !ReferenceEquals(SoulLink.Partner(p), x.Ally) || x.Ally.IsDead() ||
                     (!SoulLink.Confirmed(p, x.Ally) && SoulLink.Token(x.Ally) != 0))
                 {
@@ -106,7 +106,7 @@ namespace RenteNix.Test
                 else if (NetworkMagic.Graphics && SoulLink.Confirmed(p, x.Ally))
                 {
                     // Thread and both ring marks begin together once confirmed.
-                    if (!(bool)x.Thread)
+                    if (!x.Thread)
                     {
                         x.Thread = new GameObject("AncientRunes_SoulLinkThread");
                         x.Thread.AddComponent<SoulThread>().Set(p, x.Ally);
@@ -147,7 +147,7 @@ namespace RenteNix.Test
 
         private void LateUpdate()
         {
-            if (!(bool)a || !(bool)b || !(bool)line) return;
+            if (!a || !b || !line) return;
             Vector3 from = a.GetCenterPoint();
             Vector3 to = b.GetCenterPoint();
             // Ends closer than 0.1 m have no usable direction, so forward is used instead of a
@@ -210,20 +210,20 @@ namespace RenteNix.Test
                 return;
             }
             // Only the bind stage has a fallback effect, and only when JumpFx is available.
-            if (stage != "SoulLinkBind" || !(bool)FatalBonds.JumpFx)
+            if (stage != "SoulLinkBind" || !FatalBonds.JumpFx)
             {
                 UnityEngine.Object.Destroy(gameObject);
                 return;
             }
             // Scaled to the followed character's size.
-            Character c = (bool)follow ? follow.GetComponent<Character>() : null;
+            Character c = follow ? follow.GetComponent<Character>() : null;
             // Examples: radius 0.5 gives 1.0; radius 0.2 gives 0.4, raised to 0.6; radius 3 gives
             // 6, capped at 4.
-            float scale = (bool)c ? Mathf.Clamp(c.GetRadius() * 2f, 0.6f, 4f) : 1f;
+            float scale = c ? Mathf.Clamp(c.GetRadius() * 2f, 0.6f, 4f) : 1f;
             // The copy is parented to this object, so Update's repositioning carries the effect
             // along.
             fx = EnergyWave.Copy(FatalBonds.JumpFx, transform, Vector3.zero, Quaternion.identity, scale, false);
-            if ((bool)fx)
+            if (fx)
             {
                 fx.SetActive(true);
                 foreach (ParticleSystem ps in fx.GetComponentsInChildren<ParticleSystem>())
@@ -237,14 +237,14 @@ namespace RenteNix.Test
 
         private void Update()
         {
-            if ((bool)follow)
+            if (follow)
             {
                 Character c = follow.GetComponent<Character>();
                 // Follows the character's centre, or the bare transform when it has no Character.
-                transform.position = (bool)c ? c.GetCenterPoint() : follow.position;
+                transform.position = c ? c.GetCenterPoint() : follow.position;
             }
             // Stop emitting after a short while and let the particles fade out.
-            if ((bool)fx && Time.time >= stopAt)
+            if (fx && Time.time >= stopAt)
             {
                 // Pushing stopAt out of reach makes the stop happen only once.
                 stopAt = float.MaxValue;
@@ -275,7 +275,7 @@ namespace RenteNix.Test
 
         private static void Create(Character from, Character to, float life, float width, Color start, Color end)
         {
-            if (!NetworkMagic.Graphics || !(bool)from || !(bool)to) return;
+            if (!NetworkMagic.Graphics || !from || !to) return;
             GameObject go = new GameObject("AncientRunes_SoulLinkArc");
             SoulArc arc = go.AddComponent<SoulArc>();
             arc.a = from;
@@ -299,8 +299,8 @@ namespace RenteNix.Test
         private void Shape()
         {
             // Keep the last known ends if a character disappears.
-            if ((bool)a) pa = a.GetCenterPoint();
-            if ((bool)b) pb = b.GetCenterPoint();
+            if (a) pa = a.GetCenterPoint();
+            if (b) pb = b.GetCenterPoint();
             Vector3 span = pb - pa;
             Vector3 side = Vector3.Cross(span.sqrMagnitude > 0.01f ? span.normalized : Vector3.forward, Vector3.up);
             if (side.sqrMagnitude < 0.01f) side = Vector3.right;

@@ -296,8 +296,7 @@ internal static class SpiritBallTest
 			float until = Time.time + 4f;
 			while (ball && Time.time < until) yield return null;
 			Check(!ball && SpiritBall.LastEndReason == "charges", "ball dissipates after spending its charges");
-			bool expected = SpiritBall.Hits == hits + 3;
-			Check(expected, "three creatures damaged (" + (SpiritBall.Hits - hits) + ")");
+			Check(SpiritBall.Hits == hits + 3, "three creatures damaged (" + (SpiritBall.Hits - hits) + ")");
 			Check(line.Take(3).Select((e, i) => e.GetHealth() < hp[i]).All(x => x)
 				&& line[3].GetHealth() == hp[3], "first three enemies hit through, the fourth untouched");
 			Check(ally.GetHealth() == allyHp, "tamed ally passed through without damage");
@@ -442,11 +441,11 @@ internal static class SpiritBallTest
 			// allowed.
 			SpiritBall.NextCast = 0;
 			p.AddStamina(500f);
-			float sta = p.GetStamina();
-			int by = SpiritBall.CastCount;
+			float staminaBefore = p.GetStamina();
+			int castsBefore = SpiritBall.CastCount;
 			ends = SpiritBall.Releases;
-			Check(SpiritBall.TryCast(p) && SpiritBall.Controlling(p) && SpiritBall.CastCount == by + 1
-				&& p.GetStamina() < sta - SpiritBall.Cost.Value + 1f, "cast spends stamina once and starts steering");
+			Check(SpiritBall.TryCast(p) && SpiritBall.Controlling(p) && SpiritBall.CastCount == castsBefore + 1
+				&& p.GetStamina() < staminaBefore - SpiritBall.Cost.Value + 1f, "cast spends stamina once and starts steering");
 			var first = SpiritBall.Current;
 			yield return new WaitForSeconds(0.3f);
 			// A second TryCast while steering returns true, but it releases the ball instead of

@@ -73,8 +73,7 @@ namespace RenteNix.Test
         internal const float MaxDrop = 4f;
         internal const float MaxWaterDepth = 1.5f;
         /// <summary>
-        /// Fraction of LaunchForce that Launch adds horizontally along the hit direction. The icon
-        /// drawing also reuses it as a width fraction.
+        /// Fraction of LaunchForce that Launch adds horizontally along the hit direction.
         /// </summary>
         internal const float LaunchForward = 0.15f;
 
@@ -191,7 +190,7 @@ namespace RenteNix.Test
                         rock = true;
                         // Pixels on the left part of a spike get the lighter facet colour. A later
                         // spike overwrites the flags of an earlier one where they overlap.
-                        facet = rel < -width * LaunchForward; // faceta clara
+                        facet = rel < -width * 0.15f; // faceta clara
                     }
                     bool frame = Mathf.Abs(r - 27f) < 1.6f;
                     pixels[y * 64 + x] = r > 29.5f ? Color.clear
@@ -284,7 +283,7 @@ namespace RenteNix.Test
                 Shader s = Shader.Find("Standard");
                 if (s)
                 {
-                    RockMaterial = new Material(s) { name = "AncientRunes_TectonicStone", color = new Color(0.42f, ContactFrom, 0.37f) };
+                    RockMaterial = new Material(s) { name = "AncientRunes_TectonicStone", color = new Color(0.42f, 0.4f, 0.37f) };
                     RockSource = "fallback Standard";
                 }
             }

@@ -164,12 +164,12 @@ namespace RenteNix.Test
         /// </summary>
         internal static IEnumerator Run(Player p)
         {
-            // Despite its name, start is a deadline: the loop waits at most 10 seconds for the
-            // player to leave an attack, attachment, cutscene or teleport, then goes on anyway.
-            float start = Time.time + 10f;
+            // The loop waits at most 10 seconds for the player to leave an attack, attachment,
+            // cutscene or teleport, then goes on anyway.
+            float deadline = Time.time + 10f;
             
             while ((p.InAttack() || p.IsAttached() || p.InCutscene() || p.IsTeleporting())
-                   && Time.time < start)
+                   && Time.time < deadline)
             {
                 yield return null;
             }
@@ -328,8 +328,8 @@ namespace RenteNix.Test
                 float spacing0 = TectonicSpike.Spacing.Value / TectonicSpike.WaveSpeed.Value;
                 bool spaced = true;
                 bool onDeck = true;
-                float spread = 0f;
-                float behind = 0f;
+                float rightmost = 0f;
+                float leftmost = 0f;
                 for (int a = 0; a < path1.Count; a++)
                 {
                     if (Mathf.Abs(path1[a].Delay - a * spacing0) > 0.0001f)
@@ -340,22 +340,22 @@ namespace RenteNix.Test
                     {
                         onDeck = false;
                     }
-                    // Lateral is the signed sideways offset from the centre line: spread keeps the
-                    // largest value to the right and behind the largest to the left, both starting
-                    // at 0.
+                    // Lateral is the signed sideways offset from the centre line: rightmost keeps the
+                    // largest value to the right and leftmost the largest to the left, both
+                    // starting at 0.
                     float lateral = Vector3.Dot(path1[a].Pos - origin, right);
-                    spread = Mathf.Max(spread, lateral);
-                    behind = Mathf.Min(behind, lateral);
+                    rightmost = Mathf.Max(rightmost, lateral);
+                    leftmost = Mathf.Min(leftmost, lateral);
                 }
                 Check(spaced, "each rock starts " + spacing0.ToString("0.000")
                       + "s after the previous one (spacing / speed)");
                 Check(onDeck, "rocks sit on the ground");
                 // Both offsets must stay within SerpentWidth, with 0.001 m of slack. Their total
                 // span must exceed 0.5 m, so a straight line fails this check.
-                Check(spread <= TectonicSpike.SerpentWidth.Value + 0.001f
-                      && behind >= -TectonicSpike.SerpentWidth.Value - 0.001f && spread - behind > 0.5f,
+                Check(rightmost <= TectonicSpike.SerpentWidth.Value + 0.001f
+                      && leftmost >= -TectonicSpike.SerpentWidth.Value - 0.001f && rightmost - leftmost > 0.5f,
                       "serpentine sway within " + TectonicSpike.SerpentWidth.Value + " m ("
-                      + behind.ToString("0.00") + ".." + spread.ToString("0.00") + ")");
+                      + leftmost.ToString("0.00") + ".." + rightmost.ToString("0.00") + ")");
                 // Reach is how far the last rock lies ahead of origin, measured along forward
                 // only.
                 float reach = Vector3.Dot(path1[path1.Count - 1].Pos - origin, forward);
@@ -426,7 +426,7 @@ namespace RenteNix.Test
                 TectonicWave wave = TectonicSpike.Cast(p, origin, forward, 1234, null);
                 int rocksInPath = wave.Count;
                 int maxLive = 0;
-                bool shownOutsideWave = false;
+                bool foundNetView = false;
                 bool shownCollider = false;
                 // The watch lasts until the last rock has started (count times spacing), plus one
                 // full rock life, plus 2 s of margin.
@@ -445,7 +445,7 @@ namespace RenteNix.Test
                         }
                         if (liveRock.GetComponentInChildren<ZNetView>(true))
                         {
-                            shownOutsideWave = true;
+                            foundNetView = true;
                         }
                     }
                     foreach (Character a in all)
@@ -516,7 +516,7 @@ namespace RenteNix.Test
                           && TectonicSpike.ImpactVisuals == visuals0,
                           "headless shows nothing but still decides the hits");
                 }
-                Check(!shownCollider && !shownOutsideWave,
+                Check(!shownCollider && !foundNetView,
                       "rocks are visual only: no collider, no network object");
                 Check(TectonicSpike.LiveRocks == 0 && TectonicWave.Live.Count == 0 && wave == null,
                       "nothing stays in the world after the wave");
@@ -531,8 +531,8 @@ namespace RenteNix.Test
                 // foe1 lost, within 1 health.
                 TectonicSpike.Damage.Value = 70f;
                 TectonicSpike.LaunchForce.Value = 0f;
-                // lethal holds the survivor's health just before this cast.
-                float lethal = survivor.GetHealth();
+                // healthBefore holds the survivor's health just before this cast.
+                float healthBefore = survivor.GetHealth();
                 float rise0 = survivor.transform.position.y;
                 float topSurvivor = rise0;
                 TectonicSpike.Cast(p, origin, forward, 77, null);
@@ -545,8 +545,8 @@ namespace RenteNix.Test
                     }
                     yield return null;
                 }
-                Check(Mathf.Abs(lethal - survivor.GetHealth() - 2f * foeLost) < 1f,
-                      "Damage from F1 doubles the hit (" + (lethal - survivor.GetHealth()).ToString("0.0") + ")");
+                Check(Mathf.Abs(healthBefore - survivor.GetHealth() - 2f * foeLost) < 1f,
+                      "Damage from F1 doubles the hit (" + (healthBefore - survivor.GetHealth()).ToString("0.0") + ")");
                 Check(topSurvivor - rise0 < 0.3f, "LaunchForce 0 does not throw");
                 TectonicSpike.Damage.Value = 35f;
                 TectonicSpike.LaunchForce.Value = 12f;
@@ -764,12 +764,12 @@ namespace RenteNix.Test
             cam.transform.LookAt(origin + forward * 8f + Vector3.up * 1f);
             yield return new WaitForSeconds(1f);
             TectonicSpike.Cast(p, origin, forward, 2024, null);
-            (float, string)[] at1 = { (0.32f, "tectonic-spike-1-rise.png"), (0.45f, "tectonic-spike-2-wave.png"),
+            (float, string)[] shotTimes = { (0.32f, "tectonic-spike-1-rise.png"), (0.45f, "tectonic-spike-2-wave.png"),
                                       (0.35f, "tectonic-spike-3-launch.png") };
             // Waits add up, so the shots fall 0.32, 0.77 and 1.12 s after the cast.
-            foreach ((float rise, string file) in at1)
+            foreach ((float delay, string file) in shotTimes)
             {
-                yield return new WaitForSeconds(rise);
+                yield return new WaitForSeconds(delay);
                 string shot = Path.GetFullPath(Path.Combine(folder, file));
                 Shot(cam, shot);
                 shots.Add(shot);

@@ -126,7 +126,7 @@ namespace RenteNix.Test
                         TectonicSpike.Burst("TectonicSpikeErupt", s.Pos, (i % 2 == 0) ? TectonicSpike.EruptFx : TectonicSpike.EruptQuietFx);
                     }
                 }
-                if (phase >= 0.5f && !retracted[i])
+                if (phase >= TectonicSpike.HoldEnd && !retracted[i])
                 {
                     retracted[i] = true;
                     TectonicSpike.Burst("TectonicSpikeRetract", s.Pos, TectonicSpike.RetractFx);
@@ -248,7 +248,7 @@ namespace RenteNix.Test
         {
             // The shake amplitude starts at 5% of the height and fades linearly to zero by u =
             // 0.35. With height 2 and u = 0.175 it is 0.05.
-            float f = u < 0.35f ? (1f - u / 0.35f) * 0.05f * height : 0f;
+            float f = u < TectonicSpike.RiseEnd ? (1f - u / TectonicSpike.RiseEnd) * 0.05f * height : 0f;
             shake = new Vector3(Mathf.Sin(Time.time * 70f) * f, 0f, Mathf.Cos(Time.time * 63f) * f);
             // The mesh tip is at y = 1, scaled by height. Sinking by 1.08 × height at h = 0
             // therefore hides the tip 8% of the height below ground.

@@ -484,7 +484,7 @@ namespace RenteNix.Test
         private void Write()
         {
             // m_time counts up to m_ttl, so the remaining time is what is left of that.
-            if (m_character is Player p) UndyingWill.WriteZdo(p, UndyingWill.Now + (long)((m_ttl - m_time) * 1e7f));
+            if (m_character is Player p) UndyingWill.WriteZdo(p, UndyingWill.Now + (long)((m_ttl - m_time) * System.TimeSpan.TicksPerSecond));
         }
     }
 

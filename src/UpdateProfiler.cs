@@ -153,7 +153,7 @@ namespace RenteNix.Test
 		internal static void Run()
 		{
 			inFrame = true;
-			var total = Stopwatch.GetTimestamp();
+			var frameStart = Stopwatch.GetTimestamp();
 			for (var i = 0; i < Actions.Length; i++)
 			{
 				var t = Stopwatch.GetTimestamp();
@@ -163,7 +163,7 @@ namespace RenteNix.Test
 				finally { samples[count, i] = Stopwatch.GetTimestamp() - t; }
 			}
 			inFrame = false;
-			totals[count] = Stopwatch.GetTimestamp() - total;
+			totals[count] = Stopwatch.GetTimestamp() - frameStart;
 			// Interval since the previous frame in milliseconds, unaffected by time scale.
 			frames[count] = Time.unscaledDeltaTime * 1000f;
 			count++;

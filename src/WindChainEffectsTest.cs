@@ -52,7 +52,7 @@ internal static class WindChainEffectsTest{
    // object casts to false.
    var visuals=chain.GetComponentsInChildren<ParticleSystem>();Object.Destroy(chain);Object.Destroy(wind);yield return null;yield return null;
    // The preset asks for continuous playback, yet the impact burst must report "once".
-   Check(visuals.All(v=>!(bool)v),"release cleans visuals");RuneStageBurst.Play("WindScarImpact",start);yield return null;yield return null;Check(CombustionPreset.LastPlayback=="once","impact is one shot");
+   Check(visuals.All(v=>!v),"release cleans visuals");RuneStageBurst.Play("WindScarImpact",start);yield return null;yield return null;Check(CombustionPreset.LastPlayback=="once","impact is one shot");
   }finally{if(wind)Object.Destroy(wind);if(chain)Object.Destroy(chain);foreach(var p in saved)File.WriteAllBytes(p.Key,p.Value);}
  }
 }

@@ -194,7 +194,7 @@ namespace RenteNix.Test.PresetVfx
             // With graphics off nothing spawns and LastInstance keeps its old value, yet true is
             // returned so callers do not draw a fallback.
             if (!NetworkMagic.Graphics) return true;
-            GameObject transform = null, instance = null;
+            GameObject staging = null, instance = null;
             try
             {
                 // Load exceptions land in the catch below and become a one-time log plus a false
@@ -263,9 +263,9 @@ namespace RenteNix.Test.PresetVfx
                 }
                 // Staging parent starts inactive, so the copy instantiated under it stays inactive
                 // and none of its components run before they are stripped.
-                transform = new GameObject("AncientRunes_VfxStaging");
-                transform.SetActive(false);
-                instance = UnityEngine.Object.Instantiate(prefab, transform.transform);
+                staging = new GameObject("AncientRunes_VfxStaging");
+                staging.SetActive(false);
+                instance = UnityEngine.Object.Instantiate(prefab, staging.transform);
                 instance.SetActive(false);
                 // Scripts, colliders, rigidbodies, audio and lights are removed immediately, not
                 // at frame end, so the effect is purely visual by the time it is activated.
@@ -403,7 +403,7 @@ namespace RenteNix.Test.PresetVfx
             {
                 // Runs on every exit path, including the composition path where it is null; on
                 // failure it also removes a copy still under it.
-                if (transform) UnityEngine.Object.Destroy(transform);
+                if (staging) UnityEngine.Object.Destroy(staging);
             }
         }
     }
