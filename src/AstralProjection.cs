@@ -362,18 +362,18 @@ namespace RenteNix.Test
             // dt is capped at 0.1 s so a long frame cannot jump the camera. For example, speed 8
             // with run held and dt 0.05 moves it 0.8 m.
             var proposed = CameraPosition + wish * Speed.Value * (fast ? 2 : 1) * Mathf.Min(dt, 0.1f);
-            var clamped = proposed - anchor;
-            if (clamped.magnitude > radius) proposed = anchor + clamped.normalized * radius;
+            var offset = proposed - anchor;
+            if (offset.magnitude > radius) proposed = anchor + offset.normalized * radius;
             var next = Sweep(CameraPosition, proposed);
-            clamped = next - anchor;
+            offset = next - anchor;
             // Re-anchor to the body: a moving body (boat) must drag the camera along.
-            if (clamped.magnitude > radius + 0.01f) next = Sweep(next, anchor + clamped.normalized * radius);
-            clamped = next - anchor;
+            if (offset.magnitude > radius + 0.01f) next = Sweep(next, anchor + offset.normalized * radius);
+            offset = next - anchor;
             // Last resort: if the camera is still 0.5 m outside the radius or overlaps geometry,
             // it is swept out again from the anchor. The check sphere is a little smaller than
             // CameraRadius, so touching a surface does not trigger it.
-            if (clamped.magnitude > radius + 0.5f || Physics.CheckSphere(next, 0.225f, WorldMask, QueryTriggerInteraction.Ignore))
-                next = Sweep(anchor, anchor + Vector3.ClampMagnitude(clamped, radius));
+            if (offset.magnitude > radius + 0.5f || Physics.CheckSphere(next, 0.225f, WorldMask, QueryTriggerInteraction.Ignore))
+                next = Sweep(anchor, anchor + Vector3.ClampMagnitude(offset, radius));
             CameraPosition = next;
         }
 

@@ -114,7 +114,7 @@ internal static class AstralProjectionTest
     // needed.
     TestArea.Reset(deck, 60f);
     yield return new WaitForSeconds(0.3f);
-    Vector3 body = new Vector3(deck.x, deck.y, deck.z);
+    Vector3 body = deck;
     Place(p, body + (Vector3.up * 0.3f));
     yield return new WaitForSeconds(0.5f);
     Vector3 c = p.GetEyePoint();
@@ -129,10 +129,10 @@ internal static class AstralProjectionTest
         .GetCenterPoint() - cam;
     // The wall sits 45% of the way along d, so it stands between the viewpoint and the second
     // creature but not in front of the first, which is 6 m to the left.
-    Vector3 e = cam + (d * 0.45f);
+    Vector3 wallAt = cam + (d * 0.45f);
     GameObject wall = Block(
       "Astral_CaptureWall",
-      new Vector3(e.x, deck.y + 2f, e.z),
+      new Vector3(wallAt.x, deck.y + 2f, wallAt.z),
       new Vector3(4f, 4f, 0.4f),
       "static_solid"
     );
@@ -312,13 +312,13 @@ internal static class AstralProjectionTest
       new Vector3(70f, 1f, 70f),
       "terrain"
     );
-    Character tamed = null;
+    Character hostile = null;
     Vector3 body0 = Vector3.zero;
     GameObject wall = null;
     GameObject mouth = null;
     // Records the HUD's hidden state before casting, so the later check compares against the
     // player's own setting.
-    bool hud = Hud.instance && Hud.instance.m_userHidden;
+    bool hudHidden = Hud.instance && Hud.instance.m_userHidden;
     try
     {
       Place(p, anchor + (Vector3.up * 0.3f));
@@ -326,7 +326,7 @@ internal static class AstralProjectionTest
       yield return new WaitForSeconds(1f);
       // The creature spawned with false, 8 m ahead, is the one later required to count as hostile;
       // the one spawned with true, 8 m behind, must not count.
-      tamed = TestArea.Spawn(anchor + (forward * 8f) + (Vector3.up * 0.2f), false);
+      hostile = TestArea.Spawn(anchor + (forward * 8f) + (Vector3.up * 0.2f), false);
       Character ally = TestArea.Spawn(anchor - (forward * 8f) + (Vector3.up * 0.2f), true);
       AstralProjection.NextCast = 0f;
       // Sets a one-time cost of 25 with no drain, so any stamina drop comes from activation alone;
@@ -570,7 +570,7 @@ internal static class AstralProjectionTest
         // Gives the vision time to count hostiles before LastHostiles is read.
         yield return new WaitForSeconds(0.4f);
         Check(
-          AstralVision.Hostile(p, tamed, AstralProjection.CameraPosition)
+          AstralVision.Hostile(p, hostile, AstralProjection.CameraPosition)
             && !AstralVision.Hostile(p, ally, AstralProjection.CameraPosition)
             && !(AstralVision.LastHostiles < 1),
           "hostile highlighted; tamed ally ignored ("
@@ -720,7 +720,7 @@ internal static class AstralProjectionTest
           && (!post || post.profile == originalProfile),
         "vision removed and original PostProcessing profile restored"
       );
-      Check(Hud.instance.m_userHidden == hud, "HUD restored");
+      Check(Hud.instance.m_userHidden == hudHidden, "HUD restored");
       Check(
         Zdo(p).GetLong("AncientRunes.astral.until", 1L) == 0L && !Kneeling(p),
         "ZDO state cleared and body stands up"
@@ -977,7 +977,7 @@ internal static class AstralProjectionTest
     if (Array.IndexOf(args, "-rentenix-astral-capture") >= 0)
     {
       Place(p, deck + (Vector3.up * 0.5f));
-      IEnumerator shots = Capture(p, deck, forward, right, tamed);
+      IEnumerator shots = Capture(p, deck, forward, right, hostile);
       // Each step of Capture is yielded from here, so its waits run inside this coroutine.
       while (shots.MoveNext())
       {

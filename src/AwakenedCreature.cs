@@ -54,8 +54,8 @@ namespace RenteNix.Test
         {
             get
             {
-                WaterVolume body = null;
-                float water = Floating.GetWaterLevel(transform.position, ref body);
+                WaterVolume volume = null;
+                float water = Floating.GetWaterLevel(transform.position, ref volume);
                 // A level below -1000 means no water was found, and NaN makes FixedUpdate skip;
                 // otherwise the line sits m_swimDepth under the surface, e.g. water at 30 and
                 // depth 2 give 28.

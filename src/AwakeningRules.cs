@@ -100,7 +100,7 @@ namespace RenteNix.Test
         /// A missing or null key, NaN or infinity gives the default, then the result is clamped;
         /// for example, a minScale of 7 becomes 5.
         /// </summary>
-        private static float F(JObject o, string key, float def, float min, float max)
+        private static float ReadFloat(JObject o, string key, float def, float min, float max)
         {
             var token = o[key];
             float value = token == null || token.Type == JTokenType.Null ? def : token.Value<float>();
@@ -127,15 +127,15 @@ namespace RenteNix.Test
                 rule.Objects = (o["objects"] as JArray ?? new JArray()).Select(x => (string)x).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).ToArray();
                 foreach (var biome in (o["biomes"] as JArray ?? new JArray()).Select(x => (string)x))
                     rule.Biomes.Add((Heightmap.Biome)Enum.Parse(typeof(Heightmap.Biome), biome));
-                rule.MinObjectHeight = F(o, "minObjectHeight", 0f, 0f, 1000f);
-                rule.MaxObjectHeight = F(o, "maxObjectHeight", 999f, 0f, 1000f);
-                rule.ReferenceHeight = F(o, "referenceHeight", 0f, 0f, 200f);
-                rule.MinScale = F(o, "minScale", 1f, 0.1f, 5f);
-                rule.MaxScale = F(o, "maxScale", 1f, 0.1f, 5f);
-                rule.MinHealth = F(o, "minHealth", 1f, 1f, 50000f);
-                rule.MaxHealth = F(o, "maxHealth", 1f, 1f, 50000f);
-                rule.Damage = F(o, "damage", 1f, 0f, 10f);
-                rule.Speed = F(o, "speed", 1f, 0.1f, 5f);
+                rule.MinObjectHeight = ReadFloat(o, "minObjectHeight", 0f, 0f, 1000f);
+                rule.MaxObjectHeight = ReadFloat(o, "maxObjectHeight", 999f, 0f, 1000f);
+                rule.ReferenceHeight = ReadFloat(o, "referenceHeight", 0f, 0f, 200f);
+                rule.MinScale = ReadFloat(o, "minScale", 1f, 0.1f, 5f);
+                rule.MaxScale = ReadFloat(o, "maxScale", 1f, 0.1f, 5f);
+                rule.MinHealth = ReadFloat(o, "minHealth", 1f, 1f, 50000f);
+                rule.MaxHealth = ReadFloat(o, "maxHealth", 1f, 1f, 50000f);
+                rule.Damage = ReadFloat(o, "damage", 1f, 0f, 10f);
+                rule.Speed = ReadFloat(o, "speed", 1f, 0.1f, 5f);
                 result.Add(rule);
             }
             if (result.Count == 0) throw new Exception("Nenhuma regra");

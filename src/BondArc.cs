@@ -5,7 +5,6 @@
  * the arc follows moving ends, and shrinks the width to zero over the lifetime. Live counts the
  * currently enabled arcs.
  */
-using System;
 using UnityEngine;
 
 namespace RenteNix.Test;
@@ -49,19 +48,19 @@ internal sealed class BondArc : MonoBehaviour
     {
         if (NetworkMagic.Graphics && from && to)
         {
-            GameObject gameObject = new GameObject("AncientRunes_FatalBondsArc");
-            BondArc bondArc = gameObject.AddComponent<BondArc>();
-            bondArc.a = from;
-            bondArc.b = to;
-            bondArc.life = life;
-            bondArc.width = width;
-            bondArc.pa = from.GetCenterPoint();
-            bondArc.pb = to.GetCenterPoint();
-            bondArc.line = LightningVisual.Line(gameObject, 14, width);
-            bondArc.line.startColor = start;
-            bondArc.line.endColor = end;
-            bondArc.Shape();
-            UnityEngine.Object.Destroy(gameObject, life);
+            GameObject go = new GameObject("AncientRunes_FatalBondsArc");
+            BondArc arc = go.AddComponent<BondArc>();
+            arc.a = from;
+            arc.b = to;
+            arc.life = life;
+            arc.width = width;
+            arc.pa = from.GetCenterPoint();
+            arc.pb = to.GetCenterPoint();
+            arc.line = LightningVisual.Line(go, 14, width);
+            arc.line.startColor = start;
+            arc.line.endColor = end;
+            arc.Shape();
+            UnityEngine.Object.Destroy(go, life);
         }
     }
 
@@ -85,26 +84,26 @@ internal sealed class BondArc : MonoBehaviour
         {
             pb = b.GetCenterPoint();
         }
-        Vector3 vector = pb - pa;
+        Vector3 span = pb - pa;
         // A sideways axis perpendicular to the arc; it falls back to right when the arc is nearly
         // vertical and the cross product vanishes.
-        Vector3 vector2 = Vector3.Cross((vector.sqrMagnitude > 0.01f) ? vector.normalized : UnityEngine.Vector3.forward, UnityEngine.Vector3.up);
-        if (vector2.sqrMagnitude < 0.01f)
+        Vector3 side = Vector3.Cross((span.sqrMagnitude > 0.01f) ? span.normalized : UnityEngine.Vector3.forward, UnityEngine.Vector3.up);
+        if (side.sqrMagnitude < 0.01f)
         {
-            vector2 = UnityEngine.Vector3.right;
+            side = UnityEngine.Vector3.right;
         }
-        vector2.Normalize();
-        Vector3 vector3 = Vector3.Cross(vector2, vector.normalized);
+        side.Normalize();
+        Vector3 lift = Vector3.Cross(side, span.normalized);
         // Jitter grows with length: 5 units gives 0.3, short arcs keep at least 0.08, and arcs of
         // 7.5 or more cap at 0.45.
-        float num = Mathf.Clamp(vector.magnitude * 0.06f, 0.08f, 0.45f);
+        float jitter = Mathf.Clamp(span.magnitude * 0.06f, 0.08f, 0.45f);
         for (int i = 0; i < 14; i++)
         {
-            float num2 = (float)i / 13f;
+            float u = i / 13f;
             // The sine envelope is zero at both ends, so the endpoints stay pinned to the
             // characters and the middle jitters most.
-            float num3 = Mathf.Sin(num2 * (float)Math.PI);
-            line.SetPosition(i, Vector3.Lerp(pa, pb, num2) + (vector2 * UnityEngine.Random.Range(-1f, 1f) + vector3 * UnityEngine.Random.Range(-1f, 1f)) * num * num3);
+            float dip = Mathf.Sin(u * Mathf.PI);
+            line.SetPosition(i, Vector3.Lerp(pa, pb, u) + (side * UnityEngine.Random.Range(-1f, 1f) + lift * UnityEngine.Random.Range(-1f, 1f)) * jitter * dip);
         }
     }
 

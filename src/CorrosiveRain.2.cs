@@ -31,7 +31,7 @@ internal sealed class CorrosiveRainShower : MonoBehaviour
 
     // Each child system's emission rate scales from its preset value by area. Lifetimes
     // are set from the fit height over the measured fall speed.
-    private float fitted = -1f;
+    private float fittedRadius = -1f;
     private float fittedHeight = -1f;
     /// <summary>
     /// Parallel lists filled together in StartRain: index i names the same system in both and also
@@ -151,7 +151,7 @@ internal sealed class CorrosiveRainShower : MonoBehaviour
         if (!raining && Time.time >= rainAt) StartRain();
         // The 0.01 tolerance keeps tiny float changes from rebuilding every module each frame.
         if (native)
-            if (Mathf.Abs(fitted - Radius) > 0.01f
+            if (Mathf.Abs(fittedRadius - Radius) > 0.01f
                 || Mathf.Abs(fittedHeight - CorrosiveRain.CloudHeight.Value) > 0.01f)
                 Fit();
     }
@@ -198,7 +198,7 @@ internal sealed class CorrosiveRainShower : MonoBehaviour
 
     private void Fit()
     {
-        fitted = Radius;
+        fittedRadius = Radius;
         fittedHeight = CorrosiveRain.CloudHeight.Value;
         // The rain copy sits 0.5 below the cloud height, so streaks appear just under the cloud.
         native.transform.localPosition = Vector3.up * (fittedHeight - 0.5f);
@@ -290,7 +290,7 @@ internal sealed class CorrosiveRainCloudVisual : MonoBehaviour
     /// <summary>
     /// -1 means not fitted yet. Start sets fittedHeight to the current height.
     /// </summary>
-    private float fitted = -1f;
+    private float fittedRadius = -1f;
     private float fittedHeight = -1f;
     /// <summary>
     /// An empty array keeps the count properties and the Fit loop valid before Start or when no
@@ -381,7 +381,7 @@ internal sealed class CorrosiveRainCloudVisual : MonoBehaviour
     {
         // Height is not refit here. Local simulation makes existing puffs move with the transform
         // when the height changes.
-        fitted = Radius;
+        fittedRadius = Radius;
         foreach (var ps in systems)
         {
             var main = ps.main;
@@ -461,7 +461,7 @@ internal sealed class CorrosiveRainCloudVisual : MonoBehaviour
             fittedHeight = h;
             transform.localPosition = Vector3.up * h;
         }
-        if (native && Mathf.Abs(fitted - Radius) > 0.01f) Fit();
+        if (native && Mathf.Abs(fittedRadius - Radius) > 0.01f) Fit();
         // The glow eases toward its day/night target, applied only on change.
         if (glowRenderers.Length == 0) return;
         float target = GlowTarget();
@@ -556,8 +556,7 @@ internal sealed class CorrosiveRainMark : MonoBehaviour
             main.loop = true;
             main.stopAction = ParticleSystemStopAction.None;
             main.scalingMode = ParticleSystemScalingMode.Hierarchy; // the scale above applies to every child system
-            var col = main.startColor;
-            main.startColor = Tint(col);
+            main.startColor = Tint(main.startColor);
         }
         native.SetActive(true);
         foreach (var ps in native.GetComponentsInChildren<ParticleSystem>(true)) ps.Play();

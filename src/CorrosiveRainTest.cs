@@ -618,9 +618,8 @@ namespace RenteNix.Test
             Vector3 right = Vector3.Cross(Vector3.up, forward);
             List<string> shots = new List<string>();
             List<Character> enemies = new List<Character>();
-            Vector3 origin = p.transform.position;
             // 80 m under the deck and 20 m to the side, dropped onto the ground.
-            origin = deck - Vector3.up * 80f + right * 20f;
+            Vector3 origin = deck - Vector3.up * 80f + right * 20f;
             // Casts from 40 m above, 120 m down against the world mask; on a hit origin becomes
             // the ground point, otherwise it stays at the computed spot.
             if (Physics.Raycast(origin + Vector3.up * 40f, Vector3.down, out RaycastHit floor, 120f, MagicSystem.WorldMask)) origin = floor.point;
@@ -680,8 +679,8 @@ namespace RenteNix.Test
                 // Looks up at the cloud height from close to the caster.
                 cam.transform.LookAt(origin + Vector3.up * CorrosiveRain.CloudHeight.Value);
                 yield return new WaitForSeconds(0.3f);
-                string grounding = Path.Combine(Evidence, "corrosive-rain-4-cloud-below.png");
-                Shot(cam, grounding); shots.Add(grounding);
+                string cloudBelow = Path.Combine(Evidence, "corrosive-rain-4-cloud-below.png");
+                Shot(cam, cloudBelow); shots.Add(cloudBelow);
 
                 cam.transform.position = origin - forward * 9f + right * 7f + Vector3.up * 5f;
                 cam.transform.LookAt(origin + forward * 3f + Vector3.up * 2f);
@@ -705,8 +704,8 @@ namespace RenteNix.Test
                 cam.transform.position = origin - forward * 20f + right * 6f + Vector3.up * (CorrosiveRain.CloudHeight.Value * 0.6f);
                 cam.transform.LookAt(origin + Vector3.up * (CorrosiveRain.CloudHeight.Value * 0.55f));
                 yield return new WaitForSeconds(0.3f);
-                string height = Path.Combine(Evidence, "corrosive-rain-5-cloud-side.png");
-                Shot(cam, height); shots.Add(height);
+                string cloudSide = Path.Combine(Evidence, "corrosive-rain-5-cloud-side.png");
+                Shot(cam, cloudSide); shots.Add(cloudSide);
 
                 // Night: the same view from below and from the side, with the
                 // cloud's glow level logged for day and night.

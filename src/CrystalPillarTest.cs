@@ -140,12 +140,12 @@ namespace RenteNix.Test
             }
 
             // Written to the evidence folder next to the Combustion preset's lab override.
-            string out_ = Path.Combine(Path.GetDirectoryName(CombustionPreset.LabOverride), "..", "evidence", "crystal-pillar-native-inspection.md");
+            string reportPath = Path.Combine(Path.GetDirectoryName(CombustionPreset.LabOverride), "..", "evidence", "crystal-pillar-native-inspection.md");
             // WriteAllLines replaces any earlier report of the same name, and the evidence folder
             // must already exist because the call does not create directories.
-            File.WriteAllLines(out_, md);
+            File.WriteAllLines(reportPath, md);
             // The logged full path resolves the ".." step, so the report can be found directly.
-            Plugin.instance.InfoLog("CRYSTAL_PILLAR_INSPECTION " + Path.GetFullPath(out_));
+            Plugin.instance.InfoLog("CRYSTAL_PILLAR_INSPECTION " + Path.GetFullPath(reportPath));
         }
 
         /// <summary>
@@ -264,8 +264,8 @@ namespace RenteNix.Test
             {
                 // With NetworkMagic.Graphics on, the check needs Play to return false for the
                 // stage; with graphics off it passes whatever Play returns.
-                bool accepted = CombustionPreset.Play(p.transform.position, stage);
-                Check(!NetworkMagic.Graphics || !accepted, "effect stage accepted with default " + stage);
+                bool played = CombustionPreset.Play(p.transform.position, stage);
+                Check(!NetworkMagic.Graphics || !played, "effect stage accepted with default " + stage);
                 Check(!CombustionPreset.HasCustom(stage), "default selection " + stage);
             }
 
@@ -367,7 +367,7 @@ namespace RenteNix.Test
                     && Mathf.Abs(col.height - 6.4f) < 0.01f, "VisualHeight/VisualWidth resize the live pillar and its body");
                 // Health must be unchanged and the inside enemy still frosted after the resize.
                 Check(Mathf.Approximately(pillar.GetHealth(), hp0) && Frosted(inside), "resizing keeps health and aura");
-                CrystalPillar.VisualHeight.Value = 3.2f; CrystalPillar.VisualWidth.Value = 1f;
+                CrystalPillar.VisualHeight.Value = CrystalPillar.PillarHeight; CrystalPillar.VisualWidth.Value = 1f;
                 yield return new WaitForSeconds(0.7f);
                 Check(Mathf.Abs(vis.localScale.y - vy) < 0.01f, "size restored");
 
@@ -476,7 +476,7 @@ namespace RenteNix.Test
             yield return new WaitForSeconds(1f);
             Vector3 lookPath = Vector3.ProjectOnPlane(p.GetLookDir(), Vector3.up).normalized;
             if (lookPath.sqrMagnitude < 0.1f) lookPath = Vector3.forward;
-            Vector3 spot2 = Vector3.zero; bool ground2 = false;
+            Vector3 aiSpot = Vector3.zero; bool aiGroundFound = false;
             // Searches 22, 26, 30 and then 18 m out, each in eight headings around the look
             // direction starting straight ahead; the first spot that passes wins.
             foreach (float dist in new[] { 22f, 26f, 30f, 18f })
@@ -488,17 +488,17 @@ namespace RenteNix.Test
                     // and within 2 m of each other. lookPath is turned to the chosen heading.
                     if (Ground(start + d * dist, out var a) && Ground(a + d * 4f, out var b)
                         && Mathf.Abs(a.y - start.y) < 8f && Mathf.Abs(b.y - a.y) < 2f)
-                    { spot2 = a; lookPath = d; ground2 = true; break; }
+                    { aiSpot = a; lookPath = d; aiGroundFound = true; break; }
                 }
                 // The inner break leaves only the heading loop, so the distance loop must stop
                 // here too.
-                if (ground2) break;
+                if (aiGroundFound) break;
             }
-            Check(ground2, "open ground for the AI test");
-            var pillarAi = CrystalPillar.Summon(p, spot2);
+            Check(aiGroundFound, "open ground for the AI test");
+            var aiPillar = CrystalPillar.Summon(p, aiSpot);
             // full is the pillar's health before any attack and is the baseline for the hit check.
-            float full = pillarAi.GetHealth();
-            Ground(spot2 + lookPath * 4f, out var far);
+            float full = aiPillar.GetHealth();
+            Ground(aiSpot + lookPath * 4f, out var far);
             // The monster spawns 4 m beyond the pillar on the same heading, so the pillar stands
             // between it and the player at start.
             var monster = TestArea.Spawn(far + Vector3.up * 0.3f, false, false);
@@ -515,16 +515,16 @@ namespace RenteNix.Test
             float until = Time.time + 25f;
             float nextLog = 0f;
             int attackFrames = 0;
-            var mods = pillarAi.GetDamageModifiers(null);
+            var mods = aiPillar.GetDamageModifiers(null);
             // A one-off log of the pillar's damage modifiers, layers, scale, collider size and
             // rigidbody settings, to read when the hit check fails.
             Plugin.instance.InfoLog("CRYSTAL_PILLAR_AI_MODS blunt=" + mods.m_blunt + " slash=" + mods.m_slash
                 + " pierce=" + mods.m_pierce + " chop=" + mods.m_chop + " pickaxe=" + mods.m_pickaxe + " fire=" + mods.m_fire
-                + " layer=" + LayerMask.LayerToName(pillarAi.gameObject.layer) + " colliderLayer=" + LayerMask.LayerToName(pillarAi.GetComponent<Collider>().gameObject.layer)
-                + " scale=" + pillarAi.transform.lossyScale + " colliderBounds=" + pillarAi.GetComponent<Collider>().bounds.size + " getRadius=" + pillarAi.GetRadius()
-                + " visualBounds=" + string.Join(";", pillarAi.GetComponentsInChildren<Renderer>().Select(r => r.bounds.size.ToString()).Take(3))
-                + " kinematic=" + pillarAi.GetComponent<Rigidbody>().isKinematic + " mass=" + pillarAi.GetComponent<Rigidbody>().mass);
-            while (Time.time < until && pillarAi && pillarAi.GetHealth() >= full)
+                + " layer=" + LayerMask.LayerToName(aiPillar.gameObject.layer) + " colliderLayer=" + LayerMask.LayerToName(aiPillar.GetComponent<Collider>().gameObject.layer)
+                + " scale=" + aiPillar.transform.lossyScale + " colliderBounds=" + aiPillar.GetComponent<Collider>().bounds.size + " getRadius=" + aiPillar.GetRadius()
+                + " visualBounds=" + string.Join(";", aiPillar.GetComponentsInChildren<Renderer>().Select(r => r.bounds.size.ToString()).Take(3))
+                + " kinematic=" + aiPillar.GetComponent<Rigidbody>().isKinematic + " mass=" + aiPillar.GetComponent<Rigidbody>().mass);
+            while (Time.time < until && aiPillar && aiPillar.GetHealth() >= full)
             {
                 // Counts the frames the monster spends attacking; the count is logged with the
                 // damage counters every 3 s.
@@ -533,30 +533,30 @@ namespace RenteNix.Test
                 {
                     nextLog = Time.time + 3f;
                     Plugin.instance.InfoLog("CRYSTAL_PILLAR_AI_ATTACKFRAMES " + attackFrames + " damageCalls=" + damageCalls + " rpc=" + rpcCalls + " lastHit=" + lastHit + " weapon=" + ((monster is Humanoid humanoidMonster) && humanoidMonster.GetCurrentWeapon() != null ? humanoidMonster.GetCurrentWeapon().m_shared.m_name + " range=" + humanoidMonster.GetCurrentWeapon().m_shared.m_aiAttackRange : "none"));
-                    var pAI = pillarAi.GetComponent<MonsterAI>();
+                    var pillarMonsterAI = aiPillar.GetComponent<MonsterAI>();
                     // CanSenseTarget is called through reflection for both the pillar and the
                     // player, logging whether the monster's AI could perceive each one.
-                    Plugin.instance.InfoLog("CRYSTAL_PILLAR_AI_DIAG pillarSleeping=" + (pAI && pAI.IsSleeping()) + " enemy=" + BaseAI.IsEnemy(monster, pillarAi)
-                        + " skip=" + pillarAi.m_aiSkipTarget + " sense=" + (monsterAI && (bool)AccessTools.Method(typeof(BaseAI), "CanSenseTarget", new[] { typeof(Character) }).Invoke(monsterAI, new object[] { pillarAi }))
+                    Plugin.instance.InfoLog("CRYSTAL_PILLAR_AI_DIAG pillarSleeping=" + (pillarMonsterAI && pillarMonsterAI.IsSleeping()) + " enemy=" + BaseAI.IsEnemy(monster, aiPillar)
+                        + " skip=" + aiPillar.m_aiSkipTarget + " sense=" + (monsterAI && (bool)AccessTools.Method(typeof(BaseAI), "CanSenseTarget", new[] { typeof(Character) }).Invoke(monsterAI, new object[] { aiPillar }))
                         + " senseLocal=" + (monsterAI && (bool)AccessTools.Method(typeof(BaseAI), "CanSenseTarget", new[] { typeof(Character) }).Invoke(monsterAI, new object[] { p }))
                         + " aiEnabled=" + (monsterAI && monsterAI.enabled) + " alerted=" + (monsterAI && monsterAI.IsAlerted())
-                        + " target=" + (monsterAI && monsterAI.GetTargetCreature() ? monsterAI.GetTargetCreature().name : "none") + " dist=" + Vector3.Distance(monster.transform.position, pillarAi.transform.position).ToString("0.0")
-                        + " eye=" + (pillarAi.m_eye ? pillarAi.m_eye.position.ToString() : "null"));
+                        + " target=" + (monsterAI && monsterAI.GetTargetCreature() ? monsterAI.GetTargetCreature().name : "none") + " dist=" + Vector3.Distance(monster.transform.position, aiPillar.transform.position).ToString("0.0")
+                        + " eye=" + (aiPillar.m_eye ? aiPillar.m_eye.position.ToString() : "null"));
                 }
                 yield return null;
             }
             // Read after the loop; a null monsterAI gives no target, and the next check then
             // fails.
             Character target = monsterAI ? monsterAI.GetTargetCreature() : null;
-            Plugin.instance.InfoLog("CRYSTAL_PILLAR_AI target=" + (target ? target.name : "none") + " health=" + (pillarAi ? pillarAi.GetHealth() : 0).ToString() + "/" + full
-                + " monster=" + monster.transform.position + " pillar=" + spot2);
+            Plugin.instance.InfoLog("CRYSTAL_PILLAR_AI target=" + (target ? target.name : "none") + " health=" + (aiPillar ? aiPillar.GetHealth() : 0).ToString() + "/" + full
+                + " monster=" + monster.transform.position + " pillar=" + aiSpot);
             // The patches come off before any Check, so a failing check does not leave them
             // installed.
             diag.UnpatchSelf();
-            Check(target == pillarAi, "monster AI chose the pillar as its target");
-            Check(pillarAi && pillarAi.GetHealth() < full, "monster attacks hit the pillar (" + (pillarAi ? pillarAi.GetHealth() : 0) + "/" + full + ")");
+            Check(target == aiPillar, "monster AI chose the pillar as its target");
+            Check(aiPillar && aiPillar.GetHealth() < full, "monster attacks hit the pillar (" + (aiPillar ? aiPillar.GetHealth() : 0) + "/" + full + ")");
             // The pillar root must be unscaled on y, with a capsule radius of 0.75 m.
-            Check(Mathf.Abs(pillarAi.transform.lossyScale.y - 1f) < 0.01f && Mathf.Abs(pillarAi.GetComponent<CapsuleCollider>().radius - 0.75f) < 0.01f, "pillar size in metres (unscaled, capsule radius " + 0.75f + ")");
+            Check(Mathf.Abs(aiPillar.transform.lossyScale.y - 1f) < 0.01f && Mathf.Abs(aiPillar.GetComponent<CapsuleCollider>().radius - CrystalPillar.PillarRadius) < 0.01f, "pillar size in metres (unscaled, capsule radius " + CrystalPillar.PillarRadius + ")");
             // The monster that attacked must carry the pillar's Frost.
             Check(Frosted(monster), "attacking monster is slowed by the aura");
 

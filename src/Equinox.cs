@@ -60,7 +60,7 @@ internal static class Equinox
     /// The ZRoutedRpc instance the handlers were registered on; comparing against it lets Ensure
     /// register again when a new session creates a new instance.
     /// </summary>
-    private static ZRoutedRpc registered;
+    private static ZRoutedRpc registeredOn;
 
     internal static Sprite Icon;
 
@@ -270,11 +270,11 @@ internal static class Equinox
     {
         // Registers the three handlers once per ZRoutedRpc instance; a second call on the same
         // instance returns at once.
-        if (ZRoutedRpc.instance == null || registered == ZRoutedRpc.instance) return;
-        registered = ZRoutedRpc.instance;
-        registered.Register<ZPackage>(RequestRpc, OnRequest);
-        registered.Register<ZPackage>(StartRpc, OnStart);
-        registered.Register<string>(DeniedRpc, OnDenied);
+        if (ZRoutedRpc.instance == null || registeredOn == ZRoutedRpc.instance) return;
+        registeredOn = ZRoutedRpc.instance;
+        registeredOn.Register<ZPackage>(RequestRpc, OnRequest);
+        registeredOn.Register<ZPackage>(StartRpc, OnStart);
+        registeredOn.Register<string>(DeniedRpc, OnDenied);
         Plugin.instance.InfoLog("EQUINOX_NETWORK_READY");
     }
 
@@ -450,8 +450,8 @@ internal static class Equinox
     {
         if (!ZNet.instance)
         {
-            if (Active || registered != null) Clear();
-            registered = null;
+            if (Active || registeredOn != null) Clear();
+            registeredOn = null;
             return;
         }
         Ensure();

@@ -273,7 +273,7 @@ internal static class FatalBonds
     /// <summary>
     /// With RequireLineOfSight off, every pair counts as clear.
     /// </summary>
-    private static bool Clear(Vector3 a, Vector3 b) => !RequireLineOfSight.Value || !Physics.Linecast(a, b, MagicSystem.WorldMask, QueryTriggerInteraction.Ignore);
+    private static bool ClearPath(Vector3 a, Vector3 b) => !RequireLineOfSight.Value || !Physics.Linecast(a, b, MagicSystem.WorldMask, QueryTriggerInteraction.Ignore);
     internal static void Apply(Character c, int group, int index, int parent)
     {
         // The group and packed node ride in the two level arguments; FatalBondsStatus.SetLevel
@@ -304,7 +304,7 @@ internal static class FatalBonds
             Character from = chain[cursor].Target;
             Vector3 origin = from.GetCenterPoint();
             foreach (Character target in candidates
-                .Where(c => !taken.Contains(c) && Vector3.Distance(origin, c.GetCenterPoint()) <= JumpRange.Value && Clear(origin, c.GetCenterPoint()))
+                .Where(c => !taken.Contains(c) && Vector3.Distance(origin, c.GetCenterPoint()) <= JumpRange.Value && ClearPath(origin, c.GetCenterPoint()))
                 .OrderBy(c => (c.GetCenterPoint() - origin).sqrMagnitude)
                 .Take(MaxBonds.Value - chain.Count)
                 .ToList())

@@ -239,7 +239,7 @@ internal static class GameplayTest
    Require(vineProbe && vineProbe.GetComponentsInChildren<Projectile>().Length==0 && vineProbe.GetComponentsInChildren<ZNetView>().Length==0,"Vine Swarm isolates native projectile visuals from gameplay scripts");
    UnityEngine.Object.Destroy(vineProbe.gameObject);
    ZNetScene.instance.Destroy(vineEnemy.gameObject);
-   // v0.16: serpentine curve math and in-flight motion.
+   // Serpentine curve math and in-flight motion.
    float maxOffset=0f;
    // Samples the offset every 0.5 from 0.5 to 19.5 for seed 1234, 39 samples, keeping the largest
    // magnitude; both ends are checked separately below.
@@ -323,7 +323,7 @@ static System.Collections.IEnumerator RunNature(Player player)
    // with a small tolerance.
    Require(ally.GetHealth()>=24.9f&&ally.GetHealth()<25.2f,"Nature delivers configured total healing");
    Require(enemy.GetHealth()==5f&&far.GetHealth()==5f,"Nature does not heal excluded creatures");
-   Require(AccessTools.Field(typeof(Humanoid),"m_rightItem").GetValue(player)==(object)sword,"Nature preserves equipped weapon");
+   Require(AccessTools.Field(typeof(Humanoid),"m_rightItem").GetValue(player)==sword,"Nature preserves equipped weapon");
    // The native effect must still hold 20 and 4, so Prepare and the blessing leave that shared
    // native object as it was.
    Require(NatureBlessing.Native.m_healthOverTime==20f&&NatureBlessing.Native.m_ttl==4f,"Native Shaman settings remain unchanged");
@@ -357,15 +357,15 @@ static System.Collections.IEnumerator RunNature(Player player)
   Application.runInBackground=true;
   while(!MagicSystem.RuneReady){yield return null;}yield return new WaitForSeconds(3f);
   // A timestamped name with the MagicTest_ prefix keeps each run's profile separate.
-  string dev="MagicTest_"+DateTime.Now.ToString("yyyyMMdd_HHmmss");
+  string runName="MagicTest_"+DateTime.Now.ToString("yyyyMMdd_HHmmss");
   // m_firstSpawn is private, so it is cleared by reflection before saving; the save must succeed
   // or the run fails.
-  var profile=new PlayerProfile(dev,FileHelpers.FileSource.Legacy);profile.SetName("Teste de Runas");AccessTools.Field(typeof(PlayerProfile),"m_firstSpawn").SetValue(profile,false);Require(profile.Save(),"fresh local profile saved");
-  Game.SetProfile(dev,FileHelpers.FileSource.Legacy);
+  var profile=new PlayerProfile(runName,FileHelpers.FileSource.Legacy);profile.SetName("Teste de Runas");AccessTools.Field(typeof(PlayerProfile),"m_firstSpawn").SetValue(profile,false);Require(profile.Save(),"fresh local profile saved");
+  Game.SetProfile(runName,FileHelpers.FileSource.Legacy);
   // A world name stored in the evidence folder is reused by later runs; without that file the new
   // profile name becomes the world name and is written back.
   string reservation=Path.GetFullPath(Path.Combine(Paths.GameRootPath,"..","evidence","test-world.txt"));
-  string world=File.Exists(reservation)?File.ReadAllText(reservation).Trim():dev;
+  string world=File.Exists(reservation)?File.ReadAllText(reservation).Trim():runName;
   // Only a world whose name starts with the MagicTest_ prefix is accepted, so the reservation file
   // cannot point the test at any other world.
   Require(world.StartsWith("MagicTest_",StringComparison.Ordinal),"integration world has reserved name");
@@ -373,10 +373,10 @@ static System.Collections.IEnumerator RunNature(Player player)
   var worldObject=World.GetCreateWorld(world,FileHelpers.FileSource.Legacy);
   // Starts a local server with this world before the main scene loads; LoadMainScene is private on
   // the menu object and is called by reflection.
-  ZNet.SetServer(true,false,false,dev,"",worldObject);ZNet.ResetServerHost();
+  ZNet.SetServer(true,false,false,runName,"",worldObject);ZNet.ResetServerHost();
   var startup=UnityEngine.Object.FindFirstObjectByType<FejdStartup>();
   AccessTools.Method(typeof(FejdStartup),"LoadMainScene").Invoke(startup,null);
-  plugin.InfoLog("RENTENIX_GAMEPLAY_WORLD "+dev);
+  plugin.InfoLog("RENTENIX_GAMEPLAY_WORLD "+runName);
   // Waits for the local player to exist, then for cutscene and teleport to end, plus 2 s for the
   // world to settle.
   while(!Player.m_localPlayer){yield return null;}
@@ -623,9 +623,9 @@ if(Array.IndexOf(Environment.GetCommandLineArgs(),"-rentenix-magic-missile-test"
      }
      // Each of the three control runes is then cast through RuneRegistry.Cast with its cooldown
      // cleared; the cast must fail, the spell must stay inactive and flight must stay active.
-     var camItem=PrefabManager.Instance.GetPrefab("RenteNix_AstralProjectionRune").GetComponent<ItemDrop>().m_itemData.Clone(); camItem.m_dropPrefab=PrefabManager.Instance.GetPrefab("RenteNix_AstralProjectionRune");
+     var astralItem=PrefabManager.Instance.GetPrefab("RenteNix_AstralProjectionRune").GetComponent<ItemDrop>().m_itemData.Clone(); astralItem.m_dropPrefab=PrefabManager.Instance.GetPrefab("RenteNix_AstralProjectionRune");
      AstralProjection.NextCast=0f;
-     Require(!RuneRegistry.Cast(player,camItem)&&!AstralProjection.Active&&ModerFlight.Active,"Astral Projection cast refused in flight");
+     Require(!RuneRegistry.Cast(player,astralItem)&&!AstralProjection.Active&&ModerFlight.Active,"Astral Projection cast refused in flight");
      var iceItem=PrefabManager.Instance.GetPrefab("RenteNix_IceBreathRune").GetComponent<ItemDrop>().m_itemData.Clone(); iceItem.m_dropPrefab=PrefabManager.Instance.GetPrefab("RenteNix_IceBreathRune");
      IceBreath.NextCast=0f;
      Require(!RuneRegistry.Cast(player,iceItem)&&!IceBreath.Active&&ModerFlight.Active,"Ice Breath cast refused in flight");
@@ -654,7 +654,7 @@ if(Array.IndexOf(Environment.GetCommandLineArgs(),"-rentenix-magic-missile-test"
      player.GetInventory().RemoveAll(); var sword=Add(player,"SwordBronze",0); var shield=Add(player,"ShieldWood",1); player.EquipItem(sword,false);player.EquipItem(shield,false); var runeItem=Add(player,"RenteNix_WindScarRune",2); player.AddStamina(200f);WindScar.NextCast=0f;Camera.main.transform.rotation=Quaternion.LookRotation(Vector3.up,Vector3.forward);player.SetLookDir(Vector3.up);Cursor.visible=false;Cursor.lockState=CursorLockMode.Locked;
      int before=WindScar.CastCount; AccessTools.Method(typeof(Player),"UseHotbarItem").Invoke(player,new object[] { 3 });
      Require(WindScar.CastCount==before+1,"normal hotbar casts exactly once through registry");
-     Require(player.GetInventory().ContainsItem(runeItem)&&AccessTools.Field(typeof(Humanoid),"m_rightItem").GetValue(player)==(object)sword&&AccessTools.Field(typeof(Humanoid),"m_leftItem").GetValue(player)==(object)shield,"normal rune keeps item and weapons equipped");
+     Require(player.GetInventory().ContainsItem(runeItem)&&AccessTools.Field(typeof(Humanoid),"m_rightItem").GetValue(player)==sword&&AccessTools.Field(typeof(Humanoid),"m_leftItem").GetValue(player)==shield,"normal rune keeps item and weapons equipped");
      // A sword must still pass through the registry's item hook, so that hook does not swallow
      // ordinary equipment.
      Require(RuneRegistry.UseItem(player,player.GetInventory(),sword),"ordinary equipment passes through registry");
@@ -820,7 +820,7 @@ if(Array.IndexOf(Environment.GetCommandLineArgs(),"-rentenix-combustion-test")>=
   // Clears the inventory, then sword, shield and the lightning rune go to columns 0, 1 and 2.
   player.GetInventory().RemoveAll();
   var sword=Add(player,"SwordBronze",0);var shield=Add(player,"ShieldWood",1);var rune=Add(player,"RenteNix_LightningRune",2);
-  player.EquipItem(sword,false);player.EquipItem(shield,false);Require(AccessTools.Field(typeof(Humanoid),"m_rightItem").GetValue(player)==(object)sword && AccessTools.Field(typeof(Humanoid),"m_leftItem").GetValue(player)==(object)shield,"sword and shield equipped");
+  player.EquipItem(sword,false);player.EquipItem(shield,false);Require(AccessTools.Field(typeof(Humanoid),"m_rightItem").GetValue(player)==sword && AccessTools.Field(typeof(Humanoid),"m_leftItem").GetValue(player)==shield,"sword and shield equipped");
   // The aim point is 7 ahead of origin and 0.45 down, just above the platform top; the enemy
   // stands 0.9 to one side of it and the ally 1.2 to the other.
   Vector3 impactPoint=origin+Vector3.forward*7f-Vector3.up*.45f;
@@ -842,7 +842,7 @@ if(Array.IndexOf(Environment.GetCommandLineArgs(),"-rentenix-combustion-test")>=
   // The rune sits in column 2 of row 0 and fires with key 3.
   useHotbar.Invoke(player,new object[] { 3 }); // hotbar order: keys 1 to 10
   Require(MagicSystem.CastCount==casts+1,"hotbar slot 3 casts rune");
-  Require(AccessTools.Field(typeof(Humanoid),"m_rightItem").GetValue(player)==(object)sword && AccessTools.Field(typeof(Humanoid),"m_leftItem").GetValue(player)==(object)shield,"casting preserves both equipped weapons");
+  Require(AccessTools.Field(typeof(Humanoid),"m_rightItem").GetValue(player)==sword && AccessTools.Field(typeof(Humanoid),"m_leftItem").GetValue(player)==shield,"casting preserves both equipped weapons");
   Require(player.GetInventory().ContainsItem(rune) && rune.m_stack==1, "rune is reusable and not consumed");
   // The stamina spent must equal one cost, within 0.1.
   Require(Mathf.Abs(before-player.GetStamina()-MagicSystem.Cost.Value)<.1f,"stamina cost applied exactly once");
@@ -882,20 +882,20 @@ if(Array.IndexOf(Environment.GetCommandLineArgs(),"-rentenix-combustion-test")>=
    // The run speed factor is private and read by reflection; with Surge active it must equal this
    // baseline times the multiplier, within 0.01.
    float normalSpeed=(float)AccessTools.Method(typeof(Player),"GetRunSpeedFactor").Invoke(player,null);
-   float stateBefore=player.GetStamina();
+   float surgeStaminaBefore=player.GetStamina();
    useHotbar.Invoke(player,new object[] { 4 });
    Require(SurgeSystem.Active,"Surge activates through hotbar");
-   Require(Mathf.Abs(stateBefore-player.GetStamina()-SurgeSystem.Cost.Value)<.1f,"Surge charges activation once");
+   Require(Mathf.Abs(surgeStaminaBefore-player.GetStamina()-SurgeSystem.Cost.Value)<.1f,"Surge charges activation once");
    Require(Mathf.Abs((float)AccessTools.Method(typeof(Player),"GetRunSpeedFactor").Invoke(player,null)-normalSpeed*SurgeSystem.Multiplier.Value)<.01f,"Surge increases running speed");
-   Require(AccessTools.Field(typeof(Humanoid),"m_rightItem").GetValue(player)==(object)sword && AccessTools.Field(typeof(Humanoid),"m_leftItem").GetValue(player)==(object)shield,"Surge preserves sword and shield");
+   Require(AccessTools.Field(typeof(Humanoid),"m_rightItem").GetValue(player)==sword && AccessTools.Field(typeof(Humanoid),"m_leftItem").GetValue(player)==shield,"Surge preserves sword and shield");
    Require(player.GetInventory().ContainsItem(surge),"Surge rune remains in inventory");
    // ModifyRunStaminaDrain adjusts the cost passed by reference; starting from 10, the
    // activation-only mode must bring it to 0.
    float cost=10f;player.GetSEMan().ModifyRunStaminaDrain(10f,ref cost,Vector3.forward,true);
    Require(cost==0f,"ActivationOnly removes normal sprint drain");
-   float active=player.GetStamina();useHotbar.Invoke(player,new object[] { 4 });
+   float staminaWhileActive=player.GetStamina();useHotbar.Invoke(player,new object[] { 4 });
    // Pressing again while Surge is active must not spend anything.
-   Require(player.GetStamina()==active,"Surge cannot stack or charge twice");
+   Require(player.GetStamina()==staminaWhileActive,"Surge cannot stack or charge twice");
    // The aura must have particles but no colliders, so it cannot touch anything physically.
    // SurgeAura builds its visual in Start, so one frame passes before the aura is read.
    yield return null;
@@ -910,7 +910,7 @@ if(Array.IndexOf(Environment.GetCommandLineArgs(),"-rentenix-combustion-test")>=
    // The drain from 10 must be positive again once Surge has ended; this value is reused below as
    // the normal cost.
    Require(cost>0f,"normal stamina drain restored");
-   var legacyMode=SurgeSystem.Mode.Value;
+   var previousMode=SurgeSystem.Mode.Value;
    // This local hides the static field of the same name, so the value that RestoreTestConfig uses
    // stays untouched.
    bool savedAutoSave=plugin.Config.SaveOnConfigSet;
@@ -922,7 +922,7 @@ if(Array.IndexOf(Environment.GetCommandLineArgs(),"-rentenix-combustion-test")>=
      SurgeSystem.NextCast=0f;player.AddStamina(200f);
      Require(SurgeSystem.TryCast(player),"additional drain mode activates");
    }
-   finally{SurgeSystem.Mode.Value=legacyMode;plugin.Config.SaveOnConfigSet=savedAutoSave;}
+   finally{SurgeSystem.Mode.Value=previousMode;plugin.Config.SaveOnConfigSet=savedAutoSave;}
    // This check runs after Mode was restored, so it passes only if the active Surge keeps the mode
    // it was cast with; the extra must equal the configured amount above the normal cost measured
    // earlier.
@@ -945,14 +945,14 @@ if(Array.IndexOf(Environment.GetCommandLineArgs(),"-rentenix-combustion-test")>=
     player.AddStamina(200f);Aim(player,enemy.GetCenterPoint());
     // FindTarget reports why it chose its target; the reason is added to the message for the log.
     Require(BeaconSystem.FindTarget(player,out string targetReason)==enemy,"Beacon selects enemy directly under crosshair: "+targetReason);
-    float beaconBefore=enemy.GetHealth();float stamina=player.GetStamina();int beaconBefore2=BeaconSystem.CastCount;
+    float beaconHealthBefore=enemy.GetHealth();float stamina=player.GetStamina();int beaconCastsBefore=BeaconSystem.CastCount;
     useHotbar.Invoke(player,new object[] { 8 });
-    Require(BeaconSystem.CastCount==beaconBefore2+1,"Beacon casts through hotbar");
+    Require(BeaconSystem.CastCount==beaconCastsBefore+1,"Beacon casts through hotbar");
     // Health lost must equal the configured damage, within 0.1.
-    Require(Mathf.Abs(beaconBefore-enemy.GetHealth()-BeaconSystem.Damage.Value)<.1f,"Beacon deals configured pure base damage");
+    Require(Mathf.Abs(beaconHealthBefore-enemy.GetHealth()-BeaconSystem.Damage.Value)<.1f,"Beacon deals configured pure base damage");
     Require(Mathf.Abs(stamina-player.GetStamina()-BeaconSystem.Cost.Value)<.1f,"Beacon charges stamina once");
-    Require(AccessTools.Field(typeof(Humanoid),"m_rightItem").GetValue(player)==(object)sword && AccessTools.Field(typeof(Humanoid),"m_leftItem").GetValue(player)==(object)shield && player.GetInventory().ContainsItem(beacon),"Beacon preserves weapons and reusable rune");
-    useHotbar.Invoke(player,new object[] { 8 }); Require(BeaconSystem.CastCount==beaconBefore2+1,"Beacon cooldown prevents duplicate strike");
+    Require(AccessTools.Field(typeof(Humanoid),"m_rightItem").GetValue(player)==sword && AccessTools.Field(typeof(Humanoid),"m_leftItem").GetValue(player)==shield && player.GetInventory().ContainsItem(beacon),"Beacon preserves weapons and reusable rune");
+    useHotbar.Invoke(player,new object[] { 8 }); Require(BeaconSystem.CastCount==beaconCastsBefore+1,"Beacon cooldown prevents duplicate strike");
     yield return new WaitForSeconds(.08f); CaptureView("beacon-strike.png");
     // The enemy's modifiers are saved before lightning is switched to immune and then to very
     // weak, and they are put back afterwards.
@@ -1018,7 +1018,7 @@ if(Array.IndexOf(Environment.GetCommandLineArgs(),"-rentenix-combustion-test")>=
    player.AddStamina(200f);int windBefore=WindScar.CastCount,windHits=WindScar.Hits;float windStamina=player.GetStamina(),windStart=enemy.GetHealth();
    useHotbar.Invoke(player,new object[] { 8 });
    Require(WindScar.CastCount==windBefore+1 && Mathf.Abs(windStamina-player.GetStamina()-WindScar.Cost.Value)<.1f,"Wind Scar hotbar activation charges once");
-   Require(AccessTools.Field(typeof(Humanoid),"m_rightItem").GetValue(player)==(object)sword && AccessTools.Field(typeof(Humanoid),"m_leftItem").GetValue(player)==(object)shield && player.GetInventory().ContainsItem(wind),"Wind Scar preserves weapons and reusable rune");
+   Require(AccessTools.Field(typeof(Humanoid),"m_rightItem").GetValue(player)==sword && AccessTools.Field(typeof(Humanoid),"m_leftItem").GetValue(player)==shield && player.GetInventory().ContainsItem(wind),"Wind Scar preserves weapons and reusable rune");
    useHotbar.Invoke(player,new object[] { 8 });Require(WindScar.CastCount==windBefore+1,"Wind Scar cooldown prevents repeat cast");
    yield return new WaitForSeconds(.12f);
    CaptureView("wind-scar.png");

@@ -150,12 +150,12 @@ internal static class IceBreath {
       Name = "Runa de Ice Breath",
       Description = "Solte a baforada de gelo da Moder na direcao da mira. O sopro causa dano de gelo, aplica Frost e congela inimigos expostos por tempo suficiente. Voce nao pode se mover enquanto sopra. Reutilize a runa ou bloqueie para parar."
     });
-    var share = item.ItemDrop.m_itemData.m_shared;
-    share.m_itemType = ItemDrop.ItemData.ItemType.Material;
-    share.m_maxStackSize = 1;
-    share.m_maxQuality = 1;
-    share.m_weight = .2f;
-    share.m_teleportable = true;
+    var shared = item.ItemDrop.m_itemData.m_shared;
+    shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
+    shared.m_maxStackSize = 1;
+    shared.m_maxQuality = 1;
+    shared.m_weight = .2f;
+    shared.m_teleportable = true;
     // The icon is drawn pixel by pixel on a 64x64 texture: a disc of radius 29 centred at (32,32),
     // with everything outside it transparent.
     Texture2D tex = new(64, 64, TextureFormat.RGBA32, false);
@@ -191,7 +191,7 @@ internal static class IceBreath {
     }
     tex.SetPixels(px);
     tex.Apply();
-    share.m_icons = new[] { Sprite.Create(tex, new(0, 0, 64, 64), new(.5f, .5f)) };
+    shared.m_icons = new[] { Sprite.Create(tex, new(0, 0, 64, 64), new(.5f, .5f)) };
     if (!RuneRegistry.RegisterItem(item)) throw new System.InvalidOperationException("Ice Breath registration failed");
     BreathPrefab = PrefabManager.Instance.GetPrefab(NativeBreathVfx);
     StartSfxPrefab = PrefabManager.Instance.GetPrefab(NativeStartSfx);
@@ -219,16 +219,16 @@ internal static class IceBreath {
   /// from the built-in Frost status when that status can be found.
   /// </summary>
   private static void RegisterFrozen() {
-    var prefab = ScriptableObject.CreateInstance<IceBreathFrozenStatus>();
-    prefab.name = FrozenName;
-    prefab.m_name = "Congelado";
-    prefab.m_tooltip = "Preso no gelo: nao anda, nao gira e nao ataca.";
+    var status = ScriptableObject.CreateInstance<IceBreathFrozenStatus>();
+    status.name = FrozenName;
+    status.m_name = "Congelado";
+    status.m_tooltip = "Preso no gelo: nao anda, nao gira e nao ataca.";
     if (Jotunn.Managers.PrefabManager.Cache.GetPrefab<StatusEffect>("Frost") is { } frost && frost)
-      prefab.m_icon = frost.m_icon;
-    prefab.m_ttl = 3f;
-    prefab.m_startEffects = new EffectList();
-    prefab.m_stopEffects = new EffectList();
-    ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(prefab, false));
+      status.m_icon = frost.m_icon;
+    status.m_ttl = 3f;
+    status.m_startEffects = new EffectList();
+    status.m_stopEffects = new EffectList();
+    ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(status, false));
   }
 
   /// <summary>

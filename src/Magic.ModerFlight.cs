@@ -450,8 +450,8 @@ namespace RenteNix.Test
                     if (body) { body.useGravity = true; }
                     // m_maxAirAltitude acompanha o voo: a queda passa a contar a partir daqui.
                     maxAirAltitude(p) = p.transform.position.y;
-                    SEMan semantics = p.GetSEMan();
-                    if (semantics != null && semantics.HaveStatusEffect(FlightHash)) { semantics.RemoveStatusEffect(FlightHash, true); }
+                    SEMan seMan = p.GetSEMan();
+                    if (seMan != null && seMan.HaveStatusEffect(FlightHash)) { seMan.RemoveStatusEffect(FlightHash, true); }
                     ZDO data = NetworkMagic.Data(p);
                     if (data != null && data.IsOwner()) { data.Set(UntilKey, 0L); }
                     FlightVisuals.Refresh();

@@ -560,9 +560,9 @@ namespace RenteNix.Test
                 // walls stop the flight (no noclip, no teleport)
                 ModerFlight.EndsAt = Time.time + 15f;
                 float wallPlane = 5f;
-                // toward records the position before the wall is placed. It is the origin that the
+                // startPos records the position before the wall is placed. It is the origin that the
                 // stopping distance is measured from.
-                Vector3 toward = origin(p);
+                Vector3 startPos = origin(p);
                 // The wall is centered 5.25 m ahead and is 0.5 m thick, so its near face stands at
                 // 5 m. To pass, the player must stop more than 2 m out and short of 4.8 m, which
                 // rules out passing through or jumping past it.
@@ -571,7 +571,7 @@ namespace RenteNix.Test
                 yield return(new WaitForSeconds(0.2f));
                 ModerFlight.TestMove = forward;
                 yield return(new WaitForSeconds(2f));
-                float along = Vector3.Dot(p.transform.position - toward, forward);
+                float along = Vector3.Dot(p.transform.position - startPos, forward);
                 Check(along < wallPlane - 0.2f && along > 2f, "walls stop the flight, no noclip (stopped at " + along.ToString("0.00") + " m, wall at " + wallPlane + " m)");
                 ModerFlight.TestMove = Vector3.zero;
                 UnityEngine.Object.Destroy(wall);

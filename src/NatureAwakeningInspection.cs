@@ -162,7 +162,7 @@ namespace RenteNix.Test
             // Shows the zone water surface's materials and, for each one, up to 40 shader property
             // names, or prints sem WaterVolume when there is none. The sea level is added at the
             // end.
-            lines.Add("- Água (zona): " + (water && water.m_waterSurface ? string.Join(", ", ((Renderer)water.m_waterSurface).sharedMaterials.Where(m => m).Select(m => m.name + " [" + m.shader.name + "] props=" + string.Join(" ", Enumerable.Range(0, m.shader.GetPropertyCount()).Select(i => m.shader.GetPropertyName(i)).Take(40)))) : "sem WaterVolume") + " nível=" + ZoneSystem.instance.m_waterLevel);
+            lines.Add("- Água (zona): " + (water && water.m_waterSurface ? string.Join(", ", water.m_waterSurface.sharedMaterials.Where(m => m).Select(m => m.name + " [" + m.shader.name + "] props=" + string.Join(" ", Enumerable.Range(0, m.shader.GetPropertyCount()).Select(i => m.shader.GetPropertyName(i)).Take(40)))) : "sem WaterVolume") + " nível=" + ZoneSystem.instance.m_waterLevel);
             // Lists up to 40 names, in alphabetical order, from the merged prefab map that contain
             // splash or water.
             foreach (KeyValuePair<string,GameObject> pair in all.Where(k => k.Key.ToLowerInvariant().Contains("splash") || k.Key.ToLowerInvariant().Contains("water")).OrderBy(k=>k.Key).Take(40)) lines.Add("- prefab água/splash: " + pair.Key);

@@ -202,10 +202,10 @@ namespace RenteNix.Test
 
             foreach (var preset in new[] { "NatureAwakeningAwaken", "NatureAwakeningReturn" })
             {
-                // With graphics on, each default effect preset must actually play rather than be
-                // skipped, and no custom preset may be selected.
-                var skipped = CombustionPreset.Play(p.transform.position, preset);
-                Check(!NetworkMagic.Graphics || !skipped, "effect stage accepted with default " + preset);
+                // With graphics on, Play must report that no custom preset played (the stage keeps
+                // its default effect), and no custom preset may be selected.
+                var played = CombustionPreset.Play(p.transform.position, preset);
+                Check(!NetworkMagic.Graphics || !played, "effect stage accepted with default " + preset);
                 Check(!CombustionPreset.HasCustom(preset), "default selection " + preset);
             }
 
@@ -477,11 +477,11 @@ namespace RenteNix.Test
                         "damage multiplier applied to hits dealt by the creature (" + scaled.m_damage.m_blunt + ")");
                     // The same hit from the player must stay at 10, proving only the creature's
                     // own hits are scaled.
-                    var player = new HitData { m_point = target.GetCenterPoint() };
-                    player.m_damage.m_blunt = 10f;
-                    player.SetAttacker(p);
-                    target.Damage(player);
-                    Check(Mathf.Abs(player.m_damage.m_blunt - 10f) < 0.01f, "other attackers unchanged");
+                    var playerHit = new HitData { m_point = target.GetCenterPoint() };
+                    playerHit.m_damage.m_blunt = 10f;
+                    playerHit.SetAttacker(p);
+                    target.Damage(playerHit);
+                    Check(Mathf.Abs(playerHit.m_damage.m_blunt - 10f) < 0.01f, "other attackers unchanged");
 
                     // a broken file keeps the last valid rules
                     File.WriteAllText(rulesPath, "{ broken");

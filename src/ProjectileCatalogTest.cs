@@ -27,9 +27,9 @@ namespace RenteNix.Test
         private static void Check(bool b, string s) { if (!b) throw new Exception(s); Plugin.instance.InfoLog("PROJECTILE_CATALOG_PASS " + s); }
         internal static IEnumerator Run(Player player)
         {
-            var bType = AccessTools.TypeByName("ValheimVfxWorkbench.Plugin");
-            Check(bType != null, "workbench loaded");
-            var bench = UnityEngine.Object.FindObjectOfType(bType);
+            var benchType = AccessTools.TypeByName("ValheimVfxWorkbench.Plugin");
+            Check(benchType != null, "workbench loaded");
+            var bench = UnityEngine.Object.FindObjectOfType(benchType);
             var path = Path.Combine(Path.GetDirectoryName(PresetVfx.CombustionPreset.LabOverride), "ThunderclapProjectile.json");
             // The raw bytes are kept so that finally restores the exact original file instead of a
             // reserialized copy.
@@ -39,9 +39,9 @@ namespace RenteNix.Test
             {
                 // Workbench members are reached only by name, so a missing member makes
                 // AccessTools return null and the following call throw.
-                AccessTools.Field(bType, "workbenchTab").SetValue(bench, 2);
-                AccessTools.Method(bType, "Scan").Invoke(bench, null);
-                var catalog = (List<GameObject>)AccessTools.Field(bType, "catalog").GetValue(bench);
+                AccessTools.Field(benchType, "workbenchTab").SetValue(bench, 2);
+                AccessTools.Method(benchType, "Scan").Invoke(bench, null);
+                var catalog = (List<GameObject>)AccessTools.Field(benchType, "catalog").GetValue(bench);
                 Check(catalog.Count > 0, "native projectiles catalog " + catalog.Count);
                 // The list of catalog names goes to an evidence folder one level above the preset
                 // directory.
@@ -51,9 +51,9 @@ namespace RenteNix.Test
                 // and First throws if there is none.
                 var choice = catalog.FirstOrDefault(c => c.name.IndexOf("fireball", StringComparison.OrdinalIgnoreCase) >= 0 && PrefabManager.Instance.GetPrefab(c.name))
                              ?? catalog.First(c => PrefabManager.Instance.GetPrefab(c.name));
-                AccessTools.Method(bType, "Select").Invoke(bench, new object[] { choice.name });
-                AccessTools.Method(bType, "PlayNow").Invoke(bench, null);
-                var preview = (GameObject)AccessTools.Field(bType, "preview").GetValue(bench);
+                AccessTools.Method(benchType, "Select").Invoke(bench, new object[] { choice.name });
+                AccessTools.Method(benchType, "PlayNow").Invoke(bench, null);
+                var preview = (GameObject)AccessTools.Field(benchType, "preview").GetValue(bench);
                 // Inactive children are included in the search, so the preview must be appearance
                 // only: no Projectile, collider, network view or audio anywhere in it.
                 Check(preview && !preview.GetComponentInChildren<Projectile>(true) && preview.GetComponentsInChildren<Collider>(true).Length==0 && preview.GetComponentsInChildren<ZNetView>(true).Length==0 && preview.GetComponentsInChildren<AudioSource>(true).Length==0, "safe appearance preview " + choice.name);
@@ -64,9 +64,9 @@ namespace RenteNix.Test
 
                 // Writing the serialized settings to the Thunderclap preset path is how the chosen
                 // appearance reaches the missile spawned below.
-                string json = JsonConvert.SerializeObject(AccessTools.Field(bType, "settings").GetValue(bench));
+                string json = JsonConvert.SerializeObject(AccessTools.Field(benchType, "settings").GetValue(bench));
                 File.WriteAllText(path, json);
-                AccessTools.Method(bType, "Clear").Invoke(bench, null);
+                AccessTools.Method(benchType, "Clear").Invoke(bench, null);
                 missile = new GameObject("CatalogPresetMissile");
                 missile.transform.position = player.transform.position + Vector3.up * 10f;
                 var m = missile.AddComponent<LightningMissile>();
@@ -87,7 +87,7 @@ namespace RenteNix.Test
             {
                 File.WriteAllBytes(path, saved);
                 if (missile) UnityEngine.Object.Destroy(missile);
-                AccessTools.Method(bType, "Clear").Invoke(bench, null);
+                AccessTools.Method(benchType, "Clear").Invoke(bench, null);
             }
         }
     }

@@ -155,12 +155,12 @@ namespace RenteNix.Test
                     bool inWing2 = wing2 < 8f || (y > 30 && y < 46 && Mathf.Abs(x - 44) < (46 - y) * 0.45f);
                     bool core1 = wing1 < 4f, core2 = wing2 < 4f;
                     bool cord = Mathf.Abs(y - (30f + Mathf.Sin((x - 20) * 0.39f) * 3f)) < 1.3f && x > 24 && x < 40;
-                    bool rune = Mathf.Abs(r - 27f) < 1.6f; // a ring binding both
+                    bool ring = Mathf.Abs(r - 27f) < 1.6f; // a ring binding both
                     px[y * 64 + x] = r > 29.5f ? Color.clear
                         : (core1 || core2) ? core
                         : (inWing1 || inWing2) ? teal
                         : cord ? pale
-                        : rune ? ash : deep;
+                        : ring ? ash : deep;
                 }
             }
             // Apply uploads the pixel array to the GPU; without it the sprite would show the
@@ -295,7 +295,7 @@ namespace RenteNix.Test
         internal static void Bind(Character ally, int token)
         {
             // the status level carries the bind's token
-            ally.GetSEMan().AddStatusEffect(LinkedHash, true, token, 0f, (short)-1);
+            ally.GetSEMan().AddStatusEffect(LinkedHash, true, token, 0f, -1);
         }
 
         /// <summary>
@@ -417,11 +417,11 @@ namespace RenteNix.Test
         internal static void Cast(Player caster, Character ally)
         {
             int token = NewToken();
-            ZDO nz = NetworkMagic.Data(caster);
-            nz.Set(PartnerHash, ally.GetZDOID());
-            nz.Set(TokenHash, token, false);
-            nz.Set(UntilHash, Now + (long)(Duration.Value * TimeSpan.TicksPerSecond));
-            caster.GetSEMan().AddStatusEffect(StatusHash, true, token, 0f, (short)-1);
+            ZDO zdo = NetworkMagic.Data(caster);
+            zdo.Set(PartnerHash, ally.GetZDOID());
+            zdo.Set(TokenHash, token, false);
+            zdo.Set(UntilHash, Now + (long)(Duration.Value * TimeSpan.TicksPerSecond));
+            caster.GetSEMan().AddStatusEffect(StatusHash, true, token, 0f, -1);
             Bind(ally, token);
             // Opens a 3-second window in which Tick tolerates the ally's token not matching yet,
             // giving the partner's owner time to accept.
@@ -435,11 +435,11 @@ namespace RenteNix.Test
         // partner's marker expires on its own clock.
         internal static void End(Player caster, string reason)
         {
-            ZDO nz = NetworkMagic.Data(caster);
-            if (nz != null && NetworkMagic.Owned(caster))
+            ZDO zdo = NetworkMagic.Data(caster);
+            if (zdo != null && NetworkMagic.Owned(caster))
             {
-                if (nz.GetLong(UntilHash, 0L) > Now) nz.Set(UntilHash, Now);
-                nz.Set(PartnerHash, ZDOID.None);
+                if (zdo.GetLong(UntilHash, 0L) > Now) zdo.Set(UntilHash, Now);
+                zdo.Set(PartnerHash, ZDOID.None);
             }
             caster.GetSEMan().RemoveStatusEffect(StatusHash, true);
             Ended++;

@@ -297,15 +297,14 @@ namespace RenteNix.Test
             {
                 return true;
             }
-            Player local = __instance as Player;
             // Casting happens only for the local player using an item held in their own inventory;
             // for other humanoids or foreign inventories nothing is cast, yet the original is
             // still skipped for a supported rune.
-            if (local && local == Player.m_localPlayer
-                && (inventory == null || inventory == local.GetInventory())
-                && local.GetInventory().ContainsItem(item))
+            if (actor && actor == Player.m_localPlayer
+                && (inventory == null || inventory == actor.GetInventory())
+                && actor.GetInventory().ContainsItem(item))
             {
-                Cast(local, item);
+                Cast(actor, item);
             }
             return false;
         }

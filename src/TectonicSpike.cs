@@ -73,7 +73,8 @@ namespace RenteNix.Test
         internal const float MaxDrop = 4f;
         internal const float MaxWaterDepth = 1.5f;
         /// <summary>
-        /// Fraction of LaunchForce that Launch adds horizontally along the hit direction.
+        /// Fraction of LaunchForce that Launch adds horizontally along the hit direction. The icon
+        /// drawing also reuses it as a width fraction.
         /// </summary>
         internal const float LaunchForward = 0.15f;
 
@@ -190,7 +191,7 @@ namespace RenteNix.Test
                         rock = true;
                         // Pixels on the left part of a spike get the lighter facet colour. A later
                         // spike overwrites the flags of an earlier one where they overlap.
-                        facet = rel < -width * 0.15f; // faceta clara
+                        facet = rel < -width * LaunchForward; // faceta clara
                     }
                     bool frame = Mathf.Abs(r - 27f) < 1.6f;
                     pixels[y * 64 + x] = r > 29.5f ? Color.clear
@@ -412,9 +413,9 @@ namespace RenteNix.Test
                 // All five random draws happen before the ground check and in a fixed order.
                 // Clients that replay the seed therefore get the same values for each rock, as
                 // long as they also read the same terrain and config values.
-                float tH = (float)r.NextDouble();
-                float tS = (float)r.NextDouble();
-                float tY = (float)r.NextDouble();
+                float tHeight = (float)r.NextDouble();
+                float tLean = (float)r.NextDouble();
+                float tSide = (float)r.NextDouble();
                 float tYaw = (float)r.NextDouble();
                 int variant = r.Next(3);
                 float d = StartOffset + i * Spacing.Value;
@@ -428,7 +429,7 @@ namespace RenteNix.Test
                 // Delay grows with distance at WaveSpeed: at the default 12 m/s the fourth rock (d
                 // = 7.5) starts 0.5 s after the first. Height varies from 0.85 to 1.15 times
                 // RockHeight, Lean from 8 to 22, Side from −6 to 6, and Yaw over a full 360.
-                list.Add(new Spot { Pos = new Vector3(p.x, g, p.z), Delay = (d - StartOffset) / WaveSpeed.Value, Height = RockHeight.Value * (0.85f + tH * 0.3f), Lean = 8f + tS * 14f, Side = (tY - 0.5f) * 12f, Yaw = tYaw * 360f, Variant = variant });
+                list.Add(new Spot { Pos = new Vector3(p.x, g, p.z), Delay = (d - StartOffset) / WaveSpeed.Value, Height = RockHeight.Value * (0.85f + tHeight * 0.3f), Lean = 8f + tLean * 14f, Side = (tSide - 0.5f) * 12f, Yaw = tYaw * 360f, Variant = variant });
             }
             LastPathCount = list.Count;
             return list;

@@ -373,29 +373,29 @@ namespace RenteNix.Test
         }
         internal static void Run(Player p)
         {
-            var x = new System.Collections.Generic.List<System.Collections.Generic.List<Vector2>> {
+            var strokes = new System.Collections.Generic.List<System.Collections.Generic.List<Vector2>> {
                 Stroke(20,20,180,180), Stroke(180,20,20,180) };
-            Check(RuneDrawing.Recognize(x, .09f, out _), "X accepted");
+            Check(RuneDrawing.Recognize(strokes, .09f, out _), "X accepted");
             // Shifted and resized bounds, with reversed stroke direction, to show the
             // normalization works.
-            x = new System.Collections.Generic.List<System.Collections.Generic.List<Vector2>> {
+            strokes = new System.Collections.Generic.List<System.Collections.Generic.List<Vector2>> {
                 Stroke(90,260,270,80), Stroke(270,260,90,80) };
-            Check(RuneDrawing.Recognize(x, .09f, out _), "translation size order direction independent");
-            x = new System.Collections.Generic.List<System.Collections.Generic.List<Vector2>> {
+            Check(RuneDrawing.Recognize(strokes, .09f, out _), "translation size order direction independent");
+            strokes = new System.Collections.Generic.List<System.Collections.Generic.List<Vector2>> {
                 Stroke(20,20,80,85,110,100,180,180), Stroke(180,20,100,105,20,180) };
-            Check(RuneDrawing.Recognize(x, .09f, out _), "imprecise X accepted");
-            x = new System.Collections.Generic.List<System.Collections.Generic.List<Vector2>> { Stroke(20,20,180,180) };
-            Check(!RuneDrawing.Recognize(x, .09f, out _), "single diagonal rejected");
+            Check(RuneDrawing.Recognize(strokes, .09f, out _), "imprecise X accepted");
+            strokes = new System.Collections.Generic.List<System.Collections.Generic.List<Vector2>> { Stroke(20,20,180,180) };
+            Check(!RuneDrawing.Recognize(strokes, .09f, out _), "single diagonal rejected");
             // Passes the size and length checks; only the shape comparison rejects it.
-            x = new System.Collections.Generic.List<System.Collections.Generic.List<Vector2>> {
+            strokes = new System.Collections.Generic.List<System.Collections.Generic.List<Vector2>> {
                 Stroke(20,20,180,20,180,180,20,180,20,20) };
-            Check(!RuneDrawing.Recognize(x, .09f, out _), "square rejected");
-            x = new System.Collections.Generic.List<System.Collections.Generic.List<Vector2>> { Stroke(20,20,25,25) };
-            Check(!RuneDrawing.Recognize(x, .09f, out _), "tiny mark rejected");
+            Check(!RuneDrawing.Recognize(strokes, .09f, out _), "square rejected");
+            strokes = new System.Collections.Generic.List<System.Collections.Generic.List<Vector2>> { Stroke(20,20,25,25) };
+            Check(!RuneDrawing.Recognize(strokes, .09f, out _), "tiny mark rejected");
             // Total normalized length is 2.0, below the 2.1 minimum.
-            x = new System.Collections.Generic.List<System.Collections.Generic.List<Vector2>> {
+            strokes = new System.Collections.Generic.List<System.Collections.Generic.List<Vector2>> {
                 Stroke(100,20,100,180), Stroke(20,100,180,100) };
-            Check(!RuneDrawing.Recognize(x, .09f, out _), "plus rejected");
+            Check(!RuneDrawing.Recognize(strokes, .09f, out _), "plus rejected");
 
             GameObject prefab = PrefabManager.Instance.GetPrefab(RuneDrawing.PrefabName);
             Check(prefab, "table registered");
@@ -410,11 +410,11 @@ namespace RenteNix.Test
                 Check(!RuneDrawing.Craft(p, new List<List<Vector2>>(), out _), "blank drawing cannot craft");
                 // x is reassigned to a valid X, so the later closed check shows that Close, not
                 // the drawing, causes the rejection.
-                Check(RuneDrawing.Craft(p, x = new List<List<Vector2>> { Stroke(20,20,180,180), Stroke(180,20,20,180) }, out _), "recognized X creates rune");
+                Check(RuneDrawing.Craft(p, strokes = new List<List<Vector2>> { Stroke(20,20,180,180), Stroke(180,20,20,180) }, out _), "recognized X creates rune");
                 Check(p.GetInventory().CountItems("Runa de Wind Scar") == before + 1, "exactly one rune delivered");
                 RuneDrawing.Close();
                 Check(!(bool)HarmonyLib.AccessTools.Method(typeof(Jotunn.Managers.GUIManager), "IsInputBlocked").Invoke(null, null), "closing restores game input");
-                Check(!RuneDrawing.Craft(p, x, out _), "closed editor cannot craft");
+                Check(!RuneDrawing.Craft(p, strokes, out _), "closed editor cannot craft");
             }
             finally { RuneDrawing.Close(); ZNetScene.instance.Destroy(table); }
         }

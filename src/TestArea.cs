@@ -153,13 +153,13 @@ internal sealed class ThunderclapEffects:MonoBehaviour{
  void Start(){
   Vector3 point=transform.position;
   bool playedLoaded=PresetVfx.CombustionPreset.Play(point,"ThunderclapImpact");
-  bool playedOverride=RuneAudio.HasOverride("ThunderclapImpact");
+  bool hasAudioOverride=RuneAudio.HasOverride("ThunderclapImpact");
   RuneAudio.Play("ThunderclapImpact",point);
   // Without a loaded preset, the lightning burst is used as the fallback visual.
   if(!playedLoaded)LightningVisual.Burst(point,radius);
   // The two flags tell ImpactEffects which parts are missing: the visual when no preset played,
   // the sound when there is no audio override.
-  if(!playedLoaded||!playedOverride)ImpactEffects.Play(point,radius,!playedLoaded,!playedOverride);
+  if(!playedLoaded||!hasAudioOverride)ImpactEffects.Play(point,radius,!playedLoaded,!hasAudioOverride);
   Destroy(gameObject);
  }
 }

@@ -168,17 +168,17 @@ namespace RenteNix.Test
 
             // Named StatusName so its hash equals StatusHash. The m_ttl set here is replaced from
             // config in Setup and ResetTime anyway.
-            var sed = ScriptableObject.CreateInstance<UndyingWillStatus>();
-            sed.name = StatusName;
-            sed.m_name = "Undying Will";
-            sed.m_tooltip = "Todo dano recebido vira cura.";
-            sed.m_icon = Icon;
-            sed.m_ttl = Duration.Value;
+            var status = ScriptableObject.CreateInstance<UndyingWillStatus>();
+            status.name = StatusName;
+            status.m_name = "Undying Will";
+            status.m_tooltip = "Todo dano recebido vira cura.";
+            status.m_icon = Icon;
+            status.m_ttl = Duration.Value;
             // Empty start and stop effects: the status plays nothing itself, and the visuals come
             // from the ZDO fire tracker and the bursts.
-            sed.m_startEffects = new EffectList();
-            sed.m_stopEffects = new EffectList();
-            ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(sed, false));
+            status.m_startEffects = new EffectList();
+            status.m_stopEffects = new EffectList();
+            ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(status, false));
 
             // Can be null; the log then reads "missing", and Fire and IgniteSound return early.
             BlueFire = PrefabManager.Instance.GetPrefab(NativeBlueFire);

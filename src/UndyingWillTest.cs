@@ -165,7 +165,6 @@ namespace RenteNix.Test
             string previous = null;
             p.m_customData.TryGetValue(key, out previous);
             ItemDrop.ItemData bag = null;
-            Camera cam = Camera.main;
             GameCamera gc = GameCamera.instance;
             try
             {

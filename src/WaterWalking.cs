@@ -194,7 +194,7 @@ namespace RenteNix.Test {
       // painted lightest. Next come sine-shifted wave crests in rows below y=30, which is the
       // lower half since Unity textures start at the bottom, then a ring about 27 px out, then a
       // dark fill.
-      var sprite = new Texture2D(64, 64, TextureFormat.RGBA32, false);
+      var texture = new Texture2D(64, 64, TextureFormat.RGBA32, false);
       var pixels = new Color[64 * 64];
       for (var y = 0; y < 64; ++y) {
         for (var x = 0; x < 64; ++x) {
@@ -203,17 +203,17 @@ namespace RenteNix.Test {
           var crest = y < 30 && (int)(y + wave + 64f) % 7 < 2;
           bool foot(float cx, float cy) { return Mathf.Pow((x - cx) / 3.2f, 2f) + Mathf.Pow((y - cy) / 5.5f, 2f) < 1 || Vector2.Distance(new Vector2(x, y), new Vector2(cx, cy + 7.5f)) < 2.4f; }
           var step = foot(25f, 36f) || foot(39f, 42f);
-          var drop = Mathf.Abs(r - 27f) < 1.4f;
+          var ring = Mathf.Abs(r - 27f) < 1.4f;
           pixels[y * 64 + x] = r > 29f ? Color.clear
             : step ? new Color(.92f, .98f, 1f)
             : crest ? new Color(.35f, .7f, .95f, .95f)
-            : drop ? new Color(.5f, .85f, 1f)
+            : ring ? new Color(.5f, .85f, 1f)
             : y < 30 ? new Color(.05f, .14f, .24f) : new Color(.06f, .1f, .18f);
         }
       }
-      sprite.SetPixels(pixels);
-      sprite.Apply();
-      Icon = Sprite.Create(sprite, new Rect(0, 0, 64, 64), new Vector2(.5f, .5f));
+      texture.SetPixels(pixels);
+      texture.Apply();
+      Icon = Sprite.Create(texture, new Rect(0, 0, 64, 64), new Vector2(.5f, .5f));
       shared.m_icons = new[] { Icon };
       // A failed registration throws, which stops Register before Ready is set, so the rune can
       // never be cast.
@@ -403,12 +403,12 @@ namespace RenteNix.Test {
       platform = new GameObject("AncientRunes_WaterWalkingGround");
       platform.layer = PlatformLayer(p);
       platformBox = platform.AddComponent<BoxCollider>();
-      platformBox.size = new Vector3(3f, 0.5f, 3f);
+      platformBox.size = new Vector3(PlatformSize, PlatformThickness, PlatformSize);
       platformBox.enabled = false;
       // Tagging the box with the Water footstep material makes steps on it use water footstep
       // effects.
-      var sound = platform.AddComponent<FootStepCollider>();
-      sound.m_material = FootStep.GroundMaterial.Water;
+      var footstep = platform.AddComponent<FootStepCollider>();
+      footstep.m_material = FootStep.GroundMaterial.Water;
       platform.transform.position = p.transform.position - Vector3.up * 50f;
       platformPlaced = false;
     }
@@ -543,7 +543,7 @@ namespace RenteNix.Test {
       var targetTop = platformPlaced ? Mathf.MoveTowards(oldTop, top, FollowSpeed * dt) : top;
       // A grounded player standing on the box is moved by the same delta, so they ride its height
       // change instead of sinking into it or being launched.
-      if (platformPlaced && targetTop != oldTop && platformBox.enabled && lastGroundCollider(p) == (Collider)platformBox && p.IsOnGround()) {
+      if (platformPlaced && targetTop != oldTop && platformBox.enabled && lastGroundCollider(p) == platformBox && p.IsOnGround()) {
         rb.position += Vector3.up * (targetTop - oldTop);
       }
       pt.position = new Vector3(rb.position.x, targetTop - PlatformThickness * 0.5f, rb.position.z);
@@ -554,7 +554,7 @@ namespace RenteNix.Test {
       var count = Physics.OverlapBoxNonAlloc(pt.position, half, nearby, Quaternion.identity, Physics.AllLayers, QueryTriggerInteraction.Ignore);
       for (var i = 0; i < count; i++) {
         var col = nearby[i];
-        if (!col || col == (Collider)platformBox || ignored.Contains(col)) { continue; }
+        if (!col || col == platformBox || ignored.Contains(col)) { continue; }
         var other = col.attachedRigidbody;
         // Only colliders on a rigidbody other than the player's are excluded, so other moving
         // bodies pass through the box while static scenery is left alone.
@@ -594,7 +594,7 @@ namespace RenteNix.Test {
       var level = Level(at);
       if (level < -1000f || at.y - level > DrainHeight || !OverWater(at, level)) { return false; }
       var ground = lastGroundCollider(p);
-      return !p.IsOnGround() || ground == (Collider)platformBox;
+      return !p.IsOnGround() || ground == platformBox;
     }
 
     /// <summary>

@@ -297,10 +297,10 @@ namespace RenteNix.Test
             YagluthMadness.Factions.Value = 5;
 
             // Arena on a platform high above the player.
-            var platformTop = p.transform.position;
+            var start = p.transform.position;
             // The same Reset call is repeated in both finally blocks, so the area is treated the
             // same way before and after the test.
-            TestArea.Reset(platformTop, 150f);
+            TestArea.Reset(start, 150f);
             // A look direction that is almost vertical flattens to a near-zero vector, so plain
             // forward is used instead; right is the horizontal perpendicular built from it.
             var forward = Vector3.ProjectOnPlane(p.GetLookDir(), Vector3.up).normalized;
@@ -315,7 +315,7 @@ namespace RenteNix.Test
             // sits exactly at deck height, 80 m above the player's starting spot, on the terrain
             // layer.
             platform.layer = LayerMask.NameToLayer("terrain");
-            var deck = platformTop + Vector3.up * 80f;
+            var deck = start + Vector3.up * 80f;
             platform.transform.position = deck - Vector3.up * 0.5f;
             platform.transform.localScale = new Vector3(60f, 1f, 60f);
             var forced = new Dictionary<Character, int>();
@@ -334,16 +334,16 @@ namespace RenteNix.Test
                 // Layout around the deck centre: two creatures 2 m to each side and one 2 m ahead
                 // get factions 1, 1 and 2; the tamed one sits 2 m behind, and the last one stands
                 // Radius plus 5 m to the right, outside the cast area.
-                var wolf = TestArea.Spawn(deck + right * 2f + Vector3.up * 0.2f, false, true);
-                var wolf2 = TestArea.Spawn(deck - right * 2f + Vector3.up * 0.2f, false, true);
-                var alnpc = TestArea.Spawn(deck + forward * 2f + Vector3.up * 0.2f, false, true);
+                var mateA = TestArea.Spawn(deck + right * 2f + Vector3.up * 0.2f, false, true);
+                var mateB = TestArea.Spawn(deck - right * 2f + Vector3.up * 0.2f, false, true);
+                var rival = TestArea.Spawn(deck + forward * 2f + Vector3.up * 0.2f, false, true);
                 var tamed = TestArea.Spawn(deck - forward * 2f + Vector3.up * 0.2f, true, true);
                 var away = TestArea.Spawn(deck + right * (YagluthMadness.Radius.Value + 5f) + Vector3.up * 0.2f, false, true);
-                forced[wolf] = 1;
-                forced[wolf2] = 1;
-                forced[alnpc] = 2;
+                forced[mateA] = 1;
+                forced[mateB] = 1;
+                forced[rival] = 2;
                 yield return new WaitForSeconds(0.3f);
-                Check(!BaseAI.IsEnemy(wolf, wolf2) && !BaseAI.IsEnemy(wolf, away),
+                Check(!BaseAI.IsEnemy(mateA, mateB) && !BaseAI.IsEnemy(mateA, away),
                     "before the rune, greydwarves are natively allied");
 
                 var appliedBefore = YagluthMadness.Applications;
@@ -352,25 +352,25 @@ namespace RenteNix.Test
                 // A cast at the deck centre must affect exactly the three untamed creatures inside
                 // the radius, and the Applications counter must grow by the same three.
                 Check(applied == 3 && YagluthMadness.Applications == appliedBefore + 3, "cast reaches the three enemies in the area (" + applied + ")");
-                Check(YagluthMadness.IsMad(wolf) && YagluthMadness.IsMad(wolf2) && YagluthMadness.IsMad(alnpc) && HasSE(wolf) && HasSE(alnpc),
+                Check(YagluthMadness.IsMad(mateA) && YagluthMadness.IsMad(mateB) && YagluthMadness.IsMad(rival) && HasSE(mateA) && HasSE(rival),
                     "enemies inside are mad (ZDO state and native status)");
                 Check(!YagluthMadness.IsMad(tamed) && !HasSE(tamed) && !YagluthMadness.IsMad(away) && !HasSE(p) && !YagluthMadness.IsMad(p),
                     "tamed allies, players and enemies outside are untouched");
-                Check(YagluthMadness.Group(wolf) == 1 && YagluthMadness.Group(wolf2) == 1 && YagluthMadness.Group(alnpc) == 2,
+                Check(YagluthMadness.Group(mateA) == 1 && YagluthMadness.Group(mateB) == 1 && YagluthMadness.Group(rival) == 2,
                     "factions written to the ZDO");
                 // Until and Now are in ticks, so half a second of tolerance is 5,000,000 ticks;
                 // with a Duration of 30, Until must lie within Now plus 300,000,000 ticks, plus or
                 // minus that.
-                Check(Math.Abs(YagluthMadness.Until(wolf) - YagluthMadness.Now - (long)(YagluthMadness.Duration.Value * TimeSpan.TicksPerSecond)) < TimeSpan.TicksPerSecond / 2,
+                Check(Math.Abs(YagluthMadness.Until(mateA) - YagluthMadness.Now - (long)(YagluthMadness.Duration.Value * TimeSpan.TicksPerSecond)) < TimeSpan.TicksPerSecond / 2,
                     "duration from F1 stored in the ZDO");
-                Check(!BaseAI.IsEnemy(wolf, wolf2) && !BaseAI.IsEnemy(wolf2, wolf), "same madness faction: allies");
-                Check(BaseAI.IsEnemy(wolf, alnpc) && BaseAI.IsEnemy(alnpc, wolf) && BaseAI.IsEnemy(wolf2, alnpc), "different madness factions: enemies, even of the same species");
-                Check(BaseAI.IsEnemy(wolf, p) && BaseAI.IsEnemy(p, wolf) && BaseAI.IsEnemy(alnpc, p), "mad creatures stay hostile to the player (both ways)");
-                Check(BaseAI.IsEnemy(wolf, away) && BaseAI.IsEnemy(away, wolf) && BaseAI.IsEnemy(alnpc, tamed), "HostileToUnaffected: unaffected and tamed creatures are enemies too");
+                Check(!BaseAI.IsEnemy(mateA, mateB) && !BaseAI.IsEnemy(mateB, mateA), "same madness faction: allies");
+                Check(BaseAI.IsEnemy(mateA, rival) && BaseAI.IsEnemy(rival, mateA) && BaseAI.IsEnemy(mateB, rival), "different madness factions: enemies, even of the same species");
+                Check(BaseAI.IsEnemy(mateA, p) && BaseAI.IsEnemy(p, mateA) && BaseAI.IsEnemy(rival, p), "mad creatures stay hostile to the player (both ways)");
+                Check(BaseAI.IsEnemy(mateA, away) && BaseAI.IsEnemy(away, mateA) && BaseAI.IsEnemy(rival, tamed), "HostileToUnaffected: unaffected and tamed creatures are enemies too");
                 // HostileToUnaffected is switched off only for the next check and set back to true
                 // straight after it.
                 YagluthMadness.HostileToUnaffected.Value = false;
-                Check(!BaseAI.IsEnemy(wolf, away) && BaseAI.IsEnemy(wolf, tamed) && BaseAI.IsEnemy(wolf, p) && BaseAI.IsEnemy(wolf, alnpc),
+                Check(!BaseAI.IsEnemy(mateA, away) && BaseAI.IsEnemy(mateA, tamed) && BaseAI.IsEnemy(mateA, p) && BaseAI.IsEnemy(mateA, rival),
                     "HostileToUnaffected off: native relation with unaffected creatures, players and other factions unchanged");
                 YagluthMadness.HostileToUnaffected.Value = true;
                 // A second creature outside the radius checks that relations between two creatures
@@ -383,46 +383,46 @@ namespace RenteNix.Test
                 yield return new WaitForSeconds(0.6f);
                 if (NetworkMagic.Graphics)
                 {
-                    Check(wolf.GetComponentInChildren<YagluthMadnessVisual>() && alnpc.GetComponentInChildren<YagluthMadnessVisual>() && !away.GetComponentInChildren<YagluthMadnessVisual>()
-                        && wolf.GetComponentsInChildren<ParticleSystem>().Any(ps => ps.transform.root == wolf.transform.root && ps.GetComponentInParent<YagluthMadnessVisual>()),
+                    Check(mateA.GetComponentInChildren<YagluthMadnessVisual>() && rival.GetComponentInChildren<YagluthMadnessVisual>() && !away.GetComponentInChildren<YagluthMadnessVisual>()
+                        && mateA.GetComponentsInChildren<ParticleSystem>().Any(ps => ps.transform.root == mateA.transform.root && ps.GetComponentInParent<YagluthMadnessVisual>()),
                         "mad creatures show the madness visual (native default flame)");
                 }
                 else
                 {
-                    Check(!wolf.GetComponentInChildren<YagluthMadnessVisual>(), "headless creates no madness visuals");
+                    Check(!mateA.GetComponentInChildren<YagluthMadnessVisual>(), "headless creates no madness visuals");
                 }
 
                 // Recast refreshes the duration and keeps the faction (also while mad).
-                forced[wolf] = 2;
-                YagluthMadness.Until(wolf);
-                NetworkMagic.Data(wolf).Set(YagluthMadness.UntilHash, YagluthMadness.Now + 30000000L);
-                YagluthMadness.Apply(wolf);
+                forced[mateA] = 2;
+                YagluthMadness.Until(mateA);
+                NetworkMagic.Data(mateA).Set(YagluthMadness.UntilHash, YagluthMadness.Now + 30000000L);
+                YagluthMadness.Apply(mateA);
                 yield return null;
-                Check(YagluthMadness.Group(wolf) == 1 && YagluthMadness.Until(wolf) - YagluthMadness.Now > (long)((YagluthMadness.Duration.Value - 1f) * TimeSpan.TicksPerSecond),
+                Check(YagluthMadness.Group(mateA) == 1 && YagluthMadness.Until(mateA) - YagluthMadness.Now > (long)((YagluthMadness.Duration.Value - 1f) * TimeSpan.TicksPerSecond),
                     "recast refreshes the duration and keeps the faction");
 
                 // Bosses only with AffectBosses.
-                alnpc.m_boss = true;
-                Check(!YagluthMadness.CanAffect(p, alnpc), "bosses are excluded by default");
+                rival.m_boss = true;
+                Check(!YagluthMadness.CanAffect(p, rival), "bosses are excluded by default");
                 YagluthMadness.AffectBosses.Value = true;
-                Check(YagluthMadness.CanAffect(p, alnpc), "AffectBosses allows bosses");
+                Check(YagluthMadness.CanAffect(p, rival), "AffectBosses allows bosses");
                 YagluthMadness.AffectBosses.Value = false;
-                alnpc.m_boss = false;
+                rival.m_boss = false;
 
                 // Expiry restores native relations.
-                Expire(wolf);
-                Expire(wolf2);
-                Expire(alnpc);
+                Expire(mateA);
+                Expire(mateB);
+                Expire(rival);
                 yield return new WaitForSeconds(0.6f);
-                Check(!YagluthMadness.IsMad(wolf) && !BaseAI.IsEnemy(wolf, alnpc) && !BaseAI.IsEnemy(wolf, away), "after the madness ends, native relations return");
-                Check(!wolf.GetComponentInChildren<YagluthMadnessVisual>() && MadnessTracker.Count == 0, "madness visual removed and nothing tracked");
+                Check(!YagluthMadness.IsMad(mateA) && !BaseAI.IsEnemy(mateA, rival) && !BaseAI.IsEnemy(mateA, away), "after the madness ends, native relations return");
+                Check(!mateA.GetComponentInChildren<YagluthMadnessVisual>() && MadnessTracker.Count == 0, "madness visual removed and nothing tracked");
 
                 // A new madness after expiry rolls a new faction.
-                forced[wolf] = 3;
-                YagluthMadness.Apply(wolf);
+                forced[mateA] = 3;
+                YagluthMadness.Apply(mateA);
                 yield return null;
-                Check(YagluthMadness.Group(wolf) == 3, "new madness after expiry rolls a new faction");
-                Expire(wolf);
+                Check(YagluthMadness.Group(mateA) == 3, "new madness after expiry rolls a new faction");
+                Expire(mateA);
                 yield return new WaitForSeconds(0.4f);
 
                 // The rune: area selection, stamina and cooldown.
@@ -459,16 +459,16 @@ namespace RenteNix.Test
                     // smallest maxDistance across all its AudioSource layers reaches
                     // AudibleDistance, with 0.01 m of slack, and the voice is within 1.5 m of the
                     // area.
-                    var cast = UnityEngine.Object.FindObjectsByType<RuneAudioVoice>(FindObjectsSortMode.None)
+                    var voice = UnityEngine.Object.FindObjectsByType<RuneAudioVoice>(FindObjectsSortMode.None)
                         .Where(v => v.name == "AncientRunes_Audio_YagluthMadnessCast")
                         .OrderBy(v => Vector3.Distance(v.transform.position, deck + forward * 10f))
                         .FirstOrDefault();
-                    var sources = cast ? cast.GetComponents<AudioSource>() : new AudioSource[0];
+                    var sources = voice ? voice.GetComponents<AudioSource>() : new AudioSource[0];
                     var maxDist = sources.Length > 0 ? sources.Min(x => x.maxDistance) : 0f;
                     var audible = sources.Length > 0 && maxDist >= YagluthMadness.AudibleDistance - 0.01f
-                        && Vector3.Distance(cast.transform.position, deck + forward * 10f) < 1.5f;
+                        && Vector3.Distance(voice.transform.position, deck + forward * 10f) < 1.5f;
                     Check(audible, "activation sound(s) at the area, every layer audible up to " + YagluthMadness.AudibleDistance
-                        + " m (got " + maxDist + ", " + sources.Length + " layer(s), " + (cast ? Vector3.Distance(cast.transform.position, deck + forward * 10f).ToString("F2") : "no voice") + " m from the area)");
+                        + " m (got " + maxDist + ", " + sources.Length + " layer(s), " + (voice ? Vector3.Distance(voice.transform.position, deck + forward * 10f).ToString("F2") : "no voice") + " m from the area)");
                 }
                 else
                 {
@@ -492,7 +492,7 @@ namespace RenteNix.Test
 
                 // Ends the test creature's madness before leaving the platform phase.
                 Expire(far);
-                wolf = wolf2 = alnpc = tamed = away = far = null;
+                mateA = mateB = rival = tamed = away = far = null;
             }
             finally
             {
@@ -501,15 +501,14 @@ namespace RenteNix.Test
                 // the starting spot.
                 YagluthMadness.Cancel();
                 UnityEngine.Object.Destroy(platform);
-                TestArea.Reset(platformTop, 150f);
-                Place(p, platformTop + Vector3.up * 0.5f);
+                TestArea.Reset(start, 150f);
+                Place(p, start + Vector3.up * 0.5f);
             }
             // The one-second pause lets the reset settle before the AI phase starts.
             yield return new WaitForSeconds(1f);
 
             // Native AI on open ground near the player: mad creatures of different factions must
             // attack each other, and never their own faction.
-            var top = platformTop;
             forward = Vector3.ProjectOnPlane(p.GetLookDir(), Vector3.up).normalized;
             if (forward.sqrMagnitude < 0.1f)
             {
@@ -526,8 +525,8 @@ namespace RenteNix.Test
                 foreach (var a in new[] { 0, 45, -45, 90, -90, 135, -135, 180 })
                 {
                     var dir = Quaternion.Euler(0f, a, 0f) * forward;
-                    if (Ground(top + dir * d, out var center) && Ground(center + dir * 3f, out var ahead) && Ground(center - dir * 3f, out var behind)
-                        && Mathf.Abs(center.y - top.y) < 8f && Mathf.Abs(ahead.y - center.y) < 1.5f && Mathf.Abs(behind.y - center.y) < 1.5f)
+                    if (Ground(start + dir * d, out var center) && Ground(center + dir * 3f, out var ahead) && Ground(center - dir * 3f, out var behind)
+                        && Mathf.Abs(center.y - start.y) < 8f && Mathf.Abs(ahead.y - center.y) < 1.5f && Mathf.Abs(behind.y - center.y) < 1.5f)
                     {
                         patch = center;
                         forward = dir;
@@ -629,7 +628,7 @@ namespace RenteNix.Test
                 // instance with the same id is enough to undo the prefix.
                 new Harmony("yagluth.madness.test.hits").UnpatchSelf();
                 YagluthMadness.TestRoll = null;
-                TestArea.Reset(platformTop, 150f);
+                TestArea.Reset(start, 150f);
             }
         }
 
