@@ -321,13 +321,13 @@ internal static class NetworkMagic
                 int index = p.ReadInt();
                 var pos = p.ReadVector3();
                 var rot = p.ReadQuaternion();
-                float height = p.ReadSingle();
+                float radius = p.ReadSingle();
                 float health = p.ReadSingle();
                 // Rejected entries are not added to seen, so any existing root with that index is
                 // removed below.
                 if (!NetworkMagic.Finite(pos)
                     || Vector3.Distance(pos, owner.transform.position) > 150f
-                    || height < .1f || height > 3f || health <= 0f || health > 2000f) continue;
+                    || radius < .1f || radius > 3f || health <= 0f || health > 2000f) continue;
                 seen.Add(index);
                 roots.TryGetValue(index, out var root);
                 // A root that moved more than 0.1 m is rebuilt. Otherwise only its health and
@@ -339,7 +339,7 @@ internal static class NetworkMagic
                 }
                 if (!root)
                 {
-                    root = RootCage.CreateRoot(owner, pos, rot, height, health, true, index);
+                    root = RootCage.CreateRoot(owner, pos, rot, radius, health, true, index);
                     roots[index] = root;
                 }
                 root.Health = health;
