@@ -57,7 +57,7 @@ namespace RenteNix.Test.Tests
         public void NatureAwakeningTurnsRockFireAndWaterIntoCreaturesThatRevert()
         {
             string game = HostRun.NewGameFolderWithConfig("[NatureAwakening]\nCooldown = 0\n");
-            var run = HostRun.StartIn(game, "/play\nrentenix_awaken\n/key 1\nspawn Rock_4\n/look 0 0.5 2\n/key 1\n/show\n/wait 1\nspawn fire_pit\n/key 1\n/wait 1\nspawn Water\n/key 1\n/show\n/wait 60\n/show\n/look 200 1.6 0\n/key Forward 35\n/look 130 -2.3 0\n/key 1\n/show\n");
+            var run = HostRun.StartWithSaves(game, "/play\nrentenix_awaken\n/key 1\nspawn Rock_4\n/look 0 0.5 2\n/key 1\n/show\n/wait 1\nspawn fire_pit\n/key 1\n/wait 1\nspawn Water\n/key 1\n/show\n/wait 60\n/show\n/look 200 1.6 0\n/key Forward 35\n/look 130 -2.3 0\n/key 1\n/show\n");
             string o = World(run);
             Assert.Contains("Toque uma pedra, arvore, arbusto, fogueira acesa ou poca de piche, ou mire em agua funda.", o);
             Assert.Contains("stamina=70/100", o);

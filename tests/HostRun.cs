@@ -15,7 +15,11 @@ namespace RenteNix.Test.Tests
         internal int ExitCode;
         internal string GameFolder;
 
-        internal static HostRun Start(string input, params string[] args) => StartIn(NewGameFolder(), input, args);
+        internal static HostRun Start(string input, params string[] args) => StartWithSaves(NewGameFolder(), input, args);
+
+        // The saves stay beside the game folder, so no run reads or writes the user's own saves.
+        internal static HostRun StartWithSaves(string game, string input, params string[] args) =>
+            StartIn(game, input, new[] { "-savedir", Path.Combine(Path.GetDirectoryName(game), "saves") }.Concat(args).ToArray());
 
         internal static string NewGameFolder()
         {
@@ -50,15 +54,11 @@ namespace RenteNix.Test.Tests
         }
 
         // A lab start, with the saves isolated beside the game folder as the lab requires.
-        internal static HostRun StartInLab(string input, params string[] args)
-        {
-            string game = NewLabGameFolder();
-            return StartIn(game, input, new[] { "-savedir", Path.Combine(Path.GetDirectoryName(game), "saves") }.Concat(args).ToArray());
-        }
+        internal static HostRun StartInLab(string input, params string[] args) => StartWithSaves(NewLabGameFolder(), input, args);
 
         // An in-game suite's start in a lab game folder, with its saves beside it, and no input.
         internal static HostRun Suite(string game, params string[] flags) =>
-            StartIn(game, "", new[] { "-savedir", Path.Combine(Path.GetDirectoryName(game), "saves"), "-rentenix-gameplay-test" }.Concat(flags).ToArray());
+            StartWithSaves(game, "", new[] { "-rentenix-gameplay-test" }.Concat(flags).ToArray());
 
         // Each /show, from its player line on.
         internal string[] Screens => Output.Split("SCREEN player").Skip(1).ToArray();

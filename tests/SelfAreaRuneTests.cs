@@ -38,7 +38,7 @@ namespace RenteNix.Test.Tests
         public void SurgeInAdditionalSprintDrainModeAddsItsDrainPerSecondToRunning()
         {
             string game = HostRun.NewGameFolderWithConfig("[Surge]\nStaminaMode = AdditionalSprintDrain\n");
-            var run = HostRun.StartIn(game, "/play\nrentenix_surge\n/key 1\n/key AutoRun\n/key Run 1\n/show\n");
+            var run = HostRun.StartWithSaves(game, "/play\nrentenix_surge\n/key 1\n/key AutoRun\n/key Run 1\n/show\n");
             Assert.Contains("RENTENIX_SURGE_CAST mode=AdditionalSprintDrain", run.Output);
             // 80 after the activation, then one second of running: 10 (the run's drain) + 6 (Surge's) per second.
             Assert.InRange(Number(run.Screens[0], @"stamina=([\d.]+)"), 62f, 66f);

@@ -78,7 +78,7 @@ namespace RenteNix.Test.Tests
         {
             // Two slimes per fragment with a cap of one: the second summon unsummons the first.
             string game = HostRun.NewGameFolderWithConfig("[BlobBomb]\nMaxSlimes = 1\nSlimesPerFragment = 2\n");
-            var run = HostRun.StartIn(game, "/play\nrentenix_blob\nspawn Greydwarf_Elite\n/look 0 1 4\n/key 1\n/show\n/wait 10\n/show\n/look -4 0 0\n/key 1\n/wait 3\n/show\n");
+            var run = HostRun.StartWithSaves(game, "/play\nrentenix_blob\nspawn Greydwarf_Elite\n/look 0 1 4\n/key 1\n/show\n/wait 10\n/show\n/look -4 0 0\n/key 1\n/wait 3\n/show\n");
             Assert.Contains("BLOB_BOMB_EXPLODE fragment=False ground=False", run.Output);
             Assert.Equal(80f, Stamina(run)[0]);
             Assert.Equal(150f - 20f, Creature(run, "Greydwarf_Elite")[1].health);
