@@ -41,11 +41,11 @@ internal static class BondTracker
 
     internal static void Clear()
     {
-        foreach (GameObject value in bonded.Values)
+        foreach (GameObject marker in bonded.Values)
         {
-            if (value)
+            if (marker)
             {
-                UnityEngine.Object.Destroy(value);
+                UnityEngine.Object.Destroy(marker);
             }
         }
         bonded.Clear();
@@ -70,29 +70,29 @@ internal static class BondTracker
         // Throttles the scan, so a newly bonded character can be picked up up to 0.25 seconds
         // late.
         next = Time.time + 0.25f;
-        List<Character> list = null;
-        foreach (Character allCharacter in Character.GetAllCharacters())
+        List<Character> fresh = null;
+        foreach (Character c in Character.GetAllCharacters())
         {
-            if (allCharacter is Player || bonded.ContainsKey(allCharacter) || !FatalBonds.Bonded(allCharacter))
+            if (c is Player || bonded.ContainsKey(c) || !FatalBonds.Bonded(c))
             {
                 continue;
             }
-            bonded[allCharacter] = null;
-            (list ?? (list = new List<Character>())).Add(allCharacter);
+            bonded[c] = null;
+            (fresh ?? (fresh = new List<Character>())).Add(c);
         }
-        if (list != null && NetworkMagic.Graphics)
+        if (fresh != null && NetworkMagic.Graphics)
         {
-            foreach (Character item in list)
+            foreach (Character newcomer in fresh)
             {
-                int group = FatalBonds.Group(item);
+                int group = FatalBonds.Group(newcomer);
                 // Skips groups already drawn locally and bonds with less than Duration minus 1.5
                 // seconds left; seconds are scaled by 10,000,000 to match Until and Now, so
                 // Duration 6 needs over 45,000,000 remaining.
-                if (FatalBonds.DrawnLocally(group) || FatalBonds.Until(item) - FatalBonds.Now < (long)((FatalBonds.Duration.Value - 1.5f) * TimeSpan.TicksPerSecond))
+                if (FatalBonds.DrawnLocally(group) || FatalBonds.Until(newcomer) - FatalBonds.Now < (long)((FatalBonds.Duration.Value - 1.5f) * TimeSpan.TicksPerSecond))
                 {
                     continue;
                 }
-                FatalBonds.Unpack(FatalBonds.Node(item), out var _, out var parentIndex);
+                FatalBonds.Unpack(FatalBonds.Node(newcomer), out var _, out var parentIndex);
                 Character parent = null;
                 // A negative parent index means no parent, so PlayJumpSeen receives a null
                 // source.
@@ -108,7 +108,7 @@ internal static class BondTracker
                         }
                     }
                 }
-                FatalBonds.PlayJumpSeen(parent, item);
+                FatalBonds.PlayJumpSeen(parent, newcomer);
             }
         }
         if (bonded.Count == 0)
@@ -116,27 +116,26 @@ internal static class BondTracker
             return;
         }
         // Snapshots the keys because entries are removed while iterating.
-        Character[] array = Enumerable.ToArray(bonded.Keys);
-        foreach (Character c in array)
+        foreach (Character c in Enumerable.ToArray(bonded.Keys))
         {
-            GameObject value = bonded[c];
+            GameObject marker = bonded[c];
             if (!(c && !c.IsDead() && FatalBonds.Bonded(c)))
             {
-                if (value)
+                if (marker)
                 {
-                    UnityEngine.Object.Destroy(value);
+                    UnityEngine.Object.Destroy(marker);
                 }
                 bonded.Remove(c);
             }
-            else if (NetworkMagic.Graphics && !value)
+            else if (NetworkMagic.Graphics && !marker)
             {
-                GameObject gameObject = new GameObject("AncientRunes_FatalBondsMarkHolder");
+                GameObject holder = new GameObject("AncientRunes_FatalBondsMarkHolder");
                 // The holder is parented without keeping world position, then moved to the top
                 // point; BondMark repositions it every frame afterwards.
-                gameObject.transform.SetParent(c.transform, false);
-                gameObject.transform.position = c.GetTopPoint();
-                gameObject.AddComponent<BondMark>().Target = c;
-                bonded[c] = gameObject;
+                holder.transform.SetParent(c.transform, false);
+                holder.transform.position = c.GetTopPoint();
+                holder.AddComponent<BondMark>().Target = c;
+                bonded[c] = holder;
             }
         }
     }

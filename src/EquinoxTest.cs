@@ -123,11 +123,11 @@ internal static class EquinoxTest
                 "half-way the visible day is half-way (21h00): uniform pace by day and night");
 
             Check(!Equinox.TryCast(p), "second cast refused while the sky turns");
-            int d = Equinox.Denials;
+            int denials = Equinox.Denials;
             // Calls the server handler directly with a fresh package to get a busy refusal while
             // the turn runs.
             Equinox.OnRequest(Equinox.ServerPeer, Pkg(p.GetZDOID()));
-            Check(Equinox.Denials == d + 1 && Equinox.LastDenial == "busy", "server refuses a request while one runs");
+            Check(Equinox.Denials == denials + 1 && Equinox.LastDenial == "busy", "server refuses a request while one runs");
 
             if (NetworkMagic.Graphics) Check(Equinox.CastVisuals > 0, "cast stage played on the caster");
 
@@ -170,13 +170,13 @@ internal static class EquinoxTest
                 Equinox.NextCast = 0f;
                 p.AddStamina(500f);
                 stamina = p.GetStamina();
-                d = Equinox.Denials;
+                denials = Equinox.Denials;
                 Equinox.TryCast(p);
             }
             finally { skip.SetValue(EnvMan.instance, false); }
             // A refusal must leave stamina and NextCast untouched, since charging happens only on
             // acceptance.
-            Check(Equinox.Denials == d + 1 && Equinox.LastDenial == "sleeping" && !Equinox.Active
+            Check(Equinox.Denials == denials + 1 && Equinox.LastDenial == "sleeping" && !Equinox.Active
                 && Near(p.GetStamina(), stamina, 0.5) && Equinox.NextCast == 0f,
                 "refused during a sleep skip, nothing charged");
         }

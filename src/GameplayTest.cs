@@ -911,9 +911,8 @@ if(Array.IndexOf(Environment.GetCommandLineArgs(),"-rentenix-combustion-test")>=
    // the normal cost.
    Require(cost>0f,"normal stamina drain restored");
    var previousMode=SurgeSystem.Mode.Value;
-   // This local hides the static field of the same name, so the value that RestoreTestConfig uses
-   // stays untouched.
-   bool savedAutoSave=plugin.Config.SaveOnConfigSet;
+   // A local of its own, so the value that RestoreTestConfig uses stays untouched.
+   bool surgeAutoSave=plugin.Config.SaveOnConfigSet;
    plugin.Config.SaveOnConfigSet=false;
    try
    {
@@ -922,7 +921,7 @@ if(Array.IndexOf(Environment.GetCommandLineArgs(),"-rentenix-combustion-test")>=
      SurgeSystem.NextCast=0f;player.AddStamina(200f);
      Require(SurgeSystem.TryCast(player),"additional drain mode activates");
    }
-   finally{SurgeSystem.Mode.Value=previousMode;plugin.Config.SaveOnConfigSet=savedAutoSave;}
+   finally{SurgeSystem.Mode.Value=previousMode;plugin.Config.SaveOnConfigSet=surgeAutoSave;}
    // This check runs after Mode was restored, so it passes only if the active Surge keeps the mode
    // it was cast with; the extra must equal the configured amount above the normal cost measured
    // earlier.

@@ -129,13 +129,13 @@ internal static class InnerCombustion
         // transparent. Cyan is used for distances between 17 and 20 and for the bar with |x-32| <
         // 3 and y 11..47, and the rest is brown. For example, (32,20) has distance 12 but lies on
         // the bar, so it is cyan.
-        var t = new Texture2D(64, 64); var px = new Color[4096];
+        var texture = new Texture2D(64, 64); var px = new Color[4096];
         for (var y = 0; y < 64; y++) for (var x = 0; x < 64; x++)
         {
             var dist = Vector2.Distance(new Vector2(x, y), new Vector2(32, 32)); var ring = (dist is > 17 and < 20) || (Math.Abs(x - 32) < 3 && y is > 10 and < 48);
             px[y * 64 + x] = dist > 29 ? Color.clear : ring ? new Color(.2f, .85f, 1) : new Color(.19f, .12f, .07f);
         }
-        t.SetPixels(px); t.Apply(); data.m_icons = [Sprite.Create(t, new Rect(0, 0, 64, 64), new Vector2(.5f, .5f))];
+        texture.SetPixels(px); texture.Apply(); data.m_icons = [Sprite.Create(texture, new Rect(0, 0, 64, 64), new Vector2(.5f, .5f))];
         // Throwing here leaves Ready false and keeps the handler subscribed.
         if (!RuneRegistry.RegisterItem(item)) throw new Exception("Inner Combustion registration failed"); Ready = true;
         PrefabManager.OnVanillaPrefabsAvailable -= Register; Plugin.instance.InfoLog("RENTENIX_COMBUSTION_REGISTERED");

@@ -416,8 +416,8 @@ namespace RenteNix.Test
             // Gravity is switched off here and again on every Fly step, and Stop switches it back
             // on.
             if (body) { body.useGravity = false; }
-            StatusEffect fx = player.GetSEMan().AddStatusEffect(FlightHash, true);
-            if (fx) { fx.m_ttl = Duration.Value; }
+            StatusEffect status = player.GetSEMan().AddStatusEffect(FlightHash, true);
+            if (status) { status.m_ttl = Duration.Value; }
             ZDO data = NetworkMagic.Data(player);
             // Written only when this client owns the ZDO. A 10 s duration adds 10 × 10,000,000 =
             // 100,000,000 ticks to the network time.

@@ -301,7 +301,7 @@ namespace RenteNix.Test
                 yield return null;
                 Check(!bigRock, "the rock is gone while awake");
                 var golemComp = golem.GetComponent<AwakenedCreature>();
-                var awakened = golem.GetComponent<ZNetView>();
+                var golemView = golem.GetComponent<ZNetView>();
                 // With allegiance forced to ally, the golem must be tamed, flagged as ally, and
                 // not an enemy of the player.
                 Check(golem.IsTamed() && golemComp.Ally && !BaseAI.IsEnemy(golem, p),
@@ -321,17 +321,17 @@ namespace RenteNix.Test
                 // The golem and its rigidbody are moved 6 m to the side of the old rock spot, to
                 // show the rock returns where the creature is, not where it was.
                 golem.transform.position = stepped + Vector3.up * 0.3f;
-                var moved = golem.GetComponent<Rigidbody>();
-                if (moved)
+                var golemBody = golem.GetComponent<Rigidbody>();
+                if (golemBody)
                 {
-                    moved.position = golem.transform.position;
-                    moved.velocity = Vector3.zero;
+                    golemBody.position = golem.transform.position;
+                    golemBody.velocity = Vector3.zero;
                 }
                 yield return null;
                 var lastAt = golem.transform.position;
                 // Sets the stored end time one tick before the current network time, so the awake
                 // period is already over. The test then waits up to 3 s for the creature to go.
-                awakened.GetZDO().Set("AncientRunes.awaken.until", ZNet.instance.GetTime().Ticks - 1L);
+                golemView.GetZDO().Set("AncientRunes.awaken.until", ZNet.instance.GetTime().Ticks - 1L);
                 yield return WaitFor(() => !golem, 3f);
                 yield return null;
                 // Takes the Rock_7_meadows nearest the golem's last position, among all loaded
@@ -460,9 +460,9 @@ namespace RenteNix.Test
                     yield return null;
                     // The unmodified clone prefab is the baseline. The stone's run and walk speeds
                     // must be exactly 1.5 times the prefab's.
-                    var original2 = ZNetScene.instance.GetPrefab("RenteNix_Awakened_StoneGolem").GetComponent<Character>();
-                    Check(Mathf.Abs(stone.m_runSpeed - original2.m_runSpeed * 1.5f) < 0.01f
-                          && Mathf.Abs(stone.m_walkSpeed - original2.m_walkSpeed * 1.5f) < 0.01f,
+                    var baseGolem = ZNetScene.instance.GetPrefab("RenteNix_Awakened_StoneGolem").GetComponent<Character>();
+                    Check(Mathf.Abs(stone.m_runSpeed - baseGolem.m_runSpeed * 1.5f) < 0.01f
+                          && Mathf.Abs(stone.m_walkSpeed - baseGolem.m_walkSpeed * 1.5f) < 0.01f,
                         "speed multiplier applied (" + stone.m_runSpeed.ToString("0.00") + ")");
 
                     var target = TestArea.Spawn(deck + Vector3.right * 18f + Vector3.up * 0.2f, false, true);
@@ -611,11 +611,11 @@ namespace RenteNix.Test
                 yield return new WaitForSeconds(1.5f);
                 // Collects the names of every material on the serpent's skinned meshes, inactive
                 // ones included. All of them must carry the water serpent prefix.
-                var bodies = serpent.GetComponentsInChildren<SkinnedMeshRenderer>(true)
+                var materialNames = serpent.GetComponentsInChildren<SkinnedMeshRenderer>(true)
                     .SelectMany(r => r.sharedMaterials).Where(m => m).Select(m => m.name).ToArray();
-                Check(serpent.m_name == "Water Serpent" && bodies.Length > 0
-                      && bodies.All(n => n.StartsWith("AncientRunes_WaterSerpent")),
-                    "named Water Serpent and drawn with water (" + string.Join(",", bodies.Distinct()) + ")");
+                Check(serpent.m_name == "Water Serpent" && materialNames.Length > 0
+                      && materialNames.All(n => n.StartsWith("AncientRunes_WaterSerpent")),
+                    "named Water Serpent and drawn with water (" + string.Join(",", materialNames.Distinct()) + ")");
                 Check(serpent.IsTamed() && Mathf.Abs(serpent.GetMaxHealth() - water.Health) < 1f
                       && Mathf.Abs(serpent.transform.localScale.y - water.Scale) < 0.01f,
                     "ally serpent with the rule's health and size");

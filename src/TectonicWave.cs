@@ -206,18 +206,18 @@ namespace RenteNix.Test
                 float side = c == 0 ? -1f : 1f;
                 // Daughter height is 0.38 to 0.56 of the spike height; a spike of height 2 gets
                 // daughters between 0.76 and 1.12.
-                float th = s.Height * (0.38f + 0.18f * (float)rnd.NextDouble());
+                float daughterHeight = s.Height * (0.38f + 0.18f * (float)rnd.NextDouble());
                 // Each daughter sits 0.22 to 0.30 of the height to its side and 0.05 to 0.15
                 // behind the spike, against dir.
-                Vector3 off = sideA * side * s.Height * (0.22f + 0.08f * (float)rnd.NextDouble()) -
+                Vector3 offset = sideA * side * s.Height * (0.22f + 0.08f * (float)rnd.NextDouble()) -
                               dir * s.Height * (0.05f + 0.10f * (float)rnd.NextDouble());
                 // The daughter tilts 22 to 36 degrees away from its side, leans 6 degrees about
                 // sideA and gets a random spin.
-                Quaternion ro = Quaternion.AngleAxis(-side * (22f + 14f * (float)rnd.NextDouble()), dir) * Quaternion.AngleAxis(6f, sideA) *
+                Quaternion tilt = Quaternion.AngleAxis(-side * (22f + 14f * (float)rnd.NextDouble()), dir) * Quaternion.AngleAxis(6f, sideA) *
                                 Quaternion.Euler(0f, (float)rnd.NextDouble() * 360f, 0f);
                 // For Variant 0 to 2 this gives the daughters the two variants the main piece does
                 // not use; Variant 1 yields 2 and 0.
-                Piece(go.transform, (s.Variant + c + 1) % 3, off, ro, new Vector3(th * 0.55f, th, th * 0.55f));
+                Piece(go.transform, (s.Variant + c + 1) % 3, offset, tilt, new Vector3(daughterHeight * 0.55f, daughterHeight, daughterHeight * 0.55f));
             }
             // Starting at height 0 places the rock fully sunk before the first Update moves it.
             rock.Set(0f, 0f);
