@@ -75,8 +75,8 @@ namespace RenteNix.Test.Tests
         [Fact]
         public void BindingAndBagSurviveSavingAndLoadingThePlayer()
         {
-            string game = HostRun.NewGameFolder(), saves = Path.Combine(game, "..", "saves");
-            var run = HostRun.StartIn(game, Bound + "/logout\n/play\n/show\n/key CapsLock\n/key 1\n", "-savedir", saves);
+            var run = HostRun.Start(Bound + "/logout\n/play\n/show\n/key CapsLock\n/key 1\n");
+            string saves = Path.Combine(run.GameFolder, "..", "saves");
             string again = run.Output.Substring(run.Output.LastIndexOf("Entered world", StringComparison.Ordinal));
             Assert.Contains("SCREEN runebar 1: Runa do Trovao N1", again);
             Assert.Contains("RENTENIX_CAST count=1", again);
