@@ -381,6 +381,7 @@ internal sealed class CorrosiveRainCloudVisual : MonoBehaviour
     {
         // Height is not refit here. Local simulation makes existing puffs move with the transform
         // when the height changes.
+        bool first = fittedRadius < 0f;
         fittedRadius = Radius;
         foreach (var ps in systems)
         {
@@ -402,10 +403,11 @@ internal sealed class CorrosiveRainCloudVisual : MonoBehaviour
             main.startSize = new ParticleSystem.MinMaxCurve(Radius * 0.55f, Radius * 0.8f);
             // Never lowered, and at least twice Count. At Radius 8 that is at least 34.
             main.maxParticles = Mathf.Max(main.maxParticles, Count() * 2);
-            // The glow puffs take the glow color, the rest their own colors darkened.
+            // The glow puffs take the glow color, the rest their own colors darkened on the first
+            // fit only.
             main.startColor = IsGlow(ps)
                 ? new ParticleSystem.MinMaxGradient(Glow)
-                : Darker(main.startColor);
+                : first ? Darker(main.startColor) : main.startColor;
             var cloudShape = ps.shape;
             cloudShape.enabled = true;
             cloudShape.shapeType = ParticleSystemShapeType.Circle;
